@@ -423,7 +423,7 @@ internal sealed class BrokerClient : GatewayBase
                 Order exchOrder = GetPlacedOrdersList()[i];
                 // Query is JSON text, and for GET it is placed after "?" in the URL as well as
                 // signed.
-                result = $"{{\"currency_pair\":\"{exchOrder.Venue()}\",\"order_id\":\"{exchOrder.Account()}\"}}";
+                result = $"{{\"currency_pair\":\"{exchOrder.Venue}\",\"order_id\":\"{exchOrder.Account}\"}}";
                 SendRequest("/api2/1/private/getOrder", string.Empty, result, "GET", out string resultBack, out HttpStatusCode status);
                 if (status != HttpStatusCode.OK || resultBack == "error")
                 {
@@ -455,8 +455,8 @@ internal sealed class BrokerClient : GatewayBase
                 // "closed" and "done" are reported as CANCELED and stop being tracked.
                 if (jsonObject2["status"].ToString() == "closed" || jsonObject2["status"].ToString() == "done")
                 {
-                    Log($"Order {exchOrder.Account()} was manually cancelled; {resultBack}");
-                    exchOrder.Status(ordStatus.CANCELED);
+                    Log($"Order {exchOrder.Account} was manually cancelled; {resultBack}");
+                    exchOrder.Status = ordStatus.CANCELED;
                     MyConfirmOrderStatusCalled?.Invoke(this, exchOrder);
                     // Removal shifts later indices, so the scan index is reset rather than simply
                     // advanced.
@@ -466,9 +466,9 @@ internal sealed class BrokerClient : GatewayBase
                 }
                 if (jsonObject2["status"].ToString() == "filled")
                 {
-                    exchOrder.FillPrice(double.Parse(jsonObject2["avgPrice"].ToString()));
-                    exchOrder.Status(ordStatus.FILLED);
-                    Log($"Order {exchOrder.Account()} was FILLED at Executed Price of {exchOrder.FillPrice().ToString("0.#####")}");
+                    exchOrder.FillPrice = double.Parse(jsonObject2["avgPrice"].ToString());
+                    exchOrder.Status = ordStatus.FILLED;
+                    Log($"Order {exchOrder.Account} was FILLED at Executed Price of {exchOrder.FillPrice.ToString("0.#####")}");
                     MyConfirmOrderStatusCalled?.Invoke(this, exchOrder);
                     RemoveOrderAt(i);
                     i = 0;
@@ -481,15 +481,15 @@ internal sealed class BrokerClient : GatewayBase
                     // The partial-fill event carries a separate Order built from the tracked one,
                     // so the tracked order keeps its own quantity and stays in the list.
                     Order exchOrder2 = new Order(exchOrder);
-                    exchOrder2.Status(ordStatus.PARTIALY_FILLED);
+                    exchOrder2.Status = ordStatus.PARTIALY_FILLED;
                     // Swap holds the cumulative filled quantity already reported, so the child
                     // order carries only the new part. Example: earlier fills 3 and filledQty now
                     // 5 reports 2, and Swap becomes 5.
-                    exchOrder2.Quantity(num - exchOrder.Swap());
-                    exchOrder2.FillPrice(double.Parse(jsonObject2["avgPrice"].ToString()));
-                    exchOrder.Attempts(exchOrder.Attempts() + 1);
-                    exchOrder.Swap(num);
-                    Log(string.Format("PARTIAL FILL - Exec. leaves qty (ExchOrder) is {0}, row is {1}, symbol {2}, last price {3} and remaining qty {4}", exchOrder2.Quantity().ToString("0.#####"), exchOrder.Quantity().ToString("0.#####"), exchOrder.Account(), exchOrder2.FillPrice().ToString("0.#####"), num2.ToString("0.#####")));
+                    exchOrder2.Quantity = num - exchOrder.Swap;
+                    exchOrder2.FillPrice = double.Parse(jsonObject2["avgPrice"].ToString());
+                    exchOrder.Attempts = exchOrder.Attempts + 1;
+                    exchOrder.Swap = num;
+                    Log(string.Format("PARTIAL FILL - Exec. leaves qty (ExchOrder) is {0}, row is {1}, symbol {2}, last price {3} and remaining qty {4}", exchOrder2.Quantity.ToString("0.#####"), exchOrder.Quantity.ToString("0.#####"), exchOrder.Account, exchOrder2.FillPrice.ToString("0.#####"), num2.ToString("0.#####")));
                     MyConfirmOrderStatusCalled?.Invoke(this, exchOrder2);
                 }
             }
@@ -521,19 +521,19 @@ internal sealed class BrokerClient : GatewayBase
         string text3 = null;
         string arg3 = "Limit";
         // Defaults apply to non-limit orders: the requested price, with type "Limit" capitalised.
-        string arg = order.Side() == ordSide.SELL ? "Sell" : "Buy";
-        double price = order.RequestedPrice();
+        string arg = order.Side == ordSide.SELL ? "Sell" : "Buy";
+        double price = order.RequestedPrice;
         string arg2 = price.ToString("0.#####");
         // Limit orders use LimitPrice and the lowercase "limit" type. Prices and amounts are
         // rounded to at most five decimals.
-        if (order.OrderType() == ordType.LIMIT)
+        if (order.OrderType == ordType.LIMIT)
         {
-            arg = ((order.Side() == ordSide.SELL) ? "Sell" : "Buy");
-            price = order.LimitPrice();
+            arg = ((order.Side == ordSide.SELL) ? "Sell" : "Buy");
+            price = order.LimitPrice;
             arg2 = price.ToString("0.#####");
             arg3 = "limit";
         }
-        text3 = "{" + string.Format("\"currency_pair\":\"{0}\",\"amount\":\"{1}\",\"price\":\"{2}\",\"type\":\"{3}\",\"orderType\":\"{4}\"", order.Venue(), order.Quantity().ToString("0.#####"), arg2, arg, arg3) + "}";
+        text3 = "{" + string.Format("\"currency_pair\":\"{0}\",\"amount\":\"{1}\",\"price\":\"{2}\",\"type\":\"{3}\",\"orderType\":\"{4}\"", order.Venue, order.Quantity.ToString("0.#####"), arg2, arg, arg3) + "}";
         Log("Order is " + text3);
         SendRequest("/api2/1/private/getOrder", string.Empty, text3, "POST", out string resultBack, out HttpStatusCode status);
         if (status == HttpStatusCode.OK && resultBack != "error")
@@ -551,16 +551,16 @@ internal sealed class BrokerClient : GatewayBase
                     if (jsonObject["order"] is JsonObject jsonObject2)
                     {
                         Log($"Message NOT OK - Reason is {jsonObject2["message"].ToString()}");
-                        order.Note(jsonObject2["message"].ToString());
-                        order.Status(ordStatus.REJECTED);
+                        order.Note = jsonObject2["message"].ToString();
+                        order.Status = ordStatus.REJECTED;
                         MyConfirmOrderStatusCalled?.Invoke(this, order);
                         return false;
                     }
                 }
                 JsonObject jsonObject3 = (JsonObject)jsonObject["order"];
-                order.Account(jsonObject3["orderNumber"].ToString());
-                Log($"Order with clOrdID {order.Account()} was OPENED");
-                order.Status(ordStatus.OPENED);
+                order.Account = jsonObject3["orderNumber"].ToString();
+                Log($"Order with clOrdID {order.Account} was OPENED");
+                order.Status = ordStatus.OPENED;
                 MyConfirmOrderStatusCalled?.Invoke(this, order);
                 // Tracks a new Order built from the placed one, after OPENED has been raised for
                 // the caller's instance.
@@ -570,14 +570,14 @@ internal sealed class BrokerClient : GatewayBase
             catch (Exception ex)
             {
                 Log("Error Placing Order - " + ex.StackTrace);
-                order.Status(ordStatus.REJECTED);
+                order.Status = ordStatus.REJECTED;
                 MyConfirmOrderStatusCalled?.Invoke(this, order);
                 return false;
             }
         }
         // Non-OK or "error" replies reject the order, and the raw reply is kept in its note.
-        order.Note(resultBack);
-        order.Status(ordStatus.REJECTED);
+        order.Note = resultBack;
+        order.Status = ordStatus.REJECTED;
         MyConfirmOrderStatusCalled?.Invoke(this, order);
         Log($"Order NOT OK - HTTP Status is {status.ToString()}, message is {resultBack}");
         return false;
@@ -585,17 +585,17 @@ internal sealed class BrokerClient : GatewayBase
 
     public bool CancelOrder(Order order)
     {
-        Log("Cancel Order with CL Order ID " + order.Account());
+        Log("Cancel Order with CL Order ID " + order.Account);
         for (int i = 0; i < GetPlacedOrdersList().Count; i++)
         {
-            if (GetPlacedOrdersList()[i].Account() == order.Account())
+            if (GetPlacedOrdersList()[i].Account == order.Account)
             {
                 // Tracked copies are flagged before the request is sent, so the flag is set even
                 // if the cancel then fails.
-                GetPlacedOrdersList()[i].IsHedged(true);
+                GetPlacedOrdersList()[i].IsHedged = true;
             }
         }
-        string body = "{" + string.Format("\"orderNumber\":{1},\"currencyPair\":\"{0}\"", order.Venue(), order.Account()) + "}";
+        string body = "{" + string.Format("\"orderNumber\":{1},\"currencyPair\":\"{0}\"", order.Venue, order.Account) + "}";
         SendRequest("/api2/1/private/cancelOrder", string.Empty, body, "POST", out string resultBack, out HttpStatusCode status);
         if (status == HttpStatusCode.OK && resultBack != "error")
         {
@@ -606,13 +606,13 @@ internal sealed class BrokerClient : GatewayBase
                 // A missing "result" counts as a failed cancel.
                 if (obj != null && obj.ToString() == "true")
                 {
-                    Log($"Cancel Order with clOrdID {order.Account()} Succeeded - {resultBack}");
+                    Log($"Cancel Order with clOrdID {order.Account} Succeeded - {resultBack}");
                 }
                 else
                 {
-                    order.Status(ordStatus.CANCEL_REJECTED);
+                    order.Status = ordStatus.CANCEL_REJECTED;
                     MyConfirmOrderStatusCalled?.Invoke(this, order);
-                    Log($"Cancel Order with clOrdID {order.Account()} Failed - " + resultBack);
+                    Log($"Cancel Order with clOrdID {order.Account} Failed - " + resultBack);
                     return false;
                 }
             }
@@ -622,9 +622,9 @@ internal sealed class BrokerClient : GatewayBase
         }
         else
         {
-            order.Status(ordStatus.CANCEL_REJECTED);
+            order.Status = ordStatus.CANCEL_REJECTED;
             MyConfirmOrderStatusCalled?.Invoke(this, order);
-            Log($"Cancel Order with clOrdID {order.Account()} Failed - HTTP Status is {status.ToString()}, message is " + resultBack);
+            Log($"Cancel Order with clOrdID {order.Account} Failed - HTTP Status is {status.ToString()}, message is " + resultBack);
             return false;
         }
         return true;

@@ -336,7 +336,7 @@ internal sealed class ExchangeClient : GatewayBase
             {
                 Order order = Orders[i];
                 string url = BaseUrl;
-                body = StringTable.ye(-473065754) + order.Venue();
+                body = StringTable.ye(-473065754) + order.Venue;
                 string text;
                 HttpStatusCode statusCode;
                 SendRequest(url, StringTable.ye(-473065773), body, "POST", out text, out statusCode);
@@ -349,7 +349,7 @@ internal sealed class ExchangeClient : GatewayBase
                         JsonObject jsonObject = (JsonObject)jsonArray[j];
                         // A match on the id field means the order is still working, so it stays
                         // tracked and the loop moves on.
-                        if (jsonObject[StringTable.ye(-473065782)].ToString() == order.Account())
+                        if (jsonObject[StringTable.ye(-473065782)].ToString() == order.Account)
                         {
                             found = true;
                             break;
@@ -360,7 +360,7 @@ internal sealed class ExchangeClient : GatewayBase
                 {
                     continue;
                 }
-                body = StringTable.ye(-473065800) + order.Account();
+                body = StringTable.ye(-473065800) + order.Account;
                 SendRequest(url, StringTable.ye(-473065836), body, "POST", out text, out statusCode);
                 if (statusCode == HttpStatusCode.OK && text != "ConnectionRefusedError")
                 {
@@ -375,8 +375,8 @@ internal sealed class ExchangeClient : GatewayBase
                         JsonObject jsonObject2 = (JsonObject)JsonConvert.Import(text);
                         if (jsonObject2["errorMessage"] != null)
                         {
-                            Log(string.Format("Kraken::RequestOrderStatus(): Order <{0}> got response message {1}", order.Account(), text));
-                            order.Status(FXCommonObjects.ordStatus.CANCELED);
+                            Log(string.Format("Kraken::RequestOrderStatus(): Order <{0}> got response message {1}", order.Account, text));
+                            order.Status = FXCommonObjects.ordStatus.CANCELED;
                             OrderUpdated?.Invoke(this, order);
                             RemoveEntry(i);
                             i = 0;
@@ -400,9 +400,9 @@ internal sealed class ExchangeClient : GatewayBase
                     }
                     // The divisor is the order quantity, not the summed fill size, so a partial
                     // fill lowers the reported price proportionally.
-                    order.FillPrice(num / order.Quantity());
-                    order.Status(FXCommonObjects.ordStatus.FILLED);
-                    Log(string.Format(StringTable.ye(-473044460), order.Account(), order.FillPrice().ToString("F7")));
+                    order.FillPrice = num / order.Quantity;
+                    order.Status = FXCommonObjects.ordStatus.FILLED;
+                    Log(string.Format(StringTable.ye(-473044460), order.Account, order.FillPrice.ToString("F7")));
                     OrderUpdated?.Invoke(this, order);
                     RemoveEntry(i);
                     i = 0;
@@ -432,7 +432,7 @@ internal sealed class ExchangeClient : GatewayBase
     public bool SendOrder(Order order)
     {
         Log("Kraken::SendOrder:" + order.ToString());
-        if (order.Rank() == 0)
+        if (order.Rank == 0)
         {
             return PlaceOrder(order);
         }
@@ -445,31 +445,31 @@ internal sealed class ExchangeClient : GatewayBase
         bool result;
         string body = null;
         string url = BaseUrl;
-        string side = order.Side() == FXCommonObjects.ordSide.SELL ? "sell" : "buy";
-        double num = order.Quantity();
+        string side = order.Side == FXCommonObjects.ordSide.SELL ? "sell" : "buy";
+        double num = order.Quantity;
         // Volume is always sent with seven decimals and price with one, so a limit of 123.45 is
         // sent as 123.5.
         string volume = num.ToString("F7");
-        num = order.RequestedPrice();
+        num = order.RequestedPrice;
         string price = num.ToString("F1");
-        string venue = order.Venue();
+        string venue = order.Venue;
         string timeInForce = string.Empty;
         string postOnly = string.Empty;
-        if (order.OrderType() == FXCommonObjects.ordType.LIMIT)
+        if (order.OrderType == FXCommonObjects.ordType.LIMIT)
         {
-            side = ((order.Side() != FXCommonObjects.ordSide.SELL) ? "buy" : "sell");
-            num = order.LimitPrice();
+            side = ((order.Side != FXCommonObjects.ordSide.SELL) ? "buy" : "sell");
+            num = order.LimitPrice;
             price = num.ToString("F1");
-            if (order.TimeInForce() == FXCommonObjects.ordTimeInForce.FOK)
+            if (order.TimeInForce == FXCommonObjects.ordTimeInForce.FOK)
             {
                 timeInForce = "&timeInForce=FOK";
             }
-            if (order.TimeInForce() == FXCommonObjects.ordTimeInForce.IOC)
+            if (order.TimeInForce == FXCommonObjects.ordTimeInForce.IOC)
             {
                 timeInForce = "&timeInForce=IOC";
             }
             // Closed limit orders are submitted as post-only.
-            if (order.IsClosed())
+            if (order.IsClosed)
             {
                 postOnly = "&post_only=true";
             }
@@ -492,8 +492,8 @@ internal sealed class ExchangeClient : GatewayBase
                     if (reason != null)
                     {
                         Log(string.Format("Kraken::SendOrder(): Exception {0}", reason.ToString()));
-                        order.Note(reason.ToString());
-                        order.Status(FXCommonObjects.ordStatus.REJECTED);
+                        order.Note = reason.ToString();
+                        order.Status = FXCommonObjects.ordStatus.REJECTED;
                         OrderUpdated?.Invoke(this, order);
                         return false;
                     }
@@ -503,9 +503,9 @@ internal sealed class ExchangeClient : GatewayBase
                 }
                 // The id returned by the exchange becomes the order's Account, which all later
                 // status and cancel calls use.
-                order.Account(jsonObject[StringTable.ye(-473065782)].ToString());
-                Log(string.Format("Kraken::SendOrder(): Created order <{0}>", order.Account()));
-                order.Status(FXCommonObjects.ordStatus.OPENED);
+                order.Account = jsonObject[StringTable.ye(-473065782)].ToString();
+                Log(string.Format("Kraken::SendOrder(): Created order <{0}>", order.Account));
+                order.Status = FXCommonObjects.ordStatus.OPENED;
                 OrderUpdated?.Invoke(this, order);
                 // A copy is tracked here, so later changes to the caller's order do not affect the
                 // tracked entry. PlaceOrderWithFills tracks the caller's instance itself.
@@ -515,14 +515,14 @@ internal sealed class ExchangeClient : GatewayBase
             catch (Exception ex)
             {
                 Log("Kraken::SendOrder():" + ex.StackTrace);
-                order.Status(FXCommonObjects.ordStatus.REJECTED);
+                order.Status = FXCommonObjects.ordStatus.REJECTED;
                 OrderUpdated?.Invoke(this, order);
                 result = false;
             }
             return result;
         }
-        order.Note(text);
-        order.Status(FXCommonObjects.ordStatus.REJECTED);
+        order.Note = text;
+        order.Status = FXCommonObjects.ordStatus.REJECTED;
         OrderUpdated?.Invoke(this, order);
         Log(string.Format("Kraken::SendOrder(): ERROR !!!: HTTP Status: {0}, Response: {1}", statusCode.ToString(), text));
         return false;
@@ -534,22 +534,22 @@ internal sealed class ExchangeClient : GatewayBase
         bool result;
         string body = null;
         string url = BaseUrl;
-        string side = order.Side() == FXCommonObjects.ordSide.SELL ? "Sell" : "Buy";
-        double num = order.Quantity();
+        string side = order.Side == FXCommonObjects.ordSide.SELL ? "Sell" : "Buy";
+        double num = order.Quantity;
         string volume = num.ToString("F7");
-        num = order.RequestedPrice();
+        num = order.RequestedPrice;
         string price = num.ToString("F1");
-        string venue = order.Venue();
-        if (order.OrderType() == FXCommonObjects.ordType.LIMIT)
+        string venue = order.Venue;
+        if (order.OrderType == FXCommonObjects.ordType.LIMIT)
         {
-            side = ((order.Side() != FXCommonObjects.ordSide.SELL) ? "Buy" : "Sell");
-            num = order.LimitPrice();
+            side = ((order.Side != FXCommonObjects.ordSide.SELL) ? "Buy" : "Sell");
+            num = order.LimitPrice;
             price = num.ToString("F1");
         }
-        if (order.OrderType() == FXCommonObjects.ordType.MARKET)
+        if (order.OrderType == FXCommonObjects.ordType.MARKET)
         {
-            side = ((order.Side() != FXCommonObjects.ordSide.SELL) ? "Buy" : "Sell");
-            num = order.RequestedPrice();
+            side = ((order.Side != FXCommonObjects.ordSide.SELL) ? "Buy" : "Sell");
+            num = order.RequestedPrice;
             price = num.ToString("F1");
         }
         body = string.Format("pair={0}&type={1}&ordertype={0}&volume={2}", venue, price, volume);
@@ -568,8 +568,8 @@ internal sealed class ExchangeClient : GatewayBase
                     if (reason != null)
                     {
                         Log(string.Format("Kraken::SendOrder(): Exception {0}", reason.ToString()));
-                        order.Note(reason.ToString());
-                        order.Status(FXCommonObjects.ordStatus.REJECTED);
+                        order.Note = reason.ToString();
+                        order.Status = FXCommonObjects.ordStatus.REJECTED;
                         OrderUpdated?.Invoke(this, order);
                         return false;
                     }
@@ -577,8 +577,8 @@ internal sealed class ExchangeClient : GatewayBase
                 catch (Exception)
                 {
                 }
-                order.Account(jsonObject[StringTable.ye(-473065782)].ToString());
-                if (order.OrderType() == FXCommonObjects.ordType.MARKET)
+                order.Account = jsonObject[StringTable.ye(-473065782)].ToString();
+                if (order.OrderType == FXCommonObjects.ordType.MARKET)
                 {
                     // A market order whose reply already carries fills is reported as filled at
                     // the first fill's price and is not tracked. Without fills it is tracked like
@@ -587,23 +587,23 @@ internal sealed class ExchangeClient : GatewayBase
                     if (jsonArray != null && jsonArray.Count > 0)
                     {
                         JsonObject jsonObject2 = (JsonObject)jsonArray[0];
-                        order.FillPrice(double.Parse(jsonObject2["price"].ToString()));
-                        order.Status(FXCommonObjects.ordStatus.FILLED);
-                        Log(string.Format(StringTable.ye(-473044460), order.Account(), order.FillPrice().ToString("F7")));
+                        order.FillPrice = double.Parse(jsonObject2["price"].ToString());
+                        order.Status = FXCommonObjects.ordStatus.FILLED;
+                        Log(string.Format(StringTable.ye(-473044460), order.Account, order.FillPrice.ToString("F7")));
                         OrderUpdated?.Invoke(this, order);
                     }
                     else
                     {
-                        Log(string.Format("Kraken::SendOrder(): Created order <{0}>", order.Account()));
-                        order.Status(FXCommonObjects.ordStatus.OPENED);
+                        Log(string.Format("Kraken::SendOrder(): Created order <{0}>", order.Account));
+                        order.Status = FXCommonObjects.ordStatus.OPENED;
                         OrderUpdated?.Invoke(this, order);
                         Orders.Add(order);
                     }
                 }
                 else
                 {
-                    Log(string.Format("Kraken::SendOrder(): Created order <{0}>", order.Account()));
-                    order.Status(FXCommonObjects.ordStatus.OPENED);
+                    Log(string.Format("Kraken::SendOrder(): Created order <{0}>", order.Account));
+                    order.Status = FXCommonObjects.ordStatus.OPENED;
                     OrderUpdated?.Invoke(this, order);
                     Orders.Add(order);
                 }
@@ -612,14 +612,14 @@ internal sealed class ExchangeClient : GatewayBase
             catch (Exception ex)
             {
                 Log("Kraken::SendOrder():" + ex.StackTrace);
-                order.Status(FXCommonObjects.ordStatus.REJECTED);
+                order.Status = FXCommonObjects.ordStatus.REJECTED;
                 OrderUpdated?.Invoke(this, order);
                 result = false;
             }
             return result;
         }
-        order.Note(text);
-        order.Status(FXCommonObjects.ordStatus.REJECTED);
+        order.Note = text;
+        order.Status = FXCommonObjects.ordStatus.REJECTED;
         OrderUpdated?.Invoke(this, order);
         Log(string.Format("Kraken::SendOrder(): ERROR !!!: HTTP Status: {0}, Response: {1}", statusCode.ToString(), text));
         return false;
@@ -627,18 +627,18 @@ internal sealed class ExchangeClient : GatewayBase
 
     public bool CancelOrder(Order order)
     {
-        Log("Kraken::CancelOrder(): " + order.Account());
+        Log("Kraken::CancelOrder(): " + order.Account);
         // Every tracked entry with this id is flagged through IsHedged before the request is sent,
         // and the flag stays set even if the cancel fails.
         for (int i = 0; i < Orders.Count; i++)
         {
-            if (Orders[i].Account() == order.Account())
+            if (Orders[i].Account == order.Account)
             {
-                Orders[i].IsHedged(true);
+                Orders[i].IsHedged = true;
             }
         }
         string url = BaseUrl + "private/CancelOrder";
-        string body = StringTable.ye(-473065800) + order.Account();
+        string body = StringTable.ye(-473065800) + order.Account;
         string response;
         HttpStatusCode statusCode;
         SendRequest(url, string.Empty, body, "POST", out response, out statusCode);
@@ -657,23 +657,23 @@ internal sealed class ExchangeClient : GatewayBase
                     {
                         // The tracked entry must match both the id and the reported size within
                         // 1e-6 before its details are copied onto the caller's order.
-                        if (!(Orders[index].Account() == order.Account()) || !(Math.Abs(size - Orders[index].Quantity()) <= 1E-06))
+                        if (!(Orders[index].Account == order.Account) || !(Math.Abs(size - Orders[index].Quantity) <= 1E-06))
                         {
                             continue;
                         }
-                        order.Symbol(Orders[index].Symbol());
-                        order.Venue(Orders[index].Venue());
-                        order.FillPrice(Orders[index].FillPrice());
-                        order.LimitPrice(Orders[index].LimitPrice());
-                        order.Quantity(Orders[index].Quantity());
-                        order.Status(FXCommonObjects.ordStatus.CANCELED);
-                        order.OrderType(Orders[index].OrderType());
-                        Log(string.Format("Kraken::CancelOrder(): Sucessfully cancelled order <{0}>, response {1}", order.Account(), response));
+                        order.Symbol = Orders[index].Symbol;
+                        order.Venue = Orders[index].Venue;
+                        order.FillPrice = Orders[index].FillPrice;
+                        order.LimitPrice = Orders[index].LimitPrice;
+                        order.Quantity = Orders[index].Quantity;
+                        order.Status = FXCommonObjects.ordStatus.CANCELED;
+                        order.OrderType = Orders[index].OrderType;
+                        Log(string.Format("Kraken::CancelOrder(): Sucessfully cancelled order <{0}>, response {1}", order.Account, response));
                         OrderUpdated?.Invoke(this, order);
                         RemoveEntry(index);
                         return true;
                     }
-                    Log(string.Format("Kraken::CancelOrder(): Cannot sucessfully cancel order <{0}>, response {1}", order.Account(), response));
+                    Log(string.Format("Kraken::CancelOrder(): Cannot sucessfully cancel order <{0}>, response {1}", order.Account, response));
                 }
             }
             catch (Exception)
@@ -682,9 +682,9 @@ internal sealed class ExchangeClient : GatewayBase
         }
         else
         {
-            order.Status(FXCommonObjects.ordStatus.CANCEL_REJECTED);
+            order.Status = FXCommonObjects.ordStatus.CANCEL_REJECTED;
             OrderUpdated?.Invoke(this, order);
-            Log(string.Format("Kraken::CancelOrder(): Cannot sucessfully cancel order <{0}>, HTTP Status: {1}, response {2}", order.Account(), statusCode.ToString(), response));
+            Log(string.Format("Kraken::CancelOrder(): Cannot sucessfully cancel order <{0}>, HTTP Status: {1}, response {2}", order.Account, statusCode.ToString(), response));
             return false;
         }
         return true;

@@ -506,7 +506,7 @@ internal sealed class ExchangeConnection : ConnectionBase
 
     public bool PrepareRequest(Order a)
     {
-        a.Timestamp(DateTime.Now);
+        a.Timestamp = DateTime.Now;
         // Order ids are the tick count followed by a random number from 1 to 9999. For Kraken, a
         // tick count above 214748 is divided by 10000, so 123456789 with random 42 gives
         // "1234542".
@@ -527,9 +527,9 @@ internal sealed class ExchangeConnection : ConnectionBase
         int rnd = new Random(Guid.NewGuid().GetHashCode()).Next(1, 10000);
         // An id already set by SubmitRequest or SubmitTimed is kept. Only an empty Symbol gets a
         // new one.
-        if (a.Symbol() == string.Empty)
+        if (a.Symbol == string.Empty)
         {
-            a.Symbol(tc_temp.ToString() + rnd.ToString());
+            a.Symbol = tc_temp.ToString() + rnd.ToString();
         }
 
         bool result = (Client as GatewayBase).SendOrder(a);
@@ -546,9 +546,9 @@ internal sealed class ExchangeConnection : ConnectionBase
     public bool SubmitRequest(Order a)
     {
         // Spread holds the order value, for example 0.5 × 20000 = 10000.
-        a.Spread(a.Quantity() * a.FillPrice());
+        a.Spread = a.Quantity * a.FillPrice;
 
-        a.IsSimulated(true);
+        a.IsSimulated = true;
 
         // Генерация случайного числа 
         int tc = Math.Abs(System.Environment.TickCount);
@@ -563,7 +563,7 @@ internal sealed class ExchangeConnection : ConnectionBase
         }
 
         int rnd = new Random(Guid.NewGuid().GetHashCode()).Next(1, 10000);
-        a.Symbol(tc_temp.ToString() + rnd.ToString());
+        a.Symbol = tc_temp.ToString() + rnd.ToString();
         bool result = EnqueueRequest(a);
 
         return result;
@@ -572,7 +572,7 @@ internal sealed class ExchangeConnection : ConnectionBase
     public bool SubmitTimed(Order a, double t)
     {
         // The id here is the raw tick count, with no random suffix and no Kraken shortening.
-        a.Symbol(System.Environment.TickCount.ToString());
+        a.Symbol = System.Environment.TickCount.ToString();
         bool result = EnqueueRequest(a);
 
         return result;

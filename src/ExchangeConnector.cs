@@ -789,47 +789,47 @@ public sealed partial class ExchangeConnector
             // destination "x" and tick 123456 give "main_btcusdt_x_123456". Environment.TickCount
             // counts milliseconds, so two orders built in the same millisecond get the same id,
             // and after about 24.9 days of uptime the tick goes negative.
-            order.Symbol(GetAccountName().ToLower() + "_" + instrument.Name.ToLower() + "_" + destination + "_" + Environment.TickCount.ToString());
-            order.Venue(instrument.Name);
-            order.Quantity(quantity);
-            order.Side(side);
-            order.OrderType(orderType);
-            order.TimeInForce(timeInForce);
-            order.Note(note);
-            order.Destination(destination);
+            order.Symbol = GetAccountName().ToLower() + "_" + instrument.Name.ToLower() + "_" + destination + "_" + Environment.TickCount.ToString();
+            order.Venue = instrument.Name;
+            order.Quantity = quantity;
+            order.Side = side;
+            order.OrderType = orderType;
+            order.TimeInForce = timeInForce;
+            order.Note = note;
+            order.Destination = destination;
             // A buy is priced above the ask and a sell below the bid. For example, with ask 100,
             // bid 99.5 and an offset of 0.5, a buy asks 100.5 and a sell asks 99.
             if (side == ordSide.BUY)
             {
-                order.RequestedPrice(instrument.askPrice + priceOffset);
+                order.RequestedPrice = instrument.askPrice + priceOffset;
             }
             else
             {
-                order.RequestedPrice(instrument.bidPrice - priceOffset);
+                order.RequestedPrice = instrument.bidPrice - priceOffset;
             }
-            if (order.OrderType() == ordType.LIMIT)
+            if (order.OrderType == ordType.LIMIT)
             {
                 // A limit price of zero or less means "not given", and the limit is then taken
                 // from the quote plus or minus the offset in the same way as the requested price.
                 if (limitPrice > 0.0)
                 {
-                    order.LimitPrice(limitPrice);
+                    order.LimitPrice = limitPrice;
                 }
                 else
                 {
-                    if (order.Side() == ordSide.BUY)
+                    if (order.Side == ordSide.BUY)
                     {
-                        order.LimitPrice(instrument.askPrice + priceOffset);
+                        order.LimitPrice = instrument.askPrice + priceOffset;
                     }
-                    if (order.Side() == ordSide.SELL)
+                    if (order.Side == ordSide.SELL)
                     {
-                        order.LimitPrice(instrument.bidPrice - priceOffset);
+                        order.LimitPrice = instrument.bidPrice - priceOffset;
                     }
                 }
             }
-            order.IsClosed(isClosed);
-            order.Rank(rank);
-            order.Group(GetAccountName());
+            order.IsClosed = isClosed;
+            order.Rank = rank;
+            order.Group = GetAccountName();
             // The wait cursor is reset on both return paths below.
             Cursor.Current = Cursors.WaitCursor;
             // The order goes into the caller's list before it is queued, so any update raised
@@ -883,45 +883,45 @@ public sealed partial class ExchangeConnector
         {
             Order order = new Order();
             // Uses the same id format as SubmitOrder, so the same same-millisecond rule applies.
-            order.Symbol(GetAccountName().ToLower() + "_" + instrument.Name.ToLower() + "_" + destination + "_" + Environment.TickCount.ToString());
-            order.Venue(instrument.Name);
-            order.Quantity(quantity);
-            order.Side(side);
-            order.OrderType(orderType);
-            order.TimeInForce(timeInForce);
-            order.Note(note);
-            order.Destination(destination);
+            order.Symbol = GetAccountName().ToLower() + "_" + instrument.Name.ToLower() + "_" + destination + "_" + Environment.TickCount.ToString();
+            order.Venue = instrument.Name;
+            order.Quantity = quantity;
+            order.Side = side;
+            order.OrderType = orderType;
+            order.TimeInForce = timeInForce;
+            order.Note = note;
+            order.Destination = destination;
             if (side == ordSide.BUY)
             {
-                order.RequestedPrice(instrument.askPrice + priceOffset);
+                order.RequestedPrice = instrument.askPrice + priceOffset;
             }
             else
             {
-                order.RequestedPrice(instrument.bidPrice - priceOffset);
+                order.RequestedPrice = instrument.bidPrice - priceOffset;
             }
             // Same limit rule as SubmitOrder: a value of zero or less is replaced by the
             // quote-based price.
-            if (order.OrderType() == ordType.LIMIT)
+            if (order.OrderType == ordType.LIMIT)
             {
                 if (limitPrice > 0.0)
                 {
-                    order.LimitPrice(limitPrice);
+                    order.LimitPrice = limitPrice;
                 }
                 else
                 {
-                    if (order.Side() == ordSide.BUY)
+                    if (order.Side == ordSide.BUY)
                     {
-                        order.LimitPrice(instrument.askPrice + priceOffset);
+                        order.LimitPrice = instrument.askPrice + priceOffset;
                     }
-                    if (order.Side() == ordSide.SELL)
+                    if (order.Side == ordSide.SELL)
                     {
-                        order.LimitPrice(instrument.bidPrice - priceOffset);
+                        order.LimitPrice = instrument.bidPrice - priceOffset;
                     }
                 }
             }
-            order.IsClosed(isClosed);
-            order.Rank(rank);
-            order.Group(GetAccountName());
+            order.IsClosed = isClosed;
+            order.Rank = rank;
+            order.Group = GetAccountName();
             return order;
         }
 

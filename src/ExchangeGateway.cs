@@ -345,7 +345,7 @@ internal sealed class ExchangeGateway : GatewayBase
             for (i = 0; i < this.Orders.Count; i++) {
                 order = this.Orders[i];
                 path = StringTable.Get(-473056435);
-                query = StringTable.Get(-473046291) + order.Account();
+                query = StringTable.Get(-473046291) + order.Account;
                 string url = this.BaseUrl + path + StringTable.Get(-473045294) + query;
                 response = string.Empty;
                 statusCode = HttpStatusCode.NotFound;
@@ -371,10 +371,10 @@ internal sealed class ExchangeGateway : GatewayBase
                 // reported size and filled amount are equal as parsed doubles.
                 double remaining = size - filled;
                 if (status != StringTable.Get(-473056501) && remaining == 0.0) {
-                    order.FillPrice(avgPrice);
-                    order.Status(ordStatus.FILLED);
-                    this.Log(string.Format(StringTable.Get(-473048258), order.Account(),
-                     order.FillPrice().ToString(StringTable.Get(-473044433)), response));
+                    order.FillPrice = avgPrice;
+                    order.Status = ordStatus.FILLED;
+                    this.Log(string.Format(StringTable.Get(-473048258), order.Account,
+                     order.FillPrice.ToString(StringTable.Get(-473044433)), response));
                     this.OrderUpdated?.Invoke(this, order);
                     this.RemoveLogEntry(i);
                     // The scan restarts from index 0 after a terminal update, and the loop
@@ -384,39 +384,39 @@ internal sealed class ExchangeGateway : GatewayBase
                     // Swap holds the quantity already reported as filled. Only the new part is
                     // raised as a partial fill. For example, with Swap 3 and filled 5, a partial
                     // of 2 is raised.
-                    if (filled > order.Swap()) {
+                    if (filled > order.Swap) {
                         partial = new Order(order);
-                        partial.Status(ordStatus.PARTIALY_FILLED);
-                        partial.Quantity(filled - order.Swap());
-                        partial.FillPrice(avgPrice);
+                        partial.Status = ordStatus.PARTIALY_FILLED;
+                        partial.Quantity = filled - order.Swap;
+                        partial.FillPrice = avgPrice;
                         this.Log(string.Format(StringTable.Get(-473043570),
-                         partial.Quantity().ToString(StringTable.Get(-473039827)),
-                         order.Quantity().ToString(StringTable.Get(-473039827)),
-                         order.Account(),
-                         partial.FillPrice().ToString(StringTable.Get(-473044433)),
+                         partial.Quantity.ToString(StringTable.Get(-473039827)),
+                         order.Quantity.ToString(StringTable.Get(-473039827)),
+                         order.Account,
+                         partial.FillPrice.ToString(StringTable.Get(-473044433)),
                          remaining.ToString(StringTable.Get(-473039827)),
                          response));
                         this.OrderUpdated?.Invoke(this, partial);
                     }
-                    this.Log(string.Format(StringTable.Get(-473043505), order.Account(), response));
-                    order.Status(ordStatus.CANCELED);
+                    this.Log(string.Format(StringTable.Get(-473043505), order.Account, response));
+                    order.Status = ordStatus.CANCELED;
                     this.OrderUpdated?.Invoke(this, order);
                     this.RemoveLogEntry(i);
                     i = 0;
-                } else if (status == StringTable.Get(-473056501) && filled > order.Swap()) {
+                } else if (status == StringTable.Get(-473056501) && filled > order.Swap) {
                     partial = new Order(order);
-                    partial.Status(ordStatus.PARTIALY_FILLED);
-                    partial.Quantity(filled - order.Swap());
-                    partial.FillPrice(avgPrice);
-                    order.Attempts(order.Attempts() + 1);
+                    partial.Status = ordStatus.PARTIALY_FILLED;
+                    partial.Quantity = filled - order.Swap;
+                    partial.FillPrice = avgPrice;
+                    order.Attempts = order.Attempts + 1;
                     // Swap is advanced so that the same fill is not reported again on the next
                     // poll.
-                    order.Swap(filled);
+                    order.Swap = filled;
                     this.Log(string.Format(StringTable.Get(-473043570),
-                     partial.Quantity().ToString(StringTable.Get(-473039827)),
-                     order.Quantity().ToString(StringTable.Get(-473039827)),
-                     order.Account(),
-                     partial.FillPrice().ToString(StringTable.Get(-473044433)),
+                     partial.Quantity.ToString(StringTable.Get(-473039827)),
+                     order.Quantity.ToString(StringTable.Get(-473039827)),
+                     order.Account,
+                     partial.FillPrice.ToString(StringTable.Get(-473044433)),
                      remaining.ToString(StringTable.Get(-473039827)),
                      response));
                     this.OrderUpdated?.Invoke(this, partial);
@@ -440,37 +440,37 @@ internal sealed class ExchangeGateway : GatewayBase
     public bool PlaceOrder(Order order)
     {
         this.Log(StringTable.Get(-473044287) + order.ToString());
-        string path = order.Side() == ordSide.SELL ? StringTable.Get(-473056316) : StringTable.Get(-473056274);
+        string path = order.Side == ordSide.SELL ? StringTable.Get(-473056316) : StringTable.Get(-473056274);
         // With no client symbol, the tick count is used as one, so two orders placed in the same
         // millisecond get the same symbol.
-        if (order.Symbol() == string.Empty) {
-            order.Symbol(Environment.TickCount.ToString());
+        if (order.Symbol == string.Empty) {
+            order.Symbol = Environment.TickCount.ToString();
         }
         // Without a spread, the amount is quantity times price divided by 10. For example, 2 × 150
         // / 10 gives 30. Math.Round uses banker's rounding, so 2.5 becomes 2.
-        if (order.Spread() == 0.0) {
-            order.Spread(Math.Round(order.Quantity() * order.RequestedPrice() / 10.0, 0));
+        if (order.Spread == 0.0) {
+            order.Spread = Math.Round(order.Quantity * order.RequestedPrice / 10.0, 0);
         } else {
-            order.Spread(Math.Round(order.Spread() / 10.0, 0));
+            order.Spread = Math.Round(order.Spread / 10.0, 0);
         }
-        string amount = order.Spread().ToString(StringTable.Get(-473045457));
+        string amount = order.Spread.ToString(StringTable.Get(-473045457));
         string query = string.Empty;
-        if (order.OrderType() == ordType.MARKET) {
-            query = StringTable.Get(-473056325) + order.Venue() + StringTable.Get(-473056343) + order.Symbol() + StringTable.Get(-473045882) + amount
-            + StringTable.Get(-473045867) + order.OrderType().ToString().ToLower();
+        if (order.OrderType == ordType.MARKET) {
+            query = StringTable.Get(-473056325) + order.Venue + StringTable.Get(-473056343) + order.Symbol + StringTable.Get(-473045882) + amount
+            + StringTable.Get(-473045867) + order.OrderType.ToString().ToLower();
         }
-        if (order.OrderType() == ordType.LIMIT) {
+        if (order.OrderType == ordType.LIMIT) {
             string timeInForce = StringTable.Get(-473056357);
-            string price = order.LimitPrice().ToString(StringTable.Get(-473044294));
-            if (order.TimeInForce() == ordTimeInForce.FOK) {
+            string price = order.LimitPrice.ToString(StringTable.Get(-473044294));
+            if (order.TimeInForce == ordTimeInForce.FOK) {
                 timeInForce = StringTable.Get(-473057168);
             }
-            if (order.TimeInForce() == ordTimeInForce.IOC) {
+            if (order.TimeInForce == ordTimeInForce.IOC) {
                 timeInForce = StringTable.Get(-473057169);
             }
-            query = StringTable.Get(-473056325) + order.Venue() + StringTable.Get(-473056343) + order.Symbol() + StringTable.Get(-473057211) +
-             order.IsClosed().ToString().ToLower() + StringTable.Get(-473045661) + price + StringTable.Get(-473045882) + amount + StringTable.Get(-473057229)
-             + timeInForce + StringTable.Get(-473045867) + order.OrderType().ToString().ToLower();
+            query = StringTable.Get(-473056325) + order.Venue + StringTable.Get(-473056343) + order.Symbol + StringTable.Get(-473057211) +
+             order.IsClosed.ToString().ToLower() + StringTable.Get(-473045661) + price + StringTable.Get(-473045882) + amount + StringTable.Get(-473057229)
+             + timeInForce + StringTable.Get(-473045867) + order.OrderType.ToString().ToLower();
         }
         string url = this.BaseUrl + path + StringTable.Get(-473045294) + query;
         this.Log(StringTable.Get(-473044099) + query);
@@ -486,29 +486,29 @@ internal sealed class ExchangeGateway : GatewayBase
                     JsonObject orderData = (JsonObject) data[StringTable.Get(-473057235)];
                     // The exchange id is set before the copy is constructed, so the tracked entry
                     // in Orders has it for CheckOrders.
-                    order.Account(orderData[StringTable.Get(-473045706)].ToString());
+                    order.Account = orderData[StringTable.Get(-473045706)].ToString();
                     this.Orders.Add(new Order(order));
-                    this.Log(string.Format(StringTable.Get(-473049075), order.Account(), response));
+                    this.Log(string.Format(StringTable.Get(-473049075), order.Account, response));
                     // The caller's order is marked OPENED after the copy is added to Orders.
                     // Status changes made here therefore do not touch the tracked entry.
-                    order.Status(ordStatus.OPENED);
+                    order.Status = ordStatus.OPENED;
                     this.OrderUpdated?.Invoke(this, order);
                     return true;
                 }
-                order.Note(json[StringTable.Get(-473052662)].ToString());
-                order.Status(ordStatus.REJECTED);
+                order.Note = json[StringTable.Get(-473052662)].ToString();
+                order.Status = ordStatus.REJECTED;
                 this.OrderUpdated?.Invoke(this, order);
-                this.Log(string.Format(StringTable.Get(-473044163), order.Note()));
+                this.Log(string.Format(StringTable.Get(-473044163), order.Note));
                 return false;
             } catch (Exception e) {
                 this.Log(StringTable.Get(-473043993) + e.StackTrace);
-                order.Status(ordStatus.REJECTED);
+                order.Status = ordStatus.REJECTED;
                 this.OrderUpdated?.Invoke(this, order);
                 return false;
             }
         }
-        order.Note(response);
-        order.Status(ordStatus.REJECTED);
+        order.Note = response;
+        order.Status = ordStatus.REJECTED;
         this.OrderUpdated?.Invoke(this, order);
         this.Log(string.Format(StringTable.Get(-473044045), statusCode.ToString(), response));
         return false;
@@ -516,9 +516,9 @@ internal sealed class ExchangeGateway : GatewayBase
 
     public bool CancelOrder(Order order)
     {
-        this.Log(StringTable.Get(-473044082) + order.Account());
+        this.Log(StringTable.Get(-473044082) + order.Account);
         string path = StringTable.Get(-473057263);
-        string query = StringTable.Get(-473046291) + order.Account();
+        string query = StringTable.Get(-473046291) + order.Account;
         string url = this.BaseUrl + path + StringTable.Get(-473045294) + query;
         string response = string.Empty;
         HttpStatusCode statusCode = HttpStatusCode.NotFound;
@@ -532,7 +532,7 @@ internal sealed class ExchangeGateway : GatewayBase
                     JsonObject orderData = (JsonObject) json[StringTable.Get(-473057235)];
                     string status = orderData[StringTable.Get(-473056470)].ToString();
                     if (status == StringTable.Get(-473056258)) {
-                        this.Log(string.Format(StringTable.Get(-473047682), order.Account(), response));
+                        this.Log(string.Format(StringTable.Get(-473047682), order.Account, response));
                     }
                 }
             }
@@ -540,9 +540,9 @@ internal sealed class ExchangeGateway : GatewayBase
             return true;
         } else {
             // CANCEL_REJECTED is raised for a non-OK reply and for the sentinel reply alike.
-            order.Status(ordStatus.CANCEL_REJECTED);
+            order.Status = ordStatus.CANCEL_REJECTED;
             this.OrderUpdated?.Invoke(this, order);
-            this.Log(string.Format(StringTable.Get(-473044963), order.Account(), statusCode.ToString(), response));
+            this.Log(string.Format(StringTable.Get(-473044963), order.Account, statusCode.ToString(), response));
             return false;
         }
     }

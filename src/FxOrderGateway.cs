@@ -422,7 +422,7 @@ sealed class FxOrderGateway : GatewayBase
 
                 // The order's Account field holds the exchange transaction id that PlaceOrder
                 // stored after acceptance.
-                out_data = StringTable.ye(-473070007) + thePendingOrder.Account() + "&";
+                out_data = StringTable.ye(-473070007) + thePendingOrder.Account + "&";
 
                 string theReply;
                 HttpStatusCode httpStatusCode;
@@ -447,8 +447,8 @@ sealed class FxOrderGateway : GatewayBase
                         }
                         if (temp == "canceled")
                         {
-                            this.Log(String.Format("Order {0} {1} has been canceled.", thePendingOrder.Account(), theReply));
-                            thePendingOrder.Status(ordStatus.CANCELED);
+                            this.Log(String.Format("Order {0} {1} has been canceled.", thePendingOrder.Account, theReply));
+                            thePendingOrder.Status = ordStatus.CANCELED;
                             this.OrderUpdated?.Invoke(this, thePendingOrder);
                             //
                             // Remove from the live order list!
@@ -465,32 +465,32 @@ sealed class FxOrderGateway : GatewayBase
                             // Example: quantity 10 with 4 executed gives 6 remaining. A partial
                             // fill is reported only when the remaining amount exceeds the size
                             // recorded by Swap on the previous check.
-                            remaining_sz = thePendingOrder.Quantity() - sz;
+                            remaining_sz = thePendingOrder.Quantity - sz;
 
-                            if (remaining_sz > thePendingOrder.Swap())
+                            if (remaining_sz > thePendingOrder.Swap)
                             {
                                 //
                                 // There has been a fill, but meaningful size remains on our working order..
                                 // 
                                 Order partialexec =
                                     new Order(thePendingOrder);
-                                partialexec.Status(ordStatus.PARTIALY_FILLED);
+                                partialexec.Status = ordStatus.PARTIALY_FILLED;
                                 // The reported quantity is the amount newly executed since the
                                 // last report. Continuing the example, 6 remaining minus a prior
                                 // Swap of 10 gives -4 here.
-                                partialexec.Quantity(remaining_sz - thePendingOrder.Swap());
-                                partialexec.FillPrice(double.Parse(jObject3["price"].ToString()));
-                                thePendingOrder.Attempts(thePendingOrder.Attempts() + 1);
+                                partialexec.Quantity = remaining_sz - thePendingOrder.Swap;
+                                partialexec.FillPrice = double.Parse(jObject3["price"].ToString());
+                                thePendingOrder.Attempts = thePendingOrder.Attempts + 1;
                                 // Swap stores the remaining amount so the next check reports only
                                 // the new execution.
-                                thePendingOrder.Swap(remaining_sz);
+                                thePendingOrder.Swap = remaining_sz;
 
                                 this.Log(String.Format(
                                         "An order PARTIALLY_executed for {0} qty. The reduced order is {1} {2} {3} for {4}",
-                                        partialexec.Quantity().ToString(StringTable.ye(-473039827)),
-                                        thePendingOrder.Quantity().ToString(StringTable.ye(-473039827)),
-                                        thePendingOrder.Account(),
-                                        partialexec.FillPrice().ToString("0.00000000"),
+                                        partialexec.Quantity.ToString(StringTable.ye(-473039827)),
+                                        thePendingOrder.Quantity.ToString(StringTable.ye(-473039827)),
+                                        thePendingOrder.Account,
+                                        partialexec.FillPrice.ToString("0.00000000"),
                                         sz.ToString(StringTable.ye(-473039827))));
 
                                 this.OrderUpdated?.Invoke(this, partialexec);
@@ -500,11 +500,11 @@ sealed class FxOrderGateway : GatewayBase
                         // matches, so a status string has to map to exactly one of these values.
                         if (temp == "open")
                         {
-                            thePendingOrder.FillPrice(double.Parse(jObject3["price"].ToString()));
-                            thePendingOrder.Status(ordStatus.FILLED);
+                            thePendingOrder.FillPrice = double.Parse(jObject3["price"].ToString());
+                            thePendingOrder.Status = ordStatus.FILLED;
 
-                            this.Log(String.Format("Order {0} Executed.  Size={1} @ {2}", thePendingOrder.Account(),
-                                thePendingOrder.FillPrice().ToString("0.00000000"), theReply
+                            this.Log(String.Format("Order {0} Executed.  Size={1} @ {2}", thePendingOrder.Account,
+                                thePendingOrder.FillPrice.ToString("0.00000000"), theReply
                             ));
                             this.OrderUpdated?.Invoke(this, thePendingOrder);
                             //
@@ -546,21 +546,21 @@ sealed class FxOrderGateway : GatewayBase
 
         string kk = this.GetBaseUrl() + "/0/private/AddOrder";
         string reply = String.Empty;
-        String side = order.Side() == ordSide.SELL ? "sell" : "buy";
-        double sz = order.Quantity();
+        String side = order.Side == ordSide.SELL ? "sell" : "buy";
+        double sz = order.Quantity;
         // Quantity is always sent with eight decimals, using the current culture. A culture with a
         // comma decimal separator would produce a comma.
         string s_sz = sz.ToString("0.00000000");
-        sz = order.RequestedPrice();
+        sz = order.RequestedPrice;
         string p_sz = sz.ToString(StringTable.ye(-473044294));
-        string ordT = order.Venue();
+        string ordT = order.Venue;
         out_data = StringTable.ye(-473069862) + ordT + StringTable.ye(-473069880) + side + StringTable.ye(-473069895) + s_sz + "&";
         // Limit orders go to a different path and add a price field. Market orders send no price
         // even though one is formatted above.
-        if (order.OrderType() == ordType.LIMIT)
+        if (order.OrderType == ordType.LIMIT)
         {
             kk = this.GetBaseUrl() + StringTable.ye(-473069929);
-            sz = order.LimitPrice();
+            sz = order.LimitPrice;
             p_sz = sz.ToString(StringTable.ye(-473044294));
             out_data = StringTable.ye(-473069862) + ordT + StringTable.ye(-473069880) + side + StringTable.ye(-473069895) + s_sz
                 + StringTable.ye(-473069939) + p_sz + "&";
@@ -590,8 +590,8 @@ sealed class FxOrderGateway : GatewayBase
                     if (error != "[]")
                     {
                         this.Log(String.Format("Error message in reply >>>> {0} <<<<<", reply));
-                        order.Note(reply);
-                        order.Status(ordStatus.REJECTED);
+                        order.Note = reply;
+                        order.Status = ordStatus.REJECTED;
                         this.OrderUpdated?.Invoke(this, order);
                         return false;
                     }
@@ -612,12 +612,12 @@ sealed class FxOrderGateway : GatewayBase
 
                 if (kr_order != string.Empty)
                 {
-                    order.Account(kr_order.ToString());
+                    order.Account = kr_order.ToString();
                     //
                     // Order has been received at the credit market now.
                     //
-                    this.Log(String.Format("Exec report receipt of accepted order {0}", order.Account()));
-                    order.Status(ordStatus.OPENED);
+                    this.Log(String.Format("Exec report receipt of accepted order {0}", order.Account));
+                    order.Status = ordStatus.OPENED;
                     this.OrderUpdated?.Invoke(this, order);
                     // A copy is tracked, so later changes to the caller's order object do not
                     // affect the pending entry, and the reverse holds too.
@@ -634,10 +634,10 @@ sealed class FxOrderGateway : GatewayBase
                     }
                     // An immediately executed order gets a local GUID as its account, because
                     // there is no exchange id to poll.
-                    order.Account(System.Guid.NewGuid().ToString());
-                    this.Log(string.Format("The order has been executed immediately. Our System ID is {0}. Reply is {1}", order.Account(), reply));
+                    order.Account = System.Guid.NewGuid().ToString();
+                    this.Log(string.Format("The order has been executed immediately. Our System ID is {0}. Reply is {1}", order.Account, reply));
                     String ordInfoQuery = this.GetBaseUrl() + StringTable.ye(-473069772);
-                    out_data = StringTable.ye(-473069802) + order.Venue() + StringTable.ye(-473049625);
+                    out_data = StringTable.ye(-473069802) + order.Venue + StringTable.ye(-473049625);
                     string reply1;
                     this.SendRequest(ordInfoQuery, string.Empty, out_data, "POST", out reply1, out httpStatusCode);
                     if (httpStatusCode == HttpStatusCode.OK && reply1 != "0")
@@ -682,16 +682,16 @@ sealed class FxOrderGateway : GatewayBase
                         // FILLED.
                         if (aggregated_trades != 0)
                         {
-                            order.FillPrice(weighted_average_sz / aggregated_trades);
+                            order.FillPrice = weighted_average_sz / aggregated_trades;
                         }
                         //
                         // Update trade. set the order state.
                         //
-                        order.Status(ordStatus.FILLED);
+                        order.Status = ordStatus.FILLED;
 
                         this.Log(String.Format("Order {0} has completed.  Qty={1}, and its total weight is {2},",
-                            order.Account(),
-                            order.FillPrice().ToString("0.00000000"), aggregated_trades.ToString("0.00000000"), reply1
+                            order.Account,
+                            order.FillPrice.ToString("0.00000000"), aggregated_trades.ToString("0.00000000"), reply1
                         ));
 
                         this.OrderUpdated?.Invoke(this, order);
@@ -704,15 +704,15 @@ sealed class FxOrderGateway : GatewayBase
             catch (Exception ex)
             {
                 this.Log("Bittrex JSON send error" + ex.StackTrace);
-                order.Status(ordStatus.REJECTED);
+                order.Status = ordStatus.REJECTED;
                 this.OrderUpdated?.Invoke(this, order);
                 result = false;
             }
         }
         else
         {
-            order.Note(reply);
-            order.Status(ordStatus.REJECTED);
+            order.Note = reply;
+            order.Status = ordStatus.REJECTED;
             this.OrderUpdated?.Invoke(this, order);
             this.Log(String.Format("Reply Fail:, {0}: {1}{1}", httpStatusCode.ToString(), reply));
             result = false;
@@ -732,22 +732,22 @@ sealed class FxOrderGateway : GatewayBase
 
         string theout = null;
 
-        this.Log("Cancel this order: " + o.Account());
+        this.Log("Cancel this order: " + o.Account);
 
         // Matching pending entries are flagged before the request is sent, and the flag stays set
         // even if the cancel is rejected.
         for (j = 0; j < this.PendingOrders.Count; j++)
         {
-            if (this.PendingOrders[j].Account() == o.Account())
+            if (this.PendingOrders[j].Account == o.Account)
             {
-                this.PendingOrders[j].IsHedged(true);
+                this.PendingOrders[j].IsHedged = true;
             }
         }
         //
         // Cancel order to Kraken.
         //
         String urii = this.GetBaseUrl() + "/0/private/CancelOrder";
-        theout = StringTable.ye(-473070475) + o.Account() + "&";
+        theout = StringTable.ye(-473070475) + o.Account + "&";
         HttpStatusCode httpStatusCode;
         this.SendRequest(urii, String.Empty, theout, "POST", out reply, out httpStatusCode);
         if (httpStatusCode == HttpStatusCode.OK && reply != "0")
@@ -761,13 +761,13 @@ sealed class FxOrderGateway : GatewayBase
                 // literal "[]" used in the other methods.
                 if (error != null && error.ToString() == StringTable.ye(-473057753))
                 {
-                    this.Log(String.Format(StringTable.ye(-473047682), o.Account(), reply));
+                    this.Log(String.Format(StringTable.ye(-473047682), o.Account, reply));
                 }
                 else
                 {
-                    o.Status(ordStatus.CANCEL_REJECTED);
+                    o.Status = ordStatus.CANCEL_REJECTED;
                     this.OrderUpdated?.Invoke(this, o);
-                    this.Log(String.Format("There was a problem cancelling order {0}. Reply was {1}", o.Account(), reply));
+                    this.Log(String.Format("There was a problem cancelling order {0}. Reply was {1}", o.Account, reply));
                     return false;
                 }
             }
@@ -777,10 +777,10 @@ sealed class FxOrderGateway : GatewayBase
         }
         else
         {
-            o.Status(ordStatus.CANCEL_REJECTED);
+            o.Status = ordStatus.CANCEL_REJECTED;
             this.OrderUpdated?.Invoke(this, o);
 
-            this.Log(String.Format("EXCEPTION: CANCEL_REJECTED Error {0}, status: {1}. Reply was {2}", o.Account(),
+            this.Log(String.Format("EXCEPTION: CANCEL_REJECTED Error {0}, status: {1}. Reply was {2}", o.Account,
                     httpStatusCode.ToString(), reply));
             return false;
         }

@@ -351,7 +351,7 @@ internal sealed class GmoCoinClient : GatewayBase
         double sum = 0;
         string url = null;
         // The built path is passed as the GET query string, not as the request path.
-        url = $"/orders/t{order.Account()}/hist";
+        url = $"/orders/t{order.Account}/hist";
         string sTxtResult;
         HttpStatusCode resultCode;
         this.SendRequest(StringTable.ye(-473058157), string.Empty, url, "GET", out sTxtResult, out resultCode);
@@ -394,21 +394,21 @@ internal sealed class GmoCoinClient : GatewayBase
             }
 
             // If every entry was skipped, cumulativeQty is 0, and the division gives NaN here.
-            order.FillPrice(sum / cumulativeQty);
+            order.FillPrice = sum / cumulativeQty;
 
             // Swap() holds the quantity already reported. Only the increase is sent as a partial
             // fill, e.g. prior 2 and now 5 gives a report of 3, and Swap becomes 5.
-            if (cumulativeQty > order.Swap())
+            if (cumulativeQty > order.Swap)
             {
-                double left = order.Quantity() - cumulativeQty;
+                double left = order.Quantity - cumulativeQty;
                 execReport = new Order(order);
-                execReport.Status(FXCommonObjects.ordStatus.PARTIALY_FILLED);
-                execReport.Quantity(cumulativeQty - order.Swap());
-                execReport.FillPrice(sum / cumulativeQty);
-                order.Attempts(order.Attempts() + 1);
-                order.Swap(cumulativeQty);
-                this.AppendLog($"SPECIAL {execReport.Quantity().ToString(StringTable.ye(-473039827))}|{order.Quantity().ToString(StringTable.ye(-473039827))}" +
-                $"|{order.Account()}|{execReport.FillPrice().ToString(StringTable.ye(-473044433))}|{left.ToString(StringTable.ye(-473039827))}");
+                execReport.Status = FXCommonObjects.ordStatus.PARTIALY_FILLED;
+                execReport.Quantity = cumulativeQty - order.Swap;
+                execReport.FillPrice = sum / cumulativeQty;
+                order.Attempts = order.Attempts + 1;
+                order.Swap = cumulativeQty;
+                this.AppendLog($"SPECIAL {execReport.Quantity.ToString(StringTable.ye(-473039827))}|{order.Quantity.ToString(StringTable.ye(-473039827))}" +
+                $"|{order.Account}|{execReport.FillPrice.ToString(StringTable.ye(-473044433))}|{left.ToString(StringTable.ye(-473039827))}");
                 ExecCb?.Invoke(this, execReport);
             }
         }
@@ -427,7 +427,7 @@ internal sealed class GmoCoinClient : GatewayBase
             for (var i = 0; i < localOrders.Count; i++)
             {
                 var order = localOrders[i];
-                url = $"/orders/t{order.Account()}/hist";
+                url = $"/orders/t{order.Account}/hist";
                 string message;
                 HttpStatusCode status;
                 this.SendRequest(StringTable.ye(-473057933), string.Empty, url, "GET", out message, out status);
@@ -464,8 +464,8 @@ internal sealed class GmoCoinClient : GatewayBase
                     if ((lastTrade["event"].ToString() == "CANCELED") || (lastTrade["event"].ToString() == "CANCELED from _trading_engine"))
                     {
                         UpdateFills(order);
-                        this.AppendLog($"Local order {order.Account()} has status {message}");
-                        order.Status(FXCommonObjects.ordStatus.CANCELED);
+                        this.AppendLog($"Local order {order.Account} has status {message}");
+                        order.Status = FXCommonObjects.ordStatus.CANCELED;
                         ExecCb?.Invoke(this, order);
                         // This removes a log entry at index i, not the order from localOrders.
                         // Resetting i to 0 makes the loop continue from index 1.
@@ -476,10 +476,10 @@ internal sealed class GmoCoinClient : GatewayBase
                     {
                         // Swap is set to the full quantity before UpdateFills, so the partial-fill
                         // branch there never fires for a fully filled order.
-                        order.Swap(order.Quantity());
+                        order.Swap = order.Quantity;
                         UpdateFills(order);
-                        order.Status(FXCommonObjects.ordStatus.FILLED);
-                        this.AppendLog($"DELETE LIMIT ORDER {order.Account()} {order.FillPrice().ToString(StringTable.ye(-473044433))}");
+                        order.Status = FXCommonObjects.ordStatus.FILLED;
+                        this.AppendLog($"DELETE LIMIT ORDER {order.Account} {order.FillPrice.ToString(StringTable.ye(-473044433))}");
                         ExecCb?.Invoke(this, order);
                         RemoveLogAt(i);
                         i = 0;
@@ -489,15 +489,15 @@ internal sealed class GmoCoinClient : GatewayBase
                         double cumSize = double.Parse(lastTrade["remaining_amount"].ToString());
                         double tradeSize = double.Parse(lastTrade["executed_amount"].ToString());
                         Order execReport = new Order(order);
-                        execReport.Status(FXCommonObjects.ordStatus.PARTIALY_FILLED);
+                        execReport.Status = FXCommonObjects.ordStatus.PARTIALY_FILLED;
                         // The report quantity is remaining_amount minus the quantity already
                         // reported, and Swap then takes remaining_amount.
-                        execReport.Quantity(cumSize - order.Swap());
-                        execReport.FillPrice(double.Parse(lastTrade["avg_execution_price"].ToString()));
-                        order.Attempts(order.Attempts() + 1);
-                        order.Swap(cumSize);
-                        this.AppendLog($"SPECIAL {execReport.Quantity().ToString(StringTable.ye(-473039827))}|{order.Quantity().ToString(StringTable.ye(-473039827))}" +
-                        $"|{order.Account()}|{execReport.FillPrice().ToString(StringTable.ye(-473044433))}|{tradeSize.ToString(StringTable.ye(-473039827))}");
+                        execReport.Quantity = cumSize - order.Swap;
+                        execReport.FillPrice = double.Parse(lastTrade["avg_execution_price"].ToString());
+                        order.Attempts = order.Attempts + 1;
+                        order.Swap = cumSize;
+                        this.AppendLog($"SPECIAL {execReport.Quantity.ToString(StringTable.ye(-473039827))}|{order.Quantity.ToString(StringTable.ye(-473039827))}" +
+                        $"|{order.Account}|{execReport.FillPrice.ToString(StringTable.ye(-473044433))}|{tradeSize.ToString(StringTable.ye(-473039827))}");
                         ExecCb?.Invoke(this, execReport);
                     }
                 }
@@ -521,20 +521,20 @@ internal sealed class GmoCoinClient : GatewayBase
 
     public bool SendOrder(Order order)
     {
-        string PARAM = StringTable.ye(-473048007) + string.Format(StringTable.ye(-473057965), order.Venue(), order.Side().ToString(), order.OrderType().ToString().ToUpper());
-        if (order.OrderType() == FXCommonObjects.ordType.LIMIT)
+        string PARAM = StringTable.ye(-473048007) + string.Format(StringTable.ye(-473057965), order.Venue, order.Side.ToString(), order.OrderType.ToString().ToUpper());
+        if (order.OrderType == FXCommonObjects.ordType.LIMIT)
         {
-            if (order.TimeInForce() == FXCommonObjects.ordTimeInForce.FOK)
+            if (order.TimeInForce == FXCommonObjects.ordTimeInForce.FOK)
             {
                 // The flag value is sent as given for FOK limit orders only. Other order types
                 // ignore TimeInForce.
                 PARAM += @",""flags"":24576";
             }
 
-            PARAM = PARAM + StringTable.ye(-473058035) + order.LimitPrice().ToString(StringTable.ye(-473050276)) + StringTable.ye(-473051724);
+            PARAM = PARAM + StringTable.ye(-473058035) + order.LimitPrice.ToString(StringTable.ye(-473050276)) + StringTable.ye(-473051724);
         }
 
-        PARAM = PARAM + StringTable.ye(-473057795) + order.Quantity().ToString(StringTable.ye(-473057812)) + StringTable.ye(-473049625);
+        PARAM = PARAM + StringTable.ye(-473057795) + order.Quantity.ToString(StringTable.ye(-473057812)) + StringTable.ye(-473049625);
         this.AppendLog($"<TRADING><BITFINEX_API>: USER AGENT = Connect; 1 {PARAM}");
         string value;
         HttpStatusCode status;
@@ -554,8 +554,8 @@ internal sealed class GmoCoinClient : GatewayBase
                     {
                         var jsonData = data[0] as JsonObject;
                         this.AppendLog($"<TRADING><BITFINEX_API>: MESSAGE RESPONSE = {jsonData[StringTable.ye(-473057856)].ToString()}");
-                        order.Note(jsonData[StringTable.ye(-473057856)].ToString());
-                        order.Status(FXCommonObjects.ordStatus.REJECTED);
+                        order.Note = jsonData[StringTable.ye(-473057856)].ToString();
+                        order.Status = FXCommonObjects.ordStatus.REJECTED;
                         ExecCb?.Invoke(this, order);
                         return false;
                     }
@@ -563,9 +563,9 @@ internal sealed class GmoCoinClient : GatewayBase
 
                 // The data field is stored as the order's Account and later serves as the key for
                 // cancel and history lookups.
-                order.Account(jsonObject["data"].ToString());
-                this.AppendLog($"<TRADING><BITFINEX_API>: MSG[type] = {order.Account()}");
-                order.Status(FXCommonObjects.ordStatus.OPENED);
+                order.Account = jsonObject["data"].ToString();
+                this.AppendLog($"<TRADING><BITFINEX_API>: MSG[type] = {order.Account}");
+                order.Status = FXCommonObjects.ordStatus.OPENED;
                 ExecCb?.Invoke(this, order);
                 // A copy is tracked, so later changes in localOrders do not reach the caller's
                 // Order, and the reverse also holds.
@@ -575,15 +575,15 @@ internal sealed class GmoCoinClient : GatewayBase
             catch (Exception ex)
             {
                 this.AppendLog($"[SendOrder]{ex.StackTrace}");
-                order.Status(FXCommonObjects.ordStatus.REJECTED);
+                order.Status = FXCommonObjects.ordStatus.REJECTED;
                 ExecCb?.Invoke(this, order);
                 return false;
             }
         }
         else
         {
-            order.Note(value);
-            order.Status(FXCommonObjects.ordStatus.REJECTED);
+            order.Note = value;
+            order.Status = FXCommonObjects.ordStatus.REJECTED;
             ExecCb?.Invoke(this, order);
             this.AppendLog($"<TRADING><BITFINEX_API>: {status.ToString()} Error = {value}");
             return false;
@@ -593,20 +593,20 @@ internal sealed class GmoCoinClient : GatewayBase
     public bool CancelOrder(Order order)
     {
         int n;
-        this.AppendLog($"<TRADING><BITFINEX_API>: Entering CancelOrder for {order.Account()}");
+        this.AppendLog($"<TRADING><BITFINEX_API>: Entering CancelOrder for {order.Account}");
         string message = null;
 
         // Every tracked copy with the same Account is marked before the cancel request is sent,
         // whatever the request's outcome.
         for (n = 0; n < localOrders.Count; n++)
         {
-            if (localOrders[n].Account() == order.Account())
+            if (localOrders[n].Account == order.Account)
             {
-                localOrders[n].IsHedged(true);
+                localOrders[n].IsHedged = true;
             }
         }
 
-        message = StringTable.ye(-473048007) + string.Format(StringTable.ye(-473057859), order.Account()) + StringTable.ye(-473047849);
+        message = StringTable.ye(-473048007) + string.Format(StringTable.ye(-473057859), order.Account) + StringTable.ye(-473047849);
         string value;
         HttpStatusCode status;
         this.SendRequest(StringTable.ye(-473057897), string.Empty, message, "POST", out value, out status);
@@ -620,13 +620,13 @@ internal sealed class GmoCoinClient : GatewayBase
                 // reported as CANCEL_REJECTED.
                 if ((msg != null) && (msg.ToString() == "error"))
                 {
-                    this.AppendLog($"<TRADING><BITFINEX_API>: REJECTED {order.Account()}. Error = {value}");
+                    this.AppendLog($"<TRADING><BITFINEX_API>: REJECTED {order.Account}. Error = {value}");
                 }
                 else
                 {
-                    order.Status(FXCommonObjects.ordStatus.CANCEL_REJECTED);
+                    order.Status = FXCommonObjects.ordStatus.CANCEL_REJECTED;
                     ExecCb?.Invoke(this, order);
-                    this.AppendLog($"<TRADING><BITFINEX_API>: CANCEL REJECTED {order.Account()}. Error = {value}");
+                    this.AppendLog($"<TRADING><BITFINEX_API>: CANCEL REJECTED {order.Account}. Error = {value}");
                     return false;
                 }
             }
@@ -636,9 +636,9 @@ internal sealed class GmoCoinClient : GatewayBase
         }
         else
         {
-            order.Status(FXCommonObjects.ordStatus.CANCEL_REJECTED);
+            order.Status = FXCommonObjects.ordStatus.CANCEL_REJECTED;
             ExecCb?.Invoke(this, order);
-            this.AppendLog($"<TRADING><BITFINEX_API>: CANCEL REQUEST FAIL {order.Account()}. Error = {status.ToString()}{value}");
+            this.AppendLog($"<TRADING><BITFINEX_API>: CANCEL REQUEST FAIL {order.Account}. Error = {status.ToString()}{value}");
             return false;
         }
 

@@ -516,7 +516,7 @@ internal sealed class HttpTradingClient : GatewayBase
                     dictionary.Add(StringTable.Get(-473047870), string.Concat(new string[]
                     {
                         StringTable.Get(-473048518),
-                        order.Account(),
+                        order.Account,
                         StringTable.Get(-473048518)
                     }));
                     string text = StringTable.Get(-473053055);
@@ -567,8 +567,8 @@ internal sealed class HttpTradingClient : GatewayBase
                         bool flag8 = text5 == StringTable.Get(-473052870);
                         if (flag8)
                         {
-                            this.Log(string.Format(StringTable.Get(-473043505), order.Account(), text2));
-                            order.Status(ordStatus.CANCELED);
+                            this.Log(string.Format(StringTable.Get(-473043505), order.Account, text2));
+                            order.Status = ordStatus.CANCELED;
                             if (this.OrderUpdated != null)
                             {
                                 this.OrderUpdated(this, order);
@@ -587,23 +587,23 @@ internal sealed class HttpTradingClient : GatewayBase
                             bool flag10 = jsonObject3[StringTable.Get(-473052886)] != null;
                             if (flag10)
                             {
-                                order.FillPrice(double.Parse(((object)jsonObject3[StringTable.Get(-473052886)]).ToString()));
+                                order.FillPrice = double.Parse(((object)jsonObject3[StringTable.Get(-473052886)]).ToString());
                             }
                             else
                             {
                                 bool flag11 = jsonObject3[StringTable.Get(-473043827)] != null;
                                 if (flag11)
                                 {
-                                    order.FillPrice(double.Parse(((object)jsonObject3[StringTable.Get(-473043827)]).ToString()));
+                                    order.FillPrice = double.Parse(((object)jsonObject3[StringTable.Get(-473043827)]).ToString());
                                 }
                             }
                             bool flag12 = jsonObject3[StringTable.Get(-473045198)] != null;
                             if (flag12)
                             {
-                                order.Quantity(double.Parse(((object)jsonObject3[StringTable.Get(-473045198)]).ToString()));
+                                order.Quantity = double.Parse(((object)jsonObject3[StringTable.Get(-473045198)]).ToString());
                             }
-                            order.Status(ordStatus.FILLED);
-                            this.Log(string.Format(StringTable.Get(-473048258), order.Account(), order.FillPrice().ToString(StringTable.Get(-473052924)), text2));
+                            order.Status = ordStatus.FILLED;
+                            this.Log(string.Format(StringTable.Get(-473048258), order.Account, order.FillPrice.ToString(StringTable.Get(-473052924)), text2));
                             if (this.OrderUpdated != null)
                             {
                                 this.OrderUpdated(this, order);
@@ -639,7 +639,7 @@ internal sealed class HttpTradingClient : GatewayBase
         System.Collections.Generic.Dictionary<string, string> dictionary = new System.Collections.Generic.Dictionary<string, string>();
         string text = StringTable.Get(-473052915);
         string url = this.BaseUrl + text;
-        string value = a.Side() == ordSide.SELL ? StringTable.Get(-473050542) : StringTable.Get(-473050516);
+        string value = a.Side == ordSide.SELL ? StringTable.Get(-473050542) : StringTable.Get(-473050516);
         dictionary.Add(StringTable.Get(-473052692), string.Concat(new string[]
         {
             StringTable.Get(-473048518),
@@ -649,54 +649,54 @@ internal sealed class HttpTradingClient : GatewayBase
         dictionary.Add(StringTable.Get(-473045383), string.Concat(new string[]
         {
             StringTable.Get(-473048518),
-            a.Venue(),
+            a.Venue,
             StringTable.Get(-473048518)
         }));
         // An empty symbol is replaced with Environment.TickCount. That value can be negative and
         // repeats after about 49.7 days.
-        bool flag = a.Symbol() == string.Empty;
+        bool flag = a.Symbol == string.Empty;
         if (flag)
         {
-            a.Symbol(Environment.TickCount.ToString());
+            a.Symbol = Environment.TickCount.ToString();
         }
         string key = StringTable.Get(-473050535);
-        string value2 = a.RequestedPrice().ToString(StringTable.Get(-473047997));
+        string value2 = a.RequestedPrice.ToString(StringTable.Get(-473047997));
         // The amount sent is quantity times price, rounded to a whole number. For example, 0.5 at
         // 30000.4 gives 15000.2, which is sent as 15000. A simulated order sends its raw quantity
         // instead.
-        double num = Math.Round(a.Quantity() * a.RequestedPrice(), 0);
-        bool isSimulated = a.IsSimulated();
+        double num = Math.Round(a.Quantity * a.RequestedPrice, 0);
+        bool isSimulated = a.IsSimulated;
         if (isSimulated)
         {
-            num = a.Quantity();
+            num = a.Quantity;
         }
         // Market orders always use this default time-in-force. Limit orders overwrite it below
         // from TimeInForce.
         string text2 = StringTable.Get(-473050550);
-        bool flag2 = a.OrderType() == ordType.LIMIT;
+        bool flag2 = a.OrderType == ordType.LIMIT;
         if (flag2)
         {
             key = StringTable.Get(-473050585);
-            value2 = a.LimitPrice().ToString(StringTable.Get(-473047997));
+            value2 = a.LimitPrice.ToString(StringTable.Get(-473047997));
             // For limit orders, the amount is recomputed from the limit price rather than the
             // requested price.
-            num = Math.Round(a.Quantity() * a.LimitPrice(), 0);
-            bool flag3 = a.TimeInForce() == ordTimeInForce.FOK;
+            num = Math.Round(a.Quantity * a.LimitPrice, 0);
+            bool flag3 = a.TimeInForce == ordTimeInForce.FOK;
             if (flag3)
             {
                 text2 = StringTable.Get(-473050581);
             }
-            bool flag4 = a.TimeInForce() == ordTimeInForce.IOC;
+            bool flag4 = a.TimeInForce == ordTimeInForce.IOC;
             if (flag4)
             {
                 text2 = StringTable.Get(-473050600);
             }
-            bool flag5 = a.TimeInForce() == ordTimeInForce.GTC;
+            bool flag5 = a.TimeInForce == ordTimeInForce.GTC;
             if (flag5)
             {
                 text2 = StringTable.Get(-473050550);
             }
-            bool flag6 = a.TimeInForce() == ordTimeInForce.DAY;
+            bool flag6 = a.TimeInForce == ordTimeInForce.DAY;
             if (flag6)
             {
                 text2 = StringTable.Get(-473050384);
@@ -715,7 +715,7 @@ internal sealed class HttpTradingClient : GatewayBase
             text2,
             StringTable.Get(-473048518)
         }));
-        bool flag7 = a.OrderType() == ordType.LIMIT;
+        bool flag7 = a.OrderType == ordType.LIMIT;
         if (flag7)
         {
             dictionary.Add(StringTable.Get(-473043827), value2);
@@ -742,9 +742,9 @@ internal sealed class HttpTradingClient : GatewayBase
                 if (flag9)
                 {
                     JsonObject jsonObject2 = (JsonObject)jsonObject[StringTable.Get(-473049105)];
-                    a.Account(((object)jsonObject2[StringTable.Get(-473047870)]).ToString());
-                    this.Log(string.Format(StringTable.Get(-473044222), a.Account()));
-                    a.Status(ordStatus.OPENED);
+                    a.Account = ((object)jsonObject2[StringTable.Get(-473047870)]).ToString();
+                    this.Log(string.Format(StringTable.Get(-473044222), a.Account));
+                    a.Status = ordStatus.OPENED;
                     if (this.OrderUpdated != null)
                     {
                         this.OrderUpdated(this, a);
@@ -756,8 +756,8 @@ internal sealed class HttpTradingClient : GatewayBase
                 }
                 else
                 {
-                    a.Note(text5);
-                    a.Status(ordStatus.REJECTED);
+                    a.Note = text5;
+                    a.Status = ordStatus.REJECTED;
                     if (this.OrderUpdated != null)
                     {
                         this.OrderUpdated(this, a);
@@ -769,7 +769,7 @@ internal sealed class HttpTradingClient : GatewayBase
             catch (Exception ex)
             {
                 this.Log(StringTable.Get(-473043993) + ex.StackTrace);
-                a.Status(ordStatus.REJECTED);
+                a.Status = ordStatus.REJECTED;
                 if (this.OrderUpdated != null)
                 {
                     this.OrderUpdated(this, a);
@@ -779,8 +779,8 @@ internal sealed class HttpTradingClient : GatewayBase
         }
         else
         {
-            a.Note(text3);
-            a.Status(ordStatus.REJECTED);
+            a.Note = text3;
+            a.Status = ordStatus.REJECTED;
             if (this.OrderUpdated != null)
             {
                 this.OrderUpdated(this, a);
@@ -797,15 +797,15 @@ internal sealed class HttpTradingClient : GatewayBase
     public bool CancelOrder(Order a)
     {
         System.Collections.Generic.Dictionary<string, string> dictionary = new System.Collections.Generic.Dictionary<string, string>();
-        this.Log(StringTable.Get(-473044082) + a.Account());
+        this.Log(StringTable.Get(-473044082) + a.Account);
         // Every tracked order with the same id is flagged with IsHedged before the request is
         // sent, whatever the outcome.
         for (int i = 0; i < this.Orders.Count; i++)
         {
-            bool flag = this.Orders[i].Account() == a.Account();
+            bool flag = this.Orders[i].Account == a.Account;
             if (flag)
             {
-                this.Orders[i].IsHedged(true);
+                this.Orders[i].IsHedged = true;
             }
         }
         string text = StringTable.Get(-473052763);
@@ -813,13 +813,13 @@ internal sealed class HttpTradingClient : GatewayBase
         dictionary.Add(StringTable.Get(-473045383), string.Concat(new string[]
         {
             StringTable.Get(-473048518),
-            a.Venue(),
+            a.Venue,
             StringTable.Get(-473048518)
         }));
         dictionary.Add(StringTable.Get(-473047870), string.Concat(new string[]
         {
             StringTable.Get(-473048518),
-            a.Account(),
+            a.Account,
             StringTable.Get(-473048518)
         }));
         string text2;
@@ -837,12 +837,12 @@ internal sealed class HttpTradingClient : GatewayBase
             bool flag3 = text3 == StringTable.Get(-473045457);
             if (flag3)
             {
-                this.Log(string.Format(StringTable.Get(-473044922), a.Account(), text2));
+                this.Log(string.Format(StringTable.Get(-473044922), a.Account, text2));
                 result = true;
             }
             else
             {
-                this.Log(string.Format(StringTable.Get(-473048916), a.Account(), text2));
+                this.Log(string.Format(StringTable.Get(-473048916), a.Account, text2));
                 result = false;
             }
         }
@@ -850,12 +850,12 @@ internal sealed class HttpTradingClient : GatewayBase
         {
             // CANCEL_REJECTED is set only for transport or HTTP failures. An exchange-level
             // refusal is logged and returns false without changing the status.
-            a.Status(ordStatus.CANCEL_REJECTED);
+            a.Status = ordStatus.CANCEL_REJECTED;
             if (this.OrderUpdated != null)
             {
                 this.OrderUpdated(this, a);
             }
-            this.Log(string.Format(StringTable.Get(-473044963), a.Account(), httpStatusCode.ToString(), text2));
+            this.Log(string.Format(StringTable.Get(-473044963), a.Account, httpStatusCode.ToString(), text2));
             result = false;
         }
         return result;

@@ -6,7 +6,7 @@ using System.IO.Compression;
 using System.Security.Authentication;
 using System.Threading;
 using System.Threading.Tasks;
-using static FXCommonObjects;
+using FXCommonObjects;
 
 internal sealed class MarketSocketClient : ClientBase
 {

@@ -68,18 +68,18 @@ public Order()
 {
 // A new order is stamped 20 hours before now, not with the current time. Field initialisers run
 // first, so Timestamp briefly holds DateTime.Now before this call replaces it.
-this.Timestamp(DateTime.Now.AddHours(-20));
-this.Status(FXCommonObjects.ordStatus.PENDING);
-Rank(0);
-this.IsReported(false);
-IsPending(false);
-Margin(0.0);
-Group(string.Empty);
-IsHedged(false);
-Multiplier(0);
-Comment(string.Empty);
-Route(string.Empty);
-Destination(string.Empty);
+this.Timestamp = DateTime.Now.AddHours(-20);
+this.Status = FXCommonObjects.ordStatus.PENDING;
+Rank = 0;
+this.IsReported = false;
+IsPending = false;
+Margin = 0.0;
+Group = string.Empty;
+IsHedged = false;
+Multiplier = 0;
+Comment = string.Empty;
+Route = string.Empty;
+Destination = string.Empty;
 }
 
 /// <summary>
@@ -89,457 +89,289 @@ Destination(string.Empty);
 /// </summary>
 public Order(Order other)
 {
-this.Symbol(other.Symbol());
-Account(other.Account());
-Venue(other.Venue());
-this.Quantity(other.Quantity());
-RequestedPrice(other.RequestedPrice());
-FillPrice(other.FillPrice());
-LimitPrice(other.LimitPrice());
-StopPrice(other.StopPrice());
-Commission(other.Commission());
-this.Side(other.Side());
-this.OrderType(other.OrderType());
-this.TimeInForce(other.TimeInForce());
-Note(other.Note());
-this.Timestamp(other.Timestamp());
-this.Status(other.Status());
-ExchangeRef(other.ExchangeRef());
-Group(other.Group());
-IsClosed(other.IsClosed());
-IsHedged(false);
-Multiplier(other.Multiplier());
-Comment(other.Comment());
-Spread(other.Spread());
-Rank(other.Rank());
-Route(other.Route());
-Destination(other.Destination());
+this.Symbol = other.Symbol;
+Account = other.Account;
+Venue = other.Venue;
+this.Quantity = other.Quantity;
+RequestedPrice = other.RequestedPrice;
+FillPrice = other.FillPrice;
+LimitPrice = other.LimitPrice;
+StopPrice = other.StopPrice;
+Commission = other.Commission;
+this.Side = other.Side;
+this.OrderType = other.OrderType;
+this.TimeInForce = other.TimeInForce;
+Note = other.Note;
+this.Timestamp = other.Timestamp;
+this.Status = other.Status;
+ExchangeRef = other.ExchangeRef;
+Group = other.Group;
+IsClosed = other.IsClosed;
+IsHedged = false;
+Multiplier = other.Multiplier;
+Comment = other.Comment;
+Spread = other.Spread;
+Rank = other.Rank;
+Route = other.Route;
+Destination = other.Destination;
 
-RiskAmount(other.RiskAmount());
-ExpiryTime(other.ExpiryTime());
-ExitPrice(other.ExitPrice());
-Margin(other.Margin());
+RiskAmount = other.RiskAmount;
+ExpiryTime = other.ExpiryTime;
+ExitPrice = other.ExitPrice;
+Margin = other.Margin;
 }
 
-public string Symbol()
+public string Symbol
 {
-return this.symbol;
+get { return this.symbol; }
+set { this.symbol = value; }
 }
 
-public void Symbol(string value)
+public string Account
 {
-this.symbol = value;
+get { return this.account; }
+set { this.account = value; }
 }
 
-public string Account()
+public string Venue
 {
-return this.account;
+get { return this.venue; }
+set { this.venue = value; }
 }
 
-public void Account(string value)
+public double Quantity
 {
-this.account = value;
+get { return this.quantity; }
+set { this.quantity = value; }
 }
 
-public string Venue()
-{
-return this.venue;
-}
-
-public void Venue(string value)
-{
-this.venue = value;
-}
-
-public double Quantity()
-{
-return this.quantity;
-}
-
-public void Quantity(double value)
-{
-this.quantity = value;
-}
-
-
-public double RequestedPrice()
-{
-return this.requestedPrice;
-}
-
-public void RequestedPrice(double value)
-{
-this.requestedPrice = value;
-}
-
-public double FillPrice()
-{
-return this.fillPrice;
-}
-
-public void FillPrice(double value)
-{
-this.fillPrice = value;
-}
-
-public double LimitPrice()
-{
-return this.limitPrice;
-}
-
-public void LimitPrice(double value)
-{
-this.limitPrice = value;
-}
-
-public double StopPrice()
-{
-return this.stopPrice;
-}
-
-public void StopPrice(double value)
-{
-this.stopPrice = value;
-}
-
-public double Commission()
-{
-return this.commission;
-}
-
-public void Commission(double value)
-{
-this.commission = value;
-}
-
-public FXCommonObjects.ordSide Side()
-{
-return this.side;
-}
-
-public void Side(FXCommonObjects.ordSide value)
-{
-this.side = value;
-}
-
-public FXCommonObjects.ordType OrderType()
-{
-return this.orderType;
-}
-
-public void OrderType(FXCommonObjects.ordType value)
-{
-this.orderType = value;
-}
-
-public FXCommonObjects.ordTimeInForce TimeInForce()
-{
-return this.timeInForce;
-}
-
-public void TimeInForce(FXCommonObjects.ordTimeInForce value)
-{
-this.timeInForce = value;
-}
-
-public string Note()
-{
-return this.note;
-}
-
-public void Note(string value)
-{
-this.note = value;
-}
-
-public int Number()
-{
-return this.number;
-}
-
-public void Number(int value)
-{
-this.number = value;
-}
-
-public DateTime Timestamp()
-{
-return this.timestamp;
-}
-
-public void Timestamp(DateTime value)
-{
-this.timestamp = value;
-}
-
-public FXCommonObjects.ordStatus Status()
-{
-return this.status;
-}
-
-public void Status(FXCommonObjects.ordStatus value)
-{
-this.status = value;
-}
-
-public string ExchangeRef()
-{
-return this.exchangeRef;
-}
-
-public void ExchangeRef(string value)
-{
-this.exchangeRef = value;
-}
-
-public int Multiplier()
-{
-return this.multiplier;
-}
-
-public void Multiplier(int value)
-{
-this.multiplier = value;
-}
-
-public string Comment()
-{
-return this.comment;
-}
-
-public void Comment(string value)
-{
-this.comment = value;
-}
-
-public int Rank()
-{
-return this.rank;
-}
-
-public void Rank(int value)
-{
-this.rank = value;
-}
-
-public bool IsReported()
-{
-return this.isReported;
-}
-
-public void IsReported(bool value)
-{
-this.isReported = value;
-}
-
-public bool IsPending()
-{
-return this.isPending;
-}
-
-public void IsPending(bool value)
-{
-this.isPending = value;
-}
-
-public double Margin()
-{
-return this.margin;
-}
-
-public void Margin(double value)
-{
-this.margin = value;
-}
 
-public double Swap()
+public double RequestedPrice
 {
-return this.swap;
+get { return this.requestedPrice; }
+set { this.requestedPrice = value; }
 }
 
-public void Swap(double value)
+public double FillPrice
 {
-this.swap = value;
+get { return this.fillPrice; }
+set { this.fillPrice = value; }
 }
 
-public int Attempts()
+public double LimitPrice
 {
-return this.attempts;
+get { return this.limitPrice; }
+set { this.limitPrice = value; }
 }
 
-public void Attempts(int value)
+public double StopPrice
 {
-this.attempts = value;
+get { return this.stopPrice; }
+set { this.stopPrice = value; }
 }
 
-public double Balance()
+public double Commission
 {
-return this.balance;
+get { return this.commission; }
+set { this.commission = value; }
 }
 
-public void Balance(double value)
+public FXCommonObjects.ordSide Side
 {
-this.balance = value;
+get { return this.side; }
+set { this.side = value; }
 }
 
-public bool IsClosed()
+public FXCommonObjects.ordType OrderType
 {
-return this.isClosed;
+get { return this.orderType; }
+set { this.orderType = value; }
 }
 
-public void IsClosed(bool value)
+public FXCommonObjects.ordTimeInForce TimeInForce
 {
-this.isClosed = value;
+get { return this.timeInForce; }
+set { this.timeInForce = value; }
 }
 
-public bool IsHedged()
+public string Note
 {
-return this.isHedged;
+get { return this.note; }
+set { this.note = value; }
 }
 
-public void IsHedged(bool value)
+public int Number
 {
-this.isHedged = value;
+get { return this.number; }
+set { this.number = value; }
 }
 
-public string Group()
+public DateTime Timestamp
 {
-return this.group;
+get { return this.timestamp; }
+set { this.timestamp = value; }
 }
 
-public void Group(string value)
+public FXCommonObjects.ordStatus Status
 {
-this.group = value;
+get { return this.status; }
+set { this.status = value; }
 }
 
-public double Spread()
+public string ExchangeRef
 {
-return this.spread;
+get { return this.exchangeRef; }
+set { this.exchangeRef = value; }
 }
 
-public void Spread(double value)
+public int Multiplier
 {
-this.spread = value;
+get { return this.multiplier; }
+set { this.multiplier = value; }
 }
 
-public string Route()
+public string Comment
 {
-return this.route;
+get { return this.comment; }
+set { this.comment = value; }
 }
 
-public void Route(string value)
+public int Rank
 {
-this.route = value;
+get { return this.rank; }
+set { this.rank = value; }
 }
 
-public string Destination()
+public bool IsReported
 {
-return this.destination;
+get { return this.isReported; }
+set { this.isReported = value; }
 }
 
-public void Destination(string value)
+public bool IsPending
 {
-this.destination = value;
+get { return this.isPending; }
+set { this.isPending = value; }
 }
 
-public double RiskAmount()
+public double Margin
 {
-return this.riskAmount;
+get { return this.margin; }
+set { this.margin = value; }
 }
 
-public void RiskAmount(double value)
+public double Swap
 {
-this.riskAmount = value;
+get { return this.swap; }
+set { this.swap = value; }
 }
 
-public DateTime ExpiryTime()
+public int Attempts
 {
-return this.expiryTime;
+get { return this.attempts; }
+set { this.attempts = value; }
 }
 
-public void ExpiryTime(DateTime value)
+public double Balance
 {
-this.expiryTime = value;
+get { return this.balance; }
+set { this.balance = value; }
 }
 
-public double ExitPrice()
+public bool IsClosed
 {
-return this.exitPrice;
+get { return this.isClosed; }
+set { this.isClosed = value; }
 }
 
-public void ExitPrice(double value)
+public bool IsHedged
 {
-this.exitPrice = value;
+get { return this.isHedged; }
+set { this.isHedged = value; }
 }
 
-public string Strategy()
+public string Group
 {
-return this.strategy;
+get { return this.group; }
+set { this.group = value; }
 }
 
-public void Strategy(string value)
+public double Spread
 {
-this.strategy = value;
+get { return this.spread; }
+set { this.spread = value; }
 }
 
-public string Remarks()
+public string Route
 {
-return this.remarks;
+get { return this.route; }
+set { this.route = value; }
 }
 
-public void Remarks(string value)
+public string Destination
 {
-this.remarks = value;
+get { return this.destination; }
+set { this.destination = value; }
 }
 
-public bool IsSimulated()
+public double RiskAmount
 {
-return this.isSimulated;
+get { return this.riskAmount; }
+set { this.riskAmount = value; }
 }
 
-public void IsSimulated(bool value)
+public DateTime ExpiryTime
 {
-this.isSimulated = value;
+get { return this.expiryTime; }
+set { this.expiryTime = value; }
 }
 
-public int Priority()
+public double ExitPrice
 {
-return this.priority;
+get { return this.exitPrice; }
+set { this.exitPrice = value; }
 }
 
-public void Priority(int value)
+public string Strategy
 {
-this.priority = value;
+get { return this.strategy; }
+set { this.strategy = value; }
 }
 
-public int Retries()
+public string Remarks
 {
-return this.retries;
+get { return this.remarks; }
+set { this.remarks = value; }
 }
 
-public void Retries(int value)
+public bool IsSimulated
 {
-this.retries = value;
+get { return this.isSimulated; }
+set { this.isSimulated = value; }
 }
 
-public int Version()
+public int Priority
 {
-return this.version;
+get { return this.priority; }
+set { this.priority = value; }
 }
 
-public void Version(int value)
+public int Retries
 {
-this.version = value;
+get { return this.retries; }
+set { this.retries = value; }
 }
 
-public int Revision()
+public int Version
 {
-return this.revision;
+get { return this.version; }
+set { this.version = value; }
 }
 
-public void Revision(int value)
+public int Revision
 {
-this.revision = value;
+get { return this.revision; }
+set { this.revision = value; }
 }
 
 /// <summary>
@@ -548,15 +380,15 @@ this.revision = value;
 /// </summary>
 public double Profit()
 {
-bool flag = this.Side() == FXCommonObjects.ordSide.BUY;
+bool flag = this.Side == FXCommonObjects.ordSide.BUY;
 double result;
 if (flag)
 {
-result = this.ExitPrice() - this.FillPrice();
+result = this.ExitPrice - this.FillPrice;
 }
 else
 {
-result = this.FillPrice() - this.ExitPrice();
+result = this.FillPrice - this.ExitPrice;
 }
 return result;
 }
@@ -570,48 +402,48 @@ public void SaveToRegistry(string keyPath)
 {
 RegistryKey registryKey = Registry.CurrentUser;
 RegistryKey registryKey2 = registryKey.CreateSubKey(keyPath);
-registryKey2.SetValue("porOuid", this.Symbol());
-registryKey2.SetValue("por_UseId", this.Account());
-registryKey2.SetValue("por_SymbolId", this.Venue());
-registryKey2.SetValue("cojPrice", this.Quantity());
-registryKey2.SetValue("cojolnPrice", this.RequestedPrice().ToString("F10"));
-registryKey2.SetValue("cojolxPrice", this.FillPrice().ToString("F10"));
-registryKey2.SetValue("cojaIphPrc", this.LimitPrice().ToString("F10"));
-registryKey2.SetValue("cojtwdPrc", this.StopPrice().ToString("F10"));
-registryKey2.SetValue("cojdPrice", this.Commission().ToString("F6"));
-registryKey2.SetValue("pojcOdSide", this.Side());
-registryKey2.SetValue("por_Typ", this.OrderType());
-registryKey2.SetValue("por_TIF", this.TimeInForce());
-registryKey2.SetValue("pojofeiqe", this.Note());
-registryKey2.SetValue("cojqx", this.Number());
-registryKey2.SetValue("pojtertc", this.Timestamp());
-registryKey2.SetValue("cojaotus", this.Status());
-registryKey2.SetValue("chjosno", this.ExchangeRef());
+registryKey2.SetValue("porOuid", this.Symbol);
+registryKey2.SetValue("por_UseId", this.Account);
+registryKey2.SetValue("por_SymbolId", this.Venue);
+registryKey2.SetValue("cojPrice", this.Quantity);
+registryKey2.SetValue("cojolnPrice", this.RequestedPrice.ToString("F10"));
+registryKey2.SetValue("cojolxPrice", this.FillPrice.ToString("F10"));
+registryKey2.SetValue("cojaIphPrc", this.LimitPrice.ToString("F10"));
+registryKey2.SetValue("cojtwdPrc", this.StopPrice.ToString("F10"));
+registryKey2.SetValue("cojdPrice", this.Commission.ToString("F6"));
+registryKey2.SetValue("pojcOdSide", this.Side);
+registryKey2.SetValue("por_Typ", this.OrderType);
+registryKey2.SetValue("por_TIF", this.TimeInForce);
+registryKey2.SetValue("pojofeiqe", this.Note);
+registryKey2.SetValue("cojqx", this.Number);
+registryKey2.SetValue("pojtertc", this.Timestamp);
+registryKey2.SetValue("cojaotus", this.Status);
+registryKey2.SetValue("chjosno", this.ExchangeRef);
 // Comment and Destination are written only when non-null, because RegistryKey.SetValue rejects a
 // null value. The other string fields are written without this check.
-bool flag = this.Comment() != null;
+bool flag = this.Comment != null;
 if (flag)
 {
-registryKey2.SetValue("culxooxc", this.Comment());
+registryKey2.SetValue("culxooxc", this.Comment);
 }
-bool flag2 = this.Destination() != null;
+bool flag2 = this.Destination != null;
 if (flag2)
 {
-registryKey2.SetValue("puojoscsd", this.Destination());
+registryKey2.SetValue("puojoscsd", this.Destination);
 }
-registryKey2.SetValue("pjoasidOfCloedxz", this.IsReported());
-registryKey2.SetValue("cjolPnl", this.Margin().ToString("F6"));
-registryKey2.SetValue("cokCnTe", this.ExpiryTime());
-registryKey2.SetValue("cokxPice", this.ExitPrice().ToString("F10"));
-registryKey2.SetValue("cokcozd", this.Strategy());
-registryKey2.SetValue("cjCloeIvePric", this.RiskAmount().ToString("F10"));
+registryKey2.SetValue("pjoasidOfCloedxz", this.IsReported);
+registryKey2.SetValue("cjolPnl", this.Margin.ToString("F6"));
+registryKey2.SetValue("cokCnTe", this.ExpiryTime);
+registryKey2.SetValue("cokxPice", this.ExitPrice.ToString("F10"));
+registryKey2.SetValue("cokcozd", this.Strategy);
+registryKey2.SetValue("cjCloeIvePric", this.RiskAmount.ToString("F10"));
 registryKey2.SetValue("cookpasOloe_reeKTT", this.MaxAdverse.ToString("F10"));
 registryKey2.SetValue("c_OksCramLcoj", this.MaxFavorable.ToString("F10"));
-registryKey2.SetValue("cooCxcLpPTpojUonk", this.Priority());
-registryKey2.SetValue("cook_Cxc_LPTt", this.Retries());
-registryKey2.SetValue("cookCxc_LpPpojIocCoix", this.Version());
-registryKey2.SetValue("cookaCncRLoerojpCT", this.Revision());
-registryKey2.SetValue("cookpasSrTgce", this.Remarks());
+registryKey2.SetValue("cooCxcLpPTpojUonk", this.Priority);
+registryKey2.SetValue("cook_Cxc_LPTt", this.Retries);
+registryKey2.SetValue("cookCxc_LpPpojIocCoix", this.Version);
+registryKey2.SetValue("cookaCncRLoerojpCT", this.Revision);
+registryKey2.SetValue("cookpasSrTgce", this.Remarks);
 }
 
 /// <summary>
@@ -623,44 +455,44 @@ public void LoadFromRegistry(string keyPath)
 {
 RegistryKey registryKey = Registry.CurrentUser;
 RegistryKey registryKey2 = registryKey.CreateSubKey(keyPath);
-this.Symbol(registryKey2.GetValue("porOuid", string.Empty).ToString());
-this.Account(registryKey2.GetValue("por_UseId", string.Empty).ToString());
-this.Venue(registryKey2.GetValue("por_SymbolId", string.Empty).ToString());
-this.Quantity(double.Parse(registryKey2.GetValue("cojPrice", 0.0).ToString()));
-this.RequestedPrice(double.Parse(registryKey2.GetValue("cojolnPrice", 0.0).ToString()));
-this.FillPrice(double.Parse(registryKey2.GetValue("cojolxPrice", 0.0).ToString()));
-this.LimitPrice(double.Parse(registryKey2.GetValue("cojaIphPrc", 0.0).ToString()));
-this.StopPrice(double.Parse(registryKey2.GetValue("cojtwdPrc", 0.0).ToString()));
-this.Commission(double.Parse(registryKey2.GetValue("cojdPrice", 0.0).ToString()));
+this.Symbol = registryKey2.GetValue("porOuid", string.Empty).ToString();
+this.Account = registryKey2.GetValue("por_UseId", string.Empty).ToString();
+this.Venue = registryKey2.GetValue("por_SymbolId", string.Empty).ToString();
+this.Quantity = double.Parse(registryKey2.GetValue("cojPrice", 0.0).ToString());
+this.RequestedPrice = double.Parse(registryKey2.GetValue("cojolnPrice", 0.0).ToString());
+this.FillPrice = double.Parse(registryKey2.GetValue("cojolxPrice", 0.0).ToString());
+this.LimitPrice = double.Parse(registryKey2.GetValue("cojaIphPrc", 0.0).ToString());
+this.StopPrice = double.Parse(registryKey2.GetValue("cojtwdPrc", 0.0).ToString());
+this.Commission = double.Parse(registryKey2.GetValue("cojdPrice", 0.0).ToString());
 // The fallbacks for missing values do not match the constructor defaults. A missing side loads as
 // BUY, type as LIMIT, time in force as FOK, and status as FILLED.
-this.Side((FXCommonObjects.ordSide)Enum.Parse(typeof(FXCommonObjects.ordSide), registryKey2.GetValue("pojcOdSide", "BUY").ToString()));
-this.OrderType((FXCommonObjects.ordType)Enum.Parse(typeof(FXCommonObjects.ordType), registryKey2.GetValue("por_Typ", "LIMIT").ToString()));
-this.TimeInForce((FXCommonObjects.ordTimeInForce)Enum.Parse(typeof(FXCommonObjects.ordTimeInForce), registryKey2.GetValue("por_TIF", FXCommonObjects.ordTimeInForce.FOK).ToString()));
-this.Note(registryKey2.GetValue("pojofeiqe", string.Empty).ToString());
+this.Side = (FXCommonObjects.ordSide)Enum.Parse(typeof(FXCommonObjects.ordSide), registryKey2.GetValue("pojcOdSide", "BUY").ToString());
+this.OrderType = (FXCommonObjects.ordType)Enum.Parse(typeof(FXCommonObjects.ordType), registryKey2.GetValue("por_Typ", "LIMIT").ToString());
+this.TimeInForce = (FXCommonObjects.ordTimeInForce)Enum.Parse(typeof(FXCommonObjects.ordTimeInForce), registryKey2.GetValue("por_TIF", FXCommonObjects.ordTimeInForce.FOK).ToString());
+this.Note = registryKey2.GetValue("pojofeiqe", string.Empty).ToString();
 // The int fallbacks are given as 0.0, but boxed 0.0 formats as "0", so int.Parse still succeeds.
-this.Number(int.Parse(registryKey2.GetValue("cojqx", 0.0).ToString()));
+this.Number = int.Parse(registryKey2.GetValue("cojqx", 0.0).ToString());
 // The DateTime is written with its default ToString and read back with DateTime.Parse. This keeps
 // whole seconds only, and a missing value becomes the current time.
-this.Timestamp(DateTime.Parse(registryKey2.GetValue("pojtertc", DateTime.Now).ToString()));
-this.Status((FXCommonObjects.ordStatus)Enum.Parse(typeof(FXCommonObjects.ordStatus), registryKey2.GetValue("cojaotus", FXCommonObjects.ordStatus.FILLED).ToString()));
-this.ExchangeRef(registryKey2.GetValue("chjosno", string.Empty).ToString());
-this.Comment(registryKey2.GetValue("culxooxc", string.Empty).ToString());
-this.Destination(registryKey2.GetValue("puojoscsd", string.Empty).ToString());
+this.Timestamp = DateTime.Parse(registryKey2.GetValue("pojtertc", DateTime.Now).ToString());
+this.Status = (FXCommonObjects.ordStatus)Enum.Parse(typeof(FXCommonObjects.ordStatus), registryKey2.GetValue("cojaotus", FXCommonObjects.ordStatus.FILLED).ToString());
+this.ExchangeRef = registryKey2.GetValue("chjosno", string.Empty).ToString();
+this.Comment = registryKey2.GetValue("culxooxc", string.Empty).ToString();
+this.Destination = registryKey2.GetValue("puojoscsd", string.Empty).ToString();
 // A bool is stored as the text "True" or "False", which bool.Parse accepts.
-this.IsReported(bool.Parse(registryKey2.GetValue("pjoasidOfCloedxz", false).ToString()));
-this.Margin(double.Parse(registryKey2.GetValue("cjolPnl", 0.0).ToString()));
-this.ExpiryTime(DateTime.Parse(registryKey2.GetValue("cokCnTe", DateTime.Now).ToString()));
-this.ExitPrice(double.Parse(registryKey2.GetValue("cokxPice", 0.0).ToString()));
-this.Strategy(registryKey2.GetValue("cokcozd", string.Empty).ToString());
-this.RiskAmount(double.Parse(registryKey2.GetValue("cjCloeIvePric", 0.0).ToString()));
+this.IsReported = bool.Parse(registryKey2.GetValue("pjoasidOfCloedxz", false).ToString());
+this.Margin = double.Parse(registryKey2.GetValue("cjolPnl", 0.0).ToString());
+this.ExpiryTime = DateTime.Parse(registryKey2.GetValue("cokCnTe", DateTime.Now).ToString());
+this.ExitPrice = double.Parse(registryKey2.GetValue("cokxPice", 0.0).ToString());
+this.Strategy = registryKey2.GetValue("cokcozd", string.Empty).ToString();
+this.RiskAmount = double.Parse(registryKey2.GetValue("cjCloeIvePric", 0.0).ToString());
 this.MaxAdverse = double.Parse(registryKey2.GetValue("cookpasOloe_reeKTT", 0.0).ToString());
 this.MaxFavorable = double.Parse(registryKey2.GetValue("c_OksCramLcoj", 0.0).ToString());
-this.Priority(int.Parse(registryKey2.GetValue("cooCxcLpPTpojUonk", 0.0).ToString()));
-this.Retries(int.Parse(registryKey2.GetValue("cook_Cxc_LPTt", 0.0).ToString()));
-this.Version(int.Parse(registryKey2.GetValue("cookCxc_LpPpojIocCoix", 0.0).ToString()));
-this.Revision(int.Parse(registryKey2.GetValue("cookaCncRLoerojpCT", 0.0).ToString()));
-this.Remarks(registryKey2.GetValue("cookpasSrTgce", string.Empty).ToString());
+this.Priority = int.Parse(registryKey2.GetValue("cooCxcLpPTpojUonk", 0.0).ToString());
+this.Retries = int.Parse(registryKey2.GetValue("cook_Cxc_LPTt", 0.0).ToString());
+this.Version = int.Parse(registryKey2.GetValue("cookCxc_LpPpojIocCoix", 0.0).ToString());
+this.Revision = int.Parse(registryKey2.GetValue("cookaCncRLoerojpCT", 0.0).ToString());
+this.Remarks = registryKey2.GetValue("cookpasSrTgce", string.Empty).ToString();
 }
 
 /// <summary>
@@ -671,17 +503,17 @@ this.Remarks(registryKey2.GetValue("cookpasSrTgce", string.Empty).ToString());
 public override string ToString()
 {
 string text = "-------------------------------------------------\n";
-bool flag = this.Symbol() != string.Empty;
+bool flag = this.Symbol != string.Empty;
 if (flag)
 {
-text = text + "puxWpie:" + this.Symbol();
+text = text + "puxWpie:" + this.Symbol;
 }
-bool flag2 = this.Account() != string.Empty;
+bool flag2 = this.Account != string.Empty;
 if (flag2)
 {
-text = text + "cdfjkjg:" + this.Account();
+text = text + "cdfjkjg:" + this.Account;
 }
-bool flag3 = this.Side() == FXCommonObjects.ordSide.BUY;
+bool flag3 = this.Side == FXCommonObjects.ordSide.BUY;
 if (flag3)
 {
 text += "pkfoixcp:BUY\n";
@@ -690,27 +522,27 @@ else
 {
 text += "pkfoixcp:SELL\n";
 }
-text = text + this.OrderType().ToString() + "\n";
+text = text + this.OrderType.ToString() + "\n";
 string str = text;
-double num = this.Quantity();
+double num = this.Quantity;
 text = str + num.ToString("F10");
-text = text + "\n" + this.Venue() + "\n";
+text = text + "\n" + this.Venue + "\n";
 double num2;
-if (this.OrderType() != FXCommonObjects.ordType.MARKET)
+if (this.OrderType != FXCommonObjects.ordType.MARKET)
 {
-if (this.OrderType() != FXCommonObjects.ordType.LIMIT)
+if (this.OrderType != FXCommonObjects.ordType.LIMIT)
 {
-if (this.OrderType() == FXCommonObjects.ordType.STOP)
+if (this.OrderType == FXCommonObjects.ordType.STOP)
 {
 string str2 = text;
-num2 = this.StopPrice();
+num2 = this.StopPrice;
 text = str2 + num2.ToString("F10");
 }
 }
 else
 {
 string str3 = text;
-num2 = this.LimitPrice();
+num2 = this.LimitPrice;
 text = str3 + num2.ToString("F10");
 }
 }
@@ -718,17 +550,17 @@ else
 {
 // A MARKET order shows its fill price once filled, partly filled, or when Swap is positive.
 // Otherwise it shows the requested price.
-bool flag4 = this.Status() == FXCommonObjects.ordStatus.FILLED || this.Status() == FXCommonObjects.ordStatus.PARTIALY_FILLED || this.Swap() > 0.0;
+bool flag4 = this.Status == FXCommonObjects.ordStatus.FILLED || this.Status == FXCommonObjects.ordStatus.PARTIALY_FILLED || this.Swap > 0.0;
 if (flag4)
 {
 string str4 = text;
-num2 = this.FillPrice();
+num2 = this.FillPrice;
 text = str4 + num2.ToString("F10");
 }
 else
 {
 string str5 = text;
-num2 = this.RequestedPrice();
+num2 = this.RequestedPrice;
 text = str5 + num2.ToString("F10");
 }
 }
@@ -743,7 +575,7 @@ public string[] ToExportRow()
 {
 string[] array = new string[0];
 string text = "BUY";
-bool flag = this.Side() == FXCommonObjects.ordSide.SELL;
+bool flag = this.Side == FXCommonObjects.ordSide.SELL;
 if (flag)
 {
 text = "SELL";
@@ -764,18 +596,18 @@ string.Empty,
 string.Empty,
 StringTable.ye(-473084042)
 };
-array[0] = this.Group().ToString();
-array[1] = this.Destination();
-array[2] = this.Account().ToString();
-array[3] = this.Timestamp().ToString("yyyy-MM-dd HH:mm:ss");
-array[4] = this.OrderType().ToString();
+array[0] = this.Group.ToString();
+array[1] = this.Destination;
+array[2] = this.Account.ToString();
+array[3] = this.Timestamp.ToString("yyyy-MM-dd HH:mm:ss");
+array[4] = this.OrderType.ToString();
 array[5] = text;
-array[6] = this.Quantity().ToString("F6");
-array[7] = this.Venue();
-array[8] = this.FillPrice().ToString("F2");
-array[9] = this.StopPrice().ToString("F2");
-array[10] = this.LimitPrice().ToString("F2");
-array[11] = this.RiskAmount().ToString("F6");
+array[6] = this.Quantity.ToString("F6");
+array[7] = this.Venue;
+array[8] = this.FillPrice.ToString("F2");
+array[9] = this.StopPrice.ToString("F2");
+array[10] = this.LimitPrice.ToString("F2");
+array[11] = this.RiskAmount.ToString("F6");
 return array;
 }
 
@@ -787,7 +619,7 @@ public string[] ToSummaryRow()
 {
 string[] array = new string[0];
 string text = "BUY";
-bool flag = this.Side() == FXCommonObjects.ordSide.SELL;
+bool flag = this.Side == FXCommonObjects.ordSide.SELL;
 if (flag)
 {
 text = "SELL";
@@ -808,19 +640,19 @@ string.Empty,
 string.Empty,
 string.Empty
 };
-array[0] = this.Group().ToString();
-array[1] = this.Destination();
-array[2] = this.Account().ToString();
-array[3] = this.Timestamp().ToString("yyyy-MM-dd HH:mm:ss");
-array[4] = this.OrderType().ToString();
+array[0] = this.Group.ToString();
+array[1] = this.Destination;
+array[2] = this.Account.ToString();
+array[3] = this.Timestamp.ToString("yyyy-MM-dd HH:mm:ss");
+array[4] = this.OrderType.ToString();
 array[5] = text;
-array[6] = this.Quantity().ToString("F6");
-array[7] = this.Venue();
-array[8] = this.FillPrice().ToString("F2");
-array[9] = this.Strategy();
-array[10] = this.ExpiryTime().ToString("yyyy-MM-dd HH:mm:ss");
-array[11] = this.ExitPrice().ToString("F2");
-array[12] = this.RiskAmount().ToString("F6");
+array[6] = this.Quantity.ToString("F6");
+array[7] = this.Venue;
+array[8] = this.FillPrice.ToString("F2");
+array[9] = this.Strategy;
+array[10] = this.ExpiryTime.ToString("yyyy-MM-dd HH:mm:ss");
+array[11] = this.ExitPrice.ToString("F2");
+array[12] = this.RiskAmount.ToString("F6");
 return array;
 }
 
@@ -832,7 +664,7 @@ public string[] ToShortRow()
 {
 string[] array = new string[0];
 string text = "BUY";
-bool flag = this.Side() == FXCommonObjects.ordSide.SELL;
+bool flag = this.Side == FXCommonObjects.ordSide.SELL;
 if (flag)
 {
 text = "SELL";
@@ -849,15 +681,15 @@ string.Empty,
 string.Empty,
 string.Empty
 };
-array[0] = this.Group().ToString();
-array[1] = this.Destination();
-array[2] = this.Symbol().ToString();
-array[3] = this.Timestamp().ToString("yyyy-MM-dd HH:mm:ss");
-array[4] = this.OrderType().ToString();
+array[0] = this.Group.ToString();
+array[1] = this.Destination;
+array[2] = this.Symbol.ToString();
+array[3] = this.Timestamp.ToString("yyyy-MM-dd HH:mm:ss");
+array[4] = this.OrderType.ToString();
 array[5] = text;
-array[6] = this.Quantity().ToString("F6");
-array[7] = this.Venue();
-array[8] = this.RequestedPrice().ToString("F2");
+array[6] = this.Quantity.ToString("F6");
+array[7] = this.Venue;
+array[8] = this.RequestedPrice.ToString("F2");
 return array;
 }
 
@@ -868,29 +700,29 @@ return array;
 public string ToDelimited(string separator)
 {
 string text = "BUY";
-bool flag = this.Side() == FXCommonObjects.ordSide.SELL;
+bool flag = this.Side == FXCommonObjects.ordSide.SELL;
 if (flag)
 {
 text = "SELL";
 }
 string text2 = string.Empty;
-text2 = text2 + this.Account().ToString() + separator;
-text2 = text2 + this.Timestamp().ToString("yyyy-MM-dd HH:mm:ss") + separator;
-text2 = text2 + this.OrderType().ToString() + separator;
+text2 = text2 + this.Account.ToString() + separator;
+text2 = text2 + this.Timestamp.ToString("yyyy-MM-dd HH:mm:ss") + separator;
+text2 = text2 + this.OrderType.ToString() + separator;
 text2 = text2 + text + separator;
 string str = text2;
-double num = this.Quantity();
+double num = this.Quantity;
 text2 = str + num.ToString("F6") + separator;
-text2 = text2 + this.Venue() + separator;
+text2 = text2 + this.Venue + separator;
 string str2 = text2;
-num = this.FillPrice();
+num = this.FillPrice;
 text2 = str2 + num.ToString("F2") + separator;
-text2 = text2 + this.ExpiryTime().ToString("yyyy-MM-dd HH:mm:ss") + separator;
+text2 = text2 + this.ExpiryTime.ToString("yyyy-MM-dd HH:mm:ss") + separator;
 string str3 = text2;
-num = this.ExitPrice();
+num = this.ExitPrice;
 text2 = str3 + num.ToString("F2") + separator;
 string str4 = text2;
-num = this.RiskAmount();
+num = this.RiskAmount;
 text2 = str4 + num.ToString("F6") + separator;
 return text2;
 }
@@ -908,8 +740,8 @@ try
 bool flag = Math.Abs(price) > 0.00001;
 if (flag)
 {
-result = (int)((this.FillPrice() - price) / step);
-bool flag2 = this.Side() == FXCommonObjects.ordSide.SELL;
+result = (int)((this.FillPrice - price) / step);
+bool flag2 = this.Side == FXCommonObjects.ordSide.SELL;
 if (flag2)
 {
 result = -result;
@@ -936,8 +768,8 @@ try
 bool flag = Math.Abs(price) > 0.00001;
 if (flag)
 {
-num = (this.FillPrice() - price) / price;
-bool flag2 = this.Side() == FXCommonObjects.ordSide.SELL;
+num = (this.FillPrice - price) / price;
+bool flag2 = this.Side == FXCommonObjects.ordSide.SELL;
 if (flag2)
 {
 num = -num;
@@ -960,14 +792,14 @@ return num * 100.0;
 public double RiskMultiple(double upper, double lower, double unit)
 {
 double num = 0.0;
-bool flag = this.Side() == FXCommonObjects.ordSide.BUY;
+bool flag = this.Side == FXCommonObjects.ordSide.BUY;
 if (flag)
 {
-num = (upper - this.FillPrice()) / unit;
+num = (upper - this.FillPrice) / unit;
 }
 else
 {
-num = (this.FillPrice() - lower) / unit;
+num = (this.FillPrice - lower) / unit;
 }
 return Math.Abs(num);
 }

@@ -431,7 +431,7 @@ internal sealed class OrderGateway : GatewayBase
 
                 payload.Add("apiKey", Apikey);
                 payload.Add("nonce", Timestamp);
-                payload.Add("id", _op.Account());
+                payload.Add("id", _op.Account);
 
                 string _responseString;
                 HttpStatusCode _httpStatusCode;
@@ -456,8 +456,8 @@ internal sealed class OrderGateway : GatewayBase
 
                     if (_jresponse[StringTable.ye(-473061527)].ToString() == "ERROR")
                     {
-                        Log(string.Format("Order CANCELED: {0} \n     Message {1}", _op.Account(), _responseString));
-                        _op.Status(ordStatus.CANCELED);
+                        Log(string.Format("Order CANCELED: {0} \n     Message {1}", _op.Account, _responseString));
+                        _op.Status = ordStatus.CANCELED;
                         OnOrderUpdate?.Invoke(this, _op);
                         RemoveSymbol(l);
                         l = 0;
@@ -466,19 +466,19 @@ internal sealed class OrderGateway : GatewayBase
                     {
                         // Swap holds the cumulative quantity already reported as filled. A larger
                         // reported quantity means new fills since the last poll.
-                        if (_oqty > _op.Swap())
+                        if (_oqty > _op.Swap)
                         {
-                            _op.Status(ordStatus.PARTIALY_FILLED);
-                            _op.FillPrice(_comm);
-                            _op.Swap(_oqty);
-                            _op.Quantity(_oqty);
-                            string _ns = string.Format("PARTIAL Cancel Executed: Qty={0} of {1} on Order {2} @ {3}", _oqty.ToString("N8"), _oamount.ToString("N8"), _op.Account(), _op.FillPrice().ToString("N6"));
+                            _op.Status = ordStatus.PARTIALY_FILLED;
+                            _op.FillPrice = _comm;
+                            _op.Swap = _oqty;
+                            _op.Quantity = _oqty;
+                            string _ns = string.Format("PARTIAL Cancel Executed: Qty={0} of {1} on Order {2} @ {3}", _oqty.ToString("N8"), _oamount.ToString("N8"), _op.Account, _op.FillPrice.ToString("N6"));
                             Log(_ns);
                             OnOrderUpdate?.Invoke(this, _op);
                         }
 
-                        Log(string.Format("Order CANCELED: {0} \n     Message {1}", _op.Account(), _responseString));
-                        _op.Status(ordStatus.CANCELED);
+                        Log(string.Format("Order CANCELED: {0} \n     Message {1}", _op.Account, _responseString));
+                        _op.Status = ordStatus.CANCELED;
                         OnOrderUpdate?.Invoke(this, _op);
                         RemoveSymbol(l);
                         l = 0;
@@ -486,30 +486,30 @@ internal sealed class OrderGateway : GatewayBase
                     else if (_jresponse[StringTable.ye(-473061527)].ToString() == "ACTIVE")
                     {
                         // is in partial state
-                        if (_oqty > _op.Swap())
+                        if (_oqty > _op.Swap)
                         {
                             // This is the quantity still unfilled. It is used only in the log
                             // line.
-                            double _rqty = _op.Quantity() - _oqty;
+                            double _rqty = _op.Quantity - _oqty;
                             Order _fop = new Order(_op);
-                            _fop.Status(ordStatus.PARTIALY_FILLED);
+                            _fop.Status = ordStatus.PARTIALY_FILLED;
                             // Only the new part is reported. For example, with Swap 0.3 and a
                             // reported 0.5, the child order carries 0.2 and Swap becomes 0.5.
-                            _fop.Quantity(_oqty - _op.Swap());
-                            _fop.FillPrice(_op.FillPrice());
+                            _fop.Quantity = _oqty - _op.Swap;
+                            _fop.FillPrice = _op.FillPrice;
                             // Attempts counts the partial fills seen on this order.
-                            _op.Attempts(_op.Attempts() + 1);
-                            _op.Swap(_oqty);
-                            Log(string.Format("ACTIVE Partial Executed: Qty={0}/{1} on Order {2} @ {3} -- {4}", _fop.Quantity().ToString("N8"), _op.Quantity().ToString("N8"), _op.Account(), _fop.FillPrice().ToString("N6"), _rqty.ToString("N8")));
+                            _op.Attempts = _op.Attempts + 1;
+                            _op.Swap = _oqty;
+                            Log(string.Format("ACTIVE Partial Executed: Qty={0}/{1} on Order {2} @ {3} -- {4}", _fop.Quantity.ToString("N8"), _op.Quantity.ToString("N8"), _op.Account, _fop.FillPrice.ToString("N6"), _rqty.ToString("N8")));
                             OnOrderUpdate?.Invoke(this, _fop);
                         }
                     }
                     else if (_jresponse[StringTable.ye(-473061527)].ToString() == "EXECUTED")
                     {
-                        _op.FillPrice(_comm);
-                        _op.Swap(_oqty);
-                        _op.Status(ordStatus.FILLED);
-                        Log(string.Format("Order EXECUTED: {0} @ {1}", _op.Account(), _op.FillPrice().ToString("N6")));
+                        _op.FillPrice = _comm;
+                        _op.Swap = _oqty;
+                        _op.Status = ordStatus.FILLED;
+                        Log(string.Format("Order EXECUTED: {0} @ {1}", _op.Account, _op.FillPrice.ToString("N6")));
                         OnOrderUpdate?.Invoke(this, _op);
                         RemoveSymbol(l);
                         l = 0;
@@ -539,26 +539,26 @@ internal sealed class OrderGateway : GatewayBase
         Dictionary<string, object> payload;
 
         string _endpoint = "/v2/auth/w/order/submit";
-        string _origssid = _ip.Venue();
+        string _origssid = _ip.Venue;
         // Venue must contain a '-'. The first part is sent as "symbol" and the second as
         // "usersymbol". Without a dash, indexing the second part throws out of this method.
         string[] _psplit = _origssid.Split('-');
         string _spid = _psplit[0];
         string _uspid = _psplit[1];
-        string _ss = _ip.Side() == ordSide.SELL ? "SELL" : "BUY";
-        double _oa = _ip.RequestedPrice();
+        string _ss = _ip.Side == ordSide.SELL ? "SELL" : "BUY";
+        double _oa = _ip.RequestedPrice;
         // "N8" uses the current culture and adds group separators. For example, 1234.5 gives
         // "1,234.50000000". The signed form of a string has its commas and dashes removed, but the
         // JSON body keeps them.
         string _soa = _oa.ToString("N8");
-        _oa = _ip.Quantity();
+        _oa = _ip.Quantity;
         string _sp = _oa.ToString("N6");
 
-        if (_ip.OrderType() == ordType.LIMIT)
+        if (_ip.OrderType == ordType.LIMIT)
         {
             _endpoint = "/v2/auth/w/order/submit";
-            _ss = _ip.Side() == ordSide.SELL ? "EXCHANGE SELL LIMIT" : "EXCHANGE BUY LIMIT";
-            _soa = _ip.LimitPrice().ToString("N8");
+            _ss = _ip.Side == ordSide.SELL ? "EXCHANGE SELL LIMIT" : "EXCHANGE BUY LIMIT";
+            _soa = _ip.LimitPrice.ToString("N8");
         }
 
         payload = new Dictionary<string, object>();
@@ -567,7 +567,7 @@ internal sealed class OrderGateway : GatewayBase
         payload.Add("symbol", _spid);
         payload.Add("usersymbol", _uspid);
         payload.Add("side", _ss);
-        if (_ip.OrderType() == ordType.LIMIT)
+        if (_ip.OrderType == ordType.LIMIT)
         {
             payload.Add("price", _soa);
         }
@@ -587,9 +587,9 @@ internal sealed class OrderGateway : GatewayBase
             try
             {
                 JsonObject _jresponse = (JsonObject)JsonConvert.Import(_responseString);
-                _ip.Account(_jresponse[StringTable.ye(-473062167)].ToString());
-                Log(string.Format("Position SUBMITTED: {0}", _ip.Account()));
-                _ip.Status(ordStatus.OPENED);
+                _ip.Account = _jresponse[StringTable.ye(-473062167)].ToString();
+                Log(string.Format("Position SUBMITTED: {0}", _ip.Account));
+                _ip.Status = ordStatus.OPENED;
                 OnOrderUpdate?.Invoke(this, _ip);
                 // A copy is tracked for polling. Later changes to _ip do not reach the tracked
                 // entry, and the reverse is also true.
@@ -599,15 +599,15 @@ internal sealed class OrderGateway : GatewayBase
             catch (Exception _xe)
             {
                 Log(string.Concat("SubmitOrder Exception:", _xe.StackTrace));
-                _ip.Status(ordStatus.REJECTED);
+                _ip.Status = ordStatus.REJECTED;
                 OnOrderUpdate?.Invoke(this, _ip);
                 return (false);
             }
         }
         else
         {
-            _ip.Note(_responseString);
-            _ip.Status(ordStatus.REJECTED);
+            _ip.Note = _responseString;
+            _ip.Status = ordStatus.REJECTED;
             OnOrderUpdate?.Invoke(this, _ip);
             Log(String.Format("Position REJECTED: {0}/{1}", _httpStatusCode.ToString(), _responseString));
             return (false);
@@ -616,15 +616,15 @@ internal sealed class OrderGateway : GatewayBase
 
     public bool CancelOrder(Order _ip)
     {
-        Log("Canceling open position:" + _ip.Account());
+        Log("Canceling open position:" + _ip.Account);
 
         // Every tracked copy with the same account id is flagged. The cancel itself is confirmed
         // only by a later poll.
         for (int i = 0; i < BatchOpenPositions.Count; i++)
         {
-            if (BatchOpenPositions[i].Account() == _ip.Account())
+            if (BatchOpenPositions[i].Account == _ip.Account)
             {
-                BatchOpenPositions[i].IsHedged(true);
+                BatchOpenPositions[i].IsHedged = true;
             }
         }
 
@@ -634,7 +634,7 @@ internal sealed class OrderGateway : GatewayBase
 
         payload.Add("apiKey", Apikey);
         payload.Add("nonce", Timestamp);
-        payload.Add("id", _ip.Account());
+        payload.Add("id", _ip.Account);
 
         string _responseString;
 
@@ -653,9 +653,9 @@ internal sealed class OrderGateway : GatewayBase
         else
         {
             // A failed cancel is reported on the caller's order object, not on the tracked copy.
-            _ip.Status(ordStatus.CANCEL_REJECTED);
+            _ip.Status = ordStatus.CANCEL_REJECTED;
             OnOrderUpdate?.Invoke(this, _ip);
-            Log(String.Format("Cancel Order REJECTED: {0}/{1} {2}", _ip.Account(), _httpStatusCode.ToString(), _responseString));
+            Log(String.Format("Cancel Order REJECTED: {0}/{1} {2}", _ip.Account, _httpStatusCode.ToString(), _responseString));
             RetVal = false;
         }
         return RetVal;

@@ -361,8 +361,8 @@ public void UpdateOrder()
         {
             Order l = activeOrders[j];
             Dictionary<string, string> parameters = new Dictionary<string, string>();
-            parameters.Add("orderId", "\"" + l.Venue() + "\"");
-            parameters.Add("clientOrderId", "\"" + l.Account() + "\"");
+            parameters.Add("orderId", "\"" + l.Venue + "\"");
+            parameters.Add("clientOrderId", "\"" + l.Account + "\"");
 
             string queryParameter = "/api/v1/orders/status";
 
@@ -407,8 +407,8 @@ public void UpdateOrder()
                 }
                 if (status=="CANCELLED")
                 {
-                    Log(string.Format("Order {0} has been cancelled: Status: '{1}' ", l.Account(), message));
-                    l.Status(ordStatus.CANCELED);
+                    Log(string.Format("Order {0} has been cancelled: Status: '{1}' ", l.Account, message));
+                    l.Status = ordStatus.CANCELED;
                     orderStatusUpdate?.Invoke(this, l);
                     RemoveLogLine(j);
                     // The scan restarts at index 1, not 0, because j++ runs after this line.
@@ -420,18 +420,18 @@ public void UpdateOrder()
                     // the current culture.
                     if(jo["fill_price"]!=null)
                     {
-                        l.FillPrice(double.Parse(((Object)jo["fill_price"]).ToString()));
+                        l.FillPrice = double.Parse(((Object)jo["fill_price"]).ToString());
                     }
                     else if(jo["price"] != null)
                     {
-                        l.FillPrice(double.Parse(((Object)jo["price"]).ToString()));
+                        l.FillPrice = double.Parse(((Object)jo["price"]).ToString());
                     }
                     if (jo["cashOrderQuantity"] != null)
                     {
-                        l.Quantity(double.Parse(((Object)jo["cashOrderQuantity"]).ToString()));
+                        l.Quantity = double.Parse(((Object)jo["cashOrderQuantity"]).ToString());
                     }
-                    l.Status(ordStatus.FILLED);
-                    Log(string.Format("Order {0} filled at price: {1} with Status: {2}", l.Account(), l.FillPrice().ToString("F12"), message));
+                    l.Status = ordStatus.FILLED;
+                    Log(string.Format("Order {0} filled at price: {1} with Status: {2}", l.Account, l.FillPrice.ToString("F12"), message));
                     orderStatusUpdate?.Invoke(this, l);
                     RemoveLogLine(j);
                     j = 0;
@@ -466,39 +466,39 @@ string queryParameter = "/api/v1/orders/place";
 string url = Host + queryParameter;
 
 // The exchange codes sides numerically: SELL is "3" and every other side is "1".
-string side = l.Side() == ordSide.SELL ? "3" : "1";
+string side = l.Side == ordSide.SELL ? "3" : "1";
 parameters.Add("side", "\"" + side + "\"");  // note the quotes as it is a string
-parameters.Add("orderId", "\"" + l.Venue() + "\"");
+parameters.Add("orderId", "\"" + l.Venue + "\"");
 // An empty Symbol is given Environment.TickCount so the order has some identifier. TickCount can
 // repeat and can be negative.
-if (l.Symbol() == string.Empty) { 
-    l.Symbol(System.Environment.TickCount.ToString()); 
+if (l.Symbol == string.Empty) { 
+    l.Symbol = System.Environment.TickCount.ToString(); 
 }     // auto assign an id
 
 string orderType = "MARKET";
-double price = l.RequestedPrice();
+double price = l.RequestedPrice;
 string priceS = price.ToString("F12");
-double quantity = l.Quantity();
+double quantity = l.Quantity;
 // Market orders always go out as FOK. Limit orders map GTC to FOK and DAY to FILL_OR_KILL.
 string OrdTimeInForce = "FOK";
-if (l.OrderType() == ordType.LIMIT)
+if (l.OrderType == ordType.LIMIT)
 {
         orderType = "LIMIT";
-        price = l.LimitPrice();
+        price = l.LimitPrice;
         priceS = price.ToString("F12");
-        if (l.TimeInForce() == ordTimeInForce.FOK)
+        if (l.TimeInForce == ordTimeInForce.FOK)
         {
             OrdTimeInForce = "FOK";
         }
-        if (l.TimeInForce() == ordTimeInForce.IOC)
+        if (l.TimeInForce == ordTimeInForce.IOC)
         {
             OrdTimeInForce = "IMMEDIATE_OR_CANCEL";
         }
-        if (l.TimeInForce() == ordTimeInForce.GTC)
+        if (l.TimeInForce == ordTimeInForce.GTC)
         {
             OrdTimeInForce = "FOK";
         }
-        if (l.TimeInForce() == ordTimeInForce.DAY)
+        if (l.TimeInForce == ordTimeInForce.DAY)
         {
             OrdTimeInForce = "FILL_OR_KILL";
         }
@@ -511,7 +511,7 @@ if (l.OrderType() == ordType.LIMIT)
 parameters.Add("timeInForce", "\"" + OrdTimeInForce + "\"");
 parameters.Add("inputClientAccountId", "YOUR_ACCOUNT_ID");
 parameters.Add("inputOrg", "YOUR_ACCOUNT_ID");
-            if (l.OrderType() == ordType.LIMIT)
+            if (l.OrderType == ordType.LIMIT)
             {
                 parameters.Add(@"price", priceS);
             }
@@ -536,9 +536,9 @@ parameters.Add("inputOrg", "YOUR_ACCOUNT_ID");
                     if (sessionTokenReply == "YOUR_SESSION_TOKEN" && nonceReply == "EXPECTED_NONCE")
                     {
                         JsonObject data = (JsonObject)msgJson["data"];
-                        l.Account(((Object)data["clientOrderId"]).ToString());
-                        Log(string.Format("Order placed on REST. Id {0} ", l.Account()));
-                        l.Status(ordStatus.OPENED);
+                        l.Account = ((Object)data["clientOrderId"]).ToString();
+                        Log(string.Format("Order placed on REST. Id {0} ", l.Account));
+                        l.Status = ordStatus.OPENED;
                         orderStatusUpdate?.Invoke(this, l);
 
                         // A copy is tracked, so later changes to l do not reach activeOrders and
@@ -548,8 +548,8 @@ parameters.Add("inputOrg", "YOUR_ACCOUNT_ID");
                     }
                     else
                     {
-                        l.Note(nonceReply);
-                        l.Status(ordStatus.REJECTED);
+                        l.Note = nonceReply;
+                        l.Status = ordStatus.REJECTED;
                         orderStatusUpdate?.Invoke(this, l);
                         Log(string.Format("Order Rejected: Reason: {0}", nonceReply));
                         return false;
@@ -559,15 +559,15 @@ parameters.Add("inputOrg", "YOUR_ACCOUNT_ID");
                 catch (Exception ex)
                 {
                     Log(" REST API Error: " + ex.StackTrace);
-                    l.Status(ordStatus.REJECTED);
+                    l.Status = ordStatus.REJECTED;
                     orderStatusUpdate?.Invoke(this, l);
                     return false;
                 }
             }
             else
             {
-                l.Note(message);
-                l.Status(ordStatus.REJECTED);
+                l.Note = message;
+                l.Status = ordStatus.REJECTED;
                 orderStatusUpdate?.Invoke(this, l);
                 Log(string.Format("REST API MESSAGE: {0} response MESSAGE: {1}", httpStatusCode.ToString(), message));
                 return false;
@@ -577,21 +577,21 @@ parameters.Add("inputOrg", "YOUR_ACCOUNT_ID");
             public bool CancelOrder(Order l)
             {
                 Dictionary<string, string> parameters = new Dictionary<string, string>();
-                Log("Cancel Order: " + l.Account());
+                Log("Cancel Order: " + l.Account);
                 // Every tracked order with a matching Account is flagged before the cancel is
                 // sent, whatever the outcome of the request.
                 for (int i = 0; i < activeOrders.Count; i++)
                 {
-                    if (activeOrders[i].Account() == l.Account())
+                    if (activeOrders[i].Account == l.Account)
                     {
-                        activeOrders[i].IsHedged(true);
+                        activeOrders[i].IsHedged = true;
                     }
                 }
 
                 string queryParameter = "/api/v1/orders/cancel";
                 string url = Host + queryParameter;
-                parameters.Add("orderId", "\"" + l.Venue() + "\"");       // the number we get back
-                parameters.Add("clientOrderId", "\"" + l.Account() + "\"");       // the number we get back
+                parameters.Add("orderId", "\"" + l.Venue + "\"");       // the number we get back
+                parameters.Add("clientOrderId", "\"" + l.Account + "\"");       // the number we get back
 
                 string message = string.Empty;
                 HttpStatusCode httpStatusCode = System.Net.HttpStatusCode.NotFound;
@@ -606,12 +606,12 @@ parameters.Add("inputOrg", "YOUR_ACCOUNT_ID");
                     // activeOrders until UpdateOrder sees CANCELLED.
                     if (sessionTokenReply == "YOUR_SESSION_TOKEN")
                     {
-                        Log(string.Format("Order {0} Cancelled with details: {1} ", l.Account(), message));
+                        Log(string.Format("Order {0} Cancelled with details: {1} ", l.Account, message));
                         return true;
                     }
                     else
                     {
-                        Log(string.Format("Order {0} killed Not Hit: details: {1} ", l.Account(), message));
+                        Log(string.Format("Order {0} killed Not Hit: details: {1} ", l.Account, message));
                         return false;
                     }
                 }
@@ -619,9 +619,9 @@ parameters.Add("inputOrg", "YOUR_ACCOUNT_ID");
                 {
                     // Only a transport or HTTP failure marks CANCEL_REJECTED. A token mismatch
                     // returns false and leaves the status unchanged.
-                    l.Status(ordStatus.CANCEL_REJECTED);
+                    l.Status = ordStatus.CANCEL_REJECTED;
                     orderStatusUpdate?.Invoke(this, l);
-                    Log(String.Format("Cancel of order {0} failed. REST API MESSAGE: {1} response MESSAGE: {2}", l.Account(), httpStatusCode.ToString(), message));
+                    Log(String.Format("Cancel of order {0} failed. REST API MESSAGE: {1} response MESSAGE: {2}", l.Account, httpStatusCode.ToString(), message));
                     return false; // Received end
                 }
             }

@@ -489,7 +489,7 @@ internal sealed class OrderGateway3 : GatewayBase
     {
         string response = string.Empty;
         HttpStatusCode status = HttpStatusCode.NotFound;
-        string path = StringTable.ye(-473060334) + order.Account() + StringTable.ye(-473060342);
+        string path = StringTable.ye(-473060334) + order.Account + StringTable.ye(-473060342);
         {
             response = string.Empty;
             status = HttpStatusCode.NotFound;
@@ -507,8 +507,8 @@ internal sealed class OrderGateway3 : GatewayBase
 
                 JsonArray fills = (JsonArray)json[StringTable.ye(-473046322)];
                 double filled = 0.0;
-                order.Attempts(0);
-                order.Balance(0.0);
+                order.Attempts = 0;
+                order.Balance = 0.0;
                 for (int i = 0; i < fills.Length; i++)
                 {
                     JsonObject fill = (JsonObject)fills[i];
@@ -548,33 +548,33 @@ internal sealed class OrderGateway3 : GatewayBase
                         price = value / amount;
                     }
                     filled += amount;
-                    int attempts = order.Attempts();
-                    order.Attempts(attempts + 1);
-                    order.Balance(order.Balance() + (price * amount));
+                    int attempts = order.Attempts;
+                    order.Attempts = attempts + 1;
+                    order.Balance = order.Balance + (price * amount);
                     // Swap holds the highest cumulative filled amount already reported. An event
                     // is raised only when the cumulative amount grows and still differs from the
                     // order quantity by more than 1E-06. A fill that completes the order is left
                     // to the filled branch of CheckOrders.
-                    bool partial = (order.Status() != FXCommonObjects.ordStatus.FILLED && (filled > order.Swap()) && Math.Abs((filled - order.Quantity())) > 1E-06);
+                    bool partial = (order.Status != FXCommonObjects.ordStatus.FILLED && (filled > order.Swap) && Math.Abs((filled - order.Quantity)) > 1E-06);
                     if (partial)
                     {
-                        order.Swap(filled);
+                        order.Swap = filled;
                         Order part = new Order(order);
-                        part.Status(FXCommonObjects.ordStatus.PARTIALY_FILLED);
+                        part.Status = FXCommonObjects.ordStatus.PARTIALY_FILLED;
                         // The event carries only this fill's amount and price. The order keeps the
                         // running totals.
-                        part.Quantity(amount);
-                        part.FillPrice(price);
+                        part.Quantity = amount;
+                        part.FillPrice = price;
                         string format = StringTable.ye(-473043570);
                         object[] args = new Object[6];
-                        double partQuantity = part.Quantity();
+                        double partQuantity = part.Quantity;
                         args[0] = partQuantity.ToString(StringTable.ye(-473039827));
-                        double totalQuantity = order.Quantity();
+                        double totalQuantity = order.Quantity;
                         args[1] = totalQuantity.ToString(StringTable.ye(-473039827));
-                        args[2] = order.Account();
-                        double fillPrice = part.FillPrice();
+                        args[2] = order.Account;
+                        double fillPrice = part.FillPrice;
                         args[3] = fillPrice.ToString(StringTable.ye(-473044433));
-                        double remaining = order.Quantity() - order.Swap();
+                        double remaining = order.Quantity - order.Swap;
                         args[4] = remaining.ToString(StringTable.ye(-473039827));
                         args[5] = response;
                         Log(string.Format(format, args));
@@ -598,7 +598,7 @@ internal sealed class OrderGateway3 : GatewayBase
             while (index < OpenOrders.Count)
             {
                 Order order = OpenOrders[index];
-                string path = StringTable.ye(-473060334) + order.Account();
+                string path = StringTable.ye(-473060334) + order.Account;
                 string response = string.Empty;
                 HttpStatusCode status = HttpStatusCode.NotFound;
                 SendRequest(string.Empty, path, string.Empty, StringTable.ye(-473043740), out response, out status);
@@ -633,22 +633,22 @@ internal sealed class OrderGateway3 : GatewayBase
                         bool isFilled = state == StringTable.ye(-473059186);
                         if (isFilled)
                         {
-                            order.Status(FXCommonObjects.ordStatus.FILLED);
+                            order.Status = FXCommonObjects.ordStatus.FILLED;
                             UpdateFills(order);
-                            bool hasFills = order.Attempts() > 0;
+                            bool hasFills = order.Attempts > 0;
                             if (hasFills)
                             {
                                 // Average fill price is Balance over quantity. Fills of 1 at 10
                                 // and 1 at 12 on a quantity of 2 give 22 / 2 = 11.
-                                order.FillPrice(order.Balance() / order.Quantity());
+                                order.FillPrice = order.Balance / order.Quantity;
                             }
                             else
                             {
                                 // With no fills returned, the price field of the order status
                                 // response is used instead.
-                                order.FillPrice(double.Parse(data[StringTable.ye(-473043827)].ToString()));
+                                order.FillPrice = double.Parse(data[StringTable.ye(-473043827)].ToString());
                             }
-                            Log(string.Format(StringTable.ye(-473048258), order.Account(), order.FillPrice().ToString(StringTable.ye(-473044433)), response));
+                            Log(string.Format(StringTable.ye(-473048258), order.Account, order.FillPrice.ToString(StringTable.ye(-473044433)), response));
                             OrderUpdated?.Invoke(this, order);
                             // Removing an entry shifts the list, so the index is reset and the
                             // scan starts over.
@@ -661,8 +661,8 @@ internal sealed class OrderGateway3 : GatewayBase
                             if (isCanceled)
                             {
                                 UpdateFills(order);
-                                Log(string.Format(StringTable.ye(-473043505), order.Account(), response));
-                                order.Status(FXCommonObjects.ordStatus.CANCELED);
+                                Log(string.Format(StringTable.ye(-473043505), order.Account, response));
+                                order.Status = FXCommonObjects.ordStatus.CANCELED;
                                 OrderUpdated?.Invoke(this, order);
                                 RemoveLogEntry(index);
                                 index = 0;
@@ -704,58 +704,58 @@ internal sealed class OrderGateway3 : GatewayBase
         string path = StringTable.ye(-473060223);
         // An empty symbol is replaced by the current tick count, so the order carries some
         // identifier in logs and events.
-        if (order.Symbol() == string.Empty)
+        if (order.Symbol == string.Empty)
         {
-            order.Symbol(System.Environment.TickCount.ToString());
+            order.Symbol = System.Environment.TickCount.ToString();
         }
 
         // Rank 0 goes through the primary account and its source value. Any other rank uses the
         // secondary ones. Both IDs are filled in by LoadAccounts during Connect.
-        string accountId = order.Rank() == 0 ? primaryAccountId : secondaryAccountId;
-        string source = order.Rank() == 0 ? StringTable.ye(-473060013) : StringTable.ye(-473059998);
+        string accountId = order.Rank == 0 ? primaryAccountId : secondaryAccountId;
+        string source = order.Rank == 0 ? StringTable.ye(-473060013) : StringTable.ye(-473059998);
         // A requested price of 0, or close to it, becomes 1. A market buy then sends an amount
         // equal to the quantity.
-        if (order.RequestedPrice() < 1E-08)
+        if (order.RequestedPrice < 1E-08)
         {
-            order.RequestedPrice(1d);
+            order.RequestedPrice = 1d;
         }
 
         // For a market buy the amount is sent in the quote currency: quantity times requested
         // price, so 2 at 30 is sent as 60. For a market sell the amount is the quantity itself. A
         // limit order always sends the quantity.
-        double amount = order.Side() == FXCommonObjects.ordSide.SELL ? order.Quantity() : order.Quantity() * order.RequestedPrice();
-        string type = order.Side() == FXCommonObjects.ordSide.SELL ? StringTable.ye(-473060042) : StringTable.ye(-473060007);
+        double amount = order.Side == FXCommonObjects.ordSide.SELL ? order.Quantity : order.Quantity * order.RequestedPrice;
+        string type = order.Side == FXCommonObjects.ordSide.SELL ? StringTable.ye(-473060042) : StringTable.ye(-473060007);
         string price = string.Empty;
-        bool isLimit = order.OrderType() == FXCommonObjects.ordType.LIMIT;
+        bool isLimit = order.OrderType == FXCommonObjects.ordType.LIMIT;
         if (isLimit)
         {
-            amount = order.Quantity();
-            type = order.Side() == FXCommonObjects.ordSide.SELL ? StringTable.ye(-473060076) : StringTable.ye(-473060060);
-            bool isFok = order.TimeInForce() == FXCommonObjects.ordTimeInForce.FOK;
+            amount = order.Quantity;
+            type = order.Side == FXCommonObjects.ordSide.SELL ? StringTable.ye(-473060076) : StringTable.ye(-473060060);
+            bool isFok = order.TimeInForce == FXCommonObjects.ordTimeInForce.FOK;
             if (isFok)
             {
-                type = order.Side() == FXCommonObjects.ordSide.SELL ? StringTable.ye(-473059855) : StringTable.ye(-473060091);
+                type = order.Side == FXCommonObjects.ordSide.SELL ? StringTable.ye(-473059855) : StringTable.ye(-473060091);
             }
 
-            bool isIoc = order.TimeInForce() == FXCommonObjects.ordTimeInForce.IOC;
+            bool isIoc = order.TimeInForce == FXCommonObjects.ordTimeInForce.IOC;
             if (isIoc)
             {
-                type = order.Side() == FXCommonObjects.ordSide.SELL ? StringTable.ye(-473059876) : StringTable.ye(-473059862);
+                type = order.Side == FXCommonObjects.ordSide.SELL ? StringTable.ye(-473059876) : StringTable.ye(-473059862);
             }
 
-            price = StringTable.ye(-473059889) + order.LimitPrice().ToString(StringTable.ye(-473050276)) + StringTable.ye(-473048518);
+            price = StringTable.ye(-473059889) + order.LimitPrice.ToString(StringTable.ye(-473050276)) + StringTable.ye(-473048518);
         }
 
         // Falls back to a default precision when the venue was not loaded by LoadSymbols. The
         // precision is appended to the format string used for the amount.
         string precision = StringTable.ye(-473054302);
-        bool known = precisions.ContainsKey(order.Venue());
+        bool known = precisions.ContainsKey(order.Venue);
         if (known)
         {
-            precision = precisions[order.Venue()];
+            precision = precisions[order.Venue];
         }
 
-        string body = StringTable.ye(-473059908) + accountId + StringTable.ye(-473054129) + amount.ToString(StringTable.ye(-473059946) + precision) + StringTable.ye(-473048518) + price + StringTable.ye(-473059938) + source + StringTable.ye(-473059956) + order.Venue() + StringTable.ye(-473054114) + type + StringTable.ye(-473049625);
+        string body = StringTable.ye(-473059908) + accountId + StringTable.ye(-473054129) + amount.ToString(StringTable.ye(-473059946) + precision) + StringTable.ye(-473048518) + price + StringTable.ye(-473059938) + source + StringTable.ye(-473059956) + order.Venue + StringTable.ye(-473054114) + type + StringTable.ye(-473049625);
         Log(StringTable.ye(-473044099) + body);
         string result = string.Empty;
         HttpStatusCode status;
@@ -769,10 +769,10 @@ internal sealed class OrderGateway3 : GatewayBase
                 result = json[StringTable.ye(-473042878)].ToString();
                 if (result == StringTable.ye(-473042889))
                 {
-                    order.Note(json[StringTable.ye(-473060741)].ToString());
-                    order.Status(FXCommonObjects.ordStatus.REJECTED);
+                    order.Note = json[StringTable.ye(-473060741)].ToString();
+                    order.Status = FXCommonObjects.ordStatus.REJECTED;
                     OrderUpdated?.Invoke(this, order);
-                    Log(string.Format(StringTable.ye(-473044163), order.Note()));
+                    Log(string.Format(StringTable.ye(-473044163), order.Note));
                     return false;
                 }
 
@@ -780,29 +780,29 @@ internal sealed class OrderGateway3 : GatewayBase
                 {
                     // From here on Account() holds the ID the exchange returned for the order.
                     // CheckOrders, UpdateFills and CancelOrder all build their paths from it.
-                    order.Account(json[StringTable.ye(-473046322)].ToString());
+                    order.Account = json[StringTable.ye(-473046322)].ToString();
                     // A copy is tracked, so later status changes made to the caller's instance do
                     // not touch the tracked one.
                     OpenOrders.Add(new Order(order));
-                    Log(string.Format(StringTable.ye(-473049075), order.Account(), response));
-                    order.Status(FXCommonObjects.ordStatus.OPENED);
+                    Log(string.Format(StringTable.ye(-473049075), order.Account, response));
+                    order.Status = FXCommonObjects.ordStatus.OPENED;
                     OrderUpdated?.Invoke(this, order);
                     return true;
                 }
             }
             catch (Exception ex)
             {
-                order.Note(ex.Message);
+                order.Note = ex.Message;
                 Log(StringTable.ye(-473043993) + ex.StackTrace);
-                order.Status(FXCommonObjects.ordStatus.REJECTED);
+                order.Status = FXCommonObjects.ordStatus.REJECTED;
                 OrderUpdated?.Invoke(this, order);
                 return false;
             }
         }
         else
         {
-            order.Note(response);
-            order.Status(FXCommonObjects.ordStatus.REJECTED);
+            order.Note = response;
+            order.Status = FXCommonObjects.ordStatus.REJECTED;
             OrderUpdated?.Invoke(this, order);
             Log(string.Format(StringTable.ye(-473044045), status.ToString(), response));
             return false;
@@ -815,20 +815,20 @@ internal sealed class OrderGateway3 : GatewayBase
 
     public bool CancelOrder(Order order)
     {
-        Log(StringTable.ye(-473044082) + order.Account());
+        Log(StringTable.ye(-473044082) + order.Account);
         // Every tracked copy of this order is flagged before the request is sent, whether or not
         // the cancel succeeds.
         for (int i = 0; i < OpenOrders.Count; i += 1)
         {
-            bool same = OpenOrders[i].Account() == order.Account();
+            bool same = OpenOrders[i].Account == order.Account;
             if (same)
             {
-                OpenOrders[i].IsHedged(true);
+                OpenOrders[i].IsHedged = true;
             }
         }
 
         string url = BaseUrl + StringTable.ye(-473060755);
-        string path = StringTable.ye(-473060334) + order.Account() + StringTable.ye(-473060794);
+        string path = StringTable.ye(-473060334) + order.Account + StringTable.ye(-473060794);
         string response = string.Empty;
         HttpStatusCode status;
         SendRequest(url, path, string.Empty, StringTable.ye(-473042169), out response, out status);
@@ -844,13 +844,13 @@ internal sealed class OrderGateway3 : GatewayBase
                 {
                     // A successful cancel only logs here. The order stays in OpenOrders until
                     // CheckOrders sees a canceled state.
-                    Log(string.Format(StringTable.ye(-473047682), order.Account(), response));
+                    Log(string.Format(StringTable.ye(-473047682), order.Account, response));
                 }
                 else
                 {
-                    order.Status(FXCommonObjects.ordStatus.CANCEL_REJECTED);
+                    order.Status = FXCommonObjects.ordStatus.CANCEL_REJECTED;
                     OrderUpdated?.Invoke(this, order);
-                    Log(string.Format(StringTable.ye(-473060814), order.Account(), response));
+                    Log(string.Format(StringTable.ye(-473060814), order.Account, response));
                     return false;
                 }
             }
@@ -860,9 +860,9 @@ internal sealed class OrderGateway3 : GatewayBase
         }
         else
         {
-            order.Status(FXCommonObjects.ordStatus.CANCEL_REJECTED);
+            order.Status = FXCommonObjects.ordStatus.CANCEL_REJECTED;
             OrderUpdated?.Invoke(this, order);
-            Log(string.Format(StringTable.ye(-473044963), order.Account(), status.ToString(), response));
+            Log(string.Format(StringTable.ye(-473044963), order.Account, status.ToString(), response));
             return false;
         }
 

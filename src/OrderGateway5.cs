@@ -318,7 +318,7 @@ internal sealed partial class OrderGateway5 : GatewayBase
       for (int index = 0; index < Orders.Count; index++)
       {
         Order order = Orders[index];
-        string url = string.Concat(new string[] { RestUrl, StringTable.ye(-473058602), order.Venue(), StringTable.ye(-473039635), order.Account() });
+        string url = string.Concat(new string[] { RestUrl, StringTable.ye(-473058602), order.Venue, StringTable.ye(-473039635), order.Account });
         string body;
         HttpStatusCode statusCode;
         SendRequest(url, string.Empty, null, StringTable.ye(-473043740), out body, out statusCode);
@@ -341,9 +341,9 @@ internal sealed partial class OrderGateway5 : GatewayBase
           price = double.Parse(jsonObject[StringTable.ye(-473064749)].ToString()) / filled;
         if (state == StringTable.ye(-473046367))
         {
-          order.FillPrice(price);
-          order.Status(FXCommonObjects.ordStatus.FILLED);
-          AddLog(string.Format(StringTable.ye(-473048258), (object)order.Account(), (object)order.FillPrice().ToString(StringTable.ye(-473044433)), (object)body));
+          order.FillPrice = price;
+          order.Status = FXCommonObjects.ordStatus.FILLED;
+          AddLog(string.Format(StringTable.ye(-473048258), (object)order.Account, (object)order.FillPrice.ToString(StringTable.ye(-473044433)), (object)body));
           OrderUpdated?.Invoke(this, order);
           RemoveOrderAt(index);
           // After a removal the scan restarts from zero; because the loop then increments, the
@@ -355,32 +355,32 @@ internal sealed partial class OrderGateway5 : GatewayBase
           // Swap holds the quantity already reported as filled, so each fill event carries only
           // the new amount; with 10 ordered, Swap 4 and 7 filled, the event reports 3 and Swap
           // becomes 7.
-          if (order.Swap() < filled)
+          if (order.Swap < filled)
           {
             Order fill = new Order(order);
-            fill.Status(FXCommonObjects.ordStatus.PARTIALY_FILLED);
-            fill.Quantity(filled - order.Swap());
-            fill.FillPrice(price);
-            order.Swap(filled);
-            AddLog(string.Format(StringTable.ye(-473043570), (object)fill.Quantity().ToString(StringTable.ye(-473039827)), (object)order.Quantity().ToString(StringTable.ye(-473039827)), (object)order.Account(), (object)fill.FillPrice().ToString(StringTable.ye(-473044433)), (object)(order.Quantity() - order.Swap()).ToString(StringTable.ye(-473039827)), (object)body));
+            fill.Status = FXCommonObjects.ordStatus.PARTIALY_FILLED;
+            fill.Quantity = filled - order.Swap;
+            fill.FillPrice = price;
+            order.Swap = filled;
+            AddLog(string.Format(StringTable.ye(-473043570), (object)fill.Quantity.ToString(StringTable.ye(-473039827)), (object)order.Quantity.ToString(StringTable.ye(-473039827)), (object)order.Account, (object)fill.FillPrice.ToString(StringTable.ye(-473044433)), (object)(order.Quantity - order.Swap).ToString(StringTable.ye(-473039827)), (object)body));
             OrderUpdated?.Invoke(this, fill);
           }
           // A canceled order first reports any unreported partial fill, then itself as canceled,
           // so listeners see the fill before the cancel.
-          AddLog(string.Format(StringTable.ye(-473043505), (object)order.Account(), (object)body));
-          order.Status(FXCommonObjects.ordStatus.CANCELED);
+          AddLog(string.Format(StringTable.ye(-473043505), (object)order.Account, (object)body));
+          order.Status = FXCommonObjects.ordStatus.CANCELED;
           OrderUpdated?.Invoke(this, order);
           RemoveOrderAt(index);
           index = 0;
         }
-        else if (state == StringTable.ye(-473046359) && filled > order.Swap())
+        else if (state == StringTable.ye(-473046359) && filled > order.Swap)
         {
           Order fill = new Order(order);
-          fill.Status(FXCommonObjects.ordStatus.PARTIALY_FILLED);
-          fill.Quantity(filled - order.Swap());
-          fill.FillPrice(price);
-          order.Swap(filled);
-          AddLog(string.Format(StringTable.ye(-473043570), (object)fill.Quantity().ToString(StringTable.ye(-473039827)), (object)order.Quantity().ToString(StringTable.ye(-473039827)), (object)order.Account(), (object)fill.FillPrice().ToString(StringTable.ye(-473044433)), (object)(order.Quantity() - order.Swap()).ToString(StringTable.ye(-473039827)), (object)body));
+          fill.Status = FXCommonObjects.ordStatus.PARTIALY_FILLED;
+          fill.Quantity = filled - order.Swap;
+          fill.FillPrice = price;
+          order.Swap = filled;
+          AddLog(string.Format(StringTable.ye(-473043570), (object)fill.Quantity.ToString(StringTable.ye(-473039827)), (object)order.Quantity.ToString(StringTable.ye(-473039827)), (object)order.Account, (object)fill.FillPrice.ToString(StringTable.ye(-473044433)), (object)(order.Quantity - order.Swap).ToString(StringTable.ye(-473039827)), (object)body));
           OrderUpdated?.Invoke(this, fill);
         }
       }
@@ -405,31 +405,31 @@ internal sealed partial class OrderGateway5 : GatewayBase
   {
     string body = string.Empty;
     AddLog(StringTable.ye(-473044287) + ordInfoRemote.ToString());
-    string side = ordInfoRemote.Side() == FXCommonObjects.ordSide.BUY ? StringTable.ye(-473046359) : StringTable.ye(-473046367);
-    if (ordInfoRemote.IsSimulated())
-      side = ordInfoRemote.Side() == FXCommonObjects.ordSide.BUY ? StringTable.ye(-473054302) : StringTable.ye(-473046383);
+    string side = ordInfoRemote.Side == FXCommonObjects.ordSide.BUY ? StringTable.ye(-473046359) : StringTable.ye(-473046367);
+    if (ordInfoRemote.IsSimulated)
+      side = ordInfoRemote.Side == FXCommonObjects.ordSide.BUY ? StringTable.ye(-473054302) : StringTable.ye(-473046383);
     string url = string.Concat(RestUrl, StringTable.ye(-473064777));
     // An order with no symbol gets the current tick count as its symbol.
-    if (ordInfoRemote.Symbol() == string.Empty)
-      ordInfoRemote.Symbol(Environment.TickCount.ToString());
-    string price = ordInfoRemote.RequestedPrice().ToString(StringTable.ye(-473039827));
-    string quantity = ordInfoRemote.Quantity().ToString(StringTable.ye(-473044294));
+    if (ordInfoRemote.Symbol == string.Empty)
+      ordInfoRemote.Symbol = Environment.TickCount.ToString();
+    string price = ordInfoRemote.RequestedPrice.ToString(StringTable.ye(-473039827));
+    string quantity = ordInfoRemote.Quantity.ToString(StringTable.ye(-473044294));
     string orderType = StringTable.ye(-473045457);
-    if (ordInfoRemote.OrderType() == FXCommonObjects.ordType.MARKET)
+    if (ordInfoRemote.OrderType == FXCommonObjects.ordType.MARKET)
       orderType = StringTable.ye(-473054302);
-    if (ordInfoRemote.OrderType() == FXCommonObjects.ordType.LIMIT)
+    if (ordInfoRemote.OrderType == FXCommonObjects.ordType.LIMIT)
     {
-      price = ordInfoRemote.LimitPrice().ToString(StringTable.ye(-473044294));
-      if (ordInfoRemote.TimeInForce() == FXCommonObjects.ordTimeInForce.FOK)
+      price = ordInfoRemote.LimitPrice.ToString(StringTable.ye(-473044294));
+      if (ordInfoRemote.TimeInForce == FXCommonObjects.ordTimeInForce.FOK)
         orderType = StringTable.ye(-473046367);
-      if (ordInfoRemote.TimeInForce() == FXCommonObjects.ordTimeInForce.IOC)
+      if (ordInfoRemote.TimeInForce == FXCommonObjects.ordTimeInForce.IOC)
         orderType = StringTable.ye(-473046383);
     }
     // The JSON body is assembled by string concatenation; a venue or value containing quotes is
     // inserted unescaped.
-    body = string.Concat(new string[] { StringTable.ye(-473064776), quantity, StringTable.ye(-473054114), side, StringTable.ye(-473064792), ordInfoRemote.Venue(), StringTable.ye(-473064818), orderType, StringTable.ye(-473048518) });
+    body = string.Concat(new string[] { StringTable.ye(-473064776), quantity, StringTable.ye(-473054114), side, StringTable.ye(-473064792), ordInfoRemote.Venue, StringTable.ye(-473064818), orderType, StringTable.ye(-473048518) });
     // Market orders carry no price field; all other order types append one.
-    if (ordInfoRemote.OrderType() != FXCommonObjects.ordType.MARKET)
+    if (ordInfoRemote.OrderType != FXCommonObjects.ordType.MARKET)
       body = string.Concat(body, StringTable.ye(-473059889), price, StringTable.ye(-473048518));
     body += StringTable.ye(-473047849);
     AddLog(StringTable.ye(-473044099) + body);
@@ -446,33 +446,33 @@ internal sealed partial class OrderGateway5 : GatewayBase
         bool accepted = jsonObject[StringTable.ye(-473049105)] != null ? bool.Parse(jsonObject[StringTable.ye(-473049105)].ToString()) : false;
         if (accepted)
         {
-          ordInfoRemote.Account(jsonObject[StringTable.ye(-473047870)].ToString());
+          ordInfoRemote.Account = jsonObject[StringTable.ye(-473047870)].ToString();
           // A copy of the order is tracked, so later changes to the caller's object do not affect
           // the tracked order.
           Orders.Add(new Order(ordInfoRemote));
-          AddLog(string.Format(StringTable.ye(-473049075), (object)ordInfoRemote.Account(), (object)response));
-          ordInfoRemote.Status(FXCommonObjects.ordStatus.OPENED);
+          AddLog(string.Format(StringTable.ye(-473049075), (object)ordInfoRemote.Account, (object)response));
+          ordInfoRemote.Status = FXCommonObjects.ordStatus.OPENED;
           OrderUpdated?.Invoke(this, ordInfoRemote);
           return true;
         }
-        ordInfoRemote.Note(string.Concat(StringTable.ye(-473064253), jsonObject[StringTable.ye(-473064258)].ToString()));
-        ordInfoRemote.Status(FXCommonObjects.ordStatus.REJECTED);
+        ordInfoRemote.Note = string.Concat(StringTable.ye(-473064253), jsonObject[StringTable.ye(-473064258)].ToString());
+        ordInfoRemote.Status = FXCommonObjects.ordStatus.REJECTED;
         OrderUpdated?.Invoke(this, ordInfoRemote);
-        AddLog(string.Format(StringTable.ye(-473044163), (object)ordInfoRemote.Note()));
+        AddLog(string.Format(StringTable.ye(-473044163), (object)ordInfoRemote.Note));
         return false;
       }
       catch (Exception ex)
       {
         AddLog(StringTable.ye(-473043993) + ex.StackTrace);
-        ordInfoRemote.Status(FXCommonObjects.ordStatus.REJECTED);
+        ordInfoRemote.Status = FXCommonObjects.ordStatus.REJECTED;
         OrderUpdated?.Invoke(this, ordInfoRemote);
         return false;
       }
     }
     else
     {
-      ordInfoRemote.Note(response);
-      ordInfoRemote.Status(FXCommonObjects.ordStatus.REJECTED);
+      ordInfoRemote.Note = response;
+      ordInfoRemote.Status = FXCommonObjects.ordStatus.REJECTED;
       OrderUpdated?.Invoke(this, ordInfoRemote);
       AddLog(string.Format(StringTable.ye(-473044045), (object)statusCode.ToString(), (object)response));
       return false;
@@ -481,15 +481,15 @@ internal sealed partial class OrderGateway5 : GatewayBase
 
   public bool CancelOrder(Order ordInfoRemote)
   {
-    AddLog(StringTable.ye(-473044082) + ordInfoRemote.Account());
+    AddLog(StringTable.ye(-473044082) + ordInfoRemote.Account);
     // Every tracked order with the same id is flagged hedged before the cancel is sent, and the
     // flag stays set even if the cancel fails.
     for (int index = 0; index < Orders.Count; index++)
     {
-      if (Orders[index].Account() == ordInfoRemote.Account())
-        Orders[index].IsHedged(true);
+      if (Orders[index].Account == ordInfoRemote.Account)
+        Orders[index].IsHedged = true;
     }
-    string url = string.Concat(new string[] { RestUrl, StringTable.ye(-473050852), ordInfoRemote.Venue(), StringTable.ye(-473039635), ordInfoRemote.Account() });
+    string url = string.Concat(new string[] { RestUrl, StringTable.ye(-473050852), ordInfoRemote.Venue, StringTable.ye(-473039635), ordInfoRemote.Account });
     string body = string.Empty;
     AddLog(StringTable.ye(-473055656) + body);
     string response;
@@ -504,7 +504,7 @@ internal sealed partial class OrderGateway5 : GatewayBase
         // A successful HTTP reply returns true even when the result field is missing or does not
         // match; only a non-OK status gives false.
         if (result != null && result.ToString() == StringTable.ye(-473057753))
-          AddLog(string.Format(StringTable.ye(-473047682), (object)ordInfoRemote.Account(), (object)response));
+          AddLog(string.Format(StringTable.ye(-473047682), (object)ordInfoRemote.Account, (object)response));
       }
       catch (Exception)
       {
@@ -512,9 +512,9 @@ internal sealed partial class OrderGateway5 : GatewayBase
     }
     else
     {
-      ordInfoRemote.Status(FXCommonObjects.ordStatus.CANCEL_REJECTED);
+      ordInfoRemote.Status = FXCommonObjects.ordStatus.CANCEL_REJECTED;
       OrderUpdated?.Invoke(this, ordInfoRemote);
-      AddLog(string.Format(StringTable.ye(-473044963), (object)ordInfoRemote.Account(), (object)statusCode.ToString(), (object)response));
+      AddLog(string.Format(StringTable.ye(-473044963), (object)ordInfoRemote.Account, (object)statusCode.ToString(), (object)response));
       return false;
     }
     return true;

@@ -478,7 +478,7 @@ sealed class OrderGateway7 : GatewayBase
 
     /// <summary>
     /// Polls each tracked order and reports fills, partial fills and cancels through OrderUpdated.
-    /// order.Swap() holds the quantity already reported as filled, so each partial event carries
+    /// order.Swap holds the quantity already reported as filled, so each partial event carries
     /// only the new amount.
     /// </summary>
     public void PollOrders()
@@ -506,7 +506,7 @@ sealed class OrderGateway7 : GatewayBase
             {
                 order = Orders[i];
                 string url = Host + "/api/v3/allOrders";
-                query = string.Format("orderId={0}&symbol={1}", order.Account(), order.Venue());
+                query = string.Format("orderId={0}&symbol={1}", order.Account, order.Venue);
                 answer = string.Empty;
                 code = HttpStatusCode.NotFound;
 
@@ -529,7 +529,7 @@ sealed class OrderGateway7 : GatewayBase
                         for (j = 0; j < arr.Length; j++)
                         {
                             row = (JsonObject)arr[j];
-                            if (row["ordId"].ToString() != order.Account()) { continue; }
+                            if (row["ordId"].ToString() != order.Account) { continue; }
                             // fillSz from the reply is used as the fill price, and filled quantity
                             // is sz minus leftSz. For example, sz 5 and leftSz 2 give 3 filled.
                             fillPrice = double.Parse(row["fillSz"].ToString());
@@ -540,10 +540,10 @@ sealed class OrderGateway7 : GatewayBase
 
                             if (row["state"].ToString() == "filled")
                             {
-                                order.FillPrice(fillPrice);
-                                order.Status(ordStatus.FILLED);
-                                value = order.FillPrice();
-                                Log(string.Format("Filled: {0} for {1}{2}", order.Account(), value.ToString("F1"), answer));
+                                order.FillPrice = fillPrice;
+                                order.Status = ordStatus.FILLED;
+                                value = order.FillPrice;
+                                Log(string.Format("Filled: {0} for {1}{2}", order.Account, value.ToString("F1"), answer));
                                 OrderUpdated?.Invoke(this, order);
                                 // After a removal, indexes shift, so the scan restarts at 0. The
                                 // i++ below then makes it resume at 1, which skips the order now
@@ -556,37 +556,37 @@ sealed class OrderGateway7 : GatewayBase
                                 // If some of the order filled before the cancel and was not yet
                                 // reported, that remainder is emitted as a partial fill before the
                                 // cancel event.
-                                if (filledQty > order.Swap())
+                                if (filledQty > order.Swap)
                                 {
                                     partial = new Order(order);
-                                    partial.Status(ordStatus.PARTIALY_FILLED);
-                                    partial.Quantity(filledQty - order.Swap());
-                                    partial.FillPrice(fillPrice);
+                                    partial.Status = ordStatus.PARTIALY_FILLED;
+                                    partial.Quantity = filledQty - order.Swap;
+                                    partial.FillPrice = fillPrice;
 
-                                    Log(string.Format("Partially Filled: {0} / {1} {2} for {3} left {4}{5}", partial.Quantity().ToString("0.########"),
-                                        order.Quantity().ToString("0.########"), order.Account(), partial.FillPrice().ToString("F1"), left.ToString("0.########"), answer));
+                                    Log(string.Format("Partially Filled: {0} / {1} {2} for {3} left {4}{5}", partial.Quantity.ToString("0.########"),
+                                        order.Quantity.ToString("0.########"), order.Account, partial.FillPrice.ToString("F1"), left.ToString("0.########"), answer));
                                     OrderUpdated?.Invoke(this, partial);
                                 }
-                                Log(string.Format("Parent id {0} external cancel{1}", order.Account(), answer));
-                                order.Status(ordStatus.CANCELED);
+                                Log(string.Format("Parent id {0} external cancel{1}", order.Account, answer));
+                                order.Status = ordStatus.CANCELED;
                                 OrderUpdated?.Invoke(this, order);
                                 RemoveOrder(i);
                                 i = 0;
                             }
-                            else if (filledQty > order.Swap())
+                            else if (filledQty > order.Swap)
                             {
                                 partial = new Order(order);
-                                partial.Status(ordStatus.PARTIALY_FILLED);
-                                partial.Quantity(filledQty - order.Swap());
-                                partial.FillPrice(fillPrice);
-                                int attempts = order.Attempts();
-                                order.Attempts(attempts + 1);
+                                partial.Status = ordStatus.PARTIALY_FILLED;
+                                partial.Quantity = filledQty - order.Swap;
+                                partial.FillPrice = fillPrice;
+                                int attempts = order.Attempts;
+                                order.Attempts = attempts + 1;
                                 // Records the cumulative amount reported, so the next poll reports
                                 // only the difference.
-                                order.Swap(filledQty);
+                                order.Swap = filledQty;
 
-                                Log(string.Format("Partially Filled: {0} / {1} {2} for {3} left {4}{5}", partial.Quantity().ToString("0.########"),
-                                    order.Quantity().ToString("0.########"), order.Account(), partial.FillPrice().ToString("F1"), left.ToString("0.########"), answer));
+                                Log(string.Format("Partially Filled: {0} / {1} {2} for {3} left {4}{5}", partial.Quantity.ToString("0.########"),
+                                    order.Quantity.ToString("0.########"), order.Account, partial.FillPrice.ToString("F1"), left.ToString("0.########"), answer));
 
                                 OrderUpdated?.Invoke(this, partial);
                             }
@@ -611,7 +611,7 @@ sealed class OrderGateway7 : GatewayBase
         {
             string body = null;
             string method = Host + "/fapi/v1/order";
-            body = "," + string.Format("{0}", a.Account());
+            body = "," + string.Format("{0}", a.Account);
             HttpStatusCode code;
 
             SendRequest(method, "order", body, "POST", out answer, out code);
@@ -621,8 +621,8 @@ sealed class OrderGateway7 : GatewayBase
                 bool success = Boolean.Parse(mess["success"].ToString());
                 if (success == true)
                 {
-                    Log(string.Format("Parent id {0} external cancel{1}", a.Account(), answer));
-                    a.Status(ordStatus.CANCELED);
+                    Log(string.Format("Parent id {0} external cancel{1}", a.Account, answer));
+                    a.Status = ordStatus.CANCELED;
                     return true;
                 }
             }
@@ -642,7 +642,7 @@ sealed class OrderGateway7 : GatewayBase
             string answer;
             string body = null;
             string method = Host + "/fapi/v1/order";
-            body = "," + string.Format("{0}", a.Account());
+            body = "," + string.Format("{0}", a.Account);
             HttpStatusCode code;
 
             SendRequest(method, "order", body, "POST", out answer, out code);
@@ -658,9 +658,9 @@ sealed class OrderGateway7 : GatewayBase
 
                 if (auction == false && working == false)
                 {
-                    a.FillPrice(avgPrice);
-                    a.Status(ordStatus.FILLED);
-                    Log(string.Format("Filled: {0} for {1}{2}", a.Account(), a.FillPrice().ToString("F1"), answer));
+                    a.FillPrice = avgPrice;
+                    a.Status = ordStatus.FILLED;
+                    Log(string.Format("Filled: {0} for {1}{2}", a.Account, a.FillPrice.ToString("F1"), answer));
                     return true;
                 }
             }
@@ -683,34 +683,34 @@ sealed class OrderGateway7 : GatewayBase
         string answer, responseString = null;
         Log("Order for Futures: " + a.ToString());
         string method = Host + "/order";
-        string side = a.Side() == ordSide.SELL ? "SELL" : "BUY";
-        if (a.Symbol() == string.Empty)
-        { a.Symbol(System.Environment.TickCount.ToString()); }
+        string side = a.Side == ordSide.SELL ? "SELL" : "BUY";
+        if (a.Symbol == string.Empty)
+        { a.Symbol = System.Environment.TickCount.ToString(); }
         string priceFormat = "0.01";
         try
         {
             // The lookup key is the upper-cased Venue. A missing key throws and is swallowed, so
             // the default format stays.
-            if (priceFormats[a.Venue().ToUpper()] != null) { priceFormat = priceFormats[a.Venue().ToUpper()]; }
+            if (priceFormats[a.Venue.ToUpper()] != null) { priceFormat = priceFormats[a.Venue.ToUpper()]; }
         }
         catch { }
 
         string type = "TAKE_PROFIT";
-        double value = a.RequestedPrice();
+        double value = a.RequestedPrice;
         string price2 = value.ToString(priceFormat);
-        if (a.OrderType() == ordType.LIMIT)
+        if (a.OrderType == ordType.LIMIT)
         {
             type = "TAKE_PROFIT_LIMIT";
-            value = a.LimitPrice();
+            value = a.LimitPrice;
             price2 = value.ToString(priceFormat);
         }
 
-        double qty1 = a.Quantity();
-        if (a.OrderType() == ordType.MARKET && a.Side() == ordSide.BUY)
-            qty1 = a.RequestedPrice() * a.Quantity();
+        double qty1 = a.Quantity;
+        if (a.OrderType == ordType.MARKET && a.Side == ordSide.BUY)
+            qty1 = a.RequestedPrice * a.Quantity;
 
-        responseString = "symbol=" + string.Format("{0}&quantity={1}&side={2}&type={3}", a.Venue(), qty1.ToString("0.########"), side, type);
-        if (a.OrderType() == ordType.LIMIT)
+        responseString = "symbol=" + string.Format("{0}&quantity={1}&side={2}&type={3}", a.Venue, qty1.ToString("0.########"), side, type);
+        if (a.OrderType == ordType.LIMIT)
             responseString += string.Format("&timeInForce=GTC&price={0}", price2);
         responseString += "&workingType=MARK_PRICE";
         Log("params:" + responseString);
@@ -728,16 +728,16 @@ sealed class OrderGateway7 : GatewayBase
                 if (mess["code"].ToString() == "200")
                 {
                     JsonObject data = (JsonObject)mess["data"];
-                    a.Account(data["ordId"].ToString());
-                    Log(string.Format("Successfully accepted order {0}", a.Account()));
-                    a.Status(ordStatus.OPENED);
+                    a.Account = data["ordId"].ToString();
+                    Log(string.Format("Successfully accepted order {0}", a.Account));
+                    a.Status = ordStatus.OPENED;
                     OrderUpdated?.Invoke(this, a);
                     this.Orders.Add(new Order(a));
                     return true;
                 }
 
-                a.Note(mess["msg"].ToString());
-                a.Status(ordStatus.REJECTED);
+                a.Note = mess["msg"].ToString();
+                a.Status = ordStatus.REJECTED;
                 OrderUpdated?.Invoke(this, a);
                 Log(string.Format("Rejected order code {0}, json:{1}", code.ToString(), answer));
                 return false;
@@ -745,13 +745,13 @@ sealed class OrderGateway7 : GatewayBase
             catch (Exception err)
             {
                 Log("Order reply exception E: " + err.StackTrace);
-                a.Status(ordStatus.REJECTED);
+                a.Status = ordStatus.REJECTED;
                 OrderUpdated?.Invoke(this, a);
                 return false;
             }
         }
-        a.Note(Hashing.ExtractSegment(answer));
-        a.Status(ordStatus.REJECTED);
+        a.Note = Hashing.ExtractSegment(answer);
+        a.Status = ordStatus.REJECTED;
         OrderUpdated?.Invoke(this, a);
         Log(string.Format("Rejected order code {0}, json:{1}", code.ToString(), Hashing.ExtractSegment(answer)));
         return false;
@@ -769,18 +769,18 @@ sealed class OrderGateway7 : GatewayBase
         string answer;
         string body = null;
 
-        Log("Cancel order for " + a.Account());
+        Log("Cancel order for " + a.Account);
 
         for (i = 0; i < Orders.Count; i++)
         {
-            if (Orders[i].Account() == a.Account())
+            if (Orders[i].Account == a.Account)
             {
-                Orders[i].IsHedged(true);
+                Orders[i].IsHedged = true;
             }
         }
 
         string method = Host + "/order";
-        body = "symbol=" + string.Format("{0}", a.Account()) + "&workingType=MARK_PRICE";
+        body = "symbol=" + string.Format("{0}", a.Account) + "&workingType=MARK_PRICE";
         HttpStatusCode code;
 
         SendRequest(method, string.Empty, body, "DELETE", out answer, out code);
@@ -790,18 +790,18 @@ sealed class OrderGateway7 : GatewayBase
             JsonObject mess = (JsonObject)JsonConvert.Import(answer);
             if (mess["code"].ToString() != "200")
             {
-                a.Note(mess["msg"].ToString());
-                a.Status(ordStatus.CANCEL_REJECTED);
+                a.Note = mess["msg"].ToString();
+                a.Status = ordStatus.CANCEL_REJECTED;
                 OrderUpdated?.Invoke(this, a);
-                Log(string.Format("Cancel is not accepted {0} {1}", a.Account(), answer));
+                Log(string.Format("Cancel is not accepted {0} {1}", a.Account, answer));
                 return false;
             }
-            Log(string.Format("Cancelled {0} {1}", a.Account(), answer));
+            Log(string.Format("Cancelled {0} {1}", a.Account, answer));
             return true;
         }
-        a.Status(ordStatus.CANCEL_REJECTED);
+        a.Status = ordStatus.CANCEL_REJECTED;
         OrderUpdated?.Invoke(this, a);
-        Log(string.Format("Cancel is not accepted {0} code={1},{2}", a.Account(), code.ToString(), Hashing.ExtractSegment(answer)));
+        Log(string.Format("Cancel is not accepted {0} code={1},{2}", a.Account, code.ToString(), Hashing.ExtractSegment(answer)));
         return false;
     }
 

@@ -180,11 +180,11 @@ public sealed class Position
         {
             // The average weights every fill by its quantity whatever its side. Buying 2 at 100
             // and selling 1 at 130 gives (200 + 130) / 3 = 110.
-            weightedSum += Trades[index].FillPrice() * Trades[index].Quantity();
-            totalQuantity += Trades[index].Quantity();
+            weightedSum += Trades[index].FillPrice * Trades[index].Quantity;
+            totalQuantity += Trades[index].Quantity;
             // A side whose underlying value is 0 adds the quantity and any other side subtracts
             // it. In the example above the net size is 2 - 1 = 1.
-            SetNetPosition(GetNetPosition() + ((int)Trades[index].Side() == 0 ? Trades[index].Quantity() : -Trades[index].Quantity()));
+            SetNetPosition(GetNetPosition() + ((int)Trades[index].Side == 0 ? Trades[index].Quantity : -Trades[index].Quantity));
             index++;
         }
 

@@ -34,21 +34,21 @@ public sealed partial class RegistryCollection : List<ExchangeConnector>
 
     public void AddObservation(Order order)
     {
-        Position position = FindGroup(order.Group(), order.Venue());
+        Position position = FindGroup(order.Group, order.Venue);
 
         // The first order for a symbol and venue sets the side and threshold of the new position.
         if (position == null)
         {
             position = new Position();
-            position.SetSymbol(order.Group());
-            position.SetVenue(order.Venue());
-            position.SetSide(order.Side());
+            position.SetSymbol(order.Group);
+            position.SetVenue(order.Venue);
+            position.SetSide(order.Side);
             position.SetFees(0d);
             position.SetMargin(0d);
-            position.SetThreshold(order.Margin());
+            position.SetThreshold(order.Margin);
             position.SetOpenTime(DateTime.Now);
             position.SetCloseTime(DateTime.Now);
-            position.SetComment(order.Note());
+            position.SetComment(order.Note);
             position.SetReference(StringTable.ye(-473073522));
             position.SetBalance(0d);
             position.Trades.Add(order);

@@ -604,7 +604,7 @@ internal sealed class RestBrokerClient : GatewayBase
         double price;
         int count;
 
-        string path = Constants.END_POINT.PATH.USER_FILLS + o.Account();
+        string path = Constants.END_POINT.PATH.USER_FILLS + o.Account;
         string json;
         HttpStatusCode result;
 
@@ -620,8 +620,8 @@ internal sealed class RestBrokerClient : GatewayBase
                 return;
 
             amt = 0;
-            o.Attempts(0);
-            o.Balance(0);
+            o.Attempts = 0;
+            o.Balance = 0;
 
             // Fills are walked from the last array element to the first, so the oldest fill is
             // taken first if the server lists newest first. The running totals then grow in time
@@ -637,29 +637,29 @@ internal sealed class RestBrokerClient : GatewayBase
                 // a partial fill is reported.
                 amt = amt + price;
 
-                o.Attempts(o.Attempts() + 1);
-                o.Balance(o.Balance() + amount * price);
+                o.Attempts = o.Attempts + 1;
+                o.Balance = o.Balance + amount * price;
 
                 // A partial fill is raised only when the running total has moved past the last
                 // reported level (kept in Swap) and has not yet reached the full quantity. For
                 // example, with Quantity 10, Swap 3 and running total 5, the order reports and
                 // Swap becomes 5; at a running total of 10 nothing is raised, because completion
                 // is handled elsewhere.
-                if ((amt > o.Swap() + 0.000001) && (Math.Abs(amt - o.Quantity()) > 0.000001))
+                if ((amt > o.Swap + 0.000001) && (Math.Abs(amt - o.Quantity) > 0.000001))
                 {
-                    o.Swap(amt);
+                    o.Swap = amt;
                     // A copy is sent to subscribers so that the tracked order keeps its own
                     // quantity and fill price while the event object carries this fill's values.
                     o1 = new Order(o);
 
-                    o1.Status(ordStatus.PARTIALY_FILLED);
+                    o1.Status = ordStatus.PARTIALY_FILLED;
 
                     // The copy's Quantity is set from the fill's price and its FillPrice from the
                     // fill's amount. Subscribers read these two fields in that crossed form.
-                    o1.Quantity(price);
-                    o1.FillPrice(amount);
+                    o1.Quantity = price;
+                    o1.FillPrice = amount;
 
-                    AddLog(string.Format("Order ({1} {2}) is EXECUTED for qunatity {0} @ {3}", o1.Quantity().ToString("N2"), o.Quantity().ToString("N2"), o.Account(), o1.FillPrice().ToString(Constants.Accuracy.Shares), (o.Quantity() - o.Swap()).ToString("N2"), json));
+                    AddLog(string.Format("Order ({1} {2}) is EXECUTED for qunatity {0} @ {3}", o1.Quantity.ToString("N2"), o.Quantity.ToString("N2"), o.Account, o1.FillPrice.ToString(Constants.Accuracy.Shares), (o.Quantity - o.Swap).ToString("N2"), json));
 
                     if (m_OrderEvent != null)
                     {
@@ -694,7 +694,7 @@ internal sealed class RestBrokerClient : GatewayBase
             {
                 o = Orders[i];
 
-                string path = Constants.END_POINT.PATH.USER_ORDER + o.Account();
+                string path = Constants.END_POINT.PATH.USER_ORDER + o.Account;
                 string url = BaseUrl + path;
 
                 SendRequest(url, path, body, Constants.Method.GET, out data, out result);
@@ -722,21 +722,21 @@ internal sealed class RestBrokerClient : GatewayBase
                         // An order whose reported size differs from the tracked quantity is
                         // treated as partly filled, and the fills endpoint is queried. An equal
                         // size is treated as complete.
-                        if (Math.Abs(order_amount - o.Quantity()) >= 0.000001)
+                        if (Math.Abs(order_amount - o.Quantity) >= 0.000001)
                         {
                             HistoryUpdate(o);
                         }
                         else
-                            if (Math.Abs(order_amount - o.Quantity()) < 0.000001)
+                            if (Math.Abs(order_amount - o.Quantity) < 0.000001)
                             {
                                 double filled_size = double.Parse(v["filled_size"].ToString());
                                 // The average fill price is filled_size divided by size. For
                                 // example, 500 / 10 gives 50. A zero size would produce infinity
                                 // or NaN, not an exception.
-                                o.FillPrice(filled_size / order_amount);
-                                o.Status(ordStatus.FILLED);
+                                o.FillPrice = filled_size / order_amount;
+                                o.Status = ordStatus.FILLED;
 
-                                AddLog(string.Format(Constants.ResultType.ORDER_EXECUTED, o.Account(), o.FillPrice().ToString(Constants.Accuracy.Shares), data));
+                                AddLog(string.Format(Constants.ResultType.ORDER_EXECUTED, o.Account, o.FillPrice.ToString(Constants.Accuracy.Shares), data));
 
                                 if (m_OrderEvent != null)
                                 {
@@ -755,8 +755,8 @@ internal sealed class RestBrokerClient : GatewayBase
                             if (Orders.IndexOf(o) < 0)
                                 return;
 
-                            AddLog(string.Format(Constants.ResultType.ORDER_CANCEL, o.Account(), data));
-                            o.Status(ordStatus.CANCELED);
+                            AddLog(string.Format(Constants.ResultType.ORDER_CANCEL, o.Account, data));
+                            o.Status = ordStatus.CANCELED;
 
                             if (m_OrderEvent != null)
                             {
@@ -776,8 +776,8 @@ internal sealed class RestBrokerClient : GatewayBase
                             if (Orders.IndexOf(o) < 0)
                                 return;
 
-                            AddLog(string.Format(Constants.ResultType.ORDER_REJECTED, o.Account(), data));
-                            o.Status(ordStatus.REJECTED);
+                            AddLog(string.Format(Constants.ResultType.ORDER_REJECTED, o.Account, data));
+                            o.Status = ordStatus.REJECTED;
 
                             if (m_OrderEvent != null)
                             {
@@ -802,8 +802,8 @@ internal sealed class RestBrokerClient : GatewayBase
                         if (Orders.IndexOf(o) < 0)
                             return;
 
-                        AddLog(string.Format(Constants.ResultType.ORDER_CANCEL, o.Account(), data));
-                        o.Status(ordStatus.CANCELED);
+                        AddLog(string.Format(Constants.ResultType.ORDER_CANCEL, o.Account, data));
+                        o.Status = ordStatus.CANCELED;
 
                         if (m_OrderEvent != null)
                         {
@@ -816,7 +816,7 @@ internal sealed class RestBrokerClient : GatewayBase
                     else
                     {
 
-                        AddLog(string.Format(Constants.ResultType.ORDER_STATUS_FAIL, result.ToString(), o.Account(), Hashing.ExtractSegment(data)));
+                        AddLog(string.Format(Constants.ResultType.ORDER_STATUS_FAIL, result.ToString(), o.Account, Hashing.ExtractSegment(data)));
                     }
                 }
             }
@@ -839,7 +839,7 @@ internal sealed class RestBrokerClient : GatewayBase
             string json;
             HttpStatusCode result;
 
-            string path = Constants.END_POINT.PATH.USER_ORDER + o.Account();
+            string path = Constants.END_POINT.PATH.USER_ORDER + o.Account;
             string url = BaseUrl + path;
 
             SendRequest(url, path, null, Constants.Method.GET, out json, out result);
@@ -852,8 +852,8 @@ internal sealed class RestBrokerClient : GatewayBase
             }
             else
             {
-                AddLog(string.Format(Constants.ResultType.ORDER_CANCEL, o.Account(), json));
-                o.Status(ordStatus.CANCELED);
+                AddLog(string.Format(Constants.ResultType.ORDER_CANCEL, o.Account, json));
+                o.Status = ordStatus.CANCELED;
                 return true;
             }
         }
@@ -873,7 +873,7 @@ internal sealed class RestBrokerClient : GatewayBase
     {
         try
         {
-            string path = Constants.END_POINT.PATH.USER_FILLS + o.Account();
+            string path = Constants.END_POINT.PATH.USER_FILLS + o.Account;
             string json;
             JsonArray v;
             string url = BaseUrl + path;
@@ -892,10 +892,10 @@ internal sealed class RestBrokerClient : GatewayBase
                 // fill price.
                 JsonObject obj = (JsonObject)v[0];
 
-                o.FillPrice(double.Parse(obj["amount"].ToString()));
-                o.Status(ordStatus.FILLED);
+                o.FillPrice = double.Parse(obj["amount"].ToString());
+                o.Status = ordStatus.FILLED;
 
-                AddLog(string.Format(Constants.ResultType.ORDER_EXECUTED, o.Account(), o.FillPrice().ToString(Constants.Accuracy.Shares), json));
+                AddLog(string.Format(Constants.ResultType.ORDER_EXECUTED, o.Account, o.FillPrice.ToString(Constants.Accuracy.Shares), json));
 
                 return true;
             }
@@ -918,12 +918,12 @@ internal sealed class RestBrokerClient : GatewayBase
         AddLog(string.Concat(Constants.ResultType.ORDER_MSGOUT, o.ToString()));
 
         string path = Constants.END_POINT.PATH.USER_ORDER_SEND;
-        string side = (o.Side() == ordSide.SELL ? Constants.Side.SELL : Constants.Side.BUY);
+        string side = (o.Side == ordSide.SELL ? Constants.Side.SELL : Constants.Side.BUY);
 
         // An order without a symbol gets Environment.TickCount as text. It is unique only to the
         // millisecond, and the value wraps roughly every 24.9 days.
-        if (o.Symbol() == String.Empty)
-            o.Symbol(System.Environment.TickCount.ToString());
+        if (o.Symbol == String.Empty)
+            o.Symbol = System.Environment.TickCount.ToString();
 
         string val;
         string type = Constants.OType.MARKET;
@@ -932,32 +932,32 @@ internal sealed class RestBrokerClient : GatewayBase
         // The market body is built first and replaced if the order is a limit order. FOK and IOC
         // set IsClosed to false, and that value is sent as post_only.
         body = string.Concat("{", string.Format("\r\n\"reduced\": false,\r\n\"side\": \"{1}\",\r\n\"size\": {0},\r\n\"type\": \"{2}\",\r\n\"symbol\": \"{3}\"\r\n",
-                                                o.Quantity().ToString(Constants.Accuracy.Shares), side, type, o.Venue()), "}");
+                                                o.Quantity.ToString(Constants.Accuracy.Shares), side, type, o.Venue), "}");
 
         // Order types other than MARKET and LIMIT keep the market body, so they are submitted as
         // market orders.
-        if (o.OrderType() == ordType.MARKET)
-            o.IsClosed(false);
+        if (o.OrderType == ordType.MARKET)
+            o.IsClosed = false;
         else
-            if (o.OrderType() == ordType.LIMIT)
+            if (o.OrderType == ordType.LIMIT)
             {
                 type = Constants.OType.LIMIT;
-                val = o.LimitPrice().ToString(Constants.Accuracy.Price);
+                val = o.LimitPrice.ToString(Constants.Accuracy.Price);
 
-                if (o.TimeInForce() == ordTimeInForce.FOK)
+                if (o.TimeInForce == ordTimeInForce.FOK)
                 {
-                    o.IsClosed(false);
+                    o.IsClosed = false;
                     exec = Constants.ExecType.FOK;
                 }
 
-                if (o.TimeInForce() == ordTimeInForce.IOC)
+                if (o.TimeInForce == ordTimeInForce.IOC)
                 {
-                    o.IsClosed(false);
+                    o.IsClosed = false;
                     exec = Constants.ExecType.IOC;
                 }
 
                 body = string.Concat("{", string.Format("\r\n\"price\": {4},\r\n\"reduced\": false,\r\n\"side\": \"{1}\",\r\n\"size\": {0},\r\n\"type\": \"{2}\",\r\n\"symbol\": \"{3}\",\r\n\"time_in_force\": \"{5}\",\r\n\"post_only\": {6}\r\n",
-                                                        o.Quantity().ToString(Constants.Accuracy.Shares), side, type, o.Venue(), val, exec, o.IsClosed().ToString().ToLower()), "}");
+                                                        o.Quantity.ToString(Constants.Accuracy.Shares), side, type, o.Venue, val, exec, o.IsClosed.ToString().ToLower()), "}");
             }
 
 
@@ -973,13 +973,13 @@ internal sealed class RestBrokerClient : GatewayBase
                 JsonObject stat = (JsonObject)JsonConvert.Import(result);
                 // The exchange id is stored in Account before the copy is added to Orders. Every
                 // later status, fill and cancel path is keyed on that id.
-                o.Account(stat["id"].ToString());
+                o.Account = stat["id"].ToString();
                 // A copy is tracked, so status changes made on o after this point do not reach the
                 // tracked entry.
                 Orders.Add(new Order(o));
-                AddLog(string.Format(Constants.ResultType.ORDER_ACCEPTED, o.Account(), result));
+                AddLog(string.Format(Constants.ResultType.ORDER_ACCEPTED, o.Account, result));
 
-                o.Status(ordStatus.OPENED);
+                o.Status = ordStatus.OPENED;
                 if (m_OrderEvent != null)
                 {
                     m_OrderEvent(this, o);
@@ -989,8 +989,8 @@ internal sealed class RestBrokerClient : GatewayBase
             }
             catch (Exception e)
             {
-                o.Note(e.StackTrace);
-                o.Status(ordStatus.REJECTED);
+                o.Note = e.StackTrace;
+                o.Status = ordStatus.REJECTED;
 
                 if (m_OrderEvent != null)
                 {
@@ -1003,8 +1003,8 @@ internal sealed class RestBrokerClient : GatewayBase
         }
         else
         {
-            o.Note(Hashing.ExtractSegment(result));
-            o.Status(ordStatus.REJECTED);
+            o.Note = Hashing.ExtractSegment(result);
+            o.Status = ordStatus.REJECTED;
 
             if (m_OrderEvent != null)
             {
@@ -1022,31 +1022,31 @@ internal sealed class RestBrokerClient : GatewayBase
         string json;
         HttpStatusCode result;
 
-        AddLog(Constants.ResultType.CANCEL_MSGOUT + o.Account());
+        AddLog(Constants.ResultType.CANCEL_MSGOUT + o.Account);
 
         int i;
         // Every tracked entry with this id is flagged before the DELETE is sent, so the flag is
         // set even if the cancel is rejected.
         for (i = 0; i < Orders.Count; i++)
         {
-            if (Orders[i].Account() == o.Account())
-                Orders[i].IsHedged(true);
+            if (Orders[i].Account == o.Account)
+                Orders[i].IsHedged = true;
         }
 
-        string path = Constants.END_POINT.PATH.USER_ORDER + o.Account();
+        string path = Constants.END_POINT.PATH.USER_ORDER + o.Account;
         string url = BaseUrl + path;
 
         SendRequest(url, path, null, Constants.Method.DELETE, out json, out result);
 
         if ((result == HttpStatusCode.OK) && (json != Constants.ResultType.REQUEST_FAIL))
         {
-            AddLog(string.Format(Constants.ResultType.CANCEL_ACCEPTED, o.Account(), json));
+            AddLog(string.Format(Constants.ResultType.CANCEL_ACCEPTED, o.Account, json));
             return true;
         }
         else
         {
-            AddLog(string.Format(Constants.ResultType.CANCEL_REJECTED, o.Account(), result.ToString(), Hashing.ExtractSegment(json)));
-            o.Status(ordStatus.CANCEL_REJECTED);
+            AddLog(string.Format(Constants.ResultType.CANCEL_REJECTED, o.Account, result.ToString(), Hashing.ExtractSegment(json)));
+            o.Status = ordStatus.CANCEL_REJECTED;
 
             if (m_OrderEvent != null)
             {

@@ -355,7 +355,7 @@ internal sealed class RestOrderGateway2 : GatewayBase
 				{
 					Order order = PendingOrders[i];
 					string baseUrl = BaseUrl;
-					text = StringTable.ye(-473070394) + order.Account();
+					text = StringTable.ye(-473070394) + order.Account;
 					SendRequest(baseUrl, StringTable.ye(-473066420), text, StringTable.ye(-473042169), out var result, out var httpStatusCode);
 					bool flag3 = httpStatusCode == HttpStatusCode.OK && result != StringTable.ye(-473043796);
 					if (flag3)
@@ -374,22 +374,22 @@ internal sealed class RestOrderGateway2 : GatewayBase
 								bool flag5 = obj == null;
 								if (!flag5)
 								{
-									JsonObject jsonObject2 = (JsonObject)obj[order.Account()];
+									JsonObject jsonObject2 = (JsonObject)obj[order.Account];
 									bool flag6 = jsonObject2[StringTable.ye(-473042878)].ToString() == StringTable.ye(-473045457);
 									if (!flag6)
 									{
 										bool flag7 = jsonObject2[StringTable.ye(-473042878)].ToString() == StringTable.ye(-473046367);
 										if (flag7)
 										{
-											Log(string.Format(StringTable.ye(-473043505), order.Account(), result));
-											order.Status(ordStatus.CANCELED);
+											Log(string.Format(StringTable.ye(-473043505), order.Account, result));
+											order.Status = ordStatus.CANCELED;
 											OrderUpdated?.Invoke(this, order);
 											RemoveLogAt(i);
 											i = 0;
 										}
 										else
 										{
-											text = StringTable.ye(-473070409) + order.Venue();
+											text = StringTable.ye(-473070409) + order.Venue;
 											SendRequest(string.Empty, StringTable.ye(-473070441), text, StringTable.ye(-473042169), out result, out httpStatusCode);
 											bool flag8 = httpStatusCode == HttpStatusCode.OK && result != StringTable.ye(-473043796);
 											if (flag8)
@@ -417,18 +417,18 @@ internal sealed class RestOrderGateway2 : GatewayBase
 															JsonObject jsonObject3 = (JsonObject)obj[list[j]];
 															// Only trades whose order id matches this order
 															// count toward the fill price.
-															bool flag11 = jsonObject3[StringTable.ye(-473047870)].ToString() != order.Account();
+															bool flag11 = jsonObject3[StringTable.ye(-473047870)].ToString() != order.Account;
 															if (!flag11)
 															{
 																num += double.Parse(jsonObject3[StringTable.ye(-473052005)].ToString()) * double.Parse(jsonObject3[StringTable.ye(-473043599)].ToString());
 															}
 														}
-														order.FillPrice(num / num2);
+														order.FillPrice = num / num2;
 														bool flag12 = jsonObject2[StringTable.ye(-473042878)].ToString() == StringTable.ye(-473046359);
 														if (flag12)
 														{
-															order.Status(ordStatus.FILLED);
-															Log(string.Format(StringTable.ye(-473044460), order.Account(), order.FillPrice().ToString(StringTable.ye(-473044433))));
+															order.Status = ordStatus.FILLED;
+															Log(string.Format(StringTable.ye(-473044460), order.Account, order.FillPrice.ToString(StringTable.ye(-473044433))));
 															OrderUpdated?.Invoke(this, order);
 															RemoveLogAt(i);
 															i = 0;
@@ -441,11 +441,11 @@ internal sealed class RestOrderGateway2 : GatewayBase
 																// A partial fill is reported first, then the same
 																// order is reported as canceled, so listeners see
 																// both states in that order.
-																order.Status(ordStatus.PARTIALY_FILLED);
-																Log(string.Format(StringTable.ye(-473061390), num2.ToString(StringTable.ye(-473039827)), order.Quantity().ToString(StringTable.ye(-473039827)), order.Account(), order.FillPrice().ToString(StringTable.ye(-473044433))));
+																order.Status = ordStatus.PARTIALY_FILLED;
+																Log(string.Format(StringTable.ye(-473061390), num2.ToString(StringTable.ye(-473039827)), order.Quantity.ToString(StringTable.ye(-473039827)), order.Account, order.FillPrice.ToString(StringTable.ye(-473044433))));
 																OrderUpdated?.Invoke(this, order);
-																Log(string.Format(StringTable.ye(-473043505), order.Account(), result));
-																order.Status(ordStatus.CANCELED);
+																Log(string.Format(StringTable.ye(-473043505), order.Account, result));
+																order.Status = ordStatus.CANCELED;
 																OrderUpdated?.Invoke(this, order);
 																RemoveLogAt(i);
 																i = 0;
@@ -482,19 +482,19 @@ internal sealed class RestOrderGateway2 : GatewayBase
 	public bool SubmitOrder(Order a)
 	{
 		string result = null;
-		string priceLimit = a.Venue();
-		string side = (a.Side() != FXCommonObjects.ordSide.SELL) ? StringTable.ye(-473043824) : StringTable.ye(-473043834);
-		double num = a.RequestedPrice();
+		string priceLimit = a.Venue;
+		string side = (a.Side != FXCommonObjects.ordSide.SELL) ? StringTable.ye(-473043824) : StringTable.ye(-473043834);
+		double num = a.RequestedPrice;
 		string quantity = num.ToString(StringTable.ye(-473047997));
-		num = a.Quantity();
+		num = a.Quantity;
 		string feesInMoney = num.ToString(StringTable.ye(-473044433));
 		// For limit orders the limit price replaces the requested price; the side is computed the
 		// same way in both branches.
-		bool flag = a.OrderType() == FXCommonObjects.ordType.LIMIT;
+		bool flag = a.OrderType == FXCommonObjects.ordType.LIMIT;
 		if (flag)
 		{
-			side = ((a.Side() != FXCommonObjects.ordSide.SELL) ? StringTable.ye(-473043824) : StringTable.ye(-473043834));
-			num = a.LimitPrice();
+			side = ((a.Side != FXCommonObjects.ordSide.SELL) ? StringTable.ye(-473043824) : StringTable.ye(-473043834));
+			num = a.LimitPrice;
 			quantity = num.ToString(StringTable.ye(-473047997));
 		}
 		result = string.Format(StringTable.ye(-473070223), priceLimit, side, quantity, feesInMoney);
@@ -518,17 +518,17 @@ internal sealed class RestOrderGateway2 : GatewayBase
 					if (flag3)
 					{
 						Log(string.Format(StringTable.ye(-473044163), obj.ToString()));
-						a.Note(obj.ToString());
-						a.Status(FXCommonObjects.ordStatus.REJECTED);
+						a.Note = obj.ToString();
+						a.Status = FXCommonObjects.ordStatus.REJECTED;
 						OrderUpdated?.Invoke(this, a);
 						result4 = false;
 						return result4;
 					}
 				}
 				JsonObject jsonObject2 = (JsonObject)jsonObject[StringTable.ye(-473047636)];
-				a.Account(jsonObject2[StringTable.ye(-473047870)].ToString());
-				Log(string.Format(StringTable.ye(-473044222), a.Account()));
-				a.Status(FXCommonObjects.ordStatus.OPENED);
+				a.Account = jsonObject2[StringTable.ye(-473047870)].ToString();
+				Log(string.Format(StringTable.ye(-473044222), a.Account));
+				a.Status = FXCommonObjects.ordStatus.OPENED;
 				OrderUpdated?.Invoke(this, a);
 				// Only accepted orders enter PendingOrders, which UpdateOrders polls for later
 				// status changes.
@@ -538,15 +538,15 @@ internal sealed class RestOrderGateway2 : GatewayBase
 			catch (Exception ex)
 			{
 				Log(StringTable.ye(-473043993) + ex.StackTrace);
-				a.Status(FXCommonObjects.ordStatus.REJECTED);
+				a.Status = FXCommonObjects.ordStatus.REJECTED;
 				OrderUpdated?.Invoke(this, a);
 				result4 = false;
 			}
 		}
 		else
 		{
-			a.Note(result2);
-			a.Status(FXCommonObjects.ordStatus.REJECTED);
+			a.Note = result2;
+			a.Status = FXCommonObjects.ordStatus.REJECTED;
 			OrderUpdated?.Invoke(this, a);
 			Log(string.Format(StringTable.ye(-473044045), httpStatusCode.ToString(), result2));
 			result4 = false;
@@ -556,18 +556,18 @@ internal sealed class RestOrderGateway2 : GatewayBase
 
 	public bool CancelOrder(Order a)
 	{
-		Log(StringTable.ye(-473044082) + a.Account());
+		Log(StringTable.ye(-473044082) + a.Account);
 		for (int i = 0; i < PendingOrders.Count; i++)
 		{
 			// Every pending entry with the same order id is marked before the cancel request is
 			// sent, so the mark is set even when the request fails.
-			bool flag = PendingOrders[i].Account() == a.Account();
+			bool flag = PendingOrders[i].Account == a.Account;
 			if (flag)
 			{
-				PendingOrders[i].IsHedged(true);
+				PendingOrders[i].IsHedged = true;
 			}
 		}
-		string uuid = StringTable.ye(-473070394) + a.Account();
+		string uuid = StringTable.ye(-473070394) + a.Account;
 		SendRequest(string.Empty, StringTable.ye(-473062523), uuid, StringTable.ye(-473042169), out var result, out var httpStatusCode);
 		// True means only that the exchange accepted the request, not that the order has been
 		// canceled.
@@ -579,9 +579,9 @@ internal sealed class RestOrderGateway2 : GatewayBase
 		}
 		else
 		{
-			a.Status(FXCommonObjects.ordStatus.CANCEL_REJECTED);
+			a.Status = FXCommonObjects.ordStatus.CANCEL_REJECTED;
 			OrderUpdated?.Invoke(this, a);
-			Log(string.Format(StringTable.ye(-473044963), a.Account(), httpStatusCode.ToString(), result));
+			Log(string.Format(StringTable.ye(-473044963), a.Account, httpStatusCode.ToString(), result));
 			result2 = false;
 		}
 		return result2;

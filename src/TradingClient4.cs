@@ -517,8 +517,8 @@ internal sealed class TradingClient4 : GatewayBase
         // fills walked and Balance as the sum of price*amount. For fills 1@100 and 2@101, Attempts
         // is 2 and Balance is 302.
         double filled = 0d;
-        order.Attempts(0);
-        order.Balance(0d);
+        order.Attempts = 0;
+        order.Balance = 0d;
         // Fills are walked from the last array element back to the first. The running sum decides
         // when a new partial is reported, so reversing this order changes which fill triggers each
         // report.
@@ -528,31 +528,31 @@ internal sealed class TradingClient4 : GatewayBase
             double price = double.Parse(fill[StringTable.ye(-473043827)].ToString());
             double amount = double.Parse(fill[StringTable.ye(-473054746)].ToString());
             filled += amount;
-            order.Attempts(order.Attempts() + 1);
-            order.Balance(order.Balance() + price * amount);
+            order.Attempts = order.Attempts + 1;
+            order.Balance = order.Balance + price * amount;
             // A fill is reported only when the cumulative filled amount exceeds the last reported
             // total (Swap) by more than 1e-6, and only while it is not equal to the full Quantity.
             // Example: with Quantity 3 and fills of 1 then 1, the partials report totals 1 and 2.
             // A total of 3 is skipped here because the filled state reports it.
-            if (filled > order.Swap() + 0.000001 && System.Math.Abs(filled - order.Quantity()) > 0.000001)
+            if (filled > order.Swap + 0.000001 && System.Math.Abs(filled - order.Quantity) > 0.000001)
             {
                 // Swap holds the highest cumulative amount already reported. Later polls compare
                 // against it, so a fill seen twice is not re-announced.
-                order.Swap(filled);
+                order.Swap = filled;
                 Order partial = new Order(order);
-                partial.Status(FXCommonObjects.ordStatus.PARTIALY_FILLED);
+                partial.Status = FXCommonObjects.ordStatus.PARTIALY_FILLED;
                 // The partial copy carries only this single fill's amount and price, not the
                 // running total.
-                partial.Quantity(amount);
-                partial.FillPrice(price);
+                partial.Quantity = amount;
+                partial.FillPrice = price;
                 string format = StringTable.ye(-473045051);
                 object[] arguments = new object[5];
-                arguments[0] = partial.Quantity().ToString(StringTable.ye(-473039827));
-                arguments[1] = order.Quantity().ToString(StringTable.ye(-473039827));
-                arguments[2] = order.Account();
-                arguments[3] = partial.FillPrice().ToString(StringTable.ye(-473044433));
+                arguments[0] = partial.Quantity.ToString(StringTable.ye(-473039827));
+                arguments[1] = order.Quantity.ToString(StringTable.ye(-473039827));
+                arguments[2] = order.Account;
+                arguments[3] = partial.FillPrice.ToString(StringTable.ye(-473044433));
                 // The remaining amount logged is Quantity minus the new Swap.
-                arguments[4] = (order.Quantity() - order.Swap()).ToString(StringTable.ye(-473039827));
+                arguments[4] = (order.Quantity - order.Swap).ToString(StringTable.ye(-473039827));
                 AppendLog(string.Format(format, arguments));
                 orderUpdated?.Invoke(this, partial);
             }
@@ -575,8 +575,8 @@ internal sealed class TradingClient4 : GatewayBase
                 Order order = Orders()[index];
                 System.Collections.Generic.Dictionary<string, string> parameters = CreateParameters();
                 parameters.Add(StringTable.ye(-473053004), ApiKey());
-                parameters.Add(StringTable.ye(-473047870), order.Account());
-                parameters.Add(StringTable.ye(-473045383), order.Venue());
+                parameters.Add(StringTable.ye(-473047870), order.Account);
+                parameters.Add(StringTable.ye(-473045383), order.Venue);
                 parameters.Add(StringTable.ye(-473054741), UnixMilliseconds());
                 parameters.Add(StringTable.ye(-473054754), Sign(parameters));
                 string response;
@@ -605,9 +605,9 @@ internal sealed class TradingClient4 : GatewayBase
                         if (state == 2)
                         {
                             double fillPrice = double.Parse(details[StringTable.ye(-473054817)].ToString());
-                            order.FillPrice(fillPrice);
-                            order.Status(FXCommonObjects.ordStatus.FILLED);
-                            AppendLog(string.Format(StringTable.ye(-473048258), order.Account(), order.FillPrice().ToString(StringTable.ye(-473044433)), response));
+                            order.FillPrice = fillPrice;
+                            order.Status = FXCommonObjects.ordStatus.FILLED;
+                            AppendLog(string.Format(StringTable.ye(-473048258), order.Account, order.FillPrice.ToString(StringTable.ye(-473044433)), response));
                             orderUpdated?.Invoke(this, order);
                             // RemoveLogEntry removes from Orders, not from Log. Index is set to 0
                             // and the loop's increment then resumes at 1. The entry that slides
@@ -627,8 +627,8 @@ internal sealed class TradingClient4 : GatewayBase
                         if (state == 4)
                         {
                             ApplyFills(order, fills);
-                            AppendLog(string.Format(StringTable.ye(-473043505), order.Account(), response));
-                            order.Status(FXCommonObjects.ordStatus.CANCELED);
+                            AppendLog(string.Format(StringTable.ye(-473043505), order.Account, response));
+                            order.Status = FXCommonObjects.ordStatus.CANCELED;
                             orderUpdated?.Invoke(this, order);
                             RemoveLogEntry(index);
                             index = 0;
@@ -667,30 +667,30 @@ internal sealed class TradingClient4 : GatewayBase
         bool placed;
         string amount;
 
-        double value = order.RequestedPrice();
+        double value = order.RequestedPrice;
         string price = value.ToString(StringTable.ye(-473039827));
-        value = order.Quantity();
+        value = order.Quantity;
         amount = value.ToString(StringTable.ye(-473044294));
         string side, type;
         // For a limit order, the limit price replaces the requested price in the price field.
-        if (order.OrderType() == FXCommonObjects.ordType.LIMIT)
+        if (order.OrderType == FXCommonObjects.ordType.LIMIT)
         {
-            value = order.LimitPrice();
+            value = order.LimitPrice;
             price = value.ToString(StringTable.ye(-473044294));
         }
 
         parameters.Add(StringTable.ye(-473043827), price);
-        side = order.Side() == FXCommonObjects.ordSide.SELL ? StringTable.ye(-473045771) : StringTable.ye(-473046001);
-        type = order.OrderType() == FXCommonObjects.ordType.MARKET ? StringTable.ye(-473046367) : StringTable.ye(-473046359);
+        side = order.Side == FXCommonObjects.ordSide.SELL ? StringTable.ye(-473045771) : StringTable.ye(-473046001);
+        type = order.OrderType == FXCommonObjects.ordType.MARKET ? StringTable.ye(-473046367) : StringTable.ye(-473046359);
         // A nonzero quantity replaces the amount sent. For a non-sell order it becomes
         // Quantity*RequestedPrice, so the amount is a quote-currency total. Example: 0.5 at 20000
         // gives 10000. A sell sends the base quantity instead.
-        if (!(order.Quantity() == 0))
+        if (!(order.Quantity == 0))
         {
             string size;
-            if (order.Side() != FXCommonObjects.ordSide.SELL)
+            if (order.Side != FXCommonObjects.ordSide.SELL)
             {
-                value = order.Quantity() * order.RequestedPrice();
+                value = order.Quantity * order.RequestedPrice;
                 size = value.ToString(StringTable.ye(-473050276));
             }
             else
@@ -702,7 +702,7 @@ internal sealed class TradingClient4 : GatewayBase
         }
 
         parameters.Add(StringTable.ye(-473052692), side);
-        parameters.Add(StringTable.ye(-473045383), order.Venue());
+        parameters.Add(StringTable.ye(-473045383), order.Venue);
         parameters.Add(StringTable.ye(-473054741), UnixMilliseconds());
         parameters.Add(StringTable.ye(-473048767), type);
         parameters.Add(StringTable.ye(-473054746), amount);
@@ -722,27 +722,27 @@ internal sealed class TradingClient4 : GatewayBase
                 if (code == 0)
                 {
                     Jayrock.Json.JsonObject data = (Jayrock.Json.JsonObject)result[StringTable.ye(-473046322)];
-                    order.Account(data[StringTable.ye(-473047870)].ToString());
+                    order.Account = data[StringTable.ye(-473047870)].ToString();
                     // A copy is tracked, so later status changes to the caller's instance do not
                     // touch the polled entry. The copy is made before the status is set to OPENED.
                     Orders().Add(new Order(order));
-                    AppendLog(string.Format(StringTable.ye(-473049075), order.Account(), response));
-                    order.Status(FXCommonObjects.ordStatus.OPENED);
+                    AppendLog(string.Format(StringTable.ye(-473049075), order.Account, response));
+                    order.Status = FXCommonObjects.ordStatus.OPENED;
                     orderUpdated?.Invoke(this, order);
                     return true;
                 }
 
-                order.Note(result[StringTable.ye(-473042885)].ToString());
-                order.Status(FXCommonObjects.ordStatus.REJECTED);
+                order.Note = result[StringTable.ye(-473042885)].ToString();
+                order.Status = FXCommonObjects.ordStatus.REJECTED;
                 orderUpdated?.Invoke(this, order);
-                AppendLog(string.Format(StringTable.ye(-473044163), order.Note()));
+                AppendLog(string.Format(StringTable.ye(-473044163), order.Note));
                 placed = false;
             }
 
             catch (System.Exception exception)
             {
                 AppendLog(StringTable.ye(-473043993) + exception.StackTrace);
-                order.Status(FXCommonObjects.ordStatus.REJECTED);
+                order.Status = FXCommonObjects.ordStatus.REJECTED;
                 orderUpdated?.Invoke(this, order);
                 placed = false;
             }
@@ -750,8 +750,8 @@ internal sealed class TradingClient4 : GatewayBase
         }
         else
         {
-            order.Note(response);
-            order.Status(FXCommonObjects.ordStatus.REJECTED);
+            order.Note = response;
+            order.Status = FXCommonObjects.ordStatus.REJECTED;
             orderUpdated?.Invoke(this, order);
             AppendLog(string.Format(StringTable.ye(-473044045), statusCode.ToString(), response));
             placed = false;
@@ -762,22 +762,22 @@ internal sealed class TradingClient4 : GatewayBase
 
     public bool CancelOrder(Order order)
     {
-        AppendLog(StringTable.ye(-473044082) + order.Account());
+        AppendLog(StringTable.ye(-473044082) + order.Account);
 
         // Every tracked entry with the same account id is flagged before the request is sent. The
         // flags stay set even if the cancel fails.
         for (int i = 0; i < Orders().Count; i++)
         {
-            if (Orders()[i].Account() == order.Account())
+            if (Orders()[i].Account == order.Account)
             {
-                Orders()[i].IsHedged(true);
+                Orders()[i].IsHedged = true;
             }
         }
 
         System.Collections.Generic.Dictionary<string, string> parameters = CreateParameters();
         parameters.Add(StringTable.ye(-473053004), ApiKey());
-        parameters.Add(StringTable.ye(-473047870), order.Account());
-        parameters.Add(StringTable.ye(-473045383), order.Venue());
+        parameters.Add(StringTable.ye(-473047870), order.Account);
+        parameters.Add(StringTable.ye(-473045383), order.Venue);
         parameters.Add(StringTable.ye(-473054741), UnixMilliseconds());
         parameters.Add(StringTable.ye(-473054754), Sign(parameters));
         AppendLog(StringTable.ye(-473055656) + parameters.ToString());
@@ -796,7 +796,7 @@ internal sealed class TradingClient4 : GatewayBase
                 int code = (object)(result[StringTable.ye(-473047841)]) != null ? int.Parse(result[StringTable.ye(-473047841)].ToString()) : 0;
                 if (code == 0)
                 {
-                    AppendLog(string.Format(StringTable.ye(-473047682), order.Account(), response));
+                    AppendLog(string.Format(StringTable.ye(-473047682), order.Account, response));
                 }
 
             }
@@ -809,9 +809,9 @@ internal sealed class TradingClient4 : GatewayBase
         }
         else
         {
-            order.Status(FXCommonObjects.ordStatus.CANCEL_REJECTED);
+            order.Status = FXCommonObjects.ordStatus.CANCEL_REJECTED;
             orderUpdated?.Invoke(this, order);
-            AppendLog(string.Format(StringTable.ye(-473044963), order.Account(), statusCode.ToString(), response));
+            AppendLog(string.Format(StringTable.ye(-473044963), order.Account, statusCode.ToString(), response));
             return false;
         }
 

@@ -304,7 +304,7 @@ internal sealed class TradingClient5 : GatewayBase
             {
                 Order order = OpenOrders[i];
                 string url = BaseUrl + StringTable.ye(-473046520);
-                string query = StringTable.ye(-473046291) + order.Account() + string.Format(StringTable.ye(-473045131), 59000);
+                string query = StringTable.ye(-473046291) + order.Account + string.Format(StringTable.ye(-473045131), 59000);
                 string text = string.Empty;
                 HttpStatusCode statusCode = HttpStatusCode.NotFound;
                 SendRequest(url, string.Empty, query, StringTable.ye(-473043740), out text, out statusCode);
@@ -335,9 +335,9 @@ internal sealed class TradingClient5 : GatewayBase
                 // it is polled again until another state removes it.
                 if (state == StringTable.ye(-473046367))
                 {
-                    order.FillPrice(price);
-                    order.Status(ordStatus.FILLED);
-                    Log(string.Format(StringTable.ye(-473045245), order.Account(), order.FillPrice().ToString(StringTable.ye(-473044433)), text));
+                    order.FillPrice = price;
+                    order.Status = ordStatus.FILLED;
+                    Log(string.Format(StringTable.ye(-473045245), order.Account, order.FillPrice.ToString(StringTable.ye(-473044433)), text));
                     OrderUpdated?.Invoke(this, order);
                     RemoveLogEntry(i);
                     // RemoveLogEntry(i) shifts the later orders down by one. Setting i to -1 makes
@@ -353,34 +353,34 @@ internal sealed class TradingClient5 : GatewayBase
                         // seen on the previous poll, so each event carries only the new part.
                         // Example: Quantity 10, first poll executed 4 gives a fill of 4, and Swap
                         // becomes 4. Next poll executed 7 gives a fill of 3, and remaining is 3.
-                        double remaining = order.Quantity() - executed;
+                        double remaining = order.Quantity - executed;
                         Order fill = new Order(order);
-                        fill.Status(ordStatus.PARTIALY_FILLED);
+                        fill.Status = ordStatus.PARTIALY_FILLED;
                         // This must run before Swap is updated on the next line. Otherwise the
                         // fill quantity comes out as zero.
-                        fill.Quantity(executed - order.Swap());
-                        fill.FillPrice(order.FillPrice());
-                        order.Attempts(order.Attempts() + 1);
-                        order.Swap(executed);
-                        string filledText = fill.Quantity().ToString(StringTable.ye(-473039827));
-                        string quantityText = order.Quantity().ToString(StringTable.ye(-473039827));
-                        string priceText = fill.FillPrice().ToString(StringTable.ye(-473044433));
+                        fill.Quantity = executed - order.Swap;
+                        fill.FillPrice = order.FillPrice;
+                        order.Attempts = order.Attempts + 1;
+                        order.Swap = executed;
+                        string filledText = fill.Quantity.ToString(StringTable.ye(-473039827));
+                        string quantityText = order.Quantity.ToString(StringTable.ye(-473039827));
+                        string priceText = fill.FillPrice.ToString(StringTable.ye(-473044433));
                         string remainingText = remaining.ToString(StringTable.ye(-473039827));
-                        Log(string.Format(StringTable.ye(-473045051), filledText, quantityText, order.Account(), priceText, remainingText));
+                        Log(string.Format(StringTable.ye(-473045051), filledText, quantityText, order.Account, priceText, remainingText));
                         OrderUpdated?.Invoke(this, fill);
                     }
                     if (state == StringTable.ye(-473046383) || state == StringTable.ye(-473046375))
                     {
-                        Log(string.Format(StringTable.ye(-473043505), order.Account(), text));
-                        order.Status(ordStatus.CANCELED);
+                        Log(string.Format(StringTable.ye(-473043505), order.Account, text));
+                        order.Status = ordStatus.CANCELED;
                         OrderUpdated?.Invoke(this, order);
                         RemoveLogEntry(i);
                         i = -1;
                     }
                     if (state == StringTable.ye(-473046399))
                     {
-                        Log(string.Format(StringTable.ye(-473045923), order.Account(), text));
-                        order.Status(ordStatus.REJECTED);
+                        Log(string.Format(StringTable.ye(-473045923), order.Account, text));
+                        order.Status = ordStatus.REJECTED;
                         OrderUpdated?.Invoke(this, order);
                         RemoveLogEntry(i);
                         i = -1;
@@ -409,43 +409,43 @@ internal sealed class TradingClient5 : GatewayBase
         Log(StringTable.ye(-473044287) + order.ToString());
         string path = StringTable.ye(-473046391);
         string url = BaseUrl + path;
-        string side = order.Side() == FXCommonObjects.ordSide.SELL ? StringTable.ye(-473046359) : StringTable.ye(-473045457);
-        if (order.Symbol() == string.Empty)
+        string side = order.Side == FXCommonObjects.ordSide.SELL ? StringTable.ye(-473046359) : StringTable.ye(-473045457);
+        if (order.Symbol == string.Empty)
         {
             // An empty Symbol gets a value based on TickCount. This is not unique across restarts.
-            order.Symbol(System.Environment.TickCount.ToString());
+            order.Symbol = System.Environment.TickCount.ToString();
         }
         string quantityFormat = StringTable.ye(-473045768);
         string type = StringTable.ye(-473046367);
-        string price = order.RequestedPrice().ToString(StringTable.ye(-473039827));
+        string price = order.RequestedPrice.ToString(StringTable.ye(-473039827));
         try
         {
             // The format is looked up by the uppercased Venue, not by Symbol. A missing key throws
             // KeyNotFoundException, which is swallowed, and the default format is kept.
-            if (quantityFormats[order.Venue().ToUpper()] != null)
+            if (quantityFormats[order.Venue.ToUpper()] != null)
             {
-                quantityFormat = quantityFormats[order.Venue().ToUpper()];
+                quantityFormat = quantityFormats[order.Venue.ToUpper()];
             }
         }
         catch { }
-        string quantity = order.Quantity().ToString(quantityFormat);
-        if (order.OrderType() == FXCommonObjects.ordType.MARKET && order.Side() == FXCommonObjects.ordSide.BUY)
+        string quantity = order.Quantity.ToString(quantityFormat);
+        if (order.OrderType == FXCommonObjects.ordType.MARKET && order.Side == FXCommonObjects.ordSide.BUY)
         {
             // A market buy sends a quote amount, price times quantity, rather than a base
             // quantity. Example: price 200 and quantity 0.5 sends 100.
-            quantity = (order.RequestedPrice() * order.Quantity()).ToString(quantityFormat);
+            quantity = (order.RequestedPrice * order.Quantity).ToString(quantityFormat);
         }
-        if (order.OrderType() == FXCommonObjects.ordType.LIMIT)
+        if (order.OrderType == FXCommonObjects.ordType.LIMIT)
         {
             type = StringTable.ye(-473046359);
-            price = order.LimitPrice().ToString(StringTable.ye(-473044294));
+            price = order.LimitPrice.ToString(StringTable.ye(-473044294));
         }
-        string query = StringTable.ye(-473045357) + order.Venue().ToUpper() + StringTable.ye(-473045856) + side + StringTable.ye(-473045867) + type;
-        if (order.OrderType() == FXCommonObjects.ordType.MARKET)
+        string query = StringTable.ye(-473045357) + order.Venue.ToUpper() + StringTable.ye(-473045856) + side + StringTable.ye(-473045867) + type;
+        if (order.OrderType == FXCommonObjects.ordType.MARKET)
         {
-            query += order.Side() == FXCommonObjects.ordSide.SELL ? StringTable.ye(-473045882) + quantity : StringTable.ye(-473046173) + quantity;
+            query += order.Side == FXCommonObjects.ordSide.SELL ? StringTable.ye(-473045882) + quantity : StringTable.ye(-473046173) + quantity;
         }
-        if (order.OrderType() == FXCommonObjects.ordType.LIMIT)
+        if (order.OrderType == FXCommonObjects.ordType.LIMIT)
         {
             query += StringTable.ye(-473045661) + price + StringTable.ye(-473045882) + quantity;
         }
@@ -463,9 +463,9 @@ internal sealed class TradingClient5 : GatewayBase
                 if (result[StringTable.ye(-473042885)].ToString() == StringTable.ye(-473046308))
                 {
                     JsonObject data = (JsonObject)result[StringTable.ye(-473046322)];
-                    order.Account(data[StringTable.ye(-473045706)].ToString());
-                    Log(string.Format(StringTable.ye(-473044222), order.Account()));
-                    order.Status(ordStatus.OPENED);
+                    order.Account = data[StringTable.ye(-473045706)].ToString();
+                    Log(string.Format(StringTable.ye(-473044222), order.Account));
+                    order.Status = ordStatus.OPENED;
                     OrderUpdated?.Invoke(this, order);
                     // A copy is tracked, so later changes the caller makes to its own order do not
                     // reach the poller. The OPENED event fires before the copy is added.
@@ -474,8 +474,8 @@ internal sealed class TradingClient5 : GatewayBase
                 }
                 // Any status other than success is stored as the order's note and reported as a
                 // rejection.
-                order.Note(result[StringTable.ye(-473042885)].ToString());
-                order.Status(ordStatus.REJECTED);
+                order.Note = result[StringTable.ye(-473042885)].ToString();
+                order.Status = ordStatus.REJECTED;
                 OrderUpdated?.Invoke(this, order);
                 Log(string.Format(StringTable.ye(-473044045), statusCode.ToString(), text));
                 return false;
@@ -483,13 +483,13 @@ internal sealed class TradingClient5 : GatewayBase
             catch (Exception ex)
             {
                 Log(StringTable.ye(-473043993) + ex.StackTrace);
-                order.Status(ordStatus.REJECTED);
+                order.Status = ordStatus.REJECTED;
                 OrderUpdated?.Invoke(this, order);
                 return false;
             }
         }
-        order.Note(text);
-        order.Status(ordStatus.REJECTED);
+        order.Note = text;
+        order.Status = ordStatus.REJECTED;
         OrderUpdated?.Invoke(this, order);
         Log(string.Format(StringTable.ye(-473044045), statusCode.ToString(), text));
         return false;
@@ -497,21 +497,21 @@ internal sealed class TradingClient5 : GatewayBase
 
     public bool CancelOrder(Order order)
     {
-        Log(StringTable.ye(-473044082) + order.Account());
+        Log(StringTable.ye(-473044082) + order.Account);
         // The venue is taken from the tracked order with the same Account, because the caller's
         // order may lack it. The tracked copy is flagged so the poller can tell a cancel was asked
         // for.
         for (int i = 0; i < OpenOrders.Count; i++)
         {
-            if (OpenOrders[i].Account() == order.Account())
+            if (OpenOrders[i].Account == order.Account)
             {
-                order.Venue(OpenOrders[i].Venue());
-                OpenOrders[i].IsHedged(true);
+                order.Venue = OpenOrders[i].Venue;
+                OpenOrders[i].IsHedged = true;
             }
         }
         string path = StringTable.ye(-473046179);
         string url = BaseUrl + path;
-        string query = string.Format(StringTable.ye(-473046210), order.Account(), 59000);
+        string query = string.Format(StringTable.ye(-473046210), order.Account, 59000);
         Log(StringTable.ye(-473044099) + query);
         string text;
         System.Net.HttpStatusCode statusCode;
@@ -525,18 +525,18 @@ internal sealed class TradingClient5 : GatewayBase
             // exchange reports the state.
             if (result[StringTable.ye(-473042885)].ToString() == StringTable.ye(-473046308))
             {
-                Log(string.Format(StringTable.ye(-473046241), order.Account()));
+                Log(string.Format(StringTable.ye(-473046241), order.Account));
                 return true;
             }
-            order.Note(result[StringTable.ye(-473042885)].ToString());
-            order.Status(ordStatus.CANCEL_REJECTED);
+            order.Note = result[StringTable.ye(-473042885)].ToString();
+            order.Status = ordStatus.CANCEL_REJECTED;
             OrderUpdated?.Invoke(this, order);
             Log(string.Format(StringTable.ye(-473046048), statusCode.ToString(), text));
             return false;
         }
-        order.Status(ordStatus.CANCEL_REJECTED);
+        order.Status = ordStatus.CANCEL_REJECTED;
         OrderUpdated?.Invoke(this, order);
-        Log(string.Format(StringTable.ye(-473044963), order.Account(), statusCode.ToString(), text));
+        Log(string.Format(StringTable.ye(-473044963), order.Account, statusCode.ToString(), text));
         return false;
     }
 
