@@ -885,4 +885,26 @@ internal sealed class BitstampClient : GatewayBase
     }
 
     #endregion
+
+    #region GatewayBase
+        SessionQualifier GatewayBase.SessionQualifier { get { return QualifyingName; } set { QualifyingName = value; } }
+        int GatewayBase.UpdateStatusInterval { get { return RefreshInterval; } set { RefreshInterval = value; } }
+        string GatewayBase.PublicKey { get { return ApiKey; } set { ApiKey = value; } }
+        int GatewayBase.WorkThreadsCount { get { return numSuppressedUpdates; } set { numSuppressedUpdates = value; } }
+        bool GatewayBase.OpenAccessKeysForChannel { get { return Enabled; } set { Enabled = value; } }
+        List<string> GatewayBase.AccountBalance { get { return LogLines; } set { LogLines = value; } }
+
+        event StatusChangedHandler GatewayBase.ConnectionStatusChangeEventHandler { add { OnBrokerConnectionStatusChanged += value; } remove { OnBrokerConnectionStatusChanged -= value; } }
+        event QuoteHandler GatewayBase.UpdateTradesEventHandler { add { OnIncomingLOBSnapshot += value; } remove { OnIncomingLOBSnapshot -= value; } }
+        event OrderUpdatedHandler GatewayBase.UpdateBookEventHandler { add { OnIncomingOrder += value; } remove { OnIncomingOrder -= value; } }
+
+        void GatewayBase.CreateWorkObject() { Init(); }
+        bool GatewayBase.StartTradeConnect() { return ReqAccountBalances(); }
+        void GatewayBase.UpdateOrderStatus() { RunOrderEventLoop(); }
+        bool GatewayBase.SendOrder(Order order) { return PlaceOrder(order); }
+        bool GatewayBase.CancelOrder(Order order) { return OrderCancel(order); }
+        void GatewayBase.Subscribe(List<string> symbols, Dictionary<string, string> settings) { GetSymbolList(symbols, settings); }
+        string GatewayBase.GetBalanceInformation(string key) { return GetSymbolsJsonEx(key); }
+        string GatewayBase.SimpleAPISendMarketOrder(string asset, double amount, string destination) { return BuySell(asset, amount, destination); }
+    #endregion
 }

@@ -741,4 +741,32 @@ internal sealed class BrokerClient : GatewayBase
     {
         return true;
     }
+
+    #region GatewayBase
+
+    SessionQualifier GatewayBase.SessionQualifier { get { return GetSessionQualifier(); } set { SetSessionQualifier(value); } }
+    int GatewayBase.UpdateStatusInterval { get { return GetRate(); } set { SetRate(value); } }
+    string GatewayBase.PublicKey { get { return GetApiKey(); } set { SetApiKey(value); } }
+    string GatewayBase.ApiSecret { get { return GetApiSecret(); } set { SetApiSecret(value); } }
+    string GatewayBase.Passphrase { get { return GetUserId(); } set { SetUserId(value); } }
+    int GatewayBase.WorkThreadsCount { get { return GetExchangeFeeRatePos(); } set { SetExchangeFeeRatePos(value); } }
+    bool GatewayBase.OpenAccessKeysForChannel { get { return IsOrdersConfirmed(); } set { SetOrdersConfirmed(value); } }
+    ConnectionStatus GatewayBase.ConnectionStatus { get { return GetConnectionStatus(); } set { SetConnectionStatus(value); } }
+    ItemList GatewayBase.Instruments { get { return GetInstrumentList(); } set { SetInstrumentList(value); } }
+    List<string> GatewayBase.AccountBalance { get { return GetLogEntriesList(); } set { SetLogEntriesList(value); } }
+
+    event StatusChangedHandler GatewayBase.ConnectionStatusChangeEventHandler { add { MyConfirmOrderResponseCalled += value; } remove { MyConfirmOrderResponseCalled -= value; } }
+    event QuoteHandler GatewayBase.UpdateTradesEventHandler { add { MyConnectAndGetPricingCalled += value; } remove { MyConnectAndGetPricingCalled -= value; } }
+    event OrderUpdatedHandler GatewayBase.UpdateBookEventHandler { add { MyConfirmOrderStatusCalled += value; } remove { MyConfirmOrderStatusCalled -= value; } }
+
+    void GatewayBase.CreateWorkObject() { Initialize(); }
+    void GatewayBase.RefreshQuotes() { GetBbo(); }
+    bool GatewayBase.StartTradeConnect() { return CheckConnection(); }
+    void GatewayBase.UpdateOrderStatus() { ConfirmOrders(); }
+    bool GatewayBase.SendOrder(Order order) { return PlaceOrder(order); }
+    void GatewayBase.Subscribe(List<string> symbols, Dictionary<string, string> settings) { PrintTxnSummary(symbols, settings); }
+    string GatewayBase.GetBalanceInformation(string key) { return GetId(key); }
+    string GatewayBase.SimpleAPISendMarketOrder(string asset, double amount, string destination) { return PostSignatureToEncrypt(asset, amount, destination); }
+
+    #endregion
 }

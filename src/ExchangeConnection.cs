@@ -794,4 +794,66 @@ internal sealed class ExchangeConnection : ConnectionBase
     {
         return 0;
     }
+
+    #region ConnectionBase
+    /// <summary>
+    /// The symbols this connection was set up with; the gateway's own list is Instruments.
+    /// </summary>
+    public List<string> Symbols = new List<string>();
+
+    public void Connect()
+    {
+        ConnectAsync();
+    }
+
+    public void Disconnect()
+    {
+        DisconnectAsync();
+    }
+
+    public FXCommonObjects.ConnectionStatus GetStatus()
+    {
+        return Status;
+    }
+
+    public ItemList GetInstruments()
+    {
+        return Instruments;
+    }
+
+    public void SetInstruments(ItemList a)
+    {
+        Instruments = a;
+    }
+
+    public List<string> GetSymbols()
+    {
+        return Symbols;
+    }
+
+    public void SetSymbols(List<string> a)
+    {
+        Symbols = a;
+    }
+
+    public void AddConnectionStatusHandler(StatusChangedHandler a)
+    {
+        ConnectionStatusChangeEvent += a;
+    }
+
+    public void AddSymbolUpdatedHandler(QuoteHandler a)
+    {
+        UpdateTradesEvent += a;
+    }
+
+    public void AddQuoteReceivedHandler(QuoteHandler2 a)
+    {
+        RefreshMarketInfoEvent += a;
+    }
+
+    public void AddOrderUpdatedHandler(OrderUpdatedHandler a)
+    {
+        UpdateBookEvent += a;
+    }
+    #endregion
 }

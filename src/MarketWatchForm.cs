@@ -217,6 +217,7 @@ public sealed class MarketWatchForm : Form
             {
                 continue;
             }
+            exch.DetermineQuoteApiType();
             exch.CreateConnections();
             //Add assets
             listExchanges.Add(exch);
@@ -351,6 +352,7 @@ public sealed class MarketWatchForm : Form
             }
             csvtext.AppendLine(text);
         }
+        Directory.CreateDirectory(archPath);
         File.WriteAllText(archPath + "/" + "OpportunitiesRegister.txt", csvtext.ToString());
     }
     /// <summary>
@@ -410,7 +412,7 @@ public sealed class MarketWatchForm : Form
                 // Each line is "UnicId,Name,NumDigits", written for LoadFromFile to read back.
                 Exchgs = Exchgs + E.GetQuoteInstruments()[i].UnicId + "," + E.GetQuoteInstruments()[i].Name + "," + E.GetQuoteInstruments()[i].NumDigits + sep;
             }
-            // The per-exchange folder under archPath has to exist already for this write.
+            Directory.CreateDirectory(archPath + "/" + E.Exchange.ToString());
             File.WriteAllText(archPath + "/" + E.Exchange.ToString() + "/" + "Assets", Exchgs, Encoding.ASCII);
         }
     }
@@ -450,10 +452,11 @@ public sealed class MarketWatchForm : Form
             {
                 continue;
             }
+            nuevo.DetermineQuoteApiType();
             nuevo.CreateConnections();
             if (FileExists(S + "/" + "Assets") == true)
             {
-                nuevo.GetQuoteInstruments().LoadFromFile(archPath + "/" + S + "/" + "Assets",true);
+                nuevo.GetQuoteInstruments().LoadFile(archPath + "/" + S + "/" + "Assets",true);
             }
             listExchanges.Add(nuevo);
         }

@@ -617,4 +617,40 @@ internal sealed partial class OrderGateway5 : GatewayBase
     public Instrument Instrument;
     public OrderGateway5 Owner;
   }
+
+  #region GatewayBase
+
+  FXCommonObjects.SessionQualifier GatewayBase.SessionQualifier { get { return Session; } set { Session = value; } }
+
+  int GatewayBase.UpdateStatusInterval { get { return RequestInterval; } set { RequestInterval = value; } }
+
+  string GatewayBase.PublicKey { get { return ApiKey; } set { ApiKey = value; } }
+
+  int GatewayBase.WorkThreadsCount { get { return UpdateFrequency; } set { UpdateFrequency = value; } }
+
+  bool GatewayBase.OpenAccessKeysForChannel { get { return Enabled; } set { Enabled = value; } }
+
+  FXCommonObjects.ConnectionStatus GatewayBase.ConnectionStatus { get { return Status; } set { Status = value; } }
+
+  List<string> GatewayBase.AccountBalance { get { return Messages; } set { Messages = value; } }
+
+  event StatusChangedHandler GatewayBase.ConnectionStatusChangeEventHandler { add { StatusChanged += value; } remove { StatusChanged -= value; } }
+
+  event QuoteHandler GatewayBase.UpdateTradesEventHandler { add { QuoteUpdated += value; } remove { QuoteUpdated -= value; } }
+
+  event OrderUpdatedHandler GatewayBase.UpdateBookEventHandler { add { OrderUpdated += value; } remove { OrderUpdated -= value; } }
+
+  void GatewayBase.CreateWorkObject() { Initialize(); }
+
+  bool GatewayBase.StartTradeConnect() { return IsAvailable(); }
+
+  void GatewayBase.UpdateOrderStatus() { CheckOrders(); }
+
+  void GatewayBase.Subscribe(List<string> symbols, Dictionary<string, string> settings) { GetFeeRates(symbols, settings); }
+
+  string GatewayBase.GetBalanceInformation(string key) { return GetDepositAddress(key); }
+
+  string GatewayBase.SimpleAPISendMarketOrder(string asset, double amount, string destination) { return Withdraw(asset, amount, destination); }
+
+  #endregion
 }

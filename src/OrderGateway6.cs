@@ -670,4 +670,46 @@ internal sealed class OrderGateway6 : GatewayBase
     {
         return true;
     }
+
+    #region GatewayBase
+
+    SessionQualifier GatewayBase.SessionQualifier { get { return Qualifier; } set { Qualifier = value; } }
+
+    int GatewayBase.UpdateStatusInterval { get { return RequestInterval; } set { RequestInterval = value; } }
+
+    string GatewayBase.PublicKey { get { return ApiKey; } set { ApiKey = value; } }
+
+    string GatewayBase.Passphrase { get { return Endpoint; } set { Endpoint = value; } }
+
+    int GatewayBase.WorkThreadsCount { get { return Priority; } set { Priority = value; } }
+
+    bool GatewayBase.OpenAccessKeysForChannel { get { return IsActive; } set { IsActive = value; } }
+
+    ConnectionStatus GatewayBase.ConnectionStatus { get { return Status; } set { Status = value; } }
+
+    List<string> GatewayBase.AccountBalance { get { return Log; } set { Log = value; } }
+
+    event StatusChangedHandler GatewayBase.ConnectionStatusChangeEventHandler { add { StatusChanged += value; } remove { StatusChanged -= value; } }
+
+    event QuoteHandler GatewayBase.UpdateTradesEventHandler { add { QuoteUpdated += value; } remove { QuoteUpdated -= value; } }
+
+    event OrderUpdatedHandler GatewayBase.UpdateBookEventHandler { add { OrderUpdated += value; } remove { OrderUpdated -= value; } }
+
+    void GatewayBase.CreateWorkObject() { Initialize(); }
+
+    void GatewayBase.RefreshQuotes() { UpdatePrices(); }
+
+    bool GatewayBase.StartTradeConnect() { return Connect(); }
+
+    void GatewayBase.UpdateOrderStatus() { CheckOrders(); }
+
+    bool GatewayBase.SendOrder(Order order) { return PlaceOrder(order); }
+
+    void GatewayBase.Subscribe(List<string> symbols, Dictionary<string, string> settings) { GetBalances(symbols, settings); }
+
+    string GatewayBase.GetBalanceInformation(string key) { return GetSymbolInfo(key); }
+
+    string GatewayBase.SimpleAPISendMarketOrder(string asset, double amount, string destination) { return RequestQuote(asset, amount, destination); }
+
+    #endregion
 }

@@ -1052,4 +1052,44 @@ sealed class OrderGateway7 : GatewayBase
         return true;
     }
 
+    #region GatewayBase
+
+    SessionQualifier GatewayBase.SessionQualifier { get { return sessionQualifier; } set { sessionQualifier = value; } }
+
+    int GatewayBase.UpdateStatusInterval { get { return UpdateDelay; } set { UpdateDelay = value; } }
+
+    string GatewayBase.PublicKey { get { return ApiKey; } set { ApiKey = value; } }
+
+    int GatewayBase.WorkThreadsCount { get { return Port; } set { Port = value; } }
+
+    bool GatewayBase.OpenAccessKeysForChannel { get { return ReconnectNow; } set { ReconnectNow = value; } }
+
+    ConnectionStatus GatewayBase.ConnectionStatus { get { return ConnectionState; } set { ConnectionState = value; } }
+
+    List<string> GatewayBase.AccountBalance { get { return LogLines; } set { LogLines = value; } }
+
+    event StatusChangedHandler GatewayBase.ConnectionStatusChangeEventHandler { add { StatusChanged += value; } remove { StatusChanged -= value; } }
+
+    event QuoteHandler GatewayBase.UpdateTradesEventHandler { add { QuoteUpdated += value; } remove { QuoteUpdated -= value; } }
+
+    event OrderUpdatedHandler GatewayBase.UpdateBookEventHandler { add { OrderUpdated += value; } remove { OrderUpdated -= value; } }
+
+    void GatewayBase.CreateWorkObject() { Initialize(); }
+
+    void GatewayBase.RefreshQuotes() { RefreshPositions(); }
+
+    bool GatewayBase.StartTradeConnect() { return Verify(); }
+
+    void GatewayBase.UpdateOrderStatus() { PollOrders(); }
+
+    bool GatewayBase.SendOrder(Order order) { return PlaceOrder(order); }
+
+    void GatewayBase.Subscribe(List<string> symbols, Dictionary<string, string> settings) { LoadContractSizes(symbols, settings); }
+
+    string GatewayBase.GetBalanceInformation(string key) { return GetFundingRate(key); }
+
+    string GatewayBase.SimpleAPISendMarketOrder(string asset, double amount, string destination) { return SubmitOrder(asset, amount, destination); }
+
+    #endregion
+
 }

@@ -965,4 +965,46 @@ public void MakePositionsRequest()
      return m_sSessionToken != string.Empty;
  }
 
+ #region GatewayBase
+
+ int GatewayBase.UpdateStatusInterval { get { return RequestInterval; } set { RequestInterval = value; } }
+
+ string GatewayBase.PublicKey { get { return UserName; } set { UserName = value; } }
+
+ string GatewayBase.ApiSecret { get { return Password; } set { Password = value; } }
+
+ string GatewayBase.Passphrase { get { return AccessToken; } set { AccessToken = value; } }
+
+ int GatewayBase.WorkThreadsCount { get { return ConnectionTimeout; } set { ConnectionTimeout = value; } }
+
+ bool GatewayBase.OpenAccessKeysForChannel { get { return MonitorConnectionStatusActive; } set { MonitorConnectionStatusActive = value; } }
+
+ ConnectionStatus GatewayBase.ConnectionStatus { get { return CurrentStatus; } set { CurrentStatus = value; } }
+
+ ItemList GatewayBase.Instruments { get { return Items; } set { Items = value; } }
+
+ List<string> GatewayBase.AccountBalance { get { return Messages; } set { Messages = value; } }
+
+ event StatusChangedHandler GatewayBase.ConnectionStatusChangeEventHandler { add { StatusChanged += value; } remove { StatusChanged -= value; } }
+
+ event QuoteHandler GatewayBase.UpdateTradesEventHandler { add { QuoteReceived += value; } remove { QuoteReceived -= value; } }
+
+ event OrderUpdatedHandler GatewayBase.UpdateBookEventHandler { add { OrderUpdated += value; } remove { OrderUpdated -= value; } }
+
+ void GatewayBase.CreateWorkObject() { StartMonitorConnectionStatus(); }
+
+ void GatewayBase.RefreshQuotes() { MakePositionsRequest(); }
+
+ bool GatewayBase.StartTradeConnect() { return GetSession(); }
+
+ void GatewayBase.UpdateOrderStatus() { CheckOrdersForExecution(); }
+
+ void GatewayBase.Subscribe(List<string> symbols, Dictionary<string, string> settings) { GetAccountBalances(symbols, settings); }
+
+ string GatewayBase.GetBalanceInformation(string key) { return GetMarketPriceBittrex(key); }
+
+ string GatewayBase.SimpleAPISendMarketOrder(string asset, double amount, string destination) { return GetQuote(asset, amount, destination); }
+
+ #endregion
+
 }

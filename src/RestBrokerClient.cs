@@ -1157,4 +1157,47 @@ internal sealed class RestBrokerClient : GatewayBase
     {
         return true;
     }
+
+    #region GatewayBase
+
+    SessionQualifier GatewayBase.SessionQualifier { get { return SessionName; } set { SessionName = value; } }
+
+    int GatewayBase.UpdateStatusInterval { get { return NoActions; } set { NoActions = value; } }
+
+    string GatewayBase.PublicKey { get { return ApiKey; } set { ApiKey = value; } }
+
+    int GatewayBase.WorkThreadsCount { get { return ActionCount; } set { ActionCount = value; } }
+
+    bool GatewayBase.OpenAccessKeysForChannel { get { return IsActive; } set { IsActive = value; } }
+
+    ConnectionStatus GatewayBase.ConnectionStatus { get { return Status; } set { Status = value; } }
+
+    List<string> GatewayBase.AccountBalance { get { return History; } set { History = value; } }
+
+    event StatusChangedHandler GatewayBase.ConnectionStatusChangeEventHandler { add { ConnStatusUpdate += value; } remove { ConnStatusUpdate -= value; } }
+
+    event QuoteHandler GatewayBase.UpdateTradesEventHandler { add { QuoteFeed += value; } remove { QuoteFeed -= value; } }
+
+    event OrderUpdatedHandler GatewayBase.UpdateBookEventHandler { add { OrderUpdate += value; } remove { OrderUpdate -= value; } }
+
+    void GatewayBase.CreateWorkObject() { crOpenConnection(); }
+
+    void GatewayBase.RefreshQuotes() { RefreshPrices(); }
+
+    bool GatewayBase.StartTradeConnect() { return crIsReady(); }
+
+    void GatewayBase.UpdateOrderStatus() { crTrade(); }
+
+    bool GatewayBase.SendOrder(Order order) { return crSendOrder(order); }
+
+    // The class's own CancelOrder only checks whether the order is gone; the cancel request is crSendCxl.
+    bool GatewayBase.CancelOrder(Order order) { return crSendCxl(order); }
+
+    void GatewayBase.Subscribe(List<string> symbols, Dictionary<string, string> settings) { crGetBestQuote(symbols, settings); }
+
+    string GatewayBase.GetBalanceInformation(string key) { return crGetWallet(key); }
+
+    string GatewayBase.SimpleAPISendMarketOrder(string asset, double amount, string destination) { return crRefund(asset, amount, destination); }
+
+    #endregion
 }

@@ -949,4 +949,48 @@ internal sealed class RestOrderGateway : GatewayBase
 	{
 		return true;
 	}
+
+	#region GatewayBase
+
+	SessionQualifier GatewayBase.SessionQualifier { get { return Session; } set { Session = value; } }
+
+	int GatewayBase.UpdateStatusInterval { get { return RequestIntervalMs; } set { RequestIntervalMs = value; } }
+
+	string GatewayBase.PublicKey { get { return Login; } set { Login = value; } }
+
+	string GatewayBase.ApiSecret { get { return SecretKey; } set { SecretKey = value; } }
+
+	int GatewayBase.WorkThreadsCount { get { return AccountId; } set { AccountId = value; } }
+
+	bool GatewayBase.OpenAccessKeysForChannel { get { return IsActive; } set { IsActive = value; } }
+
+	ConnectionStatus GatewayBase.ConnectionStatus { get { return ConnectionState; } set { ConnectionState = value; } }
+
+	ItemList GatewayBase.Instruments { get { return LogItems; } set { LogItems = value; } }
+
+	List<string> GatewayBase.AccountBalance { get { return Symbols; } set { Symbols = value; } }
+
+	event StatusChangedHandler GatewayBase.ConnectionStatusChangeEventHandler { add { StatusChanged += value; } remove { StatusChanged -= value; } }
+
+	event QuoteHandler GatewayBase.UpdateTradesEventHandler { add { QuoteReceived += value; } remove { QuoteReceived -= value; } }
+
+	event OrderUpdatedHandler GatewayBase.UpdateBookEventHandler { add { OrderUpdated += value; } remove { OrderUpdated -= value; } }
+
+	void GatewayBase.CreateWorkObject() { Initialize(); }
+
+	void GatewayBase.RefreshQuotes() { Reset(); }
+
+	bool GatewayBase.StartTradeConnect() { return IsReady(); }
+
+	void GatewayBase.UpdateOrderStatus() { GetOrdersStatus(); }
+
+	bool GatewayBase.SendOrder(Order order) { return OpenOrder(order); }
+
+	void GatewayBase.Subscribe(List<string> symbols, Dictionary<string, string> settings) { GetSecuritiesPrices(symbols, settings); }
+
+	string GatewayBase.GetBalanceInformation(string key) { return GetHbsIdBySecurity(key); }
+
+	string GatewayBase.SimpleAPISendMarketOrder(string asset, double amount, string destination) { return GetDmaIdBySecurityQty(asset, amount, destination); }
+
+	#endregion
 }

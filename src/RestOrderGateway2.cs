@@ -712,4 +712,44 @@ internal sealed class RestOrderGateway2 : GatewayBase
 	{
 		return true;
 	}
+
+	#region GatewayBase
+
+	SessionQualifier GatewayBase.SessionQualifier { get { return Session; } set { Session = value; } }
+
+	int GatewayBase.UpdateStatusInterval { get { return RateLimitMs; } set { RateLimitMs = value; } }
+
+	string GatewayBase.PublicKey { get { return ApiKey; } set { ApiKey = value; } }
+
+	string GatewayBase.Passphrase { get { return AccountName; } set { AccountName = value; } }
+
+	int GatewayBase.WorkThreadsCount { get { return AccountNumber; } set { AccountNumber = value; } }
+
+	bool GatewayBase.OpenAccessKeysForChannel { get { return IsActive; } set { IsActive = value; } }
+
+	ConnectionStatus GatewayBase.ConnectionStatus { get { return ConnectionState; } set { ConnectionState = value; } }
+
+	List<string> GatewayBase.AccountBalance { get { return Logs; } set { Logs = value; } }
+
+	event StatusChangedHandler GatewayBase.ConnectionStatusChangeEventHandler { add { StatusChanged += value; } remove { StatusChanged -= value; } }
+
+	event QuoteHandler GatewayBase.UpdateTradesEventHandler { add { QuoteUpdated += value; } remove { QuoteUpdated -= value; } }
+
+	event OrderUpdatedHandler GatewayBase.UpdateBookEventHandler { add { OrderUpdated += value; } remove { OrderUpdated -= value; } }
+
+	void GatewayBase.CreateWorkObject() { Initialize(); }
+
+	bool GatewayBase.StartTradeConnect() { return Connect(); }
+
+	void GatewayBase.UpdateOrderStatus() { UpdateOrders(); }
+
+	bool GatewayBase.SendOrder(Order order) { return SubmitOrder(order); }
+
+	void GatewayBase.Subscribe(List<string> symbols, Dictionary<string, string> settings) { GetBalances(symbols, settings); }
+
+	string GatewayBase.GetBalanceInformation(string key) { return GetBalance(key); }
+
+	string GatewayBase.SimpleAPISendMarketOrder(string asset, double amount, string destination) { return SellMarket(asset, amount, destination); }
+
+	#endregion
 }

@@ -799,4 +799,48 @@ internal sealed class RestTradingClient : GatewayBase
         this.LoadSymbolSpecs();
         return true;
     }
+
+    #region GatewayBase
+
+    FXCommonObjects.SessionQualifier GatewayBase.SessionQualifier { get { return this.Qualifier; } set { this.Qualifier = value; } }
+
+    int GatewayBase.UpdateStatusInterval { get { return this.RateLimitMs; } set { this.RateLimitMs = value; } }
+
+    string GatewayBase.PublicKey { get { return this.ApiKey; } set { this.ApiKey = value; } }
+
+    string GatewayBase.Passphrase { get { return this.AccountId; } set { this.AccountId = value; } }
+
+    int GatewayBase.WorkThreadsCount { get { return this.Id; } set { this.Id = value; } }
+
+    bool GatewayBase.OpenAccessKeysForChannel { get { return this.Enabled; } set { this.Enabled = value; } }
+
+    FXCommonObjects.ConnectionStatus GatewayBase.ConnectionStatus { get { return this.Status; } set { this.Status = value; } }
+
+    ItemList GatewayBase.Instruments { get { return this.Items; } set { this.Items = value; } }
+
+    List<string> GatewayBase.AccountBalance { get { return this.Logs; } set { this.Logs = value; } }
+
+    event StatusChangedHandler GatewayBase.ConnectionStatusChangeEventHandler { add { this.StatusChanged += value; } remove { this.StatusChanged -= value; } }
+
+    event QuoteHandler GatewayBase.UpdateTradesEventHandler { add { this.QuoteReceived += value; } remove { this.QuoteReceived -= value; } }
+
+    event OrderUpdatedHandler GatewayBase.UpdateBookEventHandler { add { this.OrderUpdated += value; } remove { this.OrderUpdated -= value; } }
+
+    void GatewayBase.CreateWorkObject() { this.Initialize(); }
+
+    void GatewayBase.RefreshQuotes() { this.Reset(); }
+
+    bool GatewayBase.StartTradeConnect() { return this.Connect(); }
+
+    void GatewayBase.UpdateOrderStatus() { this.PollOrders(); }
+
+    bool GatewayBase.SendOrder(Order order) { return this.PlaceOrder(order); }
+
+    void GatewayBase.Subscribe(List<string> symbols, Dictionary<string, string> settings) { this.GetBalances(symbols, settings); }
+
+    string GatewayBase.GetBalanceInformation(string key) { return this.GetDepositAddress(key); }
+
+    string GatewayBase.SimpleAPISendMarketOrder(string asset, double amount, string destination) { return this.Withdraw(asset, amount, destination); }
+
+    #endregion
 }

@@ -777,4 +777,32 @@ internal sealed class TradeGateway : GatewayBase
     {
         return true;
     }
+
+    #region GatewayBase
+
+    SessionQualifier GatewayBase.SessionQualifier { get { return SessionType; } set { SessionType = value; } }
+    int GatewayBase.UpdateStatusInterval { get { return RateIntervalMs; } set { RateIntervalMs = value; } }
+    string GatewayBase.PublicKey { get { return KeyId; } set { KeyId = value; } }
+    string GatewayBase.ApiSecret { get { return ApiKey; } set { ApiKey = value; } }
+    string GatewayBase.Passphrase { get { return AccountId; } set { AccountId = value; } }
+    int GatewayBase.WorkThreadsCount { get { return Depth; } set { Depth = value; } }
+    bool GatewayBase.OpenAccessKeysForChannel { get { return IsActive; } set { IsActive = value; } }
+    ConnectionStatus GatewayBase.ConnectionStatus { get { return ConnectionState; } set { ConnectionState = value; } }
+    ItemList GatewayBase.Instruments { get { return Items; } set { Items = value; } }
+    List<string> GatewayBase.AccountBalance { get { return LogLines; } set { LogLines = value; } }
+
+    event StatusChangedHandler GatewayBase.ConnectionStatusChangeEventHandler { add { StatusChanged += value; } remove { StatusChanged -= value; } }
+    event QuoteHandler GatewayBase.UpdateTradesEventHandler { add { QuoteReceived += value; } remove { QuoteReceived -= value; } }
+    event OrderUpdatedHandler GatewayBase.UpdateBookEventHandler { add { OrderUpdated += value; } remove { OrderUpdated -= value; } }
+
+    void GatewayBase.CreateWorkObject() { Initialize(); }
+    void GatewayBase.RefreshQuotes() { PollDepth(); }
+    bool GatewayBase.StartTradeConnect() { return IsAvailable(); }
+    void GatewayBase.UpdateOrderStatus() { PollOrders(); }
+    bool GatewayBase.SendOrder(Order order) { return PlaceOrder(order); }
+    void GatewayBase.Subscribe(List<string> symbols, Dictionary<string, string> settings) { GetBalances(symbols, settings); }
+    string GatewayBase.GetBalanceInformation(string key) { return GetAccountField(key); }
+    string GatewayBase.SimpleAPISendMarketOrder(string asset, double amount, string destination) { return RequestWithdrawal(asset, amount, destination); }
+
+    #endregion
 }

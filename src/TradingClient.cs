@@ -839,4 +839,31 @@ internal sealed class TradingClient : GatewayBase
         LoadSettings();
         return true;
     }
+
+    #region GatewayBase
+
+    SessionQualifier GatewayBase.SessionQualifier { get { return Session; } set { Session = value; } }
+    int GatewayBase.UpdateStatusInterval { get { return RequestIntervalMs; } set { RequestIntervalMs = value; } }
+    string GatewayBase.PublicKey { get { return AuthToken; } set { AuthToken = value; } }
+    string GatewayBase.ApiSecret { get { return SecretKey; } set { SecretKey = value; } }
+    string GatewayBase.Passphrase { get { return ApiKey; } set { ApiKey = value; } }
+    int GatewayBase.WorkThreadsCount { get; set; }
+    bool GatewayBase.OpenAccessKeysForChannel { get; set; }
+    ConnectionStatus GatewayBase.ConnectionStatus { get { return ConnectionState; } set { ConnectionState = value; } }
+    List<string> GatewayBase.AccountBalance { get { return LogLines; } set { LogLines = value; } }
+
+    event StatusChangedHandler GatewayBase.ConnectionStatusChangeEventHandler { add { StatusChanged += value; } remove { StatusChanged -= value; } }
+    event QuoteHandler GatewayBase.UpdateTradesEventHandler { add { QuoteChanged += value; } remove { QuoteChanged -= value; } }
+    event OrderUpdatedHandler GatewayBase.UpdateBookEventHandler { add { OrderUpdated += value; } remove { OrderUpdated -= value; } }
+
+    void GatewayBase.CreateWorkObject() { Initialize(); }
+    void GatewayBase.RefreshQuotes() { StartQuotePollers(); }
+    bool GatewayBase.StartTradeConnect() { return Connect(); }
+    void GatewayBase.UpdateOrderStatus() { PollOrders(); }
+    bool GatewayBase.SendOrder(Order order) { return AddOrder(order); }
+    void GatewayBase.Subscribe(List<string> symbols, Dictionary<string, string> settings) { GetBestAskBid(symbols, settings); }
+    string GatewayBase.GetBalanceInformation(string key) { return GetLatestOpenOrder(key); }
+    string GatewayBase.SimpleAPISendMarketOrder(string asset, double amount, string destination) { return CheckOrderStp(asset, amount, destination); }
+
+    #endregion
 }

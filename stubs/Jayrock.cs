@@ -24,18 +24,6 @@ namespace Jayrock.Json
         public ICollection Names { get { return names.ToArray(); } }
         public bool Contains(string name) { return name != null && values.ContainsKey(name); }
 
-        public void Add(string name, object value)
-        {
-            if (values.ContainsKey(name)) throw new ArgumentException("Duplicate member: " + name);
-            names.Add(name);
-            values[name] = value;
-        }
-
-        public void Remove(string name)
-        {
-            if (values.Remove(name)) names.Remove(name);
-        }
-
         public void ListNames(IList list) { foreach (string n in names) list.Add(n); }
         public JsonArray GetNamesArray() { JsonArray a = new JsonArray(); ListNames(a); return a; }
 
@@ -48,53 +36,31 @@ namespace Jayrock.Json
         public override string ToString() { return JsonText.Write(this); }
     }
 
-    /// <summary>JSON array.</summary>
-    public class JsonArray : List<object>
+    /// <summary>JSON array (a CollectionBase, as some callers cast it to one).</summary>
+    public class JsonArray : CollectionBase
     {
-        public JsonArray() { }
-        public JsonArray(IEnumerable<object> items) : base(items) { }
+        public object this[int index] { get { return InnerList[index]; } }
         public int Length { get { return Count; } }
+        public void Add(object value) { InnerList.Add(value); }
         public override string ToString() { return JsonText.Write(this); }
     }
 
     /// <summary>JSON number kept as its text.</summary>
-    public class JsonNumber : IConvertible
+    public class JsonNumber
     {
         private readonly string text;
         public JsonNumber(string text) { this.text = text; }
 
         public override string ToString() { return text; }
-        public override bool Equals(object obj) { JsonNumber n = obj as JsonNumber; return n != null && n.text == text; }
-        public override int GetHashCode() { return text.GetHashCode(); }
 
         public double ToDouble() { return double.Parse(text, NumberStyles.Float, CultureInfo.InvariantCulture); }
-        public float ToSingle() { return float.Parse(text, NumberStyles.Float, CultureInfo.InvariantCulture); }
         public decimal ToDecimal() { return decimal.Parse(text, NumberStyles.Float, CultureInfo.InvariantCulture); }
-        public int ToInt32() { return (int)ToInt64(); }
+        public int ToInt32() { return checked((int)ToInt64()); }
         public long ToInt64()
         {
             long l;
             return long.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out l) ? l : checked((long)ToDecimal());
         }
-
-        // IConvertible lets Convert.ToDouble(obj) and friends accept a number read from JSON.
-        TypeCode IConvertible.GetTypeCode() { return TypeCode.Object; }
-        bool IConvertible.ToBoolean(IFormatProvider p) { return ToDouble() != 0; }
-        byte IConvertible.ToByte(IFormatProvider p) { return checked((byte)ToInt64()); }
-        char IConvertible.ToChar(IFormatProvider p) { return checked((char)ToInt64()); }
-        DateTime IConvertible.ToDateTime(IFormatProvider p) { throw new InvalidCastException(); }
-        decimal IConvertible.ToDecimal(IFormatProvider p) { return ToDecimal(); }
-        double IConvertible.ToDouble(IFormatProvider p) { return ToDouble(); }
-        short IConvertible.ToInt16(IFormatProvider p) { return checked((short)ToInt64()); }
-        int IConvertible.ToInt32(IFormatProvider p) { return ToInt32(); }
-        long IConvertible.ToInt64(IFormatProvider p) { return ToInt64(); }
-        sbyte IConvertible.ToSByte(IFormatProvider p) { return checked((sbyte)ToInt64()); }
-        float IConvertible.ToSingle(IFormatProvider p) { return ToSingle(); }
-        string IConvertible.ToString(IFormatProvider p) { return text; }
-        object IConvertible.ToType(Type t, IFormatProvider p) { return Convert.ChangeType(ToDecimal(), t, p); }
-        ushort IConvertible.ToUInt16(IFormatProvider p) { return checked((ushort)ToInt64()); }
-        uint IConvertible.ToUInt32(IFormatProvider p) { return checked((uint)ToInt64()); }
-        ulong IConvertible.ToUInt64(IFormatProvider p) { return checked((ulong)ToDecimal()); }
     }
 
     /// <summary>Converts between JSON text and JsonObject / JsonArray / JsonNumber / string / bool / null.</summary>

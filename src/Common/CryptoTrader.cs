@@ -34,6 +34,59 @@ namespace CryptoTrader.Exchange
         {
             return epoch.AddMilliseconds(milliseconds);
         }
+
+        /// <summary>
+        /// The pattern of the exchange's own pair names, as its interface documents them:
+        /// {BASE}/{QUOTE} stand for the currency codes, {base}/{quote} for the same in lower case.
+        /// </summary>
+        public static string GetExchangeKey(ExchangeConnector exchange)
+        {
+            switch (exchange.Exchange)
+            {
+                case SupportedExhanges.Bitstamp:
+                case SupportedExhanges.Huobi:
+                case SupportedExhanges.Sfox:
+                    return "{base}{quote}";
+                case SupportedExhanges.Bitbank:
+                case SupportedExhanges.YoBit:
+                    return "{base}_{quote}";
+                case SupportedExhanges.BtcAlpha:
+                case SupportedExhanges.CryptoDotCom:
+                case SupportedExhanges.Exmo:
+                case SupportedExhanges.GMOCoin:
+                case SupportedExhanges.Poloniex:
+                    return "{BASE}_{QUOTE}";
+                case SupportedExhanges.Bittrex:
+                case SupportedExhanges.Gdax:
+                case SupportedExhanges.HuobiSwap:
+                case SupportedExhanges.HuobiUSDTSwap:
+                case SupportedExhanges.OkexSpot:
+                case SupportedExhanges.OkexV5:
+                    return "{BASE}-{QUOTE}";
+                case SupportedExhanges.OkexSwap:
+                    return "{BASE}-{QUOTE}-SWAP";
+                case SupportedExhanges.Bitfinex:
+                    return "t{BASE}{QUOTE}";
+                case SupportedExhanges.CexIO:
+                    return "{BASE}:{QUOTE}";
+                case SupportedExhanges.Ftx:
+                    return "{BASE}/{QUOTE}";
+                case SupportedExhanges.Kraken:
+                    return "X{BASE}{QUOTE}";
+                default:
+                    return "{BASE}{QUOTE}";
+            }
+        }
+
+        /// <summary>
+        /// Writes the pair "BASE/QUOTE" in the pattern that GetExchangeKey gave.
+        /// </summary>
+        public static string ReplaceTokensFromPair(string pair, string exchangeKey)
+        {
+            string[] codes = pair.Split('/');
+            return exchangeKey.Replace("{BASE}", codes[0].ToUpper()).Replace("{QUOTE}", codes[1].ToUpper())
+                .Replace("{base}", codes[0].ToLower()).Replace("{quote}", codes[1].ToLower());
+        }
     }
 }
 

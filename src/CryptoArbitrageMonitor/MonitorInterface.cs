@@ -983,4 +983,32 @@ internal sealed class FxBrokerClient : GatewayBase
     {
         return true;
     }
+
+    #region GatewayBase
+
+    FXCommonObjects.SessionQualifier GatewayBase.SessionQualifier { get { return sessionQualifier; } set { sessionQualifier = value; } }
+    int GatewayBase.UpdateStatusInterval { get { return dataDelay; } set { dataDelay = value; } }
+    string GatewayBase.PublicKey { get { return MARKETDATA_KEY; } set { MARKETDATA_KEY = value; } }
+    string GatewayBase.Passphrase { get { return AccountId; } set { AccountId = value; } }
+    int GatewayBase.WorkThreadsCount { get { return monitorOverlap; } set { monitorOverlap = value; } }
+    bool GatewayBase.OpenAccessKeysForChannel { get { return isEnabled; } set { isEnabled = value; } }
+    ConnectionStatus GatewayBase.ConnectionStatus { get { return marketConnectionStatus; } set { marketConnectionStatus = value; } }
+    ItemList GatewayBase.Instruments { get { return monitored_pairs; } set { monitored_pairs = value; } }
+    List<string> GatewayBase.AccountBalance { get { return statusLog; } set { statusLog = value; } }
+
+    event StatusChangedHandler GatewayBase.ConnectionStatusChangeEventHandler { add { IINTTF_ERROR += value; } remove { IINTTF_ERROR -= value; } }
+    event QuoteHandler GatewayBase.UpdateTradesEventHandler { add { PRICE_UPDATE += value; } remove { PRICE_UPDATE -= value; } }
+    event OrderUpdatedHandler GatewayBase.UpdateBookEventHandler { add { ORDER_STATUS += value; } remove { ORDER_STATUS -= value; } }
+
+    void GatewayBase.CreateWorkObject() { Setup(); }
+    void GatewayBase.RefreshQuotes() { RefreshPrices(); }
+    bool GatewayBase.StartTradeConnect() { return Logon(); }
+    void GatewayBase.UpdateOrderStatus() { UpdateOrder(); }
+    bool GatewayBase.SendOrder(Order order) { return CreateOrder(order); }
+    bool GatewayBase.CancelOrder(Order order) { return AnnulOrder(order); }
+    void GatewayBase.Subscribe(List<string> symbols, Dictionary<string, string> settings) { Open_MarketDataConnection(symbols, settings); }
+    string GatewayBase.GetBalanceInformation(string key) { return QueryValue(key); }
+    string GatewayBase.SimpleAPISendMarketOrder(string asset, double amount, string destination) { return Transfer(asset, amount, destination); }
+
+    #endregion
 }

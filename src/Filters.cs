@@ -1,0 +1,40 @@
+using System.Collections.Generic;
+using CryptoTrader.Common_objects;
+
+public sealed partial class ExchangeConnector
+{
+    private sealed partial class CandleSeriesKey
+    {
+        public bool IsMatch(CandleSeries series)
+        {
+            return series.yi == Symbol && series.yj == Timeframe && series.yk == Count;
+        }
+    }
+
+    private sealed partial class CandleRequest
+    {
+        public bool IsMatch(CandleSeries series)
+        {
+            return series.yi == Symbol && series.yj == Timeframe && series.yk == Interval;
+        }
+    }
+}
+
+public sealed partial class RegistryCollection : List<ExchangeConnector>
+{
+    private sealed partial class NameFilter
+    {
+        public bool Matches(ExchangeConnector connector)
+        {
+            return connector.GetAccountName() == Name;
+        }
+    }
+
+    private sealed partial class KeyValueFilter
+    {
+        public bool Matches(Position position)
+        {
+            return position.GetSymbol() == Key && position.GetVenue() == Value;
+        }
+    }
+}
