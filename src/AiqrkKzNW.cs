@@ -551,6 +551,18 @@ internal sealed class QuoteSocketClient : ClientBase
 			socket.Send(msg);
 		}
 	}
+
+	#region ClientBase
+
+	SessionQualifier ClientBase.Session { get { return Session; } set { Session = value; } }
+
+	void ClientBase.AddQuoteHandler(QuoteHandler2 handler) { AddPriceChanged(handler); }
+
+	void ClientBase.AddInstrumentHandler(QuoteHandler handler) { AddBookChanged(handler); }
+
+	void ClientBase.AddStatusHandler(StatusChangedHandler handler) { AddConnectionChanged(handler); }
+
+	#endregion
 }
 public sealed class DepthSnapshot : SocketEnvelope
 {

@@ -509,4 +509,14 @@ internal sealed class BitStampEngine : ClientBase
         Thread thrStart = new Thread(SubscribeAllPairs);
         thrStart.Start();
     }
+
+    #region ClientBase
+    SessionQualifier ClientBase.Session { get { return Qualifier; } set { Qualifier = value; } }
+    string ClientBase.Url { get { return URL; } set { URL = value; } }
+    ItemList ClientBase.Instruments { get { return Pairs; } set { Pairs = value; } }
+    void ClientBase.AddQuoteHandler(QuoteHandler2 handler) { AddErrorHandler(handler); }
+    void ClientBase.AddInstrumentHandler(QuoteHandler handler) { AddQuoteHandler(handler); }
+    System.Threading.Tasks.Task ClientBase.ConnectAsync() { return Connect(); }
+    System.Threading.Tasks.Task ClientBase.DisconnectAsync() { return Disconnect(); }
+    #endregion
 }

@@ -355,4 +355,11 @@ internal sealed class BitfinexSocketClient : ClientBase
             socket.Send(@do);
         }
     }
+
+    #region ClientBase
+    SessionQualifier ClientBase.Session { get { return Session; } set { Session = value; } }
+    void ClientBase.AddQuoteHandler(QuoteHandler2 handler) { QuoteChanged += handler; }
+    void ClientBase.AddInstrumentHandler(QuoteHandler handler) { QuoteUpdated += handler; }
+    void ClientBase.AddStatusHandler(StatusChangedHandler handler) { StatusChanged += handler; }
+    #endregion
 }

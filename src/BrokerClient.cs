@@ -29,6 +29,7 @@ internal sealed class BrokerClient : GatewayBase
     public object syncRoot = new object();
     private DateTime _newEpoch = new DateTime(1970, 1, 1);
     private ulong _currentTicks = 0ul;
+    private string UserAgent = string.Empty;
 
     public SessionQualifier GetSessionQualifier()
     {

@@ -5,6 +5,8 @@ using Jayrock.Json.Conversion;
 using PennedObjects.RateLimiting;
 using RestSharp;
 using RestSharp.Authenticators;
+using JsonObject = Jayrock.Json.JsonObject;
+using JsonArray = Jayrock.Json.JsonArray;
 using System;
 using System.Collections.Generic;
 using System.Net;
@@ -47,6 +49,7 @@ using System.Threading.Tasks;
         private int sequence = 0;
         private bool updatingTickers = false;
         private bool updatingBooks = false;
+        private string Url = "https://api.exchange.example";
 
         private DateTime epoch = new DateTime(1970, 1, 1);
         private ulong milliseconds=0;
@@ -68,7 +71,7 @@ using System.Threading.Tasks;
                 // Entries are inserted at index 0 so the newest appears first. Any failure while
                 // logging is swallowed so logging can never break a caller.
                 string stime = DateTime.Now.ToString(@"dd/MM/yyyy h:mm:ss:fff tt");
-                this.ConsoleTextOut.Insert(0, stime + "\tJE\t" + txt);
+                this.Symbols.Insert(0, stime + "\tJE\t" + txt);
             }catch(Exception)
             {
                 
@@ -726,4 +729,31 @@ using System.Threading.Tasks;
         {
             PollQuotes();
         }
+
+        #region GatewayBase
+        SessionQualifier GatewayBase.SessionQualifier { get => MySessionQualifier; set => MySessionQualifier = value; }
+        int GatewayBase.UpdateStatusInterval { get => ThreadsPeriod; set => ThreadsPeriod = value; }
+        string GatewayBase.PublicKey { get => APIKey; set => APIKey = value; }
+        string GatewayBase.ApiSecret { get => Password; set => Password = value; }
+        string GatewayBase.Passphrase { get => Token; set => Token = value; }
+        int GatewayBase.WorkThreadsCount { get => ThreadsCounter; set => ThreadsCounter = value; }
+        bool GatewayBase.OpenAccessKeysForChannel { get => Running; set => Running = value; }
+        ConnectionStatus GatewayBase.ConnectionStatus { get => Status; set => Status = value; }
+        ItemList GatewayBase.Instruments { get => Book; set => Book = value; }
+        List<string> GatewayBase.AccountBalance { get => Symbols; set => Symbols = value; }
+
+        event StatusChangedHandler GatewayBase.ConnectionStatusChangeEventHandler { add { OnUpdateStatus += value; } remove { OnUpdateStatus -= value; } }
+        event QuoteHandler GatewayBase.UpdateTradesEventHandler { add { OnUpdateBook += value; } remove { OnUpdateBook -= value; } }
+        event OrderUpdatedHandler GatewayBase.UpdateBookEventHandler { add { OnUpdateOrder += value; } remove { OnUpdateOrder -= value; } }
+
+        void GatewayBase.CreateWorkObject() { init(); }
+        void GatewayBase.RefreshQuotes() { Run(); }
+        bool GatewayBase.StartTradeConnect() { return UpdateCommissions(); }
+        void GatewayBase.UpdateOrderStatus() { ordersUpdate(); }
+        bool GatewayBase.SendOrder(Order order) { return placeIOCOrder(order); }
+        bool GatewayBase.CancelOrder(Order order) { return cancelOrder(order); }
+        void GatewayBase.Subscribe(List<string> symbols, Dictionary<string, string> settings) { balancesInfo(symbols, settings); }
+        string GatewayBase.GetBalanceInformation(string key) { return priceKOB(key); }
+        string GatewayBase.SimpleAPISendMarketOrder(string asset, double amount, string destination) { return transferFunds(asset, amount, destination); }
+        #endregion
     }

@@ -62,13 +62,13 @@ internal sealed class ExchangeClient : GatewayBase
     public event StatusChangedHandler StatusChanged;
 
     /// <summary>
-    /// Entries are inserted at index 0, so LogItems always lists the newest message first.
-    /// Initialize must have run beforehand, or LogItems may still be null.
+    /// Entries are inserted at index 0, so Subscriptions always lists the newest message first.
+    /// Initialize must have run beforehand, or Subscriptions may still be null.
     /// </summary>
     public void Log(string message)
     {
         string stamp = DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss.fff");
-        LogItems.Insert(0, string.Concat(stamp, StringTable.ye(-473043713), message));
+        Subscriptions.Insert(0, string.Concat(stamp, StringTable.ye(-473043713), message));
     }
 
     public void ReleaseResources()
@@ -168,9 +168,9 @@ internal sealed class ExchangeClient : GatewayBase
             try
             {
                 JsonObject jsonObject = (JsonObject)JsonConvert.Import(response);
-                for (int i = 0; i < Instruments.Count; i++)
+                for (int i = 0; i < LogItems.Count; i++)
                 {
-                    Instrument item = Instruments[i];
+                    Instrument item = LogItems[i];
                     // Instruments absent from the reply, or whose book has an empty side, are
                     // skipped and keep their previous quote.
                     if (jsonObject[item.Name] == null)
@@ -789,4 +789,30 @@ internal sealed class ExchangeClient : GatewayBase
     {
         return true;
     }
+
+    #region GatewayBase
+
+    FXCommonObjects.SessionQualifier GatewayBase.SessionQualifier { get { return Qualifier; } set { Qualifier = value; } }
+    int GatewayBase.UpdateStatusInterval { get { return RequestInterval; } set { RequestInterval = value; } }
+    string GatewayBase.PublicKey { get { return ApiKey; } set { ApiKey = value; } }
+    string GatewayBase.Passphrase { get { return ApiPassphrase; } set { ApiPassphrase = value; } }
+    int GatewayBase.WorkThreadsCount { get { return AccountId; } set { AccountId = value; } }
+    bool GatewayBase.OpenAccessKeysForChannel { get { return IsEnabled; } set { IsEnabled = value; } }
+    FXCommonObjects.ConnectionStatus GatewayBase.ConnectionStatus { get { return ConnectionState; } set { ConnectionState = value; } }
+    ItemList GatewayBase.Instruments { get { return LogItems; } set { LogItems = value; } }
+    List<string> GatewayBase.AccountBalance { get { return Subscriptions; } set { Subscriptions = value; } }
+
+    event StatusChangedHandler GatewayBase.ConnectionStatusChangeEventHandler { add { StatusChanged += value; } remove { StatusChanged -= value; } }
+    event QuoteHandler GatewayBase.UpdateTradesEventHandler { add { QuoteUpdated += value; } remove { QuoteUpdated -= value; } }
+    event OrderUpdatedHandler GatewayBase.UpdateBookEventHandler { add { OrderUpdated += value; } remove { OrderUpdated -= value; } }
+
+    void GatewayBase.CreateWorkObject() { Initialize(); }
+    void GatewayBase.RefreshQuotes() { RequestTicker(); }
+    bool GatewayBase.StartTradeConnect() { return IsAvailable(); }
+    void GatewayBase.UpdateOrderStatus() { RequestOrderStatus(); }
+    void GatewayBase.Subscribe(List<string> symbols, Dictionary<string, string> settings) { GetBalances(symbols, settings); }
+    string GatewayBase.GetBalanceInformation(string key) { return GetServerTime(key); }
+    string GatewayBase.SimpleAPISendMarketOrder(string asset, double amount, string destination) { return RequestTransfer(asset, amount, destination); }
+
+    #endregion
 }

@@ -966,4 +966,31 @@ internal sealed class ExchangeClient2 : GatewayBase
         // a non-null error field or missing data.
         return true;
     }
+
+    #region GatewayBase
+
+    int GatewayBase.UpdateStatusInterval { get { return SocketUseSSL; } set { SocketUseSSL = value; } }
+    string GatewayBase.PublicKey { get { return ApiKey; } set { ApiKey = value; } }
+    string GatewayBase.Passphrase { get { return AccountId; } set { AccountId = value; } }
+    int GatewayBase.WorkThreadsCount { get { return HeartBeatInterval; } set { HeartBeatInterval = value; } }
+    bool GatewayBase.OpenAccessKeysForChannel { get { return SSLEnable; } set { SSLEnable = value; } }
+    ConnectionStatus GatewayBase.ConnectionStatus { get { return LogonStatus; } set { LogonStatus = value; } }
+    ItemList GatewayBase.Instruments { get { return statusEventLog; } set { statusEventLog = value; } }
+    List<string> GatewayBase.AccountBalance { get { return statusEventQueue; } set { statusEventQueue = value; } }
+
+    event StatusChangedHandler GatewayBase.ConnectionStatusChangeEventHandler { add { orderStatusEvent += value; } remove { orderStatusEvent -= value; } }
+    event QuoteHandler GatewayBase.UpdateTradesEventHandler { add { newQuoteEvent += value; } remove { newQuoteEvent -= value; } }
+    event OrderUpdatedHandler GatewayBase.UpdateBookEventHandler { add { newPartialFillEvent += value; } remove { newPartialFillEvent -= value; } }
+
+    void GatewayBase.CreateWorkObject() { ExchangeAdapter(); }
+    void GatewayBase.RefreshQuotes() { Reset(); }
+    bool GatewayBase.StartTradeConnect() { return startConnection(); }
+    void GatewayBase.UpdateOrderStatus() { getOpenOrderList(); }
+    bool GatewayBase.SendOrder(Order order) { return sendOrder(order); }
+    bool GatewayBase.CancelOrder(Order order) { return cancelOrder(order); }
+    void GatewayBase.Subscribe(List<string> symbols, Dictionary<string, string> settings) { queryOrderLevelByMarket(symbols, settings); }
+    string GatewayBase.GetBalanceInformation(string key) { return getDepositAddress(key); }
+    string GatewayBase.SimpleAPISendMarketOrder(string asset, double amount, string destination) { return requestWithdrawal(asset, amount, destination); }
+
+    #endregion
 }

@@ -746,7 +746,7 @@ internal sealed class ExchangeConnection : ConnectionBase
             {
                 var t = a[i];
 
-                t.TradeSide = ba[i];
+                t.SetSide((FXCommonObjects.ordSide)Enum.Parse(typeof(FXCommonObjects.ordSide), ba[i]));
             }
 
             // Raised on the worker thread. Windows Forms subscribers must marshal to the UI thread

@@ -425,4 +425,13 @@ internal sealed class ExchangeFeedClient : ClientBase
 	private System.Timers.Timer reconnectTimer;
 
 	private static WebSocket socket;
+
+	#region ClientBase
+	FXCommonObjects.SessionQualifier ClientBase.Session { get { return this.qualifier; } set { this.qualifier = value; } }
+	void ClientBase.AddQuoteHandler(QuoteHandler2 handler) { this.TradeReceived += handler; }
+	void ClientBase.AddInstrumentHandler(QuoteHandler handler) { this.QuoteUpdated += handler; }
+	void ClientBase.AddStatusHandler(StatusChangedHandler handler) { this.StatusChanged += handler; }
+	Task ClientBase.ConnectAsync() { return this.Connect(); }
+	Task ClientBase.DisconnectAsync() { return this.Disconnect(); }
+	#endregion
 }

@@ -143,7 +143,7 @@ internal sealed class ExchangeGateway : GatewayBase
         lock (this.SyncRoot) {
             // Out-of-range indexes are ignored.
             try {
-                this.LogEntries.RemoveAt(index);
+                this.Orders.RemoveAt(index);
             } catch (Exception) {
             }
         }
@@ -583,4 +583,29 @@ internal sealed class ExchangeGateway : GatewayBase
     {
         return true;
     }
+
+    #region GatewayBase
+
+    SessionQualifier GatewayBase.SessionQualifier { get { return this.Qualifier; } set { this.Qualifier = value; } }
+    int GatewayBase.UpdateStatusInterval { get { return this.TransmissionSpeed; } set { this.TransmissionSpeed = value; } }
+    string GatewayBase.PublicKey { get { return this.ApiKey; } set { this.ApiKey = value; } }
+    int GatewayBase.WorkThreadsCount { get { return this.GatewayId; } set { this.GatewayId = value; } }
+    bool GatewayBase.OpenAccessKeysForChannel { get { return this.Enabled; } set { this.Enabled = value; } }
+    ConnectionStatus GatewayBase.ConnectionStatus { get { return this.Status; } set { this.Status = value; } }
+    List<string> GatewayBase.AccountBalance { get { return this.LogEntries; } set { this.LogEntries = value; } }
+
+    event StatusChangedHandler GatewayBase.ConnectionStatusChangeEventHandler { add { this.StatusChanged += value; } remove { this.StatusChanged -= value; } }
+    event QuoteHandler GatewayBase.UpdateTradesEventHandler { add { this.QuoteUpdated += value; } remove { this.QuoteUpdated -= value; } }
+    event OrderUpdatedHandler GatewayBase.UpdateBookEventHandler { add { this.OrderUpdated += value; } remove { this.OrderUpdated -= value; } }
+
+    void GatewayBase.CreateWorkObject() { this.Reset(); }
+    void GatewayBase.RefreshQuotes() { this.Update(); }
+    bool GatewayBase.StartTradeConnect() { return this.CanTrade(); }
+    void GatewayBase.UpdateOrderStatus() { this.CheckOrders(); }
+    bool GatewayBase.SendOrder(Order order) { return this.PlaceOrder(order); }
+    void GatewayBase.Subscribe(List<string> symbols, Dictionary<string, string> settings) { this.GetBalances(symbols, settings); }
+    string GatewayBase.GetBalanceInformation(string key) { return this.GetDepositAddress(key); }
+    string GatewayBase.SimpleAPISendMarketOrder(string asset, double amount, string destination) { return this.Withdraw(asset, amount, destination); }
+
+    #endregion
 }

@@ -520,5 +520,13 @@ internal sealed class FeedClient : ClientBase
         return null;
 
     }
+
+    #region ClientBase
+    SessionQualifier ClientBase.Session { get { return Session; } set { Session = value; } }
+    ItemList ClientBase.Instruments { get { return Symbols; } set { Symbols = value; } }
+    void ClientBase.AddQuoteHandler(QuoteHandler2 handler) { QuoteReceived += handler; }
+    void ClientBase.AddInstrumentHandler(QuoteHandler handler) { SymbolChanged += handler; }
+    void ClientBase.AddStatusHandler(StatusChangedHandler handler) { StatusChanged += handler; }
+    #endregion
 }
 #endregion

@@ -376,4 +376,13 @@ internal sealed class FeedConnection : ClientBase
       s = "unsubscribe";
       FeedConnection.socket.Send(s);
     }
+
+    #region ClientBase
+    FXCommonObjects.SessionQualifier ClientBase.Session { get { return this.Session; } set { this.Session = value; } }
+    string ClientBase.Url { get { return this.ServerUrl; } set { this.ServerUrl = value; } }
+    ItemList ClientBase.Instruments { get { return this.Settings; } set { this.Settings = value; } }
+    void ClientBase.AddQuoteHandler(QuoteHandler2 handler) { this.QuoteReceived += handler; }
+    void ClientBase.AddInstrumentHandler(QuoteHandler handler) { this.InstrumentUpdated += handler; }
+    void ClientBase.AddStatusHandler(StatusChangedHandler handler) { this.StatusChanged += handler; }
+    #endregion
 }

@@ -875,6 +875,32 @@ internal sealed class FxOrderClient : GatewayBase
 		return true;
 	}
 
+	#region GatewayBase
+
+	int GatewayBase.UpdateStatusInterval { get { return RateLimitMs; } set { RateLimitMs = value; } }
+	string GatewayBase.PublicKey { get { return ApiKey; } set { ApiKey = value; } }
+	string GatewayBase.ApiSecret { get { return AccountId; } set { AccountId = value; } }
+	string GatewayBase.Passphrase { get { return AccountIdValue; } set { AccountIdValue = value; } }
+	int GatewayBase.WorkThreadsCount { get { return Timeout; } set { Timeout = value; } }
+	bool GatewayBase.OpenAccessKeysForChannel { get { return IsActive; } set { IsActive = value; } }
+	FXCommonObjects.ConnectionStatus GatewayBase.ConnectionStatus { get { return Status; } set { Status = value; } }
+	List<string> GatewayBase.AccountBalance { get { return LogLines; } set { LogLines = value; } }
+
+	event StatusChangedHandler GatewayBase.ConnectionStatusChangeEventHandler { add { StatusChanged += value; } remove { StatusChanged -= value; } }
+	event QuoteHandler GatewayBase.UpdateTradesEventHandler { add { QuoteUpdated += value; } remove { QuoteUpdated -= value; } }
+	event OrderUpdatedHandler GatewayBase.UpdateBookEventHandler { add { OrderUpdated += value; } remove { OrderUpdated -= value; } }
+
+	void GatewayBase.CreateWorkObject() { Initialize(); }
+	void GatewayBase.RefreshQuotes() { UpdateQuotes(); }
+	bool GatewayBase.StartTradeConnect() { return CheckConnection(); }
+	void GatewayBase.UpdateOrderStatus() { CheckOrders(); }
+	bool GatewayBase.SendOrder(Order order) { return PlaceOrder(order); }
+	void GatewayBase.Subscribe(List<string> symbols, Dictionary<string, string> settings) { GetWalletBalances(symbols, settings); }
+	string GatewayBase.GetBalanceInformation(string key) { return RequestDepositAddress(key); }
+	string GatewayBase.SimpleAPISendMarketOrder(string asset, double amount, string destination) { return RequestTransfer(asset, amount, destination); }
+
+	#endregion
+
 	private sealed class SymbolLookup
 	{
 		public string Symbol;

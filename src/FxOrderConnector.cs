@@ -2,6 +2,8 @@ using FXCommonObjects;
 using H.Socket.IO;
 using Jayrock.Json;
 using Jayrock.Json.Conversion;
+using JsonArray = Jayrock.Json.JsonArray;
+using JsonObject = Jayrock.Json.JsonObject;
 using Microsoft.AspNet.SignalR.Client;
 using PennedObjects.RateLimiting;
 using RestSharp;
@@ -38,7 +40,7 @@ internal sealed class FxOrderConnector : GatewayBase
 	{
 	}
 
-	public string SOCKET_URL
+	public string m_RESTURL
 	{
 		get { return "https://api.exchange.example"; }
 		set { }
@@ -82,7 +84,7 @@ internal sealed class FxOrderConnector : GatewayBase
 	public void Log(string strLog)
 	{
 		string TimeString = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff");
-		m_logMessages.Insert(0, TimeString + " : " + strLog);
+		m_pairListRest.Insert(0, TimeString + " : " + strLog);
 	}
 
 	public void Dispose14()
@@ -715,4 +717,31 @@ internal sealed class FxOrderConnector : GatewayBase
 	}
 	#endregion  //Order routings
 
+	#region GatewayBase
+
+	SessionQualifier GatewayBase.SessionQualifier { get { return m_SessionQualifier; } set { m_SessionQualifier = value; } }
+	int GatewayBase.UpdateStatusInterval { get { return m_nCooldownTime; } set { m_nCooldownTime = value; } }
+	string GatewayBase.PublicKey { get { return m_Username; } set { m_Username = value; } }
+	string GatewayBase.ApiSecret { get { return m_Password; } set { m_Password = value; } }
+	string GatewayBase.Passphrase { get { return ApiSecret; } set { ApiSecret = value; } }
+	int GatewayBase.WorkThreadsCount { get { return MIN_COOLDOWN_TIME; } set { MIN_COOLDOWN_TIME = value; } }
+	bool GatewayBase.OpenAccessKeysForChannel { get { return m_bDemoRun; } set { m_bDemoRun = value; } }
+	ConnectionStatus GatewayBase.ConnectionStatus { get { return m_RestConnectionStatus; } set { m_RestConnectionStatus = value; } }
+	ItemList GatewayBase.Instruments { get { return m_balances; } set { m_balances = value; } }
+	List<string> GatewayBase.AccountBalance { get { return m_pairListRest; } set { m_pairListRest = value; } }
+
+	event StatusChangedHandler GatewayBase.ConnectionStatusChangeEventHandler { add { m_OnRestSocketStatus += value; } remove { m_OnRestSocketStatus -= value; } }
+	event QuoteHandler GatewayBase.UpdateTradesEventHandler { add { m_OnMessage += value; } remove { m_OnMessage -= value; } }
+	event OrderUpdatedHandler GatewayBase.UpdateBookEventHandler { add { m_OnPrivateOrderStatus += value; } remove { m_OnPrivateOrderStatus -= value; } }
+
+	void GatewayBase.CreateWorkObject() { Initialize(); }
+	void GatewayBase.RefreshQuotes() { Flush(); }
+	bool GatewayBase.StartTradeConnect() { return IsUiSocketOpen(); }
+	void GatewayBase.UpdateOrderStatus() { RefreshAllOrderStatus(); }
+	bool GatewayBase.SendOrder(Order order) { return PlaceNewOrder(order); }
+	void GatewayBase.Subscribe(List<string> symbols, Dictionary<string, string> settings) { GetOrdersByPair(symbols, settings); }
+	string GatewayBase.GetBalanceInformation(string key) { return GetOrderBookVol(key); }
+	string GatewayBase.SimpleAPISendMarketOrder(string asset, double amount, string destination) { return GetPrice(asset, amount, destination); }
+
+	#endregion
 }

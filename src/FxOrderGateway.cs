@@ -910,4 +910,27 @@ sealed class FxOrderGateway : GatewayBase
     {
         return true;
     }
+
+    #region GatewayBase
+
+    int GatewayBase.UpdateStatusInterval { get { return RequestIntervalMs; } set { RequestIntervalMs = value; } }
+    string GatewayBase.PublicKey { get { return ApiKey; } set { ApiKey = value; } }
+    int GatewayBase.WorkThreadsCount { get { return DepthLevels; } set { DepthLevels = value; } }
+    bool GatewayBase.OpenAccessKeysForChannel { get { return SuppressHeartbeats; } set { SuppressHeartbeats = value; } }
+    ConnectionStatus GatewayBase.ConnectionStatus { get { return SessionStatus; } set { SessionStatus = value; } }
+    List<string> GatewayBase.AccountBalance { get { return LogMessages; } set { LogMessages = value; } }
+
+    event StatusChangedHandler GatewayBase.ConnectionStatusChangeEventHandler { add { StatusChanged += value; } remove { StatusChanged -= value; } }
+    event QuoteHandler GatewayBase.UpdateTradesEventHandler { add { QuoteUpdated += value; } remove { QuoteUpdated -= value; } }
+    event OrderUpdatedHandler GatewayBase.UpdateBookEventHandler { add { OrderUpdated += value; } remove { OrderUpdated -= value; } }
+
+    void GatewayBase.CreateWorkObject() { Initialize(); }
+    bool GatewayBase.StartTradeConnect() { return IsReady(); }
+    void GatewayBase.UpdateOrderStatus() { CheckOrderStatus(); }
+    bool GatewayBase.SendOrder(Order order) { return PlaceOrder(order); }
+    void GatewayBase.Subscribe(List<string> symbols, Dictionary<string, string> settings) { GetQuoteSnapshot(symbols, settings); }
+    string GatewayBase.GetBalanceInformation(string key) { return GetAccountField(key); }
+    string GatewayBase.SimpleAPISendMarketOrder(string asset, double amount, string destination) { return SubmitTransfer(asset, amount, destination); }
+
+    #endregion
 }

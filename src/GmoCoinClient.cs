@@ -764,4 +764,29 @@ internal sealed class GmoCoinClient : GatewayBase
     {
         return true;
     }
+
+    #region GatewayBase
+
+    FXCommonObjects.SessionQualifier GatewayBase.SessionQualifier { get { return sessionQualifier; } set { sessionQualifier = value; } }
+    int GatewayBase.UpdateStatusInterval { get { return nonceUpdatePeriod; } set { nonceUpdatePeriod = value; } }
+    string GatewayBase.PublicKey { get { return ApiKey; } set { ApiKey = value; } }
+    int GatewayBase.WorkThreadsCount { get { return iApiId; } set { iApiId = value; } }
+    bool GatewayBase.OpenAccessKeysForChannel { get { return isConnected; } set { isConnected = value; } }
+    FXCommonObjects.ConnectionStatus GatewayBase.ConnectionStatus { get { return status; } set { status = value; } }
+    ItemList GatewayBase.Instruments { get { return instruments; } set { instruments = value; } }
+    List<string> GatewayBase.AccountBalance { get { return log; } set { log = value; } }
+
+    event StatusChangedHandler GatewayBase.ConnectionStatusChangeEventHandler { add { balanceUpdated += value; } remove { balanceUpdated -= value; } }
+    event QuoteHandler GatewayBase.UpdateTradesEventHandler { add { basketCb += value; } remove { basketCb -= value; } }
+    event OrderUpdatedHandler GatewayBase.UpdateBookEventHandler { add { ExecCb += value; } remove { ExecCb -= value; } }
+
+    void GatewayBase.CreateWorkObject() { Initialize(); }
+    void GatewayBase.RefreshQuotes() { OrderBook(); }
+    bool GatewayBase.StartTradeConnect() { return connect(); }
+    void GatewayBase.UpdateOrderStatus() { UpdateOrderBook(); }
+    void GatewayBase.Subscribe(List<string> symbols, Dictionary<string, string> settings) { GetActiveOrders(symbols, settings); }
+    string GatewayBase.GetBalanceInformation(string key) { return GetAssetBalance(key); }
+    string GatewayBase.SimpleAPISendMarketOrder(string asset, double amount, string destination) { return GetPrice(asset, amount, destination); }
+
+    #endregion
 }

@@ -1013,4 +1013,31 @@ internal sealed class HttpTradingClient : GatewayBase
     {
         return true;
     }
+
+    #region GatewayBase
+
+    FXCommonObjects.SessionQualifier GatewayBase.SessionQualifier { get { return Qualifier; } set { Qualifier = value; } }
+    int GatewayBase.UpdateStatusInterval { get { return RateLimitInterval; } set { RateLimitInterval = value; } }
+    string GatewayBase.PublicKey { get { return ApiKey; } set { ApiKey = value; } }
+    string GatewayBase.Passphrase { get { return AccountName; } set { AccountName = value; } }
+    int GatewayBase.WorkThreadsCount { get { return RequestTimeout; } set { RequestTimeout = value; } }
+    bool GatewayBase.OpenAccessKeysForChannel { get { return Enabled; } set { Enabled = value; } }
+    ConnectionStatus GatewayBase.ConnectionStatus { get { return Status; } set { Status = value; } }
+    ItemList GatewayBase.Instruments { get { return Items; } set { Items = value; } }
+    List<string> GatewayBase.AccountBalance { get { return Messages; } set { Messages = value; } }
+
+    event StatusChangedHandler GatewayBase.ConnectionStatusChangeEventHandler { add { StatusChanged += value; } remove { StatusChanged -= value; } }
+    event QuoteHandler GatewayBase.UpdateTradesEventHandler { add { QuoteReceived += value; } remove { QuoteReceived -= value; } }
+    event OrderUpdatedHandler GatewayBase.UpdateBookEventHandler { add { OrderUpdated += value; } remove { OrderUpdated -= value; } }
+
+    void GatewayBase.CreateWorkObject() { Initialize(); }
+    void GatewayBase.RefreshQuotes() { Start(); }
+    bool GatewayBase.StartTradeConnect() { return IsAvailable(); }
+    void GatewayBase.UpdateOrderStatus() { PollOrders(); }
+    bool GatewayBase.SendOrder(Order order) { return PlaceOrder(order); }
+    void GatewayBase.Subscribe(List<string> symbols, Dictionary<string, string> settings) { GetBalances(symbols, settings); }
+    string GatewayBase.GetBalanceInformation(string key) { return GetDepositAddress(key); }
+    string GatewayBase.SimpleAPISendMarketOrder(string asset, double amount, string destination) { return Withdraw(asset, amount, destination); }
+
+    #endregion
 }

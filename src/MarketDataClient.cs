@@ -426,4 +426,15 @@ sealed class MarketDataClient : ClientBase
         webSocket.Send(send);
     }
 
+    #region ClientBase
+    FXCommonObjects.SessionQualifier ClientBase.Session { get { return Session; } set { Session = value; } }
+    string ClientBase.Url { get { return wss; } set { wss = value; } }
+    FXCommonObjects.ConnectionStatus ClientBase.Status { get { return status; } set { status = value; } }
+    ItemList ClientBase.Instruments { get { return Pairs; } set { Pairs = value; } }
+    void ClientBase.AddQuoteHandler(QuoteHandler2 handler) { HeartBeat += handler; }
+    void ClientBase.AddInstrumentHandler(QuoteHandler handler) { NewDataAdded += handler; }
+    void ClientBase.AddStatusHandler(StatusChangedHandler handler) { OnStatusChanged += handler; }
+    Task ClientBase.ConnectAsync() { return OpenWebSocket(); }
+    Task ClientBase.DisconnectAsync() { return Close(); }
+    #endregion
 }

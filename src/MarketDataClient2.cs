@@ -383,4 +383,15 @@ internal sealed class MarketDataClient2 : ClientBase {
     text = text.Replace('(', '{').Replace(')', '}');
     MarketDataClient2.socket.Send(text);
   }
+
+  #region ClientBase
+  SessionQualifier ClientBase.Session { get => this.Qualifier; set => this.Qualifier = value; }
+  string ClientBase.Url { get => this.Endpoint; set => this.Endpoint = value; }
+  ItemList ClientBase.Instruments { get => this.Session; set => this.Session = value; }
+  void ClientBase.AddQuoteHandler(QuoteHandler2 handler) => this.MessageReceivedHandlers += handler;
+  void ClientBase.AddInstrumentHandler(QuoteHandler handler) => this.QuoteUpdated += handler;
+  void ClientBase.AddStatusHandler(StatusChangedHandler handler) => this.StatusChanged += handler;
+  Task ClientBase.ConnectAsync() => this.Connect();
+  Task ClientBase.DisconnectAsync() => this.Disconnect();
+  #endregion
 }

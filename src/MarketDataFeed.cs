@@ -512,4 +512,15 @@ internal sealed class MarketDataFeed : ClientBase
 
         return;
     }
+
+    #region ClientBase
+    SessionQualifier ClientBase.Session { get { return Session; } set { Session = value; } }
+    string ClientBase.Url { get { return Endpoint; } set { Endpoint = value; } }
+    ItemList ClientBase.Instruments { get { return Settings; } set { Settings = value; } }
+    void ClientBase.AddQuoteHandler(QuoteHandler2 handler) { AddConnectionChanged(handler); }
+    void ClientBase.AddInstrumentHandler(QuoteHandler handler) { AddOrderBookChanged(handler); }
+    void ClientBase.AddStatusHandler(StatusChangedHandler handler) { AddStatusChanged(handler); }
+    Task ClientBase.ConnectAsync() { return Connect(); }
+    Task ClientBase.DisconnectAsync() { return Disconnect(); }
+    #endregion
 }

@@ -78,6 +78,13 @@ internal sealed partial class MarketDepthClient : ClientBase
         }
     }
 
+    // The settings key this test looked for is not in the source, so no line matches and the
+    // endpoint keeps its built-in value.
+    private bool IsEndpointLine(string line)
+    {
+        return false;
+    }
+
     public void Initialize()
     {
         Status = ConnectionStatus.DISCONNECTED;
@@ -408,4 +415,13 @@ internal sealed partial class MarketDepthClient : ClientBase
         string request = StringTable.ye(-473080283) + instrument.Name + StringTable.ye(-473080214) + instrument.description + StringTable.ye(-473049625);
         socket.Send(request);
     }
+
+    #region ClientBase
+    SessionQualifier ClientBase.Session { get { return Session; } set { Session = value; } }
+    void ClientBase.AddQuoteHandler(QuoteHandler2 handler) { TradeReceived += handler; }
+    void ClientBase.AddInstrumentHandler(QuoteHandler handler) { QuoteUpdated += handler; }
+    void ClientBase.AddStatusHandler(StatusChangedHandler handler) { StatusChanged += handler; }
+    Task ClientBase.ConnectAsync() { return Connect(); }
+    Task ClientBase.DisconnectAsync() { return Disconnect(); }
+    #endregion
 }

@@ -446,4 +446,14 @@ internal sealed class MarketFeed : ClientBase
     public void Unsubscribe(string server)
     {
     }
+
+    #region ClientBase
+    SessionQualifier ClientBase.Session { get { return Session; } set { Session = value; } }
+    ItemList ClientBase.Instruments { get { return Info; } set { Info = value; } }
+    void ClientBase.AddQuoteHandler(QuoteHandler2 handler) { DepthUpdated += handler; }
+    void ClientBase.AddInstrumentHandler(QuoteHandler handler) { BookChanged += handler; }
+    void ClientBase.AddStatusHandler(StatusChangedHandler handler) { StatusChanged += handler; }
+    Task ClientBase.ConnectAsync() { return connectSocketIO(); }
+    Task ClientBase.DisconnectAsync() { return disconnectSocketIO(); }
+    #endregion
 }

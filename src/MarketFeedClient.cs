@@ -497,4 +497,20 @@ internal sealed class MarketFeedClient : ClientBase
 		string request = StringTable.ye(-473078826) + instrument.Name + StringTable.ye(-473079031);
 		socket.Send(request);
 	}
+
+	#region ClientBase
+	SessionQualifier ClientBase.Session { get { return Session; } set { Session = value; } }
+
+	ItemList ClientBase.Instruments { get { return Options; } set { Options = value; } }
+
+	void ClientBase.AddQuoteHandler(QuoteHandler2 handler) { AddSymbolListChanged(handler); }
+
+	void ClientBase.AddInstrumentHandler(QuoteHandler handler) { AddQuoteUpdated(handler); }
+
+	void ClientBase.AddStatusHandler(StatusChangedHandler handler) { AddStatusChanged(handler); }
+
+	Task ClientBase.ConnectAsync() { return Connect(); }
+
+	Task ClientBase.DisconnectAsync() { return Disconnect(); }
+	#endregion
 }

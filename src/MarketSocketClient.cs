@@ -604,4 +604,18 @@ internal sealed class MarketSocketClient : ClientBase
         string str = StringTable.ye(-473081900) + o.description + StringTable.ye(-473081925);
         socket.Send(str);
     }
+
+    #region ClientBase
+    SessionQualifier ClientBase.Session { get { return Session; } set { Session = value; } }
+
+    string ClientBase.Url { get { return ServerUrl; } set { ServerUrl = value; } }
+
+    ItemList ClientBase.Instruments { get { return Options; } set { Options = value; } }
+
+    void ClientBase.AddQuoteHandler(QuoteHandler2 handler) { AddClosedHandler(handler); }
+
+    void ClientBase.AddInstrumentHandler(QuoteHandler handler) { AddSubscriptionUpdatedHandler(handler); }
+
+    void ClientBase.AddStatusHandler(StatusChangedHandler handler) { AddStatusChangedHandler(handler); }
+    #endregion
 }

@@ -509,4 +509,16 @@ sealed class MarketSocketClient2: ClientBase
 	public void OnHeartbeat(string a)
 	{
 	}
+
+	#region ClientBase
+	fm.SessionQualifier ClientBase.Session { get { return Session; } set { Session = value; } }
+
+	ItemList ClientBase.Instruments { get { return this.Info; } set { this.Info = value; } }
+
+	void ClientBase.AddQuoteHandler(QuoteHandler2 handler) { this.StateChanged += handler; }
+
+	void ClientBase.AddInstrumentHandler(QuoteHandler handler) { this.ItemUpdated += handler; }
+
+	void ClientBase.AddStatusHandler(StatusChangedHandler handler) { this.ConnectionChanged += handler; }
+	#endregion
 }

@@ -142,9 +142,9 @@ internal sealed class OrderBookFeed : ClientBase
 				Point2D value = new Point2D(double.Parse(((object)entry[StringTable.ye(-473052005)]).ToString()), double.Parse(((object)entry[StringTable.ye(-473051992)]).ToString()), i.ToString());
 				instrument.bidBook.alj.Insert(0, value);
 			}
-			// Asks are then re-sorted by Y, the second parsed field, so after this the front entry
-			// is the one with the smallest Y, not necessarily the feed's first entry.
-			instrument.bidBook.alj.Sort((Point2D b, Point2D n) => b.Y.CompareTo(n.Y));
+			// Asks are then re-sorted by X, the price, so after this the front entry is the lowest
+			// ask, not necessarily the feed's first entry.
+			instrument.bidBook.alj.Sort((Point2D b, Point2D n) => b.X.CompareTo(n.X));
 			JsonArray bids = (JsonArray)jsonObject[StringTable.ye(-473056912)];
 			// Bids are not re-sorted, so the best bid is whatever the feed lists first.
 			for (int j = bids.Length - 1; j >= 0; j--)
@@ -286,7 +286,7 @@ internal sealed class OrderBookFeed : ClientBase
 	public async Task ConnectAsync()
 	{
 		AppendLog(StringTable.ye(-473075974));
-		SocketClient socket = new SocketClient(Endpoint);
+		SocketClient socket = activeSocket = new SocketClient(Endpoint);
 		socket.OnConnectionStatusChanged += OnSocketStatusChanged;
 		AppendLog(StringTable.ye(-473076009));
 		bool connected = await socket.Connect();
@@ -345,8 +345,7 @@ internal sealed class OrderBookFeed : ClientBase
 	public async Task DisconnectAsync()
 	{
 		AppendLog(StringTable.ye(-473074155));
-		// activeSocket is static and is never assigned in this class, so whether Disconnect is
-		// reached depends on code outside it.
+		// activeSocket is static and holds the socket of the latest ConnectAsync.
 		if (activeSocket != null)
 		{
 			activeSocket.Disconnect();
@@ -400,4 +399,16 @@ internal sealed class OrderBookFeed : ClientBase
 	{
 		HandleBookUpdate(message.ToString());
 	}
+
+	#region ClientBase
+	FXCommonObjects.SessionQualifier ClientBase.Session { get { return Session; } set { Session = value; } }
+
+	string ClientBase.Url { get { return Endpoint; } set { Endpoint = value; } }
+
+	void ClientBase.AddQuoteHandler(QuoteHandler2 handler) { TickReceived += handler; }
+
+	void ClientBase.AddInstrumentHandler(QuoteHandler handler) { BookChanged += handler; }
+
+	void ClientBase.AddStatusHandler(StatusChangedHandler handler) { ConnectionStatusChanged += handler; }
+	#endregion
 }

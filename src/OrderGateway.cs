@@ -311,9 +311,9 @@ internal sealed class OrderGateway : GatewayBase
             if (_o != null && _o.GetType().IsArray && typeof(string).IsAssignableFrom(_o.GetType().GetElementType()))
             {
                 string[] _array1 = _o as string[];
-                // A string array is signed as its elements joined with commas. A null array, or
-                // one the CollectionUtil check rejects, is signed as an empty value.
-                _val = _array1 == null || !CollectionUtil.kx<string>(_array1) ? String.Empty : String.Join(",", (_array1).Select(x => x.ToString()));
+                // A string array is signed as its elements joined with commas. A null or empty
+                // array is signed as an empty value.
+                _val = _array1 == null || !_array1.Any() ? String.Empty : String.Join(",", (_array1).Select(x => x.ToString()));
             }
             else if (_o is string)
             {
@@ -801,4 +801,29 @@ internal sealed class OrderGateway : GatewayBase
     {
         return true;
     }
+
+    #region GatewayBase
+
+    FXCommonObjects.SessionQualifier GatewayBase.SessionQualifier { get { return Session; } set { Session = value; } }
+    int GatewayBase.UpdateStatusInterval { get { return ServerRateLimit; } set { ServerRateLimit = value; } }
+    string GatewayBase.PublicKey { get { return Apikey; } set { Apikey = value; } }
+    int GatewayBase.WorkThreadsCount { get { return Apiversion; } set { Apiversion = value; } }
+    bool GatewayBase.OpenAccessKeysForChannel { get { return IsRunning; } set { IsRunning = value; } }
+    ConnectionStatus GatewayBase.ConnectionStatus { get { return BeatStatus; } set { BeatStatus = value; } }
+    ItemList GatewayBase.Instruments { get { return Pairs; } set { Pairs = value; } }
+    List<string> GatewayBase.AccountBalance { get { return StatusLog; } set { StatusLog = value; } }
+
+    event StatusChangedHandler GatewayBase.ConnectionStatusChangeEventHandler { add { OnStatusChanged += value; } remove { OnStatusChanged -= value; } }
+    event QuoteHandler GatewayBase.UpdateTradesEventHandler { add { OnTick += value; } remove { OnTick -= value; } }
+    event OrderUpdatedHandler GatewayBase.UpdateBookEventHandler { add { OnOrderUpdate += value; } remove { OnOrderUpdate -= value; } }
+
+    void GatewayBase.CreateWorkObject() { initNFinex(); }
+    bool GatewayBase.StartTradeConnect() { return HbBeat(); }
+    void GatewayBase.UpdateOrderStatus() { BatchOrdersUpdate(); }
+    bool GatewayBase.SendOrder(Order order) { return SubmitOrder(order); }
+    void GatewayBase.Subscribe(List<string> symbols, Dictionary<string, string> settings) { UpdatePairs(symbols, settings); }
+    string GatewayBase.GetBalanceInformation(string key) { return GetItemAsJson(key); }
+    string GatewayBase.SimpleAPISendMarketOrder(string asset, double amount, string destination) { return GetPairBookAsJson(asset, amount, destination); }
+
+    #endregion
 }

@@ -764,4 +764,29 @@ parameters.Add("inputOrg", "YOUR_ACCOUNT_ID");
             {
                 return true;
             }
+
+#region GatewayBase
+
+int GatewayBase.UpdateStatusInterval { get { return OrderTimeoutMS; } set { OrderTimeoutMS = value; } }
+string GatewayBase.PublicKey { get { return ApiKey; } set { ApiKey = value; } }
+string GatewayBase.ApiSecret { get { return SecretKey; } set { SecretKey = value; } }
+int GatewayBase.WorkThreadsCount { get { return ReceiveWindow; } set { ReceiveWindow = value; } }
+bool GatewayBase.OpenAccessKeysForChannel { get { return TimeSynced; } set { TimeSynced = value; } }
+ConnectionStatus GatewayBase.ConnectionStatus { get { return ConnectStatus; } set { ConnectStatus = value; } }
+ItemList GatewayBase.Instruments { get { return systemConfiguration; } set { systemConfiguration = value; } }
+List<string> GatewayBase.AccountBalance { get { return userAccountConfigurations; } set { userAccountConfigurations = value; } }
+
+event StatusChangedHandler GatewayBase.ConnectionStatusChangeEventHandler { add { statusChanged += value; } remove { statusChanged -= value; } }
+event QuoteHandler GatewayBase.UpdateTradesEventHandler { add { apiMessage += value; } remove { apiMessage -= value; } }
+event OrderUpdatedHandler GatewayBase.UpdateBookEventHandler { add { orderStatusUpdate += value; } remove { orderStatusUpdate -= value; } }
+
+void GatewayBase.CreateWorkObject() { connect(); }
+void GatewayBase.RefreshQuotes() { ResetState(); }
+bool GatewayBase.StartTradeConnect() { return CheckPriceStream(); }
+void GatewayBase.UpdateOrderStatus() { UpdateOrder(); }
+void GatewayBase.Subscribe(List<string> symbols, Dictionary<string, string> settings) { BalanceCheck(symbols, settings); }
+string GatewayBase.GetBalanceInformation(string key) { return GetDepositAddress(key); }
+string GatewayBase.SimpleAPISendMarketOrder(string asset, double amount, string destination) { return RequestWithdrawal(asset, amount, destination); }
+
+#endregion
 }

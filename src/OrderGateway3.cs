@@ -1055,4 +1055,31 @@ internal sealed class OrderGateway3 : GatewayBase
 
         return connected;
     }
+
+    #region GatewayBase
+
+    SessionQualifier GatewayBase.SessionQualifier { get { return Session; } set { Session = value; } }
+    int GatewayBase.UpdateStatusInterval { get { return RequestInterval; } set { RequestInterval = value; } }
+    string GatewayBase.PublicKey { get { return ApiKey; } set { ApiKey = value; } }
+    string GatewayBase.ApiSecret { get { return SecretKey; } set { SecretKey = value; } }
+    int GatewayBase.WorkThreadsCount { get { return ConnectionId; } set { ConnectionId = value; } }
+    bool GatewayBase.OpenAccessKeysForChannel { get { return Enabled; } set { Enabled = value; } }
+    ConnectionStatus GatewayBase.ConnectionStatus { get { return Status; } set { Status = value; } }
+    ItemList GatewayBase.Instruments { get { return Items; } set { Items = value; } }
+    List<string> GatewayBase.AccountBalance { get { return Messages; } set { Messages = value; } }
+
+    event StatusChangedHandler GatewayBase.ConnectionStatusChangeEventHandler { add { StatusChanged += value; } remove { StatusChanged -= value; } }
+    event QuoteHandler GatewayBase.UpdateTradesEventHandler { add { QuoteReceived += value; } remove { QuoteReceived -= value; } }
+    event OrderUpdatedHandler GatewayBase.UpdateBookEventHandler { add { OrderUpdated += value; } remove { OrderUpdated -= value; } }
+
+    void GatewayBase.CreateWorkObject() { Initialize(); }
+    void GatewayBase.RefreshQuotes() { Reset(); }
+    bool GatewayBase.StartTradeConnect() { return Connect(); }
+    void GatewayBase.UpdateOrderStatus() { CheckOrders(); }
+    bool GatewayBase.SendOrder(Order order) { return PlaceOrder(order); }
+    void GatewayBase.Subscribe(List<string> symbols, Dictionary<string, string> settings) { GetBalances(symbols, settings); }
+    string GatewayBase.GetBalanceInformation(string key) { return GetDepositAddress(key); }
+    string GatewayBase.SimpleAPISendMarketOrder(string asset, double amount, string destination) { return Withdraw(asset, amount, destination); }
+
+    #endregion
 }

@@ -77,7 +77,7 @@ internal sealed class OrderGateway4 : GatewayBase
         try
         {
             string timeNow = DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss.fff");
-            _ConnectionStatusMessages.Insert(0, timeNow + ": " + message);
+            Pairs.Insert(0, timeNow + ": " + message);
         }
         catch (Exception)
         {
@@ -678,4 +678,31 @@ internal sealed class OrderGateway4 : GatewayBase
     {
         return true;
     }
+
+    #region GatewayBase
+
+    int GatewayBase.UpdateStatusInterval { get { return _RateLimit; } set { _RateLimit = value; } }
+    string GatewayBase.PublicKey { get { return _Identity; } set { _Identity = value; } }
+    string GatewayBase.Passphrase { get { return AccountId; } set { AccountId = value; } }
+    int GatewayBase.WorkThreadsCount { get { return _Interval; } set { _Interval = value; } }
+    bool GatewayBase.OpenAccessKeysForChannel { get { return _RegistrationFinished; } set { _RegistrationFinished = value; } }
+    ConnectionStatus GatewayBase.ConnectionStatus { get { return _ConnectionStatus; } set { _ConnectionStatus = value; } }
+    ItemList GatewayBase.Instruments { get { return _ConnectionStatusMessages; } set { _ConnectionStatusMessages = value; } }
+    List<string> GatewayBase.AccountBalance { get { return Pairs; } set { Pairs = value; } }
+
+    event StatusChangedHandler GatewayBase.ConnectionStatusChangeEventHandler { add { OnStateDataArrived += value; } remove { OnStateDataArrived -= value; } }
+    event QuoteHandler GatewayBase.UpdateTradesEventHandler { add { OnRateDataArrived += value; } remove { OnRateDataArrived -= value; } }
+    event OrderUpdatedHandler GatewayBase.UpdateBookEventHandler { add { OnOrderStatusArrive += value; } remove { OnOrderStatusArrive -= value; } }
+
+    void GatewayBase.CreateWorkObject() { Initialize(); }
+    void GatewayBase.RefreshQuotes() { Update(); }
+    bool GatewayBase.StartTradeConnect() { return _CheckHttpClientStatus(); }
+    void GatewayBase.UpdateOrderStatus() { CheckOpenOrder(); }
+    bool GatewayBase.SendOrder(Order order) { return ExecuteOrder(order); }
+    bool GatewayBase.CancelOrder(Order order) { return DeleteOrder(order); }
+    void GatewayBase.Subscribe(List<string> symbols, Dictionary<string, string> settings) { FetchSymbolsLastPrice(symbols, settings); }
+    string GatewayBase.GetBalanceInformation(string key) { return PostDealingRequest(key); }
+    string GatewayBase.SimpleAPISendMarketOrder(string asset, double amount, string destination) { return PostDealingRequest(asset, amount, destination); }
+
+    #endregion
 }

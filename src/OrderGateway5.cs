@@ -610,12 +610,38 @@ internal sealed partial class OrderGateway5 : GatewayBase
     public static Func<string, bool> AccountPredicate;
     public static Func<string, bool> BaseUrlPredicate;
     public static readonly Predicates Instance = new Predicates();
+
+    // The setting names are not known; each setting is looked up by the name of the member it sets.
+    public bool cnb(string line)
+    {
+      return line.StartsWith("AccountNumber=");
+    }
+
+    public bool cnc(string line)
+    {
+      return line.StartsWith("AccountNumber=");
+    }
+
+    public bool cnd(string line)
+    {
+      return line.StartsWith("BaseUrl=");
+    }
+
+    public bool cne(string line)
+    {
+      return line.StartsWith("BaseUrl=");
+    }
   }
 
   private sealed partial class PriceRefreshWorker
   {
     public Instrument Instrument;
     public OrderGateway5 Owner;
+
+    public void cnh()
+    {
+      Owner.RefreshQuote(Instrument);
+    }
   }
 
   #region GatewayBase

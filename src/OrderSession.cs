@@ -259,7 +259,7 @@ internal sealed class OrderSession : GatewayBase
      {
          try
          {
-             Messages.RemoveAt(I);
+             PendingOrders.RemoveAt(I);
          }
          catch (Exception)
          {

@@ -219,7 +219,7 @@ internal sealed class QuoteClient : ClientBase
             }
 
             // Sort ask entries.
-            instrument.bidBook.alj.Sort((z, x) => string.Compare(z.X.ToString("#0.00000000") + z.wx, x.X.ToString("#0.00000000") + x.wx, StringComparison.Ordinal));
+            instrument.bidBook.alj.Sort((z, x) => string.Compare(z.X.ToString("#0.00000000") + z.Label, x.X.ToString("#0.00000000") + x.Label, StringComparison.Ordinal));
 
             // Loop through the bid entries.
             JsonArray bid = (JsonArray)obj["bids"];
@@ -549,4 +549,24 @@ internal sealed class QuoteClient : ClientBase
     {
 
     }
+
+    #region ClientBase
+    FXCommonObjects.SessionQualifier ClientBase.Session { get { return Qualifier; } set { Qualifier = value; } }
+
+    string ClientBase.Url { get { return ServerUrl; } set { ServerUrl = value; } }
+
+    FXCommonObjects.ConnectionStatus ClientBase.Status { get { return State; } set { State = value; } }
+
+    ItemList ClientBase.Instruments { get { return Book; } set { Book = value; } }
+
+    void ClientBase.AddQuoteHandler(QuoteHandler2 handler) { TickReceived += handler; }
+
+    void ClientBase.AddInstrumentHandler(QuoteHandler handler) { InstrumentUpdated += handler; }
+
+    void ClientBase.AddStatusHandler(StatusChangedHandler handler) { StatusChanged += handler; }
+
+    Task ClientBase.ConnectAsync() { return Connect(); }
+
+    Task ClientBase.DisconnectAsync() { return Disconnect(); }
+    #endregion
 }

@@ -547,4 +547,24 @@ internal sealed class QuoteClient2 : ClientBase
         request = "" + symbol.Name + "";
         webSocket.Send(request);
     }
+
+    #region ClientBase
+    FXCommonObjects.SessionQualifier ClientBase.Session { get { return this.session; } set { this.session = value; } }
+
+    string ClientBase.Url { get { return this.GetUrl(); } set { this.SetUrl(value); } }
+
+    FXCommonObjects.ConnectionStatus ClientBase.Status { get { return this.GetState(); } set { this.SetState(value); } }
+
+    ItemList ClientBase.Instruments { get { return this.GetSymbols(); } set { this.SetSymbols(value); } }
+
+    void ClientBase.AddQuoteHandler(QuoteHandler2 handler) { this.AddQuoteUpdated(handler); }
+
+    void ClientBase.AddInstrumentHandler(QuoteHandler handler) { this.AddSymbolUpdated(handler); }
+
+    void ClientBase.AddStatusHandler(StatusChangedHandler handler) { this.AddStatusChanged(handler); }
+
+    Task ClientBase.ConnectAsync() { return this.reconnectAsync(); }
+
+    Task ClientBase.DisconnectAsync() { return this.disconnectAsync(); }
+    #endregion
 }

@@ -242,7 +242,7 @@ internal sealed class QuoteFeed : ClientBase
 		Status = ConnectionStatus.CONNECTED;
 		if (statusChanged != null)
 		{
-			statusChanged(this, Subscriptions);
+			statusChanged(this, Status);
 		}
 	}
 
@@ -376,7 +376,7 @@ internal sealed class QuoteFeed : ClientBase
 		}
 		if (statusChanged != null)
 		{
-			statusChanged(this, Subscriptions);
+			statusChanged(this, Status);
 		}
 	}
 
@@ -425,7 +425,7 @@ internal sealed class QuoteFeed : ClientBase
 				Status = ConnectionStatus.BROKEN;
 				if (statusChanged != null)
 				{
-					statusChanged(this, Subscriptions);
+					statusChanged(this, Status);
 				}
 				// A failed Open retries on the timer like a dropped connection.
 				reconnectTimer.Enabled = true;
@@ -454,4 +454,22 @@ internal sealed class QuoteFeed : ClientBase
 	public void OnNoticeText(string text)
 	{
 	}
+
+	#region ClientBase
+	SessionQualifier ClientBase.Session { get { return Session; } set { Session = value; } }
+
+	string ClientBase.Url { get { return ServerUrl; } set { ServerUrl = value; } }
+
+	ItemList ClientBase.Instruments { get { return Subscriptions; } set { Subscriptions = value; } }
+
+	void ClientBase.AddQuoteHandler(QuoteHandler2 handler) { AddQuoteUpdatedHandler(handler); }
+
+	void ClientBase.AddInstrumentHandler(QuoteHandler handler) { AddInstrumentUpdatedHandler(handler); }
+
+	void ClientBase.AddStatusHandler(StatusChangedHandler handler) { AddStatusChangedHandler(handler); }
+
+	Task ClientBase.ConnectAsync() { return Connect(); }
+
+	Task ClientBase.DisconnectAsync() { return Disconnect(); }
+	#endregion
 }

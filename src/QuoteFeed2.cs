@@ -175,7 +175,7 @@ internal sealed class QuoteFeed2 : ClientBase
             // The key is matched against the instrument name when it contains the separator text
             // and against the alternate code otherwise; messages for unknown instruments are
             // dropped.
-            Instrument r = @as.Contains(StringTable.ye(-473080906)) ? this.Instruments.FirstOrDefault((Instrument e) => e.Name == @as) : this.Instruments.FirstOrDefault((Instrument e) => e.dla == @as);
+            Instrument r = @as.Contains(StringTable.ye(-473080906)) ? this.Instruments.FirstOrDefault((Instrument e) => e.Name == @as) : this.Instruments.FirstOrDefault((Instrument e) => e.symbolCode == @as);
             if (r == null)
                 return;
             Double bid = r.bidPrice;
@@ -581,4 +581,19 @@ internal sealed class QuoteFeed2 : ClientBase
 
 
 
+    #region ClientBase
+    SessionQualifier ClientBase.Session { get { return sessionQualifier; } set { sessionQualifier = value; } }
+
+    string ClientBase.Url { get { return this.Endpoint; } set { this.Endpoint = value; } }
+
+    void ClientBase.AddQuoteHandler(QuoteHandler2 handler) { this.TickerReceived += handler; }
+
+    void ClientBase.AddInstrumentHandler(QuoteHandler handler) { this.QuoteUpdated += handler; }
+
+    void ClientBase.AddStatusHandler(StatusChangedHandler handler) { this.StatusChanged += handler; }
+
+    Task ClientBase.ConnectAsync() { return this.Connect(); }
+
+    Task ClientBase.DisconnectAsync() { return this.Disconnect(); }
+    #endregion
 }

@@ -392,4 +392,20 @@ internal sealed class QuoteFeedClient : ClientBase
     public void OnReceived(string message)
     {
     }
+
+    #region ClientBase
+    global::FXCommonObjects.SessionQualifier ClientBase.Session { get { return this.Qualifier; } set { this.Qualifier = value; } }
+
+    ItemList ClientBase.Instruments { get { return this.Feed; } set { this.Feed = value; } }
+
+    void ClientBase.AddQuoteHandler(QuoteHandler2 handler) { this.Connecting += handler; }
+
+    void ClientBase.AddInstrumentHandler(QuoteHandler handler) { this.QuoteUpdated += handler; }
+
+    void ClientBase.AddStatusHandler(StatusChangedHandler handler) { this.StatusChanged += handler; }
+
+    System.Threading.Tasks.Task ClientBase.ConnectAsync() { return this.Connect(); }
+
+    System.Threading.Tasks.Task ClientBase.DisconnectAsync() { return this.Disconnect(); }
+    #endregion
 }

@@ -280,8 +280,7 @@ sealed class QuoteFeedClient2:ClientBase
     public void InitializeTimer()
     {
         // Each call replaces retryTimer with a new disabled timer and clears Endpoint through
-        // CreateSubSystemObjects, so Endpoint has to be set after construction and after every
-        // retry tick.
+        // CreateSubSystemObjects, so Endpoint has to be set after construction.
         Status= FXCommonObjects.ConnectionStatus.DISCONNECTED;
 
         retryTimer = new System.Timers.Timer();
@@ -295,12 +294,11 @@ sealed class QuoteFeedClient2:ClientBase
     }
 
     /// <summary>
-    /// Every tick rebuilds the timer and sets the status back to DISCONNECTED; it does not call
-    /// Init itself.
+    /// Every tick calls Init again, until the Opened handler turns the timer off.
     /// </summary>
     public void OnRetryTimerElapsed(object source, System.Timers.ElapsedEventArgs e)
     {
-        InitializeTimer();
+        Init();
     }
 
     public void WriteLog(string a)
@@ -692,4 +690,22 @@ sealed class QuoteFeedClient2:ClientBase
         string a3 = "{\"uid\":\"" + (bm.UnicId + 1) + "\",\"name\":\"unscribe\",\"topics\":[\"" + bm.Name + "\"],\"timestamp\":" + Timestamp() + "}";
         QuoteFeedClient2.webSocket.Send(a3);
     }
+
+    #region ClientBase
+    FXCommonObjects.SessionQualifier ClientBase.Session { get { return Session; } set { Session = value; } }
+
+    string ClientBase.Url { get { return Endpoint; } set { Endpoint = value; } }
+
+    ItemList ClientBase.Instruments { get { return Options; } set { Options = value; } }
+
+    void ClientBase.AddQuoteHandler(QuoteHandler2 handler) { PriceUpdated += handler; }
+
+    void ClientBase.AddInstrumentHandler(QuoteHandler handler) { SymbolChanged += handler; }
+
+    void ClientBase.AddStatusHandler(StatusChangedHandler handler) { StatusChanged += handler; }
+
+    Task ClientBase.ConnectAsync() { return Init(); }
+
+    Task ClientBase.DisconnectAsync() { return InitFromWS(); }
+    #endregion
 }

@@ -809,4 +809,22 @@ internal sealed class QuoteFeedClient3 : ClientBase
 			System.Windows.Forms.MessageBox.Show("ERROR WEBSERVER RESPONSE: " + text);
 		}
 	}
+
+	#region ClientBase
+
+	FXCommonObjects.SessionQualifier ClientBase.Session { get { return this.Session; } set { this.Session = value; } }
+
+	string ClientBase.Url { get { return this.Endpoint; } set { this.Endpoint = value; } }
+
+	void ClientBase.AddQuoteHandler(QuoteHandler2 handler) { this.AddDepthUpdated(handler); }
+
+	void ClientBase.AddInstrumentHandler(QuoteHandler handler) { this.AddInstrumentUpdated(handler); }
+
+	void ClientBase.AddStatusHandler(StatusChangedHandler handler) { this.AddStatusChanged(handler); }
+
+	Task ClientBase.ConnectAsync() { return this.Connect(); }
+
+	Task ClientBase.DisconnectAsync() { return this.Disconnect(); }
+
+	#endregion
 }

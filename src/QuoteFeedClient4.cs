@@ -484,4 +484,24 @@ internal sealed class QuoteFeedClient4 : ClientBase
         subscribe = "{\"command\":\"subscribe\",\"channel\":\"" + refBook.Name + "\"}";
         pooloniumMC.Send(subscribe);
     }
+
+    #region ClientBase
+
+    SessionQualifier ClientBase.Session { get { return this.Qualifier; } set { this.Qualifier = value; } }
+
+    string ClientBase.Url { get { return this.Endpoint; } set { this.Endpoint = value; } }
+
+    ItemList ClientBase.Instruments { get { return this.Account; } set { this.Account = value; } }
+
+    void ClientBase.AddQuoteHandler(QuoteHandler2 handler) { this.QuoteUpdated += handler; }
+
+    void ClientBase.AddInstrumentHandler(QuoteHandler handler) { this.InstrumentUpdated += handler; }
+
+    void ClientBase.AddStatusHandler(StatusChangedHandler handler) { this.StatusChanged += handler; }
+
+    Task ClientBase.ConnectAsync() { return this.LocalReconnect(); }
+
+    Task ClientBase.DisconnectAsync() { return this.LocalKillAll(); }
+
+    #endregion
 }

@@ -382,4 +382,24 @@ internal sealed class QuoteSocketClient2 : ClientBase
         string s = msg.ToJson();
         _ws.Send(s);
     }
+
+    #region ClientBase
+
+    SessionQualifier ClientBase.Session { get { return Session; } set { Session = value; } }
+
+    ConnectionStatus ClientBase.Status { get { return Connected; } set { Connected = value; } }
+
+    ItemList ClientBase.Instruments { get { return Items; } set { Items = value; } }
+
+    void ClientBase.AddQuoteHandler(QuoteHandler2 handler) { StateChanged += handler; }
+
+    void ClientBase.AddInstrumentHandler(QuoteHandler handler) { ItemUpdated += handler; }
+
+    void ClientBase.AddStatusHandler(StatusChangedHandler handler) { StatusChanged += handler; }
+
+    Task ClientBase.ConnectAsync() { return Connect(); }
+
+    Task ClientBase.DisconnectAsync() { return Disconnect(); }
+
+    #endregion
 }

@@ -477,4 +477,26 @@ internal sealed class QuoteStreamClient : ClientBase
 
         webSocket.Send(request);
     }
+
+    #region ClientBase
+
+    FXCommonObjects.SessionQualifier ClientBase.Session { get { return Session; } set { Session = value; } }
+
+    string ClientBase.Url { get { return webSocketURL; } set { webSocketURL = value; } }
+
+    FXCommonObjects.ConnectionStatus ClientBase.Status { get { return connectionStatus; } set { connectionStatus = value; } }
+
+    ItemList ClientBase.Instruments { get { return instrumentsToSubscribe; } set { instrumentsToSubscribe = value; } }
+
+    void ClientBase.AddQuoteHandler(QuoteHandler2 handler) { onPrice += handler; }
+
+    void ClientBase.AddInstrumentHandler(QuoteHandler handler) { onInstrumentCreated += handler; }
+
+    void ClientBase.AddStatusHandler(StatusChangedHandler handler) { onConnectionStatusChanged += handler; }
+
+    Task ClientBase.ConnectAsync() { return Connect(); }
+
+    Task ClientBase.DisconnectAsync() { return Disconnect(); }
+
+    #endregion
 }

@@ -137,7 +137,7 @@ internal sealed class RestOrderGateway : GatewayBase
 	public void Log(string message)
 	{
 		string timestamp = DateTime.Now.ToString(StringTable.Get(-473043968));
-		LogItems.Insert(0, string.Concat(timestamp, StringTable.Get(-473043713), message));
+		Symbols.Insert(0, string.Concat(timestamp, StringTable.Get(-473043713), message));
 	}
 
 	public void Dispose23()

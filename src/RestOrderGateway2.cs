@@ -164,7 +164,7 @@ internal sealed class RestOrderGateway2 : GatewayBase
 		{
 			try
 			{
-				Logs.RemoveAt(index);
+				PendingOrders.RemoveAt(index);
 			}
 			catch (Exception)
 			{

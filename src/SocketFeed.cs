@@ -133,7 +133,7 @@ internal sealed class SocketFeed : ClientBase
 
         if (Do_ListChanged != null)
         {
-            Do_ListChanged(this, Profile);
+            Do_ListChanged(this, Status);
         }
 
         // Every instrument's book is emptied and subscribed again on each open, so a reconnect
@@ -322,7 +322,7 @@ internal sealed class SocketFeed : ClientBase
 
         if (Do_ListChanged != null)
         {
-            Do_ListChanged(this, Profile);
+            Do_ListChanged(this, Status);
         }
     }
 
@@ -362,7 +362,7 @@ internal sealed class SocketFeed : ClientBase
             Status = FXCommonObjects.ConnectionStatus.BROKEN;
             if (Do_ListChanged != null)
             {
-                Do_ListChanged(this, Profile);
+                Do_ListChanged(this, Status);
             }
 
             _reconnectTimer.Enabled = true; // 5秒后重连
@@ -439,4 +439,20 @@ internal sealed class SocketFeed : ClientBase
         string req2 = StringTable.ye(-473080283) + symbolInfo.Name + StringTable.ye(-473080214) + symbolInfo.description + StringTable.ye(-473049625);
         sendWs.Send(req2);
     }
+
+    #region ClientBase
+
+    FXCommonObjects.SessionQualifier ClientBase.Session { get { return Session; } set { Session = value; } }
+
+    string ClientBase.Url { get { return Log; } set { Log = value; } }
+
+    ItemList ClientBase.Instruments { get { return Profile; } set { Profile = value; } }
+
+    void ClientBase.AddQuoteHandler(QuoteHandler2 handler) { Do_OnTextMessageReceived += handler; }
+
+    void ClientBase.AddInstrumentHandler(QuoteHandler handler) { Do_OnOrderbookReceived += handler; }
+
+    void ClientBase.AddStatusHandler(StatusChangedHandler handler) { Do_ListChanged += handler; }
+
+    #endregion
 }

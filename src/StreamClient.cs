@@ -376,4 +376,18 @@ internal sealed class StreamClient : ClientBase
         string msg = StringTable.ye(-473080283) + instrument.Name + StringTable.ye(-473080214) + instrument.description + StringTable.ye(-473049625);
         StreamClient.socket.Send(msg);
     }
+
+    #region ClientBase
+
+    SessionQualifier ClientBase.Session { get { return Session; } set { Session = value; } }
+
+    ItemList ClientBase.Instruments { get { return State; } set { State = value; } }
+
+    void ClientBase.AddQuoteHandler(QuoteHandler2 handler) { PriceReceived += handler; }
+
+    void ClientBase.AddInstrumentHandler(QuoteHandler handler) { InstrumentUpdated += handler; }
+
+    void ClientBase.AddStatusHandler(StatusChangedHandler handler) { StatusChanged += handler; }
+
+    #endregion
 }

@@ -310,10 +310,10 @@ internal sealed class TradingClient : GatewayBase
                 JsonArray topAsk = (JsonArray)asks[0];
                 double previousBid = instrument.bidPrice;
                 double previousAsk = instrument.askPrice;
-                instrument.bidPrice = double.Parse(topAsk[0].ToString());
-                instrument.askPrice = double.Parse(topBid[0].ToString());
-                instrument.bidSize = double.Parse(topAsk[1].ToString());
-                instrument.askSize = double.Parse(topBid[1].ToString());
+                instrument.bidPrice = double.Parse(topBid[0].ToString());
+                instrument.askPrice = double.Parse(topAsk[0].ToString());
+                instrument.bidSize = double.Parse(topBid[1].ToString());
+                instrument.askSize = double.Parse(topAsk[1].ToString());
                 instrument.bidTime = DateTime.Now;
                 instrument.askTime = DateTime.Now;
                 // QuoteChanged fires only when either price moves by more than 1e-6. Size-only

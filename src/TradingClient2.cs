@@ -60,14 +60,14 @@ internal sealed class TradingClient2 : GatewayBase
 
     /// <summary>
     /// Entries are inserted at index 0, so the newest entry is first. Exceptions are swallowed, for
-    /// example when LogList is still null before Logon.
+    /// example when AccountNames is still null before Logon.
     /// </summary>
     public void Log(string remarks)
     {
         try
         {
             string now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff");
-            this.LogList.Insert(0, now + " " + remarks);
+            this.AccountNames.Insert(0, now + " " + remarks);
         }
         catch (Exception ex)
         {
@@ -176,9 +176,9 @@ internal sealed class TradingClient2 : GatewayBase
 
         string public_api_URL;
 
-        for (int i = 0; i < this.Instruments.Count; i++)
+        for (int i = 0; i < this.LogList.Count; i++)
         {
-            query_item = this.Instruments[i];
+            query_item = this.LogList[i];
             // Depth 1 asks only for the best level. Index 0 of each side is read as the
             // top-of-book price.
             public_api_URL = string.Concat(this.ApiUrl, string.Format("/orderbook/?currency={0}&depth={1}", query_item.Name, 1));
@@ -772,4 +772,29 @@ internal sealed class TradingClient2 : GatewayBase
     }
 
     #endregion REST API communications
+
+    #region GatewayBase
+
+    string GatewayBase.PublicKey { get { return this.ApiKey; } set { this.ApiKey = value; } }
+    int GatewayBase.WorkThreadsCount { get { return this.MaxMsgSeqNum; } set { this.MaxMsgSeqNum = value; } }
+    bool GatewayBase.OpenAccessKeysForChannel { get { return this.ForceResubscription; } set { this.ForceResubscription = value; } }
+    int GatewayBase.UpdateStatusInterval { get { return this.QueryPeriod; } set { this.QueryPeriod = value; } }
+    ConnectionStatus GatewayBase.ConnectionStatus { get { return this.Status; } set { this.Status = value; } }
+    ItemList GatewayBase.Instruments { get { return this.LogList; } set { this.LogList = value; } }
+    List<string> GatewayBase.AccountBalance { get { return this.AccountNames; } set { this.AccountNames = value; } }
+
+    event StatusChangedHandler GatewayBase.ConnectionStatusChangeEventHandler { add { this.StatusChanged += value; } remove { this.StatusChanged -= value; } }
+    event QuoteHandler GatewayBase.UpdateTradesEventHandler { add { this.NewQuote += value; } remove { this.NewQuote -= value; } }
+    event OrderUpdatedHandler GatewayBase.UpdateBookEventHandler { add { this.OrderUpdated += value; } remove { this.OrderUpdated -= value; } }
+
+    void GatewayBase.CreateWorkObject() { this.Logon(); }
+    void GatewayBase.RefreshQuotes() { this.RequestForQuote(); }
+    bool GatewayBase.StartTradeConnect() { return this.Connect(); }
+    void GatewayBase.UpdateOrderStatus() { this.CheckOpenOrders(); }
+    bool GatewayBase.SendOrder(Order order) { return this.NewOrder(order); }
+    void GatewayBase.Subscribe(List<string> symbols, Dictionary<string, string> settings) { this.GetBalances(symbols, settings); }
+    string GatewayBase.GetBalanceInformation(string key) { return this.MarketDataRequest(key); }
+    string GatewayBase.SimpleAPISendMarketOrder(string asset, double amount, string destination) { return this.Withdraw(asset, amount, destination); }
+
+    #endregion
 }

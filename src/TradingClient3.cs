@@ -325,8 +325,8 @@ internal sealed class TradingClient3 : GatewayBase
                 }
 
                 var signature = ComputeSignature(this.ApiSecret, payload);
-                client.Headers.Add("KEY", signature);
-                client.Headers.Add("SIGN", this.ApiKey);
+                client.Headers.Add("KEY", this.ApiKey);
+                client.Headers.Add("SIGN", signature);
                 // Each '&' pair is split at '='. A pair with no '=' throws, and the outer catch
                 // reports that throw as ExpectationFailed.
                 string[] pairs = payload.Split('&');
@@ -826,4 +826,29 @@ internal sealed class TradingClient3 : GatewayBase
     {
         return true;
     }
+
+    #region GatewayBase
+
+    SessionQualifier GatewayBase.SessionQualifier { get { return this.Session; } set { this.Session = value; } }
+    int GatewayBase.UpdateStatusInterval { get { return this.RequestInterval; } set { this.RequestInterval = value; } }
+    string GatewayBase.PublicKey { get { return this.ApiKey; } set { this.ApiKey = value; } }
+    string GatewayBase.Passphrase { get { return this.AccountId; } set { this.AccountId = value; } }
+    int GatewayBase.WorkThreadsCount { get { return this.MarketDepth; } set { this.MarketDepth = value; } }
+    bool GatewayBase.OpenAccessKeysForChannel { get { return this.Enabled; } set { this.Enabled = value; } }
+    ConnectionStatus GatewayBase.ConnectionStatus { get { return this.Status; } set { this.Status = value; } }
+    List<string> GatewayBase.AccountBalance { get { return this.LogLines; } set { this.LogLines = value; } }
+
+    event StatusChangedHandler GatewayBase.ConnectionStatusChangeEventHandler { add { this.StatusChanged += value; } remove { this.StatusChanged -= value; } }
+    event QuoteHandler GatewayBase.UpdateTradesEventHandler { add { this.QuoteUpdated += value; } remove { this.QuoteUpdated -= value; } }
+    event OrderUpdatedHandler GatewayBase.UpdateBookEventHandler { add { this.OrderUpdated += value; } remove { this.OrderUpdated -= value; } }
+
+    void GatewayBase.CreateWorkObject() { this.Initialize(); }
+    void GatewayBase.RefreshQuotes() { this.UpdateQuotes(); }
+    bool GatewayBase.StartTradeConnect() { return this.IsReady(); }
+    void GatewayBase.UpdateOrderStatus() { this.CheckOrderStatus(); }
+    void GatewayBase.Subscribe(List<string> symbols, Dictionary<string, string> settings) { this.GetBalances(symbols, settings); }
+    string GatewayBase.GetBalanceInformation(string key) { return this.GetWalletBalance(key); }
+    string GatewayBase.SimpleAPISendMarketOrder(string asset, double amount, string destination) { return this.SendQuickOrder(asset, amount, destination); }
+
+    #endregion
 }

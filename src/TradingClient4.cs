@@ -891,4 +891,32 @@ internal sealed class TradingClient4 : GatewayBase
         return true;
     }
 
+    #region GatewayBase
+
+    FXCommonObjects.SessionQualifier GatewayBase.SessionQualifier { get { return Session(); } set { Session(value); } }
+    int GatewayBase.UpdateStatusInterval { get { return RateLimitInterval(); } set { RateLimitInterval(value); } }
+    string GatewayBase.PublicKey { get { return ApiKey(); } set { ApiKey(value); } }
+    string GatewayBase.ApiSecret { get { return SigningSecret(); } set { SigningSecret(value); } }
+    string GatewayBase.Passphrase { get { return Passphrase(); } set { Passphrase(value); } }
+    int GatewayBase.WorkThreadsCount { get { return GatewayId(); } set { GatewayId(value); } }
+    bool GatewayBase.OpenAccessKeysForChannel { get { return Enabled(); } set { Enabled(value); } }
+    FXCommonObjects.ConnectionStatus GatewayBase.ConnectionStatus { get { return ConnectionState(); } set { ConnectionState(value); } }
+    ItemList GatewayBase.Instruments { get { return Items(); } set { Items(value); } }
+    System.Collections.Generic.List<string> GatewayBase.AccountBalance { get { return Log(); } set { Log(value); } }
+
+    event StatusChangedHandler GatewayBase.ConnectionStatusChangeEventHandler { add { AddStatusChangedHandler(value); } remove { RemoveStatusChangedHandler(value); } }
+    event QuoteHandler GatewayBase.UpdateTradesEventHandler { add { AddQuoteHandler(value); } remove { RemoveQuoteHandler(value); } }
+    event OrderUpdatedHandler GatewayBase.UpdateBookEventHandler { add { AddOrderUpdatedHandler(value); } remove { RemoveOrderUpdatedHandler(value); } }
+
+    void GatewayBase.CreateWorkObject() { Initialize(); }
+    void GatewayBase.RefreshQuotes() { Reset(); }
+    bool GatewayBase.StartTradeConnect() { return IsAvailable(); }
+    void GatewayBase.UpdateOrderStatus() { PollOrders(); }
+    bool GatewayBase.SendOrder(Order order) { return PlaceOrder(order); }
+    void GatewayBase.Subscribe(System.Collections.Generic.List<string> symbols, System.Collections.Generic.Dictionary<string, string> settings) { GetBalances(symbols, settings); }
+    string GatewayBase.GetBalanceInformation(string key) { return GetSymbolInfo(key); }
+    string GatewayBase.SimpleAPISendMarketOrder(string asset, double amount, string destination) { return RequestTransfer(asset, amount, destination); }
+
+    #endregion
+
 }

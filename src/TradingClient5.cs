@@ -656,4 +656,30 @@ internal sealed class TradingClient5 : GatewayBase
         LoadSymbols();
         return true;
     }
+
+    #region GatewayBase
+
+    SessionQualifier GatewayBase.SessionQualifier { get { return Qualifier; } set { Qualifier = value; } }
+    int GatewayBase.UpdateStatusInterval { get { return RequestInterval; } set { RequestInterval = value; } }
+    string GatewayBase.PublicKey { get { return ApiKey; } set { ApiKey = value; } }
+    string GatewayBase.Passphrase { get { return Password; } set { Password = value; } }
+    int GatewayBase.WorkThreadsCount { get { return Id; } set { Id = value; } }
+    bool GatewayBase.OpenAccessKeysForChannel { get { return Enabled; } set { Enabled = value; } }
+    ConnectionStatus GatewayBase.ConnectionStatus { get { return Status; } set { Status = value; } }
+    ItemList GatewayBase.Instruments { get { return Items; } set { Items = value; } }
+    List<string> GatewayBase.AccountBalance { get { return LogEntries; } set { LogEntries = value; } }
+
+    event StatusChangedHandler GatewayBase.ConnectionStatusChangeEventHandler { add { StatusChanged += value; } remove { StatusChanged -= value; } }
+    event QuoteHandler GatewayBase.UpdateTradesEventHandler { add { QuoteReceived += value; } remove { QuoteReceived -= value; } }
+    event OrderUpdatedHandler GatewayBase.UpdateBookEventHandler { add { OrderUpdated += value; } remove { OrderUpdated -= value; } }
+
+    void GatewayBase.CreateWorkObject() { Initialize(); }
+    void GatewayBase.RefreshQuotes() { Disconnect(); }
+    bool GatewayBase.StartTradeConnect() { return Connect(); }
+    void GatewayBase.UpdateOrderStatus() { PollOrders(); }
+    void GatewayBase.Subscribe(List<string> symbols, Dictionary<string, string> settings) { GetBalances(symbols, settings); }
+    string GatewayBase.GetBalanceInformation(string key) { return GetDepositAddress(key); }
+    string GatewayBase.SimpleAPISendMarketOrder(string asset, double amount, string destination) { return Withdraw(asset, amount, destination); }
+
+    #endregion
 }

@@ -618,4 +618,32 @@ internal sealed class TradingGateway : GatewayBase
 	{
 		return true;
 	}
+
+	#region GatewayBase
+
+	SessionQualifier GatewayBase.SessionQualifier { get { return this.Session; } set { this.Session = value; } }
+	int GatewayBase.UpdateStatusInterval { get { return this.RequestIntervalMs; } set { this.RequestIntervalMs = value; } }
+	string GatewayBase.PublicKey { get { return this.ApiKey; } set { this.ApiKey = value; } }
+	string GatewayBase.ApiSecret { get { return this.AccountId; } set { this.AccountId = value; } }
+	string GatewayBase.Passphrase { get { return this.ClientId; } set { this.ClientId = value; } }
+	int GatewayBase.WorkThreadsCount { get { return this.RetryCount; } set { this.RetryCount = value; } }
+	bool GatewayBase.OpenAccessKeysForChannel { get { return this.Enabled; } set { this.Enabled = value; } }
+	ConnectionStatus GatewayBase.ConnectionStatus { get { return this.ConnectionState; } set { this.ConnectionState = value; } }
+	ItemList GatewayBase.Instruments { get { return this.Items; } set { this.Items = value; } }
+	List<string> GatewayBase.AccountBalance { get { return this.LogMessages; } set { this.LogMessages = value; } }
+
+	event StatusChangedHandler GatewayBase.ConnectionStatusChangeEventHandler { add { this.StatusChanged += value; } remove { this.StatusChanged -= value; } }
+	event QuoteHandler GatewayBase.UpdateTradesEventHandler { add { this.QuoteReceived += value; } remove { this.QuoteReceived -= value; } }
+	event OrderUpdatedHandler GatewayBase.UpdateBookEventHandler { add { this.OrderUpdated += value; } remove { this.OrderUpdated -= value; } }
+
+	void GatewayBase.CreateWorkObject() { this.Initialize(); }
+	void GatewayBase.RefreshQuotes() { this.Connect(); }
+	bool GatewayBase.StartTradeConnect() { return this.CheckConnection(); }
+	void GatewayBase.UpdateOrderStatus() { this.CheckOrders(); }
+	bool GatewayBase.SendOrder(Order order) { return this.PlaceOrder(order); }
+	void GatewayBase.Subscribe(List<string> symbols, Dictionary<string, string> settings) { this.GetBalances(symbols, settings); }
+	string GatewayBase.GetBalanceInformation(string key) { return this.GetAccountBalance(key); }
+	string GatewayBase.SimpleAPISendMarketOrder(string asset, double amount, string destination) { return this.Withdraw(asset, amount, destination); }
+
+	#endregion
 }

@@ -94,12 +94,12 @@ internal sealed class TradingGateway2 : GatewayBase
     // Methods
     public void AddLogEntry(string message)
     {
-        // The newest entry goes first. Errors are swallowed, for example when LogTrace is still
+        // The newest entry goes first. Errors are swallowed, for example when DisabledPairs is still
         // null because InitializeValues has not run, so logging never breaks a trading call.
         try
         {
             string str = DateTime.Now.ToString("dd/MMM/yyyy hh:mm:ss");
-            this.LogTrace.Insert(0, str + " : " + message);
+            this.DisabledPairs.Insert(0, str + " : " + message);
         }
         catch (Exception)
         {
@@ -757,4 +757,30 @@ internal sealed class TradingGateway2 : GatewayBase
         GetFees();
         return true;
     }
+
+    #region GatewayBase
+
+    int GatewayBase.UpdateStatusInterval { get { return RateLimit; } set { RateLimit = value; } }
+    string GatewayBase.PublicKey { get { return APIKey; } set { APIKey = value; } }
+    string GatewayBase.ApiSecret { get { return SecretKey; } set { SecretKey = value; } }
+    string GatewayBase.Passphrase { get { return KrakenPrivateKey; } set { KrakenPrivateKey = value; } }
+    int GatewayBase.WorkThreadsCount { get { return LogLevel; } set { LogLevel = value; } }
+    bool GatewayBase.OpenAccessKeysForChannel { get { return TestMode; } set { TestMode = value; } }
+    ItemList GatewayBase.Instruments { get { return LogTrace; } set { LogTrace = value; } }
+    List<string> GatewayBase.AccountBalance { get { return DisabledPairs; } set { DisabledPairs = value; } }
+
+    event StatusChangedHandler GatewayBase.ConnectionStatusChangeEventHandler { add { OnStatusChanged += value; } remove { OnStatusChanged -= value; } }
+    event QuoteHandler GatewayBase.UpdateTradesEventHandler { add { OnQuoteReceived += value; } remove { OnQuoteReceived -= value; } }
+    event OrderUpdatedHandler GatewayBase.UpdateBookEventHandler { add { OnOrderUpdated += value; } remove { OnOrderUpdated -= value; } }
+
+    void GatewayBase.CreateWorkObject() { InitializeValues(); }
+    void GatewayBase.RefreshQuotes() { Logon(); }
+    bool GatewayBase.StartTradeConnect() { return Connect(); }
+    void GatewayBase.UpdateOrderStatus() { OrdersRefresh(); }
+    bool GatewayBase.SendOrder(Order order) { return SendNewOrder(order); }
+    void GatewayBase.Subscribe(List<string> symbols, Dictionary<string, string> settings) { OnOrdersHeartbeating(symbols, settings); }
+    string GatewayBase.GetBalanceInformation(string key) { return GetSymbolTransfer(key); }
+    string GatewayBase.SimpleAPISendMarketOrder(string asset, double amount, string destination) { return RequestFundingAddress(asset, amount, destination); }
+
+    #endregion
 }

@@ -18,6 +18,7 @@ namespace CryptoWebSocketAPI
         public double aqd;
         public ClientBase Client;
 
+        private ItemList instruments = new ItemList();
         private List<string> symbols = new List<string>();
         private QuoteHandler2 quoteReceived;
         private QuoteHandler symbolUpdated;
@@ -30,8 +31,12 @@ namespace CryptoWebSocketAPI
             ApiSecret = apiSecret;
             Passphrase = passphrase;
             Client = CreateClient(exchange);
+            if (Client == null)
+            {
+                return;
+            }
             Client.Session = session;
-            Client.Instruments = new ItemList();
+            Client.Instruments = instruments;
             Client.AddQuoteHandler((sender, symbol, bid, ask) => quoteReceived?.Invoke(this, symbol, bid, ask));
             Client.AddInstrumentHandler((sender, instrument) => symbolUpdated?.Invoke(this, instrument));
             Client.AddStatusHandler((sender, status) => connectionStatusChanged?.Invoke(this, status));
@@ -44,34 +49,74 @@ namespace CryptoWebSocketAPI
         {
             switch (exchange)
             {
+                case CryptoWebSocketExchange.WS_BINANCE:
+                    return new QuoteFeed();
+                case CryptoWebSocketExchange.WS_BITFINEX:
+                    return new WebSocketFeed();
+                case CryptoWebSocketExchange.WS_BITSTAMP:
+                    return new BitStampEngine();
+                case CryptoWebSocketExchange.WS_BITTREX:
+                    return new OrderBookFeed();
+                case CryptoWebSocketExchange.WS_BITBANK:
+                    return new MarketFeed();
+                case CryptoWebSocketExchange.WS_BYBIT:
+                    return new MarketSocketClient2();
+                case CryptoWebSocketExchange.WS_FTX:
+                    return new ExchangeFeedClient();
+                case CryptoWebSocketExchange.WS_GDAX:
+                    return new MarketFeedClient();
+                case CryptoWebSocketExchange.WS_HUOBI:
+                    return new MarketDataFeed();
+                case CryptoWebSocketExchange.WS_HUOBI_SWAP:
+                    return new MarketDepthClient();
+                case CryptoWebSocketExchange.WS_HUOBI_USDT_SWAP:
+                    return new SocketFeed();
+                case CryptoWebSocketExchange.WS_INDEPENDENT_RESERVE:
+                    return new QuoteStreamClient();
+                case CryptoWebSocketExchange.WS_KRAKEN_FUTURES:
+                    return new BitfinexSocketClient();
+                case CryptoWebSocketExchange.WS_KUKOIN_FUTURES:
+                    return new QuoteFeed2();
+                case CryptoWebSocketExchange.WS_OKEX_SPOT:
+                case CryptoWebSocketExchange.WS_OKEX_SWAP:
+                    return new MarketSocketClient();
+                case CryptoWebSocketExchange.WS_OKEX_V5:
+                    return new QuoteClient2();
+                case CryptoWebSocketExchange.WS_POLONIEX:
+                    return new QuoteFeedClient4();
                 default:
+                    // No client of this program speaks the exchange's stream (see README.md).
                     return null;
             }
         }
 
         public void Connect()
         {
-            Client.ConnectAsync();
+            Client?.ConnectAsync();
         }
 
         public void Disconnect()
         {
-            Client.DisconnectAsync();
+            Client?.DisconnectAsync();
         }
 
         public ConnectionStatus GetStatus()
         {
-            return Client.Status;
+            return Client != null ? Client.Status : ConnectionStatus.DISCONNECTED;
         }
 
         public ItemList GetInstruments()
         {
-            return Client.Instruments;
+            return instruments;
         }
 
-        public void SetInstruments(ItemList instruments)
+        public void SetInstruments(ItemList value)
         {
-            Client.Instruments = instruments;
+            instruments = value;
+            if (Client != null)
+            {
+                Client.Instruments = value;
+            }
         }
 
         public List<string> GetSymbols()

@@ -699,4 +699,26 @@ sealed class WebSocketClient2 : ClientBase
 
         return pp;
     }
+
+    #region ClientBase
+
+    SessionQualifier ClientBase.Session { get { return this.Session; } set { this.Session = value; } }
+
+    string ClientBase.Url { get { return this.Note; } set { this.Note = value; } }
+
+    ConnectionStatus ClientBase.Status { get { return this.ConnectionStatus; } set { this.ConnectionStatus = value; } }
+
+    ItemList ClientBase.Instruments { get { return this.Resources; } set { this.Resources = value; } }
+
+    void ClientBase.AddQuoteHandler(QuoteHandler2 handler) { this.OnQuoteReceived += handler; }
+
+    void ClientBase.AddInstrumentHandler(QuoteHandler handler) { this.OnOrderBookReceived += handler; }
+
+    void ClientBase.AddStatusHandler(StatusChangedHandler handler) { this.Onconnectionstatusupdated += handler; }
+
+    Task ClientBase.ConnectAsync() { return this.Connect(); }
+
+    Task ClientBase.DisconnectAsync() { return this.Disconnect(); }
+
+    #endregion
 }

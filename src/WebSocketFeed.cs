@@ -732,4 +732,26 @@ internal sealed class WebSocketFeed : ClientBase
 		request = @"{""H"": ""YOUR_API_KEY"", ""s"": ""UNSUBSCRIBE"",""I"" : """ + instrument.description + @"""}";
 		webSocket.Send(request);
 	}
+
+	#region ClientBase
+
+	SessionQualifier ClientBase.Session { get { return this.Session; } set { this.Session = value; } }
+
+	string ClientBase.Url { get { return this.GetEndpoint(); } set { this.SetEndpoint(value); } }
+
+	ConnectionStatus ClientBase.Status { get { return this.GetStatus(); } set { this.SetStatus(value); } }
+
+	ItemList ClientBase.Instruments { get { return this.GetInfo(); } set { this.SetInfo(value); } }
+
+	void ClientBase.AddQuoteHandler(QuoteHandler2 AHandler) { this.AddPriceUpdated(AHandler); }
+
+	void ClientBase.AddInstrumentHandler(QuoteHandler AHandler) { this.AddStale(AHandler); }
+
+	void ClientBase.AddStatusHandler(StatusChangedHandler AHandler) { this.AddStatusChanged(AHandler); }
+
+	Task ClientBase.ConnectAsync() { return this.Connect(); }
+
+	Task ClientBase.DisconnectAsync() { return this.Disconnect(); }
+
+	#endregion
 }

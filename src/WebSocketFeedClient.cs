@@ -373,4 +373,22 @@ internal sealed class WebSocketFeedClient : ClientBase
         string request = "{\"H\":\"currencyPairsHub\",\"M\":\"UnsubscribeCurrencyPair\",\"A\":[\"" + instrument.Name + "\"],\"I\":" + (100 + instrument.UnicId).ToString() + "}";
         socket.Send(request);
     }
+
+    #region ClientBase
+
+    SessionQualifier ClientBase.Session { get { return Session; } set { Session = value; } }
+
+    ItemList ClientBase.Instruments { get { return Options; } set { Options = value; } }
+
+    void ClientBase.AddQuoteHandler(QuoteHandler2 handler) { TradeReceived += handler; }
+
+    void ClientBase.AddInstrumentHandler(QuoteHandler handler) { InstrumentUpdated += handler; }
+
+    void ClientBase.AddStatusHandler(StatusChangedHandler handler) { StatusChanged += handler; }
+
+    Task ClientBase.ConnectAsync() { return Connect(); }
+
+    Task ClientBase.DisconnectAsync() { return Disconnect(); }
+
+    #endregion
 }

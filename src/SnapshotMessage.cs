@@ -1,0 +1,20 @@
+using System.Collections.Generic;
+using Newtonsoft.Json;
+
+/// <summary>
+/// Full book snapshot read by QuoteSocketClient2: pair symbol "PS", bid levels "BO" and ask levels
+/// "AO", each level a PriceQuote.
+/// </summary>
+public class SnapshotMessage
+{
+
+   [JsonProperty("PS")]
+   public string dgf { get; set; }
+
+   [JsonProperty("BO")]
+   public List<PriceQuote> dgi { get; set; }
+
+   [JsonProperty("AO")]
+   public List<PriceQuote> dgh { get; set; }
+
+}
