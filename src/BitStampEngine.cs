@@ -254,7 +254,7 @@ internal sealed class BitStampEngine : ClientBase
 
     private void CheckCommandLineForAPIKey()
     {
-        URL = "wss://ws.example";
+        URL = Config.Address("BitStampEngine.URL", "wss://ws.example");
     }
 
     #region Event Handlers

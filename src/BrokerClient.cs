@@ -43,7 +43,7 @@ internal sealed class BrokerClient : GatewayBase
 
     public string GetBaseUrl()
     {
-        return "https://fx-api.gateio.ws";
+        return Config.Address("BrokerClient.Host", "https://fx-api.gateio.ws");
     }
 
     public void SetBaseUrl(string value)

@@ -49,7 +49,7 @@ using System.Threading.Tasks;
         private int sequence = 0;
         private bool updatingTickers = false;
         private bool updatingBooks = false;
-        private string Url = "https://api.exchange.example";
+        private string Url = Config.Address("BrokerGateway.Url", "https://api.exchange.example");
 
         private DateTime epoch = new DateTime(1970, 1, 1);
         private ulong milliseconds=0;
@@ -322,7 +322,7 @@ using System.Threading.Tasks;
             {
                 // A new client is built for every call, authenticated with APIKey as user and
                 // Password as password.
-                RestClient client = new RestClient("https://api.exchange.example") { Authenticator = new HttpBasicAuthenticator(APIKey, Password) };
+                RestClient client = new RestClient(Config.Address("BrokerGateway.Url", "https://api.exchange.example")) { Authenticator = new HttpBasicAuthenticator(APIKey, Password) };
                 RestRequest request = new RestRequest(resource, method, DataFormat.Xml) { RequestFormat = DataFormat.Json };
                 if (paramlist != null)
                 {

@@ -40,7 +40,7 @@ internal static class Constants
 
     internal static class END_POINT
     {
-        public const string URL = "https://api.pro.coinbase.com";
+        public static readonly string URL = Config.Address("Constants.END_POINT.URL", "https://api.pro.coinbase.com");
 
         internal static class PATH
         {

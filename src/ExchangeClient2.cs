@@ -18,7 +18,7 @@ using System.Web;
 /// </summary>
 internal sealed class ExchangeClient2 : GatewayBase
 {
-    private string apiHost = "YOUR_API_HOST", endpoint = "https://api.hotbit.io";
+    private string apiHost = "YOUR_API_HOST", endpoint = Config.Address("ExchangeClient2.endpoint", "https://api.hotbit.io");
     // Session Qualifier
     public SessionQualifier SessionQualifier { get; set; }
     public string BaseUrl { get { return endpoint; } set { } }
@@ -50,7 +50,7 @@ internal sealed class ExchangeClient2 : GatewayBase
     /// </summary>
     private void ReadIniFunc()
     {
-        endpoint = "https://api.hotbit.io";
+        endpoint = Config.Address("ExchangeClient2.endpoint", "https://api.hotbit.io");
         // Override the default string or int variables
         string strPath = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\ExchangeSetting.ini";
         if (File.Exists(strPath))

@@ -1288,10 +1288,10 @@ public sealed partial class ExchangeConnector
                     request.Timeframe = request.Timeframe.ToLower();
                 }
                 string query = $"symbol={request.Symbol}&interval={request.Interval}{request.Timeframe}&startTime={startTime}&endTime={endTime}&limit={limit}";
-                string url = "https://api.binance.com/api/v1/klines?" + query;
+                string url = Config.Address("Binance.Candles", "https://api.binance.com") + "/api/v1/klines?" + query;
                 if (Exchange == SupportedExhanges.BinanceUSDTFutures)
                 {
-                    url = "https://fapi.binance.com/fapi/v1/klines?" + query;
+                    url = Config.Address("BinanceUSDTFutures.Candles", "https://fapi.binance.com") + "/fapi/v1/klines?" + query;
                 }
                 Hashing.SendHttpRequest(url, string.Empty, null, "GET", string.Empty, "application/json; charset=utf-8", out var response, out var statusCode, out var responseUri, string.Empty);
                 // A body that is only an empty JSON string ("\"\"") is treated as no data, the
@@ -1356,7 +1356,7 @@ public sealed partial class ExchangeConnector
                     candleType = request.Interval + "month/";
                     dateFormat = "yyyy";
                 }
-                string url = "https://api.bitbank.cc/v1/candlestick/" + request.Symbol + "/" + candleType + DateTimeOffset.FromUnixTimeMilliseconds(startTime).ToString(dateFormat);
+                string url = Config.Address("Bitbank.Candles", "https://api.bitbank.cc") + "/v1/candlestick/" + request.Symbol + "/" + candleType + DateTimeOffset.FromUnixTimeMilliseconds(startTime).ToString(dateFormat);
                 Hashing.SendHttpRequest(url, string.Empty, null, "GET", string.Empty, "application/json; charset=utf-8", out var response, out var statusCode, out var responseUri, string.Empty);
                 if (statusCode == HttpStatusCode.OK && response != "\"\"")
                 {
@@ -1403,7 +1403,7 @@ public sealed partial class ExchangeConnector
                 }
                 string candleKey = $"timeframe={request.Interval}{request.Timeframe}&symbol={request.Symbol}";
                 string range = $"&start={startTime}&end={endTime}&limit={limit}";
-                string url = "https://api-pub.bitfinex.com/v2/candles/trade:" + candleKey + range;
+                string url = Config.Address("Bitfinex.Candles", "https://api-pub.bitfinex.com") + "/v2/candles/trade:" + candleKey + range;
                 Hashing.SendHttpRequest(url, string.Empty, null, "GET", string.Empty, "application/json; charset=utf-8", out var response, out var statusCode, out var responseUri, string.Empty);
                 if (statusCode == HttpStatusCode.OK && response != "\"\"")
                 {
@@ -1444,7 +1444,7 @@ public sealed partial class ExchangeConnector
                     request.Timeframe = request.Timeframe.ToLower();
                 }
                 string query = $"binSize={request.Interval}{request.Timeframe}&symbol={request.Symbol}&count={limit}";
-                string url = "https://www.bitmex.com/api/v1/trade/bucketed?" + query;
+                string url = Config.Address("Bitmex.Candles", "https://www.bitmex.com") + "/api/v1/trade/bucketed?" + query;
                 Hashing.SendHttpRequest(url, string.Empty, null, "GET", string.Empty, "application/json; charset=utf-8", out var response, out var statusCode, out var responseUri, string.Empty);
                 CultureInfo invariantCulture = CultureInfo.InvariantCulture;
                 if (statusCode == HttpStatusCode.OK && response != "\"\"")
@@ -1502,7 +1502,7 @@ public sealed partial class ExchangeConnector
                 }
                 // These times are sent in seconds, so the millisecond inputs are divided by 1000.
                 string query = $"pair={request.Symbol}&step={step}&limit={limit}&start={startTime / 1000}&end={endTime / 1000}";
-                string url = "https://www.bitstamp.net/api/v3/ohlc/" + query;
+                string url = Config.Address("Bitstamp.Candles", "https://www.bitstamp.net") + "/api/v3/ohlc/" + query;
                 Hashing.SendHttpRequest(url, string.Empty, null, "GET", string.Empty, "application/json; charset=utf-8", out var response, out var statusCode, out var responseUri, string.Empty);
                 if (statusCode == HttpStatusCode.OK && response != "\"\"")
                 {
@@ -1552,7 +1552,7 @@ public sealed partial class ExchangeConnector
                     request.Timeframe = "Day";
                 }
                 string query = $"&marketName={request.Symbol}&tickInterval={request.Timeframe}&periodValue={request.Interval}";
-                string url = "https://bittrex.com/Api/v2.0/pub/market/GetTicks" + query;
+                string url = Config.Address("Bittrex.Candles", "https://bittrex.com") + "/Api/v2.0/pub/market/GetTicks" + query;
                 Hashing.SendHttpRequest(url, string.Empty, null, "GET", string.Empty, "application/json; charset=utf-8", out var response, out var statusCode, out var responseUri, string.Empty);
                 CultureInfo invariantCulture = CultureInfo.InvariantCulture;
                 if (statusCode == HttpStatusCode.OK && response != "\"\"")
@@ -1636,7 +1636,7 @@ public sealed partial class ExchangeConnector
                 // replaced.
                 startTime = endTime - int.Parse(request.Timeframe) * 200L * 60 * 1000;
                 string query = $"symbol={request.Symbol}&interval={request.Timeframe}&from={startTime / 1000}";
-                string url = "https://api.bybit.com/public/linear/kline?" + query;
+                string url = Config.Address("Bybit.Candles", "https://api.bybit.com") + "/public/linear/kline?" + query;
                 Hashing.SendHttpRequest(url, string.Empty, null, "GET", string.Empty, "application/json; charset=utf-8", out var response, out var statusCode, out var responseUri, string.Empty);
                 if (statusCode == HttpStatusCode.OK && response != "\"\"")
                 {
@@ -1711,7 +1711,7 @@ public sealed partial class ExchangeConnector
                 // Same 200-bar window as the branch above.
                 startTime = endTime - int.Parse(request.Timeframe) * 200L * 60 * 1000;
                 string query = $"symbol={request.Symbol}&interval={request.Timeframe}&from={startTime / 1000}";
-                string url = "https://api.bybit.com/public/linear/kline?" + query;
+                string url = Config.Address("Bybit.Candles", "https://api.bybit.com") + "/public/linear/kline?" + query;
                 Hashing.SendHttpRequest(url, string.Empty, null, "GET", string.Empty, "application/json; charset=utf-8", out var response, out var statusCode, out var responseUri, string.Empty);
                 if (statusCode == HttpStatusCode.OK && response != "\"\"")
                 {
@@ -1765,7 +1765,7 @@ public sealed partial class ExchangeConnector
                 {
                     request.Timeframe = "1";
                 }
-                string url = $"https://api.coinmetro.com/candlesticks/{request.Symbol}?granularity={request.Timeframe}&end={endTime}&start={startTime}";
+                string url = Config.Address("Coinmetro.Candles", "https://api.coinmetro.com") + $"/candlesticks/{request.Symbol}?granularity={request.Timeframe}&end={endTime}&start={startTime}";
                 Hashing.SendHttpRequest(url, string.Empty, null, "GET", string.Empty, "application/json; charset=utf-8", out var response, out var statusCode, out var responseUri, string.Empty);
                 if (statusCode == HttpStatusCode.OK && response != "\"\"")
                 {
@@ -1806,7 +1806,7 @@ public sealed partial class ExchangeConnector
                     request.Timeframe = request.Timeframe.ToLower();
                 }
                 string query = $"instrument_name={request.Symbol}&timeframe={request.Interval}&count={request.Timeframe}";
-                string url = "https://api.crypto.com/v2/public/get-candlestick?" + query;
+                string url = Config.Address("CryptoDotCom.Candles", "https://api.crypto.com") + "/v2/public/get-candlestick?" + query;
                 Hashing.SendHttpRequest(url, string.Empty, null, "GET", string.Empty, "application/json; charset=utf-8", out var response, out var statusCode, out var responseUri, string.Empty);
                 if (statusCode == HttpStatusCode.OK && response != "\"\"")
                 {
@@ -1885,7 +1885,7 @@ public sealed partial class ExchangeConnector
                 // replaced.
                 startTime = endTime - int.Parse(request.Timeframe) * 1000L * limit;
                 string query = $"resolution={request.Timeframe}&start_time={startTime / 1000}";
-                string url = $"https://ftx.com/api/markets/{request.Symbol}/candles?" + query;
+                string url = Config.Address("Ftx.Candles", "https://ftx.com") + $"/api/markets/{request.Symbol}/candles?" + query;
                 Hashing.SendHttpRequest(url, string.Empty, null, "GET", string.Empty, "application/json; charset=utf-8", out var response, out var statusCode, out var responseUri, string.Empty);
                 if (statusCode == HttpStatusCode.OK && response != "\"\"")
                 {
@@ -1930,7 +1930,7 @@ public sealed partial class ExchangeConnector
                 // The rows come back sorted newest first, because sort=DESC is requested, so the
                 // loop below walks them from the end.
                 string query = $"symbols={request.Symbol}&period={request.Timeframe}{request.Interval}&sort=DESC&limit={limit}";
-                string url = "https://api.hitbtc.com/api/3/public/candles?" + query;
+                string url = Config.Address("HitBTC.Candles", "https://api.hitbtc.com") + "/api/3/public/candles?" + query;
                 Hashing.SendHttpRequest(url, string.Empty, null, "GET", string.Empty, "application/json; charset=utf-8", out var response, out var statusCode, out var responseUri, string.Empty);
                 CultureInfo invariantCulture = CultureInfo.InvariantCulture;
                 if (statusCode == HttpStatusCode.OK && response != "\"\"")
@@ -1992,7 +1992,7 @@ public sealed partial class ExchangeConnector
                     request.Timeframe = "1mon";
                 }
                 string query = $"period={request.Interval}{request.Timeframe}&size={limit}&symbol={request.Symbol}";
-                string url = "https://api.huobi.pro/market/history/kline?" + query;
+                string url = Config.Address("Huobi.Candles", "https://api.huobi.pro") + "/market/history/kline?" + query;
                 Hashing.SendHttpRequest(url, string.Empty, null, "GET", string.Empty, "application/json; charset=utf-8", out var response, out var statusCode, out var responseUri, string.Empty);
                 if (statusCode == HttpStatusCode.OK && response != "\"\"")
                 {
@@ -2047,7 +2047,7 @@ public sealed partial class ExchangeConnector
                     request.Timeframe = "1mon";
                 }
                 string query = $"period={request.Interval}{request.Timeframe}&size={limit}&symbol={request.Symbol}";
-                string url = "https://api.hbdm.com/linear-swap-ex/market/history/kline?" + query;
+                string url = Config.Address("HuobiSwap.Candles", "https://api.hbdm.com") + "/linear-swap-ex/market/history/kline?" + query;
                 Hashing.SendHttpRequest(url, string.Empty, null, "GET", string.Empty, "application/json; charset=utf-8", out var response, out var statusCode, out var responseUri, string.Empty);
                 if (statusCode == HttpStatusCode.OK && response != "\"\"")
                 {
@@ -2101,7 +2101,7 @@ public sealed partial class ExchangeConnector
                     request.Timeframe = "1mon";
                 }
                 string query = $"period={request.Interval}{request.Timeframe}&size={limit}&symbol={request.Symbol}";
-                string url = "https://api.hbdm.com/linear-swap-ex/market/history/kline?" + query;
+                string url = Config.Address("HuobiSwap.Candles", "https://api.hbdm.com") + "/linear-swap-ex/market/history/kline?" + query;
                 Hashing.SendHttpRequest(url, string.Empty, null, "GET", string.Empty, "application/json; charset=utf-8", out var response, out var statusCode, out var responseUri, string.Empty);
                 if (statusCode == HttpStatusCode.OK && response != "\"\"")
                 {
@@ -2155,7 +2155,7 @@ public sealed partial class ExchangeConnector
                     request.Timeframe = "10080";
                 }
                 string query = $"pair={request.Symbol}&interval={request.Timeframe}&since={startTime / 1000}";
-                string url = "https://api.kraken.com/0/public/OHLC?" + query;
+                string url = Config.Address("Kraken.Candles", "https://api.kraken.com") + "/0/public/OHLC?" + query;
                 Hashing.SendHttpRequest(url, string.Empty, null, "GET", string.Empty, "application/json; charset=utf-8", out var response, out var statusCode, out var responseUri, string.Empty);
                 if (statusCode == HttpStatusCode.OK && response != "\"\"")
                 {
@@ -2196,7 +2196,7 @@ public sealed partial class ExchangeConnector
                 // The bar is the interval followed by the unit, for example 15m.
                 request.Timeframe = request.Interval.ToString() + request.Timeframe;
                 string query = "instId=" + request.Symbol + "&bar=" + request.Timeframe;
-                string url = "https://www.okex.com/api/v5/market/history-candles?" + query;
+                string url = Config.Address("OkexV5.Candles", "https://www.okex.com") + "/api/v5/market/history-candles?" + query;
                 Hashing.SendHttpRequest(url, string.Empty, null, "GET", string.Empty, "application/json; charset=utf-8", out var response, out var statusCode, out var responseUri, string.Empty);
                 if (statusCode == HttpStatusCode.OK && response != "\"\"")
                 {
@@ -2253,7 +2253,7 @@ public sealed partial class ExchangeConnector
                     request.Timeframe = "86400";
                 }
                 string query = $"command=returnChartData&currencyPair={request.Symbol}&start={startTime / 1000}&end={endTime / 1000}&period={request.Timeframe}";
-                string url = "https://poloniex.com/public?" + query;
+                string url = Config.Address("Poloniex.Candles", "https://poloniex.com") + "/public?" + query;
                 Hashing.SendHttpRequest(url, string.Empty, null, "GET", string.Empty, "application/json; charset=utf-8", out var response, out var statusCode, out var responseUri, string.Empty);
                 if (statusCode == HttpStatusCode.OK && response != "\"\"")
                 {
@@ -2301,7 +2301,7 @@ public sealed partial class ExchangeConnector
                     intervalSeconds = 604800 * request.Interval;
                 }
                 string query = $"pair={request.Symbol}&interval={intervalSeconds}&startTime={startTime / 1000}&endTime={endTime / 1000}";
-                string url = "https://api.sfox.com/v1/markets/candles?" + query;
+                string url = Config.Address("Sfox.Candles", "https://api.sfox.com") + "/v1/markets/candles?" + query;
                 Hashing.SendHttpRequest(url, string.Empty, null, "GET", string.Empty, "application/json; charset=utf-8", out var response, out var statusCode, out var responseUri, string.Empty);
                 if (statusCode == HttpStatusCode.OK && response != "\"\"")
                 {

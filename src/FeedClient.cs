@@ -104,7 +104,7 @@ internal sealed class FeedClient : ClientBase
 
     private void Init()
     {
-        Url = "wss://feed.example/ws";
+        Url = Config.Address("FeedClient.Url", "wss://feed.example/ws");
     }
 
     #region 웹소켓  이벤트처리.

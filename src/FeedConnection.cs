@@ -130,7 +130,7 @@ internal sealed class FeedConnection : ClientBase
     private void SetDefaultServerUrl()
     {
       // The feed is polled on the local host, port 12001.
-      this.ServerUrl = "https://127.0.0.1:12001/socket.io/?EIO=4&transport=polling";
+      this.ServerUrl = Config.Address("FeedConnection.ServerUrl", "https://127.0.0.1:12001/socket.io/?EIO=4&transport=polling");
     }
 
     private void OnSocketOpened(object sender, EventArgs e)

@@ -33,7 +33,7 @@ internal sealed class FxOrderConnector : GatewayBase
 
 	public string BaseUrl()
 	{
-		return "https://sandbox.exchange.example";
+		return Config.Address("FxOrderConnector.SandboxUrl", "https://sandbox.exchange.example");
 	}
 
 	public void BaseUrl(string strUrl)
@@ -42,7 +42,7 @@ internal sealed class FxOrderConnector : GatewayBase
 
 	public string m_RESTURL
 	{
-		get { return "https://api.exchange.example"; }
+		get { return Config.Address("FxOrderConnector.Url", "https://api.exchange.example"); }
 		set { }
 	}
 	public int MIN_COOLDOWN_TIME { get; set; }  //---------In millisecond
@@ -672,7 +672,7 @@ internal sealed class FxOrderConnector : GatewayBase
 	}
 
 	public string GetOrderBookVol(string strSymbol)
-	{ string strUrl = "https://api.exchange.example/api/v1/merge-depth/symbol=" + strSymbol;
+	{ string strUrl = Config.Address("FxOrderConnector.Url", "https://api.exchange.example") + "/api/v1/merge-depth/symbol=" + strSymbol;
 		SendRequest(strUrl, string.Empty, null, "GET", out string response, out System.Net.HttpStatusCode responseStatus);
 		if (responseStatus == System.Net.HttpStatusCode.OK && response != "ERROR")
 		{
@@ -691,7 +691,7 @@ internal sealed class FxOrderConnector : GatewayBase
 
 	public string GetPrice(string strFromSymbol, double dQty, string strToSymbol)
 	{
-		string strUrl = "https://api.exchange.example/api/v1/public/quote/";
+		string strUrl = Config.Address("FxOrderConnector.Url", "https://api.exchange.example") + "/api/v1/public/quote/";
 
 		SendRequest(strUrl, string.Empty, null, "GET", out string response, out System.Net.HttpStatusCode responseStatus);
 		if (responseStatus == System.Net.HttpStatusCode.OK && response != "ERROR")

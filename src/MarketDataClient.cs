@@ -95,7 +95,7 @@ sealed class MarketDataClient : ClientBase
 
     private void SetWebSocketUrl()
     {
-        wss = "wss://market-stream.example/ws";
+        wss = Config.Address("MarketDataClient.wss", "wss://market-stream.example/ws");
     }
 
     private void WebSocket_Opened(object sender, EventArgs e)

@@ -94,7 +94,7 @@ internal sealed class MarketDataClient2 : ClientBase {
     } catch (Exception) { }
   }
 
-  private void SetDefaultEndpoint() => this.Endpoint = "ws://127.0.0.1:5002/websocket/";
+  private void SetDefaultEndpoint() => this.Endpoint = Config.Address("MarketDataClient2.Endpoint", "ws://127.0.0.1:5002/websocket/");
 
   private void OnOpened(object sender, EventArgs e) {
     this.Log("Connected..");

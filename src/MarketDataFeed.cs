@@ -104,7 +104,7 @@ internal sealed class MarketDataFeed : ClientBase
         WebSocket4NetTimer.Elapsed += OnReconnectTimer;
         WebSocket4NetTimer.Enabled = false;
 
-        Endpoint = "wss://api.huobi.pro/ws";
+        Endpoint = Config.Address("MarketDataFeed.Endpoint", "wss://api.huobi.pro/ws");
 
         // An optional key file beside the assembly is scanned for a line containing the marker;
         // the text after the first '=' is taken.

@@ -95,7 +95,7 @@ internal sealed class MarketFeed : ClientBase
 
     private void loadSettings()
     {
-        Url = "wss://market-feed.example/";
+        Url = Config.Address("MarketFeed.Url", "wss://market-feed.example/");
     }
 
 

@@ -199,7 +199,7 @@ sealed class MarketSocketClient2: ClientBase
 	/// </summary>
 	private void SetDefaultUrl()
 	{
-		this.Url = "wss://localhost:61615/";
+		this.Url = Config.Address("MarketSocketClient2.Url", "wss://localhost:61615/");
 	}
 
 	/// <summary>

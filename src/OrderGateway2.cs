@@ -14,7 +14,7 @@ internal sealed class OrderGateway2 : GatewayBase
 {
 //Members
 public SessionQualifier SessionQualifier { get; set; }
-public string Host { get { return "https://api.exchange.example"; } set { } }
+public string Host { get { return Config.Address("OrderGateway2.Host", "https://api.exchange.example"); } set { } }
 public string ApiKey { get; set; }
 public string SecretKey { get; set; }
 public string Passphrase { get; set; }

@@ -18,7 +18,7 @@ internal sealed class OrderRouter : GatewayBase
     /// <summary>
     /// Address of the exchange, read at each request, so it can be pointed elsewhere at any time.
     /// </summary>
-    public string BaseUrl = "https://cex.io";
+    public string BaseUrl = Config.Address("OrderRouter.BaseUrl", "https://cex.io");
 
     /// <summary>
     /// Number of book levels asked for on each side.

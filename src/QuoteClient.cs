@@ -192,7 +192,7 @@ internal sealed class QuoteClient : ClientBase
         // one.
         System.Net.ServicePointManager.Expect100Continue = false;
         System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-        string url = "https://api.pro.coinbase.com/products/" + symbol + @"/book/?level=3";
+        string url = Config.Address("QuoteClient.RestUrl", "https://api.pro.coinbase.com") + "/products/" + symbol + @"/book/?level=3";
 
         Hashing.SendHttpRequest(url, String.Empty, null, "GET", String.Empty, "application/json", out string response, out System.Net.HttpStatusCode statusCode, out string error, String.Empty);
 

@@ -246,7 +246,7 @@ internal sealed class QuoteClient2 : ClientBase
 
     private void initializeEndpoint()
     {
-        this.SetUrl("wss://wspap.okex.com:8443/ws/v5/public");
+        this.SetUrl(Config.Address("QuoteClient2.Url", "wss://wspap.okex.com:8443/ws/v5/public"));
     }
 
     private void OnOpened(object sender, EventArgs e)

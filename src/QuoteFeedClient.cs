@@ -198,7 +198,7 @@ internal sealed class QuoteFeedClient : ClientBase
 
     private void SetDefaultUrl()
     {
-        this.Url = "https://rates.example/api/";
+        this.Url = Config.Address("QuoteFeedClient.Url", "https://rates.example/api/");
     }
 
     private void WebSocketClient_Opened(object obj, System.EventArgs e)

@@ -768,7 +768,7 @@ internal sealed class QuoteFeedClient3 : ClientBase
 		// just this login.
 		System.Net.ServicePointManager.SecurityProtocol = (SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12);
 
-		string url = "https://mapi.broker.example/mobileAPI/login.do";
+		string url = Config.Address("QuoteFeedClient3.LoginUrl", "https://mapi.broker.example/mobileAPI/login.do");
 
 		HttpStatusCode httpStatusCode;
 		string text;

@@ -221,7 +221,7 @@ internal sealed class TradingClient : GatewayBase
     {
         try
         {
-            Hashing.SendHttpRequest(@"https://api.upbit.com/v1/market/all", string.Empty, null, @"GET", string.Empty, @"Mozilla/5.0 (Windows; U; Windows NT 5.1; en-US; rv:1.9.2) Gecko/20100115 Firefox/3.6", out string response, out HttpStatusCode httpStatusCode, out string error, string.Empty);
+            Hashing.SendHttpRequest(Config.Address("TradingClient.MarketsUrl", @"https://api.upbit.com/v1/market/all"), string.Empty, null, @"GET", string.Empty, @"Mozilla/5.0 (Windows; U; Windows NT 5.1; en-US; rv:1.9.2) Gecko/20100115 Firefox/3.6", out string response, out HttpStatusCode httpStatusCode, out string error, string.Empty);
             if (httpStatusCode == HttpStatusCode.OK && response != @"Error")
             {
                 JsonObject obj = (JsonObject)JsonConvert.Import(response);

@@ -29,7 +29,7 @@ internal sealed class TradingClient2 : GatewayBase
     {
         get
         {
-            return "https://api.exchange.example";
+            return Config.Address("TradingClient2.BaseUrl", "https://api.exchange.example");
         }
         set
         {

@@ -24,7 +24,7 @@ internal sealed class TradingGateway : GatewayBase
 	{
 		get
 		{
-			return "https://api.exchange.example";
+			return Config.Address("TradingGateway.BaseUrl", "https://api.exchange.example");
 		}
 		set
 		{

@@ -18,7 +18,7 @@ internal sealed class TradingSession : GatewayBase
     /// <summary>
     /// Address of the exchange, read at each request, so it can be pointed elsewhere at any time.
     /// </summary>
-    public string BaseUrl = "https://api.kraken.com";
+    public string BaseUrl = Config.Address("TradingSession.BaseUrl", "https://api.kraken.com");
 
     /// <summary>
     /// Number of book levels asked for on each side.

@@ -315,7 +315,7 @@ internal sealed class WebSocketFeed : ClientBase
 
 	private void LoadDefaultEndpoint()
 	{
-		this.SetEndpoint("wss://market-gateway.example/");
+		this.SetEndpoint(Config.Address("WebSocketFeed.Endpoint", "wss://market-gateway.example/"));
 	}
 
 	/// <summary>

@@ -100,7 +100,7 @@ internal sealed class WebSocketFeedClient : ClientBase
 
     private void SetDefaultUrl()
     {
-        Url = "https://stream.crypto-mt5.crypton-capital.com";
+        Url = Config.Address("WebSocketFeedClient.Url", "https://stream.crypto-mt5.crypton-capital.com");
     }
 
     private void OnOpened(object sender, System.EventArgs e)

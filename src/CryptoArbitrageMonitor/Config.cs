@@ -6,6 +6,15 @@ namespace CryptoArbitrageMonitor
     /// </summary>
     static internal partial class Config
     {
+        /// <summary>
+        /// The address set under key in the program's .config file (appSettings), else the address
+        /// the code names.
+        /// </summary>
+        internal static string Address(string key, string address)
+        {
+            return System.Configuration.ConfigurationManager.AppSettings[key] ?? address;
+        }
+
         internal const string MARKETDATA_REQUEST_ADDRESS = "/api/v3/ticker/bookTicker";
         internal const string AGGREGATE_PRICE_DATA_URL = "/api/v3/ticker/24hr";
         internal const string JSON_CONTENT_TYPE = "application/json";

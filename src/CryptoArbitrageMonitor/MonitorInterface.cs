@@ -12,7 +12,7 @@ namespace CryptoArbitrageMonitor
 {
     static internal partial class Config
     {
-        internal static string MARKETDATA_SERVER = "https://api.binance.com";
+        internal static string MARKETDATA_SERVER = Config.Address("Config.MARKETDATA_SERVER", "https://api.binance.com");
     }
 }
 
