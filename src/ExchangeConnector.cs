@@ -1281,11 +1281,11 @@ public sealed partial class ExchangeConnector
             {
                 if (request.Timeframe == "Minute")
                 {
-                    request.Timeframe = "1m";
+                    request.Timeframe = "m";
                 }
                 else if (request.Timeframe != "Month")
                 {
-                    request.Timeframe = request.Timeframe.ToLower();
+                    request.Timeframe = request.Timeframe.Substring(0, 1).ToLower();
                 }
                 string query = $"symbol={request.Symbol}&interval={request.Interval}{request.Timeframe}&startTime={startTime}&endTime={endTime}&limit={limit}";
                 string url = Config.Address("Binance.Candles", "https://api.binance.com") + "/api/v1/klines?" + query;
@@ -1395,11 +1395,11 @@ public sealed partial class ExchangeConnector
             {
                 if (request.Timeframe == "Minute")
                 {
-                    request.Timeframe = "1m";
+                    request.Timeframe = "m";
                 }
                 else if (request.Timeframe != "Month")
                 {
-                    request.Timeframe = request.Timeframe.ToLower();
+                    request.Timeframe = request.Timeframe.Substring(0, 1).ToLower();
                 }
                 string candleKey = $"timeframe={request.Interval}{request.Timeframe}&symbol={request.Symbol}";
                 string range = $"&start={startTime}&end={endTime}&limit={limit}";

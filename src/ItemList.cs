@@ -42,6 +42,27 @@ public sealed class ItemList : List<Instrument>
         }
     }
 
+    /// <summary>
+    /// Reads back the "UnicId,Name,NumDigits" lines that MarketWatchForm.SaveSelectedExchanges
+    /// writes; the multiplier is 0, as for instruments found by discovery.
+    /// </summary>
+    public void LoadFromFile(string path, bool sort)
+    {
+        base.Clear();
+        foreach (string line in System.IO.File.ReadAllLines(path, System.Text.Encoding.ASCII))
+        {
+            string[] parts = line.Split(',');
+            if (parts.Length == 3)
+            {
+                base.Add(new Instrument(Int32.Parse(parts[0]), parts[1], 0.0, Int32.Parse(parts[2])));
+            }
+        }
+        if (sort)
+        {
+            this.SortItems();
+        }
+    }
+
     public void LoadFromTextBox(RichTextBox textBox)
     {
         // Unlike LoadFile, the result is never sorted.

@@ -172,9 +172,9 @@ internal sealed class MarketFeed : ClientBase
             JsonObject json0 = (JsonObject)json[1];
 
             string channel = json0["channel"].ToString();
-            // The channel string must equal an instrument Name exactly; messages for any other
-            // channel end here.
-            Instrument instrument = Info.FirstOrDefault(x => x.Name == channel);
+            // The channel is one that SubscribeSymbol asked for, "market." + instrument Name + "."
+            // + kind; messages for any other channel end here.
+            Instrument instrument = Info.FirstOrDefault(x => channel.StartsWith("market." + x.Name + "."));
             if (instrument == null)
             {
                 return;
@@ -242,13 +242,11 @@ internal sealed class MarketFeed : ClientBase
 
                 if (instrument.bidBook.bids.Count > 0 && instrument.bidBook.asks.Count > 0)
                 {
-                    // The top of the bids list is stored in the ask fields and the top of the asks
-                    // list in the bid fields; consumers of BookChanged read these fields as they
-                    // are set here.
-                    instrument.askPrice = instrument.bidBook.bids[0].X;
-                    instrument.askSize = instrument.bidBook.bids[0].Y;
-                    instrument.bidPrice = instrument.bidBook.asks[0].X;
-                    instrument.bidSize = instrument.bidBook.asks[0].Y;
+                    // The top of each list gives that side's price and size.
+                    instrument.askPrice = instrument.bidBook.asks[0].X;
+                    instrument.askSize = instrument.bidBook.asks[0].Y;
+                    instrument.bidPrice = instrument.bidBook.bids[0].X;
+                    instrument.bidSize = instrument.bidBook.bids[0].Y;
 
                     instrument.bidTime = DateTime.Now;
                     instrument.askTime = DateTime.Now;
@@ -288,7 +286,7 @@ internal sealed class MarketFeed : ClientBase
                         // snapshots, so one bad diff lands in the catch below and drops the whole
                         // connection.
                         Point2D newSet = new Point2D(Double.Parse((string)myjson[0]), Double.Parse((string)myjson[1]), i.ToString());
-                        instrument.bidBook.OrderbookUpdate(newSet, 0, instrument.tickSize);
+                        instrument.bidBook.OrderbookUpdate(newSet, 1, instrument.tickSize);
                     }
                 }
 
@@ -300,16 +298,16 @@ internal sealed class MarketFeed : ClientBase
                     {
                         JsonArray myjson = (JsonArray)bidJA[i];
                         Point2D newSet = new Point2D(Double.Parse((string)myjson[0]), Double.Parse((string)myjson[1]), i.ToString());
-                        instrument.bidBook.OrderbookUpdate(newSet, 1, instrument.tickSize);
+                        instrument.bidBook.OrderbookUpdate(newSet, 0, instrument.tickSize);
                     }
                 }
 
                 if (instrument.bidBook.bids.Count > 0 && instrument.bidBook.asks.Count > 0)
                 {
-                    instrument.askPrice = instrument.bidBook.bids[0].X;
-                    instrument.askSize = instrument.bidBook.bids[0].Y;
-                    instrument.bidPrice = instrument.bidBook.asks[0].X;
-                    instrument.bidSize = instrument.bidBook.asks[0].Y;
+                    instrument.askPrice = instrument.bidBook.asks[0].X;
+                    instrument.askSize = instrument.bidBook.asks[0].Y;
+                    instrument.bidPrice = instrument.bidBook.bids[0].X;
+                    instrument.bidSize = instrument.bidBook.bids[0].Y;
 
                     instrument.bidTime = DateTime.Now;
                     instrument.askTime = DateTime.Now;

@@ -283,8 +283,8 @@ sealed class MarketSocketClient2: ClientBase
 					double previousAskPrice = instrument.askPrice;
 					double previousAskSize = instrument.askSize;
 					double previousBidSize = instrument.bidSize;
-					JsonArray asks = data["asks"] as JsonArray;
-					JsonArray bids = data["bids"] as JsonArray;
+					JsonArray asks = data["bids"] as JsonArray;
+					JsonArray bids = data["asks"] as JsonArray;
 					// Each message is treated as a full snapshot: both sides are cleared and
 					// rebuilt, never merged with earlier levels.
 					instrument.bidBook.ali.Clear();

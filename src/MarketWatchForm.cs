@@ -456,7 +456,7 @@ public sealed class MarketWatchForm : Form
             nuevo.CreateConnections();
             if (FileExists(S + "/" + "Assets") == true)
             {
-                nuevo.GetQuoteInstruments().LoadFile(archPath + "/" + S + "/" + "Assets",true);
+                nuevo.GetQuoteInstruments().LoadFromFile(archPath + "/" + S + "/" + "Assets",true);
             }
             listExchanges.Add(nuevo);
         }
