@@ -307,7 +307,8 @@ public sealed partial class ExchangeConnector
 
         /// <summary>
         /// The salt and IV are fixed and shared by every account. Values saved with them can be
-        /// read back only while they stay the same.
+        /// read back only while they stay the same. The IV is used twice over, to fill AES's
+        /// 16-byte block.
         /// </summary>
         private static readonly string encryptionSalt = "#0QUAS2E@";
         private static readonly string encryptionIv = "$#@56dd1";
@@ -1087,7 +1088,7 @@ public sealed partial class ExchangeConnector
                 Mode = CipherMode.CBC,
                 Padding = PaddingMode.Zeros
             };
-            ICryptoTransform transform = rijndaelManaged.CreateEncryptor(bytes3, Encoding.ASCII.GetBytes(encryptionIv));
+            ICryptoTransform transform = rijndaelManaged.CreateEncryptor(bytes3, Encoding.ASCII.GetBytes(encryptionIv + encryptionIv));
             MemoryStream memoryStream = new MemoryStream();
             byte[] inArray;
             using (CryptoStream cryptoStream = new CryptoStream(memoryStream, transform, CryptoStreamMode.Write))
@@ -1121,7 +1122,7 @@ public sealed partial class ExchangeConnector
                 Mode = CipherMode.CBC,
                 Padding = PaddingMode.None
             };
-            ICryptoTransform transform = rijndaelManaged.CreateDecryptor(bytes2, Encoding.ASCII.GetBytes(encryptionIv));
+            ICryptoTransform transform = rijndaelManaged.CreateDecryptor(bytes2, Encoding.ASCII.GetBytes(encryptionIv + encryptionIv));
             MemoryStream stream = new MemoryStream(array);
             CryptoStream cryptoStream = new CryptoStream(stream, transform, CryptoStreamMode.Read);
             // Without padding the plain text is never longer than the cipher text, so a buffer of
