@@ -81,6 +81,59 @@ public class WindowTests
     }
 
     [Fact]
+    public void AFirstRunAsksForExchangesAndCurrenciesAndWritesTheSetupFiles()
+    {
+        OnUiThread(() =>
+        {
+            string config = Path.Combine(Path.GetTempPath(), "cam-first-" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
+            var answer = new System.Windows.Forms.Timer { Interval = 200 };
+            answer.Tick += (s, e) =>
+            {
+                foreach (Form open in Application.OpenForms)
+                {
+                    if (open is ExchangeSelectionDialog dialog)
+                    {
+                        answer.Stop();
+                        dialog.clbExchanges.SetItemChecked(dialog.clbExchanges.Items.IndexOf("Kraken"), true);
+                        dialog.clbExchanges.SetItemChecked(dialog.clbExchanges.Items.IndexOf("Bitstamp"), true);
+                        dialog.clbCurrencies.SetItemChecked(0, true);
+                        dialog.clbCurrencies.SetItemChecked(1, true);
+                        dialog.DialogResult = DialogResult.OK;
+                        return;
+                    }
+                }
+            };
+            answer.Start();
+            MarketWatchForm form = new MarketWatchForm();
+            Close(form);
+
+            string data = Path.Combine(config, "CryptoArbitrageMonitor", "dataHist");
+            Assert.Equal(new[] { "Bitstamp", "Kraken" }, File.ReadAllLines(Path.Combine(data, "ACCOUNT")));
+            Assert.Equal(new[] { "BTC", "ETH" }, File.ReadAllLines(Path.Combine(data, "EXCHANGE")));
+            Assert.True(File.Exists(Path.Combine(data, "Kraken", "Assets")));
+            Assert.True(File.Exists(Path.Combine(data, "Bitstamp", "Assets")));
+            Assert.True(File.Exists(Path.Combine(data, "OpportunitiesRegister.txt")));
+        });
+    }
+
+    [Fact]
+    public void TheRotatingLinksShowATipAndANewsLineWithTheirAddresses()
+    {
+        OnUiThread(() =>
+        {
+            MarketWatchForm form = OpenWithSavedSetup();
+            Handle(form, "tmTic_Tick");
+            string[] tips = new StreamReader(typeof(MarketWatchForm).Assembly.GetManifestResourceStream("CryptoArbitrageMonitor.src.Resources.tips.txt")).ReadToEnd().Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+            LinkLabel tip = Field<LinkLabel>(form, "lblInternet");
+            LinkLabel news = Field<LinkLabel>(form, "lblInternet1");
+            Assert.Contains(tip.Text + ";" + tip.Links[0].LinkData, tips);
+            Assert.StartsWith("http", news.Links[0].LinkData.ToString());
+            Close(form);
+        });
+    }
+
+    [Fact]
     public void ASecondStartReadsTheSavedSetupBackAndConnectsEachExchange()
     {
         OnUiThread(() =>
