@@ -14,7 +14,7 @@ runner="$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.conso
 out=tests/bin/Release/net48
 display=()
 [ -n "${DISPLAY:-}" ] || display=(xvfb-run -a)
-"${display[@]}" mono "$runner" "$out/CryptoArbitrageMonitor.Tests.dll" -noshadow -xml "$out/results.xml"
+"${display[@]}" mono "$runner" "$out/CryptoArbitrageMonitor.Tests.dll" -noshadow -xml "$out/results.xml" "$@"
 code=$?
 total=$(grep -o 'total="[0-9]*"' "$out/results.xml" | head -1 | grep -o '[0-9]*')
 failed=$(grep -o 'failed="[0-9]*"' "$out/results.xml" | head -1 | grep -o '[0-9]*')

@@ -1,6 +1,6 @@
 // Stand-in exchange server for tests and local runs of CryptoArbitrageMonitor: one HTTP/WebSocket
 // server on 127.0.0.1 that plays the exchanges whose addresses and message keys stand plain in the
-// program (see README-part.md). Start: dotnet run --project stubs/StandIn -- [--port 18080]
+// program (see README.md). Start: dotnet run --project stubs/StandIn -- [--port 18080]
 // [--books FILE] [--offset EXCHANGE=PRICE ...] [--freeze] [--move-ms N] [--seed N] [--verbose]
 using System.Net;
 
