@@ -311,9 +311,9 @@ internal sealed class OrderGateway : GatewayBase
             if (_o != null && _o.GetType().IsArray && typeof(string).IsAssignableFrom(_o.GetType().GetElementType()))
             {
                 string[] _array1 = _o as string[];
-                // A string array is signed as its elements joined with commas. A null or empty
-                // array is signed as an empty value.
-                _val = _array1 == null || !_array1.Any() ? String.Empty : String.Join(",", (_array1).Select(x => x.ToString()));
+                // A string array is signed as its elements joined with commas. A null array, or
+                // one the CollectionUtil check rejects, is signed as an empty value.
+                _val = _array1 == null || !CollectionUtil.kx<string>(_array1) ? String.Empty : String.Join(",", (_array1).Select(x => x.ToString()));
             }
             else if (_o is string)
             {
