@@ -1,104 +1,24 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
-using System.IO;
-using System.Net;
 using FXCommonObjects;
 using Jayrock.Json;
 using Jayrock.Json.Conversion;
-using PennedObjects.RateLimiting;
 
 /// <summary>
 /// CEX.IO REST gateway. Pair names are BASE:QUOTE (BASE/QUOTE and BASE-QUOTE are read too) and go
 /// into the URL as /BASE/QUOTE. Private calls are form POSTs signed with the user id held in
 /// Passphrase.
 /// </summary>
-internal sealed class OrderRouter : GatewayBase
+internal sealed class OrderRouter : RestGateway
 {
-    /// <summary>
-    /// Address of the exchange, read at each request, so it can be pointed elsewhere at any time.
-    /// </summary>
-    public string BaseUrl = Config.Address("OrderRouter.BaseUrl", "https://cex.io");
-
-    /// <summary>
-    /// Number of book levels asked for on each side.
-    /// </summary>
-    public int BookDepth = 10;
-
-    /// <summary>
-    /// CEX.IO allows 600 requests in 10 minutes, so every call passes this gate.
-    /// </summary>
-    public int RequestsPerSecond = 1;
-
-    public SessionQualifier SessionQualifier { get; set; }
-    public int UpdateStatusInterval { get; set; }
-    public string PublicKey { get; set; }
-    public string ApiSecret { get; set; }
-
-    /// <summary>
-    /// The CEX.IO user id, which is part of every signature.
-    /// </summary>
-    public string Passphrase { get; set; }
-    public int WorkThreadsCount { get; set; }
-    public bool OpenAccessKeysForChannel { get; set; }
-    public ConnectionStatus ConnectionStatus { get; set; }
-    public ItemList Instruments { get; set; }
-
-    /// <summary>
-    /// The gateway's log, newest entry first; ExchangeConnection writes to it too.
-    /// </summary>
-    public List<string> AccountBalance { get; set; }
-
-    /// <summary>
-    /// Copies of the orders sent and not yet finished; Account holds the CEX.IO order id.
-    /// </summary>
-    public List<Order> OpenOrders { get; set; }
-
-    public RateGate Limiter;
-    public object SyncRoot = new object();
     private long lastNonce = 0;
 
-    public event StatusChangedHandler ConnectionStatusChangeEventHandler;
-    public event QuoteHandler UpdateTradesEventHandler;
-    public event OrderUpdatedHandler UpdateBookEventHandler;
-
-    public void Log(string message)
+    /// <summary>
+    /// CEX.IO allows 600 requests in 10 minutes, so every call passes a gate of one a second.
+    /// </summary>
+    public OrderRouter()
+        : base("CEX.IO", Config.Address("OrderRouter.BaseUrl", "https://cex.io"), 1)
     {
-        try
-        {
-            AccountBalance.Insert(0, DateTime.Now.ToString("HH:mm:ss") + " CEX.IO: " + message);
-        }
-        catch (Exception)
-        {
-        }
-    }
-
-    public void CreateWorkObject()
-    {
-        ConnectionStatus = ConnectionStatus.DISCONNECTED;
-        ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
-        Limiter = new RateGate(RequestsPerSecond, TimeSpan.FromSeconds(1));
-        if (Instruments == null)
-        {
-            Instruments = new ItemList();
-        }
-
-        if (AccountBalance == null)
-        {
-            AccountBalance = new List<string>();
-        }
-
-        OpenOrders = new List<Order>();
-    }
-
-    private static double Num(object value)
-    {
-        return double.Parse(value.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture);
-    }
-
-    private static string Text(double value)
-    {
-        return value.ToString("0.##########", CultureInfo.InvariantCulture);
     }
 
     /// <summary>
@@ -111,64 +31,22 @@ internal sealed class OrderRouter : GatewayBase
     }
 
     /// <summary>
-    /// GET /api/order_book/BASE/QUOTE/?depth=N for each instrument; bids and asks are arrays of
-    /// [price, amount].
+    /// GET /api/order_book/BASE/QUOTE/?depth=N; bids and asks are arrays of [price, amount].
     /// </summary>
-    public void RefreshQuotes()
+    protected override string BookPath(string name)
     {
-        foreach (Instrument instrument in Instruments.ToArray())
-        {
-            string response, error;
-            HttpStatusCode status;
-            Limiter.WaitToProceed();
-            Hashing.SendHttpRequest(BaseUrl, "/api/order_book/" + PairPath(instrument.Name) + "/?depth=" + BookDepth,
-                null, "GET", string.Empty, "CryptoArbitrageMonitor", out response, out status, out error, string.Empty);
-            if (status != HttpStatusCode.OK)
-            {
-                Log("quote request for " + instrument.Name + " failed: " + status + " " + response + " " + error);
-                continue;
-            }
-
-            try
-            {
-                JsonObject book = (JsonObject)JsonConvert.Import(response);
-                if (book["error"] != null)
-                {
-                    Log("no book for " + instrument.Name + ": " + book["error"]);
-                    continue;
-                }
-
-                ApplyBook(instrument, (JsonArray)book["bids"], (JsonArray)book["asks"]);
-            }
-            catch (Exception ex)
-            {
-                Log("quote for " + instrument.Name + " not read: " + ex.Message);
-            }
-        }
+        return "/api/order_book/" + PairPath(name) + "/?depth=" + BookDepth;
     }
 
-    /// <summary>
-    /// Replaces the instrument's book with the levels given and raises UpdateTradesEventHandler
-    /// when the best bid or ask changed.
-    /// </summary>
-    private void ApplyBook(Instrument instrument, JsonArray bids, JsonArray asks)
+    protected override JsonObject ReadBook(string name, JsonObject reply)
     {
-        instrument.bidBook.Bids.Clear();
-        instrument.bidBook.Asks.Clear();
-        foreach (JsonArray level in bids)
+        if (reply["error"] != null)
         {
-            instrument.bidBook.Bids.Add(new Point2D(Num(level[0]), Num(level[1])));
+            Log("no book for " + name + ": " + reply["error"]);
+            return null;
         }
 
-        foreach (JsonArray level in asks)
-        {
-            instrument.bidBook.Asks.Add(new Point2D(Num(level[0]), Num(level[1])));
-        }
-
-        if (instrument.RefreshQuote())
-        {
-            UpdateTradesEventHandler?.Invoke(this, instrument);
-        }
+        return reply;
     }
 
     /// <summary>
@@ -184,35 +62,7 @@ internal sealed class OrderRouter : GatewayBase
             lastNonce = nonce;
             string signature = Hashing.HmacSha256Hex(nonce + Passphrase + PublicKey, ApiSecret).ToUpperInvariant();
             string postData = "key=" + Uri.EscapeDataString(PublicKey) + "&signature=" + signature + "&nonce=" + nonce + parameters;
-
-            Limiter.WaitToProceed();
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(BaseUrl + path);
-            request.Method = "POST";
-            request.Proxy = null;
-            request.UserAgent = "CryptoArbitrageMonitor";
-            request.ContentType = "application/x-www-form-urlencoded";
-            using (StreamWriter writer = new StreamWriter(request.GetRequestStream()))
-            {
-                writer.Write(postData);
-            }
-
-            string response;
-            try
-            {
-                using (WebResponse reply = request.GetResponse())
-                using (StreamReader reader = new StreamReader(reply.GetResponseStream()))
-                {
-                    response = reader.ReadToEnd();
-                }
-            }
-            catch (WebException ex) when (ex.Response != null)
-            {
-                using (StreamReader reader = new StreamReader(ex.Response.GetResponseStream()))
-                {
-                    response = reader.ReadToEnd();
-                }
-            }
-
+            string response = Send("POST", path, "application/x-www-form-urlencoded", postData);
             object json = JsonConvert.Import(response);
             JsonObject obj = json as JsonObject;
             if (obj != null && obj["error"] != null)
@@ -231,26 +81,19 @@ internal sealed class OrderRouter : GatewayBase
     }
 
     /// <summary>
-    /// Checks the keys with a balance call; the trade loop runs only when this succeeds.
+    /// A balance call.
     /// </summary>
-    public bool StartTradeConnect()
+    protected override bool CheckKeys(out string error)
     {
-        string error;
-        bool ok = Private("/api/balance/", string.Empty, out error) is JsonObject;
-        if (!ok)
-        {
-            Log("trade connection refused: " + error);
-        }
-
-        ConnectionStatusChangeEventHandler?.Invoke(this, ok ? ConnectionStatus.CONNECTED : ConnectionStatus.DISCONNECTED);
-        return ok;
+        return Private("/api/balance/", string.Empty, out error) is JsonObject;
     }
 
     /// <summary>
     /// place_order for the pair in Venue. A market buy is sized in the quote currency by CEX.IO,
-    /// so its amount is Quantity times RequestedPrice. The returned id becomes Account.
+    /// so its amount is Quantity times RequestedPrice. Returns the order id; without one the reply
+    /// is the reason.
     /// </summary>
-    public bool SendOrder(Order order)
+    protected override string Place(Order order, out string error)
     {
         bool buy = order.Side == ordSide.BUY;
         string parameters = "&type=" + (buy ? "buy" : "sell");
@@ -264,52 +107,18 @@ internal sealed class OrderRouter : GatewayBase
         }
 
         Log("send order " + order.Venue + parameters);
-        string error;
         JsonObject result = Private("/api/place_order/" + PairPath(order.Venue), parameters, out error) as JsonObject;
-        if (result == null || result["id"] == null)
+        if (result != null && result["id"] == null)
         {
-            order.Note = result == null ? error : result.ToString();
-            order.Status = ordStatus.REJECTED;
-            UpdateBookEventHandler?.Invoke(this, order);
-            Log("order " + order.Symbol + " rejected: " + order.Note);
-            return false;
+            error = result.ToString();
         }
 
-        order.Account = result["id"].ToString();
-        order.Status = ordStatus.OPENED;
-        lock (SyncRoot)
-        {
-            OpenOrders.Add(new Order(order));
-        }
-
-        Log("order " + order.Symbol + " opened as " + order.Account);
-        UpdateBookEventHandler?.Invoke(this, order);
-        return true;
+        return result == null || result["id"] == null ? null : result["id"].ToString();
     }
 
-    public bool CancelOrder(Order order)
+    protected override bool Cancel(Order order, out string error)
     {
-        lock (SyncRoot)
-        {
-            foreach (Order open in OpenOrders)
-            {
-                if (open.Account == order.Account)
-                {
-                    open.IsHedged = true;
-                }
-            }
-        }
-
-        string error;
-        if (Private("/api/cancel_order/", "&id=" + Uri.EscapeDataString(order.Account), out error) == null)
-        {
-            order.Status = ordStatus.CANCEL_REJECTED;
-            UpdateBookEventHandler?.Invoke(this, order);
-            Log("cancel of " + order.Account + " rejected: " + error);
-            return false;
-        }
-
-        return true;
+        return Private("/api/cancel_order/", "&id=" + Uri.EscapeDataString(order.Account), out error) != null;
     }
 
     /// <summary>
@@ -317,7 +126,7 @@ internal sealed class OrderRouter : GatewayBase
     /// part execution, "a" active. The average price is the traded quote amount (ta: and tta:)
     /// over the executed amount.
     /// </summary>
-    public void UpdateOrderStatus()
+    public override void UpdateOrderStatus()
     {
         Order[] orders;
         lock (SyncRoot)
@@ -362,44 +171,6 @@ internal sealed class OrderRouter : GatewayBase
         }
     }
 
-    /// <summary>
-    /// Swap holds the amount already reported. With state FILLED or CANCELED the order is also
-    /// taken off the tracked list.
-    /// </summary>
-    private void Finish(Order order, double executed, double price, ordStatus state)
-    {
-        if (state == ordStatus.FILLED)
-        {
-            order.Swap = order.Quantity;
-            order.FillPrice = price;
-        }
-        else if (executed - order.Swap > 1e-12)
-        {
-            Order fill = new Order(order);
-            fill.Status = ordStatus.PARTIALY_FILLED;
-            fill.Quantity = executed - order.Swap;
-            fill.FillPrice = price;
-            order.Swap = executed;
-            order.Attempts = order.Attempts + 1;
-            Log("order " + order.Account + " partly filled " + Text(fill.Quantity) + " at " + Text(price));
-            UpdateBookEventHandler?.Invoke(this, fill);
-        }
-
-        if (state == ordStatus.PARTIALY_FILLED)
-        {
-            return;
-        }
-
-        order.Status = state;
-        lock (SyncRoot)
-        {
-            OpenOrders.Remove(order);
-        }
-
-        Log("order " + order.Account + " " + state);
-        UpdateBookEventHandler?.Invoke(this, order);
-    }
-
     private JsonObject Balances()
     {
         string error;
@@ -415,7 +186,7 @@ internal sealed class OrderRouter : GatewayBase
     /// <summary>
     /// Available balance of one currency; empty when unknown or when the call failed.
     /// </summary>
-    public string GetBalanceInformation(string key)
+    public override string GetBalanceInformation(string key)
     {
         JsonObject result = Balances();
         JsonObject entry = result == null ? null : result[key.ToUpper()] as JsonObject;
@@ -426,7 +197,7 @@ internal sealed class OrderRouter : GatewayBase
     /// Fills settings with the available balances of the currencies named in symbols, or with every
     /// positive one when symbols is null.
     /// </summary>
-    public void Subscribe(List<string> symbols, Dictionary<string, string> settings)
+    public override void Subscribe(List<string> symbols, Dictionary<string, string> settings)
     {
         JsonObject result = Balances();
         if (result == null)
@@ -455,7 +226,7 @@ internal sealed class OrderRouter : GatewayBase
     /// <summary>
     /// The CEX.IO REST interface has no withdrawal call, so this only returns the reason.
     /// </summary>
-    public string SimpleAPISendMarketOrder(string asset, double amount, string destination)
+    public override string SimpleAPISendMarketOrder(string asset, double amount, string destination)
     {
         string text = "Withdrawal is not supported by the CEX.IO REST interface";
         Log(text);
