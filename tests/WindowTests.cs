@@ -1,11 +1,11 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using FXCommonObjects;
-using System.Collections.Concurrent;
-using System.Threading;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -16,6 +16,7 @@ using Xunit;
 public class WindowTests
 {
     private static readonly BlockingCollection<Action> work = new BlockingCollection<Action>();
+    private static Thread uiThread;
 
     /// <summary>
     /// Runs the action on the one thread that owns every window of the tests, as Windows Forms
@@ -35,8 +36,6 @@ public class WindowTests
         done.Wait();
         if (failure != null) throw new Exception(failure.Message, failure);
     }
-
-    private static Thread uiThread;
 
     internal static MarketWatchForm OpenWithSavedSetup()
     {
