@@ -10,10 +10,6 @@ namespace CryptoWebSocketAPI
     /// </summary>
     internal sealed class WebSocketClient : ConnectionBase
     {
-        public CryptoWebSocketExchange Exchange;
-        public string ApiKey;
-        public string ApiSecret;
-        public string Passphrase;
         public int aqc;
         public double aqd;
         public ClientBase Client;
@@ -24,12 +20,11 @@ namespace CryptoWebSocketAPI
         private QuoteHandler symbolUpdated;
         private StatusChangedHandler connectionStatusChanged;
 
+        /// <summary>
+        /// The quote streams are public, so the account's key, secret and passphrase are not used.
+        /// </summary>
         public WebSocketClient(CryptoWebSocketExchange exchange, SessionQualifier session, string apiKey, string apiSecret, string passphrase)
         {
-            Exchange = exchange;
-            ApiKey = apiKey;
-            ApiSecret = apiSecret;
-            Passphrase = passphrase;
             Client = CreateClient(exchange);
             if (Client == null)
             {
