@@ -122,7 +122,7 @@ public sealed class MarketWatchForm : Form
         //Load News
         loadTips(ref lstCuentas, "newslist.txt");
         initContext();
-        this.Text = "Crypto Arbitrage v" + this.version + " - (Stopped)";
+        this.Text = "Crypto Arbitrage v" + this.version + " - (Running)";
         //Start tic
         tmTic.Enabled = true;
     }
@@ -609,10 +609,8 @@ public sealed class MarketWatchForm : Form
                         {
                             //Conditions to register opports
                             bool bCondition = false;
-                            // The order of the checks matters: "/USD" also matches "/USDT" pairs,
-                            // so USDT pairs are tested against the USD threshold and never reach
-                            // the USDT branch below.
-                            if (listOportunities[k].Symbol.IndexOf("/USD") != -1 && VvV > (double)nfRteUSD.Value)
+                            // Each pair is held to the threshold of its own quote currency.
+                            if (listOportunities[k].Symbol.EndsWith("/USD") && VvV > (double)nfRteUSD.Value)
                             {
                                 bCondition = true;
                             }
@@ -779,9 +777,8 @@ public sealed class MarketWatchForm : Form
     }
     private void updateGridOpportunities()
     {
-        // Filtering is only applied while stopped; while running the grid is reset to all records
-        // instead.
-        if (this.Running == true)
+        // Filtering is only applied while running; while stopped the filters are cleared instead.
+        if (this.Running == false)
         {
             MessageBox.Show("Service must be running");
             refreshOpportunities();
@@ -825,9 +822,9 @@ public sealed class MarketWatchForm : Form
     {
         cbxFromCrypto.SelectedItem = null;
         cbxToCrypto.SelectedItem = null;
-        // The grid is rebuilt only while stopped and when it shows fewer rows than the register
+        // The grid is rebuilt only while running and when it shows fewer rows than the register
         // holds, which is the case after filtering.
-        if (dgvDetailAssets.Rows.Count < listOfRegisteredOportunities.Count && this.Running == false)
+        if (dgvDetailAssets.Rows.Count < listOfRegisteredOportunities.Count && this.Running == true)
         {
             dgvDetailAssets.Rows.Clear();
             for (int i = 0; i < listOfRegisteredOportunities.Count; i++)
@@ -1122,7 +1119,7 @@ public sealed class MarketWatchForm : Form
         this.dtpFInicio.Name = "dtpFInicio";
         this.dtpFInicio.Size = new Size(189, 22);
         this.dtpFInicio.TabIndex = 1;
-        this.dtpFInicio.Validated += new EventHandler(this.dtpFInicio_ValueChanged);
+        this.dtpFInicio.ValueChanged += new EventHandler(this.dtpFInicio_ValueChanged);
         // 
         // cbxToCrypto
         // 

@@ -78,7 +78,7 @@ public class OpportunityTests
     }
 
     [Fact]
-    public void AGainBelowTheUsdThresholdIsShownOnlyForUsdtAndEurPairs()
+    public void EachPairIsHeldToTheThresholdOfItsOwnQuoteCurrency()
     {
         WindowTests.OnUiThread(() =>
         {
@@ -96,10 +96,12 @@ public class OpportunityTests
                     routes.Add(route);
                 }
 
+                WindowTests.Field<NumericUpDown>(form, "nfRteUSD").Value = 5;
+                WindowTests.Field<NumericUpDown>(form, "nfRteUSDT").Value = 10;
                 WindowTests.Handle(form, "tmTic_Tick");
                 DataGridView grid = WindowTests.Field<DataGridView>(form, "dgvOpportunities");
                 Assert.Equal(2, grid.Rows.Count);
-                Assert.Equal("BTC/USDT", grid.Rows[0].Cells[0].Value);
+                Assert.Equal("BTC/USD", grid.Rows[0].Cells[0].Value);
                 Assert.Equal("ETH/EUR", grid.Rows[1].Cells[0].Value);
             }
             finally

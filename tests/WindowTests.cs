@@ -159,7 +159,8 @@ public class WindowTests
         {
             MarketWatchForm form = OpenWithSavedSetup();
             var kraken = Field<List<ExchangeConnector>>(form, "listExchanges")[0];
-    
+            Assert.EndsWith("(Running)", form.Text);
+
             Handle(form, "btnService_Click");
             Assert.EndsWith("(Stopped)", form.Text);
             Assert.Equal(ConnectionStatus.DISCONNECTED, (kraken.quoteConnection as ConnectionBase).GetStatus());
@@ -172,12 +173,11 @@ public class WindowTests
     }
 
     [Fact]
-    public void FiltersWhileStoppedShowMatchingRecordsAndClearFiltersShowsAllAgain()
+    public void FiltersWhileRunningShowMatchingRecordsAndClearFiltersShowsAllAgain()
     {
         OnUiThread(() =>
         {
             MarketWatchForm form = OpenWithSavedSetup();
-            Handle(form, "btnService_Click");
             var records = Field<List<Quote>>(form, "listOfRegisteredOportunities");
             DateTime now = DateTime.Now;
             records.Add(Record("BTC/USD", "Kraken", "Bitstamp", now));
