@@ -290,6 +290,7 @@ public sealed partial class ExchangeConnector
                 (quoteConnection as ExchangeConnection).Passphrase = Passphrase;
                 (quoteConnection as ExchangeConnection).PollInterval = QuoteLimit;
                 (quoteConnection as ExchangeConnection).Instance = Granularity;
+                (quoteConnection as ExchangeConnection).RefreshClient();
             }
             if (QuoteApiType == APIType.WebSocket)
             {
@@ -302,6 +303,7 @@ public sealed partial class ExchangeConnector
                 (TradeConnection as ExchangeConnection).ApiSecret = ApiSecret;
                 (TradeConnection as ExchangeConnection).Passphrase = Passphrase;
                 (TradeConnection as ExchangeConnection).PollInterval = TradeLimit;
+                (TradeConnection as ExchangeConnection).RefreshClient();
             }
         }
 
@@ -1284,9 +1286,9 @@ public sealed partial class ExchangeConnector
                 {
                     request.Timeframe = "m";
                 }
-                else if (request.Timeframe != "Month")
+                else
                 {
-                    request.Timeframe = request.Timeframe.Substring(0, 1).ToLower();
+                    request.Timeframe = request.Timeframe == "Month" ? "M" : request.Timeframe.Substring(0, 1).ToLower();
                 }
                 string query = $"symbol={request.Symbol}&interval={request.Interval}{request.Timeframe}&startTime={startTime}&endTime={endTime}&limit={limit}";
                 string url = Config.Address("Binance.Candles", "https://api.binance.com") + "/api/v1/klines?" + query;
@@ -1398,9 +1400,9 @@ public sealed partial class ExchangeConnector
                 {
                     request.Timeframe = "m";
                 }
-                else if (request.Timeframe != "Month")
+                else
                 {
-                    request.Timeframe = request.Timeframe.Substring(0, 1).ToLower();
+                    request.Timeframe = request.Timeframe == "Hour" ? "h" : request.Timeframe.Substring(0, 1);
                 }
                 string candleKey = $"timeframe={request.Interval}{request.Timeframe}&symbol={request.Symbol}";
                 string range = $"&start={startTime}&end={endTime}&limit={limit}";

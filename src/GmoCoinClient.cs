@@ -141,7 +141,7 @@ internal sealed class GmoCoinClient : GatewayBase
             {
                 // An out-of-range index is swallowed, so callers can pass any index without
                 // checking.
-                log.RemoveAt(index);
+                localOrders.RemoveAt(index);
             }
             catch (Exception)
             { }
@@ -467,7 +467,6 @@ internal sealed class GmoCoinClient : GatewayBase
                         this.AppendLog($"Local order {order.Account} has status {message}");
                         order.Status = FXCommonObjects.ordStatus.CANCELED;
                         ExecCb?.Invoke(this, order);
-                        // This removes a log entry at index i, not the order from localOrders.
                         // Resetting i to 0 makes the loop continue from index 1.
                         RemoveLogAt(i);
                         i = 0;

@@ -339,9 +339,7 @@ public sealed class Hashing
         }
         else
         {
-            // This finds the first "/" in the whole string, which lies inside "://" itself. So
-            // endPos is always at most pos, and the original string is always returned.
-            endPos = parameters.IndexOf(@"/");
+            endPos = parameters.IndexOf(@"/", pos + 3);
             if (endPos <= 0 || endPos <= pos)
             {
                 return (parameters);

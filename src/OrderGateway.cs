@@ -175,7 +175,7 @@ internal sealed class OrderGateway : GatewayBase
         {
             try
             {
-                Pairs.RemoveAt(_id);
+                BatchOpenPositions.RemoveAt(_id);
             }
             catch (Exception)
             {

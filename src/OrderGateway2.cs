@@ -139,7 +139,7 @@ lock (syncLock)
 {
         try
         {
-            userAccountConfigurations.RemoveAt(index);
+            activeOrders.RemoveAt(index);
         }
         catch (Exception e)
         {
@@ -204,13 +204,13 @@ private String CreatePostaString(Dictionary<String, String> dic, string queryStr
             dic = SortParameters(dic);
             // -- compile a new queryString in the correct order
             StringBuilder sb = new StringBuilder();
-            // Keys and values are written verbatim inside quotes, so a value containing a quote or
-            // backslash produces invalid JSON. Values that must be JSON strings carry their own
-            // inner quotes from the callers.
+            // Keys are written inside quotes and values verbatim, so values that must be JSON
+            // strings carry their own quotes from the callers, and a value containing a quote or
+            // backslash produces invalid JSON.
             sb.Append('{');
             foreach (KeyValuePair<String, String> pair in dic)
             {
-                sb.Append(String.Format(@"""{0}"" : ""{1}"",", pair.Key, pair.Value));
+                sb.Append(String.Format(@"""{0}"" : {1},", pair.Key, pair.Value));
             }
             sb.Append(@"""data"" : """ + queryString + @"""");
             sb.Append('}');
@@ -261,7 +261,7 @@ public void SendRequest(string url, string query, Dictionary<string, string> par
             // change sessionToken for POST
             parameters.Remove("sessionToken");
             // On POST the token is re-added with literal quotes, because CreatePostaString writes
-            // values verbatim inside its own quotes. The signature was already computed over the
+            // values verbatim. The signature was already computed over the
             // unquoted value.
             parameters.Add("sessionToken", "\"" + ApiKey + "\"");
 
@@ -509,8 +509,8 @@ if (l.OrderType == ordType.LIMIT)
     // quotes, so it becomes a bare JSON value.
     parameters.Add("cashOrderQuantity", quantity.ToString("F12"));
 parameters.Add("timeInForce", "\"" + OrdTimeInForce + "\"");
-parameters.Add("inputClientAccountId", "YOUR_ACCOUNT_ID");
-parameters.Add("inputOrg", "YOUR_ACCOUNT_ID");
+parameters.Add("inputClientAccountId", "\"YOUR_ACCOUNT_ID\"");
+parameters.Add("inputOrg", "\"YOUR_ACCOUNT_ID\"");
             if (l.OrderType == ordType.LIMIT)
             {
                 parameters.Add(@"price", priceS);

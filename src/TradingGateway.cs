@@ -384,7 +384,7 @@ internal sealed class TradingGateway : GatewayBase
 		// Up to eight decimals with no trailing zeros. For example, 0.5 gives "0.5" and 2 gives
 		// "2".
 		string text2 = num.ToString("0.########");
-		text = string.Format("symbol={0}&side={1}&type=MARKET&quantity=", a.Venue, text2);
+		text = string.Format("symbol={0}&side={1}&type=MARKET&quantity={2}", a.Venue, str, text2);
 		bool flag2 = a.OrderType == ordType.LIMIT;
 		if (flag2)
 		{

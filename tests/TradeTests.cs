@@ -52,11 +52,11 @@ public class TradeTests
     }
 
     [Fact]
-    public void AnOrderSignedWithAWrongSecretIsRejected()
+    public void AnOrderSignedWithAWrongSecretAppliedToTheConnectionsIsRejected()
     {
         ExchangeConnector kraken = StandIn.Connector(SupportedExhanges.Kraken, "XBTCUSD");
-        (kraken.TradeConnection as ExchangeConnection).ApiSecret = "d3Jvbmc=";
-        (kraken.TradeConnection as ExchangeConnection).RefreshClient();
+        kraken.ApiSecret = "d3Jvbmc=";
+        kraken.ApplySettingsToConnections();
         List<Order> updates = Updates(kraken);
         Order order = kraken.SubmitOrder(new List<Order>(), kraken.GetQuoteInstruments()[0], ordSide.SELL, 0.1, 0, ordType.MARKET, 0, ordTimeInForce.GTC, false, 0, "test", "x");
         Assert.True(StandIn.Eventually(() => { lock (updates) return updates.Any(u => u.Status == ordStatus.REJECTED); }));
@@ -78,6 +78,7 @@ public class TradeTests
         }
         Assert.Equal(2, binance.CandleSeriesList.Count);
         Assert.Same(minutes, binance.GetCandleSeries("BTCUSDT", "Minute", 1, false));
+        Assert.NotEmpty(binance.GetCandleSeries("BTCUSDT", "Month", 1, false).ym);
     }
 
     [Fact]

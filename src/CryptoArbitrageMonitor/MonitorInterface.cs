@@ -769,7 +769,7 @@ internal sealed class FxBrokerClient : GatewayBase
         }
 
         req = string.Concat(Config.BINANCE_SYMBOL, string.Format("symbol={0}&quantity={1}&side={2}&price={3}&type={4}&new_client_order_id={5}",
-            qty.ToString("0.00000000"), side, type, order.Venue, order.Rank, order.Symbol));
+            order.Venue, qty.ToString("0.00000000"), side, priceStr, type, order.Symbol));
 
         if(order.OrderType == ordType.LIMIT)
         {
