@@ -147,6 +147,7 @@ internal sealed class BitfinexSocketClient : ClientBase
                     Point2D on = new Point2D();
                     double.TryParse(((JsonObject)by)[StringTable.ye(-473043827)].ToString(), out on.X);
                     double.TryParse(((JsonObject)by)[StringTable.ye(-473045198)].ToString(), out on.Y);
+                    on.Y /= on.X;
                     // The update flag defaults to 1 and becomes 0 only when the field matches the
                     // one compared string; this flag goes to aln along with the tick size.
                     int and = 1;

@@ -19,3 +19,12 @@ internal interface ClientBase
     Task ConnectAsync();
     Task DisconnectAsync();
 }
+
+/// <summary>
+/// What WebSocketClient hands, before it connects, to the clients that read a depth: the number of
+/// levels (the connector's Granularity) and the threshold.
+/// </summary>
+internal interface ClientDepth
+{
+    void SetDepth(int levels, double threshold);
+}

@@ -187,12 +187,12 @@ internal sealed class ExchangeFeedClient : ClientBase
 							JsonObject jsonObject3 = (JsonObject)jsonObject[StringTable.ye(-473046322)];
 							JsonArray jsonArray5 = jsonObject3[StringTable.ye(-473046536)] as JsonArray;
 							JsonArray jsonArray6 = jsonObject3[StringTable.ye(-473046539)] as JsonArray;
-							// The flag starts at 1 and is only ever lowered to 0 or set to 2,
-							// never reset per level, so once one level sets it, every later level
-							// in this message, asks included, is passed that value too.
+							// The flag is reset to 1 for each level; a zero size sets it to 2 and a
+							// price not yet in that side of the book sets it to 0.
 							int num13 = 1;
 							for (int k = 0; k < jsonArray5.Count; k++)
 							{
+								num13 = 1;
 								JsonArray jsonArray7 = (JsonArray)jsonArray5[k];
 								double levelPrice = ((JsonNumber)jsonArray7[0]).ToDouble();
 								double num14 = ((JsonNumber)jsonArray7[1]).ToDouble();
@@ -209,6 +209,7 @@ internal sealed class ExchangeFeedClient : ClientBase
 							}
 							for (int l = 0; l < jsonArray6.Count; l++)
 							{
+								num13 = 1;
 								JsonArray jsonArray8 = (JsonArray)jsonArray6[l];
 								double levelPrice = ((JsonNumber)jsonArray8[0]).ToDouble();
 								double num15 = ((JsonNumber)jsonArray8[1]).ToDouble();
@@ -216,9 +217,7 @@ internal sealed class ExchangeFeedClient : ClientBase
 								{
 									num13 = 2;
 								}
-								// The ask loop checks existence against the ali list, the same
-								// list the bid loop uses, not alj.
-								bool flag3 = !instrument.bidBook.ali.Exists((Point2D point) => point.X == levelPrice);
+								bool flag3 = !instrument.bidBook.alj.Exists((Point2D point) => point.X == levelPrice);
 								if (flag3)
 								{
 									num13 = 0;

@@ -178,7 +178,7 @@ internal sealed class FeedClient : ClientBase
 
                     //Event 발생 to UI
                     if (QuoteReceived != null)
-                        QuoteReceived(this, strSymbol, Ask, Bid);
+                        QuoteReceived(this, strSymbol, Bid, Ask);
                 }
             }
 #endregion

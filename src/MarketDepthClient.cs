@@ -12,7 +12,7 @@ using Jayrock.Json.Conversion;
 using SuperSocket.ClientEngine;
 using WebSocket4Net;
 
-internal sealed partial class MarketDepthClient : ClientBase
+internal sealed partial class MarketDepthClient : ClientBase, ClientDepth
 {
     public object syncRoot;
     private string endpoint;
@@ -423,5 +423,6 @@ internal sealed partial class MarketDepthClient : ClientBase
     void ClientBase.AddStatusHandler(StatusChangedHandler handler) { StatusChanged += handler; }
     Task ClientBase.ConnectAsync() { return Connect(); }
     Task ClientBase.DisconnectAsync() { return Disconnect(); }
+    void ClientDepth.SetDepth(int levels, double threshold) { Depth = levels; }
     #endregion
 }

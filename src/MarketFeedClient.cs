@@ -10,7 +10,7 @@ using WebSocket4Net;
 using System.Timers;
 using System.Threading.Tasks;
 
-internal sealed class MarketFeedClient : ClientBase
+internal sealed class MarketFeedClient : ClientBase, ClientDepth
 {
 	public object SyncRoot;
 
@@ -512,5 +512,7 @@ internal sealed class MarketFeedClient : ClientBase
 	Task ClientBase.ConnectAsync() { return Connect(); }
 
 	Task ClientBase.DisconnectAsync() { return Disconnect(); }
+
+	void ClientDepth.SetDepth(int levels, double threshold) { LevelCount = levels; Threshold = threshold; }
 	#endregion
 }

@@ -291,12 +291,12 @@ internal sealed class QuoteFeedClient4 : ClientBase
                         // other side keeps its earlier values.
                         if (((object)levelInfo[StringTable.ye(-473052692)]).ToString() == StringTable.ye(-473050542))
                         {
-                            book.bidBook.aln(1, levelId, size, price, action, false);
+                            book.bidBook.aln(1, levelId, size, price, action, true);
                             book.bidBook.alo(out book.askPrice, out book.askSize);
                         }
                         else
                         {
-                            book.bidBook.aln(0, levelId, size, price, action, false);
+                            book.bidBook.aln(0, levelId, size, price, action, true);
                             book.bidBook.aln(out book.bidPrice, out book.bidSize);
                         }
 

@@ -3,7 +3,7 @@ using System;
 using WebSocket4Net;
 using System.Timers;
 
-internal sealed class SocketFeed : ClientBase
+internal sealed class SocketFeed : ClientBase, ClientDepth
 {
     // Variables
     public string Log { get; set; }
@@ -453,6 +453,8 @@ internal sealed class SocketFeed : ClientBase
     void ClientBase.AddInstrumentHandler(QuoteHandler handler) { Do_OnOrderbookReceived += handler; }
 
     void ClientBase.AddStatusHandler(StatusChangedHandler handler) { Do_ListChanged += handler; }
+
+    void ClientDepth.SetDepth(int levels, double threshold) { Attempts = levels; }
 
     #endregion
 }

@@ -87,6 +87,7 @@ namespace CryptoWebSocketAPI
 
         public void Connect()
         {
+            (Client as ClientDepth)?.SetDepth(aqc, aqd);
             Client?.ConnectAsync();
         }
 
