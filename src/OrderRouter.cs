@@ -11,8 +11,6 @@ using Jayrock.Json.Conversion;
 /// </summary>
 internal sealed class OrderRouter : RestGateway
 {
-    private long lastNonce = 0;
-
     /// <summary>
     /// CEX.IO allows 600 requests in 10 minutes, so every call passes a gate of one a second.
     /// </summary>
@@ -58,8 +56,7 @@ internal sealed class OrderRouter : RestGateway
         error = string.Empty;
         try
         {
-            long nonce = Math.Max((long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalMilliseconds, lastNonce + 1);
-            lastNonce = nonce;
+            long nonce = NextNonce();
             string signature = Hashing.HmacSha256Hex(nonce + Passphrase + PublicKey, ApiSecret).ToUpperInvariant();
             string postData = "key=" + Uri.EscapeDataString(PublicKey) + "&signature=" + signature + "&nonce=" + nonce + parameters;
             string response = Send("POST", path, "application/x-www-form-urlencoded", postData);

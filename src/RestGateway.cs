@@ -108,6 +108,17 @@ internal abstract class RestGateway : GatewayBase
         return value.ToString("0.##########", CultureInfo.InvariantCulture);
     }
 
+    private long lastNonce = 0;
+
+    /// <summary>
+    /// Unix time in milliseconds, raised past the last nonce given so that it always grows.
+    /// </summary>
+    protected long NextNonce()
+    {
+        lastNonce = Math.Max((long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalMilliseconds, lastNonce + 1);
+        return lastNonce;
+    }
+
     /// <summary>
     /// Path and query of the public book request for the instrument named.
     /// </summary>

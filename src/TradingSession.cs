@@ -11,8 +11,6 @@ using Jayrock.Json.Conversion;
 /// </summary>
 internal sealed class TradingSession : RestGateway
 {
-    private long lastNonce = 0;
-
     /// <summary>
     /// Kraken allows about one public call per second, so every call passes a gate of one a second.
     /// </summary>
@@ -58,8 +56,7 @@ internal sealed class TradingSession : RestGateway
         try
         {
             string path = "/0/private/" + method;
-            long nonce = Math.Max((long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalMilliseconds, lastNonce + 1);
-            lastNonce = nonce;
+            long nonce = NextNonce();
             string postData = "nonce=" + nonce + parameters;
             byte[] pathBytes = Encoding.UTF8.GetBytes(path);
             byte[] digest = Hashing.Sha256Bytes(nonce + postData);
