@@ -752,10 +752,11 @@ public sealed class MarketWatchForm : Form
         else
         {
             btnService.Text = "Stop";
+            // Filters are reset, and a grid filtered while stopped shows every record again,
+            // before connecting again.
+            refreshOpportunities();
             this.Running = true;
             this.Text = "Crypto Arbitrage v" + this.version + " - (Running)";
-            // Filters are reset before connecting again.
-            refreshOpportunities();
             connectExchanges();
         }
     }
@@ -777,10 +778,11 @@ public sealed class MarketWatchForm : Form
     }
     private void updateGridOpportunities()
     {
-        // Filtering is only applied while running; while stopped the filters are cleared instead.
-        if (this.Running == false)
+        // Filtering is only applied while stopped, because live merges write grid rows by their
+        // register index; while running the filters are cleared instead.
+        if (this.Running == true)
         {
-            MessageBox.Show("Service must be running");
+            MessageBox.Show("Service must be stopped");
             refreshOpportunities();
         }
         else
@@ -822,9 +824,9 @@ public sealed class MarketWatchForm : Form
     {
         cbxFromCrypto.SelectedItem = null;
         cbxToCrypto.SelectedItem = null;
-        // The grid is rebuilt only while running and when it shows fewer rows than the register
+        // The grid is rebuilt only while stopped and when it shows fewer rows than the register
         // holds, which is the case after filtering.
-        if (dgvDetailAssets.Rows.Count < listOfRegisteredOportunities.Count && this.Running == true)
+        if (dgvDetailAssets.Rows.Count < listOfRegisteredOportunities.Count && this.Running == false)
         {
             dgvDetailAssets.Rows.Clear();
             for (int i = 0; i < listOfRegisteredOportunities.Count; i++)

@@ -173,11 +173,12 @@ public class WindowTests
     }
 
     [Fact]
-    public void FiltersWhileRunningShowMatchingRecordsAndClearFiltersShowsAllAgain()
+    public void FiltersWhileStoppedShowMatchingRecordsAndClearFiltersOrStartShowAllAgain()
     {
         OnUiThread(() =>
         {
             MarketWatchForm form = OpenWithSavedSetup();
+            Handle(form, "btnService_Click");
             var records = Field<List<Quote>>(form, "listOfRegisteredOportunities");
             DateTime now = DateTime.Now;
             records.Add(Record("BTC/USD", "Kraken", "Bitstamp", now));
@@ -217,6 +218,14 @@ public class WindowTests
             Handle(form, "btnClear_Click");
             Assert.Null(pair.SelectedItem);
             Assert.Equal(2, grid.Rows.Count);
+
+            from.Checked = false;
+            pair.SelectedItem = "ETH";
+            Handle(form, "cbxFilterChanged");
+            Assert.Single(grid.Rows);
+            Handle(form, "btnService_Click");
+            Assert.Equal(2, grid.Rows.Count);
+            Assert.EndsWith("(Running)", form.Text);
             Close(form);
         });
     }
