@@ -56,7 +56,7 @@ internal sealed class QuoteSocketClient : ClientBase
 
 	private Timer reconnectTimer;
 
-	private static WebSocket socket;
+	private WebSocket socket;
 
 	public QuoteSocketClient(SessionQualifier session, string name, string accountName)
 		: this()
@@ -376,9 +376,9 @@ internal sealed class QuoteSocketClient : ClientBase
 					// partial book until the next message.
 					item.bidBook.ali.Clear();
 					item.bidBook.alj.Clear();
-					// Reads exactly 20 levels per side; a message with fewer than 20 bid entries
-					// throws on indexing and the whole update is dropped by the outer catch.
-					for (int level = 0; level < 20; level++)
+					// Reads at most 20 levels per side; a message with fewer entries fills only
+					// the levels it carries.
+					for (int level = 0; level < 20 && level < jsonArray.Count; level++)
 					{
 						JsonArray jsonArray3 = (JsonArray)jsonArray[level];
 						Point2D item2 = new Point2D(double.Parse((string)jsonArray3[0]), double.Parse((string)jsonArray3[1]), level.ToString());
@@ -389,7 +389,7 @@ internal sealed class QuoteSocketClient : ClientBase
 							item.bidSize = item2.Y;
 						}
 					}
-					for (int i = 0; i < 20; i++)
+					for (int i = 0; i < 20 && i < jsonArray2.Count; i++)
 					{
 						JsonArray jsonArray4 = (JsonArray)jsonArray2[i];
 						Point2D item3 = new Point2D(double.Parse((string)jsonArray4[0]), double.Parse((string)jsonArray4[1]), i.ToString());
@@ -459,8 +459,16 @@ internal sealed class QuoteSocketClient : ClientBase
 	public async Task ConnectAsync()
 	{
 		Status = ConnectionStatus.CONNECTING;
-		// The socket is static, so every instance shares it and a second ConnectAsync replaces the
-		// socket used by Subscribe and Unsubscribe.
+		// Each instance owns its socket; a second ConnectAsync replaces the socket used by
+		// Subscribe and Unsubscribe.
+		if (socket != null)
+		{
+			socket.Opened -= OnOpened;
+			socket.Error -= OnError;
+			socket.Closed -= OnClosed;
+			socket.MessageReceived -= OnMessageReceived;
+			socket.Dispose();
+		}
 		socket = new WebSocket(Url, string.Empty, null, null, string.Empty, string.Empty, WebSocketVersion.None, null, SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12, 0);
 		socket.Opened += OnOpened;
 		socket.Error += OnError;
@@ -489,6 +497,7 @@ internal sealed class QuoteSocketClient : ClientBase
 		// Status is set before Close so that OnClosed sees DISCONNECTED and does not schedule a
 		// reconnect.
 		Status = ConnectionStatus.DISCONNECTED;
+		reconnectTimer.Enabled = false;
 		if (socket != null)
 		{
 			socket.Close();
