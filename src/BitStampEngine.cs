@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
+using System.Globalization;
 using Jayrock.Json;
 using Jayrock.Json.Conversion;
 using SuperSocket.ClientEngine;
@@ -45,7 +46,7 @@ internal sealed class BitStampEngine : ClientBase
     [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
     private StatusChangedHandler m_StatusHandler;
     private System.Timers.Timer m_KillerTimer;
-    private static WebSocket4Net.WebSocket m_WsClient;
+    private WebSocket4Net.WebSocket m_WsClient;
 
     public BitStampEngine(SessionQualifier qualifier, string APIKey, string APISecret)
         : this()
@@ -274,8 +275,6 @@ internal sealed class BitStampEngine : ClientBase
             string @event = jsonResponse["event"].ToString();
             if (@event == "bts:subscription_succeeded")
             {
-                const string channelHandshake = "{\"event\":\"bts:subscribe\",\"data\":{\"channel\":\"live_orders_usdaud\"}}";
-                m_WsClient.Send(channelHandshake);
                 return;
             }
             // Only "data" events carry book contents. Other events are ignored.
@@ -303,16 +302,16 @@ internal sealed class BitStampEngine : ClientBase
                 JsonObject JOlevelTwoBids = (JsonObject)JAlevelTwoBids[i];
                 // If a value fails to parse, TryParse leaves X or Y at 0, so that level still
                 // enters the book with a zero price or amount.
-                double.TryParse(((object)JOlevelTwoBids["price"]).ToString(), out levelTwo.X);
-                double.TryParse(((object)JOlevelTwoBids["amount"]).ToString(), out levelTwo.Y);
+                double.TryParse(((object)JOlevelTwoBids["price"]).ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out levelTwo.X);
+                double.TryParse(((object)JOlevelTwoBids["amount"]).ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out levelTwo.Y);
                 p.bidBook.m_LevelTwoBids.Add(levelTwo);
             }
             for (x = 0; x < JAlevelTwoAsks.Count; x++)
             {
                 Point2D levelTwo2 = new Point2D();
                 JsonObject JOlevelTwoAsks = (JsonObject)JAlevelTwoAsks[x];
-                double.TryParse(((object)JOlevelTwoAsks["price"]).ToString(), out levelTwo2.X);
-                double.TryParse(((object)JOlevelTwoAsks["amount"]).ToString(), out levelTwo2.Y);
+                double.TryParse(((object)JOlevelTwoAsks["price"]).ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out levelTwo2.X);
+                double.TryParse(((object)JOlevelTwoAsks["amount"]).ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out levelTwo2.Y);
                 p.bidBook.m_LevelTwoAsks.Add(levelTwo2);
             }
             // A quote is published only when both sides have at least one level. A one-sided
@@ -389,7 +388,15 @@ internal sealed class BitStampEngine : ClientBase
     public async System.Threading.Tasks.Task Connect()
     {
         Status = ConnectionStatus.CONNECTING;
-        // Each call builds a new client and replaces the static field. It is the instance that the
+        if (m_WsClient != null)
+        {
+            m_WsClient.Opened -= new EventHandler(Socket_Initialise);
+            m_WsClient.Error -= new EventHandler<ErrorEventArgs>(socket_OnError);
+            m_WsClient.Closed -= new EventHandler(socket_Closed);
+            m_WsClient.MessageReceived -= new EventHandler<WebSocket4Net.MessageReceivedEventArgs>(Socket_MessageReceived);
+            m_WsClient.Close();
+        }
+        // Each call builds a new client and replaces the field. It is the instance that the
         // senders and the close call in the message handler act on.
         m_WsClient = new WebSocket4Net.WebSocket(URL, string.Empty, null, null, string.Empty, string.Empty, WebSocket4Net.WebSocketVersion.None, null, System.Security.Authentication.SslProtocols.Tls | System.Security.Authentication.SslProtocols.Tls11 | System.Security.Authentication.SslProtocols.Tls12, 0);
         m_WsClient.Opened += new EventHandler(Socket_Initialise);
@@ -421,6 +428,7 @@ internal sealed class BitStampEngine : ClientBase
         // Status is set before closing so that socket_Closed sees DISCONNECTED and does not
         // schedule a reconnect.
         Status = ConnectionStatus.DISCONNECTED;
+        m_KillerTimer.Enabled = false;
         if (m_WsClient != null)
         {
             m_WsClient.Close();
