@@ -33,7 +33,7 @@ internal sealed class BitfinexSocketClient : ClientBase
     public event StatusChangedHandler StatusChanged;
 
     private System.Timers.Timer reconnectTimer = null;
-    private static WebSocket socket;
+    private WebSocket socket;
 
     public BitfinexSocketClient(SessionQualifier a, string r, string @as)
             : this()
@@ -259,12 +259,20 @@ internal sealed class BitfinexSocketClient : ClientBase
     }
 
     /// <summary>
-    /// Each call builds a new socket and stores it in the static field shared by all instances,
-    /// replacing the previous one without detaching its handlers.
+    /// Each call builds a new socket and stores it in this instance's field,
+    /// after detaching the previous one's handlers and closing it.
     /// </summary>
     public async Task ConnectAsync()
     {
         Status = FXCommonObjects.ConnectionStatus.CONNECTING;
+        if (socket != null)
+        {
+            socket.Opened -= new EventHandler(OnOpened);
+            socket.Error -= new EventHandler<SuperSocket.ClientEngine.ErrorEventArgs>(OnError);
+            socket.Closed -= new EventHandler(OnClosed);
+            socket.MessageReceived -= new EventHandler<WebSocket4Net.MessageReceivedEventArgs>(OnMessageReceived);
+            socket.Close();
+        }
         socket = new WebSocket(Url, string.Empty, (List<KeyValuePair<string, string>>)null, (List<KeyValuePair<string, string>>)null, string.Empty, string.Empty, WebSocketVersion.None, (EndPoint)null, SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12, 0);
         socket.Opened += new EventHandler(OnOpened);
         socket.Error += new EventHandler<SuperSocket.ClientEngine.ErrorEventArgs>(OnError);
@@ -291,6 +299,7 @@ internal sealed class BitfinexSocketClient : ClientBase
     public async Task DisconnectAsync()
     {
         Status = FXCommonObjects.ConnectionStatus.DISCONNECTED;
+        reconnectTimer.Enabled = false;
         if (socket != null)
         {
             socket.Close();
