@@ -276,15 +276,15 @@ internal sealed class BitstampClient : GatewayBase
             return;
         }
 
-        if (Post != null)
-        {
-            using (StreamWriter writer = new StreamWriter(request.GetRequestStream()))
-            {
-                writer.Write(Post);
-            }
-        }
         try
         {
+            if (Post != null)
+            {
+                using (StreamWriter writer = new StreamWriter(request.GetRequestStream()))
+                {
+                    writer.Write(Post);
+                }
+            }
             HttpWebResponse response = (HttpWebResponse)request.GetResponse();
             Stream dataStream = response.GetResponseStream();
             StreamReader reader = new StreamReader(dataStream);
@@ -303,6 +303,8 @@ internal sealed class BitstampClient : GatewayBase
                 StreamReader reader = new StreamReader(webEx.Response.GetResponseStream());
                 string errorResponse = reader.ReadToEnd();
                 rspCode = ((HttpWebResponse)webEx.Response).StatusCode;
+                reader.Close();
+                webEx.Response.Close();
                 JsonData = errorResponse;
             }
             else
