@@ -287,10 +287,10 @@ internal sealed class BrokerClient : GatewayBase
                 // abandons the rest of the instruments for this poll.
                 JsonArray jsonArray3 = (JsonArray)jsonArray[0];
                 JsonArray jsonArray4 = (JsonArray)jsonArray2[0];
-                double num = double.Parse(jsonArray4[0].ToString());
-                double num2 = double.Parse(jsonArray3[0].ToString());
-                double num3 = double.Parse(jsonArray4[1].ToString());
-                double num4 = double.Parse(jsonArray3[1].ToString());
+                double num = double.Parse(jsonArray3[0].ToString());
+                double num2 = double.Parse(jsonArray4[0].ToString());
+                double num3 = double.Parse(jsonArray3[1].ToString());
+                double num4 = double.Parse(jsonArray4[1].ToString());
                 // Raises the quote event only when one of the four values moves by more than 1e-6.
                 // This suppresses events for unchanged polls.
                 if (Math.Abs(item.bidPrice - num) > 1E-06 || Math.Abs(item.askPrice - num2) > 1E-06 || Math.Abs(item.askSize - num4) > 1E-06 || Math.Abs(item.bidSize - num3) > 1E-06)
@@ -448,9 +448,13 @@ internal sealed class BrokerClient : GatewayBase
                 {
                     continue;
                 }
-                // Cancelled orders stay tracked and are polled again next time.
+                // Cancelled orders are reported as CANCELED and stop being tracked.
                 if (jsonObject2["status"].ToString() == "cancelled")
                 {
+                    exchOrder.Status = ordStatus.CANCELED;
+                    MyConfirmOrderStatusCalled?.Invoke(this, exchOrder);
+                    RemoveOrderAt(i);
+                    i = 0;
                     continue;
                 }
                 // "closed" and "done" are reported as CANCELED and stop being tracked.
@@ -674,8 +678,8 @@ internal sealed class BrokerClient : GatewayBase
     {
         string text;
         string text2 = "/api2/1/private/getOrder";
-        string text3 = "{\"currency_pair\":\"" + clId;
-        SendRequest(string.Empty, text2, text3, "POST", out string resultBack, out HttpStatusCode status);
+        string text3 = "{\"currency_pair\":\"" + clId + "\"}";
+        SendRequest(text2, string.Empty, text3, "POST", out string resultBack, out HttpStatusCode status);
         // An empty string means the id could not be found or the request failed.
         if (status == HttpStatusCode.OK && resultBack != "error")
         {
@@ -710,8 +714,8 @@ internal sealed class BrokerClient : GatewayBase
     {
         string resultText;
         string uri = GetBaseUrl();
-        string text = "{\"timestamp\":\"" + postMessage + "\",\"currencyPair\":\"" + d.ToString("0.#####") + "\",\"tradeType\":\"0\",\"orderType\":\"2\",\"price\":\"skip\",\"number\":\"" + symbol;
-        SendRequest(uri, "/api2/1/private/triggerOrderList/newOrder", text, "POST", out string resultBack, out HttpStatusCode status);
+        string text = "{\"timestamp\":\"" + postMessage + "\",\"currencyPair\":\"" + d.ToString("0.#####") + "\",\"tradeType\":\"0\",\"orderType\":\"2\",\"price\":\"skip\",\"number\":\"" + symbol + "\"}";
+        SendRequest("/api2/1/private/triggerOrderList/newOrder", uri, text, "POST", out string resultBack, out HttpStatusCode status);
         // Non-OK replies log the failure and return an empty string.
         if (status == HttpStatusCode.OK && resultBack != "error")
         {
