@@ -235,9 +235,10 @@ using System.Threading.Tasks;
                 // Each instrument name is followed by a comma. The Length-- below drops the comma
                 // after the last name. When Book is empty, it removes the opening bracket instead,
                 // so the body is empty.
-                sb.Append(a.Name+",");
+                sb.Append("\""+a.Name+"\",");
             }
             sb.Length--;
+            if (Book.Count > 0) sb.Append("]");
             body = sb.ToString();
 
             string httpOut;
@@ -505,16 +506,16 @@ using System.Threading.Tasks;
 			// The lower-cased order type name is the value sent for fill_or_kill.
 			paramlist.Add("fill_or_kill",o.OrderType.ToString().ToLower());
 			
-			// "n8" gives eight decimals plus the current culture's group separators. For example,
-			// 1234.5 becomes 1,234.50000000 under an English culture.
-			paramlist.Add("volume",o.Quantity.ToString("n8"));
+			// "F8" gives eight decimals with no group separators. For example,
+			// 1234.5 becomes 1234.50000000.
+			paramlist.Add("volume",o.Quantity.ToString("F8"));
 			if (o.OrderType==FXCommonObjects.ordType.LIMIT)
 			{
-				paramlist.Add("price",o.LimitPrice.ToString("n8"));
+				paramlist.Add("price",o.LimitPrice.ToString("F8"));
 				paramlist.Add("expire", o.TimeInForce.ToString());
 			}
             if (o.OrderType == FXCommonObjects.ordType.STOP)
-					paramlist.Add("stop_loss_price", o.StopPrice.ToString("n8"));
+					paramlist.Add("stop_loss_price", o.StopPrice.ToString("F8"));
 			string httpOut;
 			HttpStatusCode http_status=HttpStatusCode.ExpectationFailed;
 
