@@ -528,7 +528,13 @@ internal sealed class FxBrokerClient : GatewayBase
         // Only POST sends a body; for GET and DELETE the parameter is ignored, so any query has to
         // be part of the path.
         if(parameter!=null&&requestType=="POST") {
-            writer = new StreamWriter(request.GetRequestStream());
+            try {
+                writer = new StreamWriter(request.GetRequestStream());
+            } catch (Exception error) {
+                code = HttpStatusCode.ExpectationFailed;
+                result = error.Message;
+                return;
+            }
             try {
                 writer.Write(parameter);
             }
@@ -551,6 +557,7 @@ internal sealed class FxBrokerClient : GatewayBase
                 string tempStr = readstream.ReadToEnd(); 
                 code = ((HttpWebResponse)error.Response).StatusCode; 
                 result = tempStr;
+                error.Response.Close();
             } else { 
                 // Network failures without a response are reported as ExpectationFailed, which
                 // every caller treats as not OK.
