@@ -62,7 +62,7 @@ internal sealed class ExchangeClient2 : GatewayBase
                 // only the text between the first and second '=', so anything after a second '='
                 // is dropped.
                 apiHost = varLines.FirstOrDefault(x => x.StartsWith("SenderCompID=")).Split('=')[1];
-                endpoint = "SenderCompID=" + apiHost;
+                endpoint = "https://" + apiHost;
             }
         }
     }
@@ -292,16 +292,16 @@ internal sealed class ExchangeClient2 : GatewayBase
 
 
 
-        // The body is written only for a non-empty POST.
-        if (httpOper == "POST" && body != string.Empty)
-        {
-            using (StreamWriter writer = new StreamWriter(req.GetRequestStream()))
-            {
-                writer.Write(body);
-            }
-        }
         try
         {
+            // The body is written only for a non-empty POST.
+            if (httpOper == "POST" && body != string.Empty)
+            {
+                using (StreamWriter writer = new StreamWriter(req.GetRequestStream()))
+                {
+                    writer.Write(body);
+                }
+            }
 
             HttpWebResponse res = (HttpWebResponse)req.GetResponse();
             Stream resStream = res.GetResponseStream();
@@ -325,6 +325,8 @@ internal sealed class ExchangeClient2 : GatewayBase
                 string responseData = resReader.ReadToEnd();
                 HttpStatus = ((HttpWebResponse)wex.Response).StatusCode;
                 receivedata = responseData;
+                resReader.Close();
+                wex.Response.Close();
             }
             else
             {
@@ -515,7 +517,7 @@ internal sealed class ExchangeClient2 : GatewayBase
                             // the beginning of the list.
                             i = 0;
                         }
-                        else if (tmpmakeStatus == 7 || tmpmakeStatus == 5)
+                        else if (tmpmakeStatus == 7)
                         {
                             double tmpfillQty = info["dealStockAmount"] == null ? 0 : double.Parse(info["dealStockAmount"].ToString());
 
@@ -557,7 +559,7 @@ internal sealed class ExchangeClient2 : GatewayBase
                             i = 0;
                         }
 
-                        else if (tmpmakeStatus == 4)
+                        else if (tmpmakeStatus == 4 || tmpmakeStatus == 5)
                         {
                             // There is no null check in this branch. A missing dealStockAmount
                             // throws into the outer catch, which ends the pass.
@@ -690,9 +692,8 @@ internal sealed class ExchangeClient2 : GatewayBase
                 JsonObject jsonObjectResult = (JsonObject)JsonConvert.Import(sResult);
                 // Get Error code
                 string erc = jsonObjectResult["error"].ToString();
-                // This specific error code rejects the order. Any other non-null code leaves the
-                // order unchanged and the method reaches the final return true.
-                if (erc == StringTable.ye(-473042889))
+                // This specific error code, or any other non-null code, rejects the order.
+                if (erc == StringTable.ye(-473042889) || erc != "null")
                 {
                     order.Note = jsonObjectResult[StringTable.ye(-473061292)].ToString();
                     order.Status = ordStatus.REJECTED;
@@ -801,7 +802,7 @@ internal sealed class ExchangeClient2 : GatewayBase
         JsonArray deals;
         JsonObject info;
         string sResult = string.Empty;
-        string path = "api/v1/order_depth_config";
+        string path = "/api/v1/order_depth_config";
         string body = string.Empty;
 
         HttpStatusCode HttpStatus = System.Net.HttpStatusCode.NotFound;
@@ -864,7 +865,7 @@ internal sealed class ExchangeClient2 : GatewayBase
         string body = StringTable.ye(-473052600) + asset;
         string url = BaseUrl + StringTable.ye(-473052616);
         HttpStatusCode HttpStatus;
-        SendRequest(url, string.Empty, body, "GET", out sResult, out HttpStatus);
+        SendRequest(url, StringTable.ye(-473052616), body, "GET", out sResult, out HttpStatus);
 
         if (HttpStatus == System.Net.HttpStatusCode.OK && sResult != "[]")
         {
@@ -890,7 +891,7 @@ internal sealed class ExchangeClient2 : GatewayBase
         string body = StringTable.ye(-473052600) + asset + StringTable.ye(-473045882) + amount.ToString(StringTable.ye(-473044680)) + StringTable.ye(-473044703) + address;
         string url = BaseUrl + StringTable.ye(-473052420);
         HttpStatusCode HttpStatus;
-        SendRequest(url, string.Empty, body, "GET", out sResult, out HttpStatus);
+        SendRequest(url, StringTable.ye(-473052420), body, "GET", out sResult, out HttpStatus);
 
         if (HttpStatus == System.Net.HttpStatusCode.OK && sResult != "[]")
         {
