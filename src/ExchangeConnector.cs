@@ -1313,11 +1313,11 @@ public sealed partial class ExchangeConnector
                         if (!(openTime <= lastTime))
                         {
                             candle.time = openTime;
-                            candle.open = double.Parse(row[1].ToString());
-                            candle.high = double.Parse(row[2].ToString());
-                            candle.low = double.Parse(row[3].ToString());
-                            candle.close = double.Parse(row[4].ToString());
-                            candle.volume = double.Parse(row[5].ToString());
+                            candle.open = double.Parse(row[1].ToString(), CultureInfo.InvariantCulture);
+                            candle.high = double.Parse(row[2].ToString(), CultureInfo.InvariantCulture);
+                            candle.low = double.Parse(row[3].ToString(), CultureInfo.InvariantCulture);
+                            candle.close = double.Parse(row[4].ToString(), CultureInfo.InvariantCulture);
+                            candle.volume = double.Parse(row[5].ToString(), CultureInfo.InvariantCulture);
                             series.ym.Insert(0, candle);
                             // The count kept by ym is raised by hand on every insert, so the two
                             // must stay in step.
@@ -1381,11 +1381,11 @@ public sealed partial class ExchangeConnector
                         if (!(openTime <= lastTime))
                         {
                             candle.time = openTime;
-                            candle.open = double.Parse(row[0].ToString());
-                            candle.high = double.Parse(row[1].ToString());
-                            candle.low = double.Parse(row[2].ToString());
-                            candle.close = double.Parse(row[3].ToString());
-                            candle.volume = double.Parse(row[4].ToString());
+                            candle.open = double.Parse(row[0].ToString(), CultureInfo.InvariantCulture);
+                            candle.high = double.Parse(row[1].ToString(), CultureInfo.InvariantCulture);
+                            candle.low = double.Parse(row[2].ToString(), CultureInfo.InvariantCulture);
+                            candle.close = double.Parse(row[3].ToString(), CultureInfo.InvariantCulture);
+                            candle.volume = double.Parse(row[4].ToString(), CultureInfo.InvariantCulture);
                             series.ym.Insert(0, candle);
                             series.ym.SetCount(series.ym.GetCount() + 1);
                         }
@@ -1421,13 +1421,13 @@ public sealed partial class ExchangeConnector
                         if (!(openTime <= lastTime))
                         {
                             candle.time = openTime;
-                            candle.open = double.Parse(row[1].ToString());
+                            candle.open = double.Parse(row[1].ToString(), CultureInfo.InvariantCulture);
                             // In this row layout the close comes before the high and the low, so
                             // the indexes are 1, 3, 4 and 2 for open, high, low and close.
-                            candle.high = double.Parse(row[3].ToString());
-                            candle.low = double.Parse(row[4].ToString());
-                            candle.close = double.Parse(row[2].ToString());
-                            candle.volume = double.Parse(row[5].ToString());
+                            candle.high = double.Parse(row[3].ToString(), CultureInfo.InvariantCulture);
+                            candle.low = double.Parse(row[4].ToString(), CultureInfo.InvariantCulture);
+                            candle.close = double.Parse(row[2].ToString(), CultureInfo.InvariantCulture);
+                            candle.volume = double.Parse(row[5].ToString(), CultureInfo.InvariantCulture);
                             series.ym.Insert(0, candle);
                             series.ym.SetCount(series.ym.GetCount() + 1);
                         }
@@ -1473,11 +1473,11 @@ public sealed partial class ExchangeConnector
                                 continue;
                             }
                             candle.time = openTime;
-                            candle.open = double.Parse(row[StringTable.ye(-473056501)].ToString());
-                            candle.high = double.Parse(row[StringTable.ye(-473071160)].ToString());
-                            candle.low = double.Parse(row[StringTable.ye(-473071169)].ToString());
-                            candle.close = double.Parse(row[StringTable.ye(-473060583)].ToString());
-                            candle.volume = double.Parse(row[StringTable.ye(-473054746)].ToString());
+                            candle.open = double.Parse(row[StringTable.ye(-473056501)].ToString(), CultureInfo.InvariantCulture);
+                            candle.high = double.Parse(row[StringTable.ye(-473071160)].ToString(), CultureInfo.InvariantCulture);
+                            candle.low = double.Parse(row[StringTable.ye(-473071169)].ToString(), CultureInfo.InvariantCulture);
+                            candle.close = double.Parse(row[StringTable.ye(-473060583)].ToString(), CultureInfo.InvariantCulture);
+                            candle.volume = double.Parse(row[StringTable.ye(-473054746)].ToString(), CultureInfo.InvariantCulture);
                             series.ym.Insert(0, candle);
                             series.ym.SetCount(series.ym.GetCount() + 1);
                         }
@@ -1526,11 +1526,11 @@ public sealed partial class ExchangeConnector
                             if (!(openTime <= lastTime))
                             {
                                 candle.time = openTime;
-                                candle.open = double.Parse(row[StringTable.ye(-473056501)].ToString());
-                                candle.high = double.Parse(row[StringTable.ye(-473071160)].ToString());
-                                candle.low = double.Parse(row[StringTable.ye(-473071169)].ToString());
-                                candle.close = double.Parse(row[StringTable.ye(-473060583)].ToString());
-                                candle.volume = double.Parse(row[StringTable.ye(-473054746)].ToString());
+                                candle.open = double.Parse(row[StringTable.ye(-473056501)].ToString(), CultureInfo.InvariantCulture);
+                                candle.high = double.Parse(row[StringTable.ye(-473071160)].ToString(), CultureInfo.InvariantCulture);
+                                candle.low = double.Parse(row[StringTable.ye(-473071169)].ToString(), CultureInfo.InvariantCulture);
+                                candle.close = double.Parse(row[StringTable.ye(-473060583)].ToString(), CultureInfo.InvariantCulture);
+                                candle.volume = double.Parse(row[StringTable.ye(-473054746)].ToString(), CultureInfo.InvariantCulture);
                                 series.ym.Insert(0, candle);
                                 series.ym.SetCount(series.ym.GetCount() + 1);
                             }
@@ -1577,11 +1577,11 @@ public sealed partial class ExchangeConnector
                                 continue;
                             }
                             candle.time = openTime;
-                            candle.open = double.Parse(row[StringTable.ye(-473056501)].ToString());
-                            candle.high = double.Parse(row[StringTable.ye(-473071160)].ToString());
-                            candle.low = double.Parse(row[StringTable.ye(-473071169)].ToString());
-                            candle.close = double.Parse(row[StringTable.ye(-473060583)].ToString());
-                            candle.volume = double.Parse(row[StringTable.ye(-473054746)].ToString());
+                            candle.open = double.Parse(row[StringTable.ye(-473056501)].ToString(), CultureInfo.InvariantCulture);
+                            candle.high = double.Parse(row[StringTable.ye(-473071160)].ToString(), CultureInfo.InvariantCulture);
+                            candle.low = double.Parse(row[StringTable.ye(-473071169)].ToString(), CultureInfo.InvariantCulture);
+                            candle.close = double.Parse(row[StringTable.ye(-473060583)].ToString(), CultureInfo.InvariantCulture);
+                            candle.volume = double.Parse(row[StringTable.ye(-473054746)].ToString(), CultureInfo.InvariantCulture);
                             series.ym.Insert(0, candle);
                             series.ym.SetCount(series.ym.GetCount() + 1);
                         }
@@ -1655,11 +1655,11 @@ public sealed partial class ExchangeConnector
                             if (!(openTime <= lastTime))
                             {
                                 candle.time = openTime;
-                                candle.open = double.Parse(row[StringTable.ye(-473056501)].ToString());
-                                candle.high = double.Parse(row[StringTable.ye(-473071160)].ToString());
-                                candle.low = double.Parse(row[StringTable.ye(-473071169)].ToString());
-                                candle.close = double.Parse(row[StringTable.ye(-473060583)].ToString());
-                                candle.volume = double.Parse(row[StringTable.ye(-473054746)].ToString());
+                                candle.open = double.Parse(row[StringTable.ye(-473056501)].ToString(), CultureInfo.InvariantCulture);
+                                candle.high = double.Parse(row[StringTable.ye(-473071160)].ToString(), CultureInfo.InvariantCulture);
+                                candle.low = double.Parse(row[StringTable.ye(-473071169)].ToString(), CultureInfo.InvariantCulture);
+                                candle.close = double.Parse(row[StringTable.ye(-473060583)].ToString(), CultureInfo.InvariantCulture);
+                                candle.volume = double.Parse(row[StringTable.ye(-473054746)].ToString(), CultureInfo.InvariantCulture);
                                 series.ym.Insert(0, candle);
                                 series.ym.SetCount(series.ym.GetCount() + 1);
                             }
@@ -1730,11 +1730,11 @@ public sealed partial class ExchangeConnector
                             if (!(openTime <= lastTime))
                             {
                                 candle.time = openTime;
-                                candle.open = double.Parse(row[StringTable.ye(-473056501)].ToString());
-                                candle.high = double.Parse(row[StringTable.ye(-473071160)].ToString());
-                                candle.low = double.Parse(row[StringTable.ye(-473071169)].ToString());
-                                candle.close = double.Parse(row[StringTable.ye(-473060583)].ToString());
-                                candle.volume = double.Parse(row[StringTable.ye(-473054746)].ToString());
+                                candle.open = double.Parse(row[StringTable.ye(-473056501)].ToString(), CultureInfo.InvariantCulture);
+                                candle.high = double.Parse(row[StringTable.ye(-473071160)].ToString(), CultureInfo.InvariantCulture);
+                                candle.low = double.Parse(row[StringTable.ye(-473071169)].ToString(), CultureInfo.InvariantCulture);
+                                candle.close = double.Parse(row[StringTable.ye(-473060583)].ToString(), CultureInfo.InvariantCulture);
+                                candle.volume = double.Parse(row[StringTable.ye(-473054746)].ToString(), CultureInfo.InvariantCulture);
                                 series.ym.Insert(0, candle);
                                 series.ym.SetCount(series.ym.GetCount() + 1);
                             }
@@ -1784,11 +1784,11 @@ public sealed partial class ExchangeConnector
                             if (!(openTime <= lastTime))
                             {
                                 candle.time = openTime;
-                                candle.open = double.Parse(row[StringTable.ye(-473072607)].ToString());
-                                candle.high = double.Parse(row[StringTable.ye(-473072599)].ToString());
-                                candle.low = double.Parse(row[StringTable.ye(-473072623)].ToString());
-                                candle.close = double.Parse(row[StringTable.ye(-473053185)].ToString());
-                                candle.volume = double.Parse(row[StringTable.ye(-473072615)].ToString());
+                                candle.open = double.Parse(row[StringTable.ye(-473072607)].ToString(), CultureInfo.InvariantCulture);
+                                candle.high = double.Parse(row[StringTable.ye(-473072599)].ToString(), CultureInfo.InvariantCulture);
+                                candle.low = double.Parse(row[StringTable.ye(-473072623)].ToString(), CultureInfo.InvariantCulture);
+                                candle.close = double.Parse(row[StringTable.ye(-473053185)].ToString(), CultureInfo.InvariantCulture);
+                                candle.volume = double.Parse(row[StringTable.ye(-473072615)].ToString(), CultureInfo.InvariantCulture);
                                 series.ym.Insert(0, candle);
                                 series.ym.SetCount(series.ym.GetCount() + 1);
                             }
@@ -1826,11 +1826,11 @@ public sealed partial class ExchangeConnector
                             if (!(openTime <= lastTime))
                             {
                                 candle.time = openTime;
-                                candle.open = double.Parse(row[StringTable.ye(-473072607)].ToString());
-                                candle.high = double.Parse(row[StringTable.ye(-473072599)].ToString());
-                                candle.low = double.Parse(row[StringTable.ye(-473072623)].ToString());
-                                candle.close = double.Parse(row[StringTable.ye(-473053185)].ToString());
-                                candle.volume = double.Parse(row[StringTable.ye(-473072615)].ToString());
+                                candle.open = double.Parse(row[StringTable.ye(-473072607)].ToString(), CultureInfo.InvariantCulture);
+                                candle.high = double.Parse(row[StringTable.ye(-473072599)].ToString(), CultureInfo.InvariantCulture);
+                                candle.low = double.Parse(row[StringTable.ye(-473072623)].ToString(), CultureInfo.InvariantCulture);
+                                candle.close = double.Parse(row[StringTable.ye(-473053185)].ToString(), CultureInfo.InvariantCulture);
+                                candle.volume = double.Parse(row[StringTable.ye(-473072615)].ToString(), CultureInfo.InvariantCulture);
                                 series.ym.Insert(0, candle);
                                 series.ym.SetCount(series.ym.GetCount() + 1);
                             }
@@ -1906,11 +1906,11 @@ public sealed partial class ExchangeConnector
                             if (!(openTime <= lastTime))
                             {
                                 candle.time = openTime;
-                                candle.open = double.Parse(row[StringTable.ye(-473056501)].ToString());
-                                candle.high = double.Parse(row[StringTable.ye(-473071160)].ToString());
-                                candle.low = double.Parse(row[StringTable.ye(-473071169)].ToString());
-                                candle.close = double.Parse(row[StringTable.ye(-473060583)].ToString());
-                                candle.volume = double.Parse(row[StringTable.ye(-473054746)].ToString());
+                                candle.open = double.Parse(row[StringTable.ye(-473056501)].ToString(), CultureInfo.InvariantCulture);
+                                candle.high = double.Parse(row[StringTable.ye(-473071160)].ToString(), CultureInfo.InvariantCulture);
+                                candle.low = double.Parse(row[StringTable.ye(-473071169)].ToString(), CultureInfo.InvariantCulture);
+                                candle.close = double.Parse(row[StringTable.ye(-473060583)].ToString(), CultureInfo.InvariantCulture);
+                                candle.volume = double.Parse(row[StringTable.ye(-473054746)].ToString(), CultureInfo.InvariantCulture);
                                 series.ym.Insert(0, candle);
                                 series.ym.SetCount(series.ym.GetCount() + 1);
                             }
@@ -1957,11 +1957,11 @@ public sealed partial class ExchangeConnector
                                 continue;
                             }
                             candle.time = openTime;
-                            candle.open = double.Parse(row[StringTable.ye(-473056501)].ToString());
-                            candle.high = double.Parse(row[StringTable.ye(-473072227)].ToString());
-                            candle.low = double.Parse(row[StringTable.ye(-473071524)].ToString());
-                            candle.close = double.Parse(row[StringTable.ye(-473060583)].ToString());
-                            candle.volume = double.Parse(row[StringTable.ye(-473054746)].ToString());
+                            candle.open = double.Parse(row[StringTable.ye(-473056501)].ToString(), CultureInfo.InvariantCulture);
+                            candle.high = double.Parse(row[StringTable.ye(-473072227)].ToString(), CultureInfo.InvariantCulture);
+                            candle.low = double.Parse(row[StringTable.ye(-473071524)].ToString(), CultureInfo.InvariantCulture);
+                            candle.close = double.Parse(row[StringTable.ye(-473060583)].ToString(), CultureInfo.InvariantCulture);
+                            candle.volume = double.Parse(row[StringTable.ye(-473054746)].ToString(), CultureInfo.InvariantCulture);
                             series.ym.Insert(0, candle);
                             series.ym.SetCount(series.ym.GetCount() + 1);
                         }
@@ -2011,13 +2011,13 @@ public sealed partial class ExchangeConnector
                             if (!(openTime <= lastTime))
                             {
                                 candle.time = openTime;
-                                candle.open = double.Parse(row[StringTable.ye(-473056501)].ToString());
-                                candle.high = double.Parse(row[StringTable.ye(-473071160)].ToString());
-                                candle.low = double.Parse(row[StringTable.ye(-473071169)].ToString());
-                                candle.close = double.Parse(row[StringTable.ye(-473060583)].ToString());
+                                candle.open = double.Parse(row[StringTable.ye(-473056501)].ToString(), CultureInfo.InvariantCulture);
+                                candle.high = double.Parse(row[StringTable.ye(-473071160)].ToString(), CultureInfo.InvariantCulture);
+                                candle.low = double.Parse(row[StringTable.ye(-473071169)].ToString(), CultureInfo.InvariantCulture);
+                                candle.close = double.Parse(row[StringTable.ye(-473060583)].ToString(), CultureInfo.InvariantCulture);
                                 // For this exchange the volume is read from a different field than
                                 // the other branches use.
-                                candle.volume = double.Parse(row[StringTable.ye(-473062792)].ToString());
+                                candle.volume = double.Parse(row[StringTable.ye(-473062792)].ToString(), CultureInfo.InvariantCulture);
                                 series.ym.Insert(0, candle);
                                 series.ym.SetCount(series.ym.GetCount() + 1);
                             }
@@ -2067,11 +2067,11 @@ public sealed partial class ExchangeConnector
                             if (!(openTime <= lastTime))
                             {
                                 candle.time = openTime;
-                                candle.open = double.Parse(row[StringTable.ye(-473056501)].ToString());
-                                candle.high = double.Parse(row[StringTable.ye(-473071160)].ToString());
-                                candle.low = double.Parse(row[StringTable.ye(-473071169)].ToString());
-                                candle.close = double.Parse(row[StringTable.ye(-473060583)].ToString());
-                                candle.volume = double.Parse(row[StringTable.ye(-473062792)].ToString());
+                                candle.open = double.Parse(row[StringTable.ye(-473056501)].ToString(), CultureInfo.InvariantCulture);
+                                candle.high = double.Parse(row[StringTable.ye(-473071160)].ToString(), CultureInfo.InvariantCulture);
+                                candle.low = double.Parse(row[StringTable.ye(-473071169)].ToString(), CultureInfo.InvariantCulture);
+                                candle.close = double.Parse(row[StringTable.ye(-473060583)].ToString(), CultureInfo.InvariantCulture);
+                                candle.volume = double.Parse(row[StringTable.ye(-473062792)].ToString(), CultureInfo.InvariantCulture);
                                 series.ym.Insert(0, candle);
                                 series.ym.SetCount(series.ym.GetCount() + 1);
                             }
@@ -2120,11 +2120,11 @@ public sealed partial class ExchangeConnector
                             if (!(openTime <= lastTime))
                             {
                                 candle.time = openTime;
-                                candle.open = double.Parse(row[StringTable.ye(-473056501)].ToString());
-                                candle.high = double.Parse(row[StringTable.ye(-473071160)].ToString());
-                                candle.low = double.Parse(row[StringTable.ye(-473071169)].ToString());
-                                candle.close = double.Parse(row[StringTable.ye(-473060583)].ToString());
-                                candle.volume = double.Parse(row[StringTable.ye(-473062792)].ToString());
+                                candle.open = double.Parse(row[StringTable.ye(-473056501)].ToString(), CultureInfo.InvariantCulture);
+                                candle.high = double.Parse(row[StringTable.ye(-473071160)].ToString(), CultureInfo.InvariantCulture);
+                                candle.low = double.Parse(row[StringTable.ye(-473071169)].ToString(), CultureInfo.InvariantCulture);
+                                candle.close = double.Parse(row[StringTable.ye(-473060583)].ToString(), CultureInfo.InvariantCulture);
+                                candle.volume = double.Parse(row[StringTable.ye(-473062792)].ToString(), CultureInfo.InvariantCulture);
                                 series.ym.Insert(0, candle);
                                 series.ym.SetCount(series.ym.GetCount() + 1);
                             }
@@ -2176,12 +2176,12 @@ public sealed partial class ExchangeConnector
                         if (!(openTime <= lastTime))
                         {
                             candle.time = openTime;
-                            candle.open = double.Parse(row[1].ToString());
-                            candle.high = double.Parse(row[2].ToString());
-                            candle.low = double.Parse(row[3].ToString());
-                            candle.close = double.Parse(row[4].ToString());
+                            candle.open = double.Parse(row[1].ToString(), CultureInfo.InvariantCulture);
+                            candle.high = double.Parse(row[2].ToString(), CultureInfo.InvariantCulture);
+                            candle.low = double.Parse(row[3].ToString(), CultureInfo.InvariantCulture);
+                            candle.close = double.Parse(row[4].ToString(), CultureInfo.InvariantCulture);
                             // In this row layout the volume is at index 6, not 5.
-                            candle.volume = double.Parse(row[6].ToString());
+                            candle.volume = double.Parse(row[6].ToString(), CultureInfo.InvariantCulture);
                             series.ym.Insert(0, candle);
                             series.ym.SetCount(series.ym.GetCount() + 1);
                         }
@@ -2215,11 +2215,11 @@ public sealed partial class ExchangeConnector
                         if (!(openTime <= lastTime))
                         {
                             candle.time = openTime;
-                            candle.open = double.Parse(row[1].ToString());
-                            candle.high = double.Parse(row[2].ToString());
-                            candle.low = double.Parse(row[3].ToString());
-                            candle.close = double.Parse(row[4].ToString());
-                            candle.volume = double.Parse(row[5].ToString());
+                            candle.open = double.Parse(row[1].ToString(), CultureInfo.InvariantCulture);
+                            candle.high = double.Parse(row[2].ToString(), CultureInfo.InvariantCulture);
+                            candle.low = double.Parse(row[3].ToString(), CultureInfo.InvariantCulture);
+                            candle.close = double.Parse(row[4].ToString(), CultureInfo.InvariantCulture);
+                            candle.volume = double.Parse(row[5].ToString(), CultureInfo.InvariantCulture);
                             series.ym.Insert(0, candle);
                             series.ym.SetCount(series.ym.GetCount() + 1);
                         }
@@ -2269,11 +2269,11 @@ public sealed partial class ExchangeConnector
                         if (!(openTime <= lastTime))
                         {
                             candle.time = openTime;
-                            candle.open = double.Parse(row[StringTable.ye(-473056501)].ToString());
-                            candle.high = double.Parse(row[StringTable.ye(-473071160)].ToString());
-                            candle.low = double.Parse(row[StringTable.ye(-473071169)].ToString());
-                            candle.close = double.Parse(row[StringTable.ye(-473060583)].ToString());
-                            candle.volume = double.Parse(row[StringTable.ye(-473054746)].ToString());
+                            candle.open = double.Parse(row[StringTable.ye(-473056501)].ToString(), CultureInfo.InvariantCulture);
+                            candle.high = double.Parse(row[StringTable.ye(-473071160)].ToString(), CultureInfo.InvariantCulture);
+                            candle.low = double.Parse(row[StringTable.ye(-473071169)].ToString(), CultureInfo.InvariantCulture);
+                            candle.close = double.Parse(row[StringTable.ye(-473060583)].ToString(), CultureInfo.InvariantCulture);
+                            candle.volume = double.Parse(row[StringTable.ye(-473054746)].ToString(), CultureInfo.InvariantCulture);
                             series.ym.Insert(0, candle);
                             series.ym.SetCount(series.ym.GetCount() + 1);
                         }
@@ -2317,11 +2317,11 @@ public sealed partial class ExchangeConnector
                         if (!(openTime <= lastTime))
                         {
                             candle.time = openTime;
-                            candle.open = double.Parse(row[StringTable.ye(-473073470)].ToString());
-                            candle.high = double.Parse(row[StringTable.ye(-473073485)].ToString());
-                            candle.low = double.Parse(row[StringTable.ye(-473073504)].ToString());
-                            candle.close = double.Parse(row[StringTable.ye(-473073520)].ToString());
-                            candle.volume = double.Parse(row[StringTable.ye(-473054746)].ToString());
+                            candle.open = double.Parse(row[StringTable.ye(-473073470)].ToString(), CultureInfo.InvariantCulture);
+                            candle.high = double.Parse(row[StringTable.ye(-473073485)].ToString(), CultureInfo.InvariantCulture);
+                            candle.low = double.Parse(row[StringTable.ye(-473073504)].ToString(), CultureInfo.InvariantCulture);
+                            candle.close = double.Parse(row[StringTable.ye(-473073520)].ToString(), CultureInfo.InvariantCulture);
+                            candle.volume = double.Parse(row[StringTable.ye(-473054746)].ToString(), CultureInfo.InvariantCulture);
                             series.ym.Insert(0, candle);
                             series.ym.SetCount(series.ym.GetCount() + 1);
                         }
