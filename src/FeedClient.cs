@@ -45,10 +45,9 @@ internal sealed class FeedClient : ClientBase
     private System.Timers.Timer m_RetryTimer = null;
 
     /// <summary>
-    /// Static, so every FeedClient shares one socket; a later ConnectAsync on any instance replaces
-    /// the one the others send on and close.
+    /// Each FeedClient owns its socket; ConnectAsync replaces it on each attempt.
     /// </summary>
-    private static WebSocket wbsc1;
+    private WebSocket wbsc1;
 
     public FeedClient(SessionQualifier session, string userName, string password) : this()
     {
@@ -200,9 +199,9 @@ internal sealed class FeedClient : ClientBase
                         string strSymbol = ((object)jsObj_Rate["aspr"]).ToString();
 
                         Instrument pair__Check = this.FindSymbol(strSymbol);
+                        if (pair__Check == null) { continue; }
                         // Marks that a snapshot arrived, which enables the zero-price check
-                        // further down; an unknown symbol returns null and throws here, abandoning
-                        // the whole message.
+                        // further down; rows for an unknown symbol are skipped.
                         pair__Check.isDirty = true;
 
                         Point2D row2 = new Point2D(double.Parse(((object)jsObj_Rate["v1"]).ToString()), double.Parse(((object)jsObj_Rate["v5"]).ToString()), ((object)jsObj_Rate["provider"]).ToString());
@@ -243,6 +242,7 @@ internal sealed class FeedClient : ClientBase
                             string strSymbol = ((object)Allmasg["aspr"]).ToString();
 
                             Instrument pair__Check = this.FindSymbol(strSymbol);
+                            if (pair__Check == null) { continue; }
                             // break, not continue: the first instrument whose book still lacks a
                             // side ends the rest of this list too, so deltas arriving before the
                             // snapshot are dropped.
@@ -269,6 +269,7 @@ internal sealed class FeedClient : ClientBase
                             string strSymbol = ((object)Allmasg["aspr"]).ToString();
 
                             Instrument pair__Check = this.FindSymbol(strSymbol);
+                            if (pair__Check == null) { continue; }
                             if ((pair__Check != null) && (pair__Check.bidBook.Bid_rows.Count == 0 || pair__Check.bidBook.Ask_rows.Count == 0)) { break; }
 
                             string strProvider = ((object)Allmasg["provider"]).ToString();
@@ -301,6 +302,7 @@ internal sealed class FeedClient : ClientBase
                             string strSymbol = ((object)Allmasg["aspr"]).ToString();
 
                             Instrument pair__Check = this.FindSymbol(strSymbol);
+                            if (pair__Check == null) { continue; }
                             if ((pair__Check != null) && (pair__Check.bidBook.Bid_rows.Count == 0 || pair__Check.bidBook.Ask_rows.Count == 0)) { break; }
 
                             string strProvider = ((object)Allmasg["provider"]).ToString();
@@ -412,9 +414,15 @@ internal sealed class FeedClient : ClientBase
     //Websocket Start.
     public async Task ConnectAsync()
     {
-        // The earlier socket and its handlers are not detached, so it can still raise events into
-        // this instance.
         Status = ConnectionStatus.CONNECTING;
+        if (wbsc1 != null)
+        {
+            wbsc1.Opened -= new EventHandler(OnWebSocketOpened);
+            wbsc1.Error -= new EventHandler<SuperSocket.ClientEngine.ErrorEventArgs>(OnWebSocketError);
+            wbsc1.Closed -= new EventHandler(OnWebSocketClosed);
+            wbsc1.MessageReceived -= new EventHandler<MessageReceivedEventArgs>(OnWebSocketMessageReceived);
+            wbsc1.Close();
+        }
 
         //Websocket.
         wbsc1 = new WebSocket(this.Url, "", null, null, "", "", WebSocketVersion.None, null, SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12, 0);
@@ -450,6 +458,7 @@ internal sealed class FeedClient : ClientBase
             // Must be set before Close so that OnWebSocketClosed treats the close as
             // user-requested and does not retry.
             Status = ConnectionStatus.DISCONNECTED;
+            m_RetryTimer.Enabled = false;
 
             if (wbsc1 != null)
                 wbsc1.Close();
@@ -472,7 +481,7 @@ internal sealed class FeedClient : ClientBase
         item.bidBook.Ask_rows.Clear();
         item.isDirty = false;
 
-        // Both requests go out on the shared static socket; this throws if ConnectAsync has never
+        // Both requests go out on this instance's socket; this throws if ConnectAsync has never
         // run.
         result = "{\"cmd\":\"spread\", \"args\":\"" + item.Name + "\"}";
         wbsc1.Send(result);
