@@ -10,6 +10,7 @@ using RestSharp;
 using RestSharp.Authenticators;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -176,7 +177,7 @@ internal sealed class FxOrderConnector : GatewayBase
 			// HttpWebRequest in the process.
 			ServicePointManager.Expect100Continue = false;
 			ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls;
-			request = (HttpWebRequest)WebRequest.Create(strUrlParam);
+			request = (HttpWebRequest)WebRequest.Create(strUrlParam + strQueryString);
 			request.UserAgent = "Bot";
 			request.ContentType = "application/json";
 			request.Accept = "application/json";
@@ -210,16 +211,16 @@ internal sealed class FxOrderConnector : GatewayBase
 			strOutput = "ERROR";
 			return;
 		}
-		// adding the POST data
-		if (requestParamString != null)
-		{
-			using (var sw = new StreamWriter(request.GetRequestStream()))
-			{
-				sw.Write(requestParamString);
-			}
-		}
 		try
 		{
+			// adding the POST data
+			if (requestParamString != null)
+			{
+				using (var sw = new StreamWriter(request.GetRequestStream()))
+				{
+					sw.Write(requestParamString);
+				}
+			}
 			HttpWebResponse response = (HttpWebResponse)request.GetResponse();
 			Stream receiveStream = response.GetResponseStream();
 			StreamReader responseReader = new StreamReader(receiveStream);
@@ -236,9 +237,13 @@ internal sealed class FxOrderConnector : GatewayBase
 			// with no response at all map to ExpectationFailed.
 			if (wex.Response != null)
 			{
-				StreamReader reader = new StreamReader(wex.Response.GetResponseStream());
-				string str = reader.ReadToEnd();
+				string str;
+				using (StreamReader reader = new StreamReader(wex.Response.GetResponseStream()))
+				{
+					str = reader.ReadToEnd();
+				}
 				responseStatus = ((HttpWebResponse)wex.Response).StatusCode;
+				wex.Response.Close();
 				strOutput = str;
 			}
 			else
@@ -282,7 +287,7 @@ internal sealed class FxOrderConnector : GatewayBase
 				JsonObject order = (JsonObject)orderarray[i];
 				double qty = double.Parse(order["quantity"].ToString());
 				double price = double.Parse(order["price"].ToString());
-				dTradesVol = dTradesVol + price;
+				dTradesVol = dTradesVol + qty;
 				structOrder.Attempts = structOrder.Attempts + 1;
 				structOrder.Balance = structOrder.Balance + qty * price;
 				// A partial fill is reported only when the running total passes the last reported
@@ -295,8 +300,8 @@ internal sealed class FxOrderConnector : GatewayBase
 					structOrder.Swap = dTradesVol;
 					newOrder = new Order(structOrder);
 					newOrder.Status = ordStatus.PARTIALY_FILLED;
-					newOrder.Quantity = price;
-					newOrder.FillPrice = qty;
+					newOrder.Quantity = qty;
+					newOrder.FillPrice = price;
 					Log(string.Format("REST:Order Id={0} and size={1}and Last Sharesize={2} Whereas Ex Id= {3} and FilledSize={4}\nOrderMsg={5}", newOrder.Quantity.ToString("F6"), structOrder.Quantity.ToString("F6"), structOrder.Account, newOrder.FillPrice.ToString("F4"), (structOrder.Quantity - structOrder.Swap).ToString("F6"), response
 					));
 					m_OnPrivateOrderStatus?.Invoke(this, newOrder);
@@ -358,9 +363,8 @@ internal sealed class FxOrderConnector : GatewayBase
 							else if (orderJson["completed_quantity"] != null)
 							{
 								// This branch runs only when avg_deal_price is absent. The value
-								// becomes completed_quantity divided by quantity, so a quantity of
-								// 0 gives infinity or NaN rather than an exception.
-								averagePrice = double.Parse(((object)orderJson["completed_quantity"]).ToString()) / dAmount;
+								// falls back to the order price.
+								averagePrice = dPrice;
 							}
 							order.FillPrice = averagePrice;
 							order.Status = ordStatus.FILLED;
@@ -371,7 +375,10 @@ internal sealed class FxOrderConnector : GatewayBase
 							// rescans from the start and an index never points past the shortened
 							// list. Entries before the removed one are polled again in the same
 							// pass.
-							RemoveOrderAt(i);
+							lock (SyncLock)
+							{
+								RemoveOrderAt(m_mapOrder.IndexOf(order));
+							}
 							i = 0;
 						}
 						else if (str2 == "canceled")
@@ -380,7 +387,10 @@ internal sealed class FxOrderConnector : GatewayBase
 							Log(string.Format("REST: {0} cancelled at {1}", order.Account, response));
 							order.Status = ordStatus.CANCELED;
 							m_OnPrivateOrderStatus?.Invoke(this, order);
-							RemoveOrderAt(i);
+							lock (SyncLock)
+							{
+								RemoveOrderAt(m_mapOrder.IndexOf(order));
+							}
 							i = 0;
 						}
 						else if (str2 == "active" && dAmount > order.Swap)
@@ -425,16 +435,16 @@ internal sealed class FxOrderConnector : GatewayBase
 			order.Symbol = Environment.TickCount.ToString();
 		}
 		double dOrdPrice = order.RequestedPrice;
-		string strordPrice = dOrdPrice.ToString("F6");
+		string strordPrice = dOrdPrice.ToString("F6", CultureInfo.InvariantCulture);
 		double dOrdSz = order.Quantity;
 		// Amounts use fixed decimals: quantity and limit prices with 8 places, other prices with
-		// 6. ToString uses the current culture, so a comma decimal separator would end up in the
-		// JSON body.
-		string strordersz = dOrdSz.ToString("F8");
+		// 6. ToString uses the invariant culture, so the JSON body always has a period decimal
+		// separator.
+		string strordersz = dOrdSz.ToString("F8", CultureInfo.InvariantCulture);
 		if (order.OrderType == ordType.LIMIT)
 		{
 			dOrdPrice = order.LimitPrice;
-			strordPrice = dOrdPrice.ToString("F8");
+			strordPrice = dOrdPrice.ToString("F8", CultureInfo.InvariantCulture);
 		}
 
 		string strSide = order.Side.ToString().ToLower();
@@ -458,7 +468,10 @@ internal sealed class FxOrderConnector : GatewayBase
 					order.Account = ((object)result["order_id"]).ToString();
 					// A copy is tracked, so the status set to OPENED afterwards does not reach the
 					// stored entry.
-					this.m_mapOrder.Add(new Order(order));
+					lock (SyncLock)
+					{
+						this.m_mapOrder.Add(new Order(order));
+					}
 					Log(string.Format("PlaceOrder:MapOrderKey={0},RestAnswer={1}", order.Account, strResult));
 					order.Status = ordStatus.OPENED;
 					if (m_OnPrivateOrderStatus != null)
