@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Net;
 using Jayrock.Json;
 using Jayrock.Json.Conversion;
@@ -189,9 +190,9 @@ public sealed class ListingItem
                     item.Detail = entry[StringTable.ye(-473066639)].ToString();
                     // The tick size becomes a count of decimal places: a step of 0.001 gives Log10
                     // = -3, and Abs turns that into 3. A step of 0.00001 gives 5. A step of 1
-                    // gives 0. A step of 0 gives infinity. double.Parse uses the current culture,
-                    // so the entry's text must match that culture's decimal separator.
-                    item.Score = Math.Abs(Math.Log10(double.Parse(entry[StringTable.ye(-473046900)].ToString()))).ToString(StringTable.ye(-473052736));
+                    // gives 0. A step of 0 gives infinity. double.Parse uses the invariant culture,
+                    // so the entry's text is read with a dot as the decimal separator.
+                    item.Score = Math.Abs(Math.Log10(double.Parse(entry[StringTable.ye(-473046900)].ToString(), CultureInfo.InvariantCulture))).ToString(StringTable.ye(-473052736));
                     item.Comment = DefaultText;
                     items.Add(item);
                 }
@@ -478,7 +479,7 @@ public sealed class ListingItem
                         // The same step-to-decimal-places conversion as the other branches: a step
                         // of 0.01 gives 2. Only entries that pass the status check above reach
                         // this line.
-                        item.Score = Math.Abs(Math.Log10(double.Parse(entry[StringTable.ye(-473046900)].ToString()))).ToString(StringTable.ye(-473052736));
+                        item.Score = Math.Abs(Math.Log10(double.Parse(entry[StringTable.ye(-473046900)].ToString(), CultureInfo.InvariantCulture))).ToString(StringTable.ye(-473052736));
                         item.Comment = entry[StringTable.ye(-473048767)].ToString();
                         items.Add(item);
                     }
@@ -548,7 +549,7 @@ public sealed class ListingItem
                     item.Detail = DefaultText;
                     // A step of 0.0001 gives Abs(-4) = 4 decimal places. The step is read from a
                     // different key than in most other branches.
-                    item.Score = Math.Abs(Math.Log10(double.Parse(entry[StringTable.ye(-473067751)].ToString()))).ToString(StringTable.ye(-473052736));
+                    item.Score = Math.Abs(Math.Log10(double.Parse(entry[StringTable.ye(-473067751)].ToString(), CultureInfo.InvariantCulture))).ToString(StringTable.ye(-473052736));
                     item.Comment = entry[StringTable.ye(-473048767)].ToString();
                     items.Add(item);
                 }
@@ -569,7 +570,7 @@ public sealed class ListingItem
                     item.Detail = entry[StringTable.ye(-473067599)].ToString();
                     // The precision is read from a per-entry step field: a step of 0.1 gives 1
                     // decimal place.
-                    item.Score = Math.Abs(Math.Log10(double.Parse(entry[StringTable.ye(-473067603)].ToString()))).ToString(StringTable.ye(-473052736));
+                    item.Score = Math.Abs(Math.Log10(double.Parse(entry[StringTable.ye(-473067603)].ToString(), CultureInfo.InvariantCulture))).ToString(StringTable.ye(-473052736));
                     item.Comment = DefaultText;
                     items.Add(item);
                 }
@@ -606,7 +607,7 @@ public sealed class ListingItem
                     item.Detail = DefaultText;
                     // The precision is derived from the step size here. Limits are left at
                     // DefaultText.
-                    item.Score = Math.Abs(Math.Log10(double.Parse(entry[StringTable.ye(-473046900)].ToString()))).ToString(StringTable.ye(-473052736));
+                    item.Score = Math.Abs(Math.Log10(double.Parse(entry[StringTable.ye(-473046900)].ToString(), CultureInfo.InvariantCulture))).ToString(StringTable.ye(-473052736));
                     item.Comment = DefaultText;
                     items.Add(item);
                 }
@@ -648,7 +649,7 @@ public sealed class ListingItem
                     item.Value = DefaultText;
                     item.Detail = DefaultText;
                     // A step of 0.000001 gives 6 decimal places.
-                    item.Score = Math.Abs(Math.Log10(double.Parse(entry[StringTable.ye(-473068178)].ToString()))).ToString(StringTable.ye(-473052736));
+                    item.Score = Math.Abs(Math.Log10(double.Parse(entry[StringTable.ye(-473068178)].ToString(), CultureInfo.InvariantCulture))).ToString(StringTable.ye(-473052736));
                     item.Comment = DefaultText;
                     items.Add(item);
                 }
@@ -670,7 +671,7 @@ public sealed class ListingItem
                     item.Detail = DefaultText;
                     // This branch parses the same fields as the one above but is reached with its
                     // own category key and URL.
-                    item.Score = Math.Abs(Math.Log10(double.Parse(entry[StringTable.ye(-473068178)].ToString()))).ToString(StringTable.ye(-473052736));
+                    item.Score = Math.Abs(Math.Log10(double.Parse(entry[StringTable.ye(-473068178)].ToString(), CultureInfo.InvariantCulture))).ToString(StringTable.ye(-473052736));
                     item.Comment = DefaultText;
                     items.Add(item);
                 }
@@ -758,7 +759,7 @@ public sealed class ListingItem
                     // A step of 0.5 gives Abs(-0.301) ≈ 0.301. How that shows depends on the
                     // format string, so steps that are not powers of ten do not give a whole
                     // number of places.
-                    item.Score = Math.Abs(Math.Log10(double.Parse(entry[StringTable.ye(-473068907)].ToString()))).ToString(StringTable.ye(-473052736));
+                    item.Score = Math.Abs(Math.Log10(double.Parse(entry[StringTable.ye(-473068907)].ToString(), CultureInfo.InvariantCulture))).ToString(StringTable.ye(-473052736));
                     item.Comment = DefaultText;
                     items.Add(item);
                 }
@@ -781,7 +782,7 @@ public sealed class ListingItem
                     item.Value = entry[StringTable.ye(-473068764)].ToString();
                     item.Detail = DefaultText;
                     // The precision comes from the same key as the next branch.
-                    item.Score = Math.Abs(Math.Log10(double.Parse(entry[StringTable.ye(-473068777)].ToString()))).ToString(StringTable.ye(-473052736));
+                    item.Score = Math.Abs(Math.Log10(double.Parse(entry[StringTable.ye(-473068777)].ToString(), CultureInfo.InvariantCulture))).ToString(StringTable.ye(-473052736));
                     item.Comment = DefaultText;
                     items.Add(item);
                 }
@@ -803,7 +804,7 @@ public sealed class ListingItem
                     item.Name = entry[StringTable.ye(-473068728)].ToString();
                     item.Value = DefaultText;
                     item.Detail = DefaultText;
-                    item.Score = Math.Abs(Math.Log10(double.Parse(entry[StringTable.ye(-473068777)].ToString()))).ToString(StringTable.ye(-473052736));
+                    item.Score = Math.Abs(Math.Log10(double.Parse(entry[StringTable.ye(-473068777)].ToString(), CultureInfo.InvariantCulture))).ToString(StringTable.ye(-473052736));
                     item.Comment = DefaultText;
                     items.Add(item);
                 }
@@ -828,7 +829,7 @@ public sealed class ListingItem
                     item.Detail = DefaultText;
                     // Both requests in this branch map entries the same way. Their rows are
                     // appended one after another into the same list.
-                    item.Score = Math.Abs(Math.Log10(double.Parse(entry[StringTable.ye(-473069462)].ToString()))).ToString(StringTable.ye(-473052736));
+                    item.Score = Math.Abs(Math.Log10(double.Parse(entry[StringTable.ye(-473069462)].ToString(), CultureInfo.InvariantCulture))).ToString(StringTable.ye(-473052736));
                     item.Comment = entry[StringTable.ye(-473069473)].ToString();
                     items.Add(item);
                 }
@@ -850,7 +851,7 @@ public sealed class ListingItem
                     item.Name = entry[StringTable.ye(-473069451)].ToString();
                     item.Value = entry[StringTable.ye(-473069466)].ToString();
                     item.Detail = DefaultText;
-                    item.Score = Math.Abs(Math.Log10(double.Parse(entry[StringTable.ye(-473069462)].ToString()))).ToString(StringTable.ye(-473052736));
+                    item.Score = Math.Abs(Math.Log10(double.Parse(entry[StringTable.ye(-473069462)].ToString(), CultureInfo.InvariantCulture))).ToString(StringTable.ye(-473052736));
                     item.Comment = entry[StringTable.ye(-473069473)].ToString();
                     items.Add(item);
                 }
