@@ -48,7 +48,7 @@ sealed class MarketDataClient : ClientBase
     public event StatusChangedHandler OnStatusChanged;
 
     private Timer pingServerTimer;
-    private static WebSocket webSocket;
+    private WebSocket webSocket;
 
     public MarketDataClient()
     {
@@ -66,8 +66,8 @@ sealed class MarketDataClient : ClientBase
     {
         status = FXCommonObjects.ConnectionStatus.DISCONNECTED;
 
-        // Each tick calls OpenWebSocket. The timer stays disabled until a close or a failed open
-        // enables it, and WebSocket_Opened disables it again.
+        // Each tick calls OpenWebSocket unless a socket is still connecting. The timer stays
+        // disabled until a close or a failed open enables it, and WebSocket_Opened disables it again.
         pingServerTimer = new System.Timers.Timer(5000);
         pingServerTimer.AutoReset = true;
         pingServerTimer.Elapsed += PingServerTimer_Elapsed;
@@ -78,6 +78,7 @@ sealed class MarketDataClient : ClientBase
 
     public void PingServerTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
     {
+        if (webSocket != null && webSocket.State == WebSocketState.Connecting) { return; }
         OpenWebSocket();
     }
 
@@ -160,10 +161,9 @@ sealed class MarketDataClient : ClientBase
                     {
                         JsonObject job = (JsonObject)jal[x2];
                         string tmpSymbol = job["pair"].ToString();
-                        // Returns null for a pair that is not configured. The dereference below
-                        // then throws, and the outer catch logs it and drops the rest of the
-                        // message.
+                        // Returns null for a pair that is not configured; its levels are skipped.
                         Instrument pa = findPair(tmpSymbol);
+                        if (pa == null) { continue; }
 
                         Point2D tmpBookLevel = new Point2D(
                             double.Parse(job["price"].ToString()),
@@ -209,10 +209,10 @@ sealed class MarketDataClient : ClientBase
                             JsonObject job1 = (JsonObject)Bid[x2];
                             string tmpSymbol = job1["pair"].ToString();
                             Instrument pa = findPair(tmpSymbol);
+                            if (pa == null) { continue; }
                             // Processing stops at the first level of a pair whose book still lacks
                             // a side. Snapshot updates therefore only apply once a "partial" has
-                            // filled both bids and asks. A null pair passes this check and then
-                            // throws below.
+                            // filled both bids and asks. Levels of an unknown pair are skipped.
                             if (pa != null && (pa.bidBook.Asks.Count == 0 || pa.bidBook.Bids.Count == 0)) { break; }
 
                             string tmpPair = job1["updateTime"].ToString();
@@ -229,6 +229,7 @@ sealed class MarketDataClient : ClientBase
                             JsonObject job1 = (JsonObject)Ask[x2];
                             string tmpSymbol = job1["pair"].ToString();
                             Instrument pa = findPair(tmpSymbol);
+                            if (pa == null) { continue; }
                             if (pa != null && (pa.bidBook.Asks.Count == 0 || pa.bidBook.Bids.Count == 0)) { break; }
 
                             string tmpPair = job1["updateTime"].ToString();
@@ -257,6 +258,7 @@ sealed class MarketDataClient : ClientBase
                             JsonObject job1 = (JsonObject)Trade[x2];
                             string tmpSymbol = job1["pair"].ToString();
                             Instrument pa = findPair(tmpSymbol);
+                            if (pa == null) { continue; }
                             if (pa != null && (pa.bidBook.Asks.Count == 0 || pa.bidBook.Bids.Count == 0)) { break; }
 
                             string tmpPair = job1["updateTime"].ToString();
@@ -348,8 +350,7 @@ sealed class MarketDataClient : ClientBase
 
     public async Task OpenWebSocket()
     {
-        // webSocket is static, so all instances share one socket, and each open replaces it with a
-        // new one.
+        // Each instance has its own socket, and each open replaces it with a new one.
         status = FXCommonObjects.ConnectionStatus.CONNECTING;
 
         webSocket = new WebSocket(wss, "", null, null, "", "",
@@ -379,6 +380,7 @@ sealed class MarketDataClient : ClientBase
         // The status is set before closing so that Websocket_Closed sees DISCONNECTED and does not
         // schedule a reconnect.
         status = FXCommonObjects.ConnectionStatus.DISCONNECTED;
+        pingServerTimer.Enabled = false;
         if (webSocket != null)
             webSocket.Close();
         LogRecord("Bihtrue Websockets Connection: Connection Closed by Me.");
