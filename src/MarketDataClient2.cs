@@ -23,10 +23,9 @@ internal sealed class MarketDataClient2 : ClientBase {
   private Timer reconnectTimer = null;
 
   /// <summary>
-  /// Static, so every instance shares one socket; a second client's Connect replaces the socket
-  /// that the first client's Send and Close calls use.
+  /// Each instance owns its socket; Connect replaces it on each attempt.
   /// </summary>
-  private static WebSocket socket = null;
+  private WebSocket socket = null;
 
   private int attempt = 1;
 
@@ -131,9 +130,9 @@ internal sealed class MarketDataClient2 : ClientBase {
       }
       if (eventName == "Auth") {
         string str = jsonObject["status"].ToString();
-        // As written, the "success" status logs an auth error, and any other status subscribes
-        // every instrument in Session.
-        if (str == "success") {
+        // A status other than "success" logs an auth error; "success" subscribes every
+        // instrument in Session.
+        if (str != "success") {
           this.Log(string.Format("Auth error: {0}", jsonObject["data"].ToString()));
         } else {
           this.Log(string.Format("Authed .. Subscribe to topics.."));
@@ -213,7 +212,7 @@ internal sealed class MarketDataClient2 : ClientBase {
             // below 42 are still applied.
             if (sequenceId > instrument.priority + 1) {
               this.Log(string.Format("Wrong sequenceId {0} != {1}", instrument.priority + 1, sequenceId));
-              WebSocket webSocket = MarketDataClient2.socket;
+              WebSocket webSocket = this.socket;
               if (webSocket != null)
                 webSocket.Close();
               break;
@@ -304,18 +303,25 @@ internal sealed class MarketDataClient2 : ClientBase {
 
   public async Task Connect() {
     this.Status = ConnectionStatus.CONNECTING;
-    // A new socket is built on each attempt; the handlers of the old socket are not detached.
-    MarketDataClient2.socket = new WebSocket(this.Endpoint, string.Empty, (List<KeyValuePair<string, string>>) null,
+    // A new socket is built on each attempt; the old socket is detached and closed first.
+    if (this.socket != null) {
+      this.socket.Opened -= this.OnOpened;
+      this.socket.Error -= this.OnError;
+      this.socket.Closed -= this.OnClosed;
+      this.socket.MessageReceived -= this.OnMessage;
+      this.socket.Close();
+    }
+    this.socket = new WebSocket(this.Endpoint, string.Empty, (List<KeyValuePair<string, string>>) null,
       (List<KeyValuePair<string, string>>) null, "", "", WebSocketVersion.None, (EndPoint) null,
       SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12);
-    MarketDataClient2.socket.Opened += this.OnOpened;
-    MarketDataClient2.socket.Error += this.OnError;
-    MarketDataClient2.socket.Closed += this.OnClosed;
-    MarketDataClient2.socket.MessageReceived += this.OnMessage;
+    this.socket.Opened += this.OnOpened;
+    this.socket.Error += this.OnError;
+    this.socket.Closed += this.OnClosed;
+    this.socket.MessageReceived += this.OnMessage;
     // Open starts the connection without waiting for it; success arrives later through OnOpened,
     // and later failures arrive through OnError or OnClosed.
     try {
-      MarketDataClient2.socket.Open();
+      this.socket.Open();
     } catch (Exception ex) {
       this.Log("WS Open Error: " + ex.Message);
       this.Status = ConnectionStatus.BROKEN;
@@ -328,8 +334,9 @@ internal sealed class MarketDataClient2 : ClientBase {
 
   public async Task Disconnect() {
     this.Status = ConnectionStatus.DISCONNECTED;
-    if (MarketDataClient2.socket != null)
-      MarketDataClient2.socket.Close();
+    this.reconnectTimer.Enabled = false;
+    if (this.socket != null)
+      this.socket.Close();
     this.Log("Handler Closed..");
   }
 
@@ -369,7 +376,7 @@ internal sealed class MarketDataClient2 : ClientBase {
     string text = "{'action':'orders_delta_subscribe', 'target':'" + Hashing.SplitFirst(name, '/') + "-" + Hashing.SplitSecond(name, '/') +
                   "', 'depth': '" + (object) this.Depth + "', 'uId': '" + instrument.description + "'}";
     text = text.Replace('(', '{').Replace(')', '}');
-    MarketDataClient2.socket.Send(text);
+    this.socket.Send(text);
   }
 
   public void Unsubscribe(string name) {
@@ -381,7 +388,7 @@ internal sealed class MarketDataClient2 : ClientBase {
     string text = "{'action':'orders_delta_unsubscribe', 'target':'" + Hashing.SplitFirst(name, '/') + "-" + Hashing.SplitSecond(name, '/') +
                   "', 'uId': '" + instrument.description + "'}";
     text = text.Replace('(', '{').Replace(')', '}');
-    MarketDataClient2.socket.Send(text);
+    this.socket.Send(text);
   }
 
   #region ClientBase
