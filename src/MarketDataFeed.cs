@@ -3,6 +3,7 @@ using Jayrock.Json;
 using Jayrock.Json.Conversion;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO.Compression;
 using System.IO;
 using System.Linq;
@@ -33,7 +34,7 @@ internal sealed class MarketDataFeed : ClientBase
     private StatusChangedHandler _OnConnected = null;
 
     private System.Timers.Timer WebSocket4NetTimer;
-    private static WebSocket4Net.WebSocket ws;
+    private WebSocket4Net.WebSocket ws;
 
     //--------------------------------------------------------------------------------
     //--  construction
@@ -118,7 +119,7 @@ internal sealed class MarketDataFeed : ClientBase
             if (exists2 == true)
             {
                 string key = (lines.FirstOrDefault(x => x.Contains("HUOBI_API_KEY")).Split('='))[1];
-                Endpoint = key;
+                ApiKey = key;
             }
         }
     }
@@ -215,8 +216,17 @@ internal sealed class MarketDataFeed : ClientBase
     public async Task Connect()
     {
         Status = ConnectionStatus.CONNECTING;
+        if (ws != null)
+        {
+            ws.Opened -= OnOpen;
+            ws.Error -= OnError;
+            ws.Closed -= OnClosed;
+            ws.MessageReceived -= Ws_MessageReceived;
+            ws.DataReceived -= Ws_DataReceived;
+            ws.Close();
+        }
 
-        // Each call creates a new socket and replaces the shared static one, so Send and Close
+        // Each call creates a new socket and replaces this instance's one, so Send and Close
         // always act on the most recent connection.
         var websocket = new WebSocket4Net.WebSocket(Endpoint, string.Empty, null, null, string.Empty, string.Empty, WebSocket4Net.WebSocketVersion.None, null, System.Security.Authentication.SslProtocols.Tls |
                              System.Security.Authentication.SslProtocols.Tls11 | System.Security.Authentication.SslProtocols.Tls12, 0);
@@ -265,6 +275,7 @@ internal sealed class MarketDataFeed : ClientBase
                     if (j[StringTable.ye(-473074179)].ToString() == StringTable.ye(-473042889))
                     {
                         Log("ping received: " + j["ping"].ToString());
+                        ws.Send("{\"pong\":" + j["ping"].ToString() + "}");
                         return;
                     }
                     if (j[StringTable.ye(-473074179)].ToString() == StringTable.ye(-473082193))
@@ -315,9 +326,9 @@ internal sealed class MarketDataFeed : ClientBase
                                     JsonArray n = (JsonArray)bisd[j1];
 
                                     // Prices and sizes arrive as strings and are parsed with the
-                                    // current culture; a parse failure falls into the catch below
+                                    // invariant culture; a parse failure falls into the catch below
                                     // and drops the rest of the frame.
-                                    Point2D o = new Point2D(double.Parse((string)n[0]), double.Parse((string)n[1]), j1.ToString());
+                                    Point2D o = new Point2D(double.Parse((string)n[0], CultureInfo.InvariantCulture), double.Parse((string)n[1], CultureInfo.InvariantCulture), j1.ToString());
                                     cp.bidBook.AddOrder(o, 0, cp.tickSize);
                                 }
                             }
@@ -331,7 +342,7 @@ internal sealed class MarketDataFeed : ClientBase
                                 {
                                     JsonArray n = (JsonArray)asks[j1];
 
-                                    Point2D o = new Point2D(double.Parse((string)n[0]), double.Parse((string)n[1]), j1.ToString());
+                                    Point2D o = new Point2D(double.Parse((string)n[0], CultureInfo.InvariantCulture), double.Parse((string)n[1], CultureInfo.InvariantCulture), j1.ToString());
                                     cp.bidBook.AddOrder(o, 1, cp.tickSize);
                                 }
                             }
@@ -399,6 +410,7 @@ internal sealed class MarketDataFeed : ClientBase
     public async Task Disconnect()
     {
         Status = ConnectionStatus.DISCONNECTED;
+        WebSocket4NetTimer.Enabled = false;
 
         if (ws != null)
             ws.Close();
@@ -477,7 +489,7 @@ internal sealed class MarketDataFeed : ClientBase
     }
 
     /// <summary>
-    /// Does nothing for an unknown market. The description set here is what RefreshInstrument later
+    /// Does nothing for an unknown market. The name used here is what RefreshInstrument later
     /// puts in the unsubscribe channel.
     /// </summary>
     public void Subscribe(string market)
@@ -507,7 +519,7 @@ internal sealed class MarketDataFeed : ClientBase
         cp.bidBook.AskOrders.Clear();
         cp.bidBook.BidOrders.Clear();
 
-        string sub = "{" + "\"unsub\":\"market." + cp.description + ".depth.step0\",\"id\":\"alert0\"" + "}";
+        string sub = "{" + "\"unsub\":\"market." + cp.Name + ".depth.step0\",\"id\":\"alert0\"" + "}";
         ws.Send(sub);
 
         return;
