@@ -18,7 +18,7 @@ internal sealed partial class MarketDepthClient : ClientBase, ClientDepth
     private string endpoint;
     public SessionQualifier Session;
     private Timer reconnectTimer;
-    private static WebSocket socket;
+    private WebSocket socket;
 
     public MarketDepthClient(SessionQualifier session, string apiKey, string apiSecret) : this()
     {
@@ -327,8 +327,16 @@ internal sealed partial class MarketDepthClient : ClientBase, ClientDepth
     public async Task Connect()
     {
         Status = ConnectionStatus.CONNECTING;
-        // A new socket replaces the static one on every attempt; the earlier socket's handlers are
-        // not detached here.
+        // A new socket replaces the earlier one on every attempt; the earlier socket's handlers are
+        // detached and it is closed first.
+        if (socket != null)
+        {
+            socket.Opened -= OnOpened;
+            socket.Error -= OnError;
+            socket.Closed -= OnClosed;
+            socket.DataReceived -= OnDataReceived;
+            socket.Close();
+        }
         socket = new WebSocket(Url, string.Empty, null, null, string.Empty, string.Empty, WebSocketVersion.None, null, SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12, 0);
         socket.Opened += OnOpened;
         socket.Error += OnError;
@@ -355,6 +363,7 @@ internal sealed partial class MarketDepthClient : ClientBase, ClientDepth
         // The status is set before closing so that OnClosed sees DISCONNECTED and does not
         // reconnect.
         Status = ConnectionStatus.DISCONNECTED;
+        reconnectTimer.Enabled = false;
         if (socket != null)
         {
             socket.Close();
