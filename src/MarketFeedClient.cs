@@ -30,7 +30,7 @@ internal sealed class MarketFeedClient : ClientBase, ClientDepth
 
 	private System.Timers.Timer reconnectTimer;
 
-	private static WebSocket socket;
+	private WebSocket socket;
 
 	public MarketFeedClient(SessionQualifier session, string login, string password)
 		: this()
@@ -403,13 +403,21 @@ internal sealed class MarketFeedClient : ClientBase, ClientDepth
 	}
 
 	/// <summary>
-	/// Each call builds a new socket and overwrites the static field, which every instance shares.
+	/// Each call detaches and closes any previous socket of this instance, then builds a new one.
 	/// When Open throws synchronously, the status becomes BROKEN and the timer retries every five
 	/// seconds.
 	/// </summary>
 	public async Task Connect()
 	{
 		Status = FXCommonObjects.ConnectionStatus.CONNECTING;
+		if (socket != null)
+		{
+			socket.Opened -= OnOpened;
+			socket.Error -= OnError;
+			socket.Closed -= OnClosed;
+			socket.MessageReceived -= OnMessageReceived;
+			socket.Close();
+		}
 		socket = new WebSocket(Url);
 		socket.Opened += OnOpened;
 		socket.Error += OnError;
@@ -437,6 +445,7 @@ internal sealed class MarketFeedClient : ClientBase, ClientDepth
 	public async Task Disconnect()
 	{
 		Status = FXCommonObjects.ConnectionStatus.DISCONNECTED;
+		reconnectTimer.Enabled = false;
 		if (socket != null)
 		{
 			socket.Close();
