@@ -24,7 +24,7 @@ internal sealed class MarketSocketClient : ClientBase
 
     private System.Timers.Timer reconnectTimer;
 
-    private static WebSocket4Net.WebSocket socket;
+    private WebSocket4Net.WebSocket socket;
 
     #region Public Properties
 
@@ -306,8 +306,17 @@ internal sealed class MarketSocketClient : ClientBase
     public async Task ConnectAsync()
     {
         Status = ConnectionStatus.CONNECTING;
-        // The socket field is static and replaced on every attempt, so all instances share the
-        // most recent socket.
+        // The socket field belongs to this instance and is replaced on every attempt; the previous
+        // socket is detached and closed first.
+        if (socket != null)
+        {
+            socket.Opened -= OnOpened;
+            socket.Error -= OnError;
+            socket.Closed -= OnClosed;
+            socket.MessageReceived -= OnMessageReceived;
+            socket.DataReceived -= OnDataReceived;
+            socket.Close();
+        }
         socket = new WebSocket4Net.WebSocket(ServerUrl, string.Empty, (List<KeyValuePair<string, string>>)null, (List<KeyValuePair<string, string>>)null, string.Empty, string.Empty, WebSocket4Net.WebSocketVersion.None, null, SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12, 0);
         socket.Opened += OnOpened;
         socket.Error += OnError;
@@ -487,6 +496,7 @@ internal sealed class MarketSocketClient : ClientBase
     public async Task DisconnectAsync()
     {
         Status = ConnectionStatus.DISCONNECTED;
+        reconnectTimer.Enabled = false;
 
         if (socket != null)
         {
