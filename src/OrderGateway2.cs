@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -251,9 +252,9 @@ public void SendRequest(string url, string query, Dictionary<string, string> par
         // Dropping every '&' makes the signed text the sorted key=value pairs run together, e.g.
         // "nonce=1700sessionToken=abc". Only this joined form is signed, not the query string that
         // is sent.
-        data = data.Replace("&",string.Empty);
+        string signedData = data.Replace("&",string.Empty);
         
-        byte[] signatureBytes = Hashing.HmacSha256Bytes(Encoding.UTF8.GetBytes(data), Encoding.UTF8.GetBytes(SecretKey));
+        byte[] signatureBytes = Hashing.HmacSha256Bytes(Encoding.UTF8.GetBytes(signedData), Encoding.UTF8.GetBytes(SecretKey));
         string signature = Hashing.ToHexFormatted(signatureBytes);
         data = data + "&signature=" + signature;
         if (method == "POST")
@@ -300,9 +301,18 @@ public void SendRequest(string url, string query, Dictionary<string, string> par
         // write the form values into the request message
         byte[] bytes = Encoding.UTF8.GetBytes(data);
         httpWebRequest.ContentLength = bytes.Length;
-        using (Stream requestStream = httpWebRequest.GetRequestStream())
+        try
         {
-            requestStream.Write(bytes, 0, bytes.Length);
+            using (Stream requestStream = httpWebRequest.GetRequestStream())
+            {
+                requestStream.Write(bytes, 0, bytes.Length);
+            }
+        }
+        catch (Exception ex)
+        {
+            httpStatusCode = HttpStatusCode.ExpectationFailed;
+            message = ex.Message;
+            return;
         }
     }
 
@@ -326,10 +336,13 @@ public void SendRequest(string url, string query, Dictionary<string, string> par
         // real status code are returned, so callers see the exchange's error text.
         if (ex.Response != null)
         {
-            var responseStream = new StreamReader(ex.Response.GetResponseStream());
-            var responseString = responseStream.ReadToEnd();
-            httpStatusCode = ((HttpWebResponse)ex.Response).StatusCode;
-            message = responseString;
+            using (ex.Response)
+            using (var responseStream = new StreamReader(ex.Response.GetResponseStream()))
+            {
+                var responseString = responseStream.ReadToEnd();
+                httpStatusCode = ((HttpWebResponse)ex.Response).StatusCode;
+                message = responseString;
+            }
         }
         else
         {
@@ -485,7 +498,7 @@ if (l.OrderType == ordType.LIMIT)
 {
         orderType = "LIMIT";
         price = l.LimitPrice;
-        priceS = price.ToString("F12");
+        priceS = price.ToString("F12", CultureInfo.InvariantCulture);
         if (l.TimeInForce == ordTimeInForce.FOK)
         {
             OrdTimeInForce = "FOK";
@@ -505,9 +518,9 @@ if (l.OrderType == ordType.LIMIT)
 }
             
             parameters.Add("orderType", "\"" + orderType + "\"");
-    // The quantity is sent with 12 decimals, in the current culture's format, and without inner
+    // The quantity is sent with 12 decimals, in the invariant culture's format, and without inner
     // quotes, so it becomes a bare JSON value.
-    parameters.Add("cashOrderQuantity", quantity.ToString("F12"));
+    parameters.Add("cashOrderQuantity", quantity.ToString("F12", CultureInfo.InvariantCulture));
 parameters.Add("timeInForce", "\"" + OrdTimeInForce + "\"");
 parameters.Add("inputClientAccountId", "\"YOUR_ACCOUNT_ID\"");
 parameters.Add("inputOrg", "\"YOUR_ACCOUNT_ID\"");
