@@ -151,9 +151,9 @@ internal sealed class OrderGateway3 : GatewayBase
     }
 
     /// <summary>
-    /// Replaces OpenOrders with a new list and a fresh rate gate on every call. LoadAccounts and
-    /// GetBalances call this, so any orders tracked so far are dropped. Items and Messages are kept
-    /// if they already exist.
+    /// Creates OpenOrders only if it does not exist yet, and a fresh rate gate on every call.
+    /// LoadAccounts and GetBalances call this, and orders tracked so far are kept. Items and
+    /// Messages are kept if they already exist.
     /// </summary>
     public void Initialize()
     {
@@ -170,7 +170,11 @@ internal sealed class OrderGateway3 : GatewayBase
         {
             Messages = new List<string>();
         }
-        OpenOrders = new List<Order>();
+        bool noOrders = (OpenOrders == null);
+        if (noOrders)
+        {
+            OpenOrders = new List<Order>();
+        }
     }
 
     /// <summary>
@@ -384,17 +388,17 @@ internal sealed class OrderGateway3 : GatewayBase
             return;
         }
 
-        var hasBody = (method == StringTable.ye(-473042169)) && (body != String.Empty);
-        if (hasBody)
-        {
-            using (var writer = new StreamWriter(request.GetRequestStream()))
-            {
-                writer.Write(body);
-            }
-        }
-
         try
         {
+            var hasBody = (method == StringTable.ye(-473042169)) && (body != String.Empty);
+            if (hasBody)
+            {
+                using (var writer = new StreamWriter(request.GetRequestStream()))
+                {
+                    writer.Write(body);
+                }
+            }
+
             HttpWebResponse webResponse = (HttpWebResponse)request.GetResponse();
             Stream stream = webResponse.GetResponseStream();
             StreamReader reader = new StreamReader(stream);
@@ -414,6 +418,8 @@ internal sealed class OrderGateway3 : GatewayBase
                 string content = reader.ReadToEnd();
                 status = ((HttpWebResponse)ex.Response).StatusCode;
                 response = content;
+                reader.Close();
+                ex.Response.Close();
             }
             else
             {
@@ -975,7 +981,7 @@ internal sealed class OrderGateway3 : GatewayBase
         string response;
         string query = StringTable.ye(-473052600) + currency;
         string url = BaseUrl + StringTable.ye(-473052616);
-        SendRequest(url, string.Empty, query, StringTable.ye(-473043740), out response, out var status);
+        SendRequest(url, StringTable.ye(-473052616), query, StringTable.ye(-473043740), out response, out var status);
         bool ok = status == HttpStatusCode.OK && response != StringTable.ye(-473043796);
         if (ok)
         {
@@ -1008,7 +1014,7 @@ internal sealed class OrderGateway3 : GatewayBase
         string response;
         string query = StringTable.ye(-473052600) + currency + StringTable.ye(-473045882) + amount.ToString(StringTable.ye(-473044680)) + StringTable.ye(-473044703) + address;
         string url = BaseUrl + StringTable.ye(-473052420);
-        SendRequest(url, string.Empty, query, StringTable.ye(-473043740), out response, out var status);
+        SendRequest(url, StringTable.ye(-473052420), query, StringTable.ye(-473043740), out response, out var status);
         bool ok = status == HttpStatusCode.OK && response != StringTable.ye(-473043796);
         if (ok)
         {
