@@ -243,18 +243,19 @@ internal sealed class OrderGateway4 : GatewayBase
         {
             httpStatus = System.Net.HttpStatusCode.ExpectationFailed;
             outPayload = @"-1";
-        }
-
-        if (payload != null)
-        {
-            using (var swr = new StreamWriter(http_request.GetRequestStream()))
-            {
-                swr.Write(payload);
-            }
+            return;
         }
 
         try
         {
+            if (payload != null)
+            {
+                using (var swr = new StreamWriter(http_request.GetRequestStream()))
+                {
+                    swr.Write(payload);
+                }
+            }
+
             HttpWebResponse http_response = (HttpWebResponse)http_request.GetResponse();
             Stream response_stream = http_response.GetResponseStream();
 
@@ -274,6 +275,7 @@ internal sealed class OrderGateway4 : GatewayBase
                 string textResponse = reader.ReadToEnd();
                 httpStatus = ((HttpWebResponse)e.Response).StatusCode;
                 outPayload = textResponse;
+                e.Response.Close();
             }
             else
             {
@@ -615,7 +617,7 @@ internal sealed class OrderGateway4 : GatewayBase
         string outPayload;
         string payload = null;
         string postfix = StringTable.ye(-473045745);
-        string uri = _Uri + postfix;
+        string uri = postfix;
         payload = StringTable.ye(-473045526) + symbol + StringTable.ye(-473045537);
 
         HttpStatusCode httpStatus;
@@ -644,7 +646,7 @@ internal sealed class OrderGateway4 : GatewayBase
         string outPayload;
         string payload = null;
         string postfix = StringTable.ye(-473045589);
-        string uri = _Uri + postfix;
+        string uri = postfix;
         payload = StringTable.ye(-473045526) + symbol
                 + StringTable.ye(-473044703) + side
                 + StringTable.ye(-473044663) + amount.ToString(StringTable.ye(-473044680))
