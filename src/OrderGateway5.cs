@@ -73,7 +73,8 @@ internal sealed partial class OrderGateway5 : GatewayBase
   {
     string time = DateTime.Now.ToString(StringTable.ye(-473043968));
     // Newest messages are inserted at the front, so Messages reads in reverse time order.
-    Messages.Insert(0, string.Concat(time, StringTable.ye(-473043713), message));
+    lock (Messages)
+      Messages.Insert(0, string.Concat(time, StringTable.ye(-473043713), message));
   }
 
   public void Dispose()
@@ -235,7 +236,7 @@ internal sealed partial class OrderGateway5 : GatewayBase
     {
       ServicePointManager.Expect100Continue = false;
       ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-      httpWebRequest = (HttpWebRequest)WebRequest.Create(url);
+      httpWebRequest = (HttpWebRequest)WebRequest.Create(string.Concat(url, urlParameters));
       httpWebRequest.UserAgent = StringTable.ye(-473042057);
       httpWebRequest.ContentType = StringTable.ye(-473046715);
       httpWebRequest.Accept = StringTable.ye(-473046715);
@@ -271,13 +272,13 @@ internal sealed partial class OrderGateway5 : GatewayBase
     }
     // The body is written only after all headers are set, because headers cannot be changed once
     // the request stream is opened.
-    if (body != null)
-    {
-      using (StreamWriter streamWriter = new StreamWriter(httpWebRequest.GetRequestStream()))
-        streamWriter.Write(body);
-    }
     try
     {
+      if (body != null)
+      {
+        using (StreamWriter streamWriter = new StreamWriter(httpWebRequest.GetRequestStream()))
+          streamWriter.Write(body);
+      }
       // Any status the framework treats as success is reported as OK here, so callers only need to
       // compare against OK.
       HttpWebResponse webResponse = (HttpWebResponse)httpWebRequest.GetResponse();
@@ -295,6 +296,7 @@ internal sealed partial class OrderGateway5 : GatewayBase
         string end = new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
         httpStatus = ((HttpWebResponse)ex.Response).StatusCode;
         response = end;
+        ex.Response.Close();
       }
       else
       {
