@@ -255,9 +255,18 @@ internal sealed class OrderGateway6 : GatewayBase
         // before GetRequestStream, since they cannot be changed after the stream is opened.
         if (body != null && method == StringTable.Get(-473042169))
         {
-            using (StreamWriter writer = new StreamWriter(request.GetRequestStream()))
+            try
             {
-                writer.Write(body);
+                using (StreamWriter writer = new StreamWriter(request.GetRequestStream()))
+                {
+                    writer.Write(body);
+                }
+            }
+            catch (Exception ex)
+            {
+                status = HttpStatusCode.ExpectationFailed;
+                json = ex.Message;
+                return;
             }
         }
         try
@@ -281,6 +290,7 @@ internal sealed class OrderGateway6 : GatewayBase
                 string content = reader.ReadToEnd();
                 status = ((HttpWebResponse)ex.Response).StatusCode;
                 json = content;
+                ex.Response.Close();
             }
             else
             {
@@ -351,7 +361,6 @@ internal sealed class OrderGateway6 : GatewayBase
             eo.Status = ordStatus.FILLED;
             OrderUpdated?.Invoke(this, eo);
             AppendLog(string.Format(StringTable.Get(-473048258), eo.Account, eo.FillPrice.ToString(StringTable.Get(-473044433)), json));
-            OrderUpdated?.Invoke(this, eo);
         }
     }
 
