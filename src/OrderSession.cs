@@ -282,7 +282,7 @@ internal sealed class OrderSession : GatewayBase
      sRequestData = null;
      try
      {
-  sRequestData = StringTable.ye(-473053885) + UserName + StringTable.ye(-473053900) + Password + StringTable.ye(-473053915);
+  sRequestData = StringTable.ye(-473053885) + WebUtility.UrlEncode(UserName) + StringTable.ye(-473053900) + WebUtility.UrlEncode(Password) + StringTable.ye(-473053915);
   System.Net.ServicePointManager.Expect100Continue = false;
   // These are process-wide ServicePointManager settings, so they affect every other HttpWebRequest
   // in the application.
@@ -307,18 +307,18 @@ internal sealed class OrderSession : GatewayBase
   return string.Empty;
  }
 
+ try
+ {
  if (sRequestData != null)
  {
-     // Writing the body opens the connection; an exception here lies outside both try blocks and
-     // reaches the caller.
+     // Writing the body opens the connection; an exception here is caught below like one from
+     // the response.
      using (StreamWriter streamWriter = new StreamWriter(myHttpWebRequest.GetRequestStream()))
   {
                  streamWriter.Write(sRequestData);
              }
  }
 
- try
- {
   // Get the Data
 
   HttpWebResponse myHttpWebResponse = (HttpWebResponse)myHttpWebRequest.GetResponse();
@@ -350,6 +350,7 @@ internal sealed class OrderSession : GatewayBase
    HttpStatusCode statusCode = ((HttpWebResponse)x.Response).StatusCode;
    Response = str;
    AppendLog(StringTable.ye(-473053804) + Response);
+   x.Response.Close();
   }
   else
   {
@@ -411,10 +412,19 @@ public void MakePositionsRequest()
 
      if (sRequestData != null)
      {
+         try
+         {
          using (StreamWriter streamWriter = new StreamWriter(myHttpWebRequest.GetRequestStream()))
       {
           streamWriter.Write(sRequestData);
       }
+         }
+         catch (Exception x)
+         {
+             retCode = HttpStatusCode.ExpectationFailed;
+             sResponseData = x.Message;
+             return;
+         }
      }
      try
      {
@@ -447,6 +457,8 @@ public void MakePositionsRequest()
              HttpStatusCode errStatusCode = ((HttpWebResponse)webEx.Response).StatusCode;
              retCode = errStatusCode;
              sResponseData = errResponse;
+             reader.Close();
+             webEx.Response.Close();
          }
          else
          {
