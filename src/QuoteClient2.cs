@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 
 /// <summary>
-/// Streams public order-book data over one WebSocket. The socket field is static, so every instance
-/// shares it and the latest reconnect replaces it for all of them.
+/// Streams public order-book data over one WebSocket. Each instance owns its socket, and a reconnect
+/// replaces only that instance's socket.
 /// </summary>
 internal sealed class QuoteClient2 : ClientBase
 {
@@ -34,10 +34,10 @@ internal sealed class QuoteClient2 : ClientBase
     System.Timers.Timer reconnectTimer;
 
     /// <summary>
-    /// Static: each reconnectAsync overwrites this for every instance, and Subscribe/Unsubscribe
-    /// send on whatever socket was created last.
+    /// Each reconnectAsync overwrites this for this instance, and Subscribe/Unsubscribe
+    /// send on whatever socket this instance created last.
     /// </summary>
-    private static WebSocket4Net.WebSocket webSocket;
+    private WebSocket4Net.WebSocket webSocket;
 
     public QuoteClient2(FXCommonObjects.SessionQualifier session, string host, string path) : this()
     {
@@ -430,12 +430,21 @@ internal sealed class QuoteClient2 : ClientBase
     }
 
     /// <summary>
-    /// Builds a fresh socket on every attempt. The old socket is not closed and its handlers stay
-    /// attached, so a late event from it still reaches this instance. The method never awaits.
+    /// Builds a fresh socket on every attempt. The old socket has its handlers detached and is
+    /// closed first, so a late event from it does not reach this instance. The method never awaits.
     /// </summary>
     public async Task reconnectAsync()
     {
         this.SetState(FXCommonObjects.ConnectionStatus.CONNECTING);
+
+        if (webSocket != null)
+        {
+            webSocket.Opened -= new EventHandler(this.OnOpened);
+            webSocket.Error -= new EventHandler<SuperSocket.ClientEngine.ErrorEventArgs>(this.OnError);
+            webSocket.Closed -= new EventHandler(this.OnClosed);
+            webSocket.MessageReceived -= new EventHandler<WebSocket4Net.MessageReceivedEventArgs>(this.OnMessageReceived);
+            webSocket.Close();
+        }
 
         webSocket = new WebSocket4Net.WebSocket(
             this.GetUrl(),
@@ -476,6 +485,8 @@ internal sealed class QuoteClient2 : ClientBase
 
     public async Task disconnectAsync()
     {
+        this.reconnectTimer.Enabled = false;
+
         // Must be set before Close so that OnClosed does not schedule a reconnect.
         this.SetState(FXCommonObjects.ConnectionStatus.DISCONNECTED);
 
