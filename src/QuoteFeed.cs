@@ -31,11 +31,7 @@ internal sealed class QuoteFeed : ClientBase
 
 	private System.Timers.Timer reconnectTimer;
 
-	/// <summary>
-	/// Static, so every QuoteFeed instance shares one socket; a later Connect replaces the
-	/// reference the earlier one's Disconnect would close.
-	/// </summary>
-	private static WebSocket socket;
+	private WebSocket socket;
 
 	public string ServerUrl { get; set; }
 
@@ -408,8 +404,14 @@ internal sealed class QuoteFeed : ClientBase
 			builder.Length--;
 			string streams = builder.ToString();
 			Status = ConnectionStatus.CONNECTING;
-			// Handlers are attached to each new socket; the old socket's handlers are not detached
-			// here.
+			if (socket != null)
+			{
+				socket.Opened -= OnSocketOpened;
+				socket.Error -= OnSocketError;
+				socket.Closed -= OnSocketClosed;
+				socket.MessageReceived -= OnMessageReceived;
+				socket.Close();
+			}
 			socket = new WebSocket(ServerUrl + streams, string.Empty, null, null, string.Empty, string.Empty, WebSocketVersion.None, null, SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12, 0);
 			socket.Opened += OnSocketOpened;
 			socket.Error += OnSocketError;
@@ -440,6 +442,7 @@ internal sealed class QuoteFeed : ClientBase
 	public async Task Disconnect()
 	{
 		Status = ConnectionStatus.DISCONNECTED;
+		reconnectTimer.Enabled = false;
 		if (socket != null)
 		{
 			socket.Close();
