@@ -23,10 +23,9 @@ internal sealed class QuoteFeed2 : ClientBase
     public event StatusChangedHandler StatusChanged;
     private System.Timers.Timer reconnectTimer;
     /// <summary>
-    /// The socket is static, so every instance shares one connection and a Connect on any instance
-    /// replaces it.
+    /// Each instance owns its socket, and a Connect replaces only that instance's socket.
     /// </summary>
-    private static WebSocket4Net.WebSocket socket;
+    private WebSocket4Net.WebSocket socket;
     private List<string> pendingMessages;
     private bool ready;
     private string token;
@@ -369,16 +368,24 @@ internal sealed class QuoteFeed2 : ClientBase
         this.pendingMessages.Clear();
 
         this.Status = ConnectionStatus.CONNECTING;
+        if (this.socket != null)
+        {
+            this.socket.Opened -= new EventHandler(this.OnOpened);
+            this.socket.Error -= new EventHandler<SuperSocket.ClientEngine.ErrorEventArgs>(this.OnError);
+            this.socket.Closed -= new EventHandler(this.OnClosed);
+            this.socket.MessageReceived -= new EventHandler<MessageReceivedEventArgs>(this.OnMessageReceived);
+            this.socket.Close();
+        }
         // The connection URL carries the token and a fresh nonce, so LoadConnectionInfo must run
         // first; if it fails, the previous endpoint and token are reused.
-        QuoteFeed2.socket = new WebSocket(this.Endpoint + StringTable.ye(-473080833) + this.token + StringTable.ye(-473080863) + this.GetNonce() + StringTable.ye(-473080868), string.Empty, null, null, string.Empty, string.Empty, WebSocketVersion.None, null, SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12, 0);
-        QuoteFeed2.socket.Opened += new EventHandler(this.OnOpened);
-        QuoteFeed2.socket.Error += new EventHandler<SuperSocket.ClientEngine.ErrorEventArgs>(this.OnError);
-        QuoteFeed2.socket.Closed += new EventHandler(this.OnClosed);
-        QuoteFeed2.socket.MessageReceived += new EventHandler<MessageReceivedEventArgs>(this.OnMessageReceived);
+        this.socket = new WebSocket(this.Endpoint + StringTable.ye(-473080833) + this.token + StringTable.ye(-473080863) + this.GetNonce() + StringTable.ye(-473080868), string.Empty, null, null, string.Empty, string.Empty, WebSocketVersion.None, null, SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12, 0);
+        this.socket.Opened += new EventHandler(this.OnOpened);
+        this.socket.Error += new EventHandler<SuperSocket.ClientEngine.ErrorEventArgs>(this.OnError);
+        this.socket.Closed += new EventHandler(this.OnClosed);
+        this.socket.MessageReceived += new EventHandler<MessageReceivedEventArgs>(this.OnMessageReceived);
         try
         {
-            QuoteFeed2.socket.Open();
+            this.socket.Open();
         }
         catch (Exception e)
         {
@@ -395,8 +402,9 @@ internal sealed class QuoteFeed2 : ClientBase
     public async Task Disconnect()
     {
         this.Status = ConnectionStatus.DISCONNECTED;
-        if (QuoteFeed2.socket != null)
-            QuoteFeed2.socket.Close();
+        this.reconnectTimer.Enabled = false;
+        if (this.socket != null)
+            this.socket.Close();
 
         this.AddLog(StringTable.ye(-473074155));
     }
@@ -543,7 +551,7 @@ internal sealed class QuoteFeed2 : ClientBase
         string @as = StringTable.ye(-473077562) + r.UnicId.ToString() + StringTable.ye(-473081436) + r.description + StringTable.ye(-473081458);
         this.AddLog(StringTable.ye(-473079150) + r.Name + StringTable.ye(-473079916));
 
-        QuoteFeed2.socket.Send(@as);
+        this.socket.Send(@as);
         // The book snapshot is loaded between the two subscribe messages; stream updates arriving
         // meanwhile are filtered by its sequence number.
         this.LoadOrderBook(r);
@@ -555,7 +563,7 @@ internal sealed class QuoteFeed2 : ClientBase
         r.symbolCode = StringTable.ye(-473082268) + r.Name;
 
         @as = StringTable.ye(-473077562) + by.ToString() + StringTable.ye(-473081436) + r.symbolCode + StringTable.ye(-473081458);
-        QuoteFeed2.socket.Send(@as);
+        this.socket.Send(@as);
     }
     public void Unsubscribe(string a)
     {
@@ -568,14 +576,14 @@ internal sealed class QuoteFeed2 : ClientBase
         string @as = StringTable.ye(-473077562) + r.UnicId.ToString() + StringTable.ye(-473082299) + r.Name + StringTable.ye(-473081458);
         this.AddLog(StringTable.ye(-473079150) + r.Name + StringTable.ye(-473079916));
 
-        QuoteFeed2.socket.Send(@as);
+        this.socket.Send(@as);
         this.LoadOrderBook(r);
 
         // The same id offset as in Subscribe is used so the unsubscribe matches the ticker
         // subscription.
         int by = r.UnicId + 10000;
         @as = StringTable.ye(-473077562) + by.ToString() + StringTable.ye(-473082364) + r.Name + StringTable.ye(-473081458);
-        QuoteFeed2.socket.Send(@as);
+        this.socket.Send(@as);
     }
 
 
