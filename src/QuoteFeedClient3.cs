@@ -62,7 +62,7 @@ internal sealed class QuoteFeedClient3 : ClientBase
 
 	private System.Timers.Timer reconnectTimer;
 
-	private static WebSocket socket;
+	private WebSocket socket;
 
 	private string lastMessage;
 
@@ -311,7 +311,7 @@ internal sealed class QuoteFeedClient3 : ClientBase
 	{
 		this.Status = FXCommonObjects.ConnectionStatus.DISCONNECTED;
 
-		// The 5-second timer repeats until OnOpened turns it off; each tick runs Initialize again.
+		// The 5-second timer repeats until OnOpened turns it off; each tick runs Connect again.
 		this.reconnectTimer = new System.Timers.Timer(5000.0);
 		this.reconnectTimer.AutoReset = true;
 		this.reconnectTimer.Elapsed += new ElapsedEventHandler(this.OnReconnectTimerElapsed);
@@ -323,7 +323,7 @@ internal sealed class QuoteFeedClient3 : ClientBase
 	public void OnReconnectTimerElapsed(object sender, ElapsedEventArgs e)
 	{
 		// reconnect when is broken
-		this.Initialize();
+		this.Connect();
 	}
 
 	public void Log(string message)
@@ -460,7 +460,11 @@ internal sealed class QuoteFeedClient3 : ClientBase
 						}
 						for (int j = 1; j < jsonArray.Count - 2; j++)
 						{
-							JsonObject jsonObject = (JsonObject)jsonArray[j];
+							JsonObject jsonObject = jsonArray[j] as JsonObject;
+							if (jsonObject == null)
+							{
+								continue;
+							}
 							foreach (object name in jsonObject.Names)
 							{
 								JsonArray jsonArray4 = jsonObject[name.ToString()] as JsonArray;
@@ -644,12 +648,18 @@ internal sealed class QuoteFeedClient3 : ClientBase
 	public async Task Connect()
 	{
 		this.Status = FXCommonObjects.ConnectionStatus.CONNECTING;
+		if (this.socket != null)
+		{
+			this.socket.Opened -= new EventHandler(this.OnOpened);
+			this.socket.Error -= new EventHandler<SuperSocket.ClientEngine.ErrorEventArgs>(this.OnError);
+			this.socket.Closed -= new EventHandler(this.OnClosed);
+			this.socket.MessageReceived -= new EventHandler<MessageReceivedEventArgs>(this.OnMessageReceived);
+			this.socket.Close();
+		}
 
 		try
 		{
-			// The socket is static, so every instance of this class shares one connection and the
-			// last Connect wins.
-			QuoteFeedClient3.socket = new WebSocket(this.Endpoint, string.Empty, null, null, string.Empty, string.Empty, WebSocketVersion.None, null, SslProtocols.Tls12 | SslProtocols.Tls11 | SslProtocols.Tls, 0);
+			this.socket = new WebSocket(this.Endpoint, string.Empty, null, null, string.Empty, string.Empty, WebSocketVersion.None, null, SslProtocols.Tls12 | SslProtocols.Tls11 | SslProtocols.Tls, 0);
 		}
 		catch (Exception ex)
 		{
@@ -659,17 +669,16 @@ internal sealed class QuoteFeedClient3 : ClientBase
 			{
 				this.statusChanged(this, this.Status);
 			}
+			return;
 		}
-		// If the constructor above threw, socket may still be null or the previous socket, and
-		// these lines then act on it.
-		QuoteFeedClient3.socket.Opened += new EventHandler(this.OnOpened);
-		QuoteFeedClient3.socket.Error += new EventHandler<SuperSocket.ClientEngine.ErrorEventArgs>(this.OnError);
-		QuoteFeedClient3.socket.Closed += new EventHandler(this.OnClosed);
-		QuoteFeedClient3.socket.MessageReceived += new EventHandler<MessageReceivedEventArgs>(this.OnMessageReceived);
+		this.socket.Opened += new EventHandler(this.OnOpened);
+		this.socket.Error += new EventHandler<SuperSocket.ClientEngine.ErrorEventArgs>(this.OnError);
+		this.socket.Closed += new EventHandler(this.OnClosed);
+		this.socket.MessageReceived += new EventHandler<MessageReceivedEventArgs>(this.OnMessageReceived);
 
 		try
 		{
-			QuoteFeedClient3.socket.Open();
+			this.socket.Open();
 		}
 		catch (Exception ex)
 		{
@@ -689,9 +698,10 @@ internal sealed class QuoteFeedClient3 : ClientBase
 	{
 		// Disable auto reconnect
 		this.Status = FXCommonObjects.ConnectionStatus.DISCONNECTED;
-		if (QuoteFeedClient3.socket != null)
+		this.reconnectTimer.Enabled = false;
+		if (this.socket != null)
 		{
-			QuoteFeedClient3.socket.Close();
+			this.socket.Close();
 		}
 		this.Log("Sock is closed");
 	}
@@ -734,10 +744,10 @@ internal sealed class QuoteFeedClient3 : ClientBase
 		// Each request is sent as a fragment that starts with a comma and ends with "]]"; two
 		// frames go out per instrument, one for the snapshot channel and one for the live channel.
 		string text = ",[1,\"WelleMex-SSL\",\"nr.accountBalanceMessage\",{\"brokerCode\":\"" + instrument.symbolCode + "\"}]]";
-		QuoteFeedClient3.socket.Send(text);
+		this.socket.Send(text);
 		text = ",[1,\"WelleMex-SSL\",\"qt.lqMessage\",{\"brokerCode\":\"" + instrument.symbolCode;
 		text += "\"}]]";
-		QuoteFeedClient3.socket.Send(text);
+		this.socket.Send(text);
 	}
 
 	public void UnsubscribeInstrument(string name)
@@ -754,11 +764,11 @@ internal sealed class QuoteFeedClient3 : ClientBase
 		string text = ",[1,\"WelleMex-SSL\",\"unns\",{\"subscriptionId\":\"" + instrument.symbolCode;
 
 		text += "\",\"successCode\":\"OK\",\"failureCode\":\"ERROR\"}]]";
-		QuoteFeedClient3.socket.Send(text);
+		this.socket.Send(text);
 
 		text = ",[1,\"WelleMex-SSL\",\"qt.lqMessage\",{\"brokerCode\":\"" + instrument.symbolCode;
 		text += "\"}]]";
-		QuoteFeedClient3.socket.Send(text);
+		this.socket.Send(text);
 	}
 
 	private void Login()
