@@ -14,7 +14,7 @@ internal sealed class QuoteFeedClient4 : ClientBase
 
     private string lastError;
     private System.Timers.Timer reconnectIfBroken;
-    private static WebSocket pooloniumMC;
+    private WebSocket pooloniumMC;
 
     public QuoteFeedClient4(SessionQualifier sessionId, string userName, string password) : this()
     {
@@ -300,7 +300,7 @@ internal sealed class QuoteFeedClient4 : ClientBase
                             book.bidBook.aln(out book.bidPrice, out book.bidSize);
                         }
 
-                        // An ask below the bid is logged and the shared socket is closed;
+                        // An ask below the bid is logged and this client's socket is closed;
                         // LocalOnClose then clears the books and, unless the status is
                         // DISCONNECTED, starts the reconnect timer.
                         if (book.askPrice < book.bidPrice)
@@ -374,23 +374,38 @@ internal sealed class QuoteFeedClient4 : ClientBase
     #endregion WebSocketDelegates
 
     /// <summary>
-    /// No await is used, so this runs synchronously. Each call creates a new socket in the static
-    /// field shared by all instances, and the previous socket's handlers stay attached.
+    /// No await is used, so this runs synchronously. Each call creates a new socket for this
+    /// instance; the previous socket's handlers are detached and it is closed first.
     /// </summary>
     public async Task LocalReconnect()
     {
         this.Status = FXCommonObjects.ConnectionStatus.CONNECTING;
 
+        if (this.pooloniumMC != null)
+        {
+            this.pooloniumMC.Opened -= new EventHandler(this.LocalOnConnect);
+            this.pooloniumMC.Error -= new EventHandler<SuperSocket.ClientEngine.ErrorEventArgs>(this.LocalOnError);
+            this.pooloniumMC.Closed -= new EventHandler(this.LocalOnClose);
+            this.pooloniumMC.MessageReceived -= new EventHandler<MessageReceivedEventArgs>(this.LocalOnNewMessage);
+            try
+            {
+                this.pooloniumMC.Close();
+            }
+            catch (Exception ex)
+            {
+            }
+        }
+
         // The client may negotiate TLS 1.0, 1.1 or 1.2.
-        QuoteFeedClient4.pooloniumMC = new WebSocket(this.Endpoint, "", null, null, "", "", WebSocketVersion.None, null, System.Security.Authentication.SslProtocols.Tls | System.Security.Authentication.SslProtocols.Tls11 | System.Security.Authentication.SslProtocols.Tls12, 0);
-        QuoteFeedClient4.pooloniumMC.Opened += new EventHandler(this.LocalOnConnect);
-        QuoteFeedClient4.pooloniumMC.Error += new EventHandler<SuperSocket.ClientEngine.ErrorEventArgs>(this.LocalOnError);
-        QuoteFeedClient4.pooloniumMC.Closed += new EventHandler(this.LocalOnClose);
-        QuoteFeedClient4.pooloniumMC.MessageReceived += new EventHandler<MessageReceivedEventArgs>(this.LocalOnNewMessage);
+        this.pooloniumMC = new WebSocket(this.Endpoint, "", null, null, "", "", WebSocketVersion.None, null, System.Security.Authentication.SslProtocols.Tls | System.Security.Authentication.SslProtocols.Tls11 | System.Security.Authentication.SslProtocols.Tls12, 0);
+        this.pooloniumMC.Opened += new EventHandler(this.LocalOnConnect);
+        this.pooloniumMC.Error += new EventHandler<SuperSocket.ClientEngine.ErrorEventArgs>(this.LocalOnError);
+        this.pooloniumMC.Closed += new EventHandler(this.LocalOnClose);
+        this.pooloniumMC.MessageReceived += new EventHandler<MessageReceivedEventArgs>(this.LocalOnNewMessage);
 
         try
         {
-            QuoteFeedClient4.pooloniumMC.Open();
+            this.pooloniumMC.Open();
         }
         catch (Exception poooops)
         {
@@ -411,10 +426,11 @@ internal sealed class QuoteFeedClient4 : ClientBase
         // The status must be DISCONNECTED before Close so that LocalOnClose treats this close as
         // final.
         this.Status = FXCommonObjects.ConnectionStatus.DISCONNECTED;
+        this.reconnectIfBroken.Enabled = false;
 
-        if (QuoteFeedClient4.pooloniumMC != null)
+        if (this.pooloniumMC != null)
         {
-            QuoteFeedClient4.pooloniumMC.Close();
+            this.pooloniumMC.Close();
         }
         this.AppendLog("Killed all without fanfare.");
     }
@@ -458,7 +474,7 @@ internal sealed class QuoteFeedClient4 : ClientBase
         refBook.bidBook.ali.Clear();
         refBook.bidBook.alj.Clear();
 
-        // Sends on the static socket, so this must run only after LocalReconnect has created and
+        // Sends on this client's socket, so this must run only after LocalReconnect has created and
         // opened it.
         string subscribe = StringTable.ye(-473075664) + refBook.Name + "\"}";
         pooloniumMC.Send(subscribe);
