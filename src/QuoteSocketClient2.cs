@@ -16,10 +16,10 @@ internal sealed class QuoteSocketClient2 : ClientBase
     public SessionQualifier Session;
     private System.Timers.Timer t;
     /// <summary>
-    /// The socket is static, so every instance shares it; a Connect on one client replaces the
-    /// socket the others close and send on.
+    /// The socket belongs to this instance; a Connect on this client replaces the socket it
+    /// closes and sends on.
     /// </summary>
-    private static WebSocket _ws;
+    private WebSocket _ws;
 
     public string Url { get; set; }
     public string Symbol1 { get; set; }
@@ -296,6 +296,14 @@ internal sealed class QuoteSocketClient2 : ClientBase
     public async Task Connect()
     {
         Connected = ConnectionStatus.CONNECTING;
+        if (_ws != null)
+        {
+            _ws.Opened -= new EventHandler(ia_Opened);
+            _ws.Error -= new EventHandler<SuperSocket.ClientEngine.ErrorEventArgs>(ia_Errored);
+            _ws.Closed -= new EventHandler(ia_Closed);
+            _ws.MessageReceived -= new EventHandler<MessageReceivedEventArgs>(ia_MessageReceived);
+            _ws.Close();
+        }
         _ws = new WebSocket(Url, string.Empty, null, null, string.Empty, string.Empty, WebSocketVersion.None, null
             , System.Security.Authentication.SslProtocols.Tls | System.Security.Authentication.SslProtocols.Tls11 | System.Security.Authentication.SslProtocols.Tls12
             , 0);
@@ -325,6 +333,7 @@ internal sealed class QuoteSocketClient2 : ClientBase
         // The status must be set before Close, so ia_Closed sees DISCONNECTED and does not arm the
         // reconnect timer.
         Connected = ConnectionStatus.DISCONNECTED;
+        t.Enabled = false;
         if (_ws != null)
         {
             _ws.Close();
