@@ -31,7 +31,7 @@ internal sealed class QuoteStreamClient : ClientBase
     public event StatusChangedHandler onConnectionStatusChanged;
 
     System.Timers.Timer reconnectionTimer;
-    static WebSocket4Net.WebSocket webSocket;
+    WebSocket4Net.WebSocket webSocket;
     List<string> priceMessages, buffer;
     bool isLive;
 
@@ -325,6 +325,15 @@ internal sealed class QuoteStreamClient : ClientBase
 
         connectionStatus = FXCommonObjects.ConnectionStatus.CONNECTING;
 
+        if (webSocket != null)
+        {
+            webSocket.Opened -= openClientCallback;
+            webSocket.Error -= aggregateErrorCallback;
+            webSocket.Closed -= closeClientCallback;
+            webSocket.MessageReceived -= messageClientCallback;
+            webSocket.Close();
+        }
+
         webSocket = new WebSocket4Net.WebSocket(webSocketURL, string.Empty, null, null, string.Empty, string.Empty,
             WebSocketVersion.None, null, SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12, 0);
 
@@ -355,6 +364,7 @@ internal sealed class QuoteStreamClient : ClientBase
     public async Task Disconnect()
     {
         connectionStatus = FXCommonObjects.ConnectionStatus.DISCONNECTED;
+        reconnectionTimer.Enabled = false;
 
         if (webSocket != null)
         {
