@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Text;
@@ -84,9 +85,9 @@ internal sealed class RestTradingClient : GatewayBase
             for (int i = 0; i < symbols.Length; i++)
             {
                 symbol = (JsonObject)symbols[i];
-                this.priceSteps.Add(symbol[StringTable.ye(-473045383)].ToString(), double.Parse(symbol[StringTable.ye(-473046900)].ToString()));
-                this.lotSteps.Add(symbol[StringTable.ye(-473045383)].ToString(), double.Parse(symbol[StringTable.ye(-473049770)].ToString()));
-                this.contractValues.Add(symbol[StringTable.ye(-473045383)].ToString(), double.Parse(symbol[StringTable.ye(-473049768)].ToString()));
+                this.priceSteps.Add(symbol[StringTable.ye(-473045383)].ToString(), double.Parse(symbol[StringTable.ye(-473046900)].ToString(), CultureInfo.InvariantCulture));
+                this.lotSteps.Add(symbol[StringTable.ye(-473045383)].ToString(), double.Parse(symbol[StringTable.ye(-473049770)].ToString(), CultureInfo.InvariantCulture));
+                this.contractValues.Add(symbol[StringTable.ye(-473045383)].ToString(), double.Parse(symbol[StringTable.ye(-473049768)].ToString(), CultureInfo.InvariantCulture));
             }
         }
     }
@@ -246,13 +247,23 @@ internal sealed class RestTradingClient : GatewayBase
         {
             status = HttpStatusCode.ExpectationFailed;
             response = StringTable.ye(-473042166);
+            return;
         }
         if (body != null)
         {
             request.ContentType = StringTable.ye(-473042113);
             bodyBytes = Encoding.UTF8.GetBytes(body);
             request.ContentLength = (long)bodyBytes.Length;
-            requestStream = request.GetRequestStream();
+            try
+            {
+                requestStream = request.GetRequestStream();
+            }
+            catch (WebException webException)
+            {
+                status = HttpStatusCode.ExpectationFailed;
+                response = webException.Message;
+                return;
+            }
             try
             {
                 requestStream.Write(bodyBytes, 0, bodyBytes.Length);
@@ -284,6 +295,8 @@ internal sealed class RestTradingClient : GatewayBase
                 string errorText = errorReader.ReadToEnd();
                 status = ((HttpWebResponse)webException.Response).StatusCode;
                 response = errorText;
+                errorReader.Close();
+                webException.Response.Close();
             }
             else
             {
