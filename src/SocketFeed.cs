@@ -38,7 +38,7 @@ internal sealed class SocketFeed : ClientBase, ClientDepth
 
     private System.Timers.Timer _reconnectTimer;
 
-    static WebSocket sendWs;
+    WebSocket sendWs;
 
     private string _marketKey;
 
@@ -341,9 +341,16 @@ internal sealed class SocketFeed : ClientBase, ClientDepth
     {
         Status = FXCommonObjects.ConnectionStatus.CONNECTING;
 
-        // Each attempt builds a new socket and rebinds the handlers, and the socket is held in a
-        // static field. All instances therefore share the last socket opened, and sends from
-        // Subscribe and from the ping reply go to it.
+        // Each attempt builds a new socket and rebinds the handlers; the previous socket is
+        // unhooked and closed first. Sends from Subscribe and the ping reply go to this socket.
+        if (sendWs != null)
+        {
+            sendWs.Opened -= OnOpened;
+            sendWs.Error -= OnError;
+            sendWs.Closed -= OnClosed;
+            sendWs.DataReceived -= OnDataReceived;
+            sendWs.Close();
+        }
         sendWs = new WebSocket4Net.WebSocket(Log, string.Empty, null, null, string.Empty, string.Empty, WebSocketVersion.None, null, System.Security.Authentication.SslProtocols.Tls | System.Security.Authentication.SslProtocols.Tls11 | System.Security.Authentication.SslProtocols.Tls12, 0);
         sendWs.Opened += OnOpened;
         sendWs.Error += OnError;
@@ -372,6 +379,7 @@ internal sealed class SocketFeed : ClientBase, ClientDepth
     public async System.Threading.Tasks.Task DisconnectAsync()
     {
         Status = FXCommonObjects.ConnectionStatus.DISCONNECTED;
+        _reconnectTimer.Enabled = false;
 
         if (sendWs != null)
         {
@@ -437,6 +445,8 @@ internal sealed class SocketFeed : ClientBase, ClientDepth
         symbolInfo.bidBook.ali.Clear();
         symbolInfo.bidBook.alj.Clear();
         string req2 = StringTable.ye(-473080283) + symbolInfo.Name + StringTable.ye(-473080214) + symbolInfo.description + StringTable.ye(-473049625);
+        sendWs.Send(req2);
+        req2 = StringTable.ye(-473080283) + symbolInfo.Name + StringTable.ye(-473080255) + symbolInfo.description + StringTable.ye(-473049625);
         sendWs.Send(req2);
     }
 
