@@ -40,7 +40,7 @@ internal sealed class StreamClient : ClientBase
     public event StatusChangedHandler StatusChanged;
 
     private System.Timers.Timer reconnectTimer;
-    private static WebSocket socket;
+    private WebSocket socket;
 
     public StreamClient(SessionQualifier session, string endpoint, string token)
         : this()
@@ -124,7 +124,7 @@ internal sealed class StreamClient : ClientBase
         if (text.IndexOf(StringTable.ye(-473077207)) != -1)
         {
             string reply = text.Replace(StringTable.ye(-473077207), StringTable.ye(-473079497));
-            StreamClient.socket.Send(reply);
+            socket.Send(reply);
             return;
         }
         JsonObject message = (JsonObject)JsonConvert.Import(text);
@@ -288,18 +288,26 @@ internal sealed class StreamClient : ClientBase
     public async Task ConnectAsync()
     {
         Status = FXCommonObjects.ConnectionStatus.CONNECTING;
-        // The socket is static, so every StreamClient shares the last one opened, and Subscribe,
+        // Each StreamClient has its own socket, and Subscribe,
         // Unsubscribe and the reply frames all go through it.
-        StreamClient.socket = new WebSocket(Url, string.Empty, null, null, string.Empty, string.Empty, WebSocketVersion.None, null, SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12);
-        // Handlers are attached to each new socket, and older sockets keep theirs, so events from
-        // an old socket still reach this client.
-        StreamClient.socket.Opened += new EventHandler(OnOpened);
-        StreamClient.socket.Error += new EventHandler<SuperSocket.ClientEngine.ErrorEventArgs>(OnError);
-        StreamClient.socket.Closed += new EventHandler(OnClosed);
-        StreamClient.socket.DataReceived += new EventHandler<WebSocket4Net.DataReceivedEventArgs>(OnDataReceived);
+        if (socket != null)
+        {
+            socket.Opened -= new EventHandler(OnOpened);
+            socket.Error -= new EventHandler<SuperSocket.ClientEngine.ErrorEventArgs>(OnError);
+            socket.Closed -= new EventHandler(OnClosed);
+            socket.DataReceived -= new EventHandler<WebSocket4Net.DataReceivedEventArgs>(OnDataReceived);
+            socket.Close();
+        }
+        socket = new WebSocket(Url, string.Empty, null, null, string.Empty, string.Empty, WebSocketVersion.None, null, SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12);
+        // Handlers are attached to each new socket, and the previous socket loses its handlers
+        // and is closed first.
+        socket.Opened += new EventHandler(OnOpened);
+        socket.Error += new EventHandler<SuperSocket.ClientEngine.ErrorEventArgs>(OnError);
+        socket.Closed += new EventHandler(OnClosed);
+        socket.DataReceived += new EventHandler<WebSocket4Net.DataReceivedEventArgs>(OnDataReceived);
         try
         {
-            StreamClient.socket.Open();
+            socket.Open();
         }
         catch (Exception ex)
         {
@@ -320,9 +328,10 @@ internal sealed class StreamClient : ClientBase
         // The status is set before Close so that OnClosed sees DISCONNECTED and does not start
         // reconnecting.
         Status = FXCommonObjects.ConnectionStatus.DISCONNECTED;
-        if (StreamClient.socket != null)
+        reconnectTimer.Enabled = false;
+        if (socket != null)
         {
-            StreamClient.socket.Close();
+            socket.Close();
         }
         AppendLog(StringTable.ye(-473074155));
     }
@@ -359,9 +368,9 @@ internal sealed class StreamClient : ClientBase
         instrument.description = text;
         // Two requests are sent for the same channel, differing only in the middle fragment.
         string msg = StringTable.ye(-473080208) + instrument.Name + StringTable.ye(-473080214) + text + StringTable.ye(-473049625);
-        StreamClient.socket.Send(msg);
+        socket.Send(msg);
         msg = StringTable.ye(-473080208) + instrument.Name + StringTable.ye(-473080255) + text + StringTable.ye(-473049625);
-        StreamClient.socket.Send(msg);
+        socket.Send(msg);
     }
 
     public void Unsubscribe(string name)
@@ -374,7 +383,9 @@ internal sealed class StreamClient : ClientBase
         instrument.bidBook.ali.Clear();
         instrument.bidBook.alj.Clear();
         string msg = StringTable.ye(-473080283) + instrument.Name + StringTable.ye(-473080214) + instrument.description + StringTable.ye(-473049625);
-        StreamClient.socket.Send(msg);
+        socket.Send(msg);
+        msg = StringTable.ye(-473080283) + instrument.Name + StringTable.ye(-473080255) + instrument.description + StringTable.ye(-473049625);
+        socket.Send(msg);
     }
 
     #region ClientBase
