@@ -415,15 +415,15 @@ internal sealed class TradeGateway : GatewayBase
             result = StringTable.ye(-473042166);
             return;
         }
-        if (body != null)
-        {
-            using (StreamWriter streamWriter = new StreamWriter(httpWebRequest.GetRequestStream()))
-            {
-                streamWriter.Write(body);
-            }
-        }
         try
         {
+            if (body != null)
+            {
+                using (StreamWriter streamWriter = new StreamWriter(httpWebRequest.GetRequestStream()))
+                {
+                    streamWriter.Write(body);
+                }
+            }
             HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
             Stream responseStream = httpWebResponse.GetResponseStream();
             result = new StreamReader(responseStream).ReadToEnd();
@@ -440,6 +440,7 @@ internal sealed class TradeGateway : GatewayBase
             {
                 string text2 = new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
                 statusCode = ((HttpWebResponse)ex.Response).StatusCode;
+                ex.Response.Close();
                 result = text2;
             }
             else
@@ -531,7 +532,7 @@ internal sealed class TradeGateway : GatewayBase
                             // carries the filled amount net of that value, and the log shows the
                             // remainder as the original quantity minus it.
                             id2.Quantity = num5 - oi.Swap;
-                            id2.FillPrice = num4;
+                            id2.FillPrice = num4 / num5;
                             double num7 = oi.Quantity - id2.Quantity;
                             Log(string.Format(StringTable.ye(-473043570), id2.Quantity.ToString(StringTable.ye(-473039827)), oi.Quantity.ToString(StringTable.ye(-473039827)), oi.Account, id2.FillPrice.ToString(StringTable.ye(-473044433)), num7.ToString(StringTable.ye(-473039827)), result));
                             OrderUpdated?.Invoke(this, id2);
