@@ -266,26 +266,31 @@ internal sealed class TradingClient2 : GatewayBase
             myHttpWebRequest2.Headers.Add("X-ACCESS-TOKEN", this.ApiKey);
             myHttpWebRequest2.Headers.Add("X-NONCE", nonce);
             myHttpWebRequest2.Headers.Add("X-SIGNATURE", signature);
-            byte[] bodyBytes = Encoding.UTF8.GetBytes(body);
-            myHttpWebRequest2.ContentLength = bodyBytes.Length;
+            if (body != null)
+            {
+                byte[] bodyBytes = Encoding.UTF8.GetBytes(body);
+                myHttpWebRequest2.ContentLength = bodyBytes.Length;
+            }
         }
         catch (Exception ex)
         {
             status_code = HttpStatusCode.ExpectationFailed;
             respStr = "INTERNAL_ERROR";
-        }
-
-        // GET calls pass a null body, so nothing is written to the request stream.
-        if (body != null)
-        {
-            using (StreamWriter streamWriter = new StreamWriter(myHttpWebRequest2.GetRequestStream()))
-            {
-                streamWriter.Write(body);
-            }
+            Log(@"Request setup error: " + ex.Message);
+            return;
         }
 
         try
         {
+            // GET calls pass a null body, so nothing is written to the request stream.
+            if (body != null)
+            {
+                using (StreamWriter streamWriter = new StreamWriter(myHttpWebRequest2.GetRequestStream()))
+                {
+                    streamWriter.Write(body);
+                }
+            }
+
             // Non-2xx responses arrive as WebException. The body is still read from
             // webExc.Response so callers can parse the exchange's error JSON.
             HttpWebResponse myHttpWebResponse = (HttpWebResponse)myHttpWebRequest2.GetResponse();
@@ -308,6 +313,8 @@ internal sealed class TradingClient2 : GatewayBase
 
                 status_code = ((HttpWebResponse)webExc.Response).StatusCode;
                 respStr = response;
+                streamRead.Close();
+                webExc.Response.Close();
             }
             else
             {
@@ -366,9 +373,9 @@ internal sealed class TradingClient2 : GatewayBase
             order.Attempts = order.Attempts + 1;
             order.Balance = order.Balance + price * executedQty;
             // A partial fill is reported only when the summed fill grows past the last reported
-            // amount in Swap and has not reached Quantity. Repeated polls of the same fills
+            // amount in Swap and has not reached Spread. Repeated polls of the same fills
             // therefore raise no duplicate events.
-            bool LessThanTotalQty = alreadyFilledQty > (order.Swap + 0.000001) && Math.Abs(alreadyFilledQty - order.Quantity) > 0.000001;
+            bool LessThanTotalQty = alreadyFilledQty > (order.Swap + 0.000001) && Math.Abs(alreadyFilledQty - order.Spread) > 0.000001;
             if (LessThanTotalQty)
             {
                 order.Swap = alreadyFilledQty;
@@ -638,9 +645,17 @@ internal sealed class TradingClient2 : GatewayBase
         else
         {
             // A failed cancel is expected to carry a JSON error body. A body that is not JSON
-            // throws out of this method.
-            JsonObject exception_message = JsonConvert.Import(respStr) as JsonObject;
-            bool errorResult = exception_message["result"].ToString() == "error";
+            // is treated as a generic cancel rejection.
+            JsonObject exception_message = null;
+            try
+            {
+                exception_message = JsonConvert.Import(respStr) as JsonObject;
+            }
+            catch (Exception)
+            {
+            }
+
+            bool errorResult = exception_message != null && exception_message["result"] != null && exception_message["result"].ToString() == "error";
 
             if (errorResult)
             {
