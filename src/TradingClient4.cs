@@ -435,7 +435,16 @@ internal sealed class TradingClient4 : GatewayBase
                 body = System.Text.Encoding.ASCII.GetBytes(query);
                 request.ContentType = StringTable.ye(-473042113);
                 request.ContentLength = body.Length;
-                requestStream = request.GetRequestStream();
+                try
+                {
+                    requestStream = request.GetRequestStream();
+                }
+                catch (System.Net.WebException webException)
+                {
+                    statusCode = System.Net.HttpStatusCode.ExpectationFailed;
+                    response = webException.Message;
+                    return;
+                }
                 try
                 {
                     requestStream.Write(body, 0, body.Length);
@@ -484,6 +493,8 @@ internal sealed class TradingClient4 : GatewayBase
                 string errorText = errorReader.ReadToEnd();
                 statusCode = ((System.Net.HttpWebResponse)webException.Response).StatusCode;
                 response = errorText;
+                errorReader.Close();
+                webException.Response.Close();
             }
             else
             {
@@ -848,20 +859,15 @@ internal sealed class TradingClient4 : GatewayBase
                 return;
             }
 
-            // A non-null currency list returns before anything is added. Only a null list fills
-            // balances.
-            if (currencies != null)
-            {
-                return;
-            }
-
+            // A non-null currency list limits balances to the listed currencies. A null list fills
+            // balances with every currency.
             for (int i = 0; i < entries.Length; i++)
             {
                 Jayrock.Json.JsonObject entry = (Jayrock.Json.JsonObject)entries[i];
                 double available = double.Parse(entry[StringTable.ye(-473055492)].ToString());
                 // Zero and negative balances are omitted. A currency listed twice would throw from
                 // Dictionary.Add.
-                if (available > 0)
+                if (available > 0 && (currencies == null || currencies.Contains(entry[StringTable.ye(-473055519)].ToString())))
                 {
                     balances.Add(entry[StringTable.ye(-473055519)].ToString(), available.ToString());
                 }
