@@ -295,6 +295,8 @@ internal sealed class TradingGateway2 : GatewayBase
             {
                 StreamReader streamReader2 = new StreamReader(ex.Response.GetResponseStream());
                 string text2 = streamReader2.ReadToEnd();
+                streamReader2.Close();
+                ex.Response.Close();
                 statuscode = ((HttpWebResponse)ex.Response).StatusCode;
                 response = text2;
             }
