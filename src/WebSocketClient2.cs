@@ -13,6 +13,7 @@ using WebSocket4Net;
 using System.Timers;
 using System.IO;
 using System.IO.Compression;
+using System.Globalization;
 
 /// <summary>
 /// Streams an exchange feed, keeps each instrument's order book in Resources and raises quote, book
@@ -68,7 +69,7 @@ sealed class WebSocketClient2 : ClientBase
 
     System.Timers.Timer reconnect_timer;
 
-    static WebSocket client;
+    WebSocket client;
 
     public WebSocketClient2(SessionQualifier q, string u, string p)
         : this()
@@ -325,8 +326,18 @@ sealed class WebSocketClient2 : ClientBase
     {
         ConnectionStatus = ConnectionStatus.CONNECTING;
 
-        // Note holds the endpoint URI. The socket is static, so every instance of this class
-        // shares the last connection opened.
+        // Note holds the endpoint URI. Each instance has its own socket; the previous one is
+        // unhooked and closed first.
+        if (client != null)
+        {
+            client.Opened -= OnOpen;
+            client.Error -= OnError;
+            client.Closed -= OnClose;
+            client.MessageReceived -= OnMessageReceived;
+            client.DataReceived -= OnDataReceived;
+            client.Close();
+        }
+
         client = new WebSocket4Net.WebSocket(Note, string.Empty, null, null, string.Empty, string.Empty, WebSocketVersion.None, null, System.Security.Authentication.SslProtocols.Tls | System.Security.Authentication.SslProtocols.Tls11 | System.Security.Authentication.SslProtocols.Tls12, 0);
 
         client.Opened += OnOpen;
@@ -358,6 +369,8 @@ sealed class WebSocketClient2 : ClientBase
     public async Task Disconnect()
     {
         ConnectionStatus = ConnectionStatus.DISCONNECTED;
+
+        reconnect_timer.Enabled = false;
 
         if (client != null)
         {
@@ -494,9 +507,9 @@ sealed class WebSocketClient2 : ClientBase
                 {
                     JsonObject _pq = (JsonObject)pq[p];
 
-                    double.TryParse(_pq["bid_price"].ToString(), out _bid);
+                    double.TryParse(_pq["bid_price"].ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out _bid);
                     
-                    double.TryParse(_pq["offer_price"].ToString(), out _offer);
+                    double.TryParse(_pq["offer_price"].ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out _offer);
 
                     if (onQuoteReceived != null)
                     {
@@ -547,7 +560,7 @@ sealed class WebSocketClient2 : ClientBase
                     {
                         JsonArray b = (JsonArray)bids[i];
 
-                        Point2D l = new Point2D(double.Parse((string)b[0]), double.Parse((string)b[1]), i.ToString());
+                        Point2D l = new Point2D(double.Parse((string)b[0], CultureInfo.InvariantCulture), double.Parse((string)b[1], CultureInfo.InvariantCulture), i.ToString());
 
                         rsource.bidBook.Update(l, 0, rsource.tickSize);
                     }
@@ -562,7 +575,7 @@ sealed class WebSocketClient2 : ClientBase
                     {
                         JsonArray b = (JsonArray)asks[i];
 
-                        Point2D l = new Point2D(double.Parse((string)b[0]), double.Parse((string)b[1]), i.ToString());
+                        Point2D l = new Point2D(double.Parse((string)b[0], CultureInfo.InvariantCulture), double.Parse((string)b[1], CultureInfo.InvariantCulture), i.ToString());
 
                         rsource.bidBook.Update(l, 1, rsource.tickSize);
                     }
