@@ -48,9 +48,9 @@ internal sealed class WebSocketFeed : ClientBase
 	[DebuggerBrowsable(DebuggerBrowsableState.Never)] private StatusChangedHandler statusChanged;
 	private System.Timers.Timer timer;
 	/// <summary>
-	/// Static, so every instance shares one socket and each Connect replaces it for all of them.
+	/// One socket per instance; each Connect unhooks and disposes the previous one.
 	/// </summary>
-	private static WebSocket webSocket;
+	private WebSocket webSocket;
 
 	public WebSocketFeed(SessionQualifier qualifier, string apiKey, string token) : this()
 	{
@@ -651,6 +651,14 @@ internal sealed class WebSocketFeed : ClientBase
 	public async Task Connect()
 	{
 		this.SetStatus(ConnectionStatus.CONNECTING);
+		if (webSocket != null)
+		{
+			webSocket.Opened -= OnOpened;
+			webSocket.Error -= OnError;
+			webSocket.Closed -= OnClosed;
+			webSocket.MessageReceived -= OnMessageReceived;
+			webSocket.Dispose();
+		}
 		webSocket = new WebSocket(this.GetEndpoint());
 		webSocket.Opened += OnOpened;
 		webSocket.Error += OnError;
@@ -676,6 +684,7 @@ internal sealed class WebSocketFeed : ClientBase
 	public async Task Disconnect()
 	{
 		this.SetStatus(ConnectionStatus.DISCONNECTED);
+		this.timer.Enabled = false;
 		if (webSocket != null)
 			webSocket.Close();
 		this.Log("Session has been closed.");
