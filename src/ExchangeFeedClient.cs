@@ -321,19 +321,18 @@ internal sealed class ExchangeFeedClient : ClientBase
 	public async Task Connect()
 	{
 		this.Status = FXCommonObjects.ConnectionStatus.CONNECTING;
-		// The socket is static, so every instance of this class shares one connection and the last
-		// Connect wins; handlers are attached to each new socket and never detached from the old
-		// one.
-		ExchangeFeedClient.socket = new WebSocket(this.Url, string.Empty, null, null, string.Empty, string.Empty, WebSocketVersion.None, null, SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12, 0);
-		ExchangeFeedClient.socket.Opened += this.OnOpened;
-		ExchangeFeedClient.socket.Error += this.OnError;
-		ExchangeFeedClient.socket.Closed += this.OnClosed;
-		ExchangeFeedClient.socket.MessageReceived += this.OnMessageReceived;
+		// Each instance has its own socket and the last Connect wins; handlers are attached to each
+		// new socket and never detached from the old one.
+		this.socket = new WebSocket(this.Url, string.Empty, null, null, string.Empty, string.Empty, WebSocketVersion.None, null, SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12, 0);
+		this.socket.Opened += this.OnOpened;
+		this.socket.Error += this.OnError;
+		this.socket.Closed += this.OnClosed;
+		this.socket.MessageReceived += this.OnMessageReceived;
 		try
 		{
 			// Only exceptions thrown synchronously by Open are caught here; later failures arrive
 			// through OnError and OnClosed.
-			ExchangeFeedClient.socket.Open();
+			this.socket.Open();
 		}
 		catch (Exception ex)
 		{
@@ -353,10 +352,10 @@ internal sealed class ExchangeFeedClient : ClientBase
 		// Setting DISCONNECTED before closing lets OnClosed tell a requested close from a dropped
 		// one and skip the reconnect.
 		this.Status = FXCommonObjects.ConnectionStatus.DISCONNECTED;
-		bool flag = ExchangeFeedClient.socket != null;
+		bool flag = this.socket != null;
 		if (flag)
 		{
-			ExchangeFeedClient.socket.Close();
+			this.socket.Close();
 		}
 		this.AddLog(StringTable.ye(-473074155));
 	}
@@ -391,11 +390,11 @@ internal sealed class ExchangeFeedClient : ClientBase
 			instrument.bidBook.alj.Clear();
 			string text = string.Empty;
 			text = StringTable.ye(-473078421) + instrument.Name + StringTable.ye(-473049625);
-			// Send is called on the shared socket with no state check, so this needs an open
+			// Send is called on the socket with no state check, so this needs an open
 			// connection.
-			ExchangeFeedClient.socket.Send(text);
+			this.socket.Send(text);
 			text = StringTable.ye(-473078495) + instrument.Name + StringTable.ye(-473049625);
-			ExchangeFeedClient.socket.Send(text);
+			this.socket.Send(text);
 		}
 	}
 
@@ -409,9 +408,9 @@ internal sealed class ExchangeFeedClient : ClientBase
 			instrument.bidBook.alj.Clear();
 			string text = string.Empty;
 			text = StringTable.ye(-473078280) + instrument.Name + StringTable.ye(-473049625);
-			ExchangeFeedClient.socket.Send(text);
+			this.socket.Send(text);
 			text = StringTable.ye(-473078340) + instrument.Name + StringTable.ye(-473049625);
-			ExchangeFeedClient.socket.Send(text);
+			this.socket.Send(text);
 		}
 	}
 
@@ -423,7 +422,7 @@ internal sealed class ExchangeFeedClient : ClientBase
 
 	private System.Timers.Timer reconnectTimer;
 
-	private static WebSocket socket;
+	private WebSocket socket;
 
 	#region ClientBase
 	FXCommonObjects.SessionQualifier ClientBase.Session { get { return this.qualifier; } set { this.qualifier = value; } }

@@ -28,10 +28,10 @@ internal sealed class FeedConnection : ClientBase
 
     private System.Timers.Timer reconnectTimer;
     /// <summary>
-    /// Static, so every FeedConnection instance shares one socket, and the most recent ConnectAsync
-    /// call replaces it for all of them.
+    /// Each FeedConnection instance has its own socket, and the most recent ConnectAsync call
+    /// replaces it.
     /// </summary>
-    private static WebSocket socket;
+    private WebSocket socket;
 
     public string ServerUrl
     {
@@ -243,7 +243,7 @@ internal sealed class FeedConnection : ClientBase
           else
           {
             this.Log("Symbol Payload Null " + symbol.Name);
-            FeedConnection.socket.Close();
+            this.socket.Close();
           }
           // The update event fires only when a top value moved by more than 1E-06. For example,
           // 1.23450 to 1.234505 differs by 5E-06, so it fires. A move of 1E-07 does not.
@@ -300,16 +300,16 @@ internal sealed class FeedConnection : ClientBase
     public async Task ConnectAsync()
     {
       this.Status = FXCommonObjects.ConnectionStatus.CONNECTING;
-      FeedConnection.socket = new WebSocket(this.ServerUrl, string.Empty, (List<KeyValuePair<string, string>>) null, (List<KeyValuePair<string, string>>) null, string.Empty, string.Empty, WebSocketVersion.None, (EndPoint) null, SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12, 0);
-      FeedConnection.socket.Opened += new EventHandler(this.OnSocketOpened);
-      FeedConnection.socket.Error += new EventHandler<SuperSocket.ClientEngine.ErrorEventArgs>(this.OnSocketError);
-      FeedConnection.socket.Closed += new EventHandler(this.OnSocketClosed);
-      FeedConnection.socket.MessageReceived += new EventHandler<MessageReceivedEventArgs>(this.OnMessageReceived);
+      this.socket = new WebSocket(this.ServerUrl, string.Empty, (List<KeyValuePair<string, string>>) null, (List<KeyValuePair<string, string>>) null, string.Empty, string.Empty, WebSocketVersion.None, (EndPoint) null, SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12, 0);
+      this.socket.Opened += new EventHandler(this.OnSocketOpened);
+      this.socket.Error += new EventHandler<SuperSocket.ClientEngine.ErrorEventArgs>(this.OnSocketError);
+      this.socket.Closed += new EventHandler(this.OnSocketClosed);
+      this.socket.MessageReceived += new EventHandler<MessageReceivedEventArgs>(this.OnMessageReceived);
       try
       {
         // If Open throws, the status is set to BROKEN and the timer is started so that the connect
         // is retried.
-        FeedConnection.socket.Open();
+        this.socket.Open();
       }
       catch (Exception ex)
       {
@@ -324,8 +324,8 @@ internal sealed class FeedConnection : ClientBase
     public async Task DisconnectAsync()
     {
       this.Status = FXCommonObjects.ConnectionStatus.DISCONNECTED;
-      if (FeedConnection.socket != null)
-        FeedConnection.socket.Close();
+      if (this.socket != null)
+        this.socket.Close();
       this.Log(StringTable.ye(-473074155));
     }
 
@@ -359,9 +359,9 @@ internal sealed class FeedConnection : ClientBase
       symbol.bidBook.ali.Clear();
       symbol.bidBook.alj.Clear();
       string s = "Subscribing to " + symbol.Name + " MD ..." + Environment.NewLine;
-      FeedConnection.socket.Send(s);
+      this.socket.Send(s);
       s = "subscribe";
-      FeedConnection.socket.Send(s);
+      this.socket.Send(s);
     }
 
     public void Subscribe(string a)
@@ -372,9 +372,9 @@ internal sealed class FeedConnection : ClientBase
       symbol.bidBook.ali.Clear();
       symbol.bidBook.alj.Clear();
       string s = "Unsubscribing from " + symbol.Name + " MD ..." + Environment.NewLine;
-      FeedConnection.socket.Send(s);
+      this.socket.Send(s);
       s = "unsubscribe";
-      FeedConnection.socket.Send(s);
+      this.socket.Send(s);
     }
 
     #region ClientBase

@@ -33,9 +33,9 @@ sealed class MarketSocketClient2: ClientBase
 	private System.Timers.Timer reconnectTimer;
 
     /// <summary>
-    /// Shared WebSocket connection
+    /// WebSocket connection
     /// </summary>
-    private static WebSocket4Net.WebSocket socket;
+    private WebSocket4Net.WebSocket socket;
 
     /// <summary>
     /// Rolling sequence number used as request identifier
@@ -392,17 +392,16 @@ sealed class MarketSocketClient2: ClientBase
 	{
 		this.Status = fm.ConnectionStatus.CONNECTING;
 
-		// A new socket is built on every attempt and stored in a static field, so all instances
-		// share the most recent one.
-		MarketSocketClient2.socket = new WebSocket4Net.WebSocket(this.Url, string.Empty, null, null, string.Empty, string.Empty, WebSocketVersion.None, (EndPoint) null, System.Security.Authentication.SslProtocols.Tls | System.Security.Authentication.SslProtocols.Tls11 | System.Security.Authentication.SslProtocols.Tls12, 0);
-        MarketSocketClient2.socket.Opened += this.OnOpened;
-        MarketSocketClient2.socket.Error += this.OnError;
-        MarketSocketClient2.socket.Closed += this.OnClosed;
-        MarketSocketClient2.socket.MessageReceived += this.OnMessageReceived;
+		// A new socket is built on every attempt and stored in this instance's field.
+		this.socket = new WebSocket4Net.WebSocket(this.Url, string.Empty, null, null, string.Empty, string.Empty, WebSocketVersion.None, (EndPoint) null, System.Security.Authentication.SslProtocols.Tls | System.Security.Authentication.SslProtocols.Tls11 | System.Security.Authentication.SslProtocols.Tls12, 0);
+        this.socket.Opened += this.OnOpened;
+        this.socket.Error += this.OnError;
+        this.socket.Closed += this.OnClosed;
+        this.socket.MessageReceived += this.OnMessageReceived;
         
         try
         {
-            MarketSocketClient2.socket.Open();
+            this.socket.Open();
         }
         catch (System.Exception ex)
         {
@@ -421,9 +420,9 @@ sealed class MarketSocketClient2: ClientBase
 	public async System.Threading.Tasks.Task DisconnectAsync()
 	{
 		this.Status = fm.ConnectionStatus.DISCONNECTED;
-		if (MarketSocketClient2.socket != null)
+		if (this.socket != null)
 		{
-			MarketSocketClient2.socket.Close();
+			this.socket.Close();
 		}
 		this.Log("CryptoArbitrageMonitor: User Stream disconnected...");
 	}
@@ -500,7 +499,7 @@ sealed class MarketSocketClient2: ClientBase
 		string text = this.BuildSignature(((ulong)(System.DateTime.UtcNow - new System.DateTime(1970, 1, 1)).TotalMilliseconds).ToString(), str1, string.Empty);
 		// Post-increment means the first request carries req_id "1", the next "2", and so on.
 		string text2 = "{\"req_id\":\"" + (this.requestSequence++).ToString() + "\",\"op\":\"subscribe\",\"args\":[" + strtopic.ToString() + "],\"sign\":\"" + text + "\"}";
-		MarketSocketClient2.socket.Send(text2);
+		this.socket.Send(text2);
 	}
 
 	/// <summary>

@@ -20,7 +20,7 @@ internal sealed class OrderBookFeed : ClientBase
 
 	private Timer reconnectTimer;
 
-	private static SocketClient activeSocket;
+	private SocketClient activeSocket;
 
 	public OrderBookFeed(FXCommonObjects.SessionQualifier session, string apiKey, string apiSecret)
 		: this()
@@ -345,7 +345,7 @@ internal sealed class OrderBookFeed : ClientBase
 	public async Task DisconnectAsync()
 	{
 		AppendLog(StringTable.ye(-473074155));
-		// activeSocket is static and holds the socket of the latest ConnectAsync.
+		// activeSocket holds the socket of this feed's latest ConnectAsync.
 		if (activeSocket != null)
 		{
 			activeSocket.Disconnect();

@@ -79,7 +79,7 @@ internal sealed class QuoteClient : ClientBase
     public event StatusChangedHandler StatusChanged;
 
     // • Web Socket Client
-    private static WebSocket socket;
+    private WebSocket socket;
     private System.Timers.Timer reconnectTimer;
 
     public void Initialize()
@@ -484,26 +484,25 @@ internal sealed class QuoteClient : ClientBase
             string path = sb.ToString();
 
             State = FXCommonObjects.ConnectionStatus.CONNECTING;
-            // The socket is static, so every QuoteClient instance shares it and the last Connect
-            // replaces it.
-            QuoteClient.socket = new WebSocket(ServerUrl + path, String.Empty, null, null, String.Empty, String.Empty, WebSocketVersion.None, null, SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12, 0);
+            // Each QuoteClient has its own socket, and the last Connect replaces it.
+            socket = new WebSocket(ServerUrl + path, String.Empty, null, null, String.Empty, String.Empty, WebSocketVersion.None, null, SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12, 0);
 
             // Connection open Event.
-            QuoteClient.socket.Opened += OnOpened;
+            socket.Opened += OnOpened;
 
-            QuoteClient.socket.Error += OnError;
+            socket.Error += OnError;
 
             // Broken Connection Event.
-            QuoteClient.socket.Closed += OnClosed;
+            socket.Closed += OnClosed;
 
             // When a new message is sent from the server.	
-            QuoteClient.socket.MessageReceived += OnMessageReceived;
+            socket.MessageReceived += OnMessageReceived;
 
             try
             {
                 // Open is asynchronous; failures surfacing later come through OnError and OnClosed
                 // rather than this catch.
-                QuoteClient.socket.Open();
+                socket.Open();
             }
             catch (Exception ex)
             {
@@ -532,9 +531,9 @@ internal sealed class QuoteClient : ClientBase
         State = FXCommonObjects.ConnectionStatus.DISCONNECTED;
 
         // Close connection.
-        if (QuoteClient.socket != null)
+        if (socket != null)
         {
-            QuoteClient.socket.Close();
+            socket.Close();
         }
 
         AppendLog("Connection stopped.");

@@ -26,7 +26,7 @@ internal sealed class QuoteFeedClient : ClientBase
     public event OrderUpdatedHandler Failed;
     public event StatusChangedHandler StatusChanged;
     System.Timers.Timer __TimerReconnect;
-    private static global::WebSocket4Net.WebSocket WebSocketClient;
+    private global::WebSocket4Net.WebSocket WebSocketClient;
 
     public QuoteFeedClient(global::FXCommonObjects.SessionQualifier qualifier, string userName, string token) : this()
     {
@@ -345,17 +345,16 @@ internal sealed class QuoteFeedClient : ClientBase
             streams.Length--;
             string query = streams.ToString();
             this.Status = FXCommonObjects.ConnectionStatus.CONNECTING;
-            // The socket is held in a static field, so all instances share one connection. Each
-            // Connect replaces it, and the handlers of the previous socket stay attached to that
-            // socket.
-            QuoteFeedClient.WebSocketClient = new global::WebSocket4Net.WebSocket(this.Url + query, "", null, null, "", "", WebSocketVersion.None, null, System.Security.Authentication.SslProtocols.Tls | System.Security.Authentication.SslProtocols.Tls11 | System.Security.Authentication.SslProtocols.Tls12, 0);
-            QuoteFeedClient.WebSocketClient.Opened += new System.EventHandler(this.WebSocketClient_Opened);
-            QuoteFeedClient.WebSocketClient.Error += new System.EventHandler<SuperSocket.ClientEngine.ErrorEventArgs>(this.WebSocketClient_Error);
-            QuoteFeedClient.WebSocketClient.Closed += new System.EventHandler(this.WebSocketClient_Closed);
-            QuoteFeedClient.WebSocketClient.MessageReceived += new System.EventHandler<global::WebSocket4Net.MessageReceivedEventArgs>(this.WebSocketClient_MessageReceived);
+            // Each instance has its own socket. Each Connect replaces it, and the handlers of the
+            // previous socket stay attached to that socket.
+            this.WebSocketClient = new global::WebSocket4Net.WebSocket(this.Url + query, "", null, null, "", "", WebSocketVersion.None, null, System.Security.Authentication.SslProtocols.Tls | System.Security.Authentication.SslProtocols.Tls11 | System.Security.Authentication.SslProtocols.Tls12, 0);
+            this.WebSocketClient.Opened += new System.EventHandler(this.WebSocketClient_Opened);
+            this.WebSocketClient.Error += new System.EventHandler<SuperSocket.ClientEngine.ErrorEventArgs>(this.WebSocketClient_Error);
+            this.WebSocketClient.Closed += new System.EventHandler(this.WebSocketClient_Closed);
+            this.WebSocketClient.MessageReceived += new System.EventHandler<global::WebSocket4Net.MessageReceivedEventArgs>(this.WebSocketClient_MessageReceived);
             try
             {
-                QuoteFeedClient.WebSocketClient.Open();
+                this.WebSocketClient.Open();
             }
             catch (System.Exception ex)
             {
@@ -378,9 +377,9 @@ internal sealed class QuoteFeedClient : ClientBase
         // it to tell a deliberate disconnect from a dropped link. Reversing these two steps would
         // start the reconnect timer.
         this.Status = FXCommonObjects.ConnectionStatus.DISCONNECTED;
-        if (QuoteFeedClient.WebSocketClient != null)
+        if (this.WebSocketClient != null)
         {
-            QuoteFeedClient.WebSocketClient.Close();
+            this.WebSocketClient.Close();
         }
         this.Log("Connection closed");
     }

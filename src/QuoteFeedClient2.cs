@@ -56,10 +56,9 @@ sealed class QuoteFeedClient2:ClientBase
     System.Timers.Timer retryTimer;
 
     /// <summary>
-    /// The socket is static, so every instance shares the one most recently created by Init; Send
-    /// and Close act on that shared socket.
+    /// Each instance owns the socket most recently created by Init; Send and Close act on it.
     /// </summary>
-    static WebSocket4Net.WebSocket webSocket;
+    WebSocket4Net.WebSocket webSocket;
 
     DateTime epoch;
 
@@ -390,19 +389,19 @@ sealed class QuoteFeedClient2:ClientBase
         Status = FXCommonObjects.ConnectionStatus.CONNECTING;
         // Tls12 is the only protocol offered for secure endpoints. The handlers are attached
         // before Open so that no Opened or Error event is missed.
-        QuoteFeedClient2.webSocket = new WebSocket4Net.WebSocket(Endpoint, string.Empty, null, null, string.Empty, string.Empty,
+        webSocket = new WebSocket4Net.WebSocket(Endpoint, string.Empty, null, null, string.Empty, string.Empty,
                                   WebSocket4Net.WebSocketVersion.Rfc6455 , null, System.Security.Authentication.SslProtocols.Tls12 );
 
 
-        QuoteFeedClient2.webSocket.Opened += new EventHandler(InitWebSocketMessageReceived);
-        QuoteFeedClient2.webSocket.Error += new EventHandler<SuperSocket.ClientEngine.ErrorEventArgs>(InitWebSocketError);
-        QuoteFeedClient2.webSocket.Closed += new EventHandler(InitWebSocketClosed);
-        QuoteFeedClient2.webSocket.MessageReceived += new EventHandler<WebSocket4Net.MessageReceivedEventArgs>(InitWebSocketMsg);
-        QuoteFeedClient2.webSocket.DataReceived += new EventHandler<WebSocket4Net.DataReceivedEventArgs>(InitWebSocketData);
+        webSocket.Opened += new EventHandler(InitWebSocketMessageReceived);
+        webSocket.Error += new EventHandler<SuperSocket.ClientEngine.ErrorEventArgs>(InitWebSocketError);
+        webSocket.Closed += new EventHandler(InitWebSocketClosed);
+        webSocket.MessageReceived += new EventHandler<WebSocket4Net.MessageReceivedEventArgs>(InitWebSocketMsg);
+        webSocket.DataReceived += new EventHandler<WebSocket4Net.DataReceivedEventArgs>(InitWebSocketData);
 
         try
         {
-            QuoteFeedClient2.webSocket.Open();
+            webSocket.Open();
         }
         catch (Exception e)
         {
@@ -628,8 +627,8 @@ sealed class QuoteFeedClient2:ClientBase
         // shutdown and leaves the retry timer off.
         Status = FXCommonObjects.ConnectionStatus.DISCONNECTED;
 
-        if( QuoteFeedClient2.webSocket!=null)
-            QuoteFeedClient2.webSocket.Close();
+        if( webSocket!=null)
+            webSocket.Close();
         
         WriteLog("OnWebSocketOpenedEvent:");
     }
@@ -671,11 +670,11 @@ sealed class QuoteFeedClient2:ClientBase
         // for a topic that is already live starts from a clean state. Both requests carry UnicId +
         // 1 as uid.
         string a3 = "{\"uid\":\"" + (bm.UnicId + 1) + "\",\"name\":\"unscribe\",\"topics\":[\"" + bm.Name + "\"],\"timestamp\":" + Timestamp() + "}";
-        QuoteFeedClient2.webSocket.Send(a3);
+        webSocket.Send(a3);
         System.Threading.Thread.Sleep(1000);
         a3 = "{\"uid\":\"" + (bm.UnicId + 1) + "\",\"name\":\"subscribe\",\"topics\":[\"" + bm.Name + "\"],\"timestamp\":" + Timestamp() + "}";
         
-        QuoteFeedClient2.webSocket.Send(a3);
+        webSocket.Send(a3);
         
     }
 
@@ -688,7 +687,7 @@ sealed class QuoteFeedClient2:ClientBase
         bm.bidBook.ali.Clear();
         bm.bidBook.alj.Clear();
         string a3 = "{\"uid\":\"" + (bm.UnicId + 1) + "\",\"name\":\"unscribe\",\"topics\":[\"" + bm.Name + "\"],\"timestamp\":" + Timestamp() + "}";
-        QuoteFeedClient2.webSocket.Send(a3);
+        webSocket.Send(a3);
     }
 
     #region ClientBase

@@ -15,7 +15,7 @@ internal sealed class WebSocketFeedClient : ClientBase
 
     private string statusText;
     private System.Timers.Timer reconnectTimer;
-    private static WebSocket socket;
+    private WebSocket socket;
 
     public WebSocketFeedClient(SessionQualifier session, string apiKey, string apiSecret)
         : this()
@@ -290,8 +290,7 @@ internal sealed class WebSocketFeedClient : ClientBase
     public async Task Connect()
     {
         Status = ConnectionStatus.CONNECTING;
-        // Each Connect builds a new socket with fresh handlers. The field is static, so all
-        // instances share the most recent socket.
+        // Each Connect builds a new socket with fresh handlers and replaces this instance's one.
         socket = new WebSocket(Url);
         socket.Opened += new System.EventHandler(OnOpened);
         socket.Error += new System.EventHandler<ErrorEventArgs>(OnError);
