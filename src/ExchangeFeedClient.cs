@@ -352,6 +352,7 @@ internal sealed class ExchangeFeedClient : ClientBase
 		// Setting DISCONNECTED before closing lets OnClosed tell a requested close from a dropped
 		// one and skip the reconnect.
 		this.Status = FXCommonObjects.ConnectionStatus.DISCONNECTED;
+		this.reconnectTimer.Enabled = false;
 		bool flag = this.socket != null;
 		if (flag)
 		{

@@ -324,6 +324,7 @@ internal sealed class FeedConnection : ClientBase
     public async Task DisconnectAsync()
     {
       this.Status = FXCommonObjects.ConnectionStatus.DISCONNECTED;
+      this.reconnectTimer.Enabled = false;
       if (this.socket != null)
         this.socket.Close();
       this.Log(StringTable.ye(-473074155));

@@ -403,6 +403,7 @@ internal sealed class MarketFeed : ClientBase
         // Status is set even if DisconnectAsync threw, which tells Io_Disconnected not to schedule
         // a reconnect.
         Status = ConnectionStatus.DISCONNECTED;
+        TryReconnect.Enabled = false;
         Log("socket disconnected!");
     }
 

@@ -420,6 +420,7 @@ sealed class MarketSocketClient2: ClientBase
 	public async System.Threading.Tasks.Task DisconnectAsync()
 	{
 		this.Status = fm.ConnectionStatus.DISCONNECTED;
+		this.reconnectTimer.Enabled = false;
 		if (this.socket != null)
 		{
 			this.socket.Close();

@@ -351,6 +351,7 @@ internal sealed class OrderBookFeed : ClientBase
 			activeSocket.Disconnect();
 		}
 		Status = FXCommonObjects.ConnectionStatus.DISCONNECTED;
+		reconnectTimer.Enabled = false;
 	}
 
 	/// <summary>

@@ -529,6 +529,7 @@ internal sealed class QuoteClient : ClientBase
     {
         // Update connection status.
         State = FXCommonObjects.ConnectionStatus.DISCONNECTED;
+        reconnectTimer.Enabled = false;
 
         // Close connection.
         if (socket != null)

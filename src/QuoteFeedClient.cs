@@ -377,6 +377,7 @@ internal sealed class QuoteFeedClient : ClientBase
         // it to tell a deliberate disconnect from a dropped link. Reversing these two steps would
         // start the reconnect timer.
         this.Status = FXCommonObjects.ConnectionStatus.DISCONNECTED;
+        this.__TimerReconnect.Enabled = false;
         if (this.WebSocketClient != null)
         {
             this.WebSocketClient.Close();

@@ -626,6 +626,7 @@ sealed class QuoteFeedClient2:ClientBase
         // Status is set to DISCONNECTED before closing so the Closed handler sees an intended
         // shutdown and leaves the retry timer off.
         Status = FXCommonObjects.ConnectionStatus.DISCONNECTED;
+        retryTimer.Enabled = false;
 
         if( webSocket!=null)
             webSocket.Close();

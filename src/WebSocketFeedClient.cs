@@ -315,6 +315,7 @@ internal sealed class WebSocketFeedClient : ClientBase
     public async Task Disconnect()
     {
         Status = ConnectionStatus.DISCONNECTED;
+        reconnectTimer.Enabled = false;
         if (socket != null)
         {
             socket.Close();
