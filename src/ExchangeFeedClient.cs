@@ -321,8 +321,15 @@ internal sealed class ExchangeFeedClient : ClientBase
 	public async Task Connect()
 	{
 		this.Status = FXCommonObjects.ConnectionStatus.CONNECTING;
-		// Each instance has its own socket and the last Connect wins; handlers are attached to each
-		// new socket and never detached from the old one.
+		// Each instance has its own socket; the previous one is unhooked and closed first.
+		if (this.socket != null)
+		{
+			this.socket.Opened -= this.OnOpened;
+			this.socket.Error -= this.OnError;
+			this.socket.Closed -= this.OnClosed;
+			this.socket.MessageReceived -= this.OnMessageReceived;
+			this.socket.Close();
+		}
 		this.socket = new WebSocket(this.Url, string.Empty, null, null, string.Empty, string.Empty, WebSocketVersion.None, null, SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12, 0);
 		this.socket.Opened += this.OnOpened;
 		this.socket.Error += this.OnError;

@@ -300,6 +300,14 @@ internal sealed class FeedConnection : ClientBase
     public async Task ConnectAsync()
     {
       this.Status = FXCommonObjects.ConnectionStatus.CONNECTING;
+      if (this.socket != null)
+      {
+        this.socket.Opened -= new EventHandler(this.OnSocketOpened);
+        this.socket.Error -= new EventHandler<SuperSocket.ClientEngine.ErrorEventArgs>(this.OnSocketError);
+        this.socket.Closed -= new EventHandler(this.OnSocketClosed);
+        this.socket.MessageReceived -= new EventHandler<MessageReceivedEventArgs>(this.OnMessageReceived);
+        this.socket.Close();
+      }
       this.socket = new WebSocket(this.ServerUrl, string.Empty, (List<KeyValuePair<string, string>>) null, (List<KeyValuePair<string, string>>) null, string.Empty, string.Empty, WebSocketVersion.None, (EndPoint) null, SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12, 0);
       this.socket.Opened += new EventHandler(this.OnSocketOpened);
       this.socket.Error += new EventHandler<SuperSocket.ClientEngine.ErrorEventArgs>(this.OnSocketError);

@@ -366,7 +366,17 @@ internal sealed class MarketFeed : ClientBase
     {
         try
         {
-            // A fresh client is created on every attempt, including each reconnect timer tick.
+            // A fresh client is created on every attempt, including each reconnect timer tick; the
+            // previous one is unhooked and disconnected first.
+            if (_socket != null)
+            {
+                _socket.Connected -= Io_Connected;
+                _socket.Disconnected -= Io_Disconnected;
+                _socket.EventReceived -= Io_EventReceived;
+                _socket.ErrorReceived -= Io_ErrorReceived;
+                _socket.ExceptionOccurred -= Io_ExceptionOccurred;
+                _socket.DisconnectAsync();
+            }
             _socket = new SocketIoClient();
 
             _socket.Connected += Io_Connected;

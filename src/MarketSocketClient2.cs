@@ -392,7 +392,15 @@ sealed class MarketSocketClient2: ClientBase
 	{
 		this.Status = fm.ConnectionStatus.CONNECTING;
 
-		// A new socket is built on every attempt and stored in this instance's field.
+		// A new socket is built on every attempt; the previous one is unhooked and closed first.
+		if (this.socket != null)
+		{
+			this.socket.Opened -= this.OnOpened;
+			this.socket.Error -= this.OnError;
+			this.socket.Closed -= this.OnClosed;
+			this.socket.MessageReceived -= this.OnMessageReceived;
+			this.socket.Close();
+		}
 		this.socket = new WebSocket4Net.WebSocket(this.Url, string.Empty, null, null, string.Empty, string.Empty, WebSocketVersion.None, (EndPoint) null, System.Security.Authentication.SslProtocols.Tls | System.Security.Authentication.SslProtocols.Tls11 | System.Security.Authentication.SslProtocols.Tls12, 0);
         this.socket.Opened += this.OnOpened;
         this.socket.Error += this.OnError;

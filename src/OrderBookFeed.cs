@@ -286,6 +286,11 @@ internal sealed class OrderBookFeed : ClientBase
 	public async Task ConnectAsync()
 	{
 		AppendLog(StringTable.ye(-473075974));
+		if (activeSocket != null)
+		{
+			activeSocket.OnConnectionStatusChanged -= OnSocketStatusChanged;
+			activeSocket.Disconnect();
+		}
 		SocketClient socket = activeSocket = new SocketClient(Endpoint);
 		socket.OnConnectionStatusChanged += OnSocketStatusChanged;
 		AppendLog(StringTable.ye(-473076009));

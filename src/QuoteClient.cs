@@ -484,7 +484,15 @@ internal sealed class QuoteClient : ClientBase
             string path = sb.ToString();
 
             State = FXCommonObjects.ConnectionStatus.CONNECTING;
-            // Each QuoteClient has its own socket, and the last Connect replaces it.
+            // Each QuoteClient has its own socket; the previous one is unhooked and closed first.
+            if (socket != null)
+            {
+                socket.Opened -= OnOpened;
+                socket.Error -= OnError;
+                socket.Closed -= OnClosed;
+                socket.MessageReceived -= OnMessageReceived;
+                socket.Close();
+            }
             socket = new WebSocket(ServerUrl + path, String.Empty, null, null, String.Empty, String.Empty, WebSocketVersion.None, null, SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12, 0);
 
             // Connection open Event.

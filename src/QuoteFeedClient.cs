@@ -345,8 +345,16 @@ internal sealed class QuoteFeedClient : ClientBase
             streams.Length--;
             string query = streams.ToString();
             this.Status = FXCommonObjects.ConnectionStatus.CONNECTING;
-            // Each instance has its own socket. Each Connect replaces it, and the handlers of the
-            // previous socket stay attached to that socket.
+            // Each instance has its own socket. Each Connect replaces it; the previous socket is
+            // unhooked and closed first.
+            if (this.WebSocketClient != null)
+            {
+                this.WebSocketClient.Opened -= new System.EventHandler(this.WebSocketClient_Opened);
+                this.WebSocketClient.Error -= new System.EventHandler<SuperSocket.ClientEngine.ErrorEventArgs>(this.WebSocketClient_Error);
+                this.WebSocketClient.Closed -= new System.EventHandler(this.WebSocketClient_Closed);
+                this.WebSocketClient.MessageReceived -= new System.EventHandler<global::WebSocket4Net.MessageReceivedEventArgs>(this.WebSocketClient_MessageReceived);
+                this.WebSocketClient.Close();
+            }
             this.WebSocketClient = new global::WebSocket4Net.WebSocket(this.Url + query, "", null, null, "", "", WebSocketVersion.None, null, System.Security.Authentication.SslProtocols.Tls | System.Security.Authentication.SslProtocols.Tls11 | System.Security.Authentication.SslProtocols.Tls12, 0);
             this.WebSocketClient.Opened += new System.EventHandler(this.WebSocketClient_Opened);
             this.WebSocketClient.Error += new System.EventHandler<SuperSocket.ClientEngine.ErrorEventArgs>(this.WebSocketClient_Error);

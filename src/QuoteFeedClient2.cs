@@ -387,6 +387,15 @@ sealed class QuoteFeedClient2:ClientBase
     public async Task Init()
     {
         Status = FXCommonObjects.ConnectionStatus.CONNECTING;
+        if (webSocket != null)
+        {
+            webSocket.Opened -= new EventHandler(InitWebSocketMessageReceived);
+            webSocket.Error -= new EventHandler<SuperSocket.ClientEngine.ErrorEventArgs>(InitWebSocketError);
+            webSocket.Closed -= new EventHandler(InitWebSocketClosed);
+            webSocket.MessageReceived -= new EventHandler<WebSocket4Net.MessageReceivedEventArgs>(InitWebSocketMsg);
+            webSocket.DataReceived -= new EventHandler<WebSocket4Net.DataReceivedEventArgs>(InitWebSocketData);
+            webSocket.Close();
+        }
         // Tls12 is the only protocol offered for secure endpoints. The handlers are attached
         // before Open so that no Opened or Error event is missed.
         webSocket = new WebSocket4Net.WebSocket(Endpoint, string.Empty, null, null, string.Empty, string.Empty,

@@ -290,7 +290,16 @@ internal sealed class WebSocketFeedClient : ClientBase
     public async Task Connect()
     {
         Status = ConnectionStatus.CONNECTING;
-        // Each Connect builds a new socket with fresh handlers and replaces this instance's one.
+        // Each Connect builds a new socket with fresh handlers; the previous one is unhooked and
+        // closed first.
+        if (socket != null)
+        {
+            socket.Opened -= new System.EventHandler(OnOpened);
+            socket.Error -= new System.EventHandler<ErrorEventArgs>(OnError);
+            socket.Closed -= new System.EventHandler(OnClosed);
+            socket.MessageReceived -= new System.EventHandler<MessageReceivedEventArgs>(OnMessageReceived);
+            socket.Close();
+        }
         socket = new WebSocket(Url);
         socket.Opened += new System.EventHandler(OnOpened);
         socket.Error += new System.EventHandler<ErrorEventArgs>(OnError);
