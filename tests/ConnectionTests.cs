@@ -51,6 +51,19 @@ public class ConnectionTests
             Assert.Same(bitstamp, senders[0]);
             StandIn.SetBook("bitstamp", "btcusd", 30020, 30024);
             Assert.True(StandIn.Eventually(() => quoted.bidPrice == 30020 && quoted.askPrice == 30024));
+
+            // A second connector of the same exchange keeps its own socket when the first stops.
+            ExchangeConnector second = StandIn.Connector(SupportedExhanges.Bitstamp, "btcusd");
+            var statuses = new List<ConnectionStatus>();
+            second.AddQuoteConnectionStatusHandler((sender, status) => { lock (statuses) statuses.Add(status); });
+            (second.quoteConnection as ConnectionBase).Connect();
+            Assert.True(StandIn.Eventually(() => second.GetQuoteInstruments()[0].bidPrice == 30020));
+            lock (statuses) statuses.Clear();
+            bitstamp.DisconnectConnections();
+            StandIn.SetBook("bitstamp", "btcusd", 30030, 30034);
+            Assert.True(StandIn.Eventually(() => second.GetQuoteInstruments()[0].bidPrice == 30030));
+            lock (statuses) Assert.DoesNotContain(ConnectionStatus.CONNECTING, statuses);
+            second.DisconnectConnections();
         }
         finally
         {

@@ -79,6 +79,18 @@ public class TradeTests
         Assert.Equal(2, binance.CandleSeriesList.Count);
         Assert.Same(minutes, binance.GetCandleSeries("BTCUSDT", "Minute", 1, false));
         Assert.NotEmpty(binance.GetCandleSeries("BTCUSDT", "Month", 1, false).ym);
+
+        // Prices are read the same on a machine whose culture writes decimals with a comma.
+        System.Globalization.CultureInfo culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+        System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            Assert.InRange(binance.GetCandleSeries("BTCUSDT", "Day", 1, false).ym[0].close, 20000, 40000);
+        }
+        finally
+        {
+            System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+        }
     }
 
     [Fact]
