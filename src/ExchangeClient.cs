@@ -271,15 +271,15 @@ internal sealed class ExchangeClient : GatewayBase
         }
         // body is never null at this point because the prefix was always added, so the body is
         // always written.
-        if (body != null)
-        {
-            using (StreamWriter streamWriter = new StreamWriter(httpWebRequest.GetRequestStream()))
-            {
-                streamWriter.Write(body);
-            }
-        }
         try
         {
+            if (body != null)
+            {
+                using (StreamWriter streamWriter = new StreamWriter(httpWebRequest.GetRequestStream()))
+                {
+                    streamWriter.Write(body);
+                }
+            }
             using (HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse())
             {
                 using (Stream stream = httpWebResponse.GetResponseStream())

@@ -285,15 +285,15 @@ internal sealed class ExchangeGateway : GatewayBase
             return;
         }
         // A body is written only for this one method string. Other methods send only the URL.
-        if (body != null && method == StringTable.Get(-473042169)) {
-            writer = new StreamWriter(request.GetRequestStream());
-            try {
-                writer.Write(body);
-            } finally {
-                writer.Dispose();
-            }
-        }
         try {
+            if (body != null && method == StringTable.Get(-473042169)) {
+                writer = new StreamWriter(request.GetRequestStream());
+                try {
+                    writer.Write(body);
+                } finally {
+                    writer.Dispose();
+                }
+            }
             webResponse = (HttpWebResponse) request.GetResponse();
             responseStream = webResponse.GetResponseStream();
             StreamReader reader = new StreamReader(responseStream);

@@ -278,23 +278,23 @@ internal sealed class FxOrderClient : GatewayBase
 			ret = StringTable.ye(-473042166);
 			return;
 		}
-		if (content != null)
-		{
-			StreamWriter streamWriter = new StreamWriter(httpWebRequest.GetRequestStream());
-			try
-			{
-				streamWriter.Write(content);
-			}
-			finally
-			{
-				if (streamWriter != null)
-				{
-					((IDisposable)streamWriter).Dispose();
-				}
-			}
-		}
 		try
 		{
+			if (content != null)
+			{
+				StreamWriter streamWriter = new StreamWriter(httpWebRequest.GetRequestStream());
+				try
+				{
+					streamWriter.Write(content);
+				}
+				finally
+				{
+					if (streamWriter != null)
+					{
+						((IDisposable)streamWriter).Dispose();
+					}
+				}
+			}
 			HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
 			Stream responseStream = httpWebResponse.GetResponseStream();
 			StreamReader streamReader = new StreamReader(responseStream);

@@ -333,23 +333,21 @@ sealed class FxOrderGateway : GatewayBase
 
         // A null body writes nothing to the request stream. An empty string still opens the stream
         // and sends a zero-length body.
-        if (reqContent != null)
-        {
-            // Opening or writing the request stream is outside any try block, so a connection
-            // failure here throws to the caller instead of coming back as a status code.
-            reqStreamWriter = new StreamWriter(req.GetRequestStream());
-            try
-            {
-                reqStreamWriter.Write(reqContent);
-            }
-            finally
-            {
-                (reqStreamWriter as IDisposable).Dispose();
-            }
-        }
-
         try
         {
+            if (reqContent != null)
+            {
+                reqStreamWriter = new StreamWriter(req.GetRequestStream());
+                try
+                {
+                    reqStreamWriter.Write(reqContent);
+                }
+                finally
+                {
+                    (reqStreamWriter as IDisposable).Dispose();
+                }
+            }
+
             resp = (HttpWebResponse)req.GetResponse();
             reqStream = resp.GetResponseStream();
             StreamReader reader = new StreamReader(reqStream);

@@ -298,18 +298,16 @@ internal sealed class GmoCoinClient : GatewayBase
             return;
         }
 
-        // The body is written outside the try blocks, so a failure to open the request stream
-        // propagates to the caller instead of being turned into ExpectationFailed.
-        if (PUT_OBJECT != null && METHOD == "POST")
-        {
-            using (var writer = new StreamWriter(webRequest.GetRequestStream()))
-            {
-                writer.Write(PUT_OBJECT);
-            }
-        }
-
         try
         {
+            if (PUT_OBJECT != null && METHOD == "POST")
+            {
+                using (var writer = new StreamWriter(webRequest.GetRequestStream()))
+                {
+                    writer.Write(PUT_OBJECT);
+                }
+            }
+
             var request = (HttpWebResponse) webRequest.GetResponse();
             var responseStream = request.GetResponseStream();
             var sr = new StreamReader(responseStream);

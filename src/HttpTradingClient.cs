@@ -438,30 +438,28 @@ internal sealed class HttpTradingClient : GatewayBase
             response = StringTable.Get(-473042166);
             return;
         }
-        // This write sits outside any catch. A failure opening or writing the request stream
-        // reaches the caller as an exception rather than as a status code.
-        bool flag4 = method == StringTable.Get(-473042169);
-        if (flag4)
-        {
-            byte[] bytes2 = Encoding.UTF8.GetBytes(value);
-            // ContentLength has to be set before GetRequestStream is called. It is the UTF-8 byte
-            // count, not the character count.
-            httpWebRequest.ContentLength = (long)bytes2.Length;
-            Stream requestStream = httpWebRequest.GetRequestStream();
-            try
-            {
-                requestStream.Write(bytes2, 0, bytes2.Length);
-            }
-            finally
-            {
-                if (requestStream != null)
-                {
-                    requestStream.Dispose();
-                }
-            }
-        }
         try
         {
+            bool flag4 = method == StringTable.Get(-473042169);
+            if (flag4)
+            {
+                byte[] bytes2 = Encoding.UTF8.GetBytes(value);
+                // ContentLength has to be set before GetRequestStream is called. It is the UTF-8 byte
+                // count, not the character count.
+                httpWebRequest.ContentLength = (long)bytes2.Length;
+                Stream requestStream = httpWebRequest.GetRequestStream();
+                try
+                {
+                    requestStream.Write(bytes2, 0, bytes2.Length);
+                }
+                finally
+                {
+                    if (requestStream != null)
+                    {
+                        requestStream.Dispose();
+                    }
+                }
+            }
             // GetResponse throws WebException for non-success statuses, so reaching the next lines
             // means the call succeeded.
             HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();

@@ -363,17 +363,17 @@ internal sealed class OrderGateway : GatewayBase
         }
 
 
-        if (_payloadjson != null)
-        {
-            // The body is written before GetResponse. Disposing the writer closes the request
-            // stream, which completes the upload.
-            using (var _httpStreamWriter = new StreamWriter(_httpRequest.GetRequestStream()))
-            {
-                _httpStreamWriter.Write(_payloadjson);
-            }
-        }
         try
         {
+            if (_payloadjson != null)
+            {
+                // The body is written before GetResponse. Disposing the writer closes the request
+                // stream, which completes the upload.
+                using (var _httpStreamWriter = new StreamWriter(_httpRequest.GetRequestStream()))
+                {
+                    _httpStreamWriter.Write(_payloadjson);
+                }
+            }
             HttpWebResponse httpResponse;
             Stream stream;
             httpResponse = (HttpWebResponse)_httpRequest.GetResponse();

@@ -424,17 +424,17 @@ sealed class OrderGateway7 : GatewayBase
         }
 
 
-        if (query != null && method == "POST")
-        {
-            using (var streamWriter = new StreamWriter(htpWbReq.GetRequestStream()))
-            {
-                streamWriter.Write(query);
-            }
-        }
-
-
         try
         {
+            if (query != null && method == "POST")
+            {
+                using (var streamWriter = new StreamWriter(htpWbReq.GetRequestStream()))
+                {
+                    streamWriter.Write(query);
+                }
+            }
+
+
             HttpWebResponse responseRest = (HttpWebResponse)htpWbReq.GetResponse();
             Stream streamRest = responseRest.GetResponseStream();
             StreamReader readerRest = new StreamReader(streamRest);

@@ -541,19 +541,19 @@ internal sealed class RestBrokerClient : GatewayBase
 
         // The body is written only after all headers are set, because headers can no longer change
         // once the request stream is opened.
-        if (body != null)
-        {
-            using (var streamWriter = new StreamWriter(req.GetRequestStream()))
-            {
-                streamWriter.Write(body);
-
-            }
-        }
-
-        // Any response that reaches this point is reported as OK, whatever 2xx code the server
-        // actually returned.
         try
         {
+            if (body != null)
+            {
+                using (var streamWriter = new StreamWriter(req.GetRequestStream()))
+                {
+                    streamWriter.Write(body);
+
+                }
+            }
+
+            // Any response that reaches this point is reported as OK, whatever 2xx code the server
+            // actually returned.
             HttpWebResponse resp = (HttpWebResponse)req.GetResponse();
 
             Stream respstr = resp.GetResponseStream();

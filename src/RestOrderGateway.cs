@@ -389,23 +389,23 @@ internal sealed class RestOrderGateway : GatewayBase
 			response = "Api.cs: OAuth Access Request Failed\nException:\n";
 			return;
 		}
-		if (method == "POST" && body != string.Empty)
-		{
-			StreamWriter streamWriter = new StreamWriter(httpWebRequest.GetRequestStream());
-			try
-			{
-				streamWriter.Write(body);
-			}
-			finally
-			{
-				if (streamWriter != null)
-				{
-					streamWriter.Dispose();
-				}
-			}
-		}
 		try
 		{
+			if (method == "POST" && body != string.Empty)
+			{
+				StreamWriter streamWriter = new StreamWriter(httpWebRequest.GetRequestStream());
+				try
+				{
+					streamWriter.Write(body);
+				}
+				finally
+				{
+					if (streamWriter != null)
+					{
+						streamWriter.Dispose();
+					}
+				}
+			}
 			// Any response that does not throw is reported as OK, whatever its actual status code.
 			HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
 			Stream responseStream = httpWebResponse.GetResponseStream();

@@ -300,16 +300,16 @@ internal sealed class RestOrderGateway2 : GatewayBase
 			result = StringTable.ye(-473042166);
 			return;
 		}
-		bool flag2 = s != null;
-		if (flag2)
-		{
-			using (StreamWriter streamWriter = new StreamWriter(httpWebRequest.GetRequestStream()))
-			{
-				streamWriter.Write(s);
-			}
-		}
 		try
 		{
+			bool flag2 = s != null;
+			if (flag2)
+			{
+				using (StreamWriter streamWriter = new StreamWriter(httpWebRequest.GetRequestStream()))
+				{
+					streamWriter.Write(s);
+				}
+			}
 			HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
 			Stream responseStream = httpWebResponse.GetResponseStream();
 			StreamReader streamReader = new StreamReader(responseStream);

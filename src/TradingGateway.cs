@@ -200,18 +200,16 @@ internal sealed class TradingGateway : GatewayBase
 			response = "Error. Webrequest init error!";
 			return;
 		}
-		bool flag2 = data != null;
-		if (flag2)
-		{
-			// The body is written outside the try blocks, so an exception here reaches the caller
-			// instead of becoming a status code.
-			using (StreamWriter streamWriter = new StreamWriter(httpWebRequest.GetRequestStream()))
-			{
-				streamWriter.Write(data);
-			}
-		}
 		try
 		{
+			bool flag2 = data != null;
+			if (flag2)
+			{
+				using (StreamWriter streamWriter = new StreamWriter(httpWebRequest.GetRequestStream()))
+				{
+					streamWriter.Write(data);
+				}
+			}
 			HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
 			Stream responseStream = httpWebResponse.GetResponseStream();
 			StreamReader streamReader = new StreamReader(responseStream);
