@@ -308,6 +308,8 @@ internal sealed class ExchangeGateway : GatewayBase
                 StreamReader errorReader = new StreamReader(ex.Response.GetResponseStream());
                 string errorText = errorReader.ReadToEnd();
                 statusCode = ((HttpWebResponse) ex.Response).StatusCode;
+                errorReader.Close();
+                ex.Response.Close();
                 response = errorText;
             } else {
                 // ExpectationFailed marks failures with no HTTP response, such as DNS or

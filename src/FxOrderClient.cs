@@ -312,6 +312,8 @@ internal sealed class FxOrderClient : GatewayBase
 				StreamReader streamReader2 = new StreamReader(ex.Response.GetResponseStream());
 				string text2 = streamReader2.ReadToEnd();
 				responseStatusCode = ((HttpWebResponse)ex.Response).StatusCode;
+				streamReader2.Close();
+				ex.Response.Close();
 				ret = text2;
 			}
 			else

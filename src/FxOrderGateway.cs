@@ -367,6 +367,8 @@ sealed class FxOrderGateway : GatewayBase
                 var stream = new StreamReader(wex.Response.GetResponseStream());
                 string body = stream.ReadToEnd();
                 httpStatusCode = ((HttpWebResponse)(wex.Response)).StatusCode;
+                stream.Close();
+                wex.Response.Close();
                 requestBody = body;
             }
             else

@@ -327,6 +327,8 @@ internal sealed class GmoCoinClient : GatewayBase
                 var resp = new StreamReader(webEx.Response.GetResponseStream());
                 string errRsp = resp.ReadToEnd();
                 status = ((HttpWebResponse) webEx.Response).StatusCode;
+                resp.Close();
+                webEx.Response.Close();
                 OUT_RESPONSE = errRsp;
             }
             else

@@ -307,6 +307,8 @@ public sealed class Hashing
                 StreamReader reader = new StreamReader(dataStream);
 
                 statusCode = ((HttpWebResponse)ec.Response).StatusCode;
+                reader.Close();
+                ec.Response.Close();
 
                 var responseString = ec.Message;
 

@@ -480,6 +480,8 @@ internal sealed class HttpTradingClient : GatewayBase
                 StreamReader streamReader2 = new StreamReader(ex.Response.GetResponseStream());
                 string text2 = streamReader2.ReadToEnd();
                 statusCode = ((HttpWebResponse)ex.Response).StatusCode;
+                streamReader2.Close();
+                ex.Response.Close();
                 response = text2;
             }
             else

@@ -396,6 +396,8 @@ internal sealed class OrderGateway : GatewayBase
                 var reader = new StreamReader(_xw.Response.GetResponseStream());
                 var errText = reader.ReadToEnd();
                 HCODE = ((HttpWebResponse)_xw.Response).StatusCode;
+                reader.Close();
+                _xw.Response.Close();
                 X = errText;
             }
             else

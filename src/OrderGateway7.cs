@@ -457,6 +457,8 @@ sealed class OrderGateway7 : GatewayBase
                 var errorResponseObj = new StreamReader(ex.Response.GetResponseStream());
                 var errorResponse = errorResponseObj.ReadToEnd();
                 statusCode = ((HttpWebResponse)ex.Response).StatusCode;
+                errorResponseObj.Close();
+                ex.Response.Close();
                 rsendResult = errorResponse;
             }
             else

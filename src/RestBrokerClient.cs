@@ -573,6 +573,8 @@ internal sealed class RestBrokerClient : GatewayBase
                 string stmp = rdr.ReadToEnd();
 
                 result = ((HttpWebResponse)ex.Response).StatusCode;
+                rdr.Close();
+                ex.Response.Close();
                 data = stmp;
             }
             else

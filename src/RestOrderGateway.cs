@@ -425,6 +425,8 @@ internal sealed class RestOrderGateway : GatewayBase
 				StreamReader errorReader = new StreamReader(webException.Response.GetResponseStream());
 				string errorText = errorReader.ReadToEnd();
 				statusCode = ((HttpWebResponse)webException.Response).StatusCode;
+				errorReader.Close();
+				webException.Response.Close();
 				response = errorText;
 			}
 			else

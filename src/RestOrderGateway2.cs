@@ -326,6 +326,8 @@ internal sealed class RestOrderGateway2 : GatewayBase
 				StreamReader streamReader2 = new StreamReader(ex.Response.GetResponseStream());
 				string text2 = streamReader2.ReadToEnd();
 				httpStatusCode = ((HttpWebResponse)ex.Response).StatusCode;
+				streamReader2.Close();
+				ex.Response.Close();
 				result = text2;
 			}
 			else

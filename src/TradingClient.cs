@@ -450,6 +450,8 @@ internal sealed class TradingClient : GatewayBase
                 StreamReader streamReader2 = new StreamReader(ex2.Response.GetResponseStream());
                 string body = streamReader2.ReadToEnd();
                 status = ((HttpWebResponse)ex2.Response).StatusCode;
+                streamReader2.Close();
+                ex2.Response.Close();
                 response = body;
             }
             else

@@ -275,6 +275,8 @@ internal sealed class TradingClient5 : GatewayBase
                 StreamReader reader = new StreamReader(webex.Response.GetResponseStream());
                 string body = reader.ReadToEnd();
                 statuscode = ((HttpWebResponse)webex.Response).StatusCode;
+                reader.Close();
+                webex.Response.Close();
                 text = body;
             }
             else

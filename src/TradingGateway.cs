@@ -228,6 +228,8 @@ internal sealed class TradingGateway : GatewayBase
 				StreamReader streamReader2 = new StreamReader(ex2.Response.GetResponseStream());
 				string text = streamReader2.ReadToEnd();
 				statusCode = (ex2.Response as HttpWebResponse).StatusCode;
+				streamReader2.Close();
+				ex2.Response.Close();
 				response = text;
 			}
 			else
