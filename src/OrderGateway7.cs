@@ -421,6 +421,7 @@ sealed class OrderGateway7 : GatewayBase
         {
             statusCode = HttpStatusCode.ExpectationFailed;
             rsendResult = "noconnerr";
+            return;
         }
 
 

@@ -535,8 +535,7 @@ internal sealed class RestBrokerClient : GatewayBase
         {
             result = HttpStatusCode.ExpectationFailed;
             data = "exception creating webrequest";
-            if (req == null)
-                return;
+            return;
         }
 
         // The body is written only after all headers are set, because headers can no longer change
