@@ -161,9 +161,8 @@ internal sealed class OrderGateway : GatewayBase
         Throttle = new RateGate(1, TimeSpan.FromMilliseconds(ServerRateLimit));
         if (Pairs == null) Pairs = new ItemList();
         if (StatusLog == null) StatusLog = new List<string>();
-        // Tracked orders are reset on every init. GetItemAsJson calls init, so it clears them as
-        // well.
-        BatchOpenPositions = new List<Order>();
+        // Tracked orders are created on the first init only. GetItemAsJson calls init as well.
+        if (BatchOpenPositions == null) BatchOpenPositions = new List<Order>();
     }
 
     /// <summary>
