@@ -548,18 +548,17 @@ internal sealed class OrderGateway : GatewayBase
         string _uspid = _psplit[1];
         string _ss = _ip.Side == ordSide.SELL ? "SELL" : "BUY";
         double _oa = _ip.RequestedPrice;
-        // "N8" uses the current culture and adds group separators. For example, 1234.5 gives
-        // "1,234.50000000". The signed form of a string has its commas and dashes removed, but the
-        // JSON body keeps them.
-        string _soa = _oa.ToString("N8");
+        // "F8" gives eight decimals with no group separators. For example, 1234.5 gives
+        // "1234.50000000".
+        string _soa = _oa.ToString("F8");
         _oa = _ip.Quantity;
-        string _sp = _oa.ToString("N6");
+        string _sp = _oa.ToString("F6");
 
         if (_ip.OrderType == ordType.LIMIT)
         {
             _endpoint = "/v2/auth/w/order/submit";
             _ss = _ip.Side == ordSide.SELL ? "EXCHANGE SELL LIMIT" : "EXCHANGE BUY LIMIT";
-            _soa = _ip.LimitPrice.ToString("N8");
+            _soa = _ip.LimitPrice.ToString("F8");
         }
 
         payload = new Dictionary<string, object>();
