@@ -154,7 +154,10 @@ internal sealed class TradingClient : GatewayBase
             string text = DateTime.Now.ToString("HH:mm:ss:fff");
             // The newest entry goes first. Any failure, such as LogLines still being null before
             // Initialize, is swallowed.
-            LogLines.Insert(0, text + "|" + a);
+            lock (LogLines)
+            {
+                LogLines.Insert(0, text + "|" + a);
+            }
         }
         catch (Exception)
         {
