@@ -616,17 +616,14 @@ internal sealed class RestOrderGateway2 : GatewayBase
 				}
 				list = new List<string>();
 				jsonObject2.ListNames(list);
-				// A non-null currency list ends the method before any balance is copied.
-				if (currencies != null)
-				{
-					return;
-				}
+				// A non-null currency list limits balances to the listed currencies. A null list fills
+				// balances with every currency.
 				for (num = 0; num < list.Count; num++)
 				{
 					double num2 = double.Parse(jsonObject2[list[num]].ToString());
 					// Only currencies with a balance above zero are added; Dictionary.Add throws
 					// if balances already holds that currency.
-					if (num2 > 0.0)
+					if (num2 > 0.0 && (currencies == null || currencies.Contains(list[num])))
 					{
 						balances.Add(list[num], jsonObject2[list[num]].ToString());
 					}
