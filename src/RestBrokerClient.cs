@@ -633,10 +633,7 @@ internal sealed class RestBrokerClient : GatewayBase
 
                 double amount = double.Parse(obj["amount"].ToString());
                 price = double.Parse(obj["price"].ToString());
-                // amt accumulates the price field, not the amount field, and it is compared
-                // against Swap() and Quantity() below. Changing which field feeds amt changes when
-                // a partial fill is reported.
-                amt = amt + price;
+                amt = amt + amount;
 
                 o.Attempts = o.Attempts + 1;
                 o.Balance = o.Balance + amount * price;
@@ -655,10 +652,8 @@ internal sealed class RestBrokerClient : GatewayBase
 
                     o1.Status = ordStatus.PARTIALY_FILLED;
 
-                    // The copy's Quantity is set from the fill's price and its FillPrice from the
-                    // fill's amount. Subscribers read these two fields in that crossed form.
-                    o1.Quantity = price;
-                    o1.FillPrice = amount;
+                    o1.Quantity = amount;
+                    o1.FillPrice = price;
 
                     AddLog(string.Format("Order ({1} {2}) is EXECUTED for qunatity {0} @ {3}", o1.Quantity.ToString("N2"), o.Quantity.ToString("N2"), o.Account, o1.FillPrice.ToString(Constants.Accuracy.Shares), (o.Quantity - o.Swap).ToString("N2"), json));
 
