@@ -149,21 +149,21 @@ internal sealed class BitfinexSocketClient : ClientBase
                     double.TryParse(((JsonObject)by)[StringTable.ye(-473045198)].ToString(), out on.Y);
                     on.Y /= on.X;
                     // The update flag defaults to 1 and becomes 0 only when the field matches the
-                    // one compared string; this flag goes to aln along with the tick size.
+                    // one compared string; this flag goes to UpdateLevel along with the tick size.
                     int and = 1;
                     if (((JsonObject)by)[StringTable.ye(-473052692)].ToString() == StringTable.ye(-473043824))
                     {
                         and = 0;
                     }
-                    @as.bidBook.aln(on, and, @as.tickSize);
+                    @as.bidBook.UpdateLevel(on, and, @as.tickSize);
                 }
 
                 if (und == StringTable.ye(-473078082))
                 {
                     // A snapshot replaces both sides of the book entirely, so the old levels are
                     // cleared before the new ones are added.
-                    @as.bidBook.ali.Clear();
-                    @as.bidBook.alj.Clear();
+                    @as.bidBook.Bids.Clear();
+                    @as.bidBook.Asks.Clear();
                     JsonArray dok = (JsonArray)by[StringTable.ye(-473046536)];
                     JsonArray dol = (JsonArray)by[StringTable.ye(-473046539)];
                     // At most the first 1000 entries of each side are copied; the rest of the
@@ -178,7 +178,7 @@ internal sealed class BitfinexSocketClient : ClientBase
                         // so a level with 500 as its second value at price 250 keeps 2; a price of
                         // zero yields infinity or NaN rather than an exception.
                         @do.Y /= @do.X;
-                        @as.bidBook.ali.Add(@do);
+                        @as.bidBook.Bids.Add(@do);
                     }
                     for (int @is = 0; @is < System.Math.Min(1000, ((System.Collections.CollectionBase)dol).Count); @is++)
                     {
@@ -187,17 +187,17 @@ internal sealed class BitfinexSocketClient : ClientBase
                         double.TryParse(((JsonObject)don)[StringTable.ye(-473043827)].ToString(), out @if.X);
                         double.TryParse(((JsonObject)don)[StringTable.ye(-473045198)].ToString(), out @if.Y);
                         @if.Y /= @if.X;
-                        @as.bidBook.alj.Add(@if);
+                        @as.bidBook.Asks.Add(@if);
                     }
                 }
                 // Best prices are taken from index 0 of each side and only when both sides hold at
                 // least one level, so a one-sided book leaves the previous quotes untouched.
-                if (@as.bidBook.alj.Count > 0 && @as.bidBook.ali.Count > 0)
+                if (@as.bidBook.Asks.Count > 0 && @as.bidBook.Bids.Count > 0)
                 {
-                    @as.askPrice = @as.bidBook.alj[0].X;
-                    @as.askSize = @as.bidBook.alj[0].Y;
-                    @as.bidPrice = @as.bidBook.ali[0].X;
-                    @as.bidSize = @as.bidBook.ali[0].Y;
+                    @as.askPrice = @as.bidBook.Asks[0].X;
+                    @as.askSize = @as.bidBook.Asks[0].Y;
+                    @as.bidPrice = @as.bidBook.Bids[0].X;
+                    @as.bidSize = @as.bidBook.Bids[0].Y;
                     @as.bidTime = System.DateTime.Now;
                     @as.askTime = System.DateTime.Now;
                 }
@@ -226,8 +226,8 @@ internal sealed class BitfinexSocketClient : ClientBase
         // themselves are not reset here.
         foreach (Instrument j in Instruments)
         {
-            j.bidBook.ali.Clear();
-            j.bidBook.alj.Clear();
+            j.bidBook.Bids.Clear();
+            j.bidBook.Asks.Clear();
         }
 
         WriteLog(StringTable.ye(-473073834));
@@ -251,8 +251,8 @@ internal sealed class BitfinexSocketClient : ClientBase
     {
         foreach (Instrument j in Instruments)
         {
-            j.bidBook.ali.Clear();
-            j.bidBook.alj.Clear();
+            j.bidBook.Bids.Clear();
+            j.bidBook.Asks.Clear();
         }
 
         WriteLog(StringTable.ye(-473073854) + r.Exception.Message);
@@ -340,8 +340,8 @@ internal sealed class BitfinexSocketClient : ClientBase
         {
             return;
         }
-        by.bidBook.ali.Clear();
-        by.bidBook.alj.Clear();
+        by.bidBook.Bids.Clear();
+        by.bidBook.Asks.Clear();
         {
             string @do = StringTable.ye(-473078102) + by.Name + StringTable.ye(-473075711);
             socket.Send(@do);
@@ -358,8 +358,8 @@ internal sealed class BitfinexSocketClient : ClientBase
         {
             return;
         }
-        by.bidBook.ali.Clear();
-        by.bidBook.alj.Clear();
+        by.bidBook.Bids.Clear();
+        by.bidBook.Asks.Clear();
         {
             string @do = StringTable.ye(-473077920) + by.Name + StringTable.ye(-473075711);
             socket.Send(@do);

@@ -151,8 +151,8 @@ internal sealed class ExchangeFeedClient : ClientBase
 							// and the first entry of each array is taken as the top of book, so
 							// the arrays are expected best-first; an empty array leaves that
 							// side's previous top price and size unchanged.
-							instrument.bidBook.ali.Clear();
-							instrument.bidBook.alj.Clear();
+							instrument.bidBook.Bids.Clear();
+							instrument.bidBook.Asks.Clear();
 							for (int i = 0; i < jsonArray.Count; i++)
 							{
 								JsonArray jsonArray3 = (JsonArray)jsonArray[i];
@@ -160,7 +160,7 @@ internal sealed class ExchangeFeedClient : ClientBase
 								double num5 = jsonNumber.ToDouble();
 								jsonNumber = (JsonNumber)jsonArray3[1];
 								Point2D point = new Point2D(num5, jsonNumber.ToDouble(), i.ToString());
-								instrument.bidBook.ali.Add(point);
+								instrument.bidBook.Bids.Add(point);
 								if (i == 0)
 								{
 									instrument.bidPrice = point.X;
@@ -174,7 +174,7 @@ internal sealed class ExchangeFeedClient : ClientBase
 								double num12 = jsonNumber.ToDouble();
 								jsonNumber = (JsonNumber)jsonArray4[1];
 								Point2D point2 = new Point2D(num12, jsonNumber.ToDouble(), j.ToString());
-								instrument.bidBook.alj.Add(point2);
+								instrument.bidBook.Asks.Add(point2);
 								if (j == 0)
 								{
 									instrument.askPrice = point2.X;
@@ -200,12 +200,12 @@ internal sealed class ExchangeFeedClient : ClientBase
 								{
 									num13 = 2;
 								}
-								bool flag2 = !instrument.bidBook.ali.Exists((Point2D point) => point.X == levelPrice);
+								bool flag2 = !instrument.bidBook.Bids.Exists((Point2D point) => point.X == levelPrice);
 								if (flag2)
 								{
 									num13 = 0;
 								}
-								instrument.bidBook.aln(0, string.Empty, num14, levelPrice, num13, false);
+								instrument.bidBook.ApplyUpdate(0, string.Empty, num14, levelPrice, num13, false);
 							}
 							for (int l = 0; l < jsonArray6.Count; l++)
 							{
@@ -217,18 +217,18 @@ internal sealed class ExchangeFeedClient : ClientBase
 								{
 									num13 = 2;
 								}
-								bool flag3 = !instrument.bidBook.alj.Exists((Point2D point) => point.X == levelPrice);
+								bool flag3 = !instrument.bidBook.Asks.Exists((Point2D point) => point.X == levelPrice);
 								if (flag3)
 								{
 									num13 = 0;
 								}
-								instrument.bidBook.aln(1, string.Empty, num15, levelPrice, num13, false);
+								instrument.bidBook.ApplyUpdate(1, string.Empty, num15, levelPrice, num13, false);
 							}
 							// After applying the deltas the best bid and ask are read back from
 							// the book rather than from the first array element, since an
 							// incremental message need not carry the top level.
-							instrument.bidBook.aln(out instrument.bidPrice, out instrument.bidSize);
-							instrument.bidBook.alo(out instrument.askPrice, out instrument.askSize);
+							instrument.bidBook.BestBid(out instrument.bidPrice, out instrument.bidSize);
+							instrument.bidBook.BestAsk(out instrument.askPrice, out instrument.askSize);
 						}
 						// Top of book is compared against the values captured before this message;
 						// a move larger than 1E-06 in any of bid price, ask price, bid size or ask
@@ -285,8 +285,8 @@ internal sealed class ExchangeFeedClient : ClientBase
 		foreach (Instrument instrument in this.Instruments)
 		{
 			instrument.description = string.Empty;
-			instrument.bidBook.ali.Clear();
-			instrument.bidBook.alj.Clear();
+			instrument.bidBook.Bids.Clear();
+			instrument.bidBook.Asks.Clear();
 		}
 		this.AddLog(StringTable.ye(-473073834));
 		this.reconnectTimer.Enabled = false;
@@ -312,8 +312,8 @@ internal sealed class ExchangeFeedClient : ClientBase
 		// left to OnClosed.
 		foreach (Instrument instrument in this.Instruments)
 		{
-			instrument.bidBook.ali.Clear();
-			instrument.bidBook.alj.Clear();
+			instrument.bidBook.Bids.Clear();
+			instrument.bidBook.Asks.Clear();
 		}
 		this.AddLog(StringTable.ye(-473073854) + e.Exception.Message);
 	}
@@ -394,8 +394,8 @@ internal sealed class ExchangeFeedClient : ClientBase
 		{
 			// Both book sides are cleared before subscribing so stale levels do not mix with the
 			// next snapshot.
-			instrument.bidBook.ali.Clear();
-			instrument.bidBook.alj.Clear();
+			instrument.bidBook.Bids.Clear();
+			instrument.bidBook.Asks.Clear();
 			string text = string.Empty;
 			text = StringTable.ye(-473078421) + instrument.Name + StringTable.ye(-473049625);
 			// Send is called on the socket with no state check, so this needs an open
@@ -412,8 +412,8 @@ internal sealed class ExchangeFeedClient : ClientBase
 		bool flag = instrument == null;
 		if (!flag)
 		{
-			instrument.bidBook.ali.Clear();
-			instrument.bidBook.alj.Clear();
+			instrument.bidBook.Bids.Clear();
+			instrument.bidBook.Asks.Clear();
 			string text = string.Empty;
 			text = StringTable.ye(-473078280) + instrument.Name + StringTable.ye(-473049625);
 			this.socket.Send(text);

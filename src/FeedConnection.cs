@@ -195,8 +195,8 @@ internal sealed class FeedConnection : ClientBase
             {
               // A snapshot replaces both sides of the book. The position string tags each level
               // with its index in this batch.
-              symbol.bidBook.ali.Clear();
-              symbol.bidBook.alj.Clear();
+              symbol.bidBook.Bids.Clear();
+              symbol.bidBook.Asks.Clear();
               JsonArray book = (JsonArray) ((JsonObject) jsonArray2[1])[StringTable.ye(-473083314)];
               JsonObject firstLevels = (JsonObject) book[0];
               JsonObject secondLevels = (JsonObject) book[1];
@@ -207,14 +207,14 @@ internal sealed class FeedConnection : ClientBase
                 // The keys are prices and the values are quantity strings. A bad number throws
                 // into the outer catch, which leaves the book partly rebuilt.
                 Point2D level = new Point2D(double.Parse(stringList1[index]), double.Parse((string) firstLevels[stringList1[index]]), position.ToString());
-                symbol.bidBook.aln(level, 1, symbol.tickSize);
+                symbol.bidBook.UpdateLevel(level, 1, symbol.tickSize);
               }
               List<string> stringList2 = new List<string>();
               secondLevels.ListNames((IList) stringList2);
               for (int index = 0; index < stringList2.Count; ++index)
               {
                 Point2D level = new Point2D(double.Parse(stringList2[index]), double.Parse((string) secondLevels[stringList2[index]]), position.ToString());
-                symbol.bidBook.aln(level, 0, symbol.tickSize);
+                symbol.bidBook.UpdateLevel(level, 0, symbol.tickSize);
               }
             }
             if (str == "update_l2")
@@ -225,18 +225,18 @@ internal sealed class FeedConnection : ClientBase
               double new_upd_price = double.Parse(jsonArray2[2].ToString());
               double new_upd_quantity = double.Parse(jsonArray2[3].ToString());
               Point2D level = new Point2D(new_upd_price, new_upd_quantity, position.ToString());
-              symbol.bidBook.aln(level, new_dir, symbol.tickSize);
+              symbol.bidBook.UpdateLevel(level, new_dir, symbol.tickSize);
             }
           }
           // Both sides must be non-empty before the top of book is published. Otherwise the socket
           // is closed, and OnSocketClosed then schedules a reconnect unless the status is
           // DISCONNECTED.
-          if (symbol.bidBook.alj.Count > 0 && symbol.bidBook.ali.Count > 0)
+          if (symbol.bidBook.Asks.Count > 0 && symbol.bidBook.Bids.Count > 0)
           {
-            symbol.askPrice = symbol.bidBook.alj[0].X;
-            symbol.askSize = symbol.bidBook.alj[0].Y;
-            symbol.bidPrice = symbol.bidBook.ali[0].X;
-            symbol.bidSize = symbol.bidBook.ali[0].Y;
+            symbol.askPrice = symbol.bidBook.Asks[0].X;
+            symbol.askSize = symbol.bidBook.Asks[0].Y;
+            symbol.bidPrice = symbol.bidBook.Bids[0].X;
+            symbol.bidSize = symbol.bidBook.Bids[0].Y;
             symbol.bidTime = DateTime.Now;
             symbol.askTime = DateTime.Now;
           }
@@ -269,8 +269,8 @@ internal sealed class FeedConnection : ClientBase
       {
         // Books are emptied on close and on error, so no stale levels survive into the next
         // session.
-        instrument.bidBook.ali.Clear();
-        instrument.bidBook.alj.Clear();
+        instrument.bidBook.Bids.Clear();
+        instrument.bidBook.Asks.Clear();
       }
       this.Log("CHOIC SOCKET CLOSED");
       this.reconnectTimer.Enabled = false;
@@ -291,8 +291,8 @@ internal sealed class FeedConnection : ClientBase
     {
       foreach (Instrument instrument in this.Settings)
       {
-        instrument.bidBook.ali.Clear();
-        instrument.bidBook.alj.Clear();
+        instrument.bidBook.Bids.Clear();
+        instrument.bidBook.Asks.Clear();
       }
       this.Log("CHOIC SOCKET ERROR | " + e.Exception.Message);
     }
@@ -365,8 +365,8 @@ internal sealed class FeedConnection : ClientBase
         return;
       // The book is cleared before the request is sent, so levels from before the request never
       // mix with the new data.
-      symbol.bidBook.ali.Clear();
-      symbol.bidBook.alj.Clear();
+      symbol.bidBook.Bids.Clear();
+      symbol.bidBook.Asks.Clear();
       string s = "Subscribing to " + symbol.Name + " MD ..." + Environment.NewLine;
       this.socket.Send(s);
       s = "subscribe";
@@ -378,8 +378,8 @@ internal sealed class FeedConnection : ClientBase
       Instrument symbol = this.FindInstrument(a);
       if (symbol == null)
         return;
-      symbol.bidBook.ali.Clear();
-      symbol.bidBook.alj.Clear();
+      symbol.bidBook.Bids.Clear();
+      symbol.bidBook.Asks.Clear();
       string s = "Unsubscribing from " + symbol.Name + " MD ..." + Environment.NewLine;
       this.socket.Send(s);
       s = "unsubscribe";

@@ -176,10 +176,10 @@ sealed class FxOrderGateway : GatewayBase
                     JsonArray bids = j2["buy"] as JsonArray;
                     JsonArray asks = j2["sell"] as JsonArray;
 
-                    // Both lists belong to bidBook. ali holds bids and alj holds asks, and both
+                    // Both lists belong to bidBook. Bids holds bids and Asks holds asks, and both
                     // are cleared before being refilled.
-                    j.bidBook.ali.Clear();
-                    j.bidBook.alj.Clear();
+                    j.bidBook.Bids.Clear();
+                    j.bidBook.Asks.Clear();
 
                     var ord_index = 0;
                     // Exactly DepthLevels entries are read from each side. If the book has fewer
@@ -193,7 +193,7 @@ sealed class FxOrderGateway : GatewayBase
                             double.Parse(nj["price"].ToString()),
                             double.Parse(nj["amount"].ToString()),
                             ord_index.ToString());
-                        j.bidBook.ali.Add(qo);
+                        j.bidBook.Bids.Add(qo);
                     }
 
                     for (ord_index = 0; ord_index < this.DepthLevels; ord_index++)
@@ -205,15 +205,15 @@ sealed class FxOrderGateway : GatewayBase
                             ord_index.ToString());
                         // The position in the book, starting at 0, is stored as each level's
                         // label.
-                        j.bidBook.alj.Add(qo);
+                        j.bidBook.Asks.Add(qo);
                     }
                     //
                     // Extract just the top of the book.
                     //
-                    double bidpxnew = j.bidBook.ali[0].X;
-                    double askpxnew = j.bidBook.alj[0].X;
-                    double bidszcrt = j.bidBook.ali[0].Y;
-                    double askszcrt = j.bidBook.alj[0].Y;
+                    double bidpxnew = j.bidBook.Bids[0].X;
+                    double askpxnew = j.bidBook.Asks[0].X;
+                    double bidszcrt = j.bidBook.Bids[0].Y;
+                    double askszcrt = j.bidBook.Asks[0].Y;
 
                     // The event fires only when the best price or size on either side moves by
                     // more than 1e-10. This keeps tiny floating-point differences in repeated

@@ -396,7 +396,6 @@ public sealed class OrderBook
 
     #region Names used by the clients
     // Bid side list.
-    public List<Point2D> ali { get { return Bids; } set { Bids = value; } }
     public List<Point2D> bids { get { return Bids; } }
     public List<Point2D> BidOrders { get { return Bids; } }
     public List<Point2D> Bid_rows { get { return Bids; } }
@@ -405,7 +404,6 @@ public sealed class OrderBook
     public List<Point2D> ListeningLevelsA { get { return Bids; } }
     public List<Point2D> alIndications2 { get { return Bids; } }
     // Ask side list.
-    public List<Point2D> alj { get { return Asks; } set { Asks = value; } }
     public List<Point2D> asks { get { return Asks; } }
     public List<Point2D> AskOrders { get { return Asks; } }
     public List<Point2D> Ask_rows { get { return Asks; } }
@@ -414,29 +412,23 @@ public sealed class OrderBook
     public List<Point2D> ListeningLevelsB { get { return Asks; } }
     public List<Point2D> alIndications { get { return Asks; } }
     // Update counter.
-    public long all { get { return count; } set { count = value; } }
     // BestBid.
-    public void aln(out double p, out double v) { BestBid(out p, out v); }
     public void GetBestBid(out double p, out double v) { BestBid(out p, out v); }
     public void getTopBid(out double p, out double v) { BestBid(out p, out v); }
     // BestAsk.
-    public void alo(out double p, out double v) { BestAsk(out p, out v); }
     public void GetBestAsk(out double p, out double v) { BestAsk(out p, out v); }
     public void getTopAsk(out double p, out double v) { BestAsk(out p, out v); }
     // ApplyUpdate.
-    public void aln(int type, string id, double volume, double price, int action, bool totalvol = false) { ApplyUpdate(type, id, volume, price, action, totalvol); }
     public void AddBookLevel(int type, string id, double volume, double price, int action, bool totalvol = false) { ApplyUpdate(type, id, volume, price, action, totalvol); }
     public void ValueSet(int type, string id, double volume, double price, int action, bool totalvol = false) { ApplyUpdate(type, id, volume, price, action, totalvol); }
     public void bookChange(int type, string id, double volume, double price, int action, bool totalvol = false) { ApplyUpdate(type, id, volume, price, action, totalvol); }
     public void Aggregate(int type, string id, double volume, double price, int action, bool totalvol = false) { ApplyUpdate(type, id, volume, price, action, totalvol); }
     // UpdateLevel.
-    public void aln(Point2D dataset, int type, double AddTolerance) { UpdateLevel(dataset, type, AddTolerance); }
     public void Update(Point2D dataset, int type, double AddTolerance) { UpdateLevel(dataset, type, AddTolerance); }
     public void OrderbookUpdate(Point2D dataset, int type, double AddTolerance) { UpdateLevel(dataset, type, AddTolerance); }
     public void AddOrder(Point2D dataset, int type, double AddTolerance) { UpdateLevel(dataset, type, AddTolerance); }
     // FindLevel and DetectCross.
     public Point2D findLevel(string id, int type) { return FindLevel(id, type); }
-    public void aln(OrderBook tobook, int trim, double AddTolerance, out bool changed) { DetectCross(tobook, trim, AddTolerance, out changed); }
     #endregion
 }
 #endregion

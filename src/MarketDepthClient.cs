@@ -138,8 +138,8 @@ internal sealed partial class MarketDepthClient : ClientBase, ClientDepth
         // with the new snapshot.
         foreach (Instrument instrument in Instruments)
         {
-            instrument.bidBook.ali.Clear();
-            instrument.bidBook.alj.Clear();
+            instrument.bidBook.Bids.Clear();
+            instrument.bidBook.Asks.Clear();
             Subscribe(instrument.Name);
         }
     }
@@ -222,7 +222,7 @@ internal sealed partial class MarketDepthClient : ClientBase, ClientDepth
                 // were; only a present array replaces them.
                 if (bids != null)
                 {
-                    instrument.bidBook.ali.Clear();
+                    instrument.bidBook.Bids.Clear();
                     // Only the first Depth levels are kept; with Depth at zero no level is stored
                     // and the best bid keeps its previous value.
                     for (int i = 0; i < Math.Min(bids.Length, Depth); i++)
@@ -230,7 +230,7 @@ internal sealed partial class MarketDepthClient : ClientBase, ClientDepth
                         JsonArray level = (JsonArray)bids[i];
                         double levelPrice = ((JsonNumber)level[0]).ToDouble();
                         Point2D point = new Point2D(levelPrice, ((JsonNumber)level[1]).ToDouble(), i.ToString());
-                        instrument.bidBook.ali.Add(point);
+                        instrument.bidBook.Bids.Add(point);
                         // Level 0 is taken as the best price, so the feed's own ordering decides
                         // the top of book.
                         if (i == 0)
@@ -243,13 +243,13 @@ internal sealed partial class MarketDepthClient : ClientBase, ClientDepth
 
                 if (asks != null)
                 {
-                    instrument.bidBook.alj.Clear();
+                    instrument.bidBook.Asks.Clear();
                     for (int i = 0; i < Math.Min(asks.Length, Depth); i++)
                     {
                         JsonArray level = (JsonArray)asks[i];
                         double levelPrice = ((JsonNumber)level[0]).ToDouble();
                         Point2D point = new Point2D(levelPrice, ((JsonNumber)level[1]).ToDouble(), i.ToString());
-                        instrument.bidBook.alj.Add(point);
+                        instrument.bidBook.Asks.Add(point);
                         if (i == 0)
                         {
                             instrument.askPrice = point.X;
@@ -292,8 +292,8 @@ internal sealed partial class MarketDepthClient : ClientBase, ClientDepth
     {
         foreach (Instrument instrument in Instruments)
         {
-            instrument.bidBook.ali.Clear();
-            instrument.bidBook.alj.Clear();
+            instrument.bidBook.Bids.Clear();
+            instrument.bidBook.Asks.Clear();
         }
         Log(StringTable.ye(-473073834));
         // The timer is stopped first so that an intentional close leaves it off.
@@ -318,8 +318,8 @@ internal sealed partial class MarketDepthClient : ClientBase, ClientDepth
         // in doubt.
         foreach (Instrument instrument in Instruments)
         {
-            instrument.bidBook.ali.Clear();
-            instrument.bidBook.alj.Clear();
+            instrument.bidBook.Bids.Clear();
+            instrument.bidBook.Asks.Clear();
         }
         Log(StringTable.ye(-473073854) + e.Exception.Message);
     }
@@ -399,8 +399,8 @@ internal sealed partial class MarketDepthClient : ClientBase, ClientDepth
         {
             return;
         }
-        instrument.bidBook.ali.Clear();
-        instrument.bidBook.alj.Clear();
+        instrument.bidBook.Bids.Clear();
+        instrument.bidBook.Asks.Clear();
         string description = StringTable.ye(-473079420) + instrument.Name;
         // The description is kept on the instrument so that Resubscribe can send the same
         // identifier later.
@@ -419,8 +419,8 @@ internal sealed partial class MarketDepthClient : ClientBase, ClientDepth
         {
             return;
         }
-        instrument.bidBook.ali.Clear();
-        instrument.bidBook.alj.Clear();
+        instrument.bidBook.Bids.Clear();
+        instrument.bidBook.Asks.Clear();
         string request = StringTable.ye(-473080283) + instrument.Name + StringTable.ye(-473080214) + instrument.description + StringTable.ye(-473049625);
         socket.Send(request);
     }

@@ -283,7 +283,7 @@ internal sealed class MarketFeedClient : ClientBase, ClientDepth
 					}
 					double.TryParse(((object)change[1]).ToString(), out point.X);
 					double.TryParse(((object)change[2]).ToString(), out point.Y);
-					instrument.bidBook.aln(point, side, instrument.tickSize);
+					instrument.bidBook.UpdateLevel(point, side, instrument.tickSize);
 					instrument.bidTime = DateTime.Now;
 					instrument.askTime = DateTime.Now;
 				}
@@ -292,8 +292,8 @@ internal sealed class MarketFeedClient : ClientBase, ClientDepth
 			// side, with X from column 0 and Y from column 1.
 			if (messageType == StringTable.ye(-473076490))
 			{
-				instrument.bidBook.ali.Clear();
-				instrument.bidBook.alj.Clear();
+				instrument.bidBook.Bids.Clear();
+				instrument.bidBook.Asks.Clear();
 				JsonArray bids = (JsonArray)message[StringTable.ye(-473046536)];
 				JsonArray asks = (JsonArray)message[StringTable.ye(-473046539)];
 				for (int i = 0; i < Math.Min(1000, bids.Count); i++)
@@ -302,7 +302,7 @@ internal sealed class MarketFeedClient : ClientBase, ClientDepth
 					JsonArray bidEntry = (JsonArray)bids[i];
 					double.TryParse(((object)bidEntry[0]).ToString(), out bidPoint.X);
 					double.TryParse(((object)bidEntry[1]).ToString(), out bidPoint.Y);
-					instrument.bidBook.ali.Add(bidPoint);
+					instrument.bidBook.Bids.Add(bidPoint);
 				}
 				for (int i = 0; i < Math.Min(1000, asks.Count); i++)
 				{
@@ -310,7 +310,7 @@ internal sealed class MarketFeedClient : ClientBase, ClientDepth
 					JsonArray askEntry = (JsonArray)asks[i];
 					double.TryParse(((object)askEntry[0]).ToString(), out askPoint.X);
 					double.TryParse(((object)askEntry[1]).ToString(), out askPoint.Y);
-					instrument.bidBook.alj.Add(askPoint);
+					instrument.bidBook.Asks.Add(askPoint);
 				}
 			}
 			// Only snapshots and incremental updates refresh the top of book. Reading index 0 of
@@ -326,10 +326,10 @@ internal sealed class MarketFeedClient : ClientBase, ClientDepth
 					double previousAskPrice = instrument.askPrice;
 					double previousAskSize = instrument.askSize;
 					double previousBidSize = instrument.bidSize;
-					instrument.askPrice = instrument.bidBook.alj[0].X;
-					instrument.askSize = instrument.bidBook.alj[0].Y;
-					instrument.bidPrice = instrument.bidBook.ali[0].X;
-					instrument.bidSize = instrument.bidBook.ali[0].Y;
+					instrument.askPrice = instrument.bidBook.Asks[0].X;
+					instrument.askSize = instrument.bidBook.Asks[0].Y;
+					instrument.bidPrice = instrument.bidBook.Bids[0].X;
+					instrument.bidSize = instrument.bidBook.Bids[0].Y;
 					if (Math.Abs(instrument.bidPrice - previousBidPrice) > 1E-06 || Math.Abs(instrument.askPrice - previousAskPrice) > 1E-06 || Math.Abs(instrument.askSize - previousAskSize) > 1E-06 || Math.Abs(instrument.bidSize - previousBidSize) > 1E-06)
 					{
 						instrument.bidTime = DateTime.Now;
@@ -342,11 +342,11 @@ internal sealed class MarketFeedClient : ClientBase, ClientDepth
 					// Otherwise bidBook is condensed into askBook using LevelCount and Threshold,
 					// and the quote is read from askBook. A snapshot always notifies, even when
 					// the condensed book reports no change.
-					instrument.bidBook.aln(instrument.askBook, LevelCount, Threshold, out var changed);
-					instrument.askPrice = instrument.askBook.alj[0].X;
-					instrument.askSize = instrument.askBook.alj[0].Y;
-					instrument.bidPrice = instrument.askBook.ali[0].X;
-					instrument.bidSize = instrument.askBook.ali[0].Y;
+					instrument.bidBook.DetectCross(instrument.askBook, LevelCount, Threshold, out var changed);
+					instrument.askPrice = instrument.askBook.Asks[0].X;
+					instrument.askSize = instrument.askBook.Asks[0].Y;
+					instrument.bidPrice = instrument.askBook.Bids[0].X;
+					instrument.bidSize = instrument.askBook.Bids[0].Y;
 					if ((changed || messageType == StringTable.ye(-473076490)) && quoteUpdated != null)
 					{
 						instrument.bidTime = DateTime.Now;
@@ -371,8 +371,8 @@ internal sealed class MarketFeedClient : ClientBase, ClientDepth
 	{
 		foreach (Instrument instrument in Options)
 		{
-			instrument.bidBook.ali.Clear();
-			instrument.bidBook.alj.Clear();
+			instrument.bidBook.Bids.Clear();
+			instrument.bidBook.Asks.Clear();
 		}
 		AppendLog(StringTable.ye(-473073834));
 		reconnectTimer.Enabled = false;
@@ -396,8 +396,8 @@ internal sealed class MarketFeedClient : ClientBase, ClientDepth
 	{
 		foreach (Instrument instrument in Options)
 		{
-			instrument.bidBook.ali.Clear();
-			instrument.bidBook.alj.Clear();
+			instrument.bidBook.Bids.Clear();
+			instrument.bidBook.Asks.Clear();
 		}
 		AppendLog(StringTable.ye(-473073854) + e.Exception.Message);
 	}
@@ -487,8 +487,8 @@ internal sealed class MarketFeedClient : ClientBase, ClientDepth
 			return;
 		}
 
-		instrument.bidBook.ali.Clear();
-		instrument.bidBook.alj.Clear();
+		instrument.bidBook.Bids.Clear();
+		instrument.bidBook.Asks.Clear();
 		string request = StringTable.ye(-473079003) + instrument.Name + StringTable.ye(-473079031);
 		socket.Send(request);
 	}
@@ -501,8 +501,8 @@ internal sealed class MarketFeedClient : ClientBase, ClientDepth
 			return;
 		}
 
-		instrument.bidBook.ali.Clear();
-		instrument.bidBook.alj.Clear();
+		instrument.bidBook.Bids.Clear();
+		instrument.bidBook.Asks.Clear();
 		string request = StringTable.ye(-473078826) + instrument.Name + StringTable.ye(-473079031);
 		socket.Send(request);
 	}

@@ -249,8 +249,8 @@ internal sealed class MarketSocketClient : ClientBase
         // are not mixed with the new data.
         foreach (Instrument o in Options)
         {
-            o.bidBook.ali.Clear();
-            o.bidBook.alj.Clear();
+            o.bidBook.Bids.Clear();
+            o.bidBook.Asks.Clear();
             SubscribeInstrument(o.Name);
         }
     }
@@ -264,8 +264,8 @@ internal sealed class MarketSocketClient : ClientBase
     {
         foreach (Instrument o in Options)
         {
-            o.bidBook.ali.Clear();
-            o.bidBook.alj.Clear();
+            o.bidBook.Bids.Clear();
+            o.bidBook.Asks.Clear();
         }
 
         Log(StringTable.ye(-473073834));
@@ -291,8 +291,8 @@ internal sealed class MarketSocketClient : ClientBase
     {
         foreach (Instrument o in Options)
         {
-            o.bidBook.ali.Clear();
-            o.bidBook.alj.Clear();
+            o.bidBook.Bids.Clear();
+            o.bidBook.Asks.Clear();
         }
 
         Log(StringTable.ye(-473073854) + e.Exception.Message);
@@ -429,7 +429,7 @@ internal sealed class MarketSocketClient : ClientBase
                                 // machine's locale. The third value is the level's position in the
                                 // array.
                                 Point2D wo2 = new Point2D(double.Parse((string)jsonArray4[0], CultureInfo.InvariantCulture), double.Parse((string)jsonArray4[1], CultureInfo.InvariantCulture), j.ToString());
-                                o.bidBook.aln(wo2, 0, o.tickSize);
+                                o.bidBook.UpdateLevel(wo2, 0, o.tickSize);
                             }
                         }
 
@@ -441,19 +441,19 @@ internal sealed class MarketSocketClient : ClientBase
                             {
                                 Jayrock.Json.JsonArray jsonArray4 = (Jayrock.Json.JsonArray)jsonArray3[j];
                                 Point2D wo3 = new Point2D(double.Parse((string)jsonArray4[0], CultureInfo.InvariantCulture), double.Parse((string)jsonArray4[1], CultureInfo.InvariantCulture), j.ToString());
-                                o.bidBook.aln(wo3, 1, o.tickSize);
+                                o.bidBook.UpdateLevel(wo3, 1, o.tickSize);
                             }
                         }
 
                         // Best bid and ask change only when both sides hold at least one level;
                         // with one side empty the previous values stay and only a log line is
                         // written.
-                        if (o.bidBook.alj.Count > 0 && o.bidBook.ali.Count > 0)
+                        if (o.bidBook.Asks.Count > 0 && o.bidBook.Bids.Count > 0)
                         {
-                            o.askPrice = o.bidBook.alj[0].X; // Ask
-                            o.askSize = o.bidBook.alj[0].Y; // AskSize
-                            o.bidPrice = o.bidBook.ali[0].X; // Bid
-                            o.bidSize = o.bidBook.ali[0].Y; // BidSize
+                            o.askPrice = o.bidBook.Asks[0].X; // Ask
+                            o.askSize = o.bidBook.Asks[0].Y; // AskSize
+                            o.bidPrice = o.bidBook.Bids[0].X; // Bid
+                            o.bidSize = o.bidBook.Bids[0].Y; // BidSize
                             o.bidTime = DateTime.Now;
                             o.askTime = DateTime.Now;
                         }
@@ -589,8 +589,8 @@ internal sealed class MarketSocketClient : ClientBase
 
         // The book is emptied before subscribing, so the snapshot that follows starts from
         // nothing.
-        o.bidBook.ali.Clear();
-        o.bidBook.alj.Clear();
+        o.bidBook.Bids.Clear();
+        o.bidBook.Asks.Clear();
 
         o.description = StringTable.ye(-473082228) + o.Name;
         string msg = StringTable.ye(-473082105) + o.Name + StringTable.ye(-473075711);
@@ -606,8 +606,8 @@ internal sealed class MarketSocketClient : ClientBase
             return;
         }
 
-        o.bidBook.ali.Clear();
-        o.bidBook.alj.Clear();
+        o.bidBook.Bids.Clear();
+        o.bidBook.Asks.Clear();
 
         // The unsubscribe message uses description, which SubscribeInstrument sets, so it depends
         // on an earlier subscribe for the same name.

@@ -287,8 +287,8 @@ sealed class MarketSocketClient2: ClientBase
 					JsonArray bids = data["asks"] as JsonArray;
 					// Each message is treated as a full snapshot: both sides are cleared and
 					// rebuilt, never merged with earlier levels.
-					instrument.bidBook.ali.Clear();
-					instrument.bidBook.alj.Clear();
+					instrument.bidBook.Bids.Clear();
+					instrument.bidBook.Asks.Clear();
 					for (int askIndex = 0; askIndex < asks.Length; askIndex++)
 					{
 						JsonObject ask = (JsonObject)asks[askIndex];
@@ -297,7 +297,7 @@ sealed class MarketSocketClient2: ClientBase
 						// The label is the level's position as text, so the top level is always
 						// "0".
 						Point2D point = new Point2D(price, size, askIndex.ToString());
-						instrument.bidBook.ali.Add(point);
+						instrument.bidBook.Bids.Add(point);
 						if (askIndex == 0)
 						{
 							instrument.bidPrice = point.X;
@@ -310,7 +310,7 @@ sealed class MarketSocketClient2: ClientBase
 						double price = ((JsonNumber)bid["price"]).ToDouble();
 						double size = ((JsonNumber)bid["size"]).ToDouble();
 						Point2D point = new Point2D(price, size, bidIndex.ToString());
-						instrument.bidBook.alj.Add(point);
+						instrument.bidBook.Asks.Add(point);
 						if (bidIndex == 0)
 						{
 							instrument.askPrice = point.X;
@@ -353,8 +353,8 @@ sealed class MarketSocketClient2: ClientBase
 			// Clearing description stops replies from the previous session from matching a topic
 			// name.
 			instrument.description = string.Empty;
-			instrument.bidBook.ali.Clear();
-			instrument.bidBook.alj.Clear();
+			instrument.bidBook.Bids.Clear();
+			instrument.bidBook.Asks.Clear();
 		}
 		this.Log("CryptoArbitrageMonitor: User Stream is now closed");
 		// Disabling first means a re-enable below restarts the full 5 second countdown.
@@ -379,8 +379,8 @@ sealed class MarketSocketClient2: ClientBase
 	{
 		foreach (Instrument instrument in this.Info)
 		{
-			instrument.bidBook.ali.Clear();
-			instrument.bidBook.alj.Clear();
+			instrument.bidBook.Bids.Clear();
+			instrument.bidBook.Asks.Clear();
 		}
 		this.Log("CryptoArbitrageMonitor: User Stream Error Occurred " + r.Exception.Message);
 	}

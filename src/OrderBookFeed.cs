@@ -121,8 +121,8 @@ internal sealed class OrderBookFeed : ClientBase
 		}
 		// Both sides are cleared before the request, so on a failed request the instrument keeps
 		// empty sides and the log line below is the only signal.
-		instrument.bidBook.ali.Clear();
-		instrument.bidBook.alj.Clear();
+		instrument.bidBook.Bids.Clear();
+		instrument.bidBook.Asks.Clear();
 		// These are process-wide ServicePointManager settings, so they also affect every other
 		// HTTP call in the application.
 		ServicePointManager.Expect100Continue = false;
@@ -140,25 +140,25 @@ internal sealed class OrderBookFeed : ClientBase
 			{
 				JsonObject entry = (JsonObject)asks[i];
 				Point2D value = new Point2D(double.Parse(((object)entry[StringTable.ye(-473052005)]).ToString()), double.Parse(((object)entry[StringTable.ye(-473051992)]).ToString()), i.ToString());
-				instrument.bidBook.alj.Insert(0, value);
+				instrument.bidBook.Asks.Insert(0, value);
 			}
 			// Asks are then re-sorted by X, the price, so after this the front entry is the lowest
 			// ask, not necessarily the feed's first entry.
-			instrument.bidBook.alj.Sort((Point2D b, Point2D n) => b.X.CompareTo(n.X));
+			instrument.bidBook.Asks.Sort((Point2D b, Point2D n) => b.X.CompareTo(n.X));
 			JsonArray bids = (JsonArray)jsonObject[StringTable.ye(-473056912)];
 			// Bids are not re-sorted, so the best bid is whatever the feed lists first.
 			for (int j = bids.Length - 1; j >= 0; j--)
 			{
 				JsonObject entry2 = (JsonObject)bids[j];
 				Point2D value2 = new Point2D(double.Parse(((object)entry2[StringTable.ye(-473052005)]).ToString()), double.Parse(((object)entry2[StringTable.ye(-473051992)]).ToString()), j.ToString());
-				instrument.bidBook.ali.Insert(0, value2);
+				instrument.bidBook.Bids.Insert(0, value2);
 			}
 			// These reads assume both sides came back non-empty; an empty asks or bids array
 			// throws here, and the exception leaves this method because no handler surrounds it.
-			instrument.askPrice = instrument.bidBook.alj[0].X;
-			instrument.askSize = instrument.bidBook.alj[0].Y;
-			instrument.bidPrice = instrument.bidBook.ali[0].X;
-			instrument.bidSize = instrument.bidBook.ali[0].Y;
+			instrument.askPrice = instrument.bidBook.Asks[0].X;
+			instrument.askSize = instrument.bidBook.Asks[0].Y;
+			instrument.bidPrice = instrument.bidBook.Bids[0].X;
+			instrument.bidSize = instrument.bidBook.Bids[0].Y;
 			instrument.bidTime = DateTime.Now;
 			instrument.askTime = DateTime.Now;
 			BookChanged?.Invoke(this, instrument);
@@ -202,7 +202,7 @@ internal sealed class OrderBookFeed : ClientBase
 						Point2D level = new Point2D(double.Parse((string)entry[StringTable.ye(-473052005)]), double.Parse((string)entry[StringTable.ye(-473051992)]), i.ToString());
 						// The second argument picks the side: 0 for the first array, 1 for the
 						// second.
-						item.bidBook.aln(level, 0, item.tickSize);
+						item.bidBook.UpdateLevel(level, 0, item.tickSize);
 					}
 				}
 				if (secondLevels != null)
@@ -211,17 +211,17 @@ internal sealed class OrderBookFeed : ClientBase
 					{
 						JsonObject entry2 = (JsonObject)secondLevels[j];
 						Point2D level2 = new Point2D(double.Parse((string)entry2[StringTable.ye(-473052005)]), double.Parse((string)entry2[StringTable.ye(-473051992)]), j.ToString());
-						item.bidBook.aln(level2, 1, item.tickSize);
+						item.bidBook.UpdateLevel(level2, 1, item.tickSize);
 					}
 				}
 				// With either side empty the old top-of-book values stay in place, so the
 				// comparison below sees no change and no event is raised.
-				if (item.bidBook.alj.Count > 0 && item.bidBook.ali.Count > 0)
+				if (item.bidBook.Asks.Count > 0 && item.bidBook.Bids.Count > 0)
 				{
-					item.askPrice = item.bidBook.alj[0].X;
-					item.askSize = item.bidBook.alj[0].Y;
-					item.bidPrice = item.bidBook.ali[0].X;
-					item.bidSize = item.bidBook.ali[0].Y;
+					item.askPrice = item.bidBook.Asks[0].X;
+					item.askSize = item.bidBook.Asks[0].Y;
+					item.bidPrice = item.bidBook.Bids[0].X;
+					item.bidSize = item.bidBook.Bids[0].Y;
 					item.bidTime = DateTime.Now;
 					item.askTime = DateTime.Now;
 				}
@@ -330,8 +330,8 @@ internal sealed class OrderBookFeed : ClientBase
 		{
 			foreach (Instrument item in Instruments)
 			{
-				item.bidBook.ali.Clear();
-				item.bidBook.alj.Clear();
+				item.bidBook.Bids.Clear();
+				item.bidBook.Asks.Clear();
 			}
 			AppendLog(StringTable.ye(-473073834));
 			reconnectTimer.Enabled = false;

@@ -185,8 +185,8 @@ internal sealed class QuoteClient : ClientBase
         }
 
         // Reset order book.
-        instrument.bidBook.ali.Clear();
-        instrument.bidBook.alj.Clear();
+        instrument.bidBook.Bids.Clear();
+        instrument.bidBook.Asks.Clear();
 
         // Process-wide settings: they affect every HTTP request in the application, not just this
         // one.
@@ -215,11 +215,11 @@ internal sealed class QuoteClient : ClientBase
                 Point2D entry = new Point2D(double.Parse(order[0].ToString()), double.Parse(order[1].ToString()), i.ToString());
                 // The index string passed as the third value is what the sort below appends as a
                 // tie-breaker.
-                instrument.bidBook.alj.Insert(0, entry);
+                instrument.bidBook.Asks.Insert(0, entry);
             }
 
             // Sort ask entries.
-            instrument.bidBook.alj.Sort((z, x) => string.Compare(z.X.ToString("#0.00000000") + z.Label, x.X.ToString("#0.00000000") + x.Label, StringComparison.Ordinal));
+            instrument.bidBook.Asks.Sort((z, x) => string.Compare(z.X.ToString("#0.00000000") + z.Label, x.X.ToString("#0.00000000") + x.Label, StringComparison.Ordinal));
 
             // Loop through the bid entries.
             JsonArray bid = (JsonArray)obj["bids"];
@@ -228,15 +228,15 @@ internal sealed class QuoteClient : ClientBase
             {
                 JsonArray order = (JsonArray)bid[i];
                 Point2D entry = new Point2D(double.Parse(order[0].ToString()), double.Parse(order[1].ToString()), i.ToString());
-                instrument.bidBook.ali.Insert(0, entry);
+                instrument.bidBook.Bids.Insert(0, entry);
             }
 
             // Index 0 of each side is taken as best price; both sides must hold at least one
             // entry.
-            instrument.askPrice = instrument.bidBook.alj[0].X;
-            instrument.askSize = instrument.bidBook.alj[0].Y;
-            instrument.bidPrice = instrument.bidBook.ali[0].X;
-            instrument.bidSize = instrument.bidBook.ali[0].Y;
+            instrument.askPrice = instrument.bidBook.Asks[0].X;
+            instrument.askSize = instrument.bidBook.Asks[0].Y;
+            instrument.bidPrice = instrument.bidBook.Bids[0].X;
+            instrument.bidSize = instrument.bidBook.Bids[0].Y;
             instrument.bidTime = System.DateTime.Now;
             instrument.askTime = System.DateTime.Now;
 
@@ -351,30 +351,30 @@ internal sealed class QuoteClient : ClientBase
                             {
                                 JsonArray order = (JsonArray)ask[i];
                                 Point2D entry = new Point2D(double.Parse((string)order[0]), double.Parse((string)order[1]), i.ToString());
-                                instrument.bidBook.aln(entry, 0, instrument.tickSize);
+                                instrument.bidBook.UpdateLevel(entry, 0, instrument.tickSize);
                             }
                         }
 
                         if (bid != null)
                         {
                             // Bid levels are applied last-to-first, asks first-to-last; the final
-                            // argument to aln selects the side (0 ask, 1 bid).
+                            // argument to UpdateLevel selects the side (0 ask, 1 bid).
                             for (int i = bid.Length - 1; i >= 0; i--)
                             {
                                 JsonArray order = (JsonArray)bid[i];
                                 Point2D entry = new Point2D(double.Parse((string)order[0]), double.Parse((string)order[1]), i.ToString());
-                                instrument.bidBook.aln(entry, 1, instrument.tickSize);
+                                instrument.bidBook.UpdateLevel(entry, 1, instrument.tickSize);
                             }
                         }
 
                         // An emptied side ends the session; OnClosed then clears all books and the
                         // timer reconnects.
-                        if (instrument.bidBook.alj.Count > 0 && instrument.bidBook.ali.Count > 0)
+                        if (instrument.bidBook.Asks.Count > 0 && instrument.bidBook.Bids.Count > 0)
                         {
-                            instrument.askPrice = instrument.bidBook.alj[0].X;
-                            instrument.askSize = instrument.bidBook.alj[0].Y;
-                            instrument.bidPrice = instrument.bidBook.ali[0].X;
-                            instrument.bidSize = instrument.bidBook.ali[0].Y;
+                            instrument.askPrice = instrument.bidBook.Asks[0].X;
+                            instrument.askSize = instrument.bidBook.Asks[0].Y;
+                            instrument.bidPrice = instrument.bidBook.Bids[0].X;
+                            instrument.bidSize = instrument.bidBook.Bids[0].Y;
                             instrument.bidTime = System.DateTime.Now;
                             instrument.askTime = System.DateTime.Now;
                         }
@@ -427,8 +427,8 @@ internal sealed class QuoteClient : ClientBase
         // Books are cleared on every close so stale levels are never shown after a reconnect.
         foreach (var instrument in Book)
         {
-            instrument.bidBook.ali.Clear();
-            instrument.bidBook.alj.Clear();
+            instrument.bidBook.Bids.Clear();
+            instrument.bidBook.Asks.Clear();
         }
 
         AppendLog("Connection broken.");

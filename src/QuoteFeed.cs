@@ -306,8 +306,8 @@ internal sealed class QuoteFeed : ClientBase
 						JsonArray asks = payload[StringTable.ye(-473046539)] as JsonArray;
 						// Both sides are cleared before refill, so each message replaces the whole
 						// book rather than merging levels.
-						instrument.bidBook.ali.Clear();
-						instrument.bidBook.alj.Clear();
+						instrument.bidBook.Bids.Clear();
+						instrument.bidBook.Asks.Clear();
 						// Level i is [price, size] as strings; level 0 is taken as the top of book
 						// and overwrites bidPrice and bidSize. A missing array or a bad number
 						// throws and the message is only logged.
@@ -315,7 +315,7 @@ internal sealed class QuoteFeed : ClientBase
 						{
 							JsonArray level = (JsonArray)bids[i];
 							Point2D point = new Point2D(double.Parse((string)level[0]), double.Parse((string)level[1]), i.ToString());
-							instrument.bidBook.ali.Add(point);
+							instrument.bidBook.Bids.Add(point);
 							if (i == 0)
 							{
 								instrument.bidPrice = point.X;
@@ -326,8 +326,8 @@ internal sealed class QuoteFeed : ClientBase
 						{
 							JsonArray level = (JsonArray)asks[j];
 							Point2D point = new Point2D(double.Parse((string)level[0]), double.Parse((string)level[1]), j.ToString());
-							// Ask levels go to alj, keeping them apart from the bids in ali.
-							instrument.bidBook.alj.Add(point);
+							// Ask levels go to Asks, keeping them apart from the bids in Bids.
+							instrument.bidBook.Asks.Add(point);
 							if (j == 0)
 							{
 								instrument.askPrice = point.X;
@@ -357,8 +357,8 @@ internal sealed class QuoteFeed : ClientBase
 	{
 		foreach (Instrument instrument in Subscriptions)
 		{
-			instrument.bidBook.ali.Clear();
-			instrument.bidBook.alj.Clear();
+			instrument.bidBook.Bids.Clear();
+			instrument.bidBook.Asks.Clear();
 		}
 		AppendLog(StringTable.ye(-473073834));
 		reconnectTimer.Enabled = false;

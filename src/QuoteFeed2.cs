@@ -188,7 +188,7 @@ internal sealed class QuoteFeed2 : ClientBase
                 // Updates whose sequence number is at or below the snapshot's stored value are
                 // already covered by the last snapshot and are dropped, so replaying queued
                 // messages after a reload does not apply them twice.
-                if (nonceNum <= r.bidBook.all)
+                if (nonceNum <= r.bidBook.count)
                     return;
                 string data = tp[StringTable.ye(-473080946)].ToString();
 
@@ -200,14 +200,14 @@ internal sealed class QuoteFeed2 : ClientBase
                 Double size = double.Parse(arrdata[2]);
                 if (action == StringTable.ye(-473043834))
                 {
-                    Point2D bid_data = r.bidBook.alj.FirstOrDefault((Point2D h) => h.X == price);
+                    Point2D bid_data = r.bidBook.Asks.FirstOrDefault((Point2D h) => h.X == price);
                     if (bid_data != null)
                     {
                         // A size under 1e-8 counts as zero and removes the level; a price that
                         // appears only with zero size is ignored rather than inserted.
                         if (size < 1e-8)
                         {
-                            r.bidBook.alj.Remove(bid_data);
+                            r.bidBook.Asks.Remove(bid_data);
                         }
                         else
                         {
@@ -225,25 +225,25 @@ internal sealed class QuoteFeed2 : ClientBase
                         // before the first entry priced above it, or at the end when none is.
                         // Inserting 101 into 100, 102 gives 100, 101, 102.
                         int i = 0;
-                        for (i = 0; i < r.bidBook.alj.Count; i++)
+                        for (i = 0; i < r.bidBook.Asks.Count; i++)
                         {
-                            if (r.bidBook.alj[i].X > price)
+                            if (r.bidBook.Asks[i].X > price)
                                 break;
                         }
-                        r.bidBook.alj.Insert(i, bid_data);
+                        r.bidBook.Asks.Insert(i, bid_data);
                     }
                     // After a change to the first list the ask price and size are recomputed from
                     // the book, so the quote compare below sees the new values.
-                    r.bidBook.alo(out r.askPrice, out r.askSize);
+                    r.bidBook.BestAsk(out r.askPrice, out r.askSize);
                 }
                 if (action == StringTable.ye(-473043824))
                 {
-                    Point2D ask_data = r.bidBook.ali.FirstOrDefault((Point2D h) => h.X == price);
+                    Point2D ask_data = r.bidBook.Bids.FirstOrDefault((Point2D h) => h.X == price);
                     if (ask_data != null)
                     {
                         if (size < 1e-8)
                         {
-                            r.bidBook.ali.Remove(ask_data);
+                            r.bidBook.Bids.Remove(ask_data);
                         }
                         else
                         {
@@ -261,16 +261,16 @@ internal sealed class QuoteFeed2 : ClientBase
                         // before the first entry priced below it. Inserting 101 into 102, 100
                         // gives 102, 101, 100.
                         int i = 0;
-                        for (i = 0; i < r.bidBook.ali.Count; i++)
+                        for (i = 0; i < r.bidBook.Bids.Count; i++)
                         {
-                            if (r.bidBook.ali[i].X < price)
+                            if (r.bidBook.Bids[i].X < price)
                                 break;
                         }
-                        r.bidBook.ali.Insert(i, ask_data);
+                        r.bidBook.Bids.Insert(i, ask_data);
                     }
                     // After a change to the second list the bid price and size are recomputed from
                     // the book.
-                    r.bidBook.aln(out r.bidPrice, out r.bidSize);
+                    r.bidBook.BestBid(out r.bidPrice, out r.bidSize);
                 }
             }
             if (add == StringTable.ye(-473081741))
@@ -332,8 +332,8 @@ internal sealed class QuoteFeed2 : ClientBase
         // when instruments are subscribed again.
         foreach (Instrument r in this.Instruments)
         {
-            r.bidBook.ali.Clear();
-            r.bidBook.alj.Clear();
+            r.bidBook.Bids.Clear();
+            r.bidBook.Asks.Clear();
         }
         AddLog(StringTable.ye(-473073834));
         reconnectTimer.Enabled = false;
@@ -355,8 +355,8 @@ internal sealed class QuoteFeed2 : ClientBase
     {
         foreach (Instrument by in this.Instruments)
         {
-            by.bidBook.ali.Clear();
-            by.bidBook.alj.Clear();
+            by.bidBook.Bids.Clear();
+            by.bidBook.Asks.Clear();
         }
         AddLog(StringTable.ye(-473073854) + r.Exception.Message);
     }
@@ -482,8 +482,8 @@ internal sealed class QuoteFeed2 : ClientBase
     {
         AddLog(StringTable.ye(-473079886) + a.Name + StringTable.ye(-473079916));
 
-        a.bidBook.ali.Clear();
-        a.bidBook.alj.Clear();
+        a.bidBook.Bids.Clear();
+        a.bidBook.Asks.Clear();
 
         string URL = StringTable.ye(-473043740);
 
@@ -508,7 +508,7 @@ internal sealed class QuoteFeed2 : ClientBase
 
             // The snapshot's sequence number is stored so that later stream updates at or below it
             // are skipped.
-            a.bidBook.all = long.Parse(tp[StringTable.ye(-473080929)].ToString());
+            a.bidBook.count = long.Parse(tp[StringTable.ye(-473080929)].ToString());
             {
                 // Snapshot levels are appended in the order received, since the stream handler
                 // expects the first list to rise in price and the second to fall.
@@ -518,9 +518,9 @@ internal sealed class QuoteFeed2 : ClientBase
                     JsonArray oa = (JsonArray)ask_objs[i];
                     o.X = double.Parse(oa[0].ToString());
                     o.Y = double.Parse(oa[1].ToString());
-                    a.bidBook.ali.Add(o);
+                    a.bidBook.Bids.Add(o);
                 }
-                a.bidBook.aln(out a.bidPrice, out a.bidSize);
+                a.bidBook.BestBid(out a.bidPrice, out a.bidSize);
             }
             {
                 for (int i = 0; i < bid_objs.Count; i++)
@@ -529,9 +529,9 @@ internal sealed class QuoteFeed2 : ClientBase
                     JsonArray oa = (JsonArray)bid_objs[i];
                     o.X = double.Parse(oa[0].ToString());
                     o.Y = double.Parse(oa[1].ToString());
-                    a.bidBook.alj.Add(o);
+                    a.bidBook.Asks.Add(o);
                 }
-                a.bidBook.alo(out a.askPrice, out a.askSize);
+                a.bidBook.BestAsk(out a.askPrice, out a.askSize);
             }
         }
         else
@@ -570,8 +570,8 @@ internal sealed class QuoteFeed2 : ClientBase
         Instrument r = this.FindInstrument(a);
         if (r == null)
             return;
-        r.bidBook.ali.Clear();
-        r.bidBook.alj.Clear();
+        r.bidBook.Bids.Clear();
+        r.bidBook.Asks.Clear();
 
         string @as = StringTable.ye(-473077562) + r.UnicId.ToString() + StringTable.ye(-473082299) + r.Name + StringTable.ye(-473081458);
         this.AddLog(StringTable.ye(-473079150) + r.Name + StringTable.ye(-473079916));

@@ -333,8 +333,8 @@ sealed class QuoteFeedClient2:ClientBase
         // this handler for about 2N seconds, counting the one-second pause inside SubscribeSymbol.
         foreach (Instrument b in Options)
         {
-            b.bidBook.ali.Clear();
-            b.bidBook.alj.Clear();
+            b.bidBook.Bids.Clear();
+            b.bidBook.Asks.Clear();
             System.Threading.Thread.Sleep(1000);
             SubscribeSymbol(b.Name);
         }
@@ -350,8 +350,8 @@ sealed class QuoteFeedClient2:ClientBase
     {
         foreach (Instrument b in Options)
         {
-            b.bidBook.ali.Clear();
-            b.bidBook.alj.Clear();
+            b.bidBook.Bids.Clear();
+            b.bidBook.Asks.Clear();
         }
 
         WriteLog("WebSocket connection closed");
@@ -376,8 +376,8 @@ sealed class QuoteFeedClient2:ClientBase
     {
         foreach (Instrument b in Options)
         {
-            b.bidBook.ali.Clear();
-            b.bidBook.alj.Clear();
+            b.bidBook.Bids.Clear();
+            b.bidBook.Asks.Clear();
         }
 
         WriteLog("WebSocket error! :"+r.Exception.Message);
@@ -547,8 +547,8 @@ sealed class QuoteFeedClient2:ClientBase
 
                     // Both sides are rebuilt from scratch on every message, so each update is
                     // treated as a full snapshot, not a delta.
-                    b.bidBook.ali.Clear();
-                    b.bidBook.alj.Clear();
+                    b.bidBook.Bids.Clear();
+                    b.bidBook.Asks.Clear();
 
                     if (bids1 != null)
                     {
@@ -561,7 +561,7 @@ sealed class QuoteFeedClient2:ClientBase
                             // the half-filled book.
                             var bid = new Point2D(double.Parse(b1[0].ToString()), double.Parse(b1[1].ToString()), i.ToString());
 
-                            b.bidBook.ali.Add(bid);
+                            b.bidBook.Bids.Add(bid);
                         }
                     }
 
@@ -573,19 +573,19 @@ sealed class QuoteFeedClient2:ClientBase
 
                             var ask = new Point2D(double.Parse(b1[0].ToString()), double.Parse(b1[1].ToString()), i.ToString());
 
-                            b.bidBook.alj.Add(ask);
+                            b.bidBook.Asks.Add(ask);
                         }
                     }
 
                     // Top of book is taken from element 0 of each list, so the feed's own order is
                     // trusted as best-first. If either side is empty the old prices and sizes stay
                     // in place and only a log line is written.
-                    if (b.bidBook.alj.Count > 0 && b.bidBook.ali.Count > 0)
+                    if (b.bidBook.Asks.Count > 0 && b.bidBook.Bids.Count > 0)
                     {
-                        b.askPrice = b.bidBook.alj[0].X;
-                        b.askSize = b.bidBook.alj[0].Y;
-                        b.bidPrice = b.bidBook.ali[0].X;
-                        b.bidSize = b.bidBook.ali[0].Y;
+                        b.askPrice = b.bidBook.Asks[0].X;
+                        b.askSize = b.bidBook.Asks[0].Y;
+                        b.bidPrice = b.bidBook.Bids[0].X;
+                        b.bidSize = b.bidBook.Bids[0].Y;
                          b.bidTime = DateTime.Now;
                          b.askTime = DateTime.Now;
                     }
@@ -671,8 +671,8 @@ sealed class QuoteFeedClient2:ClientBase
         if (bm == null)
             return;
 
-        bm.bidBook.ali.Clear();
-        bm.bidBook.alj.Clear();
+        bm.bidBook.Bids.Clear();
+        bm.bidBook.Asks.Clear();
         // The description is set before the send and is not cleared here, so it keeps this text
         // after a successful subscribe.
         bm.description = "subscribe for " + bm.Name + " failed. calling subscribe again.";
@@ -694,8 +694,8 @@ sealed class QuoteFeedClient2:ClientBase
         if (bm == null)
             return;
 
-        bm.bidBook.ali.Clear();
-        bm.bidBook.alj.Clear();
+        bm.bidBook.Bids.Clear();
+        bm.bidBook.Asks.Clear();
         string a3 = "{\"uid\":\"" + (bm.UnicId + 1) + "\",\"name\":\"unscribe\",\"topics\":[\"" + bm.Name + "\"],\"timestamp\":" + Timestamp() + "}";
         webSocket.Send(a3);
     }

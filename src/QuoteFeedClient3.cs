@@ -473,7 +473,7 @@ internal sealed class QuoteFeedClient3 : ClientBase
 									// A full QUOTE snapshot replaces the bid book, and level 0
 									// becomes the best bid; AVAILABLE does the same for the ask
 									// side, which is also kept inside bidBook.
-									instrument.bidBook.ali.Clear();
+									instrument.bidBook.Bids.Clear();
 									for (int k = 0; k < jsonArray4.Count; k++)
 									{
 										JsonArray jsonArray5 = (JsonArray)jsonArray4[k];
@@ -483,7 +483,7 @@ internal sealed class QuoteFeedClient3 : ClientBase
 											Y = double.Parse((string)jsonArray5[1]),
 											Label = k.ToString()
 										};
-										instrument.bidBook.ali.Add(point);
+										instrument.bidBook.Bids.Add(point);
 										if (k == 0)
 										{
 											instrument.bidPrice = point.X;
@@ -494,7 +494,7 @@ internal sealed class QuoteFeedClient3 : ClientBase
 								}
 								else if (name.ToString() == "SubscriptionDepthUpdate_AVAILABLE")
 								{
-									instrument.bidBook.alj.Clear();
+									instrument.bidBook.Asks.Clear();
 									for (int l = 0; l < jsonArray4.Count; l++)
 									{
 										JsonArray jsonArray6 = (JsonArray)jsonArray4[l];
@@ -504,7 +504,7 @@ internal sealed class QuoteFeedClient3 : ClientBase
 											Y = double.Parse((string)jsonArray6[1]),
 											Label = l.ToString()
 										};
-										instrument.bidBook.alj.Add(point2);
+										instrument.bidBook.Asks.Add(point2);
 										if (l == 0)
 										{
 											instrument.askPrice = point2.X;
@@ -526,10 +526,10 @@ internal sealed class QuoteFeedClient3 : ClientBase
 											Y = num4
 										};
 										// Incremental best updates are merged into the existing
-										// book by aln; the second argument is 1 for the QUOTE side
+										// book by UpdateLevel; the second argument is 1 for the QUOTE side
 										// and 0 for the AVAILABLE side, with the instrument's
 										// tickSize.
-										instrument.bidBook.aln(point3, 1, instrument.tickSize);
+										instrument.bidBook.UpdateLevel(point3, 1, instrument.tickSize);
 									}
 								}
 								else if (name.ToString() == "SubscriptionUpdate_BEST_AVAILABLE")
@@ -544,7 +544,7 @@ internal sealed class QuoteFeedClient3 : ClientBase
 											X = num5,
 											Y = num6
 										};
-										instrument.bidBook.aln(point4, 0, instrument.tickSize);
+										instrument.bidBook.UpdateLevel(point4, 0, instrument.tickSize);
 									}
 								}
 							}
@@ -552,19 +552,19 @@ internal sealed class QuoteFeedClient3 : ClientBase
 						// Both books are cut to at most Revision levels, so Revision acts as the
 						// depth limit; a Revision of 0 empties both books and always takes the
 						// resubscribe branch below.
-						int value = (instrument.bidBook.ali.Count > this.Revision) ? this.Revision : instrument.bidBook.ali.Count;
-						instrument.bidBook.ali = instrument.bidBook.ali.GetRange(0, value);
-						value = ((instrument.bidBook.alj.Count > this.Revision) ? this.Revision : instrument.bidBook.alj.Count);
-						instrument.bidBook.alj = instrument.bidBook.alj.GetRange(0, value);
+						int value = (instrument.bidBook.Bids.Count > this.Revision) ? this.Revision : instrument.bidBook.Bids.Count;
+						instrument.bidBook.Bids = instrument.bidBook.Bids.GetRange(0, value);
+						value = ((instrument.bidBook.Asks.Count > this.Revision) ? this.Revision : instrument.bidBook.Asks.Count);
+						instrument.bidBook.Asks = instrument.bidBook.Asks.GetRange(0, value);
 						// A book is treated as bad when either side is empty or the top bid is
 						// above the top ask; quotes are zeroed, listeners are told once, and the
 						// instrument is resubscribed to get a fresh snapshot. This runs for every
 						// non-ping message that reaches here, so an update that touches only one
 						// side can still trigger it if the other side is empty.
-						if (instrument.bidBook.ali.Count == 0 || instrument.bidBook.alj.Count == 0 || instrument.bidBook.ali[0].X > instrument.bidBook.alj[0].X)
+						if (instrument.bidBook.Bids.Count == 0 || instrument.bidBook.Asks.Count == 0 || instrument.bidBook.Bids[0].X > instrument.bidBook.Asks[0].X)
 						{
-							instrument.bidBook.alj.Clear();
-							instrument.bidBook.ali.Clear();
+							instrument.bidBook.Asks.Clear();
+							instrument.bidBook.Bids.Clear();
 							instrument.bidPrice = 0.0;
 							instrument.bidSize = 0.0;
 							instrument.bidTime = DateTime.Now;
@@ -581,12 +581,12 @@ internal sealed class QuoteFeedClient3 : ClientBase
 						}
 						else
 						{
-							if (instrument.bidBook.alj.Count > 0 && instrument.bidBook.ali.Count > 0)
+							if (instrument.bidBook.Asks.Count > 0 && instrument.bidBook.Bids.Count > 0)
 							{
-								instrument.askPrice = instrument.bidBook.alj[0].X;
-								instrument.askSize = instrument.bidBook.alj[0].Y;
-								instrument.bidPrice = instrument.bidBook.ali[0].X;
-								instrument.bidSize = instrument.bidBook.ali[0].Y;
+								instrument.askPrice = instrument.bidBook.Asks[0].X;
+								instrument.askSize = instrument.bidBook.Asks[0].Y;
+								instrument.bidPrice = instrument.bidBook.Bids[0].X;
+								instrument.bidSize = instrument.bidBook.Bids[0].Y;
 								instrument.bidTime = DateTime.Now;
 								instrument.askTime = DateTime.Now;
 								QuoteHandler handler2 = this.instrumentUpdated;
@@ -614,8 +614,8 @@ internal sealed class QuoteFeedClient3 : ClientBase
 		foreach (Instrument instrument in this.Instruments)
 		{
 			instrument.description = string.Empty;
-			instrument.bidBook.ali.Clear();
-			instrument.bidBook.alj.Clear();
+			instrument.bidBook.Bids.Clear();
+			instrument.bidBook.Asks.Clear();
 		}
 		this.Log("WebSock OnClose");
 		this.reconnectTimer.Enabled = false;
@@ -639,8 +639,8 @@ internal sealed class QuoteFeedClient3 : ClientBase
 	{
 		foreach (Instrument instrument in this.Instruments)
 		{
-			instrument.bidBook.ali.Clear();
-			instrument.bidBook.alj.Clear();
+			instrument.bidBook.Bids.Clear();
+			instrument.bidBook.Asks.Clear();
 		}
 		this.Log("WebSock OnError " + e.Exception.Message);
 	}
@@ -734,8 +734,8 @@ internal sealed class QuoteFeedClient3 : ClientBase
 		{
 			return;
 		}
-		instrument.bidBook.ali.Clear();
-		instrument.bidBook.alj.Clear();
+		instrument.bidBook.Bids.Clear();
+		instrument.bidBook.Asks.Clear();
 
 		// description holds the snapshot subscription id; it starts as UnicId and is replaced when
 		// the broker confirms the subscription.
@@ -757,8 +757,8 @@ internal sealed class QuoteFeedClient3 : ClientBase
 		{
 			return;
 		}
-		instrument.bidBook.ali.Clear();
-		instrument.bidBook.alj.Clear();
+		instrument.bidBook.Bids.Clear();
+		instrument.bidBook.Asks.Clear();
 		// The unsubscribe request sends symbolCode as the subscriptionId, then asks for the live
 		// channel again.
 		string text = ",[1,\"WelleMex-SSL\",\"unns\",{\"subscriptionId\":\"" + instrument.symbolCode;

@@ -132,8 +132,8 @@ internal sealed class QuoteFeedClient4 : ClientBase
         //Send subscriptions
         foreach (Instrument prod in this.Account)
         {
-            prod.bidBook.ali.Clear();
-            prod.bidBook.alj.Clear();
+            prod.bidBook.Bids.Clear();
+            prod.bidBook.Asks.Clear();
             this.ResubscribeInstrument(prod.Name);
         }
     }
@@ -214,11 +214,11 @@ internal sealed class QuoteFeedClient4 : ClientBase
 
                         if (((object)innerInfo[StringTable.ye(-473052692)]).ToString() == StringTable.ye(-473050542))
                         {
-                            book.bidBook.alj.Add(level);
+                            book.bidBook.Asks.Add(level);
                         }
                         else
                         {
-                            book.bidBook.ali.Add(level);
+                            book.bidBook.Bids.Add(level);
                         }
                     }
 
@@ -226,8 +226,8 @@ internal sealed class QuoteFeedClient4 : ClientBase
                     // and is published, not only the pairs that were in the message.
                     foreach (Instrument bRef in this.Account)
                     {
-                        bRef.bidBook.aln(out bRef.bidPrice, out bRef.bidSize);
-                        bRef.bidBook.alo(out bRef.askPrice, out bRef.askSize);
+                        bRef.bidBook.BestBid(out bRef.bidPrice, out bRef.bidSize);
+                        bRef.bidBook.BestAsk(out bRef.askPrice, out bRef.askSize);
                         if (this.InstrumentUpdated != null)
                         {
                             this.InstrumentUpdated(this, bRef);
@@ -261,7 +261,7 @@ internal sealed class QuoteFeedClient4 : ClientBase
                         // Deltas are dropped until both sides hold snapshot levels. This returns
                         // from the whole handler, so later entries in the same message are skipped
                         // too.
-                        if (book != null && (book.bidBook.ali.Count == 0 || book.bidBook.alj.Count == 0))
+                        if (book != null && (book.bidBook.Bids.Count == 0 || book.bidBook.Asks.Count == 0))
                         {
                             return;
                         }
@@ -291,13 +291,13 @@ internal sealed class QuoteFeedClient4 : ClientBase
                         // other side keeps its earlier values.
                         if (((object)levelInfo[StringTable.ye(-473052692)]).ToString() == StringTable.ye(-473050542))
                         {
-                            book.bidBook.aln(1, levelId, size, price, action, true);
-                            book.bidBook.alo(out book.askPrice, out book.askSize);
+                            book.bidBook.ApplyUpdate(1, levelId, size, price, action, true);
+                            book.bidBook.BestAsk(out book.askPrice, out book.askSize);
                         }
                         else
                         {
-                            book.bidBook.aln(0, levelId, size, price, action, true);
-                            book.bidBook.aln(out book.bidPrice, out book.bidSize);
+                            book.bidBook.ApplyUpdate(0, levelId, size, price, action, true);
+                            book.bidBook.BestBid(out book.bidPrice, out book.bidSize);
                         }
 
                         // An ask below the bid is logged and this client's socket is closed;
@@ -338,8 +338,8 @@ internal sealed class QuoteFeedClient4 : ClientBase
         foreach (Instrument prod in this.Account)
         {
             // Books are cleared on close so no stale levels survive into the next session.
-            prod.bidBook.ali.Clear();
-            prod.bidBook.alj.Clear();
+            prod.bidBook.Bids.Clear();
+            prod.bidBook.Asks.Clear();
         }
 
         this.AppendLog("Closed!");
@@ -364,8 +364,8 @@ internal sealed class QuoteFeedClient4 : ClientBase
         foreach (Instrument prod in this.Account)
         {
             // An error only clears the books; reconnecting depends on a Closed event or the timer.
-            prod.bidBook.ali.Clear();
-            prod.bidBook.alj.Clear();
+            prod.bidBook.Bids.Clear();
+            prod.bidBook.Asks.Clear();
         }
 
         this.AppendLog("Error! " + e.Exception.Message);
@@ -471,8 +471,8 @@ internal sealed class QuoteFeedClient4 : ClientBase
             return;
         }
 
-        refBook.bidBook.ali.Clear();
-        refBook.bidBook.alj.Clear();
+        refBook.bidBook.Bids.Clear();
+        refBook.bidBook.Asks.Clear();
 
         // Sends on this client's socket, so this must run only after LocalReconnect has created and
         // opened it.
@@ -491,8 +491,8 @@ internal sealed class QuoteFeedClient4 : ClientBase
             return;
         }
 
-        refBook.bidBook.ali.Clear();
-        refBook.bidBook.alj.Clear();
+        refBook.bidBook.Bids.Clear();
+        refBook.bidBook.Asks.Clear();
 
         string subscribe = string.Empty;
         // Subscribes to a single channel named after the pair; ResubscribeInstrument sends two

@@ -374,15 +374,15 @@ internal sealed class QuoteSocketClient : ClientBase
 					JsonArray jsonArray2 = jsonObject4[StringTable.ye(-473046539)] as JsonArray;
 					// Both sides are cleared before refilling, so a parse failure midway leaves a
 					// partial book until the next message.
-					item.bidBook.ali.Clear();
-					item.bidBook.alj.Clear();
+					item.bidBook.Bids.Clear();
+					item.bidBook.Asks.Clear();
 					// Reads at most 20 levels per side; a message with fewer entries fills only
 					// the levels it carries.
 					for (int level = 0; level < 20 && level < jsonArray.Count; level++)
 					{
 						JsonArray jsonArray3 = (JsonArray)jsonArray[level];
 						Point2D item2 = new Point2D(double.Parse((string)jsonArray3[0]), double.Parse((string)jsonArray3[1]), level.ToString());
-						item.bidBook.ali.Add(item2);
+						item.bidBook.Bids.Add(item2);
 						if (level == 0)
 						{
 							item.bidPrice = item2.X;
@@ -393,7 +393,7 @@ internal sealed class QuoteSocketClient : ClientBase
 					{
 						JsonArray jsonArray4 = (JsonArray)jsonArray2[i];
 						Point2D item3 = new Point2D(double.Parse((string)jsonArray4[0]), double.Parse((string)jsonArray4[1]), i.ToString());
-						item.bidBook.alj.Add(item3);
+						item.bidBook.Asks.Add(item3);
 						if (i == 0)
 						{
 							item.askPrice = item3.X;
@@ -425,8 +425,8 @@ internal sealed class QuoteSocketClient : ClientBase
 			// Clearing description stops book messages from matching until Subscribe sets it again
 			// on the next open.
 			item.description = string.Empty;
-			item.bidBook.ali.Clear();
-			item.bidBook.alj.Clear();
+			item.bidBook.Bids.Clear();
+			item.bidBook.Asks.Clear();
 		}
 		Log(StringTable.ye(-473073834));
 		reconnectTimer.Enabled = false;
@@ -450,8 +450,8 @@ internal sealed class QuoteSocketClient : ClientBase
 	{
 		foreach (Instrument item in Instruments)
 		{
-			item.bidBook.ali.Clear();
-			item.bidBook.alj.Clear();
+			item.bidBook.Bids.Clear();
+			item.bidBook.Asks.Clear();
 		}
 		Log(StringTable.ye(-473073854) + e.Exception.Message);
 	}
@@ -530,8 +530,8 @@ internal sealed class QuoteSocketClient : ClientBase
 		{
 			// The stored book is emptied before sending, so no old levels remain when the new
 			// stream starts.
-			instrument.bidBook.ali.Clear();
-			instrument.bidBook.alj.Clear();
+			instrument.bidBook.Bids.Clear();
+			instrument.bidBook.Asks.Clear();
 			string text = StringTable.ye(-473075327) + instrument.Name;
 			// The book channel text is kept in description because OnMessageReceived matches book
 			// messages against it and Unsubscribe resends it.
@@ -552,8 +552,8 @@ internal sealed class QuoteSocketClient : ClientBase
 		Instrument instrument = FindInstrument(name);
 		if (instrument != null)
 		{
-			instrument.bidBook.ali.Clear();
-			instrument.bidBook.alj.Clear();
+			instrument.bidBook.Bids.Clear();
+			instrument.bidBook.Asks.Clear();
 			// Only the book channel stored in description is sent; after OnClosed clears it, the
 			// message carries an empty channel.
 			string msg = StringTable.ye(-473076097) + instrument.description + StringTable.ye(-473076149);

@@ -140,8 +140,8 @@ internal sealed class SocketFeed : ClientBase, ClientDepth
         // rebuilds the books from fresh snapshots.
         foreach (Instrument symbolInfo in Profile)
         {
-            symbolInfo.bidBook.ali.Clear();
-            symbolInfo.bidBook.alj.Clear();
+            symbolInfo.bidBook.Bids.Clear();
+            symbolInfo.bidBook.Asks.Clear();
 
             Subscribe(symbolInfo.Name);
         }
@@ -230,7 +230,7 @@ internal sealed class SocketFeed : ClientBase, ClientDepth
                             // Each message replaces that side of the book wholesale rather than
                             // merging levels; a side missing from the message keeps its old levels
                             // and best price.
-                            symbolInfo.bidBook.ali.Clear();
+                            symbolInfo.bidBook.Bids.Clear();
                             // Depth is capped at Attempts levels. If Attempts is zero or less, no
                             // level is stored and the best bid and size stay at their previous
                             // values. For example, with 20 levels sent and Attempts of 5, only
@@ -245,7 +245,7 @@ internal sealed class SocketFeed : ClientBase, ClientDepth
                                 double quantity = n.ToDouble();
 
                                 var entry = new Point2D(price, quantity, i.ToString());
-                                symbolInfo.bidBook.ali.Add(entry);
+                                symbolInfo.bidBook.Bids.Add(entry);
 
                                 // Level 0 is taken as the best price, so this relies on the server
                                 // sending bids best first.
@@ -259,7 +259,7 @@ internal sealed class SocketFeed : ClientBase, ClientDepth
 
                         if (asksArray != null)
                         {
-                            symbolInfo.bidBook.alj.Clear();
+                            symbolInfo.bidBook.Asks.Clear();
                             for (int i = 0; i < Math.Min(asksArray.Length, Attempts); i++)
                             {
                                 var summary = (Jayrock.Json.JsonArray)asksArray[i];
@@ -270,7 +270,7 @@ internal sealed class SocketFeed : ClientBase, ClientDepth
                                 double quantity = n.ToDouble();
 
                                 var entry = new Point2D(price, quantity, i.ToString());
-                                symbolInfo.bidBook.alj.Add(entry);
+                                symbolInfo.bidBook.Asks.Add(entry);
 
                                 if (i == 0)
                                 {
@@ -301,8 +301,8 @@ internal sealed class SocketFeed : ClientBase, ClientDepth
     {
         foreach (Instrument symbolInfo in Profile)
         {
-            symbolInfo.bidBook.ali.Clear();
-            symbolInfo.bidBook.alj.Clear();
+            symbolInfo.bidBook.Bids.Clear();
+            symbolInfo.bidBook.Asks.Clear();
         }
         AppendLog(StringTable.ye(-473073834));
 
@@ -330,8 +330,8 @@ internal sealed class SocketFeed : ClientBase, ClientDepth
     {
         foreach (Instrument symbolInfo in Profile)
         {
-            symbolInfo.bidBook.ali.Clear();
-            symbolInfo.bidBook.alj.Clear();
+            symbolInfo.bidBook.Bids.Clear();
+            symbolInfo.bidBook.Asks.Clear();
         }
 
         AppendLog(StringTable.ye(-473073854) + e.Exception.Message);
@@ -418,8 +418,8 @@ internal sealed class SocketFeed : ClientBase, ClientDepth
         {
             return;
         }
-        symbolInfo.bidBook.ali.Clear();
-        symbolInfo.bidBook.alj.Clear();
+        symbolInfo.bidBook.Bids.Clear();
+        symbolInfo.bidBook.Asks.Clear();
         // The channel id is stored in description so that Unsubscribe can send the same id later.
         // Two requests are sent per instrument, the book and the trade feeds, both under that id.
         string chanId = StringTable.ye(-473079420) + symbolInfo.Name;
@@ -442,8 +442,8 @@ internal sealed class SocketFeed : ClientBase, ClientDepth
         {
             return;
         }
-        symbolInfo.bidBook.ali.Clear();
-        symbolInfo.bidBook.alj.Clear();
+        symbolInfo.bidBook.Bids.Clear();
+        symbolInfo.bidBook.Asks.Clear();
         string req2 = StringTable.ye(-473080283) + symbolInfo.Name + StringTable.ye(-473080214) + symbolInfo.description + StringTable.ye(-473049625);
         sendWs.Send(req2);
         req2 = StringTable.ye(-473080283) + symbolInfo.Name + StringTable.ye(-473080255) + symbolInfo.description + StringTable.ye(-473049625);

@@ -110,8 +110,8 @@ internal sealed class StreamClient : ClientBase
         // subscriptions; books are cleared so no levels from the old connection remain.
         foreach (Instrument current in State)
         {
-            current.bidBook.ali.Clear();
-            current.bidBook.alj.Clear();
+            current.bidBook.Bids.Clear();
+            current.bidBook.Asks.Clear();
             Subscribe(current.Name);
         }
     }
@@ -184,7 +184,7 @@ internal sealed class StreamClient : ClientBase
                     JsonArray asks = jsonObject[StringTable.ye(-473046539)] as JsonArray;
                     if (bids != null)
                     {
-                        current.bidBook.ali.Clear();
+                        current.bidBook.Bids.Clear();
                         int i = 0;
                         // Only the first RetryCount levels are kept, so the value doubles as book
                         // depth here; with RetryCount at zero or below the book stays empty and
@@ -196,7 +196,7 @@ internal sealed class StreamClient : ClientBase
                             double levelPrice = jsonNumber.ToDouble();
                             jsonNumber = (JsonNumber)row[1];
                             Point2D level = new Point2D(levelPrice, jsonNumber.ToDouble(), i.ToString());
-                            current.bidBook.ali.Add(level);
+                            current.bidBook.Bids.Add(level);
                             // Level 0 is taken as the best bid, which relies on the server sending
                             // bids best-first; the label passed to Point2D is the level index as
                             // text.
@@ -210,9 +210,9 @@ internal sealed class StreamClient : ClientBase
                     }
                     if (asks != null)
                     {
-                        // The asks go into alj of the same bidBook object, so ali holds bids and
-                        // alj holds asks for one instrument.
-                        current.bidBook.alj.Clear();
+                        // The asks go into Asks of the same bidBook object, so Bids holds bids and
+                        // Asks holds asks for one instrument.
+                        current.bidBook.Asks.Clear();
                         int j = 0;
                         while (j < Math.Min(asks.Length, RetryCount))
                         {
@@ -221,7 +221,7 @@ internal sealed class StreamClient : ClientBase
                             double levelPrice = jsonNumber.ToDouble();
                             jsonNumber = (JsonNumber)row[1];
                             Point2D level = new Point2D(levelPrice, jsonNumber.ToDouble(), j.ToString());
-                            current.bidBook.alj.Add(level);
+                            current.bidBook.Asks.Add(level);
                             if (j == 0)
                             {
                                 current.askPrice = level.X;
@@ -253,8 +253,8 @@ internal sealed class StreamClient : ClientBase
     {
         foreach (Instrument current in State)
         {
-            current.bidBook.ali.Clear();
-            current.bidBook.alj.Clear();
+            current.bidBook.Bids.Clear();
+            current.bidBook.Asks.Clear();
         }
         AppendLog(StringTable.ye(-473073834));
         // The timer is stopped first so that only an unexpected close turns it back on.
@@ -279,8 +279,8 @@ internal sealed class StreamClient : ClientBase
         // A socket error clears the books but leaves status and the timer to OnClosed.
         foreach (Instrument current in State)
         {
-            current.bidBook.ali.Clear();
-            current.bidBook.alj.Clear();
+            current.bidBook.Bids.Clear();
+            current.bidBook.Asks.Clear();
         }
         AppendLog(StringTable.ye(-473073854) + e.Exception.Message);
     }
@@ -361,8 +361,8 @@ internal sealed class StreamClient : ClientBase
         {
             return;
         }
-        instrument.bidBook.ali.Clear();
-        instrument.bidBook.alj.Clear();
+        instrument.bidBook.Bids.Clear();
+        instrument.bidBook.Asks.Clear();
         // The channel text is kept in description so Unsubscribe can send the same channel later.
         string text = StringTable.ye(-473079420) + instrument.Name;
         instrument.description = text;
@@ -380,8 +380,8 @@ internal sealed class StreamClient : ClientBase
         {
             return;
         }
-        instrument.bidBook.ali.Clear();
-        instrument.bidBook.alj.Clear();
+        instrument.bidBook.Bids.Clear();
+        instrument.bidBook.Asks.Clear();
         string msg = StringTable.ye(-473080283) + instrument.Name + StringTable.ye(-473080214) + instrument.description + StringTable.ye(-473049625);
         socket.Send(msg);
         msg = StringTable.ye(-473080283) + instrument.Name + StringTable.ye(-473080255) + instrument.description + StringTable.ye(-473049625);

@@ -327,26 +327,26 @@ internal sealed class TradeGateway : GatewayBase
                     JsonArray jsonArray2 = jsonObject[StringTable.ye(-473043834)] as JsonArray;
                     // Both sides are cleared before refilling. If parsing fails part way, the book
                     // is left partially filled, while the quote fields keep their previous values.
-                    instrument.bidBook.ali.Clear();
-                    instrument.bidBook.alj.Clear();
+                    instrument.bidBook.Bids.Clear();
+                    instrument.bidBook.Asks.Clear();
                     // Exactly Depth levels are read from each side. A reply with fewer levels
                     // throws an exception, which is caught and logged, and no quote is raised.
                     for (int j = 0; j < Depth; j++)
                     {
                         JsonObject jsonObject2 = (JsonObject)jsonArray[j];
                         Point2D value = new Point2D(double.Parse(jsonObject2[StringTable.ye(-473043827)].ToString()), double.Parse(jsonObject2[StringTable.ye(-473043599)].ToString()), j.ToString());
-                        instrument.bidBook.ali.Add(value);
+                        instrument.bidBook.Bids.Add(value);
                     }
                     for (int j = 0; j < Depth; j++)
                     {
                         JsonObject jsonObject3 = (JsonObject)jsonArray2[j];
                         Point2D value2 = new Point2D(double.Parse(jsonObject3[StringTable.ye(-473043827)].ToString()), double.Parse(jsonObject3[StringTable.ye(-473043599)].ToString()), j.ToString());
-                        instrument.bidBook.alj.Add(value2);
+                        instrument.bidBook.Asks.Add(value2);
                     }
-                    double d7 = instrument.bidBook.ali[0].X;
-                    double d8 = instrument.bidBook.alj[0].X;
-                    double d9 = instrument.bidBook.ali[0].Y;
-                    double d10 = instrument.bidBook.alj[0].Y;
+                    double d7 = instrument.bidBook.Bids[0].X;
+                    double d8 = instrument.bidBook.Asks[0].X;
+                    double d9 = instrument.bidBook.Bids[0].Y;
+                    double d10 = instrument.bidBook.Asks[0].Y;
                     // A quote is raised only when a change exceeds one tenth of the price tick or
                     // 1E-06 in size. With NumDigits = 2 the price threshold is 10^-3 = 0.001.
                     // Smaller moves keep the old quote and its timestamps.

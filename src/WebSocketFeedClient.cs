@@ -178,7 +178,7 @@ internal sealed class WebSocketFeedClient : ClientBase
                     JsonObject row = (JsonObject)bids[i];
                     double.TryParse(row["Rate"].ToString(), out level.X);
                     double.TryParse(row["Quantity"].ToString(), out level.Y);
-                    instrument.bidBook.aln(level, 0, instrument.tickSize);
+                    instrument.bidBook.UpdateLevel(level, 0, instrument.tickSize);
                 }
                 for (int i = 0; i < Math.Min(1000, asks.Count); i++)
                 {
@@ -186,15 +186,15 @@ internal sealed class WebSocketFeedClient : ClientBase
                     JsonObject row = (JsonObject)asks[i];
                     double.TryParse(row["Rate"].ToString(), out level.X);
                     double.TryParse(row["Quantity"].ToString(), out level.Y);
-                    instrument.bidBook.aln(level, 1, instrument.tickSize);
+                    instrument.bidBook.UpdateLevel(level, 1, instrument.tickSize);
                 }
             }
             if (method == "OrderbookFull")
             {
                 // A full snapshot replaces both sides outright. Clearing first keeps old levels
                 // from mixing with the new list.
-                instrument.bidBook.ali.Clear();
-                instrument.bidBook.alj.Clear();
+                instrument.bidBook.Bids.Clear();
+                instrument.bidBook.Asks.Clear();
                 JsonArray bids = (JsonArray)pair["Buy"];
                 JsonArray asks = (JsonArray)pair["Sell"];
                 for (int i = 0; i < Math.Min(1000, bids.Count); i++)
@@ -203,7 +203,7 @@ internal sealed class WebSocketFeedClient : ClientBase
                     JsonObject row = (JsonObject)bids[i];
                     double.TryParse(row["Rate"].ToString(), out level.X);
                     double.TryParse(row["Quantity"].ToString(), out level.Y);
-                    instrument.bidBook.ali.Add(level);
+                    instrument.bidBook.Bids.Add(level);
                 }
                 for (int i = 0; i < Math.Min(1000, asks.Count); i++)
                 {
@@ -211,17 +211,17 @@ internal sealed class WebSocketFeedClient : ClientBase
                     JsonObject row = (JsonObject)asks[i];
                     double.TryParse(row["Rate"].ToString(), out level.X);
                     double.TryParse(row["Quantity"].ToString(), out level.Y);
-                    instrument.bidBook.alj.Add(level);
+                    instrument.bidBook.Asks.Add(level);
                 }
             }
             // Best bid and ask are taken from element 0 of each side, and only when both sides
             // hold levels. A one-sided book keeps the previous best values and raises no update.
-            if (instrument.bidBook.alj.Count > 0 && instrument.bidBook.ali.Count > 0)
+            if (instrument.bidBook.Asks.Count > 0 && instrument.bidBook.Bids.Count > 0)
             {
-                instrument.askPrice = instrument.bidBook.alj[0].X;
-                instrument.askSize = instrument.bidBook.alj[0].Y;
-                instrument.bidPrice = instrument.bidBook.ali[0].X;
-                instrument.bidSize = instrument.bidBook.ali[0].Y;
+                instrument.askPrice = instrument.bidBook.Asks[0].X;
+                instrument.askSize = instrument.bidBook.Asks[0].Y;
+                instrument.bidPrice = instrument.bidBook.Bids[0].X;
+                instrument.bidSize = instrument.bidBook.Bids[0].Y;
                 // The 1e-10 tolerance absorbs floating-point noise. A move in any one of the four
                 // values counts as a change and stamps both times.
                 bool changed = Math.Abs(instrument.bidPrice - oldBidPrice) > 0.0000000001 || Math.Abs(instrument.askPrice - oldAskPrice) > 0.0000000001 ||
@@ -257,8 +257,8 @@ internal sealed class WebSocketFeedClient : ClientBase
         // are no longer streamed.
         foreach (Instrument instrument in Options)
         {
-            instrument.bidBook.ali.Clear();
-            instrument.bidBook.alj.Clear();
+            instrument.bidBook.Bids.Clear();
+            instrument.bidBook.Asks.Clear();
         }
         AppendLog("disconnected");
         reconnectTimer.Enabled = false;
@@ -281,8 +281,8 @@ internal sealed class WebSocketFeedClient : ClientBase
     {
         foreach (Instrument instrument in Options)
         {
-            instrument.bidBook.ali.Clear();
-            instrument.bidBook.alj.Clear();
+            instrument.bidBook.Bids.Clear();
+            instrument.bidBook.Asks.Clear();
         }
         AppendLog("error" + e.Exception.Message);
     }
@@ -359,8 +359,8 @@ internal sealed class WebSocketFeedClient : ClientBase
         }
         // Both sides are emptied before subscribing, so the next full snapshot is built on an
         // empty book instead of levels left from an earlier session.
-        instrument.bidBook.ali.Clear();
-        instrument.bidBook.alj.Clear();
+        instrument.bidBook.Bids.Clear();
+        instrument.bidBook.Asks.Clear();
         // Each pair uses two request ids: the incremental feed gets 100 + UnicId and the full
         // snapshot gets UnicId. For example, UnicId 7 gives ids 107 and 7. Unsubscribe reuses the
         // 100 + UnicId form.
@@ -377,8 +377,8 @@ internal sealed class WebSocketFeedClient : ClientBase
         {
             return;
         }
-        instrument.bidBook.ali.Clear();
-        instrument.bidBook.alj.Clear();
+        instrument.bidBook.Bids.Clear();
+        instrument.bidBook.Asks.Clear();
         string request = "{\"H\":\"currencyPairsHub\",\"M\":\"UnsubscribeCurrencyPair\",\"A\":[\"" + instrument.Name + "\"],\"I\":" + (100 + instrument.UnicId).ToString() + "}";
         socket.Send(request);
     }
