@@ -1188,30 +1188,30 @@ public sealed partial class ExchangeConnector
             if (series == null)
             {
                 series = new CandleSeries();
-                series.yi = key.Symbol;
-                series.yj = key.Timeframe;
-                series.yk = key.Count;
+                series.Symbol = key.Symbol;
+                series.Timeframe = key.Timeframe;
+                series.Period = key.Count;
                 CandleSeriesList.Add(series);
                 needsFetch = true;
             }
             // The account name is passed to the series only while it still has no candles.
-            if (series.ym.Count == 0)
+            if (series.Candles.Count == 0)
             {
-                series.yp(GetAccountName());
+                series.Account = GetAccountName();
             }
             if (reload)
             {
-                series.ym.Clear();
+                series.Candles.Clear();
             }
-            if (series.ym.Count == 0)
+            if (series.Candles.Count == 0)
             {
                 needsFetch = true;
             }
             else
             {
-                // ym[0] is the newest candle, because FetchCandles inserts at the front. Only
+                // Candles[0] is the newest candle, because FetchCandles inserts at the front. Only
                 // candles after it are requested.
-                dateTime = series.ym[0].time;
+                dateTime = series.Candles[0].time;
                 double minutes = (DateTime.UtcNow - dateTime).TotalMinutes;
                 double hours = (DateTime.UtcNow - dateTime).TotalHours;
                 double days = (DateTime.UtcNow - dateTime).TotalDays;
@@ -1254,7 +1254,7 @@ public sealed partial class ExchangeConnector
 
         /// <summary>
         /// Downloads candles from the exchange's public REST API and adds those newer than the
-        /// series' newest candle at the front, so ym stays ordered newest first. It returns false
+        /// series' newest candle at the front, so Candles stays ordered newest first. It returns false
         /// on a non-200 status or a missing data node, and true otherwise. An exchange with no
         /// branch here returns true without making a request.
         /// </summary>
@@ -1268,17 +1268,17 @@ public sealed partial class ExchangeConnector
             if (series == null)
             {
                 series = new CandleSeries();
-                series.yi = request.Symbol;
-                series.yj = request.Timeframe;
-                series.yk = request.Interval;
+                series.Symbol = request.Symbol;
+                series.Timeframe = request.Timeframe;
+                series.Period = request.Interval;
                 CandleSeriesList.Add(series);
             }
             // Only candles after lastTime are taken, so a fetch that overlaps the cached range
             // adds no duplicates. An empty series takes everything.
             DateTime lastTime = DateTime.MinValue;
-            if (series.ym.Count > 0)
+            if (series.Candles.Count > 0)
             {
-                lastTime = series.ym[0].time;
+                lastTime = series.Candles[0].time;
             }
             if (Exchange == SupportedExhanges.Binance || Exchange == SupportedExhanges.BinanceUSDTFutures)
             {
@@ -1318,10 +1318,10 @@ public sealed partial class ExchangeConnector
                             candle.low = double.Parse(row[3].ToString(), CultureInfo.InvariantCulture);
                             candle.close = double.Parse(row[4].ToString(), CultureInfo.InvariantCulture);
                             candle.volume = double.Parse(row[5].ToString(), CultureInfo.InvariantCulture);
-                            series.ym.Insert(0, candle);
-                            // The count kept by ym is raised by hand on every insert, so the two
+                            series.Candles.Insert(0, candle);
+                            // The count kept by Candles is raised by hand on every insert, so the two
                             // must stay in step.
-                            series.ym.SetCount(series.ym.GetCount() + 1);
+                            series.Candles.SetCount(series.Candles.GetCount() + 1);
                         }
                     }
                     return true;
@@ -1386,8 +1386,8 @@ public sealed partial class ExchangeConnector
                             candle.low = double.Parse(row[2].ToString(), CultureInfo.InvariantCulture);
                             candle.close = double.Parse(row[3].ToString(), CultureInfo.InvariantCulture);
                             candle.volume = double.Parse(row[4].ToString(), CultureInfo.InvariantCulture);
-                            series.ym.Insert(0, candle);
-                            series.ym.SetCount(series.ym.GetCount() + 1);
+                            series.Candles.Insert(0, candle);
+                            series.Candles.SetCount(series.Candles.GetCount() + 1);
                         }
                     }
                     return true;
@@ -1428,8 +1428,8 @@ public sealed partial class ExchangeConnector
                             candle.low = double.Parse(row[4].ToString(), CultureInfo.InvariantCulture);
                             candle.close = double.Parse(row[2].ToString(), CultureInfo.InvariantCulture);
                             candle.volume = double.Parse(row[5].ToString(), CultureInfo.InvariantCulture);
-                            series.ym.Insert(0, candle);
-                            series.ym.SetCount(series.ym.GetCount() + 1);
+                            series.Candles.Insert(0, candle);
+                            series.Candles.SetCount(series.Candles.GetCount() + 1);
                         }
                     }
                     return true;
@@ -1478,8 +1478,8 @@ public sealed partial class ExchangeConnector
                             candle.low = double.Parse(row[StringTable.ye(-473071169)].ToString(), CultureInfo.InvariantCulture);
                             candle.close = double.Parse(row[StringTable.ye(-473060583)].ToString(), CultureInfo.InvariantCulture);
                             candle.volume = double.Parse(row[StringTable.ye(-473054746)].ToString(), CultureInfo.InvariantCulture);
-                            series.ym.Insert(0, candle);
-                            series.ym.SetCount(series.ym.GetCount() + 1);
+                            series.Candles.Insert(0, candle);
+                            series.Candles.SetCount(series.Candles.GetCount() + 1);
                         }
                     }
                     return true;
@@ -1531,8 +1531,8 @@ public sealed partial class ExchangeConnector
                                 candle.low = double.Parse(row[StringTable.ye(-473071169)].ToString(), CultureInfo.InvariantCulture);
                                 candle.close = double.Parse(row[StringTable.ye(-473060583)].ToString(), CultureInfo.InvariantCulture);
                                 candle.volume = double.Parse(row[StringTable.ye(-473054746)].ToString(), CultureInfo.InvariantCulture);
-                                series.ym.Insert(0, candle);
-                                series.ym.SetCount(series.ym.GetCount() + 1);
+                                series.Candles.Insert(0, candle);
+                                series.Candles.SetCount(series.Candles.GetCount() + 1);
                             }
                         }
                     }
@@ -1582,8 +1582,8 @@ public sealed partial class ExchangeConnector
                             candle.low = double.Parse(row[StringTable.ye(-473071169)].ToString(), CultureInfo.InvariantCulture);
                             candle.close = double.Parse(row[StringTable.ye(-473060583)].ToString(), CultureInfo.InvariantCulture);
                             candle.volume = double.Parse(row[StringTable.ye(-473054746)].ToString(), CultureInfo.InvariantCulture);
-                            series.ym.Insert(0, candle);
-                            series.ym.SetCount(series.ym.GetCount() + 1);
+                            series.Candles.Insert(0, candle);
+                            series.Candles.SetCount(series.Candles.GetCount() + 1);
                         }
                     }
                     return true;
@@ -1660,8 +1660,8 @@ public sealed partial class ExchangeConnector
                                 candle.low = double.Parse(row[StringTable.ye(-473071169)].ToString(), CultureInfo.InvariantCulture);
                                 candle.close = double.Parse(row[StringTable.ye(-473060583)].ToString(), CultureInfo.InvariantCulture);
                                 candle.volume = double.Parse(row[StringTable.ye(-473054746)].ToString(), CultureInfo.InvariantCulture);
-                                series.ym.Insert(0, candle);
-                                series.ym.SetCount(series.ym.GetCount() + 1);
+                                series.Candles.Insert(0, candle);
+                                series.Candles.SetCount(series.Candles.GetCount() + 1);
                             }
                         }
                     }
@@ -1735,8 +1735,8 @@ public sealed partial class ExchangeConnector
                                 candle.low = double.Parse(row[StringTable.ye(-473071169)].ToString(), CultureInfo.InvariantCulture);
                                 candle.close = double.Parse(row[StringTable.ye(-473060583)].ToString(), CultureInfo.InvariantCulture);
                                 candle.volume = double.Parse(row[StringTable.ye(-473054746)].ToString(), CultureInfo.InvariantCulture);
-                                series.ym.Insert(0, candle);
-                                series.ym.SetCount(series.ym.GetCount() + 1);
+                                series.Candles.Insert(0, candle);
+                                series.Candles.SetCount(series.Candles.GetCount() + 1);
                             }
                         }
                     }
@@ -1789,8 +1789,8 @@ public sealed partial class ExchangeConnector
                                 candle.low = double.Parse(row[StringTable.ye(-473072623)].ToString(), CultureInfo.InvariantCulture);
                                 candle.close = double.Parse(row[StringTable.ye(-473053185)].ToString(), CultureInfo.InvariantCulture);
                                 candle.volume = double.Parse(row[StringTable.ye(-473072615)].ToString(), CultureInfo.InvariantCulture);
-                                series.ym.Insert(0, candle);
-                                series.ym.SetCount(series.ym.GetCount() + 1);
+                                series.Candles.Insert(0, candle);
+                                series.Candles.SetCount(series.Candles.GetCount() + 1);
                             }
                         }
                     }
@@ -1831,8 +1831,8 @@ public sealed partial class ExchangeConnector
                                 candle.low = double.Parse(row[StringTable.ye(-473072623)].ToString(), CultureInfo.InvariantCulture);
                                 candle.close = double.Parse(row[StringTable.ye(-473053185)].ToString(), CultureInfo.InvariantCulture);
                                 candle.volume = double.Parse(row[StringTable.ye(-473072615)].ToString(), CultureInfo.InvariantCulture);
-                                series.ym.Insert(0, candle);
-                                series.ym.SetCount(series.ym.GetCount() + 1);
+                                series.Candles.Insert(0, candle);
+                                series.Candles.SetCount(series.Candles.GetCount() + 1);
                             }
                         }
                     }
@@ -1911,8 +1911,8 @@ public sealed partial class ExchangeConnector
                                 candle.low = double.Parse(row[StringTable.ye(-473071169)].ToString(), CultureInfo.InvariantCulture);
                                 candle.close = double.Parse(row[StringTable.ye(-473060583)].ToString(), CultureInfo.InvariantCulture);
                                 candle.volume = double.Parse(row[StringTable.ye(-473054746)].ToString(), CultureInfo.InvariantCulture);
-                                series.ym.Insert(0, candle);
-                                series.ym.SetCount(series.ym.GetCount() + 1);
+                                series.Candles.Insert(0, candle);
+                                series.Candles.SetCount(series.Candles.GetCount() + 1);
                             }
                         }
                     }
@@ -1962,8 +1962,8 @@ public sealed partial class ExchangeConnector
                             candle.low = double.Parse(row[StringTable.ye(-473071524)].ToString(), CultureInfo.InvariantCulture);
                             candle.close = double.Parse(row[StringTable.ye(-473060583)].ToString(), CultureInfo.InvariantCulture);
                             candle.volume = double.Parse(row[StringTable.ye(-473054746)].ToString(), CultureInfo.InvariantCulture);
-                            series.ym.Insert(0, candle);
-                            series.ym.SetCount(series.ym.GetCount() + 1);
+                            series.Candles.Insert(0, candle);
+                            series.Candles.SetCount(series.Candles.GetCount() + 1);
                         }
                     }
                     return true;
@@ -2018,8 +2018,8 @@ public sealed partial class ExchangeConnector
                                 // For this exchange the volume is read from a different field than
                                 // the other branches use.
                                 candle.volume = double.Parse(row[StringTable.ye(-473062792)].ToString(), CultureInfo.InvariantCulture);
-                                series.ym.Insert(0, candle);
-                                series.ym.SetCount(series.ym.GetCount() + 1);
+                                series.Candles.Insert(0, candle);
+                                series.Candles.SetCount(series.Candles.GetCount() + 1);
                             }
                         }
                     }
@@ -2072,8 +2072,8 @@ public sealed partial class ExchangeConnector
                                 candle.low = double.Parse(row[StringTable.ye(-473071169)].ToString(), CultureInfo.InvariantCulture);
                                 candle.close = double.Parse(row[StringTable.ye(-473060583)].ToString(), CultureInfo.InvariantCulture);
                                 candle.volume = double.Parse(row[StringTable.ye(-473062792)].ToString(), CultureInfo.InvariantCulture);
-                                series.ym.Insert(0, candle);
-                                series.ym.SetCount(series.ym.GetCount() + 1);
+                                series.Candles.Insert(0, candle);
+                                series.Candles.SetCount(series.Candles.GetCount() + 1);
                             }
                         }
                     }
@@ -2125,8 +2125,8 @@ public sealed partial class ExchangeConnector
                                 candle.low = double.Parse(row[StringTable.ye(-473071169)].ToString(), CultureInfo.InvariantCulture);
                                 candle.close = double.Parse(row[StringTable.ye(-473060583)].ToString(), CultureInfo.InvariantCulture);
                                 candle.volume = double.Parse(row[StringTable.ye(-473062792)].ToString(), CultureInfo.InvariantCulture);
-                                series.ym.Insert(0, candle);
-                                series.ym.SetCount(series.ym.GetCount() + 1);
+                                series.Candles.Insert(0, candle);
+                                series.Candles.SetCount(series.Candles.GetCount() + 1);
                             }
                         }
                     }
@@ -2182,8 +2182,8 @@ public sealed partial class ExchangeConnector
                             candle.close = double.Parse(row[4].ToString(), CultureInfo.InvariantCulture);
                             // In this row layout the volume is at index 6, not 5.
                             candle.volume = double.Parse(row[6].ToString(), CultureInfo.InvariantCulture);
-                            series.ym.Insert(0, candle);
-                            series.ym.SetCount(series.ym.GetCount() + 1);
+                            series.Candles.Insert(0, candle);
+                            series.Candles.SetCount(series.Candles.GetCount() + 1);
                         }
                     }
                     return true;
@@ -2220,8 +2220,8 @@ public sealed partial class ExchangeConnector
                             candle.low = double.Parse(row[3].ToString(), CultureInfo.InvariantCulture);
                             candle.close = double.Parse(row[4].ToString(), CultureInfo.InvariantCulture);
                             candle.volume = double.Parse(row[5].ToString(), CultureInfo.InvariantCulture);
-                            series.ym.Insert(0, candle);
-                            series.ym.SetCount(series.ym.GetCount() + 1);
+                            series.Candles.Insert(0, candle);
+                            series.Candles.SetCount(series.Candles.GetCount() + 1);
                         }
                     }
                     return true;
@@ -2274,8 +2274,8 @@ public sealed partial class ExchangeConnector
                             candle.low = double.Parse(row[StringTable.ye(-473071169)].ToString(), CultureInfo.InvariantCulture);
                             candle.close = double.Parse(row[StringTable.ye(-473060583)].ToString(), CultureInfo.InvariantCulture);
                             candle.volume = double.Parse(row[StringTable.ye(-473054746)].ToString(), CultureInfo.InvariantCulture);
-                            series.ym.Insert(0, candle);
-                            series.ym.SetCount(series.ym.GetCount() + 1);
+                            series.Candles.Insert(0, candle);
+                            series.Candles.SetCount(series.Candles.GetCount() + 1);
                         }
                     }
                     return true;
@@ -2322,8 +2322,8 @@ public sealed partial class ExchangeConnector
                             candle.low = double.Parse(row[StringTable.ye(-473073504)].ToString(), CultureInfo.InvariantCulture);
                             candle.close = double.Parse(row[StringTable.ye(-473073520)].ToString(), CultureInfo.InvariantCulture);
                             candle.volume = double.Parse(row[StringTable.ye(-473054746)].ToString(), CultureInfo.InvariantCulture);
-                            series.ym.Insert(0, candle);
-                            series.ym.SetCount(series.ym.GetCount() + 1);
+                            series.Candles.Insert(0, candle);
+                            series.Candles.SetCount(series.Candles.GetCount() + 1);
                         }
                     }
                     return true;
@@ -2341,7 +2341,7 @@ public sealed partial class ExchangeConnector
         {
             foreach (CandleSeries candleSeries in CandleSeriesList)
             {
-                candleSeries.yo(GetAccountName());
+                candleSeries.Account = GetAccountName();
             }
         }
 

@@ -7,7 +7,7 @@ public sealed partial class ExchangeConnector
     {
         public bool IsMatch(CandleSeries series)
         {
-            return series.yi == Symbol && series.yj == Timeframe && series.yk == Count;
+            return series.Symbol == Symbol && series.Timeframe == Timeframe && series.Period == Count;
         }
     }
 
@@ -15,7 +15,7 @@ public sealed partial class ExchangeConnector
     {
         public bool IsMatch(CandleSeries series)
         {
-            return series.yi == Symbol && series.yj == Timeframe && series.yk == Interval;
+            return series.Symbol == Symbol && series.Timeframe == Timeframe && series.Period == Interval;
         }
     }
 }

@@ -71,21 +71,21 @@ public class TradeTests
 
         foreach (var series in new[] { (minutes, TimeSpan.FromMinutes(1)), (hours, TimeSpan.FromHours(1)) })
         {
-            Assert.True(series.Item1.ym.Count > 1);
-            Assert.Equal(series.Item1.ym.Count, series.Item1.ym.GetCount());
-            Assert.Equal(series.Item2, series.Item1.ym[0].time - series.Item1.ym[1].time);
-            Assert.True(series.Item1.ym[0].high >= series.Item1.ym[0].low);
+            Assert.True(series.Item1.Candles.Count > 1);
+            Assert.Equal(series.Item1.Candles.Count, series.Item1.Candles.GetCount());
+            Assert.Equal(series.Item2, series.Item1.Candles[0].time - series.Item1.Candles[1].time);
+            Assert.True(series.Item1.Candles[0].high >= series.Item1.Candles[0].low);
         }
         Assert.Equal(2, binance.CandleSeriesList.Count);
         Assert.Same(minutes, binance.GetCandleSeries("BTCUSDT", "Minute", 1, false));
-        Assert.NotEmpty(binance.GetCandleSeries("BTCUSDT", "Month", 1, false).ym);
+        Assert.NotEmpty(binance.GetCandleSeries("BTCUSDT", "Month", 1, false).Candles);
 
         // Prices are read the same on a machine whose culture writes decimals with a comma.
         System.Globalization.CultureInfo culture = System.Threading.Thread.CurrentThread.CurrentCulture;
         System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
         try
         {
-            Assert.InRange(binance.GetCandleSeries("BTCUSDT", "Day", 1, false).ym[0].close, 20000, 40000);
+            Assert.InRange(binance.GetCandleSeries("BTCUSDT", "Day", 1, false).Candles[0].close, 20000, 40000);
         }
         finally
         {

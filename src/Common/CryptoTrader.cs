@@ -103,25 +103,15 @@ namespace CryptoTrader.Common_objects
     }
 
     /// <summary>
-    /// One cached candle series: symbol (yi), timeframe (yj), candle count or interval (yk) and the
-    /// candles, newest first (ym). yo and yp hand it the account name it belongs to.
+    /// One cached candle series: symbol, timeframe, candle count or interval (Period), the candles,
+    /// newest first, and the account name it belongs to.
     /// </summary>
     public sealed class CandleSeries
     {
-        public string yi;
-        public string yj;
-        public int yk;
-        public CandleSeries2 ym = new CandleSeries2();
+        public string Symbol;
+        public string Timeframe;
+        public int Period;
+        public CandleSeries2 Candles = new CandleSeries2();
         public string Account;
-
-        public void yo(string a)
-        {
-            Account = a;
-        }
-
-        public void yp(string a)
-        {
-            Account = a;
-        }
     }
 }
