@@ -294,8 +294,8 @@ public sealed partial class ExchangeConnector
             }
             if (QuoteApiType == APIType.WebSocket)
             {
-                (quoteConnection as WebSocketClient).aqc = Granularity;
-                (quoteConnection as WebSocketClient).aqd = 0.5;
+                (quoteConnection as WebSocketClient).DepthLevels = Granularity;
+                (quoteConnection as WebSocketClient).DepthThreshold = 0.5;
             }
             if (TradeApiType == APIType.REST)
             {
@@ -556,10 +556,10 @@ public sealed partial class ExchangeConnector
                         break;
                 }
 
-                // The WebSocket client is given Granularity through aqc, matching
+                // The WebSocket client is given Granularity through DepthLevels, matching
                 // ApplySettingsToConnections.
                 quoteConnection = new WebSocketClient(webSocketExchange, SessionQualifier.QUOTE, ApiKey, ApiSecret, Passphrase);
-                (quoteConnection as WebSocketClient).aqc = Granularity;
+                (quoteConnection as WebSocketClient).DepthLevels = Granularity;
                 (quoteConnection as WebSocketClient).AddConnectionStatusHandler(RaiseQuoteConnectionStatusChanged);
                 (quoteConnection as WebSocketClient).AddSymbolUpdatedHandler(RaiseSymbolUpdated);
                 (quoteConnection as WebSocketClient).AddQuoteReceivedHandler(RaiseQuoteReceived);

@@ -10,8 +10,8 @@ namespace CryptoWebSocketAPI
     /// </summary>
     internal sealed class WebSocketClient : ConnectionBase
     {
-        public int aqc;
-        public double aqd;
+        public int DepthLevels;
+        public double DepthThreshold;
         public ClientBase Client;
 
         private ItemList instruments = new ItemList();
@@ -87,7 +87,7 @@ namespace CryptoWebSocketAPI
 
         public void Connect()
         {
-            (Client as ClientDepth)?.SetDepth(aqc, aqd);
+            (Client as ClientDepth)?.SetDepth(DepthLevels, DepthThreshold);
             Client?.ConnectAsync();
         }
 
