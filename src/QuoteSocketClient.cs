@@ -579,7 +579,7 @@ public sealed class DepthSnapshot : SocketEnvelope
 	private int sessionCode;
 
 	[DebuggerBrowsable(DebuggerBrowsableState.Never)]
-	private string statusText = string.Empty;
+	private string pairSymbol = string.Empty;
 
 	[DebuggerBrowsable(DebuggerBrowsableState.Never)]
 	private List<CheckpointSettings> askOrders = new List<CheckpointSettings>();
@@ -588,15 +588,15 @@ public sealed class DepthSnapshot : SocketEnvelope
 	private List<CheckpointSettings> bidOrders = new List<CheckpointSettings>();
 
 	[Newtonsoft.Json.JsonProperty("PS")]
-	public string StatusText
+	public string PairSymbol
 	{
 		get
 		{
-			return statusText;
+			return pairSymbol;
 		}
 		set
 		{
-			statusText = value;
+			pairSymbol = value;
 		}
 	}
 

@@ -148,25 +148,25 @@ internal sealed class QuoteSocketClient2 : ClientBase
             if (type == "depth")
             {
                 SnapshotMessage snapshot = Newtonsoft.Json.JsonConvert.DeserializeObject<SnapshotMessage>(jo[1].ToString());
-                Instrument ts = FindItem(snapshot.dgf);
+                Instrument ts = FindItem(snapshot.PairSymbol);
                 if (ts == null)
                 {
                     return;
                 }
                 // The snapshot is appended to the existing lists, which is why every subscribe and
                 // close clears them first. At most 100 levels per side are kept.
-                for (int i = 0; i < Math.Min(100, snapshot.dgi.Count); i++)
+                for (int i = 0; i < Math.Min(100, snapshot.BidOrders.Count); i++)
                 {
                     Point2D p = new Point2D();
-                    PriceQuote q = snapshot.dgi[i];
+                    PriceQuote q = snapshot.BidOrders[i];
                     p.Y = (double)q.Amount;
                     p.X = (double)q.Price;
                     ts.bidBook.bids.Add(p);
                 }
-                for (int i = 0; i < Math.Min(100, snapshot.dgh.Count); i++)
+                for (int i = 0; i < Math.Min(100, snapshot.AskOrders.Count); i++)
                 {
                     Point2D p = new Point2D();
-                    PriceQuote q = snapshot.dgh[i];
+                    PriceQuote q = snapshot.AskOrders[i];
                     p.Y = (double)q.Amount;
                     p.X = (double)q.Price;
                     ts.bidBook.asks.Add(p);
@@ -186,7 +186,7 @@ internal sealed class QuoteSocketClient2 : ClientBase
             if (type == "depth_update")
             {
                 DepthSnapshot update = Newtonsoft.Json.JsonConvert.DeserializeObject<DepthSnapshot>(jo[1].ToString());
-                Instrument ts = FindItem(update.StatusText);
+                Instrument ts = FindItem(update.PairSymbol);
                 if (ts == null)
                 {
                     return;

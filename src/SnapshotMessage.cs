@@ -9,12 +9,12 @@ public class SnapshotMessage
 {
 
    [JsonProperty("PS")]
-   public string dgf { get; set; }
+   public string PairSymbol { get; set; }
 
    [JsonProperty("BO")]
-   public List<PriceQuote> dgi { get; set; }
+   public List<PriceQuote> BidOrders { get; set; }
 
    [JsonProperty("AO")]
-   public List<PriceQuote> dgh { get; set; }
+   public List<PriceQuote> AskOrders { get; set; }
 
 }
