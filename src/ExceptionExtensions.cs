@@ -5,7 +5,7 @@ using WebSocket4Net;
 using Jayrock.Json.Conversion;
 using Microsoft.AspNet.SignalR.Client;
 using Microsoft.AspNet.SignalR.Client.Hubs;
-using JayJSON = Jayrock.Json.JsonConvert;
+using JayJSON = Jayrock.Json.Conversion.JsonConvert;
 using NewSoft = Newtonsoft.Json.JsonConvert;
 
 public static class ExceptionExtensions

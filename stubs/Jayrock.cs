@@ -161,11 +161,6 @@ namespace Jayrock.Json
     }
 }
 
-// src/ExceptionExtensions.cs declares `using JayJSON = Jayrock.Json.JsonConvert;` without using it. Declaring that
-// name as an (empty) namespace lets the alias resolve without putting a second JsonConvert type into Jayrock.Json,
-// which would make `JsonConvert` ambiguous in every file importing both Jayrock.Json and Jayrock.Json.Conversion.
-namespace Jayrock.Json.JsonConvert { }
-
 namespace Jayrock.Json.Conversion
 {
     public static class JsonConvert
