@@ -179,8 +179,8 @@ internal sealed class QuoteFeed2 : ClientBase
                 return;
             Double bid = r.bidPrice;
             Double ask = r.askPrice;
-            Double last = r.askSize;
-            Double last_size = r.bidSize;
+            Double askSize = r.askSize;
+            Double bidSize = r.bidSize;
             if (add == StringTable.ye(-473080918))
             {
                 JsonObject tp = (JsonObject)on[StringTable.ye(-473046322)];
@@ -200,27 +200,27 @@ internal sealed class QuoteFeed2 : ClientBase
                 Double size = double.Parse(arrdata[2]);
                 if (action == StringTable.ye(-473043834))
                 {
-                    Point2D bid_data = r.bidBook.Asks.FirstOrDefault((Point2D h) => h.X == price);
-                    if (bid_data != null)
+                    Point2D askLevel = r.bidBook.Asks.FirstOrDefault((Point2D h) => h.X == price);
+                    if (askLevel != null)
                     {
                         // A size under 1e-8 counts as zero and removes the level; a price that
                         // appears only with zero size is ignored rather than inserted.
                         if (size < 1e-8)
                         {
-                            r.bidBook.Asks.Remove(bid_data);
+                            r.bidBook.Asks.Remove(askLevel);
                         }
                         else
                         {
-                            bid_data.Y = size;
+                            askLevel.Y = size;
                         }
                     }
                     else
                     {
                         if (size < 1e-8)
                             return;
-                        bid_data = new Point2D();
-                        bid_data.Y = size;
-                        bid_data.X = price;
+                        askLevel = new Point2D();
+                        askLevel.Y = size;
+                        askLevel.X = price;
                         // The first list is kept in ascending price order: the new level goes
                         // before the first entry priced above it, or at the end when none is.
                         // Inserting 101 into 100, 102 gives 100, 101, 102.
@@ -230,7 +230,7 @@ internal sealed class QuoteFeed2 : ClientBase
                             if (r.bidBook.Asks[i].X > price)
                                 break;
                         }
-                        r.bidBook.Asks.Insert(i, bid_data);
+                        r.bidBook.Asks.Insert(i, askLevel);
                     }
                     // After a change to the first list the ask price and size are recomputed from
                     // the book, so the quote compare below sees the new values.
@@ -238,25 +238,25 @@ internal sealed class QuoteFeed2 : ClientBase
                 }
                 if (action == StringTable.ye(-473043824))
                 {
-                    Point2D ask_data = r.bidBook.Bids.FirstOrDefault((Point2D h) => h.X == price);
-                    if (ask_data != null)
+                    Point2D bidLevel = r.bidBook.Bids.FirstOrDefault((Point2D h) => h.X == price);
+                    if (bidLevel != null)
                     {
                         if (size < 1e-8)
                         {
-                            r.bidBook.Bids.Remove(ask_data);
+                            r.bidBook.Bids.Remove(bidLevel);
                         }
                         else
                         {
-                            ask_data.Y = size;
+                            bidLevel.Y = size;
                         }
                     }
                     else
                     {
                         if (size < 1e-8)
                             return;
-                        ask_data = new Point2D();
-                        ask_data.Y = size;
-                        ask_data.X = price;
+                        bidLevel = new Point2D();
+                        bidLevel.Y = size;
+                        bidLevel.X = price;
                         // The second list is kept in descending price order: the new level goes
                         // before the first entry priced below it. Inserting 101 into 102, 100
                         // gives 102, 101, 100.
@@ -266,7 +266,7 @@ internal sealed class QuoteFeed2 : ClientBase
                             if (r.bidBook.Bids[i].X < price)
                                 break;
                         }
-                        r.bidBook.Bids.Insert(i, ask_data);
+                        r.bidBook.Bids.Insert(i, bidLevel);
                     }
                     // After a change to the second list the bid price and size are recomputed from
                     // the book.
@@ -290,8 +290,8 @@ internal sealed class QuoteFeed2 : ClientBase
             // event.
             if (Math.Abs(r.bidPrice - bid) > 0.000001
                   || Math.Abs(r.askPrice - ask) > 0.000001
-                  || Math.Abs(r.askSize - last) > 0.000001
-                  || Math.Abs(r.bidSize - last_size) > 0.000001)
+                  || Math.Abs(r.askSize - askSize) > 0.000001
+                  || Math.Abs(r.bidSize - bidSize) > 0.000001)
             {
                 r.bidTime = DateTime.Now;
                 r.askTime = DateTime.Now;
