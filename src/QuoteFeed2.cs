@@ -35,12 +35,12 @@ internal sealed class QuoteFeed2 : ClientBase
     private DateTime epoch;
     private DateTime lastPing;
 
-    public QuoteFeed2(SessionQualifier a, string r, string @as)
+    public QuoteFeed2(SessionQualifier session, string apiKey, string apiSecret)
         : this()
     {
-        sessionQualifier = a;
-        ApiKey = r;
-        ApiSecret = @as;
+        sessionQualifier = session;
+        ApiKey = apiKey;
+        ApiSecret = apiSecret;
     }
     public QuoteFeed2()
     {
@@ -77,9 +77,9 @@ internal sealed class QuoteFeed2 : ClientBase
     {
         return publicKey;
     }
-    public void SetPublicKey(string a)
+    public void SetPublicKey(string value)
     {
-        publicKey = a;
+        publicKey = value;
     }
     #endregion
 
@@ -88,12 +88,9 @@ internal sealed class QuoteFeed2 : ClientBase
         // The nonce is milliseconds since 1970-01-01, taken from UTC time, so a later call gives a
         // larger value unless the clock moves back.
         nonce = (UInt64)(DateTime.UtcNow - epoch).TotalMilliseconds;
-        {
-            string r = nonce.ToString();
-            return r;
-        }
+        return nonce.ToString();
     }
-    public void SetNonce(string a)
+    public void SetNonce(string value)
     {
     }
 
@@ -107,18 +104,18 @@ internal sealed class QuoteFeed2 : ClientBase
         this.reconnectTimer.Elapsed += new System.Timers.ElapsedEventHandler(this.OnReconnectTimer);
         this.reconnectTimer.Enabled = false;
     }
-    public void OnReconnectTimer(object a, ElapsedEventArgs r)
+    public void OnReconnectTimer(object sender, ElapsedEventArgs e)
     {
         this.Connect();
     }
-    public void AddLog(string a)
+    public void AddLog(string message)
     {
         try
         {
             // Failures while logging, such as a null Log list, are swallowed so logging never
             // breaks message handling.
-            string r = DateTime.Now.ToString(StringTable.ye(-473074164));
-            this.Log.Insert(0, r + StringTable.ye(-473043713) + a);
+            string time = DateTime.Now.ToString(StringTable.ye(-473074164));
+            this.Log.Insert(0, time + StringTable.ye(-473043713) + message);
         }
         catch (Exception)
         {
@@ -132,7 +129,7 @@ internal sealed class QuoteFeed2 : ClientBase
         /// <summary>
         /// Handles an opened connection: subscribes all instruments and replays queued messages.
         /// </summary>
-    private void OnOpened(object a, EventArgs r)
+    private void OnOpened(object sender, EventArgs e)
     {
         this.AddLog(StringTable.ye(-473073983));
         this.lastPing = DateTime.Now;
@@ -145,50 +142,50 @@ internal sealed class QuoteFeed2 : ClientBase
         // Messages arriving while instruments are subscribed are queued rather than processed, so
         // they are applied only after each book snapshot has been loaded.
         this.ready = false;
-        for (int @as = 0; @as < this.Instruments.Count; @as++)
+        for (int i = 0; i < this.Instruments.Count; i++)
         {
-            Instrument @if = this.Instruments[@as];
-            this.Subscribe(@if.Name);
+            Instrument instrument = this.Instruments[i];
+            this.Subscribe(instrument.Name);
         }
         this.ready = true;
         // Queued messages are replayed in arrival order once every instrument is subscribed; each
         // is filtered by sequence number against its snapshot.
-        for (int by = 0; by < this.pendingMessages.Count; by++)
+        for (int i = 0; i < this.pendingMessages.Count; i++)
         {
-            this.ProcessMessage(this.pendingMessages[by]);
+            this.ProcessMessage(this.pendingMessages[i]);
         }
 
     }
-    private void ProcessMessage(string a)
+    private void ProcessMessage(string message)
     {
         // Parsing sits outside the try, so malformed JSON propagates to the caller instead of
         // being logged here.
-        JsonObject on = (JsonObject)JsonConvert.Import(a);
+        JsonObject json = (JsonObject)JsonConvert.Import(message);
         try
         {
-            string or = on[StringTable.ye(-473048767)].ToString();
+            string or = json[StringTable.ye(-473048767)].ToString();
             if (or != StringTable.ye(-473052662))
                 return;
-            string add = on[StringTable.ye(-473080892)].ToString();
-            string @as = on[StringTable.ye(-473076734)].ToString();
+            string kind = json[StringTable.ye(-473080892)].ToString();
+            string key = json[StringTable.ye(-473076734)].ToString();
             // The key is matched against the instrument name when it contains the separator text
             // and against the alternate code otherwise; messages for unknown instruments are
             // dropped.
-            Instrument r = @as.Contains(StringTable.ye(-473080906)) ? this.Instruments.FirstOrDefault((Instrument e) => e.Name == @as) : this.Instruments.FirstOrDefault((Instrument e) => e.symbolCode == @as);
-            if (r == null)
+            Instrument instrument = key.Contains(StringTable.ye(-473080906)) ? this.Instruments.FirstOrDefault((Instrument e) => e.Name == key) : this.Instruments.FirstOrDefault((Instrument e) => e.symbolCode == key);
+            if (instrument == null)
                 return;
-            Double bid = r.bidPrice;
-            Double ask = r.askPrice;
-            Double askSize = r.askSize;
-            Double bidSize = r.bidSize;
-            if (add == StringTable.ye(-473080918))
+            Double bid = instrument.bidPrice;
+            Double ask = instrument.askPrice;
+            Double askSize = instrument.askSize;
+            Double bidSize = instrument.bidSize;
+            if (kind == StringTable.ye(-473080918))
             {
-                JsonObject tp = (JsonObject)on[StringTable.ye(-473046322)];
+                JsonObject tp = (JsonObject)json[StringTable.ye(-473046322)];
                 long nonceNum = long.Parse(tp[StringTable.ye(-473080929)].ToString());
                 // Updates whose sequence number is at or below the snapshot's stored value are
                 // already covered by the last snapshot and are dropped, so replaying queued
                 // messages after a reload does not apply them twice.
-                if (nonceNum <= r.bidBook.count)
+                if (nonceNum <= instrument.bidBook.count)
                     return;
                 string data = tp[StringTable.ye(-473080946)].ToString();
 
@@ -200,14 +197,14 @@ internal sealed class QuoteFeed2 : ClientBase
                 Double size = double.Parse(arrdata[2]);
                 if (action == StringTable.ye(-473043834))
                 {
-                    Point2D askLevel = r.bidBook.Asks.FirstOrDefault((Point2D h) => h.X == price);
+                    Point2D askLevel = instrument.bidBook.Asks.FirstOrDefault((Point2D h) => h.X == price);
                     if (askLevel != null)
                     {
                         // A size under 1e-8 counts as zero and removes the level; a price that
                         // appears only with zero size is ignored rather than inserted.
                         if (size < 1e-8)
                         {
-                            r.bidBook.Asks.Remove(askLevel);
+                            instrument.bidBook.Asks.Remove(askLevel);
                         }
                         else
                         {
@@ -225,25 +222,25 @@ internal sealed class QuoteFeed2 : ClientBase
                         // before the first entry priced above it, or at the end when none is.
                         // Inserting 101 into 100, 102 gives 100, 101, 102.
                         int i = 0;
-                        for (i = 0; i < r.bidBook.Asks.Count; i++)
+                        for (i = 0; i < instrument.bidBook.Asks.Count; i++)
                         {
-                            if (r.bidBook.Asks[i].X > price)
+                            if (instrument.bidBook.Asks[i].X > price)
                                 break;
                         }
-                        r.bidBook.Asks.Insert(i, askLevel);
+                        instrument.bidBook.Asks.Insert(i, askLevel);
                     }
                     // After a change to the first list the ask price and size are recomputed from
                     // the book, so the quote compare below sees the new values.
-                    r.bidBook.BestAsk(out r.askPrice, out r.askSize);
+                    instrument.bidBook.BestAsk(out instrument.askPrice, out instrument.askSize);
                 }
                 if (action == StringTable.ye(-473043824))
                 {
-                    Point2D bidLevel = r.bidBook.Bids.FirstOrDefault((Point2D h) => h.X == price);
+                    Point2D bidLevel = instrument.bidBook.Bids.FirstOrDefault((Point2D h) => h.X == price);
                     if (bidLevel != null)
                     {
                         if (size < 1e-8)
                         {
-                            r.bidBook.Bids.Remove(bidLevel);
+                            instrument.bidBook.Bids.Remove(bidLevel);
                         }
                         else
                         {
@@ -261,56 +258,56 @@ internal sealed class QuoteFeed2 : ClientBase
                         // before the first entry priced below it. Inserting 101 into 102, 100
                         // gives 102, 101, 100.
                         int i = 0;
-                        for (i = 0; i < r.bidBook.Bids.Count; i++)
+                        for (i = 0; i < instrument.bidBook.Bids.Count; i++)
                         {
-                            if (r.bidBook.Bids[i].X < price)
+                            if (instrument.bidBook.Bids[i].X < price)
                                 break;
                         }
-                        r.bidBook.Bids.Insert(i, bidLevel);
+                        instrument.bidBook.Bids.Insert(i, bidLevel);
                     }
                     // After a change to the second list the bid price and size are recomputed from
                     // the book.
-                    r.bidBook.BestBid(out r.bidPrice, out r.bidSize);
+                    instrument.bidBook.BestBid(out instrument.bidPrice, out instrument.bidSize);
                 }
             }
-            if (add == StringTable.ye(-473081741))
+            if (kind == StringTable.ye(-473081741))
             {
-                JsonObject tp = (JsonObject)on[StringTable.ye(-473046322)];
+                JsonObject tp = (JsonObject)json[StringTable.ye(-473046322)];
                 if (tp == null)
                     return;
                 Double dem_last = Double.Parse(tp[StringTable.ye(-473043827)].ToString());
                 Double dem_last_size = Double.Parse(tp[StringTable.ye(-473056219)].ToString());
                 if (TickerReceived != null)
-                    this.TickerReceived(this, r.Name, dem_last, dem_last_size);
+                    this.TickerReceived(this, instrument.Name, dem_last, dem_last_size);
             }
 
 
             // Prices and sizes were saved before the update; QuoteUpdated fires only when one of
             // the four moved by more than 0.000001, so repeated or zero-effect messages raise no
             // event.
-            if (Math.Abs(r.bidPrice - bid) > 0.000001
-                  || Math.Abs(r.askPrice - ask) > 0.000001
-                  || Math.Abs(r.askSize - askSize) > 0.000001
-                  || Math.Abs(r.bidSize - bidSize) > 0.000001)
+            if (Math.Abs(instrument.bidPrice - bid) > 0.000001
+                  || Math.Abs(instrument.askPrice - ask) > 0.000001
+                  || Math.Abs(instrument.askSize - askSize) > 0.000001
+                  || Math.Abs(instrument.bidSize - bidSize) > 0.000001)
             {
-                r.bidTime = DateTime.Now;
-                r.askTime = DateTime.Now;
+                instrument.bidTime = DateTime.Now;
+                instrument.askTime = DateTime.Now;
                 if (this.QuoteUpdated != null)
-                    this.QuoteUpdated(this, r);
+                    this.QuoteUpdated(this, instrument);
             }
         }
         catch (Exception e)
         {
             AddLog(StringTable.ye(-473073802) + e.StackTrace);
-            AddLog(StringTable.ye(-473076631) + a);
+            AddLog(StringTable.ye(-473076631) + message);
         }
     }
     private void SendPing()
     {
-        string r = StringTable.ye(-473081753) + GetNonce() + StringTable.ye(-473081770);
-        socket.Send(r);
+        string ping = StringTable.ye(-473081753) + GetNonce() + StringTable.ye(-473081770);
+        socket.Send(ping);
     }
-    private void OnMessageReceived(object a, MessageReceivedEventArgs r)
+    private void OnMessageReceived(object sender, MessageReceivedEventArgs e)
     {
         // Pings are sent only when a message arrives, so an idle connection sends none however
         // long the interval passes.
@@ -320,20 +317,20 @@ internal sealed class QuoteFeed2 : ClientBase
             lastPing = DateTime.Now;
         }
         if (ready)
-            this.ProcessMessage(r.Message);
+            this.ProcessMessage(e.Message);
         else
-            this.pendingMessages.Add(r.Message);
+            this.pendingMessages.Add(e.Message);
 
     }
-    private void OnClosed(object a, EventArgs e)
+    private void OnClosed(object sender, EventArgs e)
     {
 
         // Books are cleared on close so no stale levels survive; they are rebuilt from snapshots
         // when instruments are subscribed again.
-        foreach (Instrument r in this.Instruments)
+        foreach (Instrument instrument in this.Instruments)
         {
-            r.bidBook.Bids.Clear();
-            r.bidBook.Asks.Clear();
+            instrument.bidBook.Bids.Clear();
+            instrument.bidBook.Asks.Clear();
         }
         AddLog(StringTable.ye(-473073834));
         reconnectTimer.Enabled = false;
@@ -351,14 +348,14 @@ internal sealed class QuoteFeed2 : ClientBase
                 this.StatusChanged(this, this.Status);
         }
     }
-    private void OnError(object a, SuperSocket.ClientEngine.ErrorEventArgs r)
+    private void OnError(object sender, SuperSocket.ClientEngine.ErrorEventArgs e)
     {
-        foreach (Instrument by in this.Instruments)
+        foreach (Instrument instrument in this.Instruments)
         {
-            by.bidBook.Bids.Clear();
-            by.bidBook.Asks.Clear();
+            instrument.bidBook.Bids.Clear();
+            instrument.bidBook.Asks.Clear();
         }
-        AddLog(StringTable.ye(-473073854) + r.Exception.Message);
+        AddLog(StringTable.ye(-473073854) + e.Exception.Message);
     }
     public async Task Connect()
     {
@@ -408,14 +405,14 @@ internal sealed class QuoteFeed2 : ClientBase
 
         this.AddLog(StringTable.ye(-473074155));
     }
-    public Instrument FindInstrument(string a)
+    public Instrument FindInstrument(string name)
     {
         try
         {
-            foreach (Instrument r in Instruments)
+            foreach (Instrument instrument in Instruments)
             {
-                if (r.Name == a)
-                    return r;
+                if (instrument.Name == name)
+                    return instrument;
             }
         }
         catch (Exception)
@@ -478,12 +475,12 @@ internal sealed class QuoteFeed2 : ClientBase
             AddLog(StringTable.ye(-473081540));
         }
     }
-    public void LoadOrderBook(Instrument a)
+    public void LoadOrderBook(Instrument instrument)
     {
-        AddLog(StringTable.ye(-473079886) + a.Name + StringTable.ye(-473079916));
+        AddLog(StringTable.ye(-473079886) + instrument.Name + StringTable.ye(-473079916));
 
-        a.bidBook.Bids.Clear();
-        a.bidBook.Asks.Clear();
+        instrument.bidBook.Bids.Clear();
+        instrument.bidBook.Asks.Clear();
 
         string URL = StringTable.ye(-473043740);
 
@@ -493,7 +490,7 @@ internal sealed class QuoteFeed2 : ClientBase
         string str;
         HttpStatusCode statusCode;
         string status;
-        Hashing.SendHttpRequest(StringTable.ye(-473081575) + a.Name, "", null, URL, "", StringTable.ye(-473042057), out str, out statusCode, out status, "");
+        Hashing.SendHttpRequest(StringTable.ye(-473081575) + instrument.Name, "", null, URL, "", StringTable.ye(-473042057), out str, out statusCode, out status, "");
 
         if (statusCode == HttpStatusCode.OK && str != StringTable.ye(-473043796))
         {
@@ -508,7 +505,7 @@ internal sealed class QuoteFeed2 : ClientBase
 
             // The snapshot's sequence number is stored so that later stream updates at or below it
             // are skipped.
-            a.bidBook.count = long.Parse(tp[StringTable.ye(-473080929)].ToString());
+            instrument.bidBook.count = long.Parse(tp[StringTable.ye(-473080929)].ToString());
             {
                 // Snapshot levels are appended in the order received, since the stream handler
                 // expects the first list to rise in price and the second to fall.
@@ -518,9 +515,9 @@ internal sealed class QuoteFeed2 : ClientBase
                     JsonArray oa = (JsonArray)ask_objs[i];
                     o.X = double.Parse(oa[0].ToString());
                     o.Y = double.Parse(oa[1].ToString());
-                    a.bidBook.Bids.Add(o);
+                    instrument.bidBook.Bids.Add(o);
                 }
-                a.bidBook.BestBid(out a.bidPrice, out a.bidSize);
+                instrument.bidBook.BestBid(out instrument.bidPrice, out instrument.bidSize);
             }
             {
                 for (int i = 0; i < bid_objs.Count; i++)
@@ -529,61 +526,61 @@ internal sealed class QuoteFeed2 : ClientBase
                     JsonArray oa = (JsonArray)bid_objs[i];
                     o.X = double.Parse(oa[0].ToString());
                     o.Y = double.Parse(oa[1].ToString());
-                    a.bidBook.Asks.Add(o);
+                    instrument.bidBook.Asks.Add(o);
                 }
-                a.bidBook.BestAsk(out a.askPrice, out a.askSize);
+                instrument.bidBook.BestAsk(out instrument.askPrice, out instrument.askSize);
             }
         }
         else
         {
-            AddLog(StringTable.ye(-473080580) + a.Name + StringTable.ye(-473080616) + str);
+            AddLog(StringTable.ye(-473080580) + instrument.Name + StringTable.ye(-473080616) + str);
         }
     }
 
 
-    public void Subscribe(string a)
+    public void Subscribe(string name)
     {
-        Instrument r = this.FindInstrument(a);
-        if (r == null)
+        Instrument instrument = this.FindInstrument(name);
+        if (instrument == null)
             return;
-        r.changeCount = 0;
-        r.description = StringTable.ye(-473081406) + r.Name;
-        string @as = StringTable.ye(-473077562) + r.UnicId.ToString() + StringTable.ye(-473081436) + r.description + StringTable.ye(-473081458);
-        this.AddLog(StringTable.ye(-473079150) + r.Name + StringTable.ye(-473079916));
+        instrument.changeCount = 0;
+        instrument.description = StringTable.ye(-473081406) + instrument.Name;
+        string request = StringTable.ye(-473077562) + instrument.UnicId.ToString() + StringTable.ye(-473081436) + instrument.description + StringTable.ye(-473081458);
+        this.AddLog(StringTable.ye(-473079150) + instrument.Name + StringTable.ye(-473079916));
 
-        this.socket.Send(@as);
+        this.socket.Send(request);
         // The book snapshot is loaded between the two subscribe messages; stream updates arriving
         // meanwhile are filtered by its sequence number.
-        this.LoadOrderBook(r);
+        this.LoadOrderBook(instrument);
 
         // The second channel's request id is the instrument id plus 10000, keeping it apart from
         // the first channel's id.
-        int by = r.UnicId + 10000;
+        int tickerId = instrument.UnicId + 10000;
 
-        r.symbolCode = StringTable.ye(-473082268) + r.Name;
+        instrument.symbolCode = StringTable.ye(-473082268) + instrument.Name;
 
-        @as = StringTable.ye(-473077562) + by.ToString() + StringTable.ye(-473081436) + r.symbolCode + StringTable.ye(-473081458);
-        this.socket.Send(@as);
+        request = StringTable.ye(-473077562) + tickerId.ToString() + StringTable.ye(-473081436) + instrument.symbolCode + StringTable.ye(-473081458);
+        this.socket.Send(request);
     }
-    public void Unsubscribe(string a)
+    public void Unsubscribe(string name)
     {
-        Instrument r = this.FindInstrument(a);
-        if (r == null)
+        Instrument instrument = this.FindInstrument(name);
+        if (instrument == null)
             return;
-        r.bidBook.Bids.Clear();
-        r.bidBook.Asks.Clear();
+        instrument.bidBook.Bids.Clear();
+        instrument.bidBook.Asks.Clear();
 
-        string @as = StringTable.ye(-473077562) + r.UnicId.ToString() + StringTable.ye(-473082299) + r.Name + StringTable.ye(-473081458);
-        this.AddLog(StringTable.ye(-473079150) + r.Name + StringTable.ye(-473079916));
+        string request = StringTable.ye(-473077562) + instrument.UnicId.ToString() + StringTable.ye(-473082299) + instrument.Name + StringTable.ye(-473081458);
+        this.AddLog(StringTable.ye(-473079150) + instrument.Name + StringTable.ye(-473079916));
 
-        this.socket.Send(@as);
-        this.LoadOrderBook(r);
+        this.socket.Send(request);
+        this.LoadOrderBook(instrument);
 
         // The same id offset as in Subscribe is used so the unsubscribe matches the ticker
         // subscription.
-        int by = r.UnicId + 10000;
-        @as = StringTable.ye(-473077562) + by.ToString() + StringTable.ye(-473082364) + r.Name + StringTable.ye(-473081458);
-        this.socket.Send(@as);
+        int tickerId = instrument.UnicId + 10000;
+        request = StringTable.ye(-473077562) + tickerId.ToString() + StringTable.ye(-473082364) + instrument.Name + StringTable.ye(-473081458);
+        this.socket.Send(request);
     }
 
 
