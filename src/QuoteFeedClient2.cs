@@ -318,7 +318,7 @@ sealed class QuoteFeedClient2:ClientBase
     }
     
     
-    void InitWebSocketMessageReceived(object a, EventArgs r)
+    void InitWebSocketOpened(object a, EventArgs r)
     {
         WriteLog("OnWebSocketOpened!");
         retryTimer.Enabled = false;
@@ -389,7 +389,7 @@ sealed class QuoteFeedClient2:ClientBase
         Status = FXCommonObjects.ConnectionStatus.CONNECTING;
         if (webSocket != null)
         {
-            webSocket.Opened -= new EventHandler(InitWebSocketMessageReceived);
+            webSocket.Opened -= new EventHandler(InitWebSocketOpened);
             webSocket.Error -= new EventHandler<SuperSocket.ClientEngine.ErrorEventArgs>(InitWebSocketError);
             webSocket.Closed -= new EventHandler(InitWebSocketClosed);
             webSocket.MessageReceived -= new EventHandler<WebSocket4Net.MessageReceivedEventArgs>(InitWebSocketMsg);
@@ -402,7 +402,7 @@ sealed class QuoteFeedClient2:ClientBase
                                   WebSocket4Net.WebSocketVersion.Rfc6455 , null, System.Security.Authentication.SslProtocols.Tls12 );
 
 
-        webSocket.Opened += new EventHandler(InitWebSocketMessageReceived);
+        webSocket.Opened += new EventHandler(InitWebSocketOpened);
         webSocket.Error += new EventHandler<SuperSocket.ClientEngine.ErrorEventArgs>(InitWebSocketError);
         webSocket.Closed += new EventHandler(InitWebSocketClosed);
         webSocket.MessageReceived += new EventHandler<WebSocket4Net.MessageReceivedEventArgs>(InitWebSocketMsg);
