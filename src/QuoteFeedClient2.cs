@@ -64,12 +64,12 @@ sealed class QuoteFeedClient2:ClientBase
 
     ulong lastTimestamp;
 
-    public QuoteFeedClient2(FXCommonObjects.SessionQualifier a, string r, string @as)
+    public QuoteFeedClient2(FXCommonObjects.SessionQualifier session, string username, string password)
         :this()
     {
-        Session = a;
-        Username = r;
-        Password = @as;
+        Session = session;
+        Username = username;
+        Password = password;
     }
 
     public QuoteFeedClient2()
@@ -134,9 +134,9 @@ sealed class QuoteFeedClient2:ClientBase
         return statusText; 
     }
     
-    public void StatusText2(string a)
+    public void StatusText2(string value)
     {
-        statusText = a; 
+        statusText = value; 
     }
 
     public ItemList Options
@@ -271,7 +271,7 @@ sealed class QuoteFeedClient2:ClientBase
         return string.Format("{0}", lastTimestamp);
     }
 
-    public void Timestamp(string a)
+    public void Timestamp(string value)
     {
         //do nothing
     }
@@ -300,14 +300,14 @@ sealed class QuoteFeedClient2:ClientBase
         Init();
     }
 
-    public void WriteLog(string a)
+    public void WriteLog(string message)
     {
         try
         {
             string time = DateTime.Now.ToString("hh:mm:ss");
             // Insert returns a new string and the result is discarded, so the status text is not
             // changed here; any exception is swallowed.
-            StatusText2().Insert(0, time + ":" + a);
+            StatusText2().Insert(0, time + ":" + message);
         }
         catch (System.Exception) { }
     }
@@ -318,7 +318,7 @@ sealed class QuoteFeedClient2:ClientBase
     }
     
     
-    void InitWebSocketOpened(object a, EventArgs r)
+    void InitWebSocketOpened(object sender, EventArgs e)
     {
         WriteLog("OnWebSocketOpened!");
         retryTimer.Enabled = false;
@@ -341,12 +341,12 @@ sealed class QuoteFeedClient2:ClientBase
 
     }
 
-    void InitWebSocketMsg(object a, WebSocket4Net.MessageReceivedEventArgs r)
+    void InitWebSocketMsg(object sender, WebSocket4Net.MessageReceivedEventArgs e)
     {
-        OnMessageA(r.Message);
+        OnMessageA(e.Message);
     }
 
-    void InitWebSocketClosed(object a, EventArgs r)
+    void InitWebSocketClosed(object sender, EventArgs e)
     {
         foreach (Instrument b in Options)
         {
@@ -372,7 +372,7 @@ sealed class QuoteFeedClient2:ClientBase
         }
     }
 
-    void InitWebSocketError(object a, SuperSocket.ClientEngine.ErrorEventArgs r)
+    void InitWebSocketError(object sender, SuperSocket.ClientEngine.ErrorEventArgs e)
     {
         foreach (Instrument b in Options)
         {
@@ -380,7 +380,7 @@ sealed class QuoteFeedClient2:ClientBase
             b.bidBook.Asks.Clear();
         }
 
-        WriteLog("WebSocket error! :"+r.Exception.Message);
+        WriteLog("WebSocket error! :"+e.Exception.Message);
     }
 
 
@@ -452,19 +452,19 @@ sealed class QuoteFeedClient2:ClientBase
         }
     }
 
-    void InitWebSocketData(object a, WebSocket4Net.DataReceivedEventArgs r)
+    void InitWebSocketData(object sender, WebSocket4Net.DataReceivedEventArgs e)
     {
         // Binary frames are decompressed to text and then go through the same parser as text
         // frames.
-        string s = GzipCodec2.DecompressToString(r.Data);
+        string s = GzipCodec2.DecompressToString(e.Data);
         OnMessageA(s);
     }
 
-    void OnMessageA(string a)
+    void OnMessageA(string message)
     {
         try
         {
-            var json = (Jayrock.Json.JsonObject)Jayrock.Json.Conversion.JsonConvert.Import(a);
+            var json = (Jayrock.Json.JsonObject)Jayrock.Json.Conversion.JsonConvert.Import(message);
 
             // Pings are answered by echoing their data field back in a pong before any other
             // parsing, so the connection is kept alive even when no quotes arrive.
@@ -522,8 +522,8 @@ sealed class QuoteFeedClient2:ClientBase
                 var KeyAskBidLowHigh1 = 0.0;
                 var KeyAskBidLowHigh2 = 0.0;
 
-                double.TryParse(((Jayrock.Json.JsonObject)prop)["3"].ToString(), out KeyAskBidLowHigh1);
-                double.TryParse(((Jayrock.Json.JsonObject)prop)["2"].ToString(), out KeyAskBidLowHigh2);
+                double.TryParse(prop["3"].ToString(), out KeyAskBidLowHigh1);
+                double.TryParse(prop["2"].ToString(), out KeyAskBidLowHigh2);
 
                 if (priceUpdated != null)
                 {
@@ -624,7 +624,7 @@ sealed class QuoteFeedClient2:ClientBase
         }
         catch (Exception e)
         {
-            WriteLog("error parse: " + a+" Exception:"+e.StackTrace);
+            WriteLog("error parse: " + message+" Exception:"+e.StackTrace);
         }
 
     }
@@ -648,13 +648,13 @@ sealed class QuoteFeedClient2:ClientBase
     /// Returns the first instrument whose name matches, or null when there is none or Options
     /// cannot be enumerated.
     /// </summary>
-    public Instrument FindSymbol(string a)
+    public Instrument FindSymbol(string name)
     {
         try
         {
             foreach (Instrument b in Options)
             {
-                if (b.Name == a)
+                if (b.Name == name)
                 {
                     return b;
                 }
@@ -665,9 +665,9 @@ sealed class QuoteFeedClient2:ClientBase
         return null;
     }
 
-    public void SubscribeSymbol(string a)
+    public void SubscribeSymbol(string name)
     {
-        var bm = FindSymbol(a);
+        var bm = FindSymbol(name);
         if (bm == null)
             return;
 
@@ -688,9 +688,9 @@ sealed class QuoteFeedClient2:ClientBase
         
     }
 
-    public void UnsubscribeSymbol(string a)
+    public void UnsubscribeSymbol(string name)
     {
-        var bm = FindSymbol(a);
+        var bm = FindSymbol(name);
         if (bm == null)
             return;
 
