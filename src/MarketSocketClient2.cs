@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Net;
 using System.Text;
 using System.Threading;
 using System.Security.Cryptography;
@@ -45,16 +44,16 @@ sealed class MarketSocketClient2: ClientBase
 	/// <summary>
 	/// Initializes a new instance of the <see cref="MarketSocketClient2" /> class.
 	/// </summary>
-	/// <param name="a">The session qualifier.</param>
-	/// <param name="r">The user name.</param>
-	/// <param name="as">The passphrase.</param>
-	public MarketSocketClient2(fm.SessionQualifier a, string r, string @as): this()
+	/// <param name="session">The session qualifier.</param>
+	/// <param name="username">The user name.</param>
+	/// <param name="passphrase">The passphrase.</param>
+	public MarketSocketClient2(fm.SessionQualifier session, string username, string passphrase): this()
 	{
 		// this() has already run, so the timer and the default Url are set before these
 		// assignments.
-		Session = a;
-		this.Username = r;
-		this.Passphrase = @as;
+		Session = session;
+		this.Username = username;
+		this.Passphrase = passphrase;
 	}
 
 	/// <summary>
@@ -169,7 +168,7 @@ sealed class MarketSocketClient2: ClientBase
 	/// <summary>
 	/// Handler for the reconnect timer, opens the connection again
 	/// </summary>
-	public void OnReconnectTimer(object a, System.Timers.ElapsedEventArgs r)
+	public void OnReconnectTimer(object sender, System.Timers.ElapsedEventArgs e)
 	{
 		// The returned task is not awaited; open failures are caught and logged inside
 		// ConnectAsync.
@@ -179,14 +178,14 @@ sealed class MarketSocketClient2: ClientBase
     /// <summary>
     /// Inserts a log message with the current date and time at the top of the log entries
     /// </summary>
-    public void Log(string a)
+    public void Log(string message)
     {
         try
         {
-            string r = System.DateTime.Now.ToString("MM/dd/yyyy h:mm:ss tt");
+            string time = System.DateTime.Now.ToString("MM/dd/yyyy h:mm:ss tt");
             // Inserting at index 0 keeps the newest entry first; any failure here, such as an
             // unset list, is swallowed so logging never breaks a caller.
-            this.LogEntries.Insert(0, r+": "+a);
+            this.LogEntries.Insert(0, time+": "+message);
         }
         catch (System.Exception)
         {
@@ -205,7 +204,7 @@ sealed class MarketSocketClient2: ClientBase
 	/// <summary>
 	/// Open event handler, marks the connection as connected and subscribes to the instruments
 	/// </summary>
-	private void OnOpened(object a, System.EventArgs r)
+	private void OnOpened(object sender, System.EventArgs e)
 	{
 		this.Log("CryptoArbitrageMonitor: User Stream is now open");
 		// A successful open stops further retry attempts.
@@ -223,11 +222,11 @@ sealed class MarketSocketClient2: ClientBase
 	/// <summary>
 	/// Message handler, logs subscription replies and updates the order books from book snapshots
 	/// </summary>
-	private void OnMessageReceived(object a, WebSocket4Net.MessageReceivedEventArgs r)
+	private void OnMessageReceived(object sender, WebSocket4Net.MessageReceivedEventArgs e)
 	{
         try
         {
-			JsonObject jsonData = (JsonObject)Jayrock.Json.Conversion.JsonConvert.Import(r.Message);
+			JsonObject jsonData = (JsonObject)Jayrock.Json.Conversion.JsonConvert.Import(e.Message);
 			if (jsonData["op"] != null)
 			{
 				string str = jsonData["op"].ToString();
@@ -336,7 +335,7 @@ sealed class MarketSocketClient2: ClientBase
         catch (System.Exception ex)
         {
             // The raw message is logged so the failing payload can be inspected.
-            this.Log("MessageReceived Exception Occurred - " + r.Message);
+            this.Log("MessageReceived Exception Occurred - " + e.Message);
             this.Log("Exception StackTrace: " + ex.StackTrace);
         }
 
@@ -346,7 +345,7 @@ sealed class MarketSocketClient2: ClientBase
 	/// <summary>
 	/// Close event handler, clears the order books and starts reconnecting unless disconnected on purpose
 	/// </summary>
-	private void OnClosed(object a, System.EventArgs r)
+	private void OnClosed(object sender, System.EventArgs e)
 	{
 		foreach (Instrument instrument in this.Info)
 		{
@@ -375,14 +374,14 @@ sealed class MarketSocketClient2: ClientBase
 	/// <summary>
 	/// Error event handler, clears the order books and logs the error
 	/// </summary>
-	private void OnError(object a, SuperSocket.ClientEngine.ErrorEventArgs r)
+	private void OnError(object sender, SuperSocket.ClientEngine.ErrorEventArgs e)
 	{
 		foreach (Instrument instrument in this.Info)
 		{
 			instrument.bidBook.Bids.Clear();
 			instrument.bidBook.Asks.Clear();
 		}
-		this.Log("CryptoArbitrageMonitor: User Stream Error Occurred " + r.Exception.Message);
+		this.Log("CryptoArbitrageMonitor: User Stream Error Occurred " + e.Exception.Message);
 	}
 	
 	/// <summary>
@@ -401,7 +400,7 @@ sealed class MarketSocketClient2: ClientBase
 			this.socket.MessageReceived -= this.OnMessageReceived;
 			this.socket.Close();
 		}
-		this.socket = new WebSocket4Net.WebSocket(this.Url, string.Empty, null, null, string.Empty, string.Empty, WebSocketVersion.None, (EndPoint) null, System.Security.Authentication.SslProtocols.Tls | System.Security.Authentication.SslProtocols.Tls11 | System.Security.Authentication.SslProtocols.Tls12, 0);
+		this.socket = new WebSocket4Net.WebSocket(this.Url, string.Empty, null, null, string.Empty, string.Empty, WebSocketVersion.None, null, System.Security.Authentication.SslProtocols.Tls | System.Security.Authentication.SslProtocols.Tls11 | System.Security.Authentication.SslProtocols.Tls12, 0);
         this.socket.Opened += this.OnOpened;
         this.socket.Error += this.OnError;
         this.socket.Closed += this.OnClosed;
@@ -439,15 +438,15 @@ sealed class MarketSocketClient2: ClientBase
 	/// <summary>
 	/// Gets an instrument by its name
 	/// </summary>
-	/// <param name="a">instrument name</param>
+	/// <param name="name">instrument name</param>
 	/// <returns>the instrument, or null if none matches</returns>
-	public Instrument FindInstrument(string a)
+	public Instrument FindInstrument(string name)
 	{
 		try
 		{
 			foreach (Instrument instrument in this.Info)
 			{
-				if (instrument.Name == a)
+				if (instrument.Name == name)
 				{
 					return instrument;
 				}
@@ -463,13 +462,13 @@ sealed class MarketSocketClient2: ClientBase
 	/// <summary>
 	/// Builds the request signature from the timestamp, the credentials and the request
 	/// </summary>
-	private string BuildSignature(string a, string r, string @as)
+	private string BuildSignature(string timestamp, string request, string body)
 	{
 		string result = string.Empty;
-		string text = string.Format("GET/realtime{0}{1}{2}", (object) a, (object) this.Username, (object) this.Passphrase, (object) r);
-		if (@as != string.Empty)
+		string text = string.Format("GET/realtime{0}{1}{2}", timestamp, this.Username, this.Passphrase, request);
+		if (body != string.Empty)
 		{
-			text += @as;
+			text += body;
 		}
 		using (System.Security.Cryptography.SHA256 sha256 = System.Security.Cryptography.SHA256.Create())
 		{
@@ -478,14 +477,14 @@ sealed class MarketSocketClient2: ClientBase
 		}
 		// The signature has the form user:timestamp:hash, where the SHA-256 hash is 32 bytes and
 		// so 44 Base64 characters.
-		result = this.Username + ":" + a + ":" + text;
+		result = this.Username + ":" + timestamp + ":" + text;
 		return result;
 	}
 
 	/// <summary>
 	/// Sends a signed subscription request for all instruments
 	/// </summary>
-	public void SendSubscription(string a)
+	public void SendSubscription(string topic)
 	{
 		if (this.Info.Count == 0)
 		{
@@ -502,7 +501,7 @@ sealed class MarketSocketClient2: ClientBase
 		// Drops the trailing comma; the Count check above ensures at least one entry, e.g. two
 		// instruments A and B give {"topic": "A"},{"topic": "B"}.
 		strtopic.Length = strtopic.Length - 1;
-		string str1 = string.Format("{{\"op\":\"subscribe\",\"args\":[{0}]}}", (object) strcat.ToString());
+		string str1 = string.Format("{{\"op\":\"subscribe\",\"args\":[{0}]}}", strcat.ToString());
 		// The timestamp is whole milliseconds since the Unix epoch in UTC, written as a decimal
 		// string.
 		string text = this.BuildSignature(((ulong)(System.DateTime.UtcNow - new System.DateTime(1970, 1, 1)).TotalMilliseconds).ToString(), str1, string.Empty);
@@ -514,7 +513,7 @@ sealed class MarketSocketClient2: ClientBase
 	/// <summary>
 	/// Handles a heartbeat message
 	/// </summary>
-	public void OnHeartbeat(string a)
+	public void OnHeartbeat(string message)
 	{
 	}
 
