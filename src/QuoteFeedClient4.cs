@@ -14,7 +14,7 @@ internal sealed class QuoteFeedClient4 : ClientBase
 
     private string lastError;
     private System.Timers.Timer reconnectIfBroken;
-    private WebSocket pooloniumMC;
+    private WebSocket socket;
 
     public QuoteFeedClient4(SessionQualifier sessionId, string userName, string password) : this()
     {
@@ -306,7 +306,7 @@ internal sealed class QuoteFeedClient4 : ClientBase
                         if (book.askPrice < book.bidPrice)
                         {
                             this.AppendLog(StringTable.ye(-473074631) + (book.askPrice - book.bidPrice).ToString() + StringTable.ye(-473074672) + book.Name + StringTable.ye(-473074676));
-                            pooloniumMC.Close();
+                            socket.Close();
                         }
 
                         if (Math.Abs(book.bidPrice - oldBidPrice) > 1e-06 || Math.Abs(book.askPrice - oldAskPrice) > 1e-06 || Math.Abs(book.askSize - oldAskSize) > 1e-06 || Math.Abs(book.bidSize - oldBidSize) > 1e-06)
@@ -381,15 +381,15 @@ internal sealed class QuoteFeedClient4 : ClientBase
     {
         this.Status = FXCommonObjects.ConnectionStatus.CONNECTING;
 
-        if (this.pooloniumMC != null)
+        if (this.socket != null)
         {
-            this.pooloniumMC.Opened -= new EventHandler(this.LocalOnConnect);
-            this.pooloniumMC.Error -= new EventHandler<SuperSocket.ClientEngine.ErrorEventArgs>(this.LocalOnError);
-            this.pooloniumMC.Closed -= new EventHandler(this.LocalOnClose);
-            this.pooloniumMC.MessageReceived -= new EventHandler<MessageReceivedEventArgs>(this.LocalOnNewMessage);
+            this.socket.Opened -= new EventHandler(this.LocalOnConnect);
+            this.socket.Error -= new EventHandler<SuperSocket.ClientEngine.ErrorEventArgs>(this.LocalOnError);
+            this.socket.Closed -= new EventHandler(this.LocalOnClose);
+            this.socket.MessageReceived -= new EventHandler<MessageReceivedEventArgs>(this.LocalOnNewMessage);
             try
             {
-                this.pooloniumMC.Close();
+                this.socket.Close();
             }
             catch (Exception ex)
             {
@@ -397,15 +397,15 @@ internal sealed class QuoteFeedClient4 : ClientBase
         }
 
         // The client may negotiate TLS 1.0, 1.1 or 1.2.
-        this.pooloniumMC = new WebSocket(this.Endpoint, "", null, null, "", "", WebSocketVersion.None, null, System.Security.Authentication.SslProtocols.Tls | System.Security.Authentication.SslProtocols.Tls11 | System.Security.Authentication.SslProtocols.Tls12, 0);
-        this.pooloniumMC.Opened += new EventHandler(this.LocalOnConnect);
-        this.pooloniumMC.Error += new EventHandler<SuperSocket.ClientEngine.ErrorEventArgs>(this.LocalOnError);
-        this.pooloniumMC.Closed += new EventHandler(this.LocalOnClose);
-        this.pooloniumMC.MessageReceived += new EventHandler<MessageReceivedEventArgs>(this.LocalOnNewMessage);
+        this.socket = new WebSocket(this.Endpoint, "", null, null, "", "", WebSocketVersion.None, null, System.Security.Authentication.SslProtocols.Tls | System.Security.Authentication.SslProtocols.Tls11 | System.Security.Authentication.SslProtocols.Tls12, 0);
+        this.socket.Opened += new EventHandler(this.LocalOnConnect);
+        this.socket.Error += new EventHandler<SuperSocket.ClientEngine.ErrorEventArgs>(this.LocalOnError);
+        this.socket.Closed += new EventHandler(this.LocalOnClose);
+        this.socket.MessageReceived += new EventHandler<MessageReceivedEventArgs>(this.LocalOnNewMessage);
 
         try
         {
-            this.pooloniumMC.Open();
+            this.socket.Open();
         }
         catch (Exception poooops)
         {
@@ -428,9 +428,9 @@ internal sealed class QuoteFeedClient4 : ClientBase
         this.Status = FXCommonObjects.ConnectionStatus.DISCONNECTED;
         this.reconnectIfBroken.Enabled = false;
 
-        if (this.pooloniumMC != null)
+        if (this.socket != null)
         {
-            this.pooloniumMC.Close();
+            this.socket.Close();
         }
         this.AppendLog("Killed all without fanfare.");
     }
@@ -477,9 +477,9 @@ internal sealed class QuoteFeedClient4 : ClientBase
         // Sends on this client's socket, so this must run only after LocalReconnect has created and
         // opened it.
         string subscribe = StringTable.ye(-473075664) + refBook.Name + "\"}";
-        pooloniumMC.Send(subscribe);
+        socket.Send(subscribe);
         subscribe = StringTable.ye(-473075465) + refBook.Name + "\"}";
-        pooloniumMC.Send(subscribe);
+        socket.Send(subscribe);
     }
 
     public void SubscribeInstrument(string prodRef)
@@ -498,7 +498,7 @@ internal sealed class QuoteFeedClient4 : ClientBase
         // Subscribes to a single channel named after the pair; ResubscribeInstrument sends two
         // messages instead.
         subscribe = "{\"command\":\"subscribe\",\"channel\":\"" + refBook.Name + "\"}";
-        pooloniumMC.Send(subscribe);
+        socket.Send(subscribe);
     }
 
     #region ClientBase
