@@ -176,9 +176,9 @@ internal sealed class QuoteFeedClient4 : ClientBase
                     {
                         JsonObject actionInfo = (JsonObject)updateInfo[j];
 
-                        string uProd = ((object)actionInfo[StringTable.ye(-473045383)]).ToString();
-                        double.TryParse(((object)actionInfo[StringTable.ye(-473043827)]).ToString(), out price);
-                        double.TryParse(((object)actionInfo[StringTable.ye(-473056219)]).ToString(), out size);
+                        string uProd = actionInfo[StringTable.ye(-473045383)].ToString();
+                        double.TryParse(actionInfo[StringTable.ye(-473043827)].ToString(), out price);
+                        double.TryParse(actionInfo[StringTable.ye(-473056219)].ToString(), out size);
                         if (this.QuoteUpdated != null)
                         {
                             this.QuoteUpdated(this, uProd, price, size);
@@ -193,7 +193,7 @@ internal sealed class QuoteFeedClient4 : ClientBase
                 #region OrderbookUpdate
 
                 JsonArray actionSeq = (JsonArray)res[StringTable.ye(-473046322)];
-                string arrayInfo = ((object)res[StringTable.ye(-473074746)]).ToString();
+                string arrayInfo = res[StringTable.ye(-473074746)].ToString();
                 if (arrayInfo.ToString() == StringTable.ye(-473074774))
                 {
                     int seqNumber = 0;
@@ -201,9 +201,9 @@ internal sealed class QuoteFeedClient4 : ClientBase
                     {
                         JsonObject innerInfo = (JsonObject)actionSeq[seqNumber];
 
-                        string bookIDProdName = ((object)innerInfo[StringTable.ye(-473045383)]).ToString();
+                        string bookIDProdName = innerInfo[StringTable.ye(-473045383)].ToString();
                         Instrument book = this.FindInstrument(bookIDProdName);
-                        Point2D level = new Point2D(double.Parse(((object)innerInfo[StringTable.ye(-473043827)]).ToString()), double.Parse(((object)innerInfo[StringTable.ye(-473056219)]).ToString()), ((object)innerInfo[StringTable.ye(-473046447)]).ToString());
+                        Point2D level = new Point2D(double.Parse(innerInfo[StringTable.ye(-473043827)].ToString()), double.Parse(innerInfo[StringTable.ye(-473056219)].ToString()), innerInfo[StringTable.ye(-473046447)].ToString());
                         // Size is divided by price when both are positive; for example 500 at
                         // price 2 becomes 250. A zero or negative value leaves the size as
                         // received.
@@ -212,7 +212,7 @@ internal sealed class QuoteFeedClient4 : ClientBase
                             level.Y = level.Y / level.X;
                         }
 
-                        if (((object)innerInfo[StringTable.ye(-473052692)]).ToString() == StringTable.ye(-473050542))
+                        if (innerInfo[StringTable.ye(-473052692)].ToString() == StringTable.ye(-473050542))
                         {
                             book.bidBook.Asks.Add(level);
                         }
@@ -256,7 +256,7 @@ internal sealed class QuoteFeedClient4 : ClientBase
                     {
                         JsonObject levelInfo = (JsonObject)actionSeq[i];
 
-                        string prodName = ((object)levelInfo[StringTable.ye(-473045383)]).ToString();
+                        string prodName = levelInfo[StringTable.ye(-473045383)].ToString();
                         Instrument book = this.FindInstrument(prodName);
                         // Deltas are dropped until both sides hold snapshot levels. This returns
                         // from the whole handler, so later entries in the same message are skipped
@@ -272,13 +272,13 @@ internal sealed class QuoteFeedClient4 : ClientBase
                         // other actions pass zeros along with the level id.
                         if (action == 0)
                         {
-                            price = double.Parse(((object)levelInfo[StringTable.ye(-473043827)]).ToString());
+                            price = double.Parse(levelInfo[StringTable.ye(-473043827)].ToString());
                         }
                         if (action == 0 || action == 1)
                         {
-                            size = double.Parse(((object)levelInfo[StringTable.ye(-473056219)]).ToString());
+                            size = double.Parse(levelInfo[StringTable.ye(-473056219)].ToString());
                         }
-                        string levelId = ((object)levelInfo[StringTable.ye(-473046447)]).ToString();
+                        string levelId = levelInfo[StringTable.ye(-473046447)].ToString();
 
                         // The old best values are kept so InstrumentUpdated fires only when a best
                         // price or size moves by more than 1e-06.
@@ -289,7 +289,7 @@ internal sealed class QuoteFeedClient4 : ClientBase
 
                         // Changing one side recomputes only that side's best price and size; the
                         // other side keeps its earlier values.
-                        if (((object)levelInfo[StringTable.ye(-473052692)]).ToString() == StringTable.ye(-473050542))
+                        if (levelInfo[StringTable.ye(-473052692)].ToString() == StringTable.ye(-473050542))
                         {
                             book.bidBook.ApplyUpdate(1, levelId, size, price, action, true);
                             book.bidBook.BestAsk(out book.askPrice, out book.askSize);
