@@ -124,8 +124,7 @@ internal sealed class ExchangeFeedClient : ClientBase
 		string symbol = string.Empty;
 		// Messages lacking either of these two fields, or naming a symbol not in Instruments, are
 		// dropped without logging.
-		bool flag = jsonObject[StringTable.ye(-473074210)] == null || jsonObject[StringTable.ye(-473047970)] == null;
-		if (!flag)
+		if (!(jsonObject[StringTable.ye(-473074210)] == null || jsonObject[StringTable.ye(-473047970)] == null))
 		{
 			text = jsonObject[StringTable.ye(-473074210)].ToString();
 			symbol = jsonObject[StringTable.ye(-473047970)].ToString();
@@ -134,8 +133,7 @@ internal sealed class ExchangeFeedClient : ClientBase
 			{
 				try
 				{
-					string text2 = text;
-					if (text2 == StringTable.ye(-473076056))
+					if (text == StringTable.ye(-473076056))
 					{
 						string text3 = jsonObject[StringTable.ye(-473048767)].ToString();
 						double bidPrice = instrument.bidPrice;
@@ -200,8 +198,7 @@ internal sealed class ExchangeFeedClient : ClientBase
 								{
 									num13 = 2;
 								}
-								bool flag2 = !instrument.bidBook.Bids.Exists((Point2D point) => point.X == levelPrice);
-								if (flag2)
+								if (!instrument.bidBook.Bids.Exists((Point2D point) => point.X == levelPrice))
 								{
 									num13 = 0;
 								}
@@ -217,8 +214,7 @@ internal sealed class ExchangeFeedClient : ClientBase
 								{
 									num13 = 2;
 								}
-								bool flag3 = !instrument.bidBook.Asks.Exists((Point2D point) => point.X == levelPrice);
-								if (flag3)
+								if (!instrument.bidBook.Asks.Exists((Point2D point) => point.X == levelPrice))
 								{
 									num13 = 0;
 								}
@@ -234,8 +230,7 @@ internal sealed class ExchangeFeedClient : ClientBase
 						// a move larger than 1E-06 in any of bid price, ask price, bid size or ask
 						// size stamps both sides with the current time and raises QuoteUpdated
 						// once, so a message that leaves the top unchanged raises nothing.
-						bool flag4 = Math.Abs(instrument.bidPrice - bidPrice) > 1E-06 || Math.Abs(instrument.askPrice - askPrice) > 1E-06 || Math.Abs(instrument.askSize - askSize) > 1E-06 || Math.Abs(instrument.bidSize - bidSize) > 1E-06;
-						if (flag4)
+						if (Math.Abs(instrument.bidPrice - bidPrice) > 1E-06 || Math.Abs(instrument.askPrice - askPrice) > 1E-06 || Math.Abs(instrument.askSize - askSize) > 1E-06 || Math.Abs(instrument.bidSize - bidSize) > 1E-06)
 						{
 							instrument.bidTime = DateTime.Now;
 							instrument.askTime = DateTime.Now;
@@ -245,12 +240,10 @@ internal sealed class ExchangeFeedClient : ClientBase
 							}
 						}
 					}
-					string text4 = text;
-					if (text4 == StringTable.ye(-473043555))
+					if (text == StringTable.ye(-473043555))
 					{
 						JsonArray jsonArray9 = (JsonArray)jsonObject[StringTable.ye(-473046322)];
-						bool flag5 = jsonArray9 == null;
-						if (flag5)
+						if (jsonArray9 == null)
 						{
 							// A trade message with no data array ends handling of the whole
 							// message here.
@@ -292,15 +285,13 @@ internal sealed class ExchangeFeedClient : ClientBase
 		this.reconnectTimer.Enabled = false;
 		// Only a drop that Disconnect did not request starts the reconnect timer; the status
 		// passes through BROKEN and ends as CONNECTING, which is the value StatusChanged reports.
-		bool flag = this.Status != FXCommonObjects.ConnectionStatus.DISCONNECTED;
-		if (flag)
+		if (this.Status != FXCommonObjects.ConnectionStatus.DISCONNECTED)
 		{
 			this.Status = FXCommonObjects.ConnectionStatus.BROKEN;
 			this.reconnectTimer.Enabled = true;
 			this.Status = FXCommonObjects.ConnectionStatus.CONNECTING;
 		}
-		bool flag2 = this.StatusChanged != null;
-		if (flag2)
+		if (this.StatusChanged != null)
 		{
 			this.StatusChanged(this, this.Status);
 		}
@@ -345,8 +336,7 @@ internal sealed class ExchangeFeedClient : ClientBase
 		{
 			this.AddLog(StringTable.ye(-473074123) + ex.Message);
 			this.Status = FXCommonObjects.ConnectionStatus.BROKEN;
-			bool flag = this.StatusChanged != null;
-			if (flag)
+			if (this.StatusChanged != null)
 			{
 				this.StatusChanged(this, this.Status);
 			}
@@ -360,8 +350,7 @@ internal sealed class ExchangeFeedClient : ClientBase
 		// one and skip the reconnect.
 		this.Status = FXCommonObjects.ConnectionStatus.DISCONNECTED;
 		this.reconnectTimer.Enabled = false;
-		bool flag = this.socket != null;
-		if (flag)
+		if (this.socket != null)
 		{
 			this.socket.Close();
 		}
@@ -389,8 +378,7 @@ internal sealed class ExchangeFeedClient : ClientBase
 	public void Subscribe(string symbol)
 	{
 		Instrument instrument = this.FindInstrument(symbol);
-		bool flag = instrument == null;
-		if (!flag)
+		if (instrument != null)
 		{
 			// Both book sides are cleared before subscribing so stale levels do not mix with the
 			// next snapshot.
@@ -409,8 +397,7 @@ internal sealed class ExchangeFeedClient : ClientBase
 	public void Unsubscribe(string symbol)
 	{
 		Instrument instrument = this.FindInstrument(symbol);
-		bool flag = instrument == null;
-		if (!flag)
+		if (instrument != null)
 		{
 			instrument.bidBook.Bids.Clear();
 			instrument.bidBook.Asks.Clear();
