@@ -185,40 +185,40 @@ internal sealed class ExchangeFeedClient : ClientBase
 							JsonObject jsonObject3 = (JsonObject)jsonObject[StringTable.ye(-473046322)];
 							JsonArray jsonArray5 = jsonObject3[StringTable.ye(-473046536)] as JsonArray;
 							JsonArray jsonArray6 = jsonObject3[StringTable.ye(-473046539)] as JsonArray;
-							// The flag is reset to 1 for each level; a zero size sets it to 2 and a
+							// The action is reset to 1 for each level; a zero size sets it to 2 and a
 							// price not yet in that side of the book sets it to 0.
-							int num13 = 1;
+							int action = 1;
 							for (int k = 0; k < jsonArray5.Count; k++)
 							{
-								num13 = 1;
+								action = 1;
 								JsonArray jsonArray7 = (JsonArray)jsonArray5[k];
 								double levelPrice = ((JsonNumber)jsonArray7[0]).ToDouble();
 								double num14 = ((JsonNumber)jsonArray7[1]).ToDouble();
 								if (num14 == 0.0)
 								{
-									num13 = 2;
+									action = 2;
 								}
 								if (!instrument.bidBook.Bids.Exists((Point2D point) => point.X == levelPrice))
 								{
-									num13 = 0;
+									action = 0;
 								}
-								instrument.bidBook.ApplyUpdate(0, string.Empty, num14, levelPrice, num13, false);
+								instrument.bidBook.ApplyUpdate(0, string.Empty, num14, levelPrice, action, false);
 							}
 							for (int l = 0; l < jsonArray6.Count; l++)
 							{
-								num13 = 1;
+								action = 1;
 								JsonArray jsonArray8 = (JsonArray)jsonArray6[l];
 								double levelPrice = ((JsonNumber)jsonArray8[0]).ToDouble();
 								double num15 = ((JsonNumber)jsonArray8[1]).ToDouble();
 								if (num15 == 0.0)
 								{
-									num13 = 2;
+									action = 2;
 								}
 								if (!instrument.bidBook.Asks.Exists((Point2D point) => point.X == levelPrice))
 								{
-									num13 = 0;
+									action = 0;
 								}
-								instrument.bidBook.ApplyUpdate(1, string.Empty, num15, levelPrice, num13, false);
+								instrument.bidBook.ApplyUpdate(1, string.Empty, num15, levelPrice, action, false);
 							}
 							// After applying the deltas the best bid and ask are read back from
 							// the book rather than from the first array element, since an
