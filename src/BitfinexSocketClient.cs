@@ -23,7 +23,7 @@ internal sealed class BitfinexSocketClient : ClientBase
 
     private string statusNote;
     public string StatusNote() { return statusNote; }
-    public void StatusNote(string a) { statusNote = a; }
+    public void StatusNote(string value) { statusNote = value; }
     public ItemList Instruments { get; set; }
     public List<string> Log { get; set; }
 
@@ -35,12 +35,12 @@ internal sealed class BitfinexSocketClient : ClientBase
     private System.Timers.Timer reconnectTimer = null;
     private WebSocket socket;
 
-    public BitfinexSocketClient(SessionQualifier a, string r, string @as)
+    public BitfinexSocketClient(SessionQualifier session, string host, string token)
             : this()
     {
-        Session = a;
-        Host = r;
-        Token = @as;
+        Session = session;
+        Host = host;
+        Token = token;
     }
 
     public BitfinexSocketClient()
@@ -60,19 +60,19 @@ internal sealed class BitfinexSocketClient : ClientBase
         SetDefaultUrl();
     }
 
-    public void OnReconnectTimer(object a, System.Timers.ElapsedEventArgs r)
+    public void OnReconnectTimer(object sender, System.Timers.ElapsedEventArgs e)
     {
         ConnectAsync();
     }
 
-    public void WriteLog(string a)
+    public void WriteLog(string message)
     {
         try
         {
             // Newest entries go to the front of the log; any failure, including a null Log, is
             // swallowed so logging never breaks the caller.
-            string @as = System.DateTime.Now.ToString(StringTable.ye(-473074164));
-            Log.Insert(0, @as + StringTable.ye(-473043713) + a);
+            string time = System.DateTime.Now.ToString(StringTable.ye(-473074164));
+            Log.Insert(0, time + StringTable.ye(-473043713) + message);
         }
         catch (System.Exception)
         {
@@ -84,7 +84,7 @@ internal sealed class BitfinexSocketClient : ClientBase
         Url = StringTable.ye(-473078208);
     }
 
-    private void OnOpened(object a, System.EventArgs r)
+    private void OnOpened(object sender, System.EventArgs e)
     {
         WriteLog(StringTable.ye(-473073983));
         reconnectTimer.Enabled = false;
@@ -95,118 +95,118 @@ internal sealed class BitfinexSocketClient : ClientBase
         }
         // Every instrument is resubscribed on each open, so after a reconnect all watched markets
         // resume without caller action.
-        for (int by = 0; by < Instruments.Count; by++)
+        for (int i = 0; i < Instruments.Count; i++)
         {
-            Instrument @do = Instruments[by];
-            Subscribe(@do.Name);
+            Instrument instrument = Instruments[i];
+            Subscribe(instrument.Name);
         }
     }
 
-    private void OnMessageReceived(object a, WebSocket4Net.MessageReceivedEventArgs r)
+    private void OnMessageReceived(object sender, WebSocket4Net.MessageReceivedEventArgs e)
     {
         try
         {
-            Instrument @as;
-            JsonObject by = (JsonObject)JsonConvert.Import(r.Message);
-            if (by[StringTable.ye(-473074179)] != null)
+            Instrument instrument;
+            JsonObject message = (JsonObject)JsonConvert.Import(e.Message);
+            if (message[StringTable.ye(-473074179)] != null)
             {
-                string @add = by[StringTable.ye(-473074179)].ToString();
-                if (@add == StringTable.ye(-473042889))
+                string eventName = message[StringTable.ye(-473074179)].ToString();
+                if (eventName == StringTable.ye(-473042889))
                 {
-                    WriteLog(StringTable.ye(-473078227) + by[StringTable.ye(-473052662)].ToString());
+                    WriteLog(StringTable.ye(-473078227) + message[StringTable.ye(-473052662)].ToString());
                     return;
                 }
-                else if (@add.Trim() == StringTable.ye(-473074207))
+                else if (eventName.Trim() == StringTable.ye(-473074207))
                 {
-                    JsonArray dos = (JsonArray)by[StringTable.ye(-473078257)];
-                    string dot = dos.ToString();
-                    WriteLog(StringTable.ye(-473078019) + dot);
+                    JsonArray data = (JsonArray)message[StringTable.ye(-473078257)];
+                    string text = data.ToString();
+                    WriteLog(StringTable.ye(-473078019) + text);
                     return;
                 }
             }
-            if (by[StringTable.ye(-473078054)] == null)
+            if (message[StringTable.ye(-473078054)] == null)
             {
                 return;
             }
-            string und = by[StringTable.ye(-473078054)].ToString();
-            if (by[StringTable.ye(-473078079)] == null)
+            string type = message[StringTable.ye(-473078054)].ToString();
+            if (message[StringTable.ye(-473078079)] == null)
             {
                 return;
             }
             // The market name is lower-cased before lookup, so instrument names must be stored in
             // lower case for FindInstrument to match.
-            string uns = by[StringTable.ye(-473078079)].ToString().ToLower();
+            string market = message[StringTable.ye(-473078079)].ToString().ToLower();
             {
-                @as = FindInstrument(uns);
-                if (@as == null)
+                instrument = FindInstrument(market);
+                if (instrument == null)
                 {
                     return;
                 }
-                if (und == StringTable.ye(-473074240))
+                if (type == StringTable.ye(-473074240))
                 {
-                    Point2D on = new Point2D();
-                    double.TryParse(((JsonObject)by)[StringTable.ye(-473043827)].ToString(), out on.X);
-                    double.TryParse(((JsonObject)by)[StringTable.ye(-473045198)].ToString(), out on.Y);
-                    on.Y /= on.X;
-                    // The update flag defaults to 1 and becomes 0 only when the field matches the
+                    Point2D level = new Point2D();
+                    double.TryParse(message[StringTable.ye(-473043827)].ToString(), out level.X);
+                    double.TryParse(message[StringTable.ye(-473045198)].ToString(), out level.Y);
+                    level.Y /= level.X;
+                    // The side flag defaults to 1 and becomes 0 only when the field matches the
                     // one compared string; this flag goes to UpdateLevel along with the tick size.
-                    int and = 1;
-                    if (((JsonObject)by)[StringTable.ye(-473052692)].ToString() == StringTable.ye(-473043824))
+                    int side = 1;
+                    if (message[StringTable.ye(-473052692)].ToString() == StringTable.ye(-473043824))
                     {
-                        and = 0;
+                        side = 0;
                     }
-                    @as.bidBook.UpdateLevel(on, and, @as.tickSize);
+                    instrument.bidBook.UpdateLevel(level, side, instrument.tickSize);
                 }
 
-                if (und == StringTable.ye(-473078082))
+                if (type == StringTable.ye(-473078082))
                 {
                     // A snapshot replaces both sides of the book entirely, so the old levels are
                     // cleared before the new ones are added.
-                    @as.bidBook.Bids.Clear();
-                    @as.bidBook.Asks.Clear();
-                    JsonArray dok = (JsonArray)by[StringTable.ye(-473046536)];
-                    JsonArray dol = (JsonArray)by[StringTable.ye(-473046539)];
+                    instrument.bidBook.Bids.Clear();
+                    instrument.bidBook.Asks.Clear();
+                    JsonArray bidLevels = (JsonArray)message[StringTable.ye(-473046536)];
+                    JsonArray askLevels = (JsonArray)message[StringTable.ye(-473046539)];
                     // At most the first 1000 entries of each side are copied; the rest of the
                     // snapshot is dropped.
-                    for (int @in = 0; @in < System.Math.Min(1000, ((System.Collections.CollectionBase)dok).Count); @in++)
+                    for (int i = 0; i < System.Math.Min(1000, bidLevels.Count); i++)
                     {
-                        Point2D @do = new Point2D();
-                        JsonObject dom = (JsonObject)dok[@in];
-                        double.TryParse(((JsonObject)dom)[StringTable.ye(-473043827)].ToString(), out @do.X);
-                        double.TryParse(((JsonObject)dom)[StringTable.ye(-473045198)].ToString(), out @do.Y);
+                        Point2D bid = new Point2D();
+                        JsonObject entry = (JsonObject)bidLevels[i];
+                        double.TryParse(entry[StringTable.ye(-473043827)].ToString(), out bid.X);
+                        double.TryParse(entry[StringTable.ye(-473045198)].ToString(), out bid.Y);
                         // Each level's second value is divided by its price before it is stored,
                         // so a level with 500 as its second value at price 250 keeps 2; a price of
                         // zero yields infinity or NaN rather than an exception.
-                        @do.Y /= @do.X;
-                        @as.bidBook.Bids.Add(@do);
+                        bid.Y /= bid.X;
+                        instrument.bidBook.Bids.Add(bid);
                     }
-                    for (int @is = 0; @is < System.Math.Min(1000, ((System.Collections.CollectionBase)dol).Count); @is++)
+                    for (int j = 0; j < System.Math.Min(1000, askLevels.Count); j++)
                     {
-                        Point2D @if = new Point2D();
-                        JsonObject don = (JsonObject)dol[@is];
-                        double.TryParse(((JsonObject)don)[StringTable.ye(-473043827)].ToString(), out @if.X);
-                        double.TryParse(((JsonObject)don)[StringTable.ye(-473045198)].ToString(), out @if.Y);
-                        @if.Y /= @if.X;
-                        @as.bidBook.Asks.Add(@if);
+                        Point2D ask = new Point2D();
+                        JsonObject entry = (JsonObject)askLevels[j];
+                        double.TryParse(entry[StringTable.ye(-473043827)].ToString(), out ask.X);
+                        double.TryParse(entry[StringTable.ye(-473045198)].ToString(), out ask.Y);
+                        ask.Y /= ask.X;
+                        instrument.bidBook.Asks.Add(ask);
                     }
                 }
                 // Best prices are taken from index 0 of each side and only when both sides hold at
                 // least one level, so a one-sided book leaves the previous quotes untouched.
-                if (@as.bidBook.Asks.Count > 0 && @as.bidBook.Bids.Count > 0)
+                if (instrument.bidBook.Asks.Count > 0 && instrument.bidBook.Bids.Count > 0)
                 {
-                    @as.askPrice = @as.bidBook.Asks[0].X;
-                    @as.askSize = @as.bidBook.Asks[0].Y;
-                    @as.bidPrice = @as.bidBook.Bids[0].X;
-                    @as.bidSize = @as.bidBook.Bids[0].Y;
-                    @as.bidTime = System.DateTime.Now;
-                    @as.askTime = System.DateTime.Now;
+                    instrument.askPrice = instrument.bidBook.Asks[0].X;
+                    instrument.askSize = instrument.bidBook.Asks[0].Y;
+                    instrument.bidPrice = instrument.bidBook.Bids[0].X;
+                    instrument.bidSize = instrument.bidBook.Bids[0].Y;
+                    instrument.bidTime = System.DateTime.Now;
+                    instrument.askTime = System.DateTime.Now;
                 }
             }
         }
         catch (System.Exception ex)
         {
             WriteLog(StringTable.ye(-473073802) + ex.StackTrace);
-            WriteLog(StringTable.ye(-473076631) + r.Message);
+            WriteLog(StringTable.ye(-473076631) + e.Message);
             try
             {
                 if (socket != null)
@@ -220,7 +220,7 @@ internal sealed class BitfinexSocketClient : ClientBase
         }
     }
 
-    private void OnClosed(object a, System.EventArgs r)
+    private void OnClosed(object sender, System.EventArgs e)
     {
         // Books are emptied on close so stale prices are not kept; the best bid and ask fields
         // themselves are not reset here.
@@ -247,7 +247,7 @@ internal sealed class BitfinexSocketClient : ClientBase
         }
     }
 
-    private void OnError(object a, SuperSocket.ClientEngine.ErrorEventArgs r)
+    private void OnError(object sender, SuperSocket.ClientEngine.ErrorEventArgs e)
     {
         foreach (Instrument j in Instruments)
         {
@@ -255,7 +255,7 @@ internal sealed class BitfinexSocketClient : ClientBase
             j.bidBook.Asks.Clear();
         }
 
-        WriteLog(StringTable.ye(-473073854) + r.Exception.Message);
+        WriteLog(StringTable.ye(-473073854) + e.Exception.Message);
     }
 
     /// <summary>
@@ -273,7 +273,7 @@ internal sealed class BitfinexSocketClient : ClientBase
             socket.MessageReceived -= new EventHandler<WebSocket4Net.MessageReceivedEventArgs>(OnMessageReceived);
             socket.Close();
         }
-        socket = new WebSocket(Url, string.Empty, (List<KeyValuePair<string, string>>)null, (List<KeyValuePair<string, string>>)null, string.Empty, string.Empty, WebSocketVersion.None, (EndPoint)null, SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12, 0);
+        socket = new WebSocket(Url, string.Empty, null, null, string.Empty, string.Empty, WebSocketVersion.None, null, SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12, 0);
         socket.Opened += new EventHandler(OnOpened);
         socket.Error += new EventHandler<SuperSocket.ClientEngine.ErrorEventArgs>(OnError);
         socket.Closed += new EventHandler(OnClosed);
@@ -311,13 +311,13 @@ internal sealed class BitfinexSocketClient : ClientBase
     /// Returns null on no match or on any exception during the scan, such as a null list or a
     /// change made to it during iteration.
     /// </summary>
-    public Instrument FindInstrument(string a)
+    public Instrument FindInstrument(string name)
     {
         try
         {
             foreach (Instrument j in Instruments)
             {
-                if (j.Name == a)
+                if (j.Name == name)
                 {
                     return j;
                 }
@@ -333,36 +333,36 @@ internal sealed class BitfinexSocketClient : ClientBase
     /// Clears the local book before sending so that only data arriving after the request fills it;
     /// sending needs an open socket from ConnectAsync.
     /// </summary>
-    public void Subscribe(string a)
+    public void Subscribe(string name)
     {
-        var by = FindInstrument(a);
-        if (by == null)
+        var instrument = FindInstrument(name);
+        if (instrument == null)
         {
             return;
         }
-        by.bidBook.Bids.Clear();
-        by.bidBook.Asks.Clear();
+        instrument.bidBook.Bids.Clear();
+        instrument.bidBook.Asks.Clear();
         {
-            string @do = StringTable.ye(-473078102) + by.Name + StringTable.ye(-473075711);
-            socket.Send(@do);
+            string request = StringTable.ye(-473078102) + instrument.Name + StringTable.ye(-473075711);
+            socket.Send(request);
         }
     }
 
     /// <summary>
     /// The book is cleared here as well, so no stale levels remain after the market stops updating.
     /// </summary>
-    public void Unsubscribe(string a)
+    public void Unsubscribe(string name)
     {
-        var by = FindInstrument(a);
-        if (by == null)
+        var instrument = FindInstrument(name);
+        if (instrument == null)
         {
             return;
         }
-        by.bidBook.Bids.Clear();
-        by.bidBook.Asks.Clear();
+        instrument.bidBook.Bids.Clear();
+        instrument.bidBook.Asks.Clear();
         {
-            string @do = StringTable.ye(-473077920) + by.Name + StringTable.ye(-473075711);
-            socket.Send(@do);
+            string request = StringTable.ye(-473077920) + instrument.Name + StringTable.ye(-473075711);
+            socket.Send(request);
         }
     }
 
