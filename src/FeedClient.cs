@@ -47,7 +47,7 @@ internal sealed class FeedClient : ClientBase
     /// <summary>
     /// Each FeedClient owns its socket; ConnectAsync replaces it on each attempt.
     /// </summary>
-    private WebSocket wbsc1;
+    private WebSocket socket;
 
     public FeedClient(SessionQualifier session, string userName, string password) : this()
     {
@@ -149,7 +149,7 @@ internal sealed class FeedClient : ClientBase
             }
             try
             {
-                recvMsg = ((object)TickerMessage["cmd"]).ToString();
+                recvMsg = TickerMessage["cmd"].ToString();
             }
             catch (Exception)
             {
@@ -169,11 +169,11 @@ internal sealed class FeedClient : ClientBase
                 {
                     JsonObject jsObj = (JsonObject)arrRate[m];
 
-                    string strSymbol = ((object)jsObj["aspr"]).ToString();
+                    string strSymbol = jsObj["aspr"].ToString();
                     // "v1" carries the ask and "v5" the bid; on a parse failure TryParse leaves
                     // the value at 0 and the quote is still raised.
-                    double.TryParse(((object)jsObj["v1"]).ToString(), out Ask);
-                    double.TryParse(((object)jsObj["v5"]).ToString(), out Bid);
+                    double.TryParse(jsObj["v1"].ToString(), out Ask);
+                    double.TryParse(jsObj["v5"].ToString(), out Bid);
 
                     //Event 발생 to UI
                     if (QuoteReceived != null)
@@ -185,7 +185,7 @@ internal sealed class FeedClient : ClientBase
             // 초기일 경우
             if (recvMsg.Contains("notify_initial"))
             {
-                string strAorB = ((object)TickerMessage["params"]).ToString();
+                string strAorB = TickerMessage["params"].ToString();
 
                 if (strAorB.ToString() == "rate")
                 {
@@ -196,7 +196,7 @@ internal sealed class FeedClient : ClientBase
                     {
                         JsonObject jsObj_Rate = (JsonObject)arrRate[m];
 
-                        string strSymbol = ((object)jsObj_Rate["aspr"]).ToString();
+                        string strSymbol = jsObj_Rate["aspr"].ToString();
 
                         Instrument pair__Check = this.FindSymbol(strSymbol);
                         if (pair__Check == null) { continue; }
@@ -204,10 +204,10 @@ internal sealed class FeedClient : ClientBase
                         // further down; rows for an unknown symbol are skipped.
                         pair__Check.isDirty = true;
 
-                        Point2D row2 = new Point2D(double.Parse(((object)jsObj_Rate["v1"]).ToString()), double.Parse(((object)jsObj_Rate["v5"]).ToString()), ((object)jsObj_Rate["provider"]).ToString());
+                        Point2D row2 = new Point2D(double.Parse(jsObj_Rate["v1"].ToString()), double.Parse(jsObj_Rate["v5"].ToString()), jsObj_Rate["provider"].ToString());
                         // Asks are appended in arrival order, bids are prepended, so a feed
                         // sending bids in ascending order ends up with the bid list descending.
-                        if (((object)jsObj_Rate["type"]).ToString() == "Ask")
+                        if (jsObj_Rate["type"].ToString() == "Ask")
                             pair__Check.bidBook.Ask_rows.Add(row2);
                         else
                             pair__Check.bidBook.Bid_rows.Insert(0, row2);
@@ -239,7 +239,7 @@ internal sealed class FeedClient : ClientBase
                         {
                             JsonObject Allmasg = (JsonObject)arrSpread_Ask[n];
 
-                            string strSymbol = ((object)Allmasg["aspr"]).ToString();
+                            string strSymbol = Allmasg["aspr"].ToString();
 
                             Instrument pair__Check = this.FindSymbol(strSymbol);
                             if (pair__Check == null) { continue; }
@@ -248,8 +248,8 @@ internal sealed class FeedClient : ClientBase
                             // snapshot are dropped.
                             if ((pair__Check != null) && (pair__Check.bidBook.Bid_rows.Count == 0 || pair__Check.bidBook.Ask_rows.Count == 0)) { break; }
 
-                            string strProvider = ((object)Allmasg["provider"]).ToString();
-                            if (((object)Allmasg["type"]).ToString() == "Ask")
+                            string strProvider = Allmasg["provider"].ToString();
+                            if (Allmasg["type"].ToString() == "Ask")
                                 Side = 1;
                             else
                                 Side = 0;
@@ -266,17 +266,17 @@ internal sealed class FeedClient : ClientBase
                         {
                             JsonObject Allmasg = (JsonObject)arrSpread_Bid[n];
 
-                            string strSymbol = ((object)Allmasg["aspr"]).ToString();
+                            string strSymbol = Allmasg["aspr"].ToString();
 
                             Instrument pair__Check = this.FindSymbol(strSymbol);
                             if (pair__Check == null) { continue; }
                             if ((pair__Check != null) && (pair__Check.bidBook.Bid_rows.Count == 0 || pair__Check.bidBook.Ask_rows.Count == 0)) { break; }
 
-                            string strProvider = ((object)Allmasg["provider"]).ToString();
-                            Ask = double.Parse(((object)Allmasg["v1"]).ToString());
-                            Bid = double.Parse(((object)Allmasg["v5"]).ToString());
+                            string strProvider = Allmasg["provider"].ToString();
+                            Ask = double.Parse(Allmasg["v1"].ToString());
+                            Bid = double.Parse(Allmasg["v5"].ToString());
 
-                            if (((object)Allmasg["type"]).ToString() == "Ask")
+                            if (Allmasg["type"].ToString() == "Ask")
                             {
                                 // ValueSet takes bid before ask, the reverse of the v1/v5 reading
                                 // order just above.
@@ -299,17 +299,17 @@ internal sealed class FeedClient : ClientBase
                         {
                             JsonObject Allmasg = (JsonObject)arrSpread_Real[n];
 
-                            string strSymbol = ((object)Allmasg["aspr"]).ToString();
+                            string strSymbol = Allmasg["aspr"].ToString();
 
                             Instrument pair__Check = this.FindSymbol(strSymbol);
                             if (pair__Check == null) { continue; }
                             if ((pair__Check != null) && (pair__Check.bidBook.Bid_rows.Count == 0 || pair__Check.bidBook.Ask_rows.Count == 0)) { break; }
 
-                            string strProvider = ((object)Allmasg["provider"]).ToString();
-                            Ask = double.Parse(((object)Allmasg["v1"]).ToString());
-                            Bid = double.Parse(((object)Allmasg["v5"]).ToString());
+                            string strProvider = Allmasg["provider"].ToString();
+                            Ask = double.Parse(Allmasg["v1"].ToString());
+                            Bid = double.Parse(Allmasg["v5"].ToString());
 
-                            if (((object)Allmasg["type"]).ToString() == "Ask")
+                            if (Allmasg["type"].ToString() == "Ask")
                             {
                                 pair__Check.bidBook.ValueSet(1, strProvider, Bid, Ask, 0, false);
                                 pair__Check.bidBook.GetBestAsk(out pair__Check.askPrice, out pair__Check.askSize);
@@ -332,14 +332,14 @@ internal sealed class FeedClient : ClientBase
                             LogMessage("Bing Bid Missing:" + (pair__Check.askPrice - pair__Check.bidPrice).ToString() + ":" + pair__Check.Name + ":Reinit.");
                             // Processing continues after Close, so listeners still receive this
                             // instrument's crossed values below.
-                            wbsc1.Close();
+                            socket.Close();
                         }
 
                         // Only instruments that had a snapshot are checked, so unsubscribed ones
                         // with zero prices do not force reconnects.
                         if (pair__Check.isDirty == true && (pair__Check.askPrice == 0 || pair__Check.bidPrice == 0))   {
                             LogMessage("SnapShot Value Missing:" + pair__Check.Name + ":Reinit.");
-                            wbsc1.Close();
+                            socket.Close();
                         }
 
                         // These checks use the prices cached before this recompute, so a book that
@@ -415,28 +415,28 @@ internal sealed class FeedClient : ClientBase
     public async Task ConnectAsync()
     {
         Status = ConnectionStatus.CONNECTING;
-        if (wbsc1 != null)
+        if (socket != null)
         {
-            wbsc1.Opened -= new EventHandler(OnWebSocketOpened);
-            wbsc1.Error -= new EventHandler<SuperSocket.ClientEngine.ErrorEventArgs>(OnWebSocketError);
-            wbsc1.Closed -= new EventHandler(OnWebSocketClosed);
-            wbsc1.MessageReceived -= new EventHandler<MessageReceivedEventArgs>(OnWebSocketMessageReceived);
-            wbsc1.Close();
+            socket.Opened -= new EventHandler(OnWebSocketOpened);
+            socket.Error -= new EventHandler<SuperSocket.ClientEngine.ErrorEventArgs>(OnWebSocketError);
+            socket.Closed -= new EventHandler(OnWebSocketClosed);
+            socket.MessageReceived -= new EventHandler<MessageReceivedEventArgs>(OnWebSocketMessageReceived);
+            socket.Close();
         }
 
         //Websocket.
-        wbsc1 = new WebSocket(this.Url, "", null, null, "", "", WebSocketVersion.None, null, SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12, 0);
+        socket = new WebSocket(this.Url, "", null, null, "", "", WebSocketVersion.None, null, SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12, 0);
 
-        wbsc1.Opened += new EventHandler(OnWebSocketOpened);
-        wbsc1.Error += new EventHandler<SuperSocket.ClientEngine.ErrorEventArgs>(OnWebSocketError);
-        wbsc1.Closed += new EventHandler(OnWebSocketClosed);
-        wbsc1.MessageReceived += new EventHandler<MessageReceivedEventArgs>(OnWebSocketMessageReceived);
+        socket.Opened += new EventHandler(OnWebSocketOpened);
+        socket.Error += new EventHandler<SuperSocket.ClientEngine.ErrorEventArgs>(OnWebSocketError);
+        socket.Closed += new EventHandler(OnWebSocketClosed);
+        socket.MessageReceived += new EventHandler<MessageReceivedEventArgs>(OnWebSocketMessageReceived);
 
         try
         {
             // Open returns before the handshake finishes; success or failure arrives later through
             // Opened, Error or Closed.
-            wbsc1.Open();
+            socket.Open();
         }
         catch (Exception e)
         {
@@ -460,8 +460,8 @@ internal sealed class FeedClient : ClientBase
             Status = ConnectionStatus.DISCONNECTED;
             m_RetryTimer.Enabled = false;
 
-            if (wbsc1 != null)
-                wbsc1.Close();
+            if (socket != null)
+                socket.Close();
 
             LogMessage("ws-closed");
     }
@@ -484,10 +484,10 @@ internal sealed class FeedClient : ClientBase
         // Both requests go out on this instance's socket; this throws if ConnectAsync has never
         // run.
         result = "{\"cmd\":\"spread\", \"args\":\"" + item.Name + "\"}";
-        wbsc1.Send(result);
+        socket.Send(result);
 
         result = "{\"cmd\":\"initial\", \"args\":\"" + item.Name + "\"}";
-        wbsc1.Send(result);
+        socket.Send(result);
     }
 
     //update pair subscribe.
@@ -504,7 +504,7 @@ internal sealed class FeedClient : ClientBase
         item.bidBook.Ask_rows.Clear();
 
         result = "{\"cmd\":\"reset\", \"args\":\"" + item.Name + "\"}";
-        wbsc1.Send(result);
+        socket.Send(result);
     }
     #endregion
 
