@@ -248,14 +248,13 @@ internal sealed class MarketFeedClient : ClientBase, ClientDepth
 		try
 		{
 			JsonObject message = (JsonObject)JsonConvert.Import(e.Message);
-			string messageType = ((object)message[StringTable.ye(-473048767)]).ToString();
+			string messageType = message[StringTable.ye(-473048767)].ToString();
 			if (messageType == StringTable.ye(-473078956))
 			{
 				return;
 			}
 
-			string symbol = ((object)message[StringTable.ye(-473078079)])
-				.ToString();
+			string symbol = message[StringTable.ye(-473078079)].ToString();
 			Instrument instrument = FindInstrument(symbol);
 			if (instrument == null)
 			{
@@ -273,7 +272,7 @@ internal sealed class MarketFeedClient : ClientBase, ClientDepth
 					Point2D point = new Point2D();
 					JsonArray change = (JsonArray)changes[i];
 					int side;
-					if (((object)change[0]).ToString() == StringTable.ye(-473043824))
+					if (change[0].ToString() == StringTable.ye(-473043824))
 					{
 						side = 0;
 					}
@@ -281,8 +280,8 @@ internal sealed class MarketFeedClient : ClientBase, ClientDepth
 					{
 						side = 1;
 					}
-					double.TryParse(((object)change[1]).ToString(), out point.X);
-					double.TryParse(((object)change[2]).ToString(), out point.Y);
+					double.TryParse(change[1].ToString(), out point.X);
+					double.TryParse(change[2].ToString(), out point.Y);
 					instrument.bidBook.UpdateLevel(point, side, instrument.tickSize);
 					instrument.bidTime = DateTime.Now;
 					instrument.askTime = DateTime.Now;
@@ -300,16 +299,16 @@ internal sealed class MarketFeedClient : ClientBase, ClientDepth
 				{
 					Point2D bidPoint = new Point2D();
 					JsonArray bidEntry = (JsonArray)bids[i];
-					double.TryParse(((object)bidEntry[0]).ToString(), out bidPoint.X);
-					double.TryParse(((object)bidEntry[1]).ToString(), out bidPoint.Y);
+					double.TryParse(bidEntry[0].ToString(), out bidPoint.X);
+					double.TryParse(bidEntry[1].ToString(), out bidPoint.Y);
 					instrument.bidBook.Bids.Add(bidPoint);
 				}
 				for (int i = 0; i < Math.Min(1000, asks.Count); i++)
 				{
 					Point2D askPoint = new Point2D();
 					JsonArray askEntry = (JsonArray)asks[i];
-					double.TryParse(((object)askEntry[0]).ToString(), out askPoint.X);
-					double.TryParse(((object)askEntry[1]).ToString(), out askPoint.Y);
+					double.TryParse(askEntry[0].ToString(), out askPoint.X);
+					double.TryParse(askEntry[1].ToString(), out askPoint.Y);
 					instrument.bidBook.Asks.Add(askPoint);
 				}
 			}
