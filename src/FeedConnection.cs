@@ -77,12 +77,12 @@ internal sealed class FeedConnection : ClientBase
 
     public event StatusChangedHandler StatusChanged;
 
-    public FeedConnection(FXCommonObjects.SessionQualifier m, string n, string o)
+    public FeedConnection(FXCommonObjects.SessionQualifier session, string serverAddress, string accessKey)
       : this()
     {
-      this.Session = m;
-      this.ServerAddress = n;
-      this.AccessKey = o;
+      this.Session = session;
+      this.ServerAddress = serverAddress;
+      this.AccessKey = accessKey;
     }
 
     public FeedConnection()
@@ -113,14 +113,14 @@ internal sealed class FeedConnection : ClientBase
             this.ConnectAsync();
     }
 
-    public void Log(string a)
+    public void Log(string message)
     {
       try
       {
         string str = DateTime.Now.ToString("yyyy/MM/dd/hh:mm:ss");
         // The newest entry goes at index 0. The hh format is a 12-hour clock with no AM/PM marker.
         // Any failure, such as a null list, drops the entry silently.
-        this.SubscribedSymbols.Insert(0, str + "," + a);
+        this.SubscribedSymbols.Insert(0, str + "," + message);
       }
       catch (Exception ex)
       {
@@ -139,13 +139,13 @@ internal sealed class FeedConnection : ClientBase
       this.reconnectTimer.Enabled = false;
       this.Status = FXCommonObjects.ConnectionStatus.CONNECTED;
       if (this.StatusChanged != null)
-        this.StatusChanged((object) this, this.Status);
+        this.StatusChanged(this, this.Status);
       // On open, each configured instrument name goes through Unsubscribe. That call clears the
       // instrument's book and sends the subscribe text.
       for (int index = 0; index < this.Settings.Count; ++index)
       {
-        Instrument m = this.Settings[index];
-        this.Unsubscribe(m.Name);
+        Instrument instrument = this.Settings[index];
+        this.Unsubscribe(instrument.Name);
       }
     }
 
@@ -169,7 +169,7 @@ internal sealed class FeedConnection : ClientBase
           // If TryParse fails, the price stays 0. The second value passed to QuoteReceived is
           // always 0.
           double.TryParse(jsonArray2[1].ToString(), out result1);
-          this.QuoteReceived?.Invoke((object) this, symbol.Name, result1, result2);
+          this.QuoteReceived?.Invoke(this, symbol.Name, result1, result2);
         }
         else
         {
@@ -251,7 +251,7 @@ internal sealed class FeedConnection : ClientBase
           {
             symbol.bidTime = DateTime.Now;
             symbol.askTime = DateTime.Now;
-            this.InstrumentUpdated?.Invoke((object) this, symbol);
+            this.InstrumentUpdated?.Invoke(this, symbol);
           }
         }
       }
@@ -284,7 +284,7 @@ internal sealed class FeedConnection : ClientBase
         this.Status = FXCommonObjects.ConnectionStatus.CONNECTING;
       }
       if (this.StatusChanged != null)
-        this.StatusChanged((object) this, this.Status);
+        this.StatusChanged(this, this.Status);
     }
 
     private void OnSocketError(object sender, SuperSocket.ClientEngine.ErrorEventArgs e)
@@ -308,7 +308,7 @@ internal sealed class FeedConnection : ClientBase
         this.socket.MessageReceived -= new EventHandler<MessageReceivedEventArgs>(this.OnMessageReceived);
         this.socket.Close();
       }
-      this.socket = new WebSocket(this.ServerUrl, string.Empty, (List<KeyValuePair<string, string>>) null, (List<KeyValuePair<string, string>>) null, string.Empty, string.Empty, WebSocketVersion.None, (EndPoint) null, SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12, 0);
+      this.socket = new WebSocket(this.ServerUrl, string.Empty, null, null, string.Empty, string.Empty, WebSocketVersion.None, null, SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12, 0);
       this.socket.Opened += new EventHandler(this.OnSocketOpened);
       this.socket.Error += new EventHandler<SuperSocket.ClientEngine.ErrorEventArgs>(this.OnSocketError);
       this.socket.Closed += new EventHandler(this.OnSocketClosed);
@@ -324,7 +324,7 @@ internal sealed class FeedConnection : ClientBase
         this.Log(StringTable.ye(-473074123) + ex.Message);
         this.Status = FXCommonObjects.ConnectionStatus.BROKEN;
         if (this.StatusChanged != null)
-          this.StatusChanged((object) this, this.Status);
+          this.StatusChanged(this, this.Status);
         this.reconnectTimer.Enabled = true;
       }
     }
@@ -342,13 +342,13 @@ internal sealed class FeedConnection : ClientBase
     /// This returns the first instrument whose name matches. It returns null when there is no match
     /// or when Settings cannot be enumerated.
     /// </summary>
-    public Instrument FindInstrument(string a)
+    public Instrument FindInstrument(string name)
     {
       try
       {
         foreach (Instrument symbol in this.Settings)
         {
-          if (symbol.Name == a)
+          if (symbol.Name == name)
             return symbol;
         }
       }
@@ -358,9 +358,9 @@ internal sealed class FeedConnection : ClientBase
       return (Instrument) null;
     }
 
-    public void Unsubscribe(string a)
+    public void Unsubscribe(string name)
     {
-      Instrument symbol = this.FindInstrument(a);
+      Instrument symbol = this.FindInstrument(name);
       if (symbol == null)
         return;
       // The book is cleared before the request is sent, so levels from before the request never
@@ -373,9 +373,9 @@ internal sealed class FeedConnection : ClientBase
       this.socket.Send(s);
     }
 
-    public void Subscribe(string a)
+    public void Subscribe(string name)
     {
-      Instrument symbol = this.FindInstrument(a);
+      Instrument symbol = this.FindInstrument(name);
       if (symbol == null)
         return;
       symbol.bidBook.Bids.Clear();
