@@ -139,7 +139,7 @@ internal sealed class OrderBookFeed : ClientBase
 			for (int i = asks.Length - 1; i >= 0; i--)
 			{
 				JsonObject entry = (JsonObject)asks[i];
-				Point2D value = new Point2D(double.Parse(((object)entry[StringTable.ye(-473052005)]).ToString()), double.Parse(((object)entry[StringTable.ye(-473051992)]).ToString()), i.ToString());
+				Point2D value = new Point2D(double.Parse(entry[StringTable.ye(-473052005)].ToString()), double.Parse(entry[StringTable.ye(-473051992)].ToString()), i.ToString());
 				instrument.bidBook.Asks.Insert(0, value);
 			}
 			// Asks are then re-sorted by X, the price, so after this the front entry is the lowest
@@ -150,7 +150,7 @@ internal sealed class OrderBookFeed : ClientBase
 			for (int j = bids.Length - 1; j >= 0; j--)
 			{
 				JsonObject entry2 = (JsonObject)bids[j];
-				Point2D value2 = new Point2D(double.Parse(((object)entry2[StringTable.ye(-473052005)]).ToString()), double.Parse(((object)entry2[StringTable.ye(-473051992)]).ToString()), j.ToString());
+				Point2D value2 = new Point2D(double.Parse(entry2[StringTable.ye(-473052005)].ToString()), double.Parse(entry2[StringTable.ye(-473051992)].ToString()), j.ToString());
 				instrument.bidBook.Bids.Insert(0, value2);
 			}
 			// These reads assume both sides came back non-empty; an empty asks or bids array
@@ -179,7 +179,7 @@ internal sealed class OrderBookFeed : ClientBase
 		try
 		{
 			JsonObject jsonObject = (JsonObject)Jayrock.Json.Conversion.JsonConvert.Import(message);
-			string symbol = ((object)jsonObject[StringTable.ye(-473075760)]).ToString();
+			string symbol = jsonObject[StringTable.ye(-473075760)].ToString();
 			JsonArray firstLevels = jsonObject[StringTable.ye(-473075761)] as JsonArray;
 			JsonArray secondLevels = jsonObject[StringTable.ye(-473075777)] as JsonArray;
 			foreach (Instrument item in Instruments)
@@ -262,14 +262,14 @@ internal sealed class OrderBookFeed : ClientBase
 		{
 			JsonObject jsonObject = (JsonObject)Jayrock.Json.Conversion.JsonConvert.Import(message);
 			JsonArray trades = (JsonArray)jsonObject[StringTable.ye(-473075793)];
-			string symbol = ((object)jsonObject[StringTable.ye(-473075760)]).ToString();
+			string symbol = jsonObject[StringTable.ye(-473075760)].ToString();
 			double price = 0.0;
 			double size = 0.0;
 			for (int i = 0; i < trades.Length; i++)
 			{
 				JsonObject trade = (JsonObject)trades[i];
-				double.TryParse(((object)trade[StringTable.ye(-473052005)]).ToString(), out price);
-				double.TryParse(((object)trade[StringTable.ye(-473051992)]).ToString(), out size);
+				double.TryParse(trade[StringTable.ye(-473052005)].ToString(), out price);
+				double.TryParse(trade[StringTable.ye(-473051992)].ToString(), out size);
 				TickReceived?.Invoke(this, symbol, price, size);
 			}
 		}
