@@ -207,8 +207,8 @@ internal sealed class SocketFeed : ClientBase, ClientDepth
                             string symbol = symbolInfo.Name;
                             // TryParse leaves zero on a failed parse, so a malformed price or
                             // quantity is reported as 0.0 rather than skipped.
-                            double.TryParse(((object)summary[StringTable.ye(-473043827)]).ToString(), out newPrice);
-                            double.TryParse(((object)summary[StringTable.ye(-473043599)]).ToString(), out newQuantity);
+                            double.TryParse(summary[StringTable.ye(-473043827)].ToString(), out newPrice);
+                            double.TryParse(summary[StringTable.ye(-473043599)].ToString(), out newQuantity);
                             Do_OnTextMessageReceived?.Invoke(this, symbol, newPrice, newQuantity);
                         }
                     }
