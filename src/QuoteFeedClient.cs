@@ -208,7 +208,7 @@ internal sealed class QuoteFeedClient : ClientBase
         this.Status = FXCommonObjects.ConnectionStatus.CONNECTED;
         if (this.StatusChanged != null)
         {
-            this.StatusChanged((object)this, this.Status);
+            this.StatusChanged(this, this.Status);
         }
     }
 
@@ -239,7 +239,7 @@ internal sealed class QuoteFeedClient : ClientBase
                         Double.TryParse(obj2["cost"].ToString(), out c.bidSize);
                         c.bidTime = System.DateTime.Now;
                         c.askTime = System.DateTime.Now;
-                        this.QuoteUpdated?.Invoke((object)this, c);
+                        this.QuoteUpdated?.Invoke(this, c);
                     }
                 }
             }
@@ -286,7 +286,7 @@ internal sealed class QuoteFeedClient : ClientBase
                         // message.
                         c.bidTime = System.DateTime.Now;
                         c.askTime = System.DateTime.Now;
-                        this.QuoteUpdated?.Invoke((object)this, c);
+                        this.QuoteUpdated?.Invoke(this, c);
                     }
                 }
             }
@@ -317,7 +317,7 @@ internal sealed class QuoteFeedClient : ClientBase
         }
         if (this.StatusChanged != null)
         {
-            this.StatusChanged((object)this, this.Status);
+            this.StatusChanged(this, this.Status);
         }
     }
 
@@ -370,7 +370,7 @@ internal sealed class QuoteFeedClient : ClientBase
                 this.Status = FXCommonObjects.ConnectionStatus.BROKEN;
                 if (this.StatusChanged != null)
                 {
-                    this.StatusChanged((object)this, this.Status);
+                    this.StatusChanged(this, this.Status);
                 }
                 // If Open() throws, the ten-second timer is enabled so the retry happens from here
                 // too.
