@@ -302,16 +302,16 @@ internal sealed class BitStampEngine : ClientBase
                 JsonObject JOlevelTwoBids = (JsonObject)JAlevelTwoBids[i];
                 // If a value fails to parse, TryParse leaves X or Y at 0, so that level still
                 // enters the book with a zero price or amount.
-                double.TryParse(((object)JOlevelTwoBids["price"]).ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out levelTwo.X);
-                double.TryParse(((object)JOlevelTwoBids["amount"]).ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out levelTwo.Y);
+                double.TryParse(JOlevelTwoBids["price"].ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out levelTwo.X);
+                double.TryParse(JOlevelTwoBids["amount"].ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out levelTwo.Y);
                 p.bidBook.m_LevelTwoBids.Add(levelTwo);
             }
             for (x = 0; x < JAlevelTwoAsks.Count; x++)
             {
                 Point2D levelTwo2 = new Point2D();
                 JsonObject JOlevelTwoAsks = (JsonObject)JAlevelTwoAsks[x];
-                double.TryParse(((object)JOlevelTwoAsks["price"]).ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out levelTwo2.X);
-                double.TryParse(((object)JOlevelTwoAsks["amount"]).ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out levelTwo2.Y);
+                double.TryParse(JOlevelTwoAsks["price"].ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out levelTwo2.X);
+                double.TryParse(JOlevelTwoAsks["amount"].ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out levelTwo2.Y);
                 p.bidBook.m_LevelTwoAsks.Add(levelTwo2);
             }
             // A quote is published only when both sides have at least one level. A one-sided
