@@ -12,7 +12,7 @@ public static class EncodingDetector
 		}
 		finally
 		{
-			((System.IDisposable)stream).Dispose();
+			stream.Dispose();
 		}
 		// Only three bytes are compared, since the fourth byte of a UTF-7 mark varies.
 		bool isUtf7 = bom[0] == 0x2B && bom[1] == 0x2F && bom[2] == 0x76;
