@@ -34,8 +34,7 @@ public sealed class ItemList : List<Instrument>
             catch (Exception ) { }
         }
         {
-            bool doSort = sort;
-            if (doSort)
+            if (sort)
             {
                 this.SortItems();
             }
@@ -100,9 +99,8 @@ public sealed class ItemList : List<Instrument>
             // A row counts as ticked only when the first cell is a check box holding a non-null
             // true value; anything else is skipped.
             bool isChecked = (checkCell != null) && (checkCell.Value != null) && ((bool)checkCell.Value);
-            bool skip = !isChecked;
             Instrument item;
-            if (!skip)
+            if (isChecked)
             {
                 try
                 {
