@@ -220,18 +220,14 @@ sealed class WebSocketClient2 : ClientBase
         // The config file is read from the folder of the executing assembly. When the file or the
         // key is missing, LogPath keeps its current value.
         String s = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) + "\\ArbitrageMonitorConfig.txt";
-        bool c = System.IO.File.Exists(s);
-
-        if (!c)
+        if (!System.IO.File.Exists(s))
         {
             return;
         }
 
         String[] lines = System.IO.File.ReadAllLines(s);
 
-        bool c2 = lines.Any(l => l.Contains("LOG_PATH"));
-
-        if (!c2)
+        if (!lines.Any(l => l.Contains("LOG_PATH")))
         {
             return;
         }
