@@ -8,13 +8,13 @@ using WebSocket4Net;
 
 /// <summary>
 /// Streams depth snapshots and updates for each instrument in Items over one websocket and fills
-/// bidBook plus the best bid/ask fields. Reconnect is driven by the timer t.
+/// bidBook plus the best bid/ask fields. Reconnect is driven by reconnectTimer.
 /// </summary>
 internal sealed class QuoteSocketClient2 : ClientBase
 {
     public object SyncRoot = new object();
     public SessionQualifier Session;
-    private System.Timers.Timer t;
+    private System.Timers.Timer reconnectTimer;
     /// <summary>
     /// The socket belongs to this instance; a Connect on this client replaces the socket it
     /// closes and sends on.
@@ -51,7 +51,7 @@ internal sealed class QuoteSocketClient2 : ClientBase
         ItemUpdated = null;
         ErrorRaised = null;
         StatusChanged = null;
-        t = null;
+        reconnectTimer = null;
         Initialize();
     }
 
@@ -60,10 +60,10 @@ internal sealed class QuoteSocketClient2 : ClientBase
         Connected = ConnectionStatus.DISCONNECTED;
         // Fires every 5 s while enabled. It is enabled only after a close that was not requested,
         // or after a failed Open, and disabled again on open.
-        t = new System.Timers.Timer(5000);
-        t.AutoReset = true;
-        t.Elapsed += OnReconnectTimer;
-        t.Enabled = false;
+        reconnectTimer = new System.Timers.Timer(5000);
+        reconnectTimer.AutoReset = true;
+        reconnectTimer.Elapsed += OnReconnectTimer;
+        reconnectTimer.Enabled = false;
         SetDefaultUrl();
     }
 
@@ -97,7 +97,7 @@ internal sealed class QuoteSocketClient2 : ClientBase
     {
         AppendLog("Connection Open");
         // Stops retrying once a link is up, so a pending tick cannot open a second socket.
-        t.Enabled = false;
+        reconnectTimer.Enabled = false;
         Connected = ConnectionStatus.CONNECTED;
         if (StatusChanged != null)
         {
@@ -264,13 +264,13 @@ internal sealed class QuoteSocketClient2 : ClientBase
             ts.bidBook.asks.Clear();
         }
         AppendLog("Connection Closed");
-        t.Enabled = false;
+        reconnectTimer.Enabled = false;
         // A close after Disconnect stays DISCONNECTED. Any other close is treated as a break: the
         // retry timer is armed and the status is reported as CONNECTING.
         if (Connected != ConnectionStatus.DISCONNECTED)
         {
             Connected = ConnectionStatus.BROKEN;
-            t.Enabled = true;
+            reconnectTimer.Enabled = true;
             Connected = ConnectionStatus.CONNECTING;
         }
         if (StatusChanged != null)
@@ -324,7 +324,7 @@ internal sealed class QuoteSocketClient2 : ClientBase
             {
                 StatusChanged(this, Connected);
             }
-            t.Enabled = true;
+            reconnectTimer.Enabled = true;
         }
     }
 
@@ -333,7 +333,7 @@ internal sealed class QuoteSocketClient2 : ClientBase
         // The status must be set before Close, so ia_Closed sees DISCONNECTED and does not arm the
         // reconnect timer.
         Connected = ConnectionStatus.DISCONNECTED;
-        t.Enabled = false;
+        reconnectTimer.Enabled = false;
         if (_ws != null)
         {
             _ws.Close();
