@@ -311,8 +311,7 @@ internal sealed class MarketDataClient2 : ClientBase {
       this.socket.MessageReceived -= this.OnMessage;
       this.socket.Close();
     }
-    this.socket = new WebSocket(this.Endpoint, string.Empty, (List<KeyValuePair<string, string>>) null,
-      (List<KeyValuePair<string, string>>) null, "", "", WebSocketVersion.None, (EndPoint) null,
+    this.socket = new WebSocket(this.Endpoint, string.Empty, null, null, "", "", WebSocketVersion.None, null,
       SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12);
     this.socket.Opened += this.OnOpened;
     this.socket.Error += this.OnError;
@@ -353,11 +352,10 @@ internal sealed class MarketDataClient2 : ClientBase {
   }
 
   private string Sign(string nonce) {
-    string str = nonce;
     // The signed text is "nonce\nsigned{AccountId}\n{ApiKey}", keyed with ApiSecret.
     return Hashing.HmacSha256Hex(
-      string.Format("{0}\nsigned{1}\n{2}", (object) str, (object) this.AccountId,
-        (object) this.ApiKey), this.ApiSecret);
+      string.Format("{0}\nsigned{1}\n{2}", nonce, this.AccountId,
+        this.ApiKey), this.ApiSecret);
   }
 
   public void Subscribe(string name) {
@@ -374,7 +372,7 @@ internal sealed class MarketDataClient2 : ClientBase {
     instrument.description = str + "|" + instrument.UnicId.ToString();
     // A name "BTC/USD" becomes the target "BTC-USD". Socket must already be open, or Send fails.
     string text = "{'action':'orders_delta_subscribe', 'target':'" + Hashing.SplitFirst(name, '/') + "-" + Hashing.SplitSecond(name, '/') +
-                  "', 'depth': '" + (object) this.Depth + "', 'uId': '" + instrument.description + "'}";
+                  "', 'depth': '" + this.Depth + "', 'uId': '" + instrument.description + "'}";
     text = text.Replace('(', '{').Replace(')', '}');
     this.socket.Send(text);
   }
