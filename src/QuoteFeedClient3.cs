@@ -390,17 +390,17 @@ internal sealed class QuoteFeedClient3 : ClientBase
 		sb.Append(chars);
 	}
 
-	private void OnMessageReceived(object sender, MessageReceivedEventArgs r)
+	private void OnMessageReceived(object sender, MessageReceivedEventArgs e)
 	{
 		try
 		{
 			// Messages containing "ping" or "password" are dropped before any parsing; any other
 			// message that contains "orderId" is read as a JSON object keyed "0" to "3".
-			if (!r.Message.Contains("ping") && !r.Message.Contains("password"))
+			if (!e.Message.Contains("ping") && !e.Message.Contains("password"))
 			{
-				if (r.Message.Contains("orderId"))
+				if (e.Message.Contains("orderId"))
 				{
-					JsonObject payload = (JsonObject)JsonConvert.Import(r.Message);
+					JsonObject payload = (JsonObject)JsonConvert.Import(e.Message);
 					if (payload["0"].ToString() == "3" && payload["1"].ToString().Contains("nr.accountBalanceMessage"))
 					{
 						// Find returns null for an unknown name, and the next line would then
@@ -423,7 +423,7 @@ internal sealed class QuoteFeedClient3 : ClientBase
 					// books at once.
 					lock (obj)
 					{
-						JsonArray jsonArray = (JsonArray)JsonConvert.Import(r.Message);
+						JsonArray jsonArray = (JsonArray)JsonConvert.Import(e.Message);
 						string type = jsonArray[0].ToString();
 						// The channel name is the second-to-last element; for a message of [name,
 						// {...}, {...}, channel, x] the update objects are at indexes 1 to
@@ -603,7 +603,7 @@ internal sealed class QuoteFeedClient3 : ClientBase
 		catch (Exception ex)
 		{
 			this.Log("ERROR 1150 : " + ex.StackTrace);
-			this.Log(r.Message);
+			this.Log(e.Message);
 		}
 	}
 
