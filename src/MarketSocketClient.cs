@@ -317,7 +317,7 @@ internal sealed class MarketSocketClient : ClientBase
             socket.DataReceived -= OnDataReceived;
             socket.Close();
         }
-        socket = new WebSocket4Net.WebSocket(ServerUrl, string.Empty, (List<KeyValuePair<string, string>>)null, (List<KeyValuePair<string, string>>)null, string.Empty, string.Empty, WebSocket4Net.WebSocketVersion.None, null, SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12, 0);
+        socket = new WebSocket4Net.WebSocket(ServerUrl, string.Empty, null, null, string.Empty, string.Empty, WebSocket4Net.WebSocketVersion.None, null, SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12, 0);
         socket.Opened += OnOpened;
         socket.Error += OnError;
         socket.Closed += OnClosed;
@@ -330,8 +330,7 @@ internal sealed class MarketSocketClient : ClientBase
         }
         catch (Exception ex)
         {
-            Exception exn = ex;
-            Log(StringTable.ye(-473074123) + exn.Message);
+            Log(StringTable.ye(-473074123) + ex.Message);
             Status = ConnectionStatus.BROKEN;
 
             if (statusChangedHandler != null)
