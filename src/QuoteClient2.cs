@@ -449,12 +449,12 @@ internal sealed class QuoteClient2 : ClientBase
         webSocket = new WebSocket4Net.WebSocket(
             this.GetUrl(),
             string.Empty,
-            (List<KeyValuePair<string, string>>)null,
-            (List<KeyValuePair<string, string>>)null,
+            null,
+            null,
             string.Empty,
             string.Empty,
             WebSocket4Net.WebSocketVersion.None,
-            (System.Net.EndPoint)null,
+            null,
             System.Security.Authentication.SslProtocols.Tls | System.Security.Authentication.SslProtocols.Tls11 | System.Security.Authentication.SslProtocols.Tls12,
             0);
 
