@@ -148,9 +148,9 @@ internal sealed class HttpTradingClient : GatewayBase
     {
         return this.lastMessage;
     }
-    public void SetLastMessage(string a)
+    public void SetLastMessage(string message)
     {
-        this.lastMessage = a;
+        this.lastMessage = message;
     }
     public ItemList Items
     {
@@ -197,12 +197,12 @@ internal sealed class HttpTradingClient : GatewayBase
     /// Newest entries go first. Any failure, such as Messages being null before Initialize, is
     /// ignored.
     /// </summary>
-    public void Log(string a)
+    public void Log(string message)
     {
         try
         {
             string text = DateTime.Now.ToString(StringTable.Get(-473043968));
-            this.Messages.Insert(0, text + StringTable.Get(-473043713) + a);
+            this.Messages.Insert(0, text + StringTable.Get(-473043713) + message);
         }
         catch (Exception ex)
         {
@@ -220,9 +220,9 @@ internal sealed class HttpTradingClient : GatewayBase
     /// The rate limiter is disposed only on the explicit path. The finalizer just drops the
     /// reference.
     /// </summary>
-    protected void Dispose2(bool a)
+    protected void Dispose2(bool disposing)
     {
-        if (a)
+        if (disposing)
         {
             if (this.RateLimiter != null)
             {
@@ -270,13 +270,13 @@ internal sealed class HttpTradingClient : GatewayBase
     /// <summary>
     /// Takes syncRoot so removals do not interleave. An out-of-range index is ignored.
     /// </summary>
-    public void RemoveOrderAt(int a)
+    public void RemoveOrderAt(int index)
     {
         lock (this.syncRoot)
         {
             try
             {
-                this.Orders.RemoveAt(a);
+                this.Orders.RemoveAt(index);
             }
             catch (Exception ex)
             {
@@ -291,29 +291,29 @@ internal sealed class HttpTradingClient : GatewayBase
     /// Keys are ordered with the default string comparer, so the signed query string and the JSON
     /// body list parameters in the same order on every call.
     /// </summary>
-    private System.Collections.Generic.Dictionary<string, string> SortParameters(System.Collections.Generic.Dictionary<string, string> a)
+    private System.Collections.Generic.Dictionary<string, string> SortParameters(System.Collections.Generic.Dictionary<string, string> parameters)
     {
-        System.Collections.Generic.Dictionary<string, string> result = (from f in a.Keys
+        System.Collections.Generic.Dictionary<string, string> result = (from f in parameters.Keys
                                                                         orderby f
-                                                                        select f).ToDictionary((string fx) => fx, (string fx) => a[fx]);
+                                                                        select f).ToDictionary((string fx) => fx, (string fx) => parameters[fx]);
         return result;
     }
     /// <summary>
     /// Returns the parameters as key=value pairs in sorted key order, with each value URL-encoded.
     /// A null dictionary gives an empty string.
     /// </summary>
-    private string BuildQueryString(System.Collections.Generic.Dictionary<string, string> a)
+    private string BuildQueryString(System.Collections.Generic.Dictionary<string, string> parameters)
     {
         string result;
-        if (a == null)
+        if (parameters == null)
         {
             result = string.Empty;
         }
         else
         {
-            a = this.SortParameters(a);
+            parameters = this.SortParameters(parameters);
             System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder();
-            foreach (System.Collections.Generic.KeyValuePair<string, string> current in a)
+            foreach (System.Collections.Generic.KeyValuePair<string, string> current in parameters)
             {
                 stringBuilder.Append(string.Format(StringTable.Get(-473045476), current.Key, WebUtility.UrlEncode(current.Value)));
             }
@@ -336,19 +336,19 @@ internal sealed class HttpTradingClient : GatewayBase
     /// written verbatim. Any wrapping a value needs is added by the caller, as PlaceOrder and
     /// CancelOrder do before calling SendRequest.
     /// </summary>
-    private string BuildJsonBody(System.Collections.Generic.Dictionary<string, string> a, string signature)
+    private string BuildJsonBody(System.Collections.Generic.Dictionary<string, string> parameters, string signature)
     {
         string result;
-        if (a == null)
+        if (parameters == null)
         {
             result = string.Empty;
         }
         else
         {
-            a = this.SortParameters(a);
+            parameters = this.SortParameters(parameters);
             System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder();
             stringBuilder.Append('{');
-            foreach (System.Collections.Generic.KeyValuePair<string, string> current in a)
+            foreach (System.Collections.Generic.KeyValuePair<string, string> current in parameters)
             {
                 stringBuilder.Append(string.Format(StringTable.Get(-473052972), current.Key, current.Value));
             }
@@ -396,8 +396,7 @@ internal sealed class HttpTradingClient : GatewayBase
             byte[] bytes = Hashing.HmacSha256Bytes(Encoding.UTF8.GetBytes(value), Encoding.UTF8.GetBytes(this.ApiSecret));
             string text = Hashing.ToHexFormatted(bytes);
             value = value + StringTable.Get(-473053028) + text;
-            bool flag = method == StringTable.Get(-473042169);
-            if (flag)
+            if (method == StringTable.Get(-473042169))
             {
                 // Remove comes before Add because Dictionary.Add throws on an existing key. The
                 // rewritten value is used only in the JSON body, not in the signed string.
@@ -410,8 +409,7 @@ internal sealed class HttpTradingClient : GatewayBase
                 }));
                 value = this.BuildJsonBody(parameters, text);
             }
-            bool flag2 = method == StringTable.Get(-473043740);
-            if (flag2)
+            if (method == StringTable.Get(-473043740))
             {
                 // For GET, the signed query string, including the signature, travels in the URL.
                 // Nothing is written to a body.
@@ -422,8 +420,7 @@ internal sealed class HttpTradingClient : GatewayBase
             httpWebRequest.Method = method;
             // A null proxy makes the request go direct and skips proxy auto-detection.
             httpWebRequest.Proxy = null;
-            bool flag3 = method == StringTable.Get(-473043740);
-            if (flag3)
+            if (method == StringTable.Get(-473043740))
             {
                 httpWebRequest.ContentType = StringTable.Get(-473042113);
             }
@@ -440,8 +437,7 @@ internal sealed class HttpTradingClient : GatewayBase
         }
         try
         {
-            bool flag4 = method == StringTable.Get(-473042169);
-            if (flag4)
+            if (method == StringTable.Get(-473042169))
             {
                 byte[] bytes2 = Encoding.UTF8.GetBytes(value);
                 // ContentLength has to be set before GetRequestStream is called. It is the UTF-8 byte
@@ -474,8 +470,7 @@ internal sealed class HttpTradingClient : GatewayBase
         {
             // When the server did answer, its real status code and body are passed back, so
             // callers can log the exchange's own error text.
-            bool flag5 = ex.Response != null;
-            if (flag5)
+            if (ex.Response != null)
             {
                 StreamReader streamReader2 = new StreamReader(ex.Response.GetResponseStream());
                 string text2 = streamReader2.ReadToEnd();
@@ -505,8 +500,7 @@ internal sealed class HttpTradingClient : GatewayBase
     {
         try
         {
-            bool flag = this.Orders.Count < 1;
-            if (!flag)
+            if (this.Orders.Count >= 1)
             {
                 // Count is read on every pass because matched orders are removed inside the loop.
                 for (int i = 0; i < this.Orders.Count; i++)
@@ -524,48 +518,41 @@ internal sealed class HttpTradingClient : GatewayBase
                     string text2 = string.Empty;
                     HttpStatusCode httpStatusCode = HttpStatusCode.NotFound;
                     this.SendRequest(url, text, dictionary, StringTable.Get(-473043740), out text2, out httpStatusCode);
-                    bool flag2 = httpStatusCode == HttpStatusCode.OK && text2 != StringTable.Get(-473043796);
-                    if (flag2)
+                    if (httpStatusCode == HttpStatusCode.OK && text2 != StringTable.Get(-473043796))
                     {
                         // The order may have been removed by another thread while the request was
                         // in flight. In that case the reply is ignored.
-                        bool flag3 = this.Orders.IndexOf(order) < 0;
-                        if (flag3)
+                        if (this.Orders.IndexOf(order) < 0)
                         {
                             continue;
                         }
                         JsonObject jsonObject = (JsonObject)Jayrock.Json.Conversion.JsonConvert.Import(text2);
-                        bool flag4 = jsonObject == null;
-                        if (flag4)
+                        if (jsonObject == null)
                         {
                             continue;
                         }
-                        string text3 = ((object)jsonObject[StringTable.Get(-473052828)]).ToString();
-                        string text4 = ((object)jsonObject[StringTable.Get(-473052841)]).ToString();
+                        string text3 = jsonObject[StringTable.Get(-473052828)].ToString();
+                        string text4 = jsonObject[StringTable.Get(-473052841)].ToString();
                         // Replies without the success code are skipped, and the order stays
                         // tracked for the next poll.
-                        bool flag5 = text3 != StringTable.Get(-473045457);
-                        if (flag5)
+                        if (text3 != StringTable.Get(-473045457))
                         {
                             continue;
                         }
                         JsonObject jsonObject2 = (JsonObject)jsonObject[StringTable.Get(-473049105)];
                         JsonArray jsonArray = (JsonArray)jsonObject2[StringTable.Get(-473046322)];
-                        bool flag6 = jsonArray == null || jsonArray.Length == 0;
-                        if (flag6)
+                        if (jsonArray == null || jsonArray.Length == 0)
                         {
                             continue;
                         }
                         // Only the first entry of the returned list is examined.
                         JsonObject jsonObject3 = (JsonObject)jsonArray[0];
-                        string text5 = ((object)jsonObject3[StringTable.Get(-473052839)]).ToString();
-                        bool flag7 = text5 == StringTable.Get(-473052876);
-                        if (flag7)
+                        string text5 = jsonObject3[StringTable.Get(-473052839)].ToString();
+                        if (text5 == StringTable.Get(-473052876))
                         {
                             continue;
                         }
-                        bool flag8 = text5 == StringTable.Get(-473052870);
-                        if (flag8)
+                        if (text5 == StringTable.Get(-473052870))
                         {
                             this.Log(string.Format(StringTable.Get(-473043505), order.Account, text2));
                             order.Status = ordStatus.CANCELED;
@@ -578,29 +565,25 @@ internal sealed class HttpTradingClient : GatewayBase
                             this.RemoveOrderAt(i);
                             i = 0;
                         }
-                        bool flag9 = text5 == StringTable.Get(-473049655);
-                        if (flag9)
+                        if (text5 == StringTable.Get(-473049655))
                         {
                             // The first price field is preferred. The second field, the same one
                             // PlaceOrder sends as the limit price, is used only when the first is
                             // absent. If neither is present, FillPrice keeps its earlier value.
-                            bool flag10 = jsonObject3[StringTable.Get(-473052886)] != null;
-                            if (flag10)
+                            if (jsonObject3[StringTable.Get(-473052886)] != null)
                             {
-                                order.FillPrice = double.Parse(((object)jsonObject3[StringTable.Get(-473052886)]).ToString());
+                                order.FillPrice = double.Parse(jsonObject3[StringTable.Get(-473052886)].ToString());
                             }
                             else
                             {
-                                bool flag11 = jsonObject3[StringTable.Get(-473043827)] != null;
-                                if (flag11)
+                                if (jsonObject3[StringTable.Get(-473043827)] != null)
                                 {
-                                    order.FillPrice = double.Parse(((object)jsonObject3[StringTable.Get(-473043827)]).ToString());
+                                    order.FillPrice = double.Parse(jsonObject3[StringTable.Get(-473043827)].ToString());
                                 }
                             }
-                            bool flag12 = jsonObject3[StringTable.Get(-473045198)] != null;
-                            if (flag12)
+                            if (jsonObject3[StringTable.Get(-473045198)] != null)
                             {
-                                order.Quantity = double.Parse(((object)jsonObject3[StringTable.Get(-473045198)]).ToString());
+                                order.Quantity = double.Parse(jsonObject3[StringTable.Get(-473045198)].ToString());
                             }
                             order.Status = ordStatus.FILLED;
                             this.Log(string.Format(StringTable.Get(-473048258), order.Account, order.FillPrice.ToString(StringTable.Get(-473052924)), text2));
@@ -620,11 +603,11 @@ internal sealed class HttpTradingClient : GatewayBase
             this.Log(StringTable.Get(-473044228) + ex2.StackTrace);
         }
     }
-    public bool CanAmend(Order a)
+    public bool CanAmend(Order order)
     {
         return false;
     }
-    public bool CanCancel(Order a)
+    public bool CanCancel(Order order)
     {
         return false;
     }
@@ -633,13 +616,13 @@ internal sealed class HttpTradingClient : GatewayBase
     /// which is then stored as the order's Account. Every rejection path sets REJECTED and raises
     /// OrderUpdated before returning false.
     /// </summary>
-    public bool PlaceOrder(Order a)
+    public bool PlaceOrder(Order order)
     {
-        this.Log(StringTable.Get(-473044287) + a.ToString());
+        this.Log(StringTable.Get(-473044287) + order.ToString());
         System.Collections.Generic.Dictionary<string, string> dictionary = new System.Collections.Generic.Dictionary<string, string>();
         string text = StringTable.Get(-473052915);
         string url = this.BaseUrl + text;
-        string value = a.Side == ordSide.SELL ? StringTable.Get(-473050542) : StringTable.Get(-473050516);
+        string value = order.Side == ordSide.SELL ? StringTable.Get(-473050542) : StringTable.Get(-473050516);
         dictionary.Add(StringTable.Get(-473052692), string.Concat(new string[]
         {
             StringTable.Get(-473048518),
@@ -649,55 +632,49 @@ internal sealed class HttpTradingClient : GatewayBase
         dictionary.Add(StringTable.Get(-473045383), string.Concat(new string[]
         {
             StringTable.Get(-473048518),
-            a.Venue,
+            order.Venue,
             StringTable.Get(-473048518)
         }));
         // An empty symbol is replaced with Environment.TickCount. That value can be negative and
         // repeats after about 49.7 days.
-        bool flag = a.Symbol == string.Empty;
-        if (flag)
+        if (order.Symbol == string.Empty)
         {
-            a.Symbol = Environment.TickCount.ToString();
+            order.Symbol = Environment.TickCount.ToString();
         }
         string key = StringTable.Get(-473050535);
-        string value2 = a.RequestedPrice.ToString(StringTable.Get(-473047997));
+        string value2 = order.RequestedPrice.ToString(StringTable.Get(-473047997));
         // The amount sent is quantity times price, rounded to a whole number. For example, 0.5 at
         // 30000.4 gives 15000.2, which is sent as 15000. A simulated order sends its raw quantity
         // instead.
-        double num = Math.Round(a.Quantity * a.RequestedPrice, 0);
-        bool isSimulated = a.IsSimulated;
+        double num = Math.Round(order.Quantity * order.RequestedPrice, 0);
+        bool isSimulated = order.IsSimulated;
         if (isSimulated)
         {
-            num = a.Quantity;
+            num = order.Quantity;
         }
         // Market orders always use this default time-in-force. Limit orders overwrite it below
         // from TimeInForce.
         string text2 = StringTable.Get(-473050550);
-        bool flag2 = a.OrderType == ordType.LIMIT;
-        if (flag2)
+        if (order.OrderType == ordType.LIMIT)
         {
             key = StringTable.Get(-473050585);
-            value2 = a.LimitPrice.ToString(StringTable.Get(-473047997));
+            value2 = order.LimitPrice.ToString(StringTable.Get(-473047997));
             // For limit orders, the amount is recomputed from the limit price rather than the
             // requested price.
-            num = Math.Round(a.Quantity * a.LimitPrice, 0);
-            bool flag3 = a.TimeInForce == ordTimeInForce.FOK;
-            if (flag3)
+            num = Math.Round(order.Quantity * order.LimitPrice, 0);
+            if (order.TimeInForce == ordTimeInForce.FOK)
             {
                 text2 = StringTable.Get(-473050581);
             }
-            bool flag4 = a.TimeInForce == ordTimeInForce.IOC;
-            if (flag4)
+            if (order.TimeInForce == ordTimeInForce.IOC)
             {
                 text2 = StringTable.Get(-473050600);
             }
-            bool flag5 = a.TimeInForce == ordTimeInForce.GTC;
-            if (flag5)
+            if (order.TimeInForce == ordTimeInForce.GTC)
             {
                 text2 = StringTable.Get(-473050550);
             }
-            bool flag6 = a.TimeInForce == ordTimeInForce.DAY;
-            if (flag6)
+            if (order.TimeInForce == ordTimeInForce.DAY)
             {
                 text2 = StringTable.Get(-473050384);
             }
@@ -715,8 +692,7 @@ internal sealed class HttpTradingClient : GatewayBase
             text2,
             StringTable.Get(-473048518)
         }));
-        bool flag7 = a.OrderType == ordType.LIMIT;
-        if (flag7)
+        if (order.OrderType == ordType.LIMIT)
         {
             dictionary.Add(StringTable.Get(-473043827), value2);
         }
@@ -726,41 +702,39 @@ internal sealed class HttpTradingClient : GatewayBase
         // The dictionary gains the key and nonce entries inside SendRequest. The log line above is
         // written before they are added.
         this.SendRequest(url, text, dictionary, StringTable.Get(-473042169), out text3, out httpStatusCode);
-        bool flag8 = httpStatusCode == HttpStatusCode.OK && text3 != StringTable.Get(-473043796);
         bool result;
-        if (flag8)
+        if (httpStatusCode == HttpStatusCode.OK && text3 != StringTable.Get(-473043796))
         {
             this.Log(StringTable.Get(-473044134) + text3);
             try
             {
                 JsonObject jsonObject = (JsonObject)Jayrock.Json.Conversion.JsonConvert.Import(text3);
-                string text4 = ((object)jsonObject[StringTable.Get(-473052828)]).ToString();
-                string text5 = ((object)jsonObject[StringTable.Get(-473052841)]).ToString();
+                string text4 = jsonObject[StringTable.Get(-473052828)].ToString();
+                string text5 = jsonObject[StringTable.Get(-473052841)].ToString();
                 // Success needs both the status code and the message field to match. Any other
                 // pair is treated as a rejection, and the message is stored as the note.
-                bool flag9 = text4 == StringTable.Get(-473045457) && text5 == StringTable.Get(-473043886);
-                if (flag9)
+                if (text4 == StringTable.Get(-473045457) && text5 == StringTable.Get(-473043886))
                 {
                     JsonObject jsonObject2 = (JsonObject)jsonObject[StringTable.Get(-473049105)];
-                    a.Account = ((object)jsonObject2[StringTable.Get(-473047870)]).ToString();
-                    this.Log(string.Format(StringTable.Get(-473044222), a.Account));
-                    a.Status = ordStatus.OPENED;
+                    order.Account = jsonObject2[StringTable.Get(-473047870)].ToString();
+                    this.Log(string.Format(StringTable.Get(-473044222), order.Account));
+                    order.Status = ordStatus.OPENED;
                     if (this.OrderUpdated != null)
                     {
-                        this.OrderUpdated(this, a);
+                        this.OrderUpdated(this, order);
                     }
-                    // A new Order built from a is tracked for polling, after a has already been
+                    // A new Order built from order is tracked for polling, after order has already been
                     // marked OPENED and reported.
-                    this.Orders.Add(new Order(a));
+                    this.Orders.Add(new Order(order));
                     result = true;
                 }
                 else
                 {
-                    a.Note = text5;
-                    a.Status = ordStatus.REJECTED;
+                    order.Note = text5;
+                    order.Status = ordStatus.REJECTED;
                     if (this.OrderUpdated != null)
                     {
-                        this.OrderUpdated(this, a);
+                        this.OrderUpdated(this, order);
                     }
                     this.Log(string.Format(StringTable.Get(-473045704), text5));
                     result = false;
@@ -769,21 +743,21 @@ internal sealed class HttpTradingClient : GatewayBase
             catch (Exception ex)
             {
                 this.Log(StringTable.Get(-473043993) + ex.StackTrace);
-                a.Status = ordStatus.REJECTED;
+                order.Status = ordStatus.REJECTED;
                 if (this.OrderUpdated != null)
                 {
-                    this.OrderUpdated(this, a);
+                    this.OrderUpdated(this, order);
                 }
                 result = false;
             }
         }
         else
         {
-            a.Note = text3;
-            a.Status = ordStatus.REJECTED;
+            order.Note = text3;
+            order.Status = ordStatus.REJECTED;
             if (this.OrderUpdated != null)
             {
-                this.OrderUpdated(this, a);
+                this.OrderUpdated(this, order);
             }
             this.Log(string.Format(StringTable.Get(-473044045), httpStatusCode.ToString(), text3));
             result = false;
@@ -794,16 +768,15 @@ internal sealed class HttpTradingClient : GatewayBase
     /// Requests cancellation by the order's Account id. A true result means only that the exchange
     /// accepted the request. The order stays in Orders until PollOrders sees it cancelled.
     /// </summary>
-    public bool CancelOrder(Order a)
+    public bool CancelOrder(Order order)
     {
         System.Collections.Generic.Dictionary<string, string> dictionary = new System.Collections.Generic.Dictionary<string, string>();
-        this.Log(StringTable.Get(-473044082) + a.Account);
+        this.Log(StringTable.Get(-473044082) + order.Account);
         // Every tracked order with the same id is flagged with IsHedged before the request is
         // sent, whatever the outcome.
         for (int i = 0; i < this.Orders.Count; i++)
         {
-            bool flag = this.Orders[i].Account == a.Account;
-            if (flag)
+            if (this.Orders[i].Account == order.Account)
             {
                 this.Orders[i].IsHedged = true;
             }
@@ -813,36 +786,34 @@ internal sealed class HttpTradingClient : GatewayBase
         dictionary.Add(StringTable.Get(-473045383), string.Concat(new string[]
         {
             StringTable.Get(-473048518),
-            a.Venue,
+            order.Venue,
             StringTable.Get(-473048518)
         }));
         dictionary.Add(StringTable.Get(-473047870), string.Concat(new string[]
         {
             StringTable.Get(-473048518),
-            a.Account,
+            order.Account,
             StringTable.Get(-473048518)
         }));
         string text2;
         HttpStatusCode httpStatusCode;
         this.SendRequest(url, text, dictionary, StringTable.Get(-473042169), out text2, out httpStatusCode);
-        bool flag2 = httpStatusCode == HttpStatusCode.OK && text2 != StringTable.Get(-473043796);
         bool result;
-        if (flag2)
+        if (httpStatusCode == HttpStatusCode.OK && text2 != StringTable.Get(-473043796))
         {
             // Parsing happens outside a try, so a body that is not a JSON object throws to the
             // caller.
             JsonObject jsonObject = (JsonObject)Jayrock.Json.Conversion.JsonConvert.Import(text2);
-            string text3 = ((object)jsonObject[StringTable.Get(-473052828)]).ToString();
-            string text4 = ((object)jsonObject[StringTable.Get(-473052841)]).ToString();
-            bool flag3 = text3 == StringTable.Get(-473045457);
-            if (flag3)
+            string text3 = jsonObject[StringTable.Get(-473052828)].ToString();
+            string text4 = jsonObject[StringTable.Get(-473052841)].ToString();
+            if (text3 == StringTable.Get(-473045457))
             {
-                this.Log(string.Format(StringTable.Get(-473044922), a.Account, text2));
+                this.Log(string.Format(StringTable.Get(-473044922), order.Account, text2));
                 result = true;
             }
             else
             {
-                this.Log(string.Format(StringTable.Get(-473048916), a.Account, text2));
+                this.Log(string.Format(StringTable.Get(-473048916), order.Account, text2));
                 result = false;
             }
         }
@@ -850,12 +821,12 @@ internal sealed class HttpTradingClient : GatewayBase
         {
             // CANCEL_REJECTED is set only for transport or HTTP failures. An exchange-level
             // refusal is logged and returns false without changing the status.
-            a.Status = ordStatus.CANCEL_REJECTED;
+            order.Status = ordStatus.CANCEL_REJECTED;
             if (this.OrderUpdated != null)
             {
-                this.OrderUpdated(this, a);
+                this.OrderUpdated(this, order);
             }
-            this.Log(string.Format(StringTable.Get(-473044963), a.Account, httpStatusCode.ToString(), text2));
+            this.Log(string.Format(StringTable.Get(-473044963), order.Account, httpStatusCode.ToString(), text2));
             result = false;
         }
         return result;
@@ -871,8 +842,7 @@ internal sealed class HttpTradingClient : GatewayBase
         System.Collections.Generic.Dictionary<string, string> dictionary = new System.Collections.Generic.Dictionary<string, string>();
         HttpStatusCode httpStatusCode = HttpStatusCode.NotFound;
         this.SendRequest(text, string.Empty, dictionary, StringTable.Get(-473043740), out text2, out httpStatusCode);
-        bool flag = httpStatusCode == HttpStatusCode.OK && text2 != StringTable.Get(-473043796);
-        if (flag)
+        if (httpStatusCode == HttpStatusCode.OK && text2 != StringTable.Get(-473043796))
         {
             // Parsing happens outside the try, so malformed JSON throws to the caller.
             JsonObject jsonObject = (JsonObject)Jayrock.Json.Conversion.JsonConvert.Import(text2);
@@ -884,9 +854,8 @@ internal sealed class HttpTradingClient : GatewayBase
                 for (int i = 0; i < list.Count; i++)
                 {
                     JsonObject jsonObject3 = (JsonObject)jsonObject2[list[i]];
-                    double num = double.Parse(((object)jsonObject3[StringTable.Get(-473053595)]).ToString());
-                    bool flag2 = num > 0.0;
-                    if (flag2)
+                    double num = double.Parse(jsonObject3[StringTable.Get(-473053595)].ToString());
+                    if (num > 0.0)
                     {
                         // Add throws if balances already holds the currency. The catch then ends
                         // the loop, and later currencies are skipped.
@@ -909,21 +878,19 @@ internal sealed class HttpTradingClient : GatewayBase
         string response;
         HttpStatusCode httpStatusCode;
         this.SendRequest(url, StringTable.Get(-473050289), null, StringTable.Get(-473043740), out response, out httpStatusCode);
-        bool flag = httpStatusCode == HttpStatusCode.OK && response != StringTable.Get(-473043796);
         bool result;
-        if (flag)
+        if (httpStatusCode == HttpStatusCode.OK && response != StringTable.Get(-473043796))
         {
             JsonArray jsonArray = (JsonArray)Jayrock.Json.Conversion.JsonConvert.Import(response);
             for (int i = 0; i < jsonArray.Length; i++)
             {
                 JsonObject jsonObject = (JsonObject)jsonArray[i];
                 Position position = new Position();
-                position.SetVenue(((object)jsonObject[StringTable.Get(-473044798)]).ToString().ToUpper());
-                position.SetNetPosition(double.Parse(((object)jsonObject[StringTable.Get(-473050330)]).ToString()));
+                position.SetVenue(jsonObject[StringTable.Get(-473044798)].ToString().ToUpper());
+                position.SetNetPosition(double.Parse(jsonObject[StringTable.Get(-473050330)].ToString()));
                 // The raw balance is scaled down by 1e8. For example, 150000000 becomes 1.5.
-                position.SetBalance(double.Parse(((object)jsonObject[StringTable.Get(-473050346)]).ToString()) / 100000000.0);
-                bool flag2 = Math.Abs(position.GetNetPosition()) > 1E-05;
-                if (flag2)
+                position.SetBalance(double.Parse(jsonObject[StringTable.Get(-473050346)].ToString()) / 100000000.0);
+                if (Math.Abs(position.GetNetPosition()) > 1E-05)
                 {
                     positions.Add(position);
                 }
@@ -944,14 +911,12 @@ internal sealed class HttpTradingClient : GatewayBase
     {
         // Any currency whose upper-cased name contains the matched text is mapped to the single
         // supported currency before the check below.
-        bool flag = currency.ToUpper().Contains(StringTable.Get(-473039426));
-        if (flag)
+        if (currency.ToUpper().Contains(StringTable.Get(-473039426)))
         {
             currency = StringTable.Get(-473050366);
         }
-        bool flag2 = currency != StringTable.Get(-473050366);
         string result;
-        if (flag2)
+        if (currency != StringTable.Get(-473050366))
         {
             this.Log(StringTable.Get(-473050360) + currency);
             result = string.Empty;
@@ -962,8 +927,7 @@ internal sealed class HttpTradingClient : GatewayBase
             string text;
             HttpStatusCode httpStatusCode;
             this.SendRequest(url, StringTable.Get(-473050132), null, StringTable.Get(-473043740), out text, out httpStatusCode);
-            bool flag3 = httpStatusCode == HttpStatusCode.OK && text != StringTable.Get(-473043796);
-            if (flag3)
+            if (httpStatusCode == HttpStatusCode.OK && text != StringTable.Get(-473043796))
             {
                 result = text;
             }
@@ -979,9 +943,8 @@ internal sealed class HttpTradingClient : GatewayBase
     {
         // Only the single supported currency is accepted, and the match is exact and
         // case-sensitive. Everything else returns an empty string without a request.
-        bool flag = currency != StringTable.Get(-473050366);
         string result;
-        if (flag)
+        if (currency != StringTable.Get(-473050366))
         {
             this.Log(StringTable.Get(-473050019) + currency);
             result = string.Empty;
@@ -992,12 +955,11 @@ internal sealed class HttpTradingClient : GatewayBase
             string text2;
             HttpStatusCode httpStatusCode;
             this.SendRequest(text, StringTable.Get(-473050226), null, StringTable.Get(-473042169), out text2, out httpStatusCode);
-            bool flag2 = httpStatusCode == HttpStatusCode.OK && text2 != StringTable.Get(-473043796);
-            if (flag2)
+            if (httpStatusCode == HttpStatusCode.OK && text2 != StringTable.Get(-473043796))
             {
                 JsonObject jsonObject = (JsonObject)Jayrock.Json.Conversion.JsonConvert.Import(text2);
                 // The value of this field is both logged and returned as the result.
-                string text3 = ((object)jsonObject[StringTable.Get(-473051079)]).ToString();
+                string text3 = jsonObject[StringTable.Get(-473051079)].ToString();
                 this.Log(StringTable.Get(-473046458) + text3);
                 result = text3;
             }
