@@ -118,11 +118,9 @@ internal sealed class TradingGateway2 : GatewayBase
     /// </summary>
     protected void Dispose(bool disposing)
     {
-        bool flag = disposing;
-        if (flag)
+        if (disposing)
         {
-            bool flag2 = (object)RequestGate != null;
-            if (flag2)
+            if (RequestGate != null)
             {
                 RequestGate.Dispose();
             }
@@ -144,13 +142,11 @@ internal sealed class TradingGateway2 : GatewayBase
     {
         ConnectionStatus = ConnectionStatus.DISCONNECTED;
         RequestGate = new RateGate(1, TimeSpan.FromMilliseconds((double)RateLimit));
-        bool flag = LogTrace == null;
-        if (flag)
+        if (LogTrace == null)
         {
             LogTrace = new ItemList();
         }
-        bool flag2 = DisabledPairs == null;
-        if (flag2)
+        if (DisabledPairs == null)
         {
             DisabledPairs = new List<string>();
         }
@@ -168,9 +164,8 @@ internal sealed class TradingGateway2 : GatewayBase
             string responseXml;
             HttpStatusCode statuscode;
             string statusResponse;
-            Hashing.SendHttpRequest(StringTable.Get(-473044551), string.Empty, (string)null, "POST", string.Empty, "TradeClient", out responseXml, out statuscode, out statusResponse, string.Empty);
-            bool flag = statuscode == HttpStatusCode.OK && responseXml != "error";
-            if (flag)
+            Hashing.SendHttpRequest(StringTable.Get(-473044551), string.Empty, null, "POST", string.Empty, "TradeClient", out responseXml, out statuscode, out statusResponse, string.Empty);
+            if (statuscode == HttpStatusCode.OK && responseXml != "error")
             {
                 JsonObject jsonObject3 = (JsonObject)JsonConvert.Import(responseXml);
                 JsonArray jsonArray = (JsonArray)jsonObject3["data"];
@@ -182,8 +177,7 @@ internal sealed class TradingGateway2 : GatewayBase
                     for (int num = 0; num < jsonArray2.Length; num++)
                     {
                         JsonObject jsonObject2 = (JsonObject)jsonArray2[num];
-                        bool flag2 = jsonObject2["type"].ToString() != "Trade";
-                        if (flag2)
+                        if (jsonObject2["type"].ToString() != "Trade")
                         {
                             continue;
                         }
@@ -193,8 +187,7 @@ internal sealed class TradingGateway2 : GatewayBase
                         // units only.
                         string text = jsonObject2["trade_fee"].ToString();
                         int num3 = text.IndexOf('1');
-                        bool flag3 = num3 < 2;
-                        if (flag3)
+                        if (num3 < 2)
                         {
                             text = "0";
                         }
@@ -248,8 +241,7 @@ internal sealed class TradingGateway2 : GatewayBase
             string url = baseUrl + path;
             // A fresh nonce is always appended to the signed text, even when the path already has
             // one. A null path signs only the nonce.
-            bool flag = path != null;
-            if (flag)
+            if (path != null)
             {
                 path += "&nonce=" + Nonce;
             }
@@ -290,8 +282,7 @@ internal sealed class TradingGateway2 : GatewayBase
         {
             // On HTTP errors the server's body and real status code are returned, so callers can
             // log the exchange's own message.
-            bool flag2 = ex.Response != null;
-            if (flag2)
+            if (ex.Response != null)
             {
                 StreamReader streamReader2 = new StreamReader(ex.Response.GetResponseStream());
                 string text2 = streamReader2.ReadToEnd();
@@ -321,8 +312,7 @@ internal sealed class TradingGateway2 : GatewayBase
     {
         try
         {
-            bool flag = OpenOrders.Count < 1;
-            if (flag)
+            if (OpenOrders.Count < 1)
             {
                 return;
             }
@@ -336,15 +326,13 @@ internal sealed class TradingGateway2 : GatewayBase
                 string text2 = string.Empty;
                 HttpStatusCode statuscode = HttpStatusCode.NotFound;
                 SendRequest(url, string.Empty, path, "POST", out text2, out statuscode);
-                bool flag2 = statuscode == HttpStatusCode.OK && text2 != "error";
-                if (!flag2)
+                if (!(statuscode == HttpStatusCode.OK && text2 != "error"))
                 {
                     continue;
                 }
                 // Stops the whole pass if the order was removed elsewhere while the request was in
                 // flight.
-                bool flag3 = OpenOrders.IndexOf(order) < 0;
-                if (flag3)
+                if (OpenOrders.IndexOf(order) < 0)
                 {
                     return;
                 }
@@ -353,14 +341,12 @@ internal sealed class TradingGateway2 : GatewayBase
                 double num2 = double.Parse(jsonObject["executed_amount"].ToString());
                 // An is_live value of "false" means the order is done. Any other value goes to the
                 // partial, cancel and reject checks.
-                bool flag4 = text3 == "false";
-                if (flag4)
+                if (text3 == "false")
                 {
                     // The fill price is the volume-weighted average of the trades. For 1 at 100
                     // and 3 at 104 it is (100 + 312) / 4 = 103. Zero total volume gives 0.
                     JsonArray jsonArray = (JsonArray)jsonObject["trades"];
-                    bool flag5 = jsonArray != null;
-                    if (flag5)
+                    if (jsonArray != null)
                     {
                         double num3 = 0.0;
                         double num4 = 0.0;
@@ -372,8 +358,7 @@ internal sealed class TradingGateway2 : GatewayBase
                             string priceCurrency = ((JsonObject)jsonArray[num5])["fee_currency"].ToString();
                             // When the fee is charged in another currency than the one returned
                             // here, the fee is taken off the traded amount before averaging.
-                            bool flag6 = priceCurrency != StringTable.Get(-473039426);
-                            if (flag6)
+                            if (priceCurrency != StringTable.Get(-473039426))
                             {
                                 num7 -= num8;
                             }
@@ -398,14 +383,12 @@ internal sealed class TradingGateway2 : GatewayBase
                     // Swap holds the executed amount already reported. Only growth beyond it
                     // raises a partial fill event, for the difference. With 0.5 executed and Swap
                     // at 0.2, the child order carries 0.3, and Swap becomes 0.5.
-                    bool flag8 = num2 > order.Swap;
-                    if (flag8)
+                    if (num2 > order.Swap)
                     {
                         double num9 = 0.0;
                         double num10 = num2;
                         JsonArray jsonArray2 = (JsonArray)jsonObject["trades"];
-                        bool flag9 = jsonArray2 != null;
-                        if (flag9)
+                        if (jsonArray2 != null)
                         {
                             for (int num11 = 0; num11 < jsonArray2.Count; num11++)
                             {
@@ -440,8 +423,7 @@ internal sealed class TradingGateway2 : GatewayBase
                         }));
                         OnOrderUpdated?.Invoke(this, order2);
                     }
-                    bool flag11 = text3 == "null" || text3 == "null!";
-                    if (flag11)
+                    if (text3 == "null" || text3 == "null!")
                     {
                         AddLogEntry(string.Format("Order {0} has been sucessfully canceled : {1}", order.Account, text2));
                         order.Status = ordStatus.CANCELED;
@@ -449,8 +431,7 @@ internal sealed class TradingGateway2 : GatewayBase
                         RemoveOrderAt(num);
                         num = 0;
                     }
-                    bool flag12 = text3 == "always";
-                    if (flag12)
+                    if (text3 == "always")
                     {
                         AddLogEntry(string.Format("Order {0} has been rejected on cancel : {1}", order.Account, text2));
                         order.Status = ordStatus.REJECTED;
@@ -487,15 +468,13 @@ internal sealed class TradingGateway2 : GatewayBase
         AddLogEntry("Received Market Order " + order.ToString());
         string text = "orders";
         // A nonzero Rank sends the order to the multi-order endpoint.
-        bool flag = order.Rank != 0;
-        if (flag)
+        if (order.Rank != 0)
         {
             text = "multi-order";
         }
         string url = SessionName + text;
         string str = (order.Side == ordSide.SELL) ? "sell" : "buy";
-        bool flag2 = order.Symbol == string.Empty;
-        if (flag2)
+        if (order.Symbol == string.Empty)
         {
             // An empty symbol gets the tick count so the order still has an identifier.
             order.Symbol = Environment.TickCount.ToString();
@@ -509,8 +488,7 @@ internal sealed class TradingGateway2 : GatewayBase
         // default format.
         try
         {
-            bool flag3 = this.feeFormats[order.Venue.ToUpper()] != null;
-            if (flag3)
+            if (this.feeFormats[order.Venue.ToUpper()] != null)
             {
                 text2 = this.feeFormats[order.Venue.ToUpper()];
             }
@@ -522,21 +500,18 @@ internal sealed class TradingGateway2 : GatewayBase
         // The quantity is rounded to the venue's fee-based precision. With "0.000", 1.23456
         // becomes "1.235".
         string text3 = orderQuantity.ToString(text2);
-        bool flag4 = order.OrderType == ordType.LIMIT;
-        if (flag4)
+        if (order.OrderType == ordType.LIMIT)
         {
             str2 = "limit";
             orderPrice = order.LimitPrice;
             // Limit prices keep up to eight decimals, and trailing zeros are dropped.
             text4 = orderPrice.ToString("0.########");
             // Only FOK sets is_postonly to true. IOC and all other values send false.
-            bool flag5 = order.TimeInForce == ordTimeInForce.FOK;
-            if (flag5)
+            if (order.TimeInForce == ordTimeInForce.FOK)
             {
                 str3 = "true";
             }
-            bool flag6 = order.TimeInForce == ordTimeInForce.IOC;
-            if (flag6)
+            if (order.TimeInForce == ordTimeInForce.IOC)
             {
                 str3 = "false";
             }
@@ -560,8 +535,7 @@ internal sealed class TradingGateway2 : GatewayBase
         string responseXml;
         HttpStatusCode statuscode;
         SendRequest(url, text, path, "GET", out responseXml, out statuscode);
-        bool flag9 = statuscode == HttpStatusCode.OK && responseXml != "error";
-        if (flag9)
+        if (statuscode == HttpStatusCode.OK && responseXml != "error")
         {
             AddLogEntry("Response to market order : " + responseXml);
             try
@@ -570,13 +544,11 @@ internal sealed class TradingGateway2 : GatewayBase
                 order.Account = jsonObject["order_id"].ToString();
                 string left = jsonObject["is_live"].ToString();
                 JsonArray jsonArray = (JsonArray)jsonObject["trades"];
-                bool flag10 = jsonArray != null && jsonArray.Count > 0;
-                if (flag10)
+                if (jsonArray != null && jsonArray.Count > 0)
                 {
                     // Trades together with a live order are treated as a rejection, not as a
                     // partial fill.
-                    bool flag11 = left == "false";
-                    if (flag11)
+                    if (left == "false")
                     {
                         double num2 = 0.0;
                         double num3 = 0.0;
@@ -641,8 +613,7 @@ internal sealed class TradingGateway2 : GatewayBase
         AddLogEntry("Received Cancel Order " + order.Account);
         for (int num = 0; num < OpenOrders.Count; num++)
         {
-            bool flag = OpenOrders[num].Account == order.Account;
-            if (flag)
+            if (OpenOrders[num].Account == order.Account)
             {
                 order.Venue = OpenOrders[num].Venue;
                 OpenOrders[num].IsHedged = true;
@@ -655,9 +626,8 @@ internal sealed class TradingGateway2 : GatewayBase
         string text2;
         HttpStatusCode statuscode;
         SendRequest(requestContent, string.Empty, text, "POST", out text2, out statuscode);
-        bool flag3 = statuscode == HttpStatusCode.OK && text2 != "error";
         bool result;
-        if (flag3)
+        if (statuscode == HttpStatusCode.OK && text2 != "error")
         {
             AddLogEntry(string.Format("Order {0} canceled  : {1}", order.Account, text2));
             result = true;
@@ -693,12 +663,10 @@ internal sealed class TradingGateway2 : GatewayBase
         string path = "symbol=" + symbol + "&nonce=" + 59000;
         HttpStatusCode statuscode;
         SendRequest(requestContent, string.Empty, path, "POST", out responseXml, out statuscode);
-        bool flag2 = statuscode == HttpStatusCode.OK && responseXml != "error";
-        if (flag2)
+        if (statuscode == HttpStatusCode.OK && responseXml != "error")
         {
             JsonObject jsonObject = (JsonObject)JsonConvert.Import(responseXml);
-            bool flag = bool.Parse(jsonObject["success"].ToString());
-            if (flag)
+            if (bool.Parse(jsonObject["success"].ToString()))
             {
                 return jsonObject["address"].ToString();
             }
@@ -731,12 +699,10 @@ internal sealed class TradingGateway2 : GatewayBase
         });
         HttpStatusCode statuscode;
         SendRequest(url, string.Empty, path, "GET", out response, out statuscode);
-        bool flag = statuscode == HttpStatusCode.OK && response != "error";
-        if (flag)
+        if (statuscode == HttpStatusCode.OK && response != "error")
         {
             JsonObject jsonObject = (JsonObject)JsonConvert.Import(response);
-            bool flag2 = bool.Parse(jsonObject["success"].ToString());
-            if (flag2)
+            if (bool.Parse(jsonObject["success"].ToString()))
             {
                 string result = jsonObject[StringTable.Get(-473046447)].ToString();
                 AddLogEntry(StringTable.Get(-473046458) + result);
