@@ -147,7 +147,7 @@ internal sealed class TradingGateway : GatewayBase
 	/// Removes an entry from Orders, not from LogMessages. An out-of-range index is swallowed, so a
 	/// stale index does nothing.
 	/// </summary>
-	public void RemoveLogEntry(int index)
+	public void RemoveOrderAt(int index)
 	{
 		object obj = this.SyncRoot;
 		lock (obj)
@@ -292,7 +292,7 @@ internal sealed class TradingGateway : GatewayBase
 							{
 								orderUpdatedHandler(this, order);
 							}
-							this.RemoveLogEntry(i);
+							this.RemoveOrderAt(i);
 							// After a removal, indexes shift. The scan restarts, and because of
 							// the loop increment it resumes at index 1.
 							i = 0;
@@ -310,7 +310,7 @@ internal sealed class TradingGateway : GatewayBase
 								{
 									orderUpdatedHandler2(this, order);
 								}
-								this.RemoveLogEntry(i);
+								this.RemoveOrderAt(i);
 								i = 0;
 							}
 							else
