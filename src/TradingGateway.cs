@@ -86,11 +86,9 @@ internal sealed class TradingGateway : GatewayBase
 
 	protected void ReleaseResources(bool disposing)
 	{
-		bool flag = disposing;
-		if (flag)
+		if (disposing)
 		{
-			bool flag2 = this.RateGate != null;
-			if (flag2)
+			if (this.RateGate != null)
 			{
 				this.RateGate.Dispose();
 			}
@@ -128,13 +126,11 @@ internal sealed class TradingGateway : GatewayBase
 		// Allows one request per RequestIntervalMs window. For example, 500 means at most two
 		// requests per second.
 		this.RateGate = new RateGate(1, TimeSpan.FromMilliseconds((double)this.RequestIntervalMs));
-		bool flag = this.Items == null;
-		if (flag)
+		if (this.Items == null)
 		{
 			this.Items = new ItemList();
 		}
-		bool flag2 = this.LogMessages == null;
-		if (flag2)
+		if (this.LogMessages == null)
 		{
 			this.LogMessages = new List<string>();
 		}
@@ -149,8 +145,7 @@ internal sealed class TradingGateway : GatewayBase
 	/// </summary>
 	public void RemoveOrderAt(int index)
 	{
-		object obj = this.SyncRoot;
-		lock (obj)
+		lock (this.SyncRoot)
 		{
 			try
 			{
@@ -177,8 +172,7 @@ internal sealed class TradingGateway : GatewayBase
 		try
 		{
 			string timestamp = this.UnixSeconds;
-			bool flag = body != null;
-			if (flag)
+			if (body != null)
 			{
 				data = body;
 			}
@@ -202,8 +196,7 @@ internal sealed class TradingGateway : GatewayBase
 		}
 		try
 		{
-			bool flag2 = data != null;
-			if (flag2)
+			if (data != null)
 			{
 				using (StreamWriter streamWriter = new StreamWriter(httpWebRequest.GetRequestStream()))
 				{
@@ -222,8 +215,7 @@ internal sealed class TradingGateway : GatewayBase
 		{
 			// HTTP error statuses surface as WebException. Reading the attached response keeps the
 			// server's error body for the caller's log.
-			bool flag3 = ex2.Response != null;
-			if (flag3)
+			if (ex2.Response != null)
 			{
 				StreamReader streamReader2 = new StreamReader(ex2.Response.GetResponseStream());
 				string text = streamReader2.ReadToEnd();
@@ -253,8 +245,7 @@ internal sealed class TradingGateway : GatewayBase
 	{
 		try
 		{
-			bool flag = this.Orders.Count < 1;
-			if (!flag)
+			if (this.Orders.Count >= 1)
 			{
 				string body = null;
 				for (int i = 0; i < this.Orders.Count; i++)
@@ -264,20 +255,17 @@ internal sealed class TradingGateway : GatewayBase
 					HttpStatusCode httpStatusCode;
 					string text;
 					this.SendRequest(url, "key: ", body, "GET", out text, out httpStatusCode);
-					bool flag2 = httpStatusCode == HttpStatusCode.OK && text != "Error";
-					if (flag2)
+					if (httpStatusCode == HttpStatusCode.OK && text != "Error")
 					{
 						// The order may have been removed from Orders while the request was in
 						// flight, so it is skipped.
-						bool flag3 = this.Orders.IndexOf(order) < 0;
-						if (flag3)
+						if (this.Orders.IndexOf(order) < 0)
 						{
 							continue;
 						}
 						JsonObject jsonObject = (JsonObject)JsonConvert.Import(text);
 						string text2 = jsonObject["status"].ToString();
-						bool flag4 = text2 == "CANCELED";
-						if (flag4)
+						if (text2 == "CANCELED")
 						{
 							this.Log(
 								string.Format(
@@ -299,8 +287,7 @@ internal sealed class TradingGateway : GatewayBase
 						}
 						else
 						{
-							bool flag5 = text2 == "FILLED";
-							if (flag5)
+							if (text2 == "FILLED")
 							{
 								order.FillPrice = double.Parse(jsonObject["cumulative_executed_value"].ToString());
 								order.Status = ordStatus.FILLED;
@@ -315,8 +302,7 @@ internal sealed class TradingGateway : GatewayBase
 							}
 							else
 							{
-								bool flag6 = text2 == "PARTIAL";
-								if (flag6)
+								if (text2 == "PARTIAL")
 								{
 									order.FillPrice = double.Parse(jsonObject["cumulative_executed_value"].ToString());
 									double num = double.Parse(jsonObject["filled_size"].ToString());
@@ -324,8 +310,7 @@ internal sealed class TradingGateway : GatewayBase
 									// example, filled_size 3 with Swap 1 reports a child order of
 									// 2 and sets Swap to 3. An unchanged filled_size reports
 									// nothing.
-									bool flag7 = num > order.Swap;
-									if (flag7)
+									if (num > order.Swap)
 									{
 										// A copy is reported so that the tracked order keeps its
 										// full quantity.
@@ -376,21 +361,20 @@ internal sealed class TradingGateway : GatewayBase
 		return true;
 	}
 
-	public bool PlaceOrder(Order a)
+	public bool PlaceOrder(Order order)
 	{
 		string text = null;
-		string str = (a.Side == ordSide.SELL) ? "SELL" : "BUY";
-		double num = a.Quantity;
+		string str = (order.Side == ordSide.SELL) ? "SELL" : "BUY";
+		double num = order.Quantity;
 		// Up to eight decimals with no trailing zeros. For example, 0.5 gives "0.5" and 2 gives
 		// "2".
 		string text2 = num.ToString("0.########");
-		text = string.Format("symbol={0}&side={1}&type=MARKET&quantity={2}", a.Venue, str, text2);
-		bool flag2 = a.OrderType == ordType.LIMIT;
-		if (flag2)
+		text = string.Format("symbol={0}&side={1}&type=MARKET&quantity={2}", order.Venue, str, text2);
+		if (order.OrderType == ordType.LIMIT)
 		{
 			string text3 = text;
 			string format = "&type=LIMIT&timeInForce=GTC&price={0}&newClientOrderId={1}";
-			num = a.LimitPrice;
+			num = order.LimitPrice;
 			text = text3 + string.Format(format, num.ToString("0.########"), "OrderID110");
 		}
 		this.Log("PlaceOrderMtd info:" + text);
@@ -398,9 +382,8 @@ internal sealed class TradingGateway : GatewayBase
 		string text4;
 		HttpStatusCode httpStatusCode;
 		this.SendRequest(url, string.Empty, text, "POST", out text4, out httpStatusCode);
-		bool flag3 = httpStatusCode == HttpStatusCode.OK && text4 != "Error";
 		bool result;
-		if (flag3)
+		if (httpStatusCode == HttpStatusCode.OK && text4 != "Error")
 		{
 			this.Log("PlaceMarketOrderMtd info:" + text4);
 			try
@@ -408,68 +391,66 @@ internal sealed class TradingGateway : GatewayBase
 				JsonObject jsonObject = (JsonObject)JsonConvert.Import(text4);
 				// The exchange order id is stored in Account, and later polls and cancels address
 				// the order by it.
-				a.Account = jsonObject["orderId"].ToString();
-				this.Log(string.Format("Order {0} placed", a.Account));
-				a.Status = ordStatus.OPENED;
+				order.Account = jsonObject["orderId"].ToString();
+				this.Log(string.Format("Order {0} placed", order.Account));
+				order.Status = ordStatus.OPENED;
 				OrderUpdatedHandler orderUpdatedHandler = this.OrderUpdated;
 				if (orderUpdatedHandler != null)
 				{
-					orderUpdatedHandler(this, a);
+					orderUpdatedHandler(this, order);
 				}
 				// A copy is tracked, so later changes to the caller's object do not affect
 				// polling.
-				this.Orders.Add(new Order(a));
+				this.Orders.Add(new Order(order));
 				result = true;
 				return result;
 			}
 			catch (Exception ex)
 			{
 				this.Log("PlaceOrderMtd exc:" + ex.StackTrace);
-				a.Status = ordStatus.REJECTED;
+				order.Status = ordStatus.REJECTED;
 				OrderUpdatedHandler orderUpdatedHandler2 = this.OrderUpdated;
 				if (orderUpdatedHandler2 != null)
 				{
-					orderUpdatedHandler2(this, a);
+					orderUpdatedHandler2(this, order);
 				}
 				result = false;
 				return result;
 			}
 		}
 		// The raw response is kept on the order so the rejection reason can be shown.
-		a.Note = text4;
-		a.Status = ordStatus.REJECTED;
+		order.Note = text4;
+		order.Status = ordStatus.REJECTED;
 		OrderUpdatedHandler orderUpdatedHandler3 = this.OrderUpdated;
 		if (orderUpdatedHandler3 != null)
 		{
-			orderUpdatedHandler3(this, a);
+			orderUpdatedHandler3(this, order);
 		}
 		this.Log(string.Format("PlaceOrderMtd error:{0} - {1}", httpStatusCode.ToString(), text4));
 		result = false;
 		return result;
 	}
 
-	public bool CancelOrder(Order a)
+	public bool CancelOrder(Order order)
 	{
-		this.Log("CancelOrderMtd IN: ClOrId:" + a.Account);
+		this.Log("CancelOrderMtd IN: ClOrId:" + order.Account);
 		// Every tracked entry with this id is flagged before the request is sent, even if the
 		// cancel is later rejected.
 		int i = 0;
 		while (i < this.Orders.Count)
 		{
-			bool flag = this.Orders[i].Account == a.Account;
-			if (flag)
+			if (this.Orders[i].Account == order.Account)
 			{
 				this.Orders[i].IsHedged = true;
 			}
 			i++;
 		}
-		string url = this.BaseUrl + "/api/v3/orders/" + a.Account;
+		string url = this.BaseUrl + "/api/v3/orders/" + order.Account;
 		string text;
 		HttpStatusCode httpStatusCode;
 		this.SendRequest(url, string.Empty, null, "DELETE", out text, out httpStatusCode);
-		bool flag2 = httpStatusCode == HttpStatusCode.OK && text != "Error";
 		bool result;
-		if (flag2)
+		if (httpStatusCode == HttpStatusCode.OK && text != "Error")
 		{
 			// Success only means the request was accepted. The CANCELED status is reported later
 			// by CheckOrders.
@@ -477,42 +458,39 @@ internal sealed class TradingGateway : GatewayBase
 		}
 		else
 		{
-			a.Status = ordStatus.CANCEL_REJECTED;
+			order.Status = ordStatus.CANCEL_REJECTED;
 			OrderUpdatedHandler orderUpdatedHandler = this.OrderUpdated;
 			if (orderUpdatedHandler != null)
 			{
-				orderUpdatedHandler(this, a);
+				orderUpdatedHandler(this, order);
 			}
-			this.Log(string.Format("CancelOrderMtd - Order: {0} can't be canceled, StatusCode:{1}. \n {2}", a.Account, httpStatusCode.ToString(), text));
+			this.Log(string.Format("CancelOrderMtd - Order: {0} can't be canceled, StatusCode:{1}. \n {2}", order.Account, httpStatusCode.ToString(), text));
 			result = false;
 		}
 		return result;
 	}
 
-	public void GetBalances(List<string> a, Dictionary<string, string> r)
+	public void GetBalances(List<string> currencies, Dictionary<string, string> balances)
 	{
 		string text = this.BaseUrl + "/api/v3/accounts";
 		string text2;
 		HttpStatusCode httpStatusCode;
 		this.SendRequest(text, string.Empty, null, "GET", out text2, out httpStatusCode);
-		bool flag = httpStatusCode == HttpStatusCode.OK && text2 != "Error";
-		if (flag)
+		if (httpStatusCode == HttpStatusCode.OK && text2 != "Error")
 		{
 			JsonArray jsonArray = (JsonArray)JsonConvert.Import(text2);
-			bool flag2 = a != null;
 			// Balances are collected only when no filter list is given.
-			if (!flag2)
+			if (currencies == null)
 			{
 				for (int i = 0; i < jsonArray.Count; i++)
 				{
 					JsonObject jsonObject = (JsonObject)jsonArray[i];
 					double num = double.Parse(jsonObject["available"].ToString());
-					bool flag3 = num > 0.0;
-					if (flag3)
+					if (num > 0.0)
 					{
 						// Only currencies with a positive available amount are added. A duplicate
 						// currency key makes Dictionary.Add throw.
-						r.Add(jsonObject["currency"].ToString(), jsonObject["available"].ToString());
+						balances.Add(jsonObject["currency"].ToString(), jsonObject["available"].ToString());
 					}
 				}
 			}
@@ -524,7 +502,7 @@ internal sealed class TradingGateway : GatewayBase
 		return false;
 	}
 
-	public string GetAccountBalance(string a)
+	public string GetAccountBalance(string account)
 	{
 		string result;
 		string text;
@@ -532,20 +510,18 @@ internal sealed class TradingGateway : GatewayBase
 		this.SendRequest(
 			string.Empty,
 			"AccountId",
-			"/api/v3/accounts/" + a, 
+			"/api/v3/accounts/" + account, 
 			"POST",
 			out text, 
 			out httpStatusCode
 		);
-		bool flag = httpStatusCode == HttpStatusCode.OK && text != "Error";
-		if (flag)
+		if (httpStatusCode == HttpStatusCode.OK && text != "Error")
 		{
 			JsonObject jsonObject = (JsonObject)JsonConvert.Import(text);
 			string text2 = jsonObject["code"].ToString();
 			// "200000" is the success code. Any other code yields an empty string, the same as a
 			// transport failure.
-			bool flag2 = text2 != "200000";
-			if (flag2)
+			if (text2 != "200000")
 			{
 				result = string.Empty;
 			}
@@ -554,8 +530,7 @@ internal sealed class TradingGateway : GatewayBase
 				JsonObject jsonObject2 = (JsonObject)jsonObject["data"];
 				// A missing balance field also yields an empty string, so callers cannot tell it
 				// apart from an error.
-				bool flag3 = jsonObject2["balance"] == null;
-				if (flag3)
+				if (jsonObject2["balance"] == null)
 				{
 					result = string.Empty;
 				}
@@ -567,7 +542,7 @@ internal sealed class TradingGateway : GatewayBase
 		}
 		else
 		{
-			this.Log("GetAccountBalance:" + a + " error:" + text);
+			this.Log("GetAccountBalance:" + account + " error:" + text);
 			result = string.Empty;
 		}
 		return result;
@@ -582,15 +557,13 @@ internal sealed class TradingGateway : GatewayBase
 		string text2;
 		HttpStatusCode httpStatusCode;
 		this.SendRequest(url, "currency", text, "POST", out text2, out httpStatusCode);
-		bool flag = httpStatusCode == HttpStatusCode.OK && text2 != "Error";
-		if (flag)
+		if (httpStatusCode == HttpStatusCode.OK && text2 != "Error")
 		{
 			JsonObject jsonObject = (JsonObject)JsonConvert.Import(text2);
 			string text3 = jsonObject["code"].ToString();
 			// Empty string on a non-success code; otherwise the returned data.orderId identifies
 			// the withdrawal.
-			bool flag2 = text3 != "200000";
-			if (flag2)
+			if (text3 != "200000")
 			{
 				result = string.Empty;
 			}
