@@ -158,7 +158,7 @@ internal sealed class RestOrderGateway2 : GatewayBase
 	/// <summary>
 	/// An index out of range is ignored rather than thrown.
 	/// </summary>
-	public void RemoveLogAt(int index)
+	public void RemoveOrderAt(int index)
 	{
 		lock (SyncRoot)
 		{
@@ -386,7 +386,7 @@ internal sealed class RestOrderGateway2 : GatewayBase
 											Log(string.Format(StringTable.ye(-473043505), order.Account, result));
 											order.Status = ordStatus.CANCELED;
 											OrderUpdated?.Invoke(this, order);
-											RemoveLogAt(i);
+											RemoveOrderAt(i);
 											i = 0;
 										}
 										else
@@ -432,7 +432,7 @@ internal sealed class RestOrderGateway2 : GatewayBase
 															order.Status = ordStatus.FILLED;
 															Log(string.Format(StringTable.ye(-473044460), order.Account, order.FillPrice.ToString(StringTable.ye(-473044433))));
 															OrderUpdated?.Invoke(this, order);
-															RemoveLogAt(i);
+															RemoveOrderAt(i);
 															i = 0;
 														}
 														else
@@ -449,7 +449,7 @@ internal sealed class RestOrderGateway2 : GatewayBase
 																Log(string.Format(StringTable.ye(-473043505), order.Account, result));
 																order.Status = ordStatus.CANCELED;
 																OrderUpdated?.Invoke(this, order);
-																RemoveLogAt(i);
+																RemoveOrderAt(i);
 																i = 0;
 															}
 														}
