@@ -30,9 +30,8 @@ internal sealed class RestOrderGateway2 : GatewayBase
 		// The address depends only on Session; the setter ignores its value.
 		get
 		{
-			bool flag = Session == SessionQualifier.QUOTE;
 			string result;
-			if (flag)
+			if (Session == SessionQualifier.QUOTE)
 			{
 				result = StringTable.ye(-473070546);
 			}
@@ -85,9 +84,9 @@ internal sealed class RestOrderGateway2 : GatewayBase
 
 	public void Log(string message)
 	{
-		string r = DateTime.Now.ToString(StringTable.ye(-473043968));
+		string timestamp = DateTime.Now.ToString(StringTable.ye(-473043968));
 		// Newest entries go first, so index 0 is always the latest message.
-		Logs.Insert(0, r + StringTable.ye(-473043713) + message);
+		Logs.Insert(0, timestamp + StringTable.ye(-473043713) + message);
 	}
 
 	public void Dispose28()
@@ -100,11 +99,9 @@ internal sealed class RestOrderGateway2 : GatewayBase
 	{
 		// Managed objects such as the RateGate are only disposed on explicit disposal; from the
 		// finalizer the reference is just cleared.
-		bool flag = disposing;
-		if (flag)
+		if (disposing)
 		{
-			bool flag2 = RateLimiter != null;
-			if (flag2)
+			if (RateLimiter != null)
 			{
 				RateLimiter.Dispose();
 			}
@@ -140,13 +137,11 @@ internal sealed class RestOrderGateway2 : GatewayBase
 		// RateLimitMs must be set before this call; the gate then allows one request per that many
 		// milliseconds.
 		RateLimiter = new RateGate(1, TimeSpan.FromMilliseconds(RateLimitMs));
-		bool flag = Instruments == null;
-		if (flag)
+		if (Instruments == null)
 		{
 			Instruments = new ItemList();
 		}
-		bool flag2 = Logs == null;
-		if (flag2)
+		if (Logs == null)
 		{
 			Logs = new List<string>();
 		}
@@ -174,7 +169,7 @@ internal sealed class RestOrderGateway2 : GatewayBase
 
 	public void RefreshQuotes()
 	{
-		Instrument a;
+		Instrument instrument;
 		string text = string.Empty;
 		int num;
 		string text5;
@@ -188,8 +183,7 @@ internal sealed class RestOrderGateway2 : GatewayBase
 		double num5;
 		HttpStatusCode httpStatusCode;
 		string text6 = null;
-		bool flag = Instruments.Count == 0;
-		if (!flag)
+		if (Instruments.Count != 0)
 		{
 			// These global settings apply to every later request in the process, including those
 			// from SendRequest.
@@ -203,27 +197,23 @@ internal sealed class RestOrderGateway2 : GatewayBase
 				text = text + StringTable.ye(-473045270) + Instruments[num].Name;
 			}
 			text += string.Format(StringTable.ye(-473047388), ApiKey);
-			bool flag2;
 			JsonArray jsonArray3;
 			JsonArray jsonArray4;
-			bool flag3;
 			string responseUrl;
 			Hashing.SendHttpRequest(text, string.Empty, text6, StringTable.ye(-473043740), string.Empty, StringTable.ye(-473042057), out text5, out httpStatusCode, out responseUrl, string.Empty);
-			flag2 = (httpStatusCode == HttpStatusCode.OK && text5 != StringTable.ye(-473043796));
-			if (flag2)
+			if (httpStatusCode == HttpStatusCode.OK && text5 != StringTable.ye(-473043796))
 			{
 				try
 				{
 					jsonObject = (JsonObject)JsonConvert.Import(text5);
 					for (int i = 0; i < Instruments.Count; i++)
 					{
-						a = Instruments[i];
+						instrument = Instruments[i];
 						// Pairs absent from the response are skipped and keep their last known
 						// quote.
-						bool flag5 = jsonObject[a.Name] != null;
-						if (flag5)
+						if (jsonObject[instrument.Name] != null)
 						{
-							jsonObject2 = (JsonObject)jsonObject[a.Name];
+							jsonObject2 = (JsonObject)jsonObject[instrument.Name];
 							jsonArray3 = (JsonArray)jsonObject2[StringTable.ye(-473046539)];
 							jsonArray4 = (JsonArray)jsonObject2[StringTable.ye(-473046536)];
 							// The first entry of each side is the best level, with price at index
@@ -237,16 +227,15 @@ internal sealed class RestOrderGateway2 : GatewayBase
 							// A change above 1e-6 in any of the four values counts as a new quote;
 							// smaller differences are treated as equal so repeated polls do not
 							// fire QuoteUpdated.
-							flag3 = (Math.Abs(a.bidPrice - num2) > 1E-06 || Math.Abs(a.askPrice - num3) > 1E-06 || Math.Abs(a.askSize - num5) > 1E-06 || Math.Abs(a.bidSize - num4) > 1E-06);
-							if (flag3)
+							if (Math.Abs(instrument.bidPrice - num2) > 1E-06 || Math.Abs(instrument.askPrice - num3) > 1E-06 || Math.Abs(instrument.askSize - num5) > 1E-06 || Math.Abs(instrument.bidSize - num4) > 1E-06)
 							{
-								a.bidPrice = num2;
-								a.askPrice = num3;
-								a.askSize = num5;
-								a.bidSize = num4;
-								a.bidTime = DateTime.Now;
-								a.askTime = DateTime.Now;
-								QuoteUpdated?.Invoke(this, a);
+								instrument.bidPrice = num2;
+								instrument.askPrice = num3;
+								instrument.askSize = num5;
+								instrument.bidSize = num4;
+								instrument.bidTime = DateTime.Now;
+								instrument.askTime = DateTime.Now;
+								QuoteUpdated?.Invoke(this, instrument);
 							}
 						}
 					}
@@ -273,8 +262,7 @@ internal sealed class RestOrderGateway2 : GatewayBase
 			// body and its signature stay paired.
 			string nonce = Nonce;
 			s = string.Format(StringTable.ye(-473070365), command, nonce);
-			bool flag = type != null;
-			if (flag)
+			if (type != null)
 			{
 				s += StringTable.ye(-473054974) + type;
 			}
@@ -302,8 +290,7 @@ internal sealed class RestOrderGateway2 : GatewayBase
 		}
 		try
 		{
-			bool flag2 = s != null;
-			if (flag2)
+			if (s != null)
 			{
 				using (StreamWriter streamWriter = new StreamWriter(httpWebRequest.GetRequestStream()))
 				{
@@ -320,8 +307,7 @@ internal sealed class RestOrderGateway2 : GatewayBase
 		}
 		catch (WebException ex)
 		{
-			bool flag3 = ex.Response != null;
-			if (flag3)
+			if (ex.Response != null)
 			{
 				StreamReader streamReader2 = new StreamReader(ex.Response.GetResponseStream());
 				string text2 = streamReader2.ReadToEnd();
@@ -349,8 +335,7 @@ internal sealed class RestOrderGateway2 : GatewayBase
 	{
 		try
 		{
-			bool flag = PendingOrders.Count < 1;
-			if (!flag)
+			if (PendingOrders.Count >= 1)
 			{
 				string text = null;
 				for (int i = 0; i < PendingOrders.Count; i++)
@@ -359,29 +344,23 @@ internal sealed class RestOrderGateway2 : GatewayBase
 					string baseUrl = BaseUrl;
 					text = StringTable.ye(-473070394) + order.Account;
 					SendRequest(baseUrl, StringTable.ye(-473066420), text, StringTable.ye(-473042169), out var result, out var httpStatusCode);
-					bool flag3 = httpStatusCode == HttpStatusCode.OK && result != StringTable.ye(-473043796);
-					if (flag3)
+					if (httpStatusCode == HttpStatusCode.OK && result != StringTable.ye(-473043796))
 					{
 						// The order may have been removed from the pending list during an earlier
 						// pass, so it is checked again before its response is processed.
-						bool flag2 = PendingOrders.IndexOf(order) < 0;
-						if (!flag2)
+						if (PendingOrders.IndexOf(order) >= 0)
 						{
 							JsonObject jsonObject = (JsonObject)JsonConvert.Import(result);
 							string text2 = jsonObject[StringTable.ye(-473045577)].ToString();
-							bool flag4 = text2 != StringTable.ye(-473046359);
-							if (!flag4)
+							if (text2 == StringTable.ye(-473046359))
 							{
 								JsonObject obj = (JsonObject)jsonObject[StringTable.ye(-473047636)];
-								bool flag5 = obj == null;
-								if (!flag5)
+								if (obj != null)
 								{
 									JsonObject jsonObject2 = (JsonObject)obj[order.Account];
-									bool flag6 = jsonObject2[StringTable.ye(-473042878)].ToString() == StringTable.ye(-473045457);
-									if (!flag6)
+									if (jsonObject2[StringTable.ye(-473042878)].ToString() != StringTable.ye(-473045457))
 									{
-										bool flag7 = jsonObject2[StringTable.ye(-473042878)].ToString() == StringTable.ye(-473046367);
-										if (flag7)
+										if (jsonObject2[StringTable.ye(-473042878)].ToString() == StringTable.ye(-473046367))
 										{
 											Log(string.Format(StringTable.ye(-473043505), order.Account, result));
 											order.Status = ordStatus.CANCELED;
@@ -393,17 +372,14 @@ internal sealed class RestOrderGateway2 : GatewayBase
 										{
 											text = StringTable.ye(-473070409) + order.Venue;
 											SendRequest(string.Empty, StringTable.ye(-473070441), text, StringTable.ye(-473042169), out result, out httpStatusCode);
-											bool flag8 = httpStatusCode == HttpStatusCode.OK && result != StringTable.ye(-473043796);
-											if (flag8)
+											if (httpStatusCode == HttpStatusCode.OK && result != StringTable.ye(-473043796))
 											{
 												jsonObject = (JsonObject)JsonConvert.Import(result);
 												text2 = jsonObject[StringTable.ye(-473045577)].ToString();
-												bool flag9 = text2 != StringTable.ye(-473046359);
-												if (!flag9)
+												if (text2 == StringTable.ye(-473046359))
 												{
 													obj = (JsonObject)jsonObject[StringTable.ye(-473047636)];
-													bool flag10 = obj == null;
-													if (!flag10)
+													if (obj != null)
 													{
 														List<string> list = new List<string>();
 														obj.ListNames(list);
@@ -419,15 +395,13 @@ internal sealed class RestOrderGateway2 : GatewayBase
 															JsonObject jsonObject3 = (JsonObject)obj[list[j]];
 															// Only trades whose order id matches this order
 															// count toward the fill price.
-															bool flag11 = jsonObject3[StringTable.ye(-473047870)].ToString() != order.Account;
-															if (!flag11)
+															if (jsonObject3[StringTable.ye(-473047870)].ToString() == order.Account)
 															{
 																num += double.Parse(jsonObject3[StringTable.ye(-473052005)].ToString()) * double.Parse(jsonObject3[StringTable.ye(-473043599)].ToString());
 															}
 														}
 														order.FillPrice = num / num2;
-														bool flag12 = jsonObject2[StringTable.ye(-473042878)].ToString() == StringTable.ye(-473046359);
-														if (flag12)
+														if (jsonObject2[StringTable.ye(-473042878)].ToString() == StringTable.ye(-473046359))
 														{
 															order.Status = ordStatus.FILLED;
 															Log(string.Format(StringTable.ye(-473044460), order.Account, order.FillPrice.ToString(StringTable.ye(-473044433))));
@@ -437,8 +411,7 @@ internal sealed class RestOrderGateway2 : GatewayBase
 														}
 														else
 														{
-															bool flag13 = jsonObject2[StringTable.ye(-473042878)].ToString() == StringTable.ye(-473046383);
-															if (flag13)
+															if (jsonObject2[StringTable.ye(-473042878)].ToString() == StringTable.ye(-473046383))
 															{
 																// A partial fill is reported first, then the same
 																// order is reported as canceled, so listeners see
@@ -471,32 +444,31 @@ internal sealed class RestOrderGateway2 : GatewayBase
 		}
 	}
 
-	public bool CanAmend(Order a)
+	public bool CanAmend(Order order)
 	{
 		return false;
 	}
 
-	public bool CanCancel(Order a)
+	public bool CanCancel(Order order)
 	{
 		return true;
 	}
 
-	public bool SubmitOrder(Order a)
+	public bool SubmitOrder(Order order)
 	{
 		string result = null;
-		string priceLimit = a.Venue;
-		string side = (a.Side != FXCommonObjects.ordSide.SELL) ? StringTable.ye(-473043824) : StringTable.ye(-473043834);
-		double num = a.RequestedPrice;
+		string priceLimit = order.Venue;
+		string side = (order.Side != FXCommonObjects.ordSide.SELL) ? StringTable.ye(-473043824) : StringTable.ye(-473043834);
+		double num = order.RequestedPrice;
 		string quantity = num.ToString(StringTable.ye(-473047997));
-		num = a.Quantity;
+		num = order.Quantity;
 		string feesInMoney = num.ToString(StringTable.ye(-473044433));
 		// For limit orders the limit price replaces the requested price; the side is computed the
 		// same way in both branches.
-		bool flag = a.OrderType == FXCommonObjects.ordType.LIMIT;
-		if (flag)
+		if (order.OrderType == FXCommonObjects.ordType.LIMIT)
 		{
-			side = ((a.Side != FXCommonObjects.ordSide.SELL) ? StringTable.ye(-473043824) : StringTable.ye(-473043834));
-			num = a.LimitPrice;
+			side = ((order.Side != FXCommonObjects.ordSide.SELL) ? StringTable.ye(-473043824) : StringTable.ye(-473043834));
+			num = order.LimitPrice;
 			quantity = num.ToString(StringTable.ye(-473047997));
 		}
 		result = string.Format(StringTable.ye(-473070223), priceLimit, side, quantity, feesInMoney);
@@ -512,78 +484,74 @@ internal sealed class RestOrderGateway2 : GatewayBase
 				string text = jsonObject[StringTable.ye(-473045577)].ToString();
 				// An error message is only looked for when the status is not success; if that
 				// field is missing, processing continues and reads the order id from the data.
-				bool flag2 = text != StringTable.ye(-473046359);
-				if (flag2)
+				if (text != StringTable.ye(-473046359))
 				{
 					object obj = jsonObject[StringTable.ye(-473042889)];
-					bool flag3 = obj != null;
-					if (flag3)
+					if (obj != null)
 					{
 						Log(string.Format(StringTable.ye(-473044163), obj.ToString()));
-						a.Note = obj.ToString();
-						a.Status = FXCommonObjects.ordStatus.REJECTED;
-						OrderUpdated?.Invoke(this, a);
+						order.Note = obj.ToString();
+						order.Status = FXCommonObjects.ordStatus.REJECTED;
+						OrderUpdated?.Invoke(this, order);
 						result4 = false;
 						return result4;
 					}
 				}
 				JsonObject jsonObject2 = (JsonObject)jsonObject[StringTable.ye(-473047636)];
-				a.Account = jsonObject2[StringTable.ye(-473047870)].ToString();
-				Log(string.Format(StringTable.ye(-473044222), a.Account));
-				a.Status = FXCommonObjects.ordStatus.OPENED;
-				OrderUpdated?.Invoke(this, a);
+				order.Account = jsonObject2[StringTable.ye(-473047870)].ToString();
+				Log(string.Format(StringTable.ye(-473044222), order.Account));
+				order.Status = FXCommonObjects.ordStatus.OPENED;
+				OrderUpdated?.Invoke(this, order);
 				// Only accepted orders enter PendingOrders, which UpdateOrders polls for later
 				// status changes.
-				PendingOrders.Add(new Order(a));
+				PendingOrders.Add(new Order(order));
 				result4 = true;
 			}
 			catch (Exception ex)
 			{
 				Log(StringTable.ye(-473043993) + ex.StackTrace);
-				a.Status = FXCommonObjects.ordStatus.REJECTED;
-				OrderUpdated?.Invoke(this, a);
+				order.Status = FXCommonObjects.ordStatus.REJECTED;
+				OrderUpdated?.Invoke(this, order);
 				result4 = false;
 			}
 		}
 		else
 		{
-			a.Note = result2;
-			a.Status = FXCommonObjects.ordStatus.REJECTED;
-			OrderUpdated?.Invoke(this, a);
+			order.Note = result2;
+			order.Status = FXCommonObjects.ordStatus.REJECTED;
+			OrderUpdated?.Invoke(this, order);
 			Log(string.Format(StringTable.ye(-473044045), httpStatusCode.ToString(), result2));
 			result4 = false;
 		}
 		return result4;
 	}
 
-	public bool CancelOrder(Order a)
+	public bool CancelOrder(Order order)
 	{
-		Log(StringTable.ye(-473044082) + a.Account);
+		Log(StringTable.ye(-473044082) + order.Account);
 		for (int i = 0; i < PendingOrders.Count; i++)
 		{
 			// Every pending entry with the same order id is marked before the cancel request is
 			// sent, so the mark is set even when the request fails.
-			bool flag = PendingOrders[i].Account == a.Account;
-			if (flag)
+			if (PendingOrders[i].Account == order.Account)
 			{
 				PendingOrders[i].IsHedged = true;
 			}
 		}
-		string uuid = StringTable.ye(-473070394) + a.Account;
+		string uuid = StringTable.ye(-473070394) + order.Account;
 		SendRequest(string.Empty, StringTable.ye(-473062523), uuid, StringTable.ye(-473042169), out var result, out var httpStatusCode);
 		// True means only that the exchange accepted the request, not that the order has been
 		// canceled.
-		bool flag2 = httpStatusCode == HttpStatusCode.OK && result != StringTable.ye(-473043796);
 		bool result2;
-		if (flag2)
+		if (httpStatusCode == HttpStatusCode.OK && result != StringTable.ye(-473043796))
 		{
 			result2 = true;
 		}
 		else
 		{
-			a.Status = FXCommonObjects.ordStatus.CANCEL_REJECTED;
-			OrderUpdated?.Invoke(this, a);
-			Log(string.Format(StringTable.ye(-473044963), a.Account, httpStatusCode.ToString(), result));
+			order.Status = FXCommonObjects.ordStatus.CANCEL_REJECTED;
+			OrderUpdated?.Invoke(this, order);
+			Log(string.Format(StringTable.ye(-473044963), order.Account, httpStatusCode.ToString(), result));
 			result2 = false;
 		}
 		return result2;
@@ -597,8 +565,7 @@ internal sealed class RestOrderGateway2 : GatewayBase
 		JsonObject jsonObject2;
 		string text = BaseUrl;
 		SendRequest(text, StringTable.ye(-473070263), null, StringTable.ye(-473042169), out var result, out var httpStatusCode);
-		bool flag = httpStatusCode == HttpStatusCode.OK && result != StringTable.ye(-473043796);
-		if (!flag)
+		if (!(httpStatusCode == HttpStatusCode.OK && result != StringTable.ye(-473043796)))
 		{
 			return;
 		}
@@ -639,8 +606,8 @@ internal sealed class RestOrderGateway2 : GatewayBase
 
 	public string GetBalance(string currency)
 	{
-		string r = StringTable.ye(-473047612) + currency;
-		SendRequest(string.Empty, StringTable.ye(-473047628), r, StringTable.ye(-473042169), out var result, out var httpStatusCode);
+		string parameters = StringTable.ye(-473047612) + currency;
+		SendRequest(string.Empty, StringTable.ye(-473047628), parameters, StringTable.ye(-473042169), out var result, out var httpStatusCode);
 		string result2;
 		// Any failure, either at HTTP level or in the exchange status, returns an empty string
 		// rather than throwing.
@@ -648,16 +615,14 @@ internal sealed class RestOrderGateway2 : GatewayBase
 		{
 			JsonObject jsonObject = (JsonObject)JsonConvert.Import(result);
 			string text = jsonObject[StringTable.ye(-473045577)].ToString();
-			bool flag = text != StringTable.ye(-473046359);
-			if (flag)
+			if (text != StringTable.ye(-473046359))
 			{
 				result2 = string.Empty;
 			}
 			else
 			{
 				JsonObject jsonObject2 = (JsonObject)jsonObject[StringTable.ye(-473047636)];
-				bool flag2 = jsonObject2[StringTable.ye(-473045575)] == null;
-				if (!flag2)
+				if (jsonObject2[StringTable.ye(-473045575)] != null)
 				{
 					result2 = jsonObject2[StringTable.ye(-473045575)].ToString();
 				}
@@ -688,8 +653,7 @@ internal sealed class RestOrderGateway2 : GatewayBase
 		{
 			JsonObject jsonObject = (JsonObject)JsonConvert.Import(result);
 			string text2 = jsonObject[StringTable.ye(-473045577)].ToString();
-			bool flag = text2 != StringTable.ye(-473046359);
-			if (flag)
+			if (text2 != StringTable.ye(-473046359))
 			{
 				result2 = string.Empty;
 			}
