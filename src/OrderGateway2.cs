@@ -56,7 +56,7 @@ public void Log(string msg)
         try
         {
             string strDateLine = System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff");
-            // This insert is not taken under syncLock, unlike RemoveLogLine.
+            // This insert is not taken under syncLock, unlike RemoveOrderAt.
             userAccountConfigurations.Insert(0, strDateLine + ": " + msg);
         }
         catch (Exception e)
@@ -134,7 +134,7 @@ activeOrders = new List<Order>();
 /// <summary>
 /// An out-of-range index is ignored because the exception is swallowed.
 /// </summary>
-public void RemoveLogLine(int index)
+public void RemoveOrderAt(int index)
 {
 lock (syncLock)
 {
@@ -398,8 +398,8 @@ public void UpdateOrder()
                     continue;
                 }
                 // check response valid
-                string sessionTokenReply = ((Object)msgJson["sessionToken"]).ToString();
-                string nonceReply = ((Object)msgJson["nonce"]).ToString();
+                string sessionTokenReply = msgJson["sessionToken"].ToString();
+                string nonceReply = msgJson["nonce"].ToString();
                 if (sessionTokenReply != "YOUR_SESSION_TOKEN")
                 {
                     continue;
@@ -413,7 +413,7 @@ public void UpdateOrder()
 
                 // Only the first entry of tradingOrders is inspected.
                 JsonObject jo = (JsonObject)JSON[0];
-                string status = ((Object)jo["orderStatus"]).ToString();
+                string status = jo["orderStatus"].ToString();
                 if (status == "PENDING")
                 {                 
                     continue;
@@ -423,7 +423,7 @@ public void UpdateOrder()
                     Log(string.Format("Order {0} has been cancelled: Status: '{1}' ", l.Account, message));
                     l.Status = ordStatus.CANCELED;
                     orderStatusUpdate?.Invoke(this, l);
-                    RemoveLogLine(j);
+                    RemoveOrderAt(j);
                     // The scan restarts at index 1, not 0, because j++ runs after this line.
                     j = 0;
                 }
@@ -433,20 +433,20 @@ public void UpdateOrder()
                     // the current culture.
                     if(jo["fill_price"]!=null)
                     {
-                        l.FillPrice = double.Parse(((Object)jo["fill_price"]).ToString());
+                        l.FillPrice = double.Parse(jo["fill_price"].ToString());
                     }
                     else if(jo["price"] != null)
                     {
-                        l.FillPrice = double.Parse(((Object)jo["price"]).ToString());
+                        l.FillPrice = double.Parse(jo["price"].ToString());
                     }
                     if (jo["cashOrderQuantity"] != null)
                     {
-                        l.Quantity = double.Parse(((Object)jo["cashOrderQuantity"]).ToString());
+                        l.Quantity = double.Parse(jo["cashOrderQuantity"].ToString());
                     }
                     l.Status = ordStatus.FILLED;
                     Log(string.Format("Order {0} filled at price: {1} with Status: {2}", l.Account, l.FillPrice.ToString("F12"), message));
                     orderStatusUpdate?.Invoke(this, l);
-                    RemoveLogLine(j);
+                    RemoveOrderAt(j);
                     j = 0;
                 }
             } // end of IF status 200
@@ -541,15 +541,15 @@ parameters.Add("inputOrg", "\"YOUR_ACCOUNT_ID\"");
                 try
                 {
                     JsonObject msgJson = (JsonObject)JsonConvert.Import(message);
-                    string sessionTokenReply = ((Object)msgJson["sessionToken"]).ToString();     
-                    string nonceReply = ((Object)msgJson["nonce"]).ToString();     
+                    string sessionTokenReply = msgJson["sessionToken"].ToString();     
+                    string nonceReply = msgJson["nonce"].ToString();     
                     
                     // The order is accepted only when both the token and the nonce match. On a
                     // mismatch the nonce reply becomes the rejection note.
                     if (sessionTokenReply == "YOUR_SESSION_TOKEN" && nonceReply == "EXPECTED_NONCE")
                     {
                         JsonObject data = (JsonObject)msgJson["data"];
-                        l.Account = ((Object)data["clientOrderId"]).ToString();
+                        l.Account = data["clientOrderId"].ToString();
                         Log(string.Format("Order placed on REST. Id {0} ", l.Account));
                         l.Status = ordStatus.OPENED;
                         orderStatusUpdate?.Invoke(this, l);
@@ -613,8 +613,8 @@ parameters.Add("inputOrg", "\"YOUR_ACCOUNT_ID\"");
                 if (httpStatusCode == HttpStatusCode.OK && message != "no such order.")
                 {
                     JsonObject msgJson = (JsonObject)JsonConvert.Import(message);
-                    string sessionTokenReply = ((Object)msgJson["sessionToken"]).ToString();
-                    string nonceReply = ((Object)msgJson["nonce"]).ToString();
+                    string sessionTokenReply = msgJson["sessionToken"].ToString();
+                    string nonceReply = msgJson["nonce"].ToString();
                     // A matching token alone counts as a successful cancel. The order stays in
                     // activeOrders until UpdateOrder sees CANCELLED.
                     if (sessionTokenReply == "YOUR_SESSION_TOKEN")
@@ -667,7 +667,7 @@ parameters.Add("inputOrg", "\"YOUR_ACCOUNT_ID\"");
                         for (int i = 0; i < myAssets.Count; i++)
                         {
                             JsonObject asst = (JsonObject)asset[myAssets[i]];               // Account Name
-                            Double d = Double.Parse(((Object)asst["balance"]).ToString());             // balance
+                            Double d = Double.Parse(asst["balance"].ToString());             // balance
                             if (d > 0)
                             {
                                 q.Add(myAssets[i], d.ToString());                // asset, balance
@@ -693,11 +693,11 @@ parameters.Add("inputOrg", "\"YOUR_ACCOUNT_ID\"");
                     {
                         JsonObject jo = (JsonObject)positions[i];
                         Position bPosition = new Position();
-                        bPosition.SetVenue(((Object)jo["currency"]).ToString().ToUpper());
-                        bPosition.SetNetPosition(double.Parse(((Object)jo["position"]).ToString()));
+                        bPosition.SetVenue(jo["currency"].ToString().ToUpper());
+                        bPosition.SetNetPosition(double.Parse(jo["position"].ToString()));
                         // The amount is divided by 1e8, so a raw 150000000 becomes a balance of
                         // 1.5.
-                        bPosition.SetBalance(double.Parse(((Object)jo["amount"]).ToString()) / 1e8);
+                        bPosition.SetBalance(double.Parse(jo["amount"].ToString()) / 1e8);
                         // Positions whose magnitude is at most 1e-5 are dropped as empty.
                         if (Math.Abs(bPosition.GetNetPosition()) > 1e-5)
                         {
@@ -762,7 +762,7 @@ parameters.Add("inputOrg", "\"YOUR_ACCOUNT_ID\"");
                 if (httpStatusCode == HttpStatusCode.OK && message != "no such order.")
                 {
                     JsonObject msgJson = (JsonObject)JsonConvert.Import(message);
-                    string withdrawalId = ((Object)msgJson["withdrawalId"]).ToString();
+                    string withdrawalId = msgJson["withdrawalId"].ToString();
                     Log("Withdrawal requested. Id " + withdrawalId);
                     return withdrawalId;
                 }
