@@ -36,8 +36,7 @@ internal sealed class OrderGateway3 : GatewayBase
     {
         get
         {
-            string url = serverUrl;
-            return url;
+            return serverUrl;
         }
         set
         {
@@ -170,8 +169,7 @@ internal sealed class OrderGateway3 : GatewayBase
         {
             Messages = new List<string>();
         }
-        bool noOrders = (OpenOrders == null);
-        if (noOrders)
+        if (OpenOrders == null)
         {
             OpenOrders = new List<Order>();
         }
@@ -1000,10 +998,7 @@ internal sealed class OrderGateway3 : GatewayBase
         {
             Log(StringTable.ye(-473050177) + currency + StringTable.ye(-473044632) + response);
         }
-        {
-            var empty = string.Empty;
-            return empty;
-        }
+        return string.Empty;
     }
 
     /// <summary>
@@ -1034,10 +1029,7 @@ internal sealed class OrderGateway3 : GatewayBase
         {
             Log(StringTable.ye(-473044493) + currency + StringTable.ye(-473044632) + response);
         }
-        {
-            var empty = string.Empty;
-            return empty;
-        }
+        return string.Empty;
     }
 
     /// <summary>
