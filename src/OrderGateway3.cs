@@ -225,7 +225,7 @@ internal sealed class OrderGateway3 : GatewayBase
     /// <summary>
     /// Removes an order from OpenOrders by position. An index out of range is swallowed.
     /// </summary>
-    public void RemoveLogEntry(int index)
+    public void RemoveOrderAt(int index)
     {
         lock (syncLock)
         {
@@ -656,7 +656,7 @@ internal sealed class OrderGateway3 : GatewayBase
                             OrderUpdated?.Invoke(this, order);
                             // Removing an entry shifts the list, so the index is reset and the
                             // scan starts over.
-                            RemoveLogEntry(index);
+                            RemoveOrderAt(index);
                             index = 0;
                         }
                         else
@@ -668,7 +668,7 @@ internal sealed class OrderGateway3 : GatewayBase
                                 Log(string.Format(StringTable.ye(-473043505), order.Account, response));
                                 order.Status = FXCommonObjects.ordStatus.CANCELED;
                                 OrderUpdated?.Invoke(this, order);
-                                RemoveLogEntry(index);
+                                RemoveOrderAt(index);
                                 index = 0;
                             }
                             else
