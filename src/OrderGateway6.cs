@@ -48,9 +48,9 @@ internal sealed class OrderGateway6 : GatewayBase
         return lastError;
     }
 
-    public void LastError(string a)
+    public void LastError(string value)
     {
-        lastError = a;
+        lastError = value;
     }
 
     public ItemList Instruments { get; set; }
@@ -69,12 +69,12 @@ internal sealed class OrderGateway6 : GatewayBase
     /// Newest entries go first. Any failure, such as a null Log before Initialize, is ignored so
     /// logging never interrupts a request.
     /// </summary>
-    public void AppendLog(string a)
+    public void AppendLog(string message)
     {
         try
         {
             string time = DateTime.Now.ToString(StringTable.Get(-473043968));
-            Log.Insert(0, string.Concat(time, StringTable.Get(-473043713), a));
+            Log.Insert(0, string.Concat(time, StringTable.Get(-473043713), message));
         }
         catch (Exception)
         {
@@ -91,9 +91,9 @@ internal sealed class OrderGateway6 : GatewayBase
     /// Standard dispose pattern: the gate is disposed only on an explicit dispose, while the
     /// finalizer only drops the reference.
     /// </summary>
-    protected void ReleaseResources(bool A_0)
+    protected void ReleaseResources(bool disposing)
     {
-        if (A_0)
+        if (disposing)
         {
             if (RequestGate != null)
                 RequestGate.Dispose();
@@ -138,7 +138,7 @@ internal sealed class OrderGateway6 : GatewayBase
     /// <summary>
     /// Removes an entry from OpenOrders under SyncRoot; an index out of range is ignored.
     /// </summary>
-    public void RemoveLogEntry(int index)
+    public void RemoveOrderAt(int index)
     {
         lock (SyncRoot)
         {
@@ -411,7 +411,7 @@ internal sealed class OrderGateway6 : GatewayBase
                             OrderUpdated?.Invoke(this, order);
                         }
                         // Removal shifts later entries down, so the scan index is reset.
-                        RemoveLogEntry(i);
+                        RemoveOrderAt(i);
                         i = 0;
                     }
                 }
@@ -436,9 +436,9 @@ internal sealed class OrderGateway6 : GatewayBase
     /// <summary>
     /// DAY and GTC map to the same value; FOK and any unlisted value share the last one.
     /// </summary>
-    private string FormatTimeInForce(ordTimeInForce a)
+    private string FormatTimeInForce(ordTimeInForce timeInForce)
     {
-        switch (a)
+        switch (timeInForce)
         {
             case ordTimeInForce.DAY:
             case ordTimeInForce.GTC:
