@@ -607,14 +607,14 @@ sealed class OrderGateway7 : GatewayBase
     }
 
 
-    public bool TryCancelOrder(Order a)
+    public bool TryCancelOrder(Order order)
     {
         string answer;
         try
         {
             string body = null;
             string method = Host + "/fapi/v1/order";
-            body = "," + string.Format("{0}", a.Account);
+            body = "," + string.Format("{0}", order.Account);
             HttpStatusCode code;
 
             SendRequest(method, "order", body, "POST", out answer, out code);
@@ -624,8 +624,8 @@ sealed class OrderGateway7 : GatewayBase
                 bool success = Boolean.Parse(mess["success"].ToString());
                 if (success == true)
                 {
-                    Log(string.Format("Parent id {0} external cancel{1}", a.Account, answer));
-                    a.Status = ordStatus.CANCELED;
+                    Log(string.Format("Parent id {0} external cancel{1}", order.Account, answer));
+                    order.Status = ordStatus.CANCELED;
                     return true;
                 }
             }
@@ -638,14 +638,14 @@ sealed class OrderGateway7 : GatewayBase
     }
 
 
-    public bool CheckOrderFilled(Order a)
+    public bool CheckOrderFilled(Order order)
     {
         try
         {
             string answer;
             string body = null;
             string method = Host + "/fapi/v1/order";
-            body = "," + string.Format("{0}", a.Account);
+            body = "," + string.Format("{0}", order.Account);
             HttpStatusCode code;
 
             SendRequest(method, "order", body, "POST", out answer, out code);
@@ -661,9 +661,9 @@ sealed class OrderGateway7 : GatewayBase
 
                 if (auction == false && working == false)
                 {
-                    a.FillPrice = avgPrice;
-                    a.Status = ordStatus.FILLED;
-                    Log(string.Format("Filled: {0} for {1}{2}", a.Account, a.FillPrice.ToString("F1"), answer));
+                    order.FillPrice = avgPrice;
+                    order.Status = ordStatus.FILLED;
+                    Log(string.Format("Filled: {0} for {1}{2}", order.Account, order.FillPrice.ToString("F1"), answer));
                     return true;
                 }
             }
@@ -681,39 +681,39 @@ sealed class OrderGateway7 : GatewayBase
     /// copy is added to Orders for polling. Every failure path marks the order REJECTED and raises
     /// OrderUpdated.
     /// </summary>
-    public bool PlaceOrder(Order a)
+    public bool PlaceOrder(Order order)
     {
         string answer, responseString = null;
-        Log("Order for Futures: " + a.ToString());
+        Log("Order for Futures: " + order.ToString());
         string method = Host + "/order";
-        string side = a.Side == ordSide.SELL ? "SELL" : "BUY";
-        if (a.Symbol == string.Empty)
-        { a.Symbol = System.Environment.TickCount.ToString(); }
+        string side = order.Side == ordSide.SELL ? "SELL" : "BUY";
+        if (order.Symbol == string.Empty)
+        { order.Symbol = System.Environment.TickCount.ToString(); }
         string priceFormat = "0.01";
         try
         {
             // The lookup key is the upper-cased Venue. A missing key throws and is swallowed, so
             // the default format stays.
-            if (priceFormats[a.Venue.ToUpper()] != null) { priceFormat = priceFormats[a.Venue.ToUpper()]; }
+            if (priceFormats[order.Venue.ToUpper()] != null) { priceFormat = priceFormats[order.Venue.ToUpper()]; }
         }
         catch { }
 
         string type = "TAKE_PROFIT";
-        double value = a.RequestedPrice;
+        double value = order.RequestedPrice;
         string price2 = value.ToString(priceFormat);
-        if (a.OrderType == ordType.LIMIT)
+        if (order.OrderType == ordType.LIMIT)
         {
             type = "TAKE_PROFIT_LIMIT";
-            value = a.LimitPrice;
+            value = order.LimitPrice;
             price2 = value.ToString(priceFormat);
         }
 
-        double qty1 = a.Quantity;
-        if (a.OrderType == ordType.MARKET && a.Side == ordSide.BUY)
-            qty1 = a.RequestedPrice * a.Quantity;
+        double qty1 = order.Quantity;
+        if (order.OrderType == ordType.MARKET && order.Side == ordSide.BUY)
+            qty1 = order.RequestedPrice * order.Quantity;
 
-        responseString = "symbol=" + string.Format("{0}&quantity={1}&side={2}&type={3}", a.Venue, qty1.ToString("0.########"), side, type);
-        if (a.OrderType == ordType.LIMIT)
+        responseString = "symbol=" + string.Format("{0}&quantity={1}&side={2}&type={3}", order.Venue, qty1.ToString("0.########"), side, type);
+        if (order.OrderType == ordType.LIMIT)
             responseString += string.Format("&timeInForce=GTC&price={0}", price2);
         responseString += "&workingType=MARK_PRICE";
         Log("params:" + responseString);
@@ -731,31 +731,31 @@ sealed class OrderGateway7 : GatewayBase
                 if (mess["code"].ToString() == "200")
                 {
                     JsonObject data = (JsonObject)mess["data"];
-                    a.Account = data["ordId"].ToString();
-                    Log(string.Format("Successfully accepted order {0}", a.Account));
-                    a.Status = ordStatus.OPENED;
-                    OrderUpdated?.Invoke(this, a);
-                    this.Orders.Add(new Order(a));
+                    order.Account = data["ordId"].ToString();
+                    Log(string.Format("Successfully accepted order {0}", order.Account));
+                    order.Status = ordStatus.OPENED;
+                    OrderUpdated?.Invoke(this, order);
+                    this.Orders.Add(new Order(order));
                     return true;
                 }
 
-                a.Note = mess["msg"].ToString();
-                a.Status = ordStatus.REJECTED;
-                OrderUpdated?.Invoke(this, a);
+                order.Note = mess["msg"].ToString();
+                order.Status = ordStatus.REJECTED;
+                OrderUpdated?.Invoke(this, order);
                 Log(string.Format("Rejected order code {0}, json:{1}", code.ToString(), answer));
                 return false;
             }
             catch (Exception err)
             {
                 Log("Order reply exception E: " + err.StackTrace);
-                a.Status = ordStatus.REJECTED;
-                OrderUpdated?.Invoke(this, a);
+                order.Status = ordStatus.REJECTED;
+                OrderUpdated?.Invoke(this, order);
                 return false;
             }
         }
-        a.Note = Hashing.ExtractSegment(answer);
-        a.Status = ordStatus.REJECTED;
-        OrderUpdated?.Invoke(this, a);
+        order.Note = Hashing.ExtractSegment(answer);
+        order.Status = ordStatus.REJECTED;
+        OrderUpdated?.Invoke(this, order);
         Log(string.Format("Rejected order code {0}, json:{1}", code.ToString(), Hashing.ExtractSegment(answer)));
         return false;
     }
@@ -765,25 +765,25 @@ sealed class OrderGateway7 : GatewayBase
     /// Before sending the DELETE, it flags every tracked order with the same Account as hedged,
     /// even if the cancel later fails.
     /// </summary>
-    public bool CancelOrder(Order a)
+    public bool CancelOrder(Order order)
     {
 
         int i;
         string answer;
         string body = null;
 
-        Log("Cancel order for " + a.Account);
+        Log("Cancel order for " + order.Account);
 
         for (i = 0; i < Orders.Count; i++)
         {
-            if (Orders[i].Account == a.Account)
+            if (Orders[i].Account == order.Account)
             {
                 Orders[i].IsHedged = true;
             }
         }
 
         string method = Host + "/order";
-        body = "symbol=" + string.Format("{0}", a.Account) + "&workingType=MARK_PRICE";
+        body = "symbol=" + string.Format("{0}", order.Account) + "&workingType=MARK_PRICE";
         HttpStatusCode code;
 
         SendRequest(method, string.Empty, body, "DELETE", out answer, out code);
@@ -793,28 +793,28 @@ sealed class OrderGateway7 : GatewayBase
             JsonObject mess = (JsonObject)JsonConvert.Import(answer);
             if (mess["code"].ToString() != "200")
             {
-                a.Note = mess["msg"].ToString();
-                a.Status = ordStatus.CANCEL_REJECTED;
-                OrderUpdated?.Invoke(this, a);
-                Log(string.Format("Cancel is not accepted {0} {1}", a.Account, answer));
+                order.Note = mess["msg"].ToString();
+                order.Status = ordStatus.CANCEL_REJECTED;
+                OrderUpdated?.Invoke(this, order);
+                Log(string.Format("Cancel is not accepted {0} {1}", order.Account, answer));
                 return false;
             }
-            Log(string.Format("Cancelled {0} {1}", a.Account, answer));
+            Log(string.Format("Cancelled {0} {1}", order.Account, answer));
             return true;
         }
-        a.Status = ordStatus.CANCEL_REJECTED;
-        OrderUpdated?.Invoke(this, a);
-        Log(string.Format("Cancel is not accepted {0} code={1},{2}", a.Account, code.ToString(), Hashing.ExtractSegment(answer)));
+        order.Status = ordStatus.CANCEL_REJECTED;
+        OrderUpdated?.Invoke(this, order);
+        Log(string.Format("Cancel is not accepted {0} code={1},{2}", order.Account, code.ToString(), Hashing.ExtractSegment(answer)));
         return false;
     }
 
 
     /// <summary>
-    /// Adds "product_symbol" → contractSize pairs to r. If a is given, only products matching its
-    /// entries in lowercase are added, and a duplicate key throws out of the method. Without a,
-    /// rows with a non-positive or unparsable size are skipped one by one.
+    /// Adds "product_symbol" → contractSize pairs to contractSizes. If products is given, only
+    /// products matching its entries in lowercase are added, and a duplicate key throws out of the
+    /// method. Without products, rows with a non-positive or unparsable size are skipped one by one.
     /// </summary>
-    public void LoadContractSizes(List<string> a, Dictionary<string, string> r)
+    public void LoadContractSizes(List<string> products, Dictionary<string, string> contractSizes)
     {
         JsonArray JsonARRAY1;
         JsonObject jsonOBJ1;
@@ -829,9 +829,9 @@ sealed class OrderGateway7 : GatewayBase
             JsonARRAY1 = (JsonArray)JsonConvert.Import(ss);
 
             if (JsonARRAY1.Length == 0) { return; }
-            if (a != null)
+            if (products != null)
             {
-                foreach (string b in a)
+                foreach (string b in products)
                 {
                     int ii = 0;
 
@@ -841,7 +841,7 @@ sealed class OrderGateway7 : GatewayBase
 
                         if (jsonOBJ1["product"].ToString() == b.ToLower() && jsonOBJ1["symbol"].ToString() != "err-0001")
 
-                            r.Add(b + "_" + jsonOBJ1["symbol"].ToString(), jsonOBJ1["contractSize"].ToString());
+                            contractSizes.Add(b + "_" + jsonOBJ1["symbol"].ToString(), jsonOBJ1["contractSize"].ToString());
 
                         ii++;
                     }
@@ -860,7 +860,7 @@ sealed class OrderGateway7 : GatewayBase
 
                         if (jsonOBJ1["symbol"].ToString() != "err-0001" && Double.Parse(jsonOBJ1["contractSize"].ToString()) > 0)
 
-                            r.Add(jsonOBJ1["product"].ToString() + "_" + jsonOBJ1["symbol"].ToString(), jsonOBJ1["contractSize"].ToString());
+                            contractSizes.Add(jsonOBJ1["product"].ToString() + "_" + jsonOBJ1["symbol"].ToString(), jsonOBJ1["contractSize"].ToString());
                     }
                     catch (Exception)
                     {
@@ -876,9 +876,9 @@ sealed class OrderGateway7 : GatewayBase
     }
     /// <summary>
     /// Adds per-currency positions, then equity, margin, their ratio and a funding rate for each
-    /// symbol listed in r. It always returns true, even when both requests fail.
+    /// symbol listed in symbols. It always returns true, even when both requests fail.
     /// </summary>
-    public bool GetBalances(List<Position> a, List<string> r)
+    public bool GetBalances(List<Position> positions, List<string> symbols)
     {
         Position equity, margin, ratio, item;
         int i;
@@ -901,7 +901,7 @@ sealed class OrderGateway7 : GatewayBase
                 item.SetVenue(jsonObj["ccy"].ToString());
                 item.SetNetPosition(double.Parse(jsonObj["contractSize"].ToString()));
                 item.SetBalance(double.Parse(jsonObj["availBal"].ToString()));
-                a.Add(item);
+                positions.Add(item);
             }
         }
 
@@ -918,13 +918,13 @@ sealed class OrderGateway7 : GatewayBase
             equity.SetVenue("equity");
             equity.SetNetPosition(double.Parse(account["totalEquity"].ToString()));
             equity.SetBalance(0);
-            a.Add(equity);
+            positions.Add(equity);
 
             margin = new Position();
             margin.SetVenue("margin");
             margin.SetNetPosition(double.Parse(account["totalMargin"].ToString()));
             margin.SetBalance(0);
-            a.Add(margin);
+            positions.Add(margin);
 
             ratio = new Position();
             ratio.SetVenue("marginRatio");
@@ -932,13 +932,13 @@ sealed class OrderGateway7 : GatewayBase
             // is 0 the result is infinity or NaN, not an exception.
             ratio.SetNetPosition(100 * (equity.GetNetPosition() / margin.GetNetPosition()));
             ratio.SetBalance(0);
-            a.Add(ratio);
+            positions.Add(ratio);
 
             JsonArray list = (JsonArray)account["list"];
             for (i = 0; i < list.Length; i++)
             {
                 jsonObj = (JsonObject)list[i];
-                foreach (string u in r)
+                foreach (string u in symbols)
                 {
                     if (jsonObj["symbol"].ToString() == u)
                     {
@@ -946,7 +946,7 @@ sealed class OrderGateway7 : GatewayBase
                         item.SetVenue("fee:" + u);
                         item.SetNetPosition(double.Parse(jsonObj["fundingRate"].ToString()));
                         item.SetBalance(0);
-                        a.Add(item);
+                        positions.Add(item);
                     }
                 }
             }
@@ -999,7 +999,7 @@ sealed class OrderGateway7 : GatewayBase
     /// only after the lookup, so a suffixed symbol is not in the table and is rejected first. It
     /// returns the order id, or an empty string.
     /// </summary>
-    public string SubmitOrder(string a, double r, string params2)
+    public string SubmitOrder(string symbol, double amount, string params2)
     {
         string mapped, answer;
         string body = null;
@@ -1015,22 +1015,22 @@ sealed class OrderGateway7 : GatewayBase
             { "ETHUSD", "ETH/USD" }, { "ETHUSDT", "ETH/USDT" }, { "BNBUSD", "BNB/USD" },  { "BNBUSDT", "BNB/USDT" }, { "SOLUSD", "SOL/USD" },
             { "SOLUSDT", "SOL/USDT" }, { "DOGEUSD", "DOGE/USD" }, { "DOGEUSDT", "DOGE/USDT" }, { "XRPUSD", "XRP/USD" }, { "XRPUSDT", "XRP/USDT" },
             { "ADAUSDT", "ADA/USDT" } };
-        mapped = pairs.FirstOrDefault(l => l.Key == a).Value;
+        mapped = pairs.FirstOrDefault(l => l.Key == symbol).Value;
         if (string.IsNullOrEmpty(mapped))
         {
-            Log("Unknown order symbol: " + a);
+            Log("Unknown order symbol: " + symbol);
             return string.Empty;
         }
 
         side = "buy";
-        parts = a.Split('_');
+        parts = symbol.Split('_');
         if (parts.Length > 1)
         {
             side = parts[1];
         }
         // params2 is wrapped in quotes but not escaped, and the amount uses the "G" format under
         // the current culture.
-        body = "symbol=" + mapped + "&side=" + side + "&amount=" + r.ToString("G") + "&params=\"" + params2 + "\"";
+        body = "symbol=" + mapped + "&side=" + side + "&amount=" + amount.ToString("G") + "&params=\"" + params2 + "\"";
         SendRequest(url, "/ticker", body, "POST", out answer, out code);
 
         if (code == HttpStatusCode.OK && answer != "noconnerr")
@@ -1045,7 +1045,7 @@ sealed class OrderGateway7 : GatewayBase
         }
         else
         {
-            Log("Order request failed for " + a + ": " + answer);
+            Log("Order request failed for " + symbol + ": " + answer);
         }
         return string.Empty;
     }
