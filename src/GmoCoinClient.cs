@@ -71,7 +71,7 @@ internal sealed class GmoCoinClient : GatewayBase
 
     public void AppendLog(string message)
     {
-        // Newest entries go to index 0, so list order is newest first. Unlike RemoveLogAt, this
+        // Newest entries go to index 0, so list order is newest first. Unlike RemoveOrderAt, this
         // does not take SyncRoot.
         string time = DateTime.Now.ToString(StringTable.ye(-473043968));
         log.Insert(0, time + StringTable.ye(-473043713) + message);
@@ -83,9 +83,9 @@ internal sealed class GmoCoinClient : GatewayBase
         GC.SuppressFinalize(this);
     }
 
-    protected void Dispose27(bool success_)
+    protected void Dispose27(bool disposing)
     {
-        if (success_)
+        if (disposing)
         {
             if (Limiter != null)
             {
@@ -133,7 +133,7 @@ internal sealed class GmoCoinClient : GatewayBase
         localOrders = new List<Order>();
     }
 
-    public void RemoveLogAt(int index)
+    public void RemoveOrderAt(int index)
     {
         lock (SyncRoot)
         {
@@ -468,7 +468,7 @@ internal sealed class GmoCoinClient : GatewayBase
                         order.Status = FXCommonObjects.ordStatus.CANCELED;
                         ExecCb?.Invoke(this, order);
                         // Resetting i to 0 makes the loop continue from index 1.
-                        RemoveLogAt(i);
+                        RemoveOrderAt(i);
                         i = 0;
                     }
                     else if (lastTrade["event"].ToString() == "FILLED")
@@ -480,7 +480,7 @@ internal sealed class GmoCoinClient : GatewayBase
                         order.Status = FXCommonObjects.ordStatus.FILLED;
                         this.AppendLog($"DELETE LIMIT ORDER {order.Account} {order.FillPrice.ToString(StringTable.ye(-473044433))}");
                         ExecCb?.Invoke(this, order);
-                        RemoveLogAt(i);
+                        RemoveOrderAt(i);
                         i = 0;
                     }
                     else if (lastTrade["event"].ToString() == "PARTIALLY FILLED")
