@@ -285,10 +285,10 @@ internal sealed class TradeGateway : GatewayBase
     }
 
     /// <summary>
-    /// Despite the name, this removes a tracked order by index under SyncRoot. An out-of-range
-    /// index is silently ignored.
+    /// Removes a tracked order by index under SyncRoot. An out-of-range index is silently
+    /// ignored.
     /// </summary>
-    public void RemoveLogAt(int index)
+    public void RemoveOrderAt(int index)
     {
         lock (SyncRoot)
         {
@@ -373,8 +373,7 @@ internal sealed class TradeGateway : GatewayBase
 
     private string FormatBody(string body)
     {
-        string text = body;
-        return text;
+        return body;
     }
 
     public void SendRequest(string baseUrl, string path, string body, string method, out string result, out HttpStatusCode statusCode)
@@ -474,7 +473,7 @@ internal sealed class TradeGateway : GatewayBase
                 SendRequest(uid, StringTable.ye(-473043477) + oi.Account + StringTable.ye(-473039635), text, StringTable.ye(-473043740), out var result, out var statusCode);
                 if (statusCode == HttpStatusCode.OK && result != StringTable.ye(-473043796))
                 {
-                    // RemoveLogAt takes SyncRoot, so the order may have been removed from another
+                    // RemoveOrderAt takes SyncRoot, so the order may have been removed from another
                     // thread while the request was in flight. In that case the rest of this pass
                     // is abandoned and nothing is reported for a stale order.
                     if (Orders.IndexOf(oi) < 0)
@@ -496,7 +495,7 @@ internal sealed class TradeGateway : GatewayBase
                             // Removing shifts the later orders down one slot. The index is
                             // therefore reset instead of advancing past an order that now sits at
                             // the current position.
-                            RemoveLogAt(num);
+                            RemoveOrderAt(num);
                             num = 0;
                             continue;
                         }
@@ -540,7 +539,7 @@ internal sealed class TradeGateway : GatewayBase
                         Log(string.Format(StringTable.ye(-473043505), oi.Account, result));
                         oi.Status = ordStatus.CANCELED;
                         OrderUpdated?.Invoke(this, oi);
-                        RemoveLogAt(num);
+                        RemoveOrderAt(num);
                         num = 0;
                     }
                     if (num3 == 3)
@@ -570,7 +569,7 @@ internal sealed class TradeGateway : GatewayBase
                         oi.Status = ordStatus.FILLED;
                         Log(string.Format(StringTable.ye(-473044460), oi.Account, oi.FillPrice.ToString(StringTable.ye(-473044433))));
                         OrderUpdated?.Invoke(this, oi);
-                        RemoveLogAt(num);
+                        RemoveOrderAt(num);
                         num = 0;
                     }
                 }
