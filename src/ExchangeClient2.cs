@@ -125,7 +125,7 @@ internal sealed class ExchangeClient2 : GatewayBase
     /// <summary>
     /// Removes by position from orderList, not from the log. An index out of range is swallowed.
     /// </summary>
-    public void RemoveLogEntry(int nIndex)
+    public void RemoveOrderAt(int nIndex)
     {
         lock (syncLock)
         {
@@ -511,7 +511,7 @@ internal sealed class ExchangeClient2 : GatewayBase
 
                             newPartialFillEvent?.Invoke(this, order);
 
-                            RemoveLogEntry(i);
+                            RemoveOrderAt(i);
 
                             // RemoveAt shifts the later entries down, so the scan restarts from
                             // the beginning of the list.
@@ -554,7 +554,7 @@ internal sealed class ExchangeClient2 : GatewayBase
 
                             newPartialFillEvent?.Invoke(this, order);
 
-                            RemoveLogEntry(i);
+                            RemoveOrderAt(i);
 
                             i = 0;
                         }
