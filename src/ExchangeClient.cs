@@ -135,7 +135,7 @@ internal sealed class ExchangeClient : GatewayBase
     /// <summary>
     /// An index out of range is swallowed, so callers get no signal that nothing was removed.
     /// </summary>
-    public void RemoveEntry(int index)
+    public void RemoveOrderAt(int index)
     {
         lock (syncLock)
         {
@@ -378,7 +378,7 @@ internal sealed class ExchangeClient : GatewayBase
                             Log(string.Format("Kraken::RequestOrderStatus(): Order <{0}> got response message {1}", order.Account, text));
                             order.Status = FXCommonObjects.ordStatus.CANCELED;
                             OrderUpdated?.Invoke(this, order);
-                            RemoveEntry(i);
+                            RemoveOrderAt(i);
                             i = 0;
                             continue;
                         }
@@ -404,7 +404,7 @@ internal sealed class ExchangeClient : GatewayBase
                     order.Status = FXCommonObjects.ordStatus.FILLED;
                     Log(string.Format(StringTable.ye(-473044460), order.Account, order.FillPrice.ToString("F7")));
                     OrderUpdated?.Invoke(this, order);
-                    RemoveEntry(i);
+                    RemoveOrderAt(i);
                     i = 0;
                 }
             }
@@ -670,7 +670,7 @@ internal sealed class ExchangeClient : GatewayBase
                         order.OrderType = Orders[index].OrderType;
                         Log(string.Format("Kraken::CancelOrder(): Sucessfully cancelled order <{0}>, response {1}", order.Account, response));
                         OrderUpdated?.Invoke(this, order);
-                        RemoveEntry(index);
+                        RemoveOrderAt(index);
                         return true;
                     }
                     Log(string.Format("Kraken::CancelOrder(): Cannot sucessfully cancel order <{0}>, response {1}", order.Account, response));
