@@ -148,7 +148,7 @@ internal sealed class TradingClient2 : GatewayBase
     /// <summary>
     /// Removal happens under SyncRoot. An out-of-range index is ignored.
     /// </summary>
-    public void RemoveEntry(int itemIndex)
+    public void RemoveOrderAt(int itemIndex)
     {
         lock (SyncRoot)
         {
@@ -437,7 +437,7 @@ internal sealed class TradingClient2 : GatewayBase
                         getAllOrders(order, ref filledQty);
                         if (filledQty < order.Spread)
                         {
-                            // The order may already have been removed through RemoveEntry from
+                            // The order may already have been removed through RemoveOrderAt from
                             // another caller. In that case the rest of this pass is abandoned.
                             if (this.OpenOrders.IndexOf(order) < 0)
                             {
@@ -447,7 +447,7 @@ internal sealed class TradingClient2 : GatewayBase
                             Log(string.Format(@"Order '{0}' is no longer open and was canceled", order.Account));
                             order.Status = ordStatus.CANCELED;
                             this.OrderUpdated?.Invoke(this, order);
-                            RemoveEntry(idx);
+                            RemoveOrderAt(idx);
                             idx = 0;
                         }
                         else if (Math.Abs(filledQty - order.Spread) < 0.000001)
@@ -458,7 +458,7 @@ internal sealed class TradingClient2 : GatewayBase
                             order.Status = ordStatus.FILLED;
                             Log(string.Format(@"Order '{0}' has been filled at {1} {2}", order.Account, order.FillPrice.ToString("0.########"), respStr));
                             this.OrderUpdated?.Invoke(this, order);
-                            RemoveEntry(idx);
+                            RemoveOrderAt(idx);
                             idx = 0;
                         }
                     }
