@@ -305,7 +305,7 @@ internal sealed class TradingClient4 : GatewayBase
     {
         if (disposing)
         {
-            if ((object)Limiter != null)
+            if (Limiter != null)
             {
                 Limiter.Dispose();
             }
@@ -327,10 +327,7 @@ internal sealed class TradingClient4 : GatewayBase
         // calls.
         lastTimestamp = (UInt64)(DateTime.UtcNow - epoch).TotalMilliseconds;
 
-        {
-            string text = lastTimestamp.ToString();
-            return text;
-        }
+        return lastTimestamp.ToString();
 
 
     }
@@ -360,7 +357,7 @@ internal sealed class TradingClient4 : GatewayBase
         Orders(new System.Collections.Generic.List<Order>());
     }
 
-    public void RemoveLogEntry(int index)
+    public void RemoveOrderAt(int index)
     {
         // Out-of-range indices are swallowed silently.
         lock (SyncRoot)
@@ -519,7 +516,7 @@ internal sealed class TradingClient4 : GatewayBase
     void ApplyFills(Order order, Jayrock.Json.JsonArray fills)
     {
         // A null fills array leaves the order's counters untouched.
-        if ((object)fills == null)
+        if (fills == null)
         {
             return;
         }
@@ -620,10 +617,10 @@ internal sealed class TradingClient4 : GatewayBase
                             order.Status = FXCommonObjects.ordStatus.FILLED;
                             AppendLog(string.Format(StringTable.ye(-473048258), order.Account, order.FillPrice.ToString(StringTable.ye(-473044433)), response));
                             orderUpdated?.Invoke(this, order);
-                            // RemoveLogEntry removes from Orders, not from Log. Index is set to 0
+                            // RemoveOrderAt removes from Orders, not from Log. Index is set to 0
                             // and the loop's increment then resumes at 1. The entry that slides
                             // into slot 0 is therefore not polled again in this pass.
-                            RemoveLogEntry(index);
+                            RemoveOrderAt(index);
                             index = 0;
                         }
 
@@ -641,7 +638,7 @@ internal sealed class TradingClient4 : GatewayBase
                             AppendLog(string.Format(StringTable.ye(-473043505), order.Account, response));
                             order.Status = FXCommonObjects.ordStatus.CANCELED;
                             orderUpdated?.Invoke(this, order);
-                            RemoveLogEntry(index);
+                            RemoveOrderAt(index);
                             index = 0;
                         }
 
@@ -729,7 +726,7 @@ internal sealed class TradingClient4 : GatewayBase
             {
                 result = (Jayrock.Json.JsonObject)Jayrock.Json.Conversion.JsonConvert.Import(response);
                 // A missing code field is treated as success (0).
-                int code = (object)(result[StringTable.ye(-473047841)]) != null ? int.Parse(result[StringTable.ye(-473047841)].ToString()) : 0;
+                int code = result[StringTable.ye(-473047841)] != null ? int.Parse(result[StringTable.ye(-473047841)].ToString()) : 0;
                 if (code == 0)
                 {
                     Jayrock.Json.JsonObject data = (Jayrock.Json.JsonObject)result[StringTable.ye(-473046322)];
@@ -804,7 +801,7 @@ internal sealed class TradingClient4 : GatewayBase
             try
             {
                 result = (Jayrock.Json.JsonObject)Jayrock.Json.Conversion.JsonConvert.Import(response);
-                int code = (object)(result[StringTable.ye(-473047841)]) != null ? int.Parse(result[StringTable.ye(-473047841)].ToString()) : 0;
+                int code = result[StringTable.ye(-473047841)] != null ? int.Parse(result[StringTable.ye(-473047841)].ToString()) : 0;
                 if (code == 0)
                 {
                     AppendLog(string.Format(StringTable.ye(-473047682), order.Account, response));
@@ -842,19 +839,19 @@ internal sealed class TradingClient4 : GatewayBase
         if (statusCode == System.Net.HttpStatusCode.OK && response != StringTable.ye(-473043796))
         {
             Jayrock.Json.JsonObject result = (Jayrock.Json.JsonObject)Jayrock.Json.Conversion.JsonConvert.Import(response);
-            if ((object)result == null)
+            if (result == null)
             {
                 return;
             }
 
             Jayrock.Json.JsonObject data = (Jayrock.Json.JsonObject)result[StringTable.ye(-473046322)];
-            if ((object)data == null)
+            if (data == null)
             {
                 return;
             }
 
             Jayrock.Json.JsonArray entries = (Jayrock.Json.JsonArray)data[StringTable.ye(-473055732)];
-            if ((object)entries == null)
+            if (entries == null)
             {
                 return;
             }
