@@ -189,7 +189,7 @@ internal sealed class TradingClient5 : GatewayBase
     /// <summary>
     /// The index refers to OpenOrders. An index out of range is ignored.
     /// </summary>
-    public void RemoveLogEntry(int index)
+    public void RemoveOrderAt(int index)
     {
         lock (SyncRoot)
         {
@@ -318,7 +318,7 @@ internal sealed class TradingClient5 : GatewayBase
                     continue;
                 }
                 // The order may have been removed from OpenOrders during the request, for example
-                // through RemoveLogEntry, which takes SyncRoot. In that case the rest of this pass
+                // through RemoveOrderAt, which takes SyncRoot. In that case the rest of this pass
                 // is dropped, because index i may no longer point to the same order.
                 if (OpenOrders.IndexOf(order) < 0)
                 {
@@ -341,8 +341,8 @@ internal sealed class TradingClient5 : GatewayBase
                     order.Status = ordStatus.FILLED;
                     Log(string.Format(StringTable.ye(-473045245), order.Account, order.FillPrice.ToString(StringTable.ye(-473044433)), text));
                     OrderUpdated?.Invoke(this, order);
-                    RemoveLogEntry(i);
-                    // RemoveLogEntry(i) shifts the later orders down by one. Setting i to -1 makes
+                    RemoveOrderAt(i);
+                    // RemoveOrderAt(i) shifts the later orders down by one. Setting i to -1 makes
                     // the loop's increment restart at 0, so no order is skipped. Orders before i
                     // are queried again in the same pass.
                     i = -1;
@@ -376,7 +376,7 @@ internal sealed class TradingClient5 : GatewayBase
                         Log(string.Format(StringTable.ye(-473043505), order.Account, text));
                         order.Status = ordStatus.CANCELED;
                         OrderUpdated?.Invoke(this, order);
-                        RemoveLogEntry(i);
+                        RemoveOrderAt(i);
                         i = -1;
                     }
                     if (state == StringTable.ye(-473046399))
@@ -384,7 +384,7 @@ internal sealed class TradingClient5 : GatewayBase
                         Log(string.Format(StringTable.ye(-473045923), order.Account, text));
                         order.Status = ordStatus.REJECTED;
                         OrderUpdated?.Invoke(this, order);
-                        RemoveLogEntry(i);
+                        RemoveOrderAt(i);
                         i = -1;
                     }
                 }
