@@ -251,7 +251,7 @@ internal sealed class OrderSession : GatewayBase
   PendingOrders = new List<Order>();
  }
 
- public void RemoveMessage(int I)
+ public void RemoveOrderAt(int index)
  {
      // Removal is done under syncRoot; an out-of-range index is swallowed, so a bad index is a
      // silent no-op.
@@ -259,7 +259,7 @@ internal sealed class OrderSession : GatewayBase
      {
          try
          {
-             PendingOrders.RemoveAt(I);
+             PendingOrders.RemoveAt(index);
          }
          catch (Exception)
          {
@@ -620,7 +620,7 @@ public void MakePositionsRequest()
       CheckEvent(executions, order);
       AppendLog(string.Format(StringTable.ye(-473044460), order.Account, order.FillPrice.ToString(StringTable.ye(-473044433))));
       m_orderUpdated?.Invoke(this, order);
-      RemoveMessage(I);
+      RemoveOrderAt(I);
       // The loop restarts from index 0 after each terminal update; with the increment that
       // follows, the next pass begins at index 1.
       I = 0;
@@ -630,7 +630,7 @@ public void MakePositionsRequest()
       AppendLog(string.Format(StringTable.ye(-473043505), order.Account, sResult));
       order.Status = ordStatus.CANCELED;
       m_orderUpdated?.Invoke(this, order);
-      RemoveMessage(I);
+      RemoveOrderAt(I);
       I = 0;
      }
     }
