@@ -139,7 +139,7 @@ internal sealed class ExchangeGateway : GatewayBase
         this.Orders = new List<Order>();
     }
 
-    public void RemoveLogEntry(int index) {
+    public void RemoveOrderAt(int index) {
         lock (this.SyncRoot) {
             // Out-of-range indexes are ignored.
             try {
@@ -378,7 +378,7 @@ internal sealed class ExchangeGateway : GatewayBase
                     this.Log(string.Format(StringTable.Get(-473048258), order.Account,
                      order.FillPrice.ToString(StringTable.Get(-473044433)), response));
                     this.OrderUpdated?.Invoke(this, order);
-                    this.RemoveLogEntry(i);
+                    this.RemoveOrderAt(i);
                     // The scan restarts from index 0 after a terminal update, and the loop
                     // increment then moves it to index 1.
                     i = 0;
@@ -403,7 +403,7 @@ internal sealed class ExchangeGateway : GatewayBase
                     this.Log(string.Format(StringTable.Get(-473043505), order.Account, response));
                     order.Status = ordStatus.CANCELED;
                     this.OrderUpdated?.Invoke(this, order);
-                    this.RemoveLogEntry(i);
+                    this.RemoveOrderAt(i);
                     i = 0;
                 } else if (status == StringTable.Get(-473056501) && filled > order.Swap) {
                     partial = new Order(order);
