@@ -790,7 +790,7 @@ sealed class FxOrderGateway : GatewayBase
     /// <summary>
     /// Load the asset pairs.
     /// </summary>
-    public void GetQuoteSnapshot(List<string> A_1, System.Collections.Generic.Dictionary<string, string> A_2)
+    public void GetQuoteSnapshot(List<string> pairNames, System.Collections.Generic.Dictionary<string, string> costDecimals)
     {
         string temp;
         var r = this.GetBaseUrl() + "/0/public/AssetPairs";
@@ -806,18 +806,18 @@ sealed class FxOrderGateway : GatewayBase
                 // The result is cast to an array. A reply whose result is an object throws an
                 // invalid cast here, and nothing in this method catches it.
                 jI = (JsonArray)json["result"];
-                if (A_1 != null)
+                if (pairNames != null)
                 {
-                    foreach (var i in A_1)
+                    foreach (var i in pairNames)
                     {
                         // Names are matched against altname after converting to upper case. A name
-                        // matched twice, or repeated in A_1, makes Dictionary.Add throw.
+                        // matched twice, or repeated in pairNames, makes Dictionary.Add throw.
                         for (var j = 0; j < jI.Length; j++)
                         {
                             var t = (JsonObject)jI[j];
                             if (t["altname"].ToString() == i.ToUpper())
                             {
-                                A_2.Add(i, t["cost_decimals"].ToString());
+                                costDecimals.Add(i, t["cost_decimals"].ToString());
                             }
                         }
                     }
@@ -835,7 +835,7 @@ sealed class FxOrderGateway : GatewayBase
                             // duplicate names, are skipped by the catch.
                             if (o > 0.0)
                             {
-                                A_2.Add(t["altname"].ToString(), t["cost_decimals"].ToString());
+                                costDecimals.Add(t["altname"].ToString(), t["cost_decimals"].ToString());
                             }
                         }
                         catch (Exception)
@@ -847,7 +847,7 @@ sealed class FxOrderGateway : GatewayBase
         }
     }
 
-    public bool GetQuoteSnapshotSpecific(List<Position> theQuotes, List<string> A_2)
+    public bool GetQuoteSnapshotSpecific(List<Position> theQuotes, List<string> symbols)
     {
         return false;
     }
