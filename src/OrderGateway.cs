@@ -120,9 +120,9 @@ internal sealed class OrderGateway : GatewayBase
         Dispose(true);
         System.GC.SuppressFinalize(this);
     }
-    protected void Dispose(bool T)
+    protected void Dispose(bool disposing)
     {
-        if (T)
+        if (disposing)
         {
             if (Throttle != null)
             {
@@ -332,7 +332,7 @@ internal sealed class OrderGateway : GatewayBase
         return _hash;
     }
 
-    public void SendRequest(string endpoint, IDictionary<string, object> payload, string _verb, out string X, out HttpStatusCode HCODE)
+    public void SendRequest(string endpoint, IDictionary<string, object> payload, string _verb, out string response, out HttpStatusCode HCODE)
     {
         HttpWebRequest _httpRequest = null;
         string _payloadjson = null;
@@ -357,7 +357,7 @@ internal sealed class OrderGateway : GatewayBase
             // A failure while signing or building the request returns ExpectationFailed without
             // sending anything.
             HCODE = HttpStatusCode.ExpectationFailed;
-            X = StringTable.ye(-473042166);
+            response = StringTable.ye(-473042166);
             return;
         }
 
@@ -378,7 +378,7 @@ internal sealed class OrderGateway : GatewayBase
             httpResponse = (HttpWebResponse)_httpRequest.GetResponse();
             stream = httpResponse.GetResponseStream();
             var reader = new StreamReader(stream);
-            X = reader.ReadToEnd();
+            response = reader.ReadToEnd();
 
             stream.Close();
             httpResponse.Close();
@@ -397,20 +397,20 @@ internal sealed class OrderGateway : GatewayBase
                 HCODE = ((HttpWebResponse)_xw.Response).StatusCode;
                 reader.Close();
                 _xw.Response.Close();
-                X = errText;
+                response = errText;
             }
             else
             {
                 // A WebException without a response (DNS, connection or TLS failure) is reported
                 // as ExpectationFailed with the exception text.
                 HCODE = HttpStatusCode.ExpectationFailed;
-                X = _xw.Message;
+                response = _xw.Message;
             }
         }
         catch (Exception _xe)
         {
             HCODE = HttpStatusCode.ExpectationFailed;
-            X = _xe.Message;
+            response = _xe.Message;
         }
     }
 
