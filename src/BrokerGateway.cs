@@ -115,54 +115,54 @@ using System.Threading.Tasks;
             }
         }
 
-        private void setTickers(Instrument a)
+        private void setTickers(Instrument instrument)
         {
         // Keeps the cached top of book in line with the ticker fields. Both book sides must hold
         // at least one level here, or indexing the first level throws. Differences under 0.000001
         // count as equal, so a float rounding gap changes nothing.
-        if (Math.Abs(a.bidPrice - a.bidBook.alBidsOffersList[0].X)>0.000001 || Math.Abs(a.askPrice - a.bidBook.alOffersList[0].X)>0.000001)
+        if (Math.Abs(instrument.bidPrice - instrument.bidBook.alBidsOffersList[0].X)>0.000001 || Math.Abs(instrument.askPrice - instrument.bidBook.alOffersList[0].X)>0.000001)
 	    {
         
 	                 // A ticker bid above the book's best bid goes in as a new top level with Id
 	                 // 0. The deeper levels stay as they were.
-	                 if (a.bidPrice>a.bidBook.alBidsOffersList[0].X)
+	                 if (instrument.bidPrice>instrument.bidBook.alBidsOffersList[0].X)
                      {
-			            Point2D o = new Point2D(a.bidPrice,a.bidSize,string.Empty);
+			            Point2D o = new Point2D(instrument.bidPrice,instrument.bidSize,string.Empty);
 			            o.Id=0;
 		                // new top bid price 
-			            a.bidBook.alBidsOffersList.Insert(0,o);
+			            instrument.bidBook.alBidsOffersList.Insert(0,o);
 		             }
                     // A ticker bid below the book's best bid overwrites that level in place. The
                     // stale higher price is dropped and is not pushed down.
-                    if (a.bidPrice<a.bidBook.alBidsOffersList[0].X)
+                    if (instrument.bidPrice<instrument.bidBook.alBidsOffersList[0].X)
 	               	{
-			                a.bidBook.alBidsOffersList[0].X=a.bidPrice;
-			                a.bidBook.alBidsOffersList[0].Y=a.bidSize;
-			    	        a.bidBook.alBidsOffersList[0].Id=0;
+			                instrument.bidBook.alBidsOffersList[0].X=instrument.bidPrice;
+			                instrument.bidBook.alBidsOffersList[0].Y=instrument.bidSize;
+			    	        instrument.bidBook.alBidsOffersList[0].Id=0;
 		            }
 	    	        // Asks mirror the bids: a lower ticker ask is inserted as the new top, and a
 	    	        // higher one overwrites the current top.
-	    	        if (a.askPrice < a.bidBook.alOffersList[0].X)
+	    	        if (instrument.askPrice < instrument.bidBook.alOffersList[0].X)
 		            {
-			                Point2D o = new Point2D(a.askPrice, a.askSize, string.Empty);
+			                Point2D o = new Point2D(instrument.askPrice, instrument.askSize, string.Empty);
 			                o.Id = 0;
 	    	                // new top ask price 
-			                a.bidBook.alOffersList.Insert(0, o);
+			                instrument.bidBook.alOffersList.Insert(0, o);
 		            }
-	    	        if (a.askPrice > a.bidBook.alOffersList[0].X)
+	    	        if (instrument.askPrice > instrument.bidBook.alOffersList[0].X)
 		            {
-			                a.bidBook.alOffersList[0].X = a.askPrice;
-			                a.bidBook.alOffersList[0].Y = a.askSize;
-			                a.bidBook.alOffersList[0].Id = 0;
+			                instrument.bidBook.alOffersList[0].X = instrument.askPrice;
+			                instrument.bidBook.alOffersList[0].Y = instrument.askSize;
+			                instrument.bidBook.alOffersList[0].Id = 0;
 		            }
                     }
 	  
          // Reads the ticker fields back from the book's first levels. After this, the ticker and
          // the book top always agree, even when no level was changed above.
-         a.bidSize = a.bidBook.alBidsOffersList[0].Y;
-	     a.askSize = a.bidBook.alOffersList[0].Y;
-	     a.bidPrice = a.bidBook.alBidsOffersList[0].X;
-	     a.askPrice = a.bidBook.alOffersList[0].X;
+         instrument.bidSize = instrument.bidBook.alBidsOffersList[0].Y;
+	     instrument.askSize = instrument.bidBook.alOffersList[0].Y;
+	     instrument.bidPrice = instrument.bidBook.alBidsOffersList[0].X;
+	     instrument.askPrice = instrument.bidBook.alOffersList[0].X;
         }
 
         public void PollQuotes() {          
@@ -197,13 +197,13 @@ using System.Threading.Tasks;
                         for (int j = 0; j < ThreadsCounter; j++) {
                             JsonArray level = (JsonArray)jsonArrayBids[j];
                             Point2D o = new Point2D(double.Parse((string)level[0]), double.Parse((string)level[1]), j.ToString());
-                            o.Id = long.Parse(((object)level[2]).ToString());
+                            o.Id = long.Parse(level[2].ToString());
                             b.bidBook.alBidsOffersList.Add(o);
                         }
                         for (int j = 0; j < ThreadsCounter; j++) {
                             JsonArray level = (JsonArray)jsonArrayAsks[j];
                             Point2D o = new Point2D(double.Parse((string)level[0]), double.Parse((string)level[1]), j.ToString());
-                            o.Id = long.Parse(((object)level[2]).ToString());
+                            o.Id = long.Parse(level[2].ToString());
                             b.bidBook.alOffersList.Add(o);
                         }
                         // setTickers runs after the book is rebuilt so the ticker fields come from
@@ -231,11 +231,11 @@ using System.Threading.Tasks;
             string url = Url + "/api/exchange/orderbook";
             for (int i = 0; i < Book.Count; i++)
             {
-                Instrument a = Book[i];
+                Instrument instrument = Book[i];
                 // Each instrument name is followed by a comma. The Length-- below drops the comma
                 // after the last name. When Book is empty, it removes the opening bracket instead,
                 // so the body is empty.
-                sb.Append("\""+a.Name+"\",");
+                sb.Append("\""+instrument.Name+"\",");
             }
             sb.Length--;
             if (Book.Count > 0) sb.Append("]");
@@ -264,10 +264,10 @@ using System.Threading.Tasks;
                             double existingaskprice=ck.askPrice;
                             // Each side arrives as an array with the price at index 0 and the size
                             // at index 1.
-                            ck.bidPrice = Double.Parse(((object)jsonArrayBids[0]).ToString());
-                            ck.askPrice = Double.Parse(((object)jsonArrayAsks[0]).ToString());
-                            ck.bidSize = Double.Parse(((object)jsonArrayBids[1]).ToString());
-                            ck.askSize = Double.Parse(((object)jsonArrayAsks[1]).ToString());
+                            ck.bidPrice = Double.Parse(jsonArrayBids[0].ToString());
+                            ck.askPrice = Double.Parse(jsonArrayAsks[0].ToString());
+                            ck.bidSize = Double.Parse(jsonArrayBids[1].ToString());
+                            ck.askSize = Double.Parse(jsonArrayAsks[1].ToString());
 
                             ck.bidTime = DateTime.Now;
                             ck.askTime = DateTime.Now;
@@ -372,8 +372,8 @@ using System.Threading.Tasks;
                     JsonObject trade = (JsonObject)trades[i];
                     try
                     {
-                        double tradeVolume = double.Parse(((object)trade["volume"]).ToString());
-                        cost += double.Parse(((object)trade["price"]).ToString()) * tradeVolume;
+                        double tradeVolume = double.Parse(trade["volume"].ToString());
+                        cost += double.Parse(trade["price"].ToString()) * tradeVolume;
                         volume += tradeVolume;
                     }
                     catch (Exception)
@@ -447,7 +447,7 @@ using System.Threading.Tasks;
                       if (jsonOut!=null) {
                         // Only "success", "canceled" and "fulfilling" are handled. Any other state
                         // leaves the order tracked as it is.
-                        string state = ((object)jsonOut["status"]).ToString();
+                        string state = jsonOut["status"].ToString();
                         if (state == "success")
                         {
 					        // order complete, returns average price and complete
@@ -465,7 +465,7 @@ using System.Threading.Tasks;
                             // A canceled order may still have traded. When "fulfilled" exceeds the
                             // volume already reported, one last partial fill is sent before the
                             // cancel event.
-                            double fulfilled = double.Parse(((object)jsonOut["fulfilled"]).ToString());
+                            double fulfilled = double.Parse(jsonOut["fulfilled"].ToString());
                             if (fulfilled > o.Swap) orderUpdate(o);
 					        // order canceled. May be cancled with non-zero "fulfilled"
                             Log(string.Format("order {0} was canceled\n{1}", o.Account, httpOut));
@@ -532,7 +532,7 @@ using System.Threading.Tasks;
 					if (obj_error!=null)
 					{
 						// exchange has returned error message
-                        o.Note=((object)obj_error["message"]).ToString();
+                        o.Note=obj_error["message"].ToString();
                         o.Status = ordStatus.REJECTED;
                         if (OnUpdateOrder != null) OnUpdateOrder(this, o);
                             Log(String.Format("order rejected by exchange. Message is {0}", httpOut));
@@ -540,7 +540,7 @@ using System.Threading.Tasks;
 					}
 					else {
 						// exchange sent back order id - set it on order object
-                        o.Account = ((object)jo["id"]).ToString();
+                        o.Account = jo["id"].ToString();
                         // The tracked copy is taken before the status is set to OPENED, so it
                         // keeps the status the order had on entry.
                         OpenedOrders.Add(new Order(o));
@@ -589,14 +589,14 @@ using System.Threading.Tasks;
                 {
                     // jo contains ERROR object
                     o.Status= ordStatus.CANCEL_REJECTED;
-                    o.Note = (((object)error_json["message"]).ToString());
+                    o.Note = (error_json["message"].ToString());
                     if (OnUpdateOrder != null) OnUpdateOrder(this, o);
                     Log(string.Format("order {0} cancel rejected because {1}\ncancel request respond: {2}",o.Account, status.ToString(), httpOut));
                     return false;
                 }
                 // A reply whose status is not "canceled" still returns true. The tracked order is
                 // only logged here; it leaves OpenedOrders when ordersUpdate sees its final state.
-                if (((object)jo["status"]).ToString() == "canceled")
+                if (jo["status"].ToString() == "canceled")
                 {
                     for (int i = 0; i < OpenedOrders.Count; i++)
                     {
@@ -634,12 +634,12 @@ using System.Threading.Tasks;
                             JsonObject item = (JsonObject)items[i];
                             // The exchange's currency codes are compared in upper case, but each
                             // balance is stored under the code exactly as the caller passed it.
-                            if (((object)item["currency"]).ToString() == code.ToUpper())
+                            if (item["currency"].ToString() == code.ToUpper())
                             {
                                 // Dictionary.Add throws on a duplicate key. That happens if the
                                 // caller's dictionary already holds the code or a code is listed
                                 // twice, and the exception reaches the caller.
-                                balances.Add(code, ((object)item["balance"]).ToString());
+                                balances.Add(code, item["balance"].ToString());
                             }
                         }
                     }
@@ -653,10 +653,10 @@ using System.Threading.Tasks;
                         JsonObject item = (JsonObject)items[i];
                         try
                         {
-                            double balance = double.Parse(((object)item["balance"]).ToString());
+                            double balance = double.Parse(item["balance"].ToString());
                             if (balance > 0)
                             {
-                                balances.Add(((object)item["currency"]).ToString(), ((object)item["balance"]).ToString());
+                                balances.Add(item["currency"].ToString(), item["balance"].ToString());
                             }
                         }
                         catch (Exception)
@@ -679,7 +679,7 @@ using System.Threading.Tasks;
                 // The rate is returned as the raw string of the "RUB" field, and an empty string
                 // means the request failed. A missing field throws to the caller.
                 JsonObject jo=(JsonObject)(JsonConvert.Import(output));
-                    price = ((object)jo["RUB"]).ToString();
+                    price = jo["RUB"].ToString();
 			} else
 			{
                 Log("price update returned error:" + asset + ": " + output);
@@ -705,7 +705,7 @@ using System.Threading.Tasks;
                 // Returns the transfer id from the reply, or an empty string when the request is
                 // not OK.
                 JsonObject jo = (JsonObject)(JsonConvert.Import(output));
-                string id = ((object)jo["id"]).ToString();
+                string id = jo["id"].ToString();
                 Log("transfer created " + id);
                 return id;
             }
