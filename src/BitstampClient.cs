@@ -205,9 +205,9 @@ internal sealed class BitstampClient : GatewayBase
 
                     OnIncomingLOBSnapshot?.Invoke(this, instrument);
                 }
-                catch (Exception Crackajack)
+                catch (Exception ex)
                 {
-                    AppendLog(string.Format("Exception in Contoso APIConnector::SnapLOB():{0}", Crackajack.Message));
+                    AppendLog(string.Format("Exception in Contoso APIConnector::SnapLOB():{0}", ex.Message));
                     // On a parse failure both prices are zeroed so consumers can tell the quote is
                     // not usable. The sizes keep their old values.
                     instrument.bidPrice = 0;
@@ -314,10 +314,10 @@ internal sealed class BitstampClient : GatewayBase
             }
             return;
         }
-        catch (Exception dooper)
+        catch (Exception ex)
         {
             rspCode = HttpStatusCode.ExpectationFailed;
-            JsonData = dooper.Message;
+            JsonData = ex.Message;
             return;
         }
     }
@@ -341,8 +341,8 @@ internal sealed class BitstampClient : GatewayBase
             string currencySymbol = fillOrder.Venue.Substring(0, 3);
             try
             {
-                double amount = double.Parse(((object)transaction[currencySymbol]).ToString());
-                avgPrice += double.Parse(((object)transaction["price"]).ToString()) * amount;
+                double amount = double.Parse(transaction[currencySymbol].ToString());
+                avgPrice += double.Parse(transaction["price"].ToString()) * amount;
                 totalSize += amount;
             }
             catch (Exception)
@@ -417,7 +417,7 @@ internal sealed class BitstampClient : GatewayBase
                         return; //order has alredy been removed
                     }
                     jsonRootResult = (JsonObject)Jayrock.Json.Conversion.JsonConvert.Import(responseBody);
-                    Status = ((object)jsonRootResult["status"]).ToString();
+                    Status = jsonRootResult["status"].ToString();
                     // Any status other than open, cancelled or filled leaves the order tracked and
                     // unchanged.
                     if (Status == "open")
@@ -462,9 +462,9 @@ internal sealed class BitstampClient : GatewayBase
                 }
             }
         }
-        catch (Exception Galaxusss)
+        catch (Exception ex)
         {
-            AppendLog("EventLoop:" + Galaxusss.StackTrace);
+            AppendLog("EventLoop:" + ex.StackTrace);
         }
     }
     /// <summary>
@@ -487,7 +487,7 @@ internal sealed class BitstampClient : GatewayBase
             if (responseCode == HttpStatusCode.OK && responseBody != "ERR")
             {
                 orderStatus = (JsonObject)Jayrock.Json.Conversion.JsonConvert.Import(responseBody);
-                statusresult = ((object)orderStatus["status"]).ToString();
+                statusresult = orderStatus["status"].ToString();
                 if (statusresult == "open")
                 {
                     return false;
@@ -500,9 +500,9 @@ internal sealed class BitstampClient : GatewayBase
                 }
             }
         }
-        catch (System.Exception accidentjst)
+        catch (System.Exception ex)
         {
-            AppendLog("EventLoop:" + accidentjst.StackTrace);
+            AppendLog("EventLoop:" + ex.StackTrace);
         }
         return false;
     }
@@ -550,10 +550,10 @@ internal sealed class BitstampClient : GatewayBase
                     object f = jsonRootResult["status"];
                     if (f != null)
                     {
-                        string statusString = ((object)jsonRootResult["status"]).ToString();
-                        if (statusString.ToString() == "error")
+                        string statusString = jsonRootResult["status"].ToString();
+                        if (statusString == "error")
                         {
-                            var fString = ((object)(JsonObject)jsonRootResult["reason"]).ToString();
+                            var fString = ((JsonObject)jsonRootResult["reason"]).ToString();
                             AppendLog(string.Format("PlaceOrder error: {0}", fString));
                             orderID.Note = fString;
                             orderID.Status = ordStatus.REJECTED;
@@ -567,8 +567,8 @@ internal sealed class BitstampClient : GatewayBase
                 }
                 // The broker's uuid is stored in Account. Later status and cancel requests
                 // identify the order by it.
-                orderID.Account = ((object)jsonRootResult["uuid"]).ToString();
-                double OrderPrice = (object)jsonRootResult["price"] != null ? double.Parse(((object)jsonRootResult["price"]).ToString()) : 0;
+                orderID.Account = jsonRootResult["uuid"].ToString();
+                double OrderPrice = jsonRootResult["price"] != null ? double.Parse(jsonRootResult["price"].ToString()) : 0;
                 AppendLog(string.Format("Order Created[{0}]: RESPONSE = {1}", orderID.Account, OrderPrice.ToString("0.00000000")));
 
                 orderID.Status = ordStatus.OPENED;
@@ -580,9 +580,9 @@ internal sealed class BitstampClient : GatewayBase
 
                 return true;
             }
-            catch (Exception PullOver)
+            catch (Exception ex)
             {
-                AppendLog("PlaceOrder() Exception:" + PullOver.StackTrace);
+                AppendLog("PlaceOrder() Exception:" + ex.StackTrace);
                 orderID.Status = ordStatus.REJECTED;
                 OnIncomingOrder?.Invoke(this, orderID);
                 return false;
@@ -639,7 +639,7 @@ internal sealed class BitstampClient : GatewayBase
                     OnIncomingOrder?.Invoke(this, orderIDToCancel);
                     return false;
                 }
-                double tmpamount = double.Parse(((object)jsonRootResult[StringTable.ye(-473043599)]).ToString());
+                double tmpamount = double.Parse(jsonRootResult[StringTable.ye(-473043599)].ToString());
                 for (i = 0; i < ActiveOrders.Count; i++)
                 {
                     // A tracked order is matched by id and by the returned amount, within 1e-6 of
@@ -710,9 +710,9 @@ internal sealed class BitstampClient : GatewayBase
                     {
                         // Override pairs are looked up as lower-case name + "_last". Pairs missing
                         // from the response are skipped.
-                        if ((object)decodedResonse[symbolSet.ToLower() + "_last"] != null)
+                        if (decodedResonse[symbolSet.ToLower() + "_last"] != null)
                         {
-                            result.Add(symbolSet, ((object)decodedResonse[symbolSet.ToLower() + "_last"]).ToString());
+                            result.Add(symbolSet, decodedResonse[symbolSet.ToLower() + "_last"].ToString());
                         }
                     }
                 }
@@ -728,7 +728,7 @@ internal sealed class BitstampClient : GatewayBase
                         // scan.
                         string first = __exchanges[i].Split('_')[0].ToUpper();
                         string last = __exchanges[i].Split('_')[1];
-                        double pairValue = double.Parse(((object)decodedResonse[__exchanges[i]]).ToString());
+                        double pairValue = double.Parse(decodedResonse[__exchanges[i]].ToString());
                         if (pairValue > 0 && last == "last")
                         {
                             // Dictionary.Add throws on a duplicate key, here or above. The outer
@@ -803,14 +803,14 @@ internal sealed class BitstampClient : GatewayBase
             {
                 jsonResult = (JsonObject)Jayrock.Json.Conversion.JsonConvert.Import(JsonReturn);
 
-                if ((object)jsonResult["error"] != null)
+                if (jsonResult["error"] != null)
                 {
-                    AppendLog(string.Concat("GetSymbolsJsonEx():  GetSymbolsJsonEx Returned Null ", Pair, ", ", ((object)jsonResult["error"]).ToString()));
+                    AppendLog(string.Concat("GetSymbolsJsonEx():  GetSymbolsJsonEx Returned Null ", Pair, ", ", jsonResult["error"].ToString()));
                     return string.Empty;
                 }
                 // Returns the response JSON text. An empty string means an unsupported pair, a
                 // broker error or a failed request.
-                return ((object)jsonResult).ToString();
+                return jsonResult.ToString();
             }
             AppendLog(string.Concat("GetSymbolsJsonEx():  GetSymbolsJsonEx Returned Null ", Pair, ", ", JsonReturn));
         }
@@ -864,14 +864,14 @@ internal sealed class BitstampClient : GatewayBase
         {
             jsonResult = (JsonObject)Jayrock.Json.Conversion.JsonConvert.Import(JsonReturn);
 
-            if ((object)jsonResult["error"] != null)
+            if (jsonResult["error"] != null)
             {
-                AppendLog(StringTable.ye(-473044493) + symbol + ", " + ((object)jsonResult["error"]).ToString());
+                AppendLog(StringTable.ye(-473044493) + symbol + ", " + jsonResult["error"].ToString());
                 orderId = string.Empty;
             }
             else
             {
-                string uuid = ((object)jsonResult["uuid"]).ToString();
+                string uuid = jsonResult["uuid"].ToString();
                 AppendLog(StringTable.ye(-473046458) + uuid);
                 orderId = uuid;
             }
