@@ -344,21 +344,21 @@ internal sealed class FxOrderConnector : GatewayBase
 					for (int j = 0; j < orderarray.Length; j++)
 					{
 						JsonObject orderJson = (JsonObject)orderarray[j];
-						string str2 = ((object)orderJson["status"]).ToString();
+						string str2 = orderJson["status"].ToString();
 						// Rejected entries are skipped, and entries whose order_id differs from
 						// the tracked Account are ignored, so one response can update only the
 						// order being polled.
 						if (str2 == "rejected") continue;
-						string strOrderId = ((object)orderJson["order_id"]).ToString();
+						string strOrderId = orderJson["order_id"].ToString();
 						if (strOrderId != order.Account) continue;
-						double dPrice = double.Parse(((object)orderJson["price"]).ToString());
-						double dAmount = double.Parse(((object)orderJson["quantity"]).ToString());
+						double dPrice = double.Parse(orderJson["price"].ToString());
+						double dAmount = double.Parse(orderJson["quantity"].ToString());
 						if (str2 == "filled")
 						{
 							double averagePrice = 0;
 							if (orderJson["avg_deal_price"] != null)
 							{
-								averagePrice = double.Parse(((object)orderJson["avg_deal_price"]).ToString());
+								averagePrice = double.Parse(orderJson["avg_deal_price"].ToString());
 							}
 							else if (orderJson["completed_quantity"] != null)
 							{
@@ -450,7 +450,7 @@ internal sealed class FxOrderConnector : GatewayBase
 		string strSide = order.Side.ToString().ToLower();
 		string requestParamString = "{\"order_id\":\"" + order.Venue + "\",\"side\":\"" + strSide + "\",\"quantity\":" + strordersz
 			+ ",\"price\":" + strordPrice + ",\"account\":\"" + nAccountType.ToString() + "\"}";
-		Log("PlaceOrder:Order=" + requestParamString.ToString());
+		Log("PlaceOrder:Order=" + requestParamString);
 		bool bSentSuccess = false;
 		SendRequest(strUrl, string.Empty, requestParamString, "POST", out strResult, out System.Net.HttpStatusCode responseStatus);
 		if (responseStatus == System.Net.HttpStatusCode.OK && strResult != "ERROR")
@@ -462,10 +462,10 @@ internal sealed class FxOrderConnector : GatewayBase
 				// A missing result field counts as a rejection. The rejection branch then reads
 				// code, which throws if absent and lands in the catch below, still marking the
 				// order REJECTED.
-				bool state = (((object)result["result"]) == null) ? false : bool.Parse(((object)result["result"]).ToString());
+				bool state = (result["result"] == null) ? false : bool.Parse(result["result"].ToString());
 				if (state == true)
 				{
-					order.Account = ((object)result["order_id"]).ToString();
+					order.Account = result["order_id"].ToString();
 					// A copy is tracked, so the status set to OPENED afterwards does not reach the
 					// stored entry.
 					lock (SyncLock)
@@ -482,7 +482,7 @@ internal sealed class FxOrderConnector : GatewayBase
 				}
 				else
 				{
-					order.Note = "code:" + ((object)result["code"]).ToString();
+					order.Note = "code:" + result["code"].ToString();
 					order.Status = ordStatus.REJECTED;
 					if (m_OnPrivateOrderStatus != null)
 					{
@@ -533,7 +533,7 @@ internal sealed class FxOrderConnector : GatewayBase
 		string strUrl = m_RESTURL + "/api/v1/orders/cancel/" + order.Account;
 		if (order.Rank > 0) strUrl = BaseUrl() + "/api/v1/orders/cancel/" + order.Account;
 		string requestParamString = "{\"order_id\":\"" + order.Venue + "\"}";
-		Log("CancelOrder:Order=" + requestParamString.ToString());
+		Log("CancelOrder:Order=" + requestParamString);
 		SendRequest(strUrl, string.Empty, requestParamString, "POST", out string response, out System.Net.HttpStatusCode responseStatus);
 		if (responseStatus == System.Net.HttpStatusCode.OK && response != "ERROR")
 		{
@@ -589,12 +589,12 @@ internal sealed class FxOrderConnector : GatewayBase
 					for (int i = 0; i < marketInformation.Length; i++)
 					{
 						JsonObject market = (JsonObject)marketInformation[i];
-						if (((object)market["balance"]).ToString().ToLower() == pair.ToLower())
+						if (market["balance"].ToString().ToLower() == pair.ToLower())
 						{
 							// With a filter list, the key gets a :divider suffix, and map.Add
 							// throws on a duplicate key, including keys written by an earlier
 							// call.
-							map.Add(((object)market["balance"]).ToString() + ":divider", ((object)market["unit_amount"]).ToString());
+							map.Add(market["balance"].ToString() + ":divider", market["unit_amount"].ToString());
 						}
 					}
 				}
@@ -604,7 +604,7 @@ internal sealed class FxOrderConnector : GatewayBase
 				for (int i = 0; i < marketInformation.Length; i++)
 				{
 					JsonObject market = (JsonObject)marketInformation[i];
-					map.Add(((object)market["balance"]).ToString(), ((object)market["unit_amount"]).ToString());
+					map.Add(market["balance"].ToString(), market["unit_amount"].ToString());
 				}
 			}
 		}
@@ -641,12 +641,12 @@ internal sealed class FxOrderConnector : GatewayBase
 							{
 								continue;
 							}
-							double dAmount = double.Parse(((object)bal["frozen"]).ToString());
+							double dAmount = double.Parse(bal["frozen"].ToString());
 							// Only strictly positive frozen amounts are added, under the name with
 							// _balance removed and _Frozen appended.
 							if (dAmount > 0)
 							{
-								map.Add(key +"_Frozen", ((object)bal["frozen"]).ToString());
+								map.Add(key +"_Frozen", bal["frozen"].ToString());
 							}
 						}
 					}
@@ -668,10 +668,10 @@ internal sealed class FxOrderConnector : GatewayBase
 						}
 						JsonObject bal = (JsonObject)balance[keys[j]];
 						string key = keys[j].Replace("_balance", string.Empty);
-						double dAmount = double.Parse(((object)bal["frozen"]).ToString());
+						double dAmount = double.Parse(bal["frozen"].ToString());
 						if (dAmount > 0)
 						{
-							map.Add(key + "_Frozen", ((object)bal["frozen"]).ToString());
+							map.Add(key + "_Frozen", bal["frozen"].ToString());
 						}
 					}
 				}
