@@ -160,7 +160,7 @@ internal sealed class OrderGateway4 : GatewayBase
     /// <summary>
     /// This removes from the tracked order list under SyncRoot. An index out of range is ignored.
     /// </summary>
-    public void RemoveLogAt(int index)
+    public void RemoveOrderAt(int index)
     {
         lock (SyncRoot)
         {
@@ -330,8 +330,8 @@ internal sealed class OrderGateway4 : GatewayBase
                     {
                         JsonObject resp = (JsonObject)j["response"];
 
-                        double respQuan = double.Parse(((object)resp["original_quantity"]).ToString());
-                        string respStatus = ((object)resp["order_status"]).ToString();
+                        double respQuan = double.Parse(resp["original_quantity"].ToString());
+                        string respStatus = resp["order_status"].ToString();
 
                         // A partial fill is reported only when the quantity is above the last seen
                         // amount (Swap) and below the full quantity. Example: Quantity 10 and Swap
@@ -358,13 +358,13 @@ internal sealed class OrderGateway4 : GatewayBase
                         {
                             if (respQuan == order.Quantity)
                             {
-                                order.FillPrice = Double.Parse(((object)resp["avg_execution_price"]).ToString());
+                                order.FillPrice = Double.Parse(resp["avg_execution_price"].ToString());
                                 order.Status = ordStatus.FILLED;
                                 AppendLog(String.Format(StringTable.ye(-473045245), order.Account, order.FillPrice.ToString(StringTable.ye(-473044433)), outPayload));
                                 OnOrderStatusArrive?.Invoke(this, order);
                                 // Removing the entry shifts the later ones down, so the scan
                                 // position is reset rather than continued.
-                                RemoveLogAt(i);
+                                RemoveOrderAt(i);
                                 i = 0;
                             }
                             else
@@ -372,7 +372,7 @@ internal sealed class OrderGateway4 : GatewayBase
                                 AppendLog(String.Format(StringTable.ye(-473057461), order.Account, outPayload));
                                 order.Status = ordStatus.CANCELED;
                                 OnOrderStatusArrive?.Invoke(this, order);
-                                RemoveLogAt(i);
+                                RemoveOrderAt(i);
                                 i = 0;
                             }
                         }
@@ -452,14 +452,14 @@ internal sealed class OrderGateway4 : GatewayBase
             try
             {
                 JsonObject resp = (JsonObject)JsonConvert.Import(httpResponse);
-                string success = ((object)resp["success"]).ToString();
+                string success = resp["success"].ToString();
 
                 if (success == StringTable.ye(-473052274))
                 {
                     JsonObject result = (JsonObject)resp["response"];
                     // The exchange's order_id is kept in Account. Status polls and cancels later
                     // look orders up by this value.
-                    order.Account = ((object)result["order_id"]).ToString();
+                    order.Account = result["order_id"].ToString();
                     AppendLog(String.Format("SEND FIX ORDER SINGLE REPORT (OrderId: {0})", order.Account));
                     order.Status = ordStatus.OPENED;
                     OnOrderStatusArrive?.Invoke(this, order);
@@ -573,9 +573,9 @@ internal sealed class OrderGateway4 : GatewayBase
 
                         // The requested pair is upper-cased before matching. Dictionary.Add throws
                         // if the same key is added twice.
-                        if ((((object)aski["pair"]).ToString()) == item.ToUpper())
+                        if ((aski["pair"].ToString()) == item.ToUpper())
                         {
-                            symbolsLastPrice.Add(item, ((object)aski["mid"]).ToString());
+                            symbolsLastPrice.Add(item, aski["mid"].ToString());
                         }
                         j++;
                     }
@@ -591,10 +591,10 @@ internal sealed class OrderGateway4 : GatewayBase
                     JsonObject aski = (JsonObject)symbolsResult[j];
                     try
                     {
-                        double point = (double.Parse(((object)aski["mid"]).ToString()));
+                        double point = (double.Parse(aski["mid"].ToString()));
                         if (point > 0)
                         {
-                            symbolsLastPrice.Add(((object)aski[StringTable.ye(-473055519)]).ToString(), ((object)aski["mid"]).ToString());
+                            symbolsLastPrice.Add(aski[StringTable.ye(-473055519)].ToString(), aski["mid"].ToString());
                         }
                     }
                     catch (Exception)
@@ -616,8 +616,7 @@ internal sealed class OrderGateway4 : GatewayBase
     {
         string outPayload;
         string payload = null;
-        string postfix = StringTable.ye(-473045745);
-        string uri = postfix;
+        string uri = StringTable.ye(-473045745);
         payload = StringTable.ye(-473045526) + symbol + StringTable.ye(-473045537);
 
         HttpStatusCode httpStatus;
@@ -627,10 +626,10 @@ internal sealed class OrderGateway4 : GatewayBase
         {
             JsonObject j = (JsonObject)JsonConvert.Import(outPayload);
             // bool.Parse throws on any value other than true or false, case-insensitive.
-            bool success = bool.Parse(((object)j["success"]).ToString());
+            bool success = bool.Parse(j["success"].ToString());
             if (success)
             {
-                return ((object)j[StringTable.ye(-473045575)]).ToString();
+                return j[StringTable.ye(-473045575)].ToString();
             }
         }
         else
@@ -645,8 +644,7 @@ internal sealed class OrderGateway4 : GatewayBase
     {
         string outPayload;
         string payload = null;
-        string postfix = StringTable.ye(-473045589);
-        string uri = postfix;
+        string uri = StringTable.ye(-473045589);
         payload = StringTable.ye(-473045526) + symbol
                 + StringTable.ye(-473044703) + side
                 + StringTable.ye(-473044663) + amount.ToString(StringTable.ye(-473044680))
@@ -658,15 +656,15 @@ internal sealed class OrderGateway4 : GatewayBase
         if (httpStatus == HttpStatusCode.OK && outPayload != @"-1")
         {
             JsonObject j = (JsonObject)JsonConvert.Import(outPayload);
-            bool success = bool.Parse(((object)j["success"]).ToString());
+            bool success = bool.Parse(j["success"].ToString());
             if (success)
             {
-                string orderId = ((object)j["order_id"]).ToString();
+                string orderId = j["order_id"].ToString();
                 AppendLog(StringTable.ye(-473046458) + orderId);
                 return orderId;
             }
 
-            AppendLog(StringTable.ye(-473044493) + symbol + StringTable.ye(-473044632) + ((object)j[StringTable.ye(-473042885)]).ToString());
+            AppendLog(StringTable.ye(-473044493) + symbol + StringTable.ye(-473044632) + j[StringTable.ye(-473042885)].ToString());
         }
         else
         {
