@@ -136,10 +136,10 @@ internal sealed partial class OrderGateway5 : GatewayBase
     string[] lines = File.ReadAllLines(path);
     // Each setting is a line of the form name=value; only the text after the first '=' is kept,
     // and anything after a second '=' is dropped.
-    if (lines.Any(Predicates.AnyRecordPredicate ?? (Predicates.AnyRecordPredicate = Predicates.Instance.cnb)))
-      AccountNumber = lines.FirstOrDefault(Predicates.ServiceUrlPredicate ?? (Predicates.ServiceUrlPredicate = Predicates.Instance.cnc)).Split('=')[1];
-    if (lines.Any(Predicates.AccountPredicate ?? (Predicates.AccountPredicate = Predicates.Instance.cnd)))
-      BaseUrl = lines.FirstOrDefault(Predicates.BaseUrlPredicate ?? (Predicates.BaseUrlPredicate = Predicates.Instance.cne)).Split('=')[1];
+    if (lines.Any(Predicates.HasAccountNumberPredicate ?? (Predicates.HasAccountNumberPredicate = Predicates.Instance.HasAccountNumber)))
+      AccountNumber = lines.FirstOrDefault(Predicates.IsAccountNumberPredicate ?? (Predicates.IsAccountNumberPredicate = Predicates.Instance.IsAccountNumberLine)).Split('=')[1];
+    if (lines.Any(Predicates.HasBaseUrlPredicate ?? (Predicates.HasBaseUrlPredicate = Predicates.Instance.HasBaseUrl)))
+      BaseUrl = lines.FirstOrDefault(Predicates.IsBaseUrlPredicate ?? (Predicates.IsBaseUrlPredicate = Predicates.Instance.IsBaseUrlLine)).Split('=')[1];
   }
 
   /// <summary>
@@ -217,7 +217,7 @@ internal sealed partial class OrderGateway5 : GatewayBase
         PriceRefreshWorker worker = new PriceRefreshWorker();
         worker.Owner = this;
         worker.Instrument = Instruments[index];
-        Thread thread = new Thread(new ThreadStart(worker.cnh));
+        Thread thread = new Thread(new ThreadStart(worker.Run));
         thread.Start();
       }
     }
@@ -607,29 +607,29 @@ internal sealed partial class OrderGateway5 : GatewayBase
   [Serializable]
   private sealed partial class Predicates
   {
-    public static Func<string, bool> AnyRecordPredicate;
-    public static Func<string, bool> ServiceUrlPredicate;
-    public static Func<string, bool> AccountPredicate;
-    public static Func<string, bool> BaseUrlPredicate;
+    public static Func<string, bool> HasAccountNumberPredicate;
+    public static Func<string, bool> IsAccountNumberPredicate;
+    public static Func<string, bool> HasBaseUrlPredicate;
+    public static Func<string, bool> IsBaseUrlPredicate;
     public static readonly Predicates Instance = new Predicates();
 
     // The setting names are not known; each setting is looked up by the name of the member it sets.
-    public bool cnb(string line)
+    public bool HasAccountNumber(string line)
     {
       return line.StartsWith("AccountNumber=");
     }
 
-    public bool cnc(string line)
+    public bool IsAccountNumberLine(string line)
     {
       return line.StartsWith("AccountNumber=");
     }
 
-    public bool cnd(string line)
+    public bool HasBaseUrl(string line)
     {
       return line.StartsWith("BaseUrl=");
     }
 
-    public bool cne(string line)
+    public bool IsBaseUrlLine(string line)
     {
       return line.StartsWith("BaseUrl=");
     }
@@ -640,7 +640,7 @@ internal sealed partial class OrderGateway5 : GatewayBase
     public Instrument Instrument;
     public OrderGateway5 Owner;
 
-    public void cnh()
+    public void Run()
     {
       Owner.RefreshQuote(Instrument);
     }
