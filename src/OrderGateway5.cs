@@ -162,7 +162,7 @@ internal sealed partial class OrderGateway5 : GatewayBase
 
   public void RefreshQuote(Instrument instrument)
   {
-    string url = string.Concat(RestUrl, string.Format(StringTable.ye(-473064936), (object)instrument.Name, (object)5));
+    string url = string.Concat(RestUrl, string.Format(StringTable.ye(-473064936), instrument.Name, 5));
     string response;
     HttpStatusCode status;
     string statusText;
@@ -191,14 +191,14 @@ internal sealed partial class OrderGateway5 : GatewayBase
       }
       catch (Exception ex)
       {
-        AddLog(string.Format(StringTable.ye(-473043614), (object)ex.Message));
+        AddLog(string.Format(StringTable.ye(-473043614), ex.Message));
         instrument.bidPrice = 0.0;
         instrument.askPrice = 0.0;
       }
     }
     else
     {
-      AddLog(string.Format(StringTable.ye(-473043644), (object)status, (object)Hashing.ExtractSegment(response), (object)statusText));
+      AddLog(string.Format(StringTable.ye(-473043644), status, Hashing.ExtractSegment(response), statusText));
     }
   }
 
@@ -345,7 +345,7 @@ internal sealed partial class OrderGateway5 : GatewayBase
         {
           order.FillPrice = price;
           order.Status = FXCommonObjects.ordStatus.FILLED;
-          AddLog(string.Format(StringTable.ye(-473048258), (object)order.Account, (object)order.FillPrice.ToString(StringTable.ye(-473044433)), (object)body));
+          AddLog(string.Format(StringTable.ye(-473048258), order.Account, order.FillPrice.ToString(StringTable.ye(-473044433)), body));
           OrderUpdated?.Invoke(this, order);
           RemoveOrderAt(index);
           // After a removal the scan restarts from zero; because the loop then increments, the
@@ -364,12 +364,12 @@ internal sealed partial class OrderGateway5 : GatewayBase
             fill.Quantity = filled - order.Swap;
             fill.FillPrice = price;
             order.Swap = filled;
-            AddLog(string.Format(StringTable.ye(-473043570), (object)fill.Quantity.ToString(StringTable.ye(-473039827)), (object)order.Quantity.ToString(StringTable.ye(-473039827)), (object)order.Account, (object)fill.FillPrice.ToString(StringTable.ye(-473044433)), (object)(order.Quantity - order.Swap).ToString(StringTable.ye(-473039827)), (object)body));
+            AddLog(string.Format(StringTable.ye(-473043570), fill.Quantity.ToString(StringTable.ye(-473039827)), order.Quantity.ToString(StringTable.ye(-473039827)), order.Account, fill.FillPrice.ToString(StringTable.ye(-473044433)), (order.Quantity - order.Swap).ToString(StringTable.ye(-473039827)), body));
             OrderUpdated?.Invoke(this, fill);
           }
           // A canceled order first reports any unreported partial fill, then itself as canceled,
           // so listeners see the fill before the cancel.
-          AddLog(string.Format(StringTable.ye(-473043505), (object)order.Account, (object)body));
+          AddLog(string.Format(StringTable.ye(-473043505), order.Account, body));
           order.Status = FXCommonObjects.ordStatus.CANCELED;
           OrderUpdated?.Invoke(this, order);
           RemoveOrderAt(index);
@@ -382,7 +382,7 @@ internal sealed partial class OrderGateway5 : GatewayBase
           fill.Quantity = filled - order.Swap;
           fill.FillPrice = price;
           order.Swap = filled;
-          AddLog(string.Format(StringTable.ye(-473043570), (object)fill.Quantity.ToString(StringTable.ye(-473039827)), (object)order.Quantity.ToString(StringTable.ye(-473039827)), (object)order.Account, (object)fill.FillPrice.ToString(StringTable.ye(-473044433)), (object)(order.Quantity - order.Swap).ToString(StringTable.ye(-473039827)), (object)body));
+          AddLog(string.Format(StringTable.ye(-473043570), fill.Quantity.ToString(StringTable.ye(-473039827)), order.Quantity.ToString(StringTable.ye(-473039827)), order.Account, fill.FillPrice.ToString(StringTable.ye(-473044433)), (order.Quantity - order.Swap).ToString(StringTable.ye(-473039827)), body));
           OrderUpdated?.Invoke(this, fill);
         }
       }
@@ -452,7 +452,7 @@ internal sealed partial class OrderGateway5 : GatewayBase
           // A copy of the order is tracked, so later changes to the caller's object do not affect
           // the tracked order.
           Orders.Add(new Order(ordInfoRemote));
-          AddLog(string.Format(StringTable.ye(-473049075), (object)ordInfoRemote.Account, (object)response));
+          AddLog(string.Format(StringTable.ye(-473049075), ordInfoRemote.Account, response));
           ordInfoRemote.Status = FXCommonObjects.ordStatus.OPENED;
           OrderUpdated?.Invoke(this, ordInfoRemote);
           return true;
@@ -460,7 +460,7 @@ internal sealed partial class OrderGateway5 : GatewayBase
         ordInfoRemote.Note = string.Concat(StringTable.ye(-473064253), jsonObject[StringTable.ye(-473064258)].ToString());
         ordInfoRemote.Status = FXCommonObjects.ordStatus.REJECTED;
         OrderUpdated?.Invoke(this, ordInfoRemote);
-        AddLog(string.Format(StringTable.ye(-473044163), (object)ordInfoRemote.Note));
+        AddLog(string.Format(StringTable.ye(-473044163), ordInfoRemote.Note));
         return false;
       }
       catch (Exception ex)
@@ -476,7 +476,7 @@ internal sealed partial class OrderGateway5 : GatewayBase
       ordInfoRemote.Note = response;
       ordInfoRemote.Status = FXCommonObjects.ordStatus.REJECTED;
       OrderUpdated?.Invoke(this, ordInfoRemote);
-      AddLog(string.Format(StringTable.ye(-473044045), (object)statusCode.ToString(), (object)response));
+      AddLog(string.Format(StringTable.ye(-473044045), statusCode.ToString(), response));
       return false;
     }
   }
@@ -506,7 +506,7 @@ internal sealed partial class OrderGateway5 : GatewayBase
         // A successful HTTP reply returns true even when the result field is missing or does not
         // match; only a non-OK status gives false.
         if (result != null && result.ToString() == StringTable.ye(-473057753))
-          AddLog(string.Format(StringTable.ye(-473047682), (object)ordInfoRemote.Account, (object)response));
+          AddLog(string.Format(StringTable.ye(-473047682), ordInfoRemote.Account, response));
       }
       catch (Exception)
       {
@@ -516,7 +516,7 @@ internal sealed partial class OrderGateway5 : GatewayBase
     {
       ordInfoRemote.Status = FXCommonObjects.ordStatus.CANCEL_REJECTED;
       OrderUpdated?.Invoke(this, ordInfoRemote);
-      AddLog(string.Format(StringTable.ye(-473044963), (object)ordInfoRemote.Account, (object)statusCode.ToString(), (object)response));
+      AddLog(string.Format(StringTable.ye(-473044963), ordInfoRemote.Account, statusCode.ToString(), response));
       return false;
     }
     return true;
