@@ -582,7 +582,7 @@ internal sealed class FxBrokerClient : GatewayBase
         string response = string.Empty;
         HttpStatusCode statusCode = HttpStatusCode.NotFound;
         string request = Config.BINANCE_TAPI_PATH + Config.BINANCE_ORDER_STATUS;
-        this.SendRequest(request, (string)null, "GET", out response, out statusCode);
+        this.SendRequest(request, null, "GET", out response, out statusCode);
 
         JsonObject jsonObject = (JsonObject)JsonConvert.Import(response);
         JsonArray fills = (JsonArray)jsonObject["result"];
@@ -874,7 +874,7 @@ internal sealed class FxBrokerClient : GatewayBase
         string response;
         HttpStatusCode statusCode;
 
-        this.SendRequest(url, (string)null, "DELETE", out response, out statusCode);
+        this.SendRequest(url, null, "DELETE", out response, out statusCode);
 
         if (statusCode == HttpStatusCode.OK && response != Config.INTTF_RESPONSE_TIMEOUT)
         {
@@ -919,7 +919,7 @@ internal sealed class FxBrokerClient : GatewayBase
         JsonObject jsonObject;
         string response = null;
         HttpStatusCode statusCode;
-        this.SendRequest(Config.AGGREGATE_PRICE_DATA_URL, (string)null, "GET", out response, out statusCode);
+        this.SendRequest(Config.AGGREGATE_PRICE_DATA_URL, null, "GET", out response, out statusCode);
         
         if (statusCode == HttpStatusCode.OK && response != Config.INTTF_RESPONSE_TIMEOUT)
         {
