@@ -338,8 +338,7 @@ internal sealed class BrokerClient : GatewayBase
             {
                 text = nonce + query;
             }
-            string query2 = text;
-            string text3 = Hashing.HmacSha256Hex(query2, GetApiSecret());
+            string text3 = Hashing.HmacSha256Hex(text, GetApiSecret());
             httpWebRequest = (HttpWebRequest)WebRequest.Create(requestUri);
             httpWebRequest.UserAgent = UserAgent;
             if (method == "GET")
