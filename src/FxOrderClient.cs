@@ -208,10 +208,10 @@ internal sealed class FxOrderClient : GatewayBase
 						{
 							double previousBid = instrument.bidPrice;
 							double previousAsk = instrument.askPrice;
-							instrument.bidPrice = double.Parse(array[1].ToString());
-							instrument.bidSize = double.Parse(array[2].ToString());
-							instrument.askPrice = double.Parse(array[3].ToString());
-							instrument.askSize = double.Parse(array[4].ToString());
+							instrument.bidPrice = double.Parse(array[1]);
+							instrument.bidSize = double.Parse(array[2]);
+							instrument.askPrice = double.Parse(array[3]);
+							instrument.askSize = double.Parse(array[4]);
 							instrument.bidTime = DateTime.Now;
 							instrument.askTime = DateTime.Now;
 							// QuoteUpdated fires only when bid or ask moved by more than 1e-6. A
@@ -444,8 +444,7 @@ internal sealed class FxOrderClient : GatewayBase
 			if (responseStatusCode == HttpStatusCode.OK && ret != StringTable.ye(-473043796))
 			{
 				JsonObject jsonObject = (JsonObject)JsonConvert.Import(ret);
-				bool num = bool.Parse(jsonObject[StringTable.ye(-473048205)].ToString());
-				if (num)
+				if (bool.Parse(jsonObject[StringTable.ye(-473048205)].ToString()))
 				{
 					Log(string.Format(StringTable.ye(-473043505), ord.Account, ret));
 					ord.Status = FXCommonObjects.ordStatus.CANCELED;
