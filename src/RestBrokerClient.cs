@@ -336,14 +336,14 @@ internal sealed class RestBrokerClient : GatewayBase
     /// <summary>
     /// Add a timestamped line to the top of the activity log
     /// </summary>
-    public void AddLog(string value)
+    public void AddLog(string message)
     {
         try
         {
             string time = DateTime.Now.ToString(Constants.Format.LOG_TIME);
             // Newest lines go to index 0. Any failure, such as History still being null before the
             // connection is opened, is dropped silently.
-            History.Insert(0, string.Concat(time, Constants.Format.LOG_SEPARATOR, value));
+            History.Insert(0, string.Concat(time, Constants.Format.LOG_SEPARATOR, message));
         }
         catch (Exception) { }
     }
@@ -362,9 +362,9 @@ internal sealed class RestBrokerClient : GatewayBase
     /// <summary>
     /// Managed disposal happens only on an explicit call. The finalizer just drops the reference.
     /// </summary>
-    protected void Dispose(bool value)
+    protected void Dispose(bool disposing)
     {
-        if (value)
+        if (disposing)
         {
             if (RequestLimiter != null)
                 RequestLimiter.Dispose();
@@ -416,13 +416,13 @@ internal sealed class RestBrokerClient : GatewayBase
         Orders = new List<Order>();
     }
 
-    public void RemoveOrderAt(int value)
+    public void RemoveOrderAt(int index)
     {
         lock (SyncRoot)
         {
             try
             {
-                Orders.RemoveAt(value);
+                Orders.RemoveAt(index);
             }
             catch (Exception) { }
         }
