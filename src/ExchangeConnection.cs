@@ -76,12 +76,12 @@ internal sealed class ExchangeConnection : ConnectionBase
 
     public bool IsLive()
     {
-        return _formatMessageBoxFlag;
+        return _isLive;
     }
 
     public void IsLive(bool a)
     {
-        _formatMessageBoxFlag = a;
+        _isLive = a;
     }
 
     public string Key
@@ -334,10 +334,10 @@ internal sealed class ExchangeConnection : ConnectionBase
         (Client as GatewayBase).ConnectionStatusChangeEventHandler += new StatusChangedHandler(OnStatusChanged);
 
         // Обновление рынка сделок 
-        (Client as GatewayBase).UpdateTradesEventHandler += new QuoteHandler(OnOrderUpdated);
+        (Client as GatewayBase).UpdateTradesEventHandler += new QuoteHandler(OnTradesUpdated);
 
         // Обновлкние рынка заявок 
-        (Client as GatewayBase).UpdateBookEventHandler += new OrderUpdatedHandler(OnRequestCompleted);
+        (Client as GatewayBase).UpdateBookEventHandler += new OrderUpdatedHandler(OnOrderUpdated);
     }
 
     /// <summary>
@@ -352,7 +352,7 @@ internal sealed class ExchangeConnection : ConnectionBase
     /// <summary>
     /// The client's trades event is forwarded as UpdateTradesEvent.
     /// </summary>
-    public void OnOrderUpdated(object sender, Instrument a)
+    public void OnTradesUpdated(object sender, Instrument a)
     {
         UpdateTradesEvent?.Invoke(this, a);
     }
@@ -360,7 +360,7 @@ internal sealed class ExchangeConnection : ConnectionBase
     /// <summary>
     /// The client's book event is forwarded as UpdateBookEvent.
     /// </summary>
-    public void OnRequestCompleted(object sender, Order a)
+    public void OnOrderUpdated(object sender, Order a)
     {
         UpdateBookEvent?.Invoke(this, a);
     }
@@ -693,15 +693,16 @@ internal sealed class ExchangeConnection : ConnectionBase
     }
 
     /// <summary>
-    /// Passed to the client as OpenAccessKeysForChannel and stored as FormatMessageBoxFlag.
+    /// The live flag behind IsLive(). Passed to the client as OpenAccessKeysForChannel and stored
+    /// as FormatMessageBoxFlag.
     /// </summary>
-    private bool _formatMessageBoxFlag = false;
+    private bool _isLive = false;
 
     /// <summary>
     /// Matches on Name and returns the first match. Returns null when nothing matches or when
     /// reading Instruments throws, for example with no client.
     /// </summary>
-    public Instrument FindOrder(string a)
+    public Instrument FindInstrument(string a)
     {
         try
         {
