@@ -54,16 +54,16 @@ internal sealed class ExchangeConnection : ConnectionBase
     /// passphrase, work thread count and the live flag. The client is built at the end, so every
     /// value is already set when it is configured.
     /// </summary>
-    public ExchangeConnection(CryptoConnectors.WebAPIProvider a, FXCommonObjects.SessionQualifier r, int @as, string by, string @do, string @if, int @in = 1, bool @is = false)
+    public ExchangeConnection(CryptoConnectors.WebAPIProvider provider, FXCommonObjects.SessionQualifier session, int pollInterval, string apiKey, string apiSecret, string passphrase, int instance = 1, bool isLive = false)
     {
-        Provider = a;
-        Session = r;
-        PollInterval = @as;
-        ApiKey = by;
-        ApiSecret = @do;
-        Passphrase = @if;
-        Instance = @in;
-        IsLive(@is);
+        Provider = provider;
+        Session = session;
+        PollInterval = pollInterval;
+        ApiKey = apiKey;
+        ApiSecret = apiSecret;
+        Passphrase = passphrase;
+        Instance = instance;
+        IsLive(isLive);
 
         // Создаем рабочий класс
         _CreateWorkObject();
@@ -79,9 +79,9 @@ internal sealed class ExchangeConnection : ConnectionBase
         return _isLive;
     }
 
-    public void IsLive(bool a)
+    public void IsLive(bool value)
     {
-        _isLive = a;
+        _isLive = value;
     }
 
     public string Key
@@ -100,9 +100,9 @@ internal sealed class ExchangeConnection : ConnectionBase
         return _isActive;
     }
 
-    public void IsActive(bool a)
+    public void IsActive(bool value)
     {
-        _isActive = a;
+        _isActive = value;
     }
 
     public int RequestCount()
@@ -110,9 +110,9 @@ internal sealed class ExchangeConnection : ConnectionBase
         return _requestCount;
     }
 
-    public void RequestCount(int a)
+    public void RequestCount(int value)
     {
-        _requestCount = a;
+        _requestCount = value;
     }
 
     public int ErrorCount()
@@ -120,9 +120,9 @@ internal sealed class ExchangeConnection : ConnectionBase
         return _errorCount;
     }
 
-    public void ErrorCount(int a)
+    public void ErrorCount(int value)
     {
-        _errorCount = a;
+        _errorCount = value;
     }
 
     public DateTime LastSeen
@@ -344,35 +344,35 @@ internal sealed class ExchangeConnection : ConnectionBase
     /// The sender is replaced with this connection so subscribers can tell which connection raised
     /// the event.
     /// </summary>
-    public void OnStatusChanged(object sender, FXCommonObjects.ConnectionStatus a)
+    public void OnStatusChanged(object sender, FXCommonObjects.ConnectionStatus status)
     {
-        ConnectionStatusChangeEvent?.Invoke(this, a);
+        ConnectionStatusChangeEvent?.Invoke(this, status);
     }
 
     /// <summary>
     /// The client's trades event is forwarded as UpdateTradesEvent.
     /// </summary>
-    public void OnTradesUpdated(object sender, Instrument a)
+    public void OnTradesUpdated(object sender, Instrument instrument)
     {
-        UpdateTradesEvent?.Invoke(this, a);
+        UpdateTradesEvent?.Invoke(this, instrument);
     }
 
     /// <summary>
     /// The client's book event is forwarded as UpdateBookEvent.
     /// </summary>
-    public void OnOrderUpdated(object sender, Order a)
+    public void OnOrderUpdated(object sender, Order order)
     {
-        UpdateBookEvent?.Invoke(this, a);
+        UpdateBookEvent?.Invoke(this, order);
     }
 
-    public void AppendLog(string a)
+    public void AppendLog(string message)
     {
         try
         {
             // Entries are added newest first with an HH:mm:ss stamp. Errors are ignored, for
             // example when there is no client yet.
             string dt = DateTime.Now.ToString("HH:mm:ss");
-            AccountBalance.Insert(0, dt + " " + a);
+            AccountBalance.Insert(0, dt + " " + message);
         }
         catch (Exception)
         {
@@ -493,20 +493,20 @@ internal sealed class ExchangeConnection : ConnectionBase
         Status = FXCommonObjects.ConnectionStatus.DISCONNECTED;
     }
 
-    public bool EnqueueRequest(Order a)
+    public bool EnqueueRequest(Order order)
     {
         LastSeen = DateTime.Now;
 
         // Not awaited. The order is sent on a pool thread, and this method returns true whatever
         // SendOrder reports.
-        SendAsync(a);
+        SendAsync(order);
 
         return true;
     }
 
-    public bool PrepareRequest(Order a)
+    public bool PrepareRequest(Order order)
     {
-        a.Timestamp = DateTime.Now;
+        order.Timestamp = DateTime.Now;
         // Order ids are the tick count followed by a random number from 1 to 9999. For Kraken, a
         // tick count above 214748 is divided by 10000, so 123456789 with random 42 gives
         // "1234542".
@@ -527,28 +527,28 @@ internal sealed class ExchangeConnection : ConnectionBase
         int rnd = new Random(Guid.NewGuid().GetHashCode()).Next(1, 10000);
         // An id already set by SubmitRequest or SubmitTimed is kept. Only an empty Symbol gets a
         // new one.
-        if (a.Symbol == string.Empty)
+        if (order.Symbol == string.Empty)
         {
-            a.Symbol = tc_temp.ToString() + rnd.ToString();
+            order.Symbol = tc_temp.ToString() + rnd.ToString();
         }
 
-        bool result = (Client as GatewayBase).SendOrder(a);
+        bool result = (Client as GatewayBase).SendOrder(order);
 
         return result;
     }
 
-    public bool HTTPCancelOrder(Order a)
+    public bool HTTPCancelOrder(Order order)
     {
-        bool result = (Client as GatewayBase).CancelOrder(a);
+        bool result = (Client as GatewayBase).CancelOrder(order);
         return result;
     }
 
-    public bool SubmitRequest(Order a)
+    public bool SubmitRequest(Order order)
     {
         // Spread holds the order value, for example 0.5 × 20000 = 10000.
-        a.Spread = a.Quantity * a.FillPrice;
+        order.Spread = order.Quantity * order.FillPrice;
 
-        a.IsSimulated = true;
+        order.IsSimulated = true;
 
         // Генерация случайного числа 
         int tc = Math.Abs(System.Environment.TickCount);
@@ -563,36 +563,36 @@ internal sealed class ExchangeConnection : ConnectionBase
         }
 
         int rnd = new Random(Guid.NewGuid().GetHashCode()).Next(1, 10000);
-        a.Symbol = tc_temp.ToString() + rnd.ToString();
-        bool result = EnqueueRequest(a);
+        order.Symbol = tc_temp.ToString() + rnd.ToString();
+        bool result = EnqueueRequest(order);
 
         return result;
     }
 
-    public bool SubmitTimed(Order a, double t)
+    public bool SubmitTimed(Order order, double t)
     {
         // The id here is the raw tick count, with no random suffix and no Kraken shortening.
-        a.Symbol = System.Environment.TickCount.ToString();
-        bool result = EnqueueRequest(a);
+        order.Symbol = System.Environment.TickCount.ToString();
+        bool result = EnqueueRequest(order);
 
         return result;
     }
 
-    public async Task SendAsync(Order a)
+    public async Task SendAsync(Order order)
     {
-        await Task.Run(() => PrepareRequest(a));
+        await Task.Run(() => PrepareRequest(order));
     }
 
     /// <summary>
     /// Сохранить настройки в реестр
     /// </summary>
-    public void SaveSettings(string a)
+    public void SaveSettings(string keyPath)
     {
         // Every error is swallowed, so a failed save leaves no trace.
         try
         {
             RegistryKey regKey = Registry.CurrentUser;
-            RegistryKey subKey = regKey.CreateSubKey(a);
+            RegistryKey subKey = regKey.CreateSubKey(keyPath);
             subKey.SetValue("UpdateStatusInterval", PollInterval);
             subKey.SetValue("TRADE_PUBLIC_KEY", ApiKey);
             subKey.SetValue("TRADE_PRIVATE_KEY", ApiSecret);
@@ -609,7 +609,7 @@ internal sealed class ExchangeConnection : ConnectionBase
             {
                 // The old ORDERS subtree is removed first so that instruments no longer tracked do
                 // not come back on load. A missing subtree is not an error.
-                regKey.DeleteSubKeyTree(a + "\\ORDERS");
+                regKey.DeleteSubKeyTree(keyPath + "\\ORDERS");
             }
             catch (Exception)
             {
@@ -620,7 +620,7 @@ internal sealed class ExchangeConnection : ConnectionBase
                 Instrument temp = Instruments[i];
                 // Each instrument is stored under ORDER plus its UnicId. Two instruments with the
                 // same UnicId write to the same key.
-                temp.SaveToRegistry(a + "\\ORDERS\\ORDER" + temp.UnicId.ToString());
+                temp.SaveToRegistry(keyPath + "\\ORDERS\\ORDER" + temp.UnicId.ToString());
             }
         }
         catch (Exception)
@@ -630,14 +630,14 @@ internal sealed class ExchangeConnection : ConnectionBase
     /// <summary>
     /// Загрузить настройки из реестра
     /// </summary>
-    /// <param name="a"></param>
-    public void LoadSettings(string a)
+    /// <param name="keyPath"></param>
+    public void LoadSettings(string keyPath)
     {
         // CreateSubKey ensures the key exists, so a first run reads defaults. The interval default
         // here is 1250 while the field default is 1500. A non-numeric stored value makes int.Parse
         // throw.
         RegistryKey regKey = Registry.CurrentUser;
-        RegistryKey subKey = regKey.CreateSubKey(a);
+        RegistryKey subKey = regKey.CreateSubKey(keyPath);
         PollInterval = int.Parse(subKey.GetValue("UpdateStatusInterval", "1250").ToString());
         ApiKey = subKey.GetValue("TRADE_PUBLIC_KEY", string.Empty).ToString();
         ApiSecret = subKey.GetValue("TRADE_PRIVATE_KEY", string.Empty).ToString();
@@ -671,7 +671,7 @@ internal sealed class ExchangeConnection : ConnectionBase
         _CreateWorkObject();
 
         // Открываем ключ
-        RegistryKey subKeyDCException = regKey.OpenSubKey(a + "\\ORDERS");
+        RegistryKey subKeyDCException = regKey.OpenSubKey(keyPath + "\\ORDERS");
 
         // Если ключа не существует, выходим
         if (subKeyDCException == null)
@@ -685,7 +685,7 @@ internal sealed class ExchangeConnection : ConnectionBase
         for (int i = 0; i < regestr_items.Length; i++)
         {
             var temp = new Instrument();
-            temp.LoadFromRegistry(a + "\\ORDERS\\" + regestr_items[i]);
+            temp.LoadFromRegistry(keyPath + "\\ORDERS\\" + regestr_items[i]);
             Instruments.Add(temp);
         }
 
@@ -702,14 +702,14 @@ internal sealed class ExchangeConnection : ConnectionBase
     /// Matches on Name and returns the first match. Returns null when nothing matches or when
     /// reading Instruments throws, for example with no client.
     /// </summary>
-    public Instrument FindInstrument(string a)
+    public Instrument FindInstrument(string name)
     {
         try
         {
             for (int i = 0; i < Instruments.Count; i++)
             {
                 Instrument temp = Instruments[i];
-                if (temp.Name == a)
+                if (temp.Name == name)
                 {
                     return temp;
                 }
@@ -722,58 +722,58 @@ internal sealed class ExchangeConnection : ConnectionBase
         return null;
     }
 
-    public void StartSubscription(List<string> a, Dictionary<string, string> b)
+    public void StartSubscription(List<string> symbols, Dictionary<string, string> settings)
     {
         // Runs on its own thread and returns at once. Errors from Subscribe are not reported to
         // the caller.
-        Thread q = new Thread(() => Subscribe(a, b));
+        Thread q = new Thread(() => Subscribe(symbols, settings));
 
         q.Start();
         
     }
 
-    public void Subscribe(List<string> a, Dictionary<string, string> b)
+    public void Subscribe(List<string> symbols, Dictionary<string, string> settings)
     {
-        (Client as GatewayBase).Subscribe(a, b);
+        (Client as GatewayBase).Subscribe(symbols, settings);
     }
 
-    public void StartOrders(List<Position> a, List<string> ba)
+    public void StartOrders(List<Position> positions, List<string> sides)
     {
-        // The list b must have at least as many entries as a, since each position takes the side
+        // sides must have at least as many entries as positions, since each position takes the side
         // at the same index.
         Thread q = new Thread(() =>
         {
-            for (int i = 0; i < a.Count; i++)
+            for (int i = 0; i < positions.Count; i++)
             {
-                var t = a[i];
+                var t = positions[i];
 
-                t.SetSide((FXCommonObjects.ordSide)Enum.Parse(typeof(FXCommonObjects.ordSide), ba[i]));
+                t.SetSide((FXCommonObjects.ordSide)Enum.Parse(typeof(FXCommonObjects.ordSide), sides[i]));
             }
 
             // Raised on the worker thread. Windows Forms subscribers must marshal to the UI thread
             // before touching controls.
-            UpdatePositionsEvent?.Invoke(this, a);
+            UpdatePositionsEvent?.Invoke(this, positions);
         });
 
         q.Start();
     }
 
-    public void HandleMessage(string a)
+    public void HandleMessage(string message)
     {
     }
 
-    public void HandleError(string a)
+    public void HandleError(string error)
     {
     }
 
-    public string Query(string a)
+    public string Query(string key)
     {
-        return (Client as GatewayBase).GetBalanceInformation(a);
+        return (Client as GatewayBase).GetBalanceInformation(key);
     }
 
-    public string QueryWithParams(string a, double b, string c)
+    public string QueryWithParams(string asset, double amount, string destination)
     {
-        return (Client as GatewayBase).SimpleAPISendMarketOrder(a, b, c);
+        return (Client as GatewayBase).SimpleAPISendMarketOrder(asset, amount, destination);
     }
 
     public double GetCurrentRateDelay()
@@ -822,9 +822,9 @@ internal sealed class ExchangeConnection : ConnectionBase
         return Instruments;
     }
 
-    public void SetInstruments(ItemList a)
+    public void SetInstruments(ItemList instruments)
     {
-        Instruments = a;
+        Instruments = instruments;
     }
 
     public List<string> GetSymbols()
@@ -832,29 +832,29 @@ internal sealed class ExchangeConnection : ConnectionBase
         return Symbols;
     }
 
-    public void SetSymbols(List<string> a)
+    public void SetSymbols(List<string> symbols)
     {
-        Symbols = a;
+        Symbols = symbols;
     }
 
-    public void AddConnectionStatusHandler(StatusChangedHandler a)
+    public void AddConnectionStatusHandler(StatusChangedHandler handler)
     {
-        ConnectionStatusChangeEvent += a;
+        ConnectionStatusChangeEvent += handler;
     }
 
-    public void AddSymbolUpdatedHandler(QuoteHandler a)
+    public void AddSymbolUpdatedHandler(QuoteHandler handler)
     {
-        UpdateTradesEvent += a;
+        UpdateTradesEvent += handler;
     }
 
-    public void AddQuoteReceivedHandler(QuoteHandler2 a)
+    public void AddQuoteReceivedHandler(QuoteHandler2 handler)
     {
-        RefreshMarketInfoEvent += a;
+        RefreshMarketInfoEvent += handler;
     }
 
-    public void AddOrderUpdatedHandler(OrderUpdatedHandler a)
+    public void AddOrderUpdatedHandler(OrderUpdatedHandler handler)
     {
-        UpdateBookEvent += a;
+        UpdateBookEvent += handler;
     }
     #endregion
 }
