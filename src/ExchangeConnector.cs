@@ -938,27 +938,27 @@ public sealed partial class ExchangeConnector
             try
             {
                 Microsoft.Win32.RegistryKey registryKey = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(keyPath);
-                registryKey.SetValue("INFO_EXCHANGE", (object)Exchange.ToString());
-                registryKey.SetValue("INFO_BINANCE_API_PUBLIC_KEY", (object)GetAccountName());
-                registryKey.SetValue("INFO_BINANCE_TEST", (object)IsEnabled);
-                registryKey.SetValue("MARKET_DATA_LIMIT", (object)Granularity);
-                registryKey.SetValue("MARKET_DATA_REQUEST_INTERVAL", (object)QuoteLimit);
-                registryKey.SetValue("TRADING_DATA_REQUEST_INTERVAL", (object)TradeLimit);
-                registryKey.SetValue("MD_API_TYPE", (object)QuoteApiType);
-                registryKey.SetValue("TRADING_API_TYPE", (object)TradeApiType);
+                registryKey.SetValue("INFO_EXCHANGE", Exchange.ToString());
+                registryKey.SetValue("INFO_BINANCE_API_PUBLIC_KEY", GetAccountName());
+                registryKey.SetValue("INFO_BINANCE_TEST", IsEnabled);
+                registryKey.SetValue("MARKET_DATA_LIMIT", Granularity);
+                registryKey.SetValue("MARKET_DATA_REQUEST_INTERVAL", QuoteLimit);
+                registryKey.SetValue("TRADING_DATA_REQUEST_INTERVAL", TradeLimit);
+                registryKey.SetValue("MD_API_TYPE", QuoteApiType);
+                registryKey.SetValue("TRADING_API_TYPE", TradeApiType);
                 // An empty credential is not written, so a value already stored under that name
                 // stays as it was and is read back on the next load.
                 if (ApiKey != string.Empty)
                 {
-                    registryKey.SetValue("INFO_BINANCE_API_PRIVATE_KEY", (object)EncryptValue(ApiKey, passPhrase));
+                    registryKey.SetValue("INFO_BINANCE_API_PRIVATE_KEY", EncryptValue(ApiKey, passPhrase));
                 }
                 if (ApiSecret != string.Empty)
                 {
-                    registryKey.SetValue("INFO_BINANCE_API_PRIVATE_KEY2", (object)EncryptValue(ApiSecret, passPhrase));
+                    registryKey.SetValue("INFO_BINANCE_API_PRIVATE_KEY2", EncryptValue(ApiSecret, passPhrase));
                 }
                 if (Passphrase != string.Empty)
                 {
-                    registryKey.SetValue("INFO_BINANCE_API_PRIVATE_KEY3", (object)EncryptValue(Passphrase, passPhrase));
+                    registryKey.SetValue("INFO_BINANCE_API_PRIVATE_KEY3", EncryptValue(Passphrase, passPhrase));
                 }
                 // The old SYMBOLS tree is removed first, so instruments that were deleted since
                 // the last save do not come back when loading. The exception thrown when the tree
@@ -998,20 +998,20 @@ public sealed partial class ExchangeConnector
             try
             {
                 // When the value is missing, the default Bitstamp is used.
-                Exchange = (SupportedExhanges)Enum.Parse(typeof(SupportedExhanges), registryKey.GetValue("INFO_EXCHANGE", (object)SupportedExhanges.Bitstamp)
+                Exchange = (SupportedExhanges)Enum.Parse(typeof(SupportedExhanges), registryKey.GetValue("INFO_EXCHANGE", SupportedExhanges.Bitstamp)
                     .ToString());
             }
             catch (Exception)
             {
             }
-            SetAccountName(registryKey.GetValue("INFO_BINANCE_API_PUBLIC_KEY", (object)string.Empty).ToString());
-            IsEnabled = bool.Parse(registryKey.GetValue("INFO_BINANCE_TEST", (object)false).ToString());
-            Granularity = int.Parse(registryKey.GetValue("MARKET_DATA_LIMIT", (object)1).ToString());
-            QuoteLimit = int.Parse(registryKey.GetValue("MARKET_DATA_REQUEST_INTERVAL", (object)1500).ToString());
-            TradeLimit = int.Parse(registryKey.GetValue("TRADING_DATA_REQUEST_INTERVAL", (object)1500).ToString());
+            SetAccountName(registryKey.GetValue("INFO_BINANCE_API_PUBLIC_KEY", string.Empty).ToString());
+            IsEnabled = bool.Parse(registryKey.GetValue("INFO_BINANCE_TEST", false).ToString());
+            Granularity = int.Parse(registryKey.GetValue("MARKET_DATA_LIMIT", 1).ToString());
+            QuoteLimit = int.Parse(registryKey.GetValue("MARKET_DATA_REQUEST_INTERVAL", 1500).ToString());
+            TradeLimit = int.Parse(registryKey.GetValue("TRADING_DATA_REQUEST_INTERVAL", 1500).ToString());
             try
             {
-                QuoteApiType = (APIType)Enum.Parse(typeof(APIType), registryKey.GetValue("MD_API_TYPE", (object)APIType.REST)
+                QuoteApiType = (APIType)Enum.Parse(typeof(APIType), registryKey.GetValue("MD_API_TYPE", APIType.REST)
                     .ToString());
             }
             catch (Exception)
@@ -1019,7 +1019,7 @@ public sealed partial class ExchangeConnector
             }
             try
             {
-                TradeApiType = (APIType)Enum.Parse(typeof(APIType), registryKey.GetValue("TRADING_API_TYPE", (object)APIType.REST)
+                TradeApiType = (APIType)Enum.Parse(typeof(APIType), registryKey.GetValue("TRADING_API_TYPE", APIType.REST)
                     .ToString());
             }
             catch (Exception)
@@ -1027,9 +1027,9 @@ public sealed partial class ExchangeConnector
             }
             // A missing value reads as empty, and an empty value leaves the matching field as it
             // is instead of trying to decrypt it.
-            string encryptedKey = registryKey.GetValue("INFO_BINANCE_API_PRIVATE_KEY", (object)string.Empty).ToString();
-            string encryptedSecret = registryKey.GetValue("INFO_BINANCE_API_PRIVATE_KEY2", (object)string.Empty).ToString();
-            string encryptedPassphrase = registryKey.GetValue("INFO_BINANCE_API_PRIVATE_KEY3", (object)string.Empty).ToString();
+            string encryptedKey = registryKey.GetValue("INFO_BINANCE_API_PRIVATE_KEY", string.Empty).ToString();
+            string encryptedSecret = registryKey.GetValue("INFO_BINANCE_API_PRIVATE_KEY2", string.Empty).ToString();
+            string encryptedPassphrase = registryKey.GetValue("INFO_BINANCE_API_PRIVATE_KEY3", string.Empty).ToString();
             
             if (encryptedKey != string.Empty)
             {
