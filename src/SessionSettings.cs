@@ -16,8 +16,8 @@ public sealed class SessionSettings
   private string sessionName;
   public FXCommonObjects.SessionType sessionType = FXCommonObjects.SessionType.FIX;
   public FXCommonObjects.SessionType secondarySessionType = FXCommonObjects.SessionType.FIX;
-  public object primaryEndpoint = (object) null;
-  public object secondaryEndpoint = (object) null;
+  public object primaryEndpoint = null;
+  public object secondaryEndpoint = null;
   public bool isEnabled = false;
   public bool isPersistent = false;
   public int retryCount = 0;
@@ -37,24 +37,24 @@ public sealed class SessionSettings
   public string defaultName = StringTable.Get((int) -473084076);
   public SessionSettings()
   {
-    this.primaryEndpoint = (object) null;
-    this.secondaryEndpoint = (object) null;
+    this.primaryEndpoint = null;
+    this.secondaryEndpoint = null;
     this.isEnabled = false;
   }
   /// <summary>
   /// Copies names, types and retry settings only; endpoints, isSecure, times, startHour and weight
   /// keep their defaults, and expiresAt restarts at one day from now.
   /// </summary>
-  public SessionSettings(SessionSettings a)
+  public SessionSettings(SessionSettings other)
   {
-    this.isEnabled = a.isEnabled;
-    this.SessionName = a.SessionName;
-    this.sessionType = a.sessionType;
-    this.secondarySessionType = a.secondarySessionType;
-    this.isPersistent = a.isPersistent;
-    this.retryCount = a.retryCount;
-    this.maxRetries = a.maxRetries;
-    this.backoffFactor = a.backoffFactor;
+    this.isEnabled = other.isEnabled;
+    this.SessionName = other.SessionName;
+    this.sessionType = other.sessionType;
+    this.secondarySessionType = other.secondarySessionType;
+    this.isPersistent = other.isPersistent;
+    this.retryCount = other.retryCount;
+    this.maxRetries = other.maxRetries;
+    this.backoffFactor = other.backoffFactor;
     this.expiresAt = System.DateTime.Now.AddDays(1d);
   }
   public string SessionName
@@ -112,21 +112,21 @@ public sealed class SessionSettings
     if (!(this.primaryEndpoint == this.secondaryEndpoint))
       (this.secondaryEndpoint as ConnectionBase).Disconnect();
   }
-  public void SaveSettings(string a)
+  public void SaveSettings(string keyPath)
   {
     RegistryKey currentUser = Registry.CurrentUser;
-    RegistryKey subKey = currentUser.CreateSubKey(a);
-    subKey.SetValue(StringTable.Get((int) -473055615), (object) this.isPersistent);
-    subKey.SetValue(StringTable.Get((int) -473055388), (object) this.retryCount);
-    subKey.SetValue(StringTable.Get((int) -473055396), (object) this.maxRetries);
-    subKey.SetValue(StringTable.Get((int) -473084070), (object) this.backoffFactor);
-    subKey.SetValue(StringTable.Get((int) -473084106), (object) this.isSecure);
+    RegistryKey subKey = currentUser.CreateSubKey(keyPath);
+    subKey.SetValue(StringTable.Get((int) -473055615), this.isPersistent);
+    subKey.SetValue(StringTable.Get((int) -473055388), this.retryCount);
+    subKey.SetValue(StringTable.Get((int) -473055396), this.maxRetries);
+    subKey.SetValue(StringTable.Get((int) -473084070), this.backoffFactor);
+    subKey.SetValue(StringTable.Get((int) -473084106), this.isSecure);
     // Time spans are stored as their ToString text so LoadSettings can read them back with
     // TimeSpan.Parse.
-    subKey.SetValue(StringTable.Get((int) -473084128), (object) this.TimeToConnect.ToString());
-    subKey.SetValue(StringTable.Get((int) -473084132), (object) this.TimeToDisconnect.ToString());
+    subKey.SetValue(StringTable.Get((int) -473084128), this.TimeToConnect.ToString());
+    subKey.SetValue(StringTable.Get((int) -473084132), this.TimeToDisconnect.ToString());
   }
-  public void LoadSettings(string a)
+  public void LoadSettings(string keyPath)
   {
     // Any failure, such as an unparsable number or time span, is swallowed, so fields set before
     // the failing line keep their loaded values and the rest keep their previous ones.
@@ -135,20 +135,20 @@ public sealed class SessionSettings
       RegistryKey currentUser = Registry.CurrentUser;
       // CreateSubKey opens the key, creating it when absent, so loading never fails for a missing
       // key.
-      RegistryKey subKey = currentUser.CreateSubKey(a);
+      RegistryKey subKey = currentUser.CreateSubKey(keyPath);
       bool result1 = false;
       bool result2 = false;
       // A missing value falls back to a default string; a failed bool.TryParse leaves the result
       // false.
-      bool.TryParse(subKey.GetValue(StringTable.Get((int) -473055615), (object) StringTable.Get((int) -473049043)).ToString(), out result1);
+      bool.TryParse(subKey.GetValue(StringTable.Get((int) -473055615), StringTable.Get((int) -473049043)).ToString(), out result1);
       this.isPersistent = result1;
-      this.retryCount = int.Parse(subKey.GetValue(StringTable.Get((int) -473055388), (object) StringTable.Get((int) -473045457)).ToString());
-      this.maxRetries = int.Parse(subKey.GetValue(StringTable.Get((int) -473055396), (object) StringTable.Get((int) -473045457)).ToString());
-      this.backoffFactor = double.Parse(subKey.GetValue(StringTable.Get((int) -473084070), (object) StringTable.Get((int) -473045457)).ToString());
-      bool.TryParse(subKey.GetValue(StringTable.Get((int) -473084106), (object) StringTable.Get((int) -473049043)).ToString(), out result2);
+      this.retryCount = int.Parse(subKey.GetValue(StringTable.Get((int) -473055388), StringTable.Get((int) -473045457)).ToString());
+      this.maxRetries = int.Parse(subKey.GetValue(StringTable.Get((int) -473055396), StringTable.Get((int) -473045457)).ToString());
+      this.backoffFactor = double.Parse(subKey.GetValue(StringTable.Get((int) -473084070), StringTable.Get((int) -473045457)).ToString());
+      bool.TryParse(subKey.GetValue(StringTable.Get((int) -473084106), StringTable.Get((int) -473049043)).ToString(), out result2);
       this.isSecure = result2;
-      this.TimeToConnect = System.TimeSpan.Parse(subKey.GetValue(StringTable.Get((int) -473084128), (object) StringTable.Get((int) -473045457)).ToString());
-      this.TimeToDisconnect = System.TimeSpan.Parse(subKey.GetValue(StringTable.Get((int) -473084132), (object) StringTable.Get((int) -473045457)).ToString());
+      this.TimeToConnect = System.TimeSpan.Parse(subKey.GetValue(StringTable.Get((int) -473084128), StringTable.Get((int) -473045457)).ToString());
+      this.TimeToDisconnect = System.TimeSpan.Parse(subKey.GetValue(StringTable.Get((int) -473084132), StringTable.Get((int) -473045457)).ToString());
 
     }
     catch (Exception)
