@@ -36,14 +36,14 @@ namespace FXCommonObjects
     public enum ordStatus { PENDING, OPENED, PARTIALY_FILLED, FILLED, CANCELED, REJECTED, CANCEL_REJECTED }
 }
 
-public delegate void QuoteHandler(object sender, Instrument a);
+public delegate void QuoteHandler(object sender, Instrument instrument);
 
 public delegate void QuoteHandler2(object sender, string symbol, double bid, double ask);
 
-public delegate void OrderUpdatedHandler(object sender, Order a);
+public delegate void OrderUpdatedHandler(object sender, Order order);
 
-public delegate void StatusChangedHandler(object sender, FXCommonObjects.ConnectionStatus a);
+public delegate void StatusChangedHandler(object sender, FXCommonObjects.ConnectionStatus status);
 
-public delegate void BalanceUpdateHandler(object sender, List<string> a);
+public delegate void BalanceUpdateHandler(object sender, List<string> balances);
 
-public delegate void PositionUpdateHandler(object sender, List<Position> a);
+public delegate void PositionUpdateHandler(object sender, List<Position> positions);
