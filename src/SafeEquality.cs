@@ -2,23 +2,23 @@ public static class SafeEquality
 {
 
     // Equal only when both values are non-zero and match.
-    public static bool AreEqualWhenPresent(int a, int r)
+    public static bool AreEqualWhenPresent(int left, int right)
     {
         // Two zeros compare unequal, since zero means absent.
-        return (a != 0 && r != 0 && a == r);
+        return (left != 0 && right != 0 && left == right);
     }
 
-    public static bool AreEqualWhenPresent(long a, long r)
+    public static bool AreEqualWhenPresent(long left, long right)
     {
-        return (a != 0L && r != 0L && a == r);
+        return (left != 0L && right != 0L && left == right);
     }
 
     // Equal only when neither value is the empty string and they match.
-    public static bool AreEqualWhenPresent(string a, string r)
+    public static bool AreEqualWhenPresent(string left, string right)
     {
         // Null counts as present here, so two null strings compare equal; string == compares by
         // content, not reference.
-        return (a != string.Empty && r != string.Empty && a == r);
+        return (left != string.Empty && right != string.Empty && left == right);
     }
 
 }
