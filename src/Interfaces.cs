@@ -436,57 +436,57 @@ public sealed class OrderBook
 #region Stream
 /// <summary>
 /// Hands out ids that never repeat within the process: each id pairs a randomly drawn block number
-/// ad (0..32767) with a randomly drawn slot in that block (0..32767). Once all 32768 blocks are
+/// (0..32767) with a randomly drawn slot in that block (0..32767). Once all 32768 blocks are
 /// spent, the next call throws.
 /// </summary>
 internal static class IdGenerator
 {
-    private static readonly List<short> RESTOlist;
-    private static List<short> inter;
-    private static int ad;
-    private static readonly Random USramx;
+    private static readonly List<short> freeBlocks;
+    private static List<short> freeSlots;
+    private static int block;
+    private static readonly Random random;
     static IdGenerator()
     {
-        USramx = new Random();
-        RESTOlist =
+        random = new Random();
+        freeBlocks =
             new List<short>();
-        inter =
+        freeSlots =
             new List<short>();
         for (int index = 0; index <= 32767; index++)
         {
-            RESTOlist.Add((short)index);
+            freeBlocks.Add((short)index);
         }
     }
 
     public static int NextId()
     {
         // A fresh block is drawn only when every slot of the current one has been used.
-        if (inter.Count == 0)
+        if (freeSlots.Count == 0)
         {
-            if (RESTOlist.Count == 0)
+            if (freeBlocks.Count == 0)
             {
                 throw new Exception("Out of aggregate counters! (1)");
             }
-            int unum = USramx.Next(RESTOlist.Count);
-            ad = RESTOlist[unum];
-            RESTOlist.RemoveAt(unum);
-            inter =
+            int blockIndex = random.Next(freeBlocks.Count);
+            block = freeBlocks[blockIndex];
+            freeBlocks.RemoveAt(blockIndex);
+            freeSlots =
                 new List<short>();
             for (int index = 0; index <= 32767; index++)
             {
-                inter.Add((short)index);
+                freeSlots.Add((short)index);
             }
         }
-        int copvar = USramx.Next(inter.Count);
-        short total = inter[copvar];
-        inter.RemoveAt(copvar);
+        int slotIndex = random.Next(freeSlots.Count);
+        short slot = freeSlots[slotIndex];
+        freeSlots.RemoveAt(slotIndex);
         // This packs the pair into 0..2^30-1 with the block in the high bits. The byte reversal
-        // after it is one-to-one, so ids stay unique. Example: ad = 1, total = 2 gives 32770
+        // after it is one-to-one, so ids stay unique. Example: block = 1, slot = 2 gives 32770
         // (0x00008002); its bytes 02 80 00 00 reversed read back as 0x02800000 = 41943040.
-        int datamask = total + (ad * 32768);
-        byte[] byteset = BitConverter.GetBytes(datamask);
-        int package = BitConverter.ToInt32(byteset.Reverse().ToArray(), 0);
-        return package;
+        int packed = slot + (block * 32768);
+        byte[] bytes = BitConverter.GetBytes(packed);
+        int id = BitConverter.ToInt32(bytes.Reverse().ToArray(), 0);
+        return id;
     }
 }
 /// <summary>
@@ -508,17 +508,17 @@ public sealed class CandleSeries2 : List<OHLCCandle>
     {
         return convertsize;
     }
-    public void SetFlag(bool a)
+    public void SetFlag(bool value)
     {
-        convertsize = a;
+        convertsize = value;
     }
     public int GetCount()
     {
         return candlesize;
     }
-    public void SetCount(int a)
+    public void SetCount(int value)
     {
-        candlesize = a;
+        candlesize = value;
     }
 }
 #endregion
