@@ -61,7 +61,7 @@ internal sealed class ChangeNotifier {
             }
         }
         // Raised outside the lock on every call, even when nothing changed.
-        this.changed?.Invoke((object)this, EventArgs.Empty);
+        this.changed?.Invoke(this, EventArgs.Empty);
     }
 }
 #endregion
