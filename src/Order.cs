@@ -380,9 +380,8 @@ set { this.revision = value; }
 /// </summary>
 public double Profit()
 {
-bool flag = this.Side == FXCommonObjects.ordSide.BUY;
 double result;
-if (flag)
+if (this.Side == FXCommonObjects.ordSide.BUY)
 {
 result = this.ExitPrice - this.FillPrice;
 }
@@ -421,13 +420,11 @@ registryKey2.SetValue("cojaotus", this.Status);
 registryKey2.SetValue("chjosno", this.ExchangeRef);
 // Comment and Destination are written only when non-null, because RegistryKey.SetValue rejects a
 // null value. The other string fields are written without this check.
-bool flag = this.Comment != null;
-if (flag)
+if (this.Comment != null)
 {
 registryKey2.SetValue("culxooxc", this.Comment);
 }
-bool flag2 = this.Destination != null;
-if (flag2)
+if (this.Destination != null)
 {
 registryKey2.SetValue("puojoscsd", this.Destination);
 }
@@ -503,18 +500,15 @@ this.Remarks = registryKey2.GetValue("cookpasSrTgce", string.Empty).ToString();
 public override string ToString()
 {
 string text = "-------------------------------------------------\n";
-bool flag = this.Symbol != string.Empty;
-if (flag)
+if (this.Symbol != string.Empty)
 {
 text = text + "puxWpie:" + this.Symbol;
 }
-bool flag2 = this.Account != string.Empty;
-if (flag2)
+if (this.Account != string.Empty)
 {
 text = text + "cdfjkjg:" + this.Account;
 }
-bool flag3 = this.Side == FXCommonObjects.ordSide.BUY;
-if (flag3)
+if (this.Side == FXCommonObjects.ordSide.BUY)
 {
 text += "pkfoixcp:BUY\n";
 }
@@ -550,8 +544,7 @@ else
 {
 // A MARKET order shows its fill price once filled, partly filled, or when Swap is positive.
 // Otherwise it shows the requested price.
-bool flag4 = this.Status == FXCommonObjects.ordStatus.FILLED || this.Status == FXCommonObjects.ordStatus.PARTIALY_FILLED || this.Swap > 0.0;
-if (flag4)
+if (this.Status == FXCommonObjects.ordStatus.FILLED || this.Status == FXCommonObjects.ordStatus.PARTIALY_FILLED || this.Swap > 0.0)
 {
 string str4 = text;
 num2 = this.FillPrice;
@@ -575,8 +568,7 @@ public string[] ToExportRow()
 {
 string[] array = new string[0];
 string text = "BUY";
-bool flag = this.Side == FXCommonObjects.ordSide.SELL;
-if (flag)
+if (this.Side == FXCommonObjects.ordSide.SELL)
 {
 text = "SELL";
 }
@@ -619,8 +611,7 @@ public string[] ToSummaryRow()
 {
 string[] array = new string[0];
 string text = "BUY";
-bool flag = this.Side == FXCommonObjects.ordSide.SELL;
-if (flag)
+if (this.Side == FXCommonObjects.ordSide.SELL)
 {
 text = "SELL";
 }
@@ -664,8 +655,7 @@ public string[] ToShortRow()
 {
 string[] array = new string[0];
 string text = "BUY";
-bool flag = this.Side == FXCommonObjects.ordSide.SELL;
-if (flag)
+if (this.Side == FXCommonObjects.ordSide.SELL)
 {
 text = "SELL";
 }
@@ -700,8 +690,7 @@ return array;
 public string ToDelimited(string separator)
 {
 string text = "BUY";
-bool flag = this.Side == FXCommonObjects.ordSide.SELL;
-if (flag)
+if (this.Side == FXCommonObjects.ordSide.SELL)
 {
 text = "SELL";
 }
@@ -737,12 +726,10 @@ public int CountGridSteps(double price, double step)
 int result = 0;
 try
 {
-bool flag = Math.Abs(price) > 0.00001;
-if (flag)
+if (Math.Abs(price) > 0.00001)
 {
 result = (int)((this.FillPrice - price) / step);
-bool flag2 = this.Side == FXCommonObjects.ordSide.SELL;
-if (flag2)
+if (this.Side == FXCommonObjects.ordSide.SELL)
 {
 result = -result;
 }
@@ -765,12 +752,10 @@ public double PercentFromPrice(double price)
 double num = 0.0;
 try
 {
-bool flag = Math.Abs(price) > 0.00001;
-if (flag)
+if (Math.Abs(price) > 0.00001)
 {
 num = (this.FillPrice - price) / price;
-bool flag2 = this.Side == FXCommonObjects.ordSide.SELL;
-if (flag2)
+if (this.Side == FXCommonObjects.ordSide.SELL)
 {
 num = -num;
 }
@@ -792,8 +777,7 @@ return num * 100.0;
 public double RiskMultiple(double upper, double lower, double unit)
 {
 double num = 0.0;
-bool flag = this.Side == FXCommonObjects.ordSide.BUY;
-if (flag)
+if (this.Side == FXCommonObjects.ordSide.BUY)
 {
 num = (upper - this.FillPrice) / unit;
 }
@@ -813,13 +797,11 @@ public static double RoundToTickClamped(double value, double tick, double min, d
 // Math.Round uses round-half-to-even by default. Example: 10.07 with tick 0.05 gives 201.4, which
 // rounds to 201, so the result is 10.05, apart from floating-point error.
 value = Math.Round(value / tick) * tick;
-bool flag = value < min;
-if (flag)
+if (value < min)
 {
 value = min;
 }
-bool flag2 = value > max;
-if (flag2)
+if (value > max)
 {
 value = max;
 }
