@@ -17,7 +17,7 @@ internal sealed class GzipCodec2
         }
         else
         {
-            byte[] bytes = System.Text.Encoding.UTF8.GetBytes(text.ToString());
+            byte[] bytes = System.Text.Encoding.UTF8.GetBytes(text);
             byte[] compressed = GzipCodec2.Compress(bytes);
             result = System.Convert.ToBase64String(compressed);
         }
