@@ -40,16 +40,15 @@ public sealed class ListingItem
     public string[] ToFields()
     {
         // All six slots are filled below. The empty-string initial values are always overwritten.
-        string[] a = new string[] { string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty };
+        string[] fields = new string[] { string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty };
         // bool.ToString gives "True" or "False".
-        a[0] = IsFlagged.ToString();
-        a[1] = Name;
-        a[2] = Value;
-        a[3] = Detail;
-        a[4] = Score;
-        a[5] = Comment;
-        string[] r = a;
-        return r;
+        fields[0] = IsFlagged.ToString();
+        fields[1] = Name;
+        fields[2] = Value;
+        fields[3] = Detail;
+        fields[4] = Score;
+        fields[5] = Comment;
+        return fields;
     }
     /// <summary>
     /// Appends rows for the given category to items. Nothing is cleared first, so existing rows
