@@ -188,8 +188,7 @@ namespace CryptoArbitrageMonitor
             row[4] = askSize.ToString("E");
             row[5] = bidTime.ToString("yyyy-MM-dd HH:mm:ss.ffff");
 
-            string[] result = row;
-            return result;
+            return row;
         }
 
         /// <summary>
@@ -241,8 +240,7 @@ namespace CryptoArbitrageMonitor
                 else
                     askCheck = false;
 
-                bool askStale = askCheck;
-                if (askStale)
+                if (askCheck)
                     result = true;
                 else
                     result = false;
