@@ -221,8 +221,7 @@ public sealed class Hashing
         newData = data.Replace("-", "+");
         newData = newData.Replace("_", "/");
         newData = newData.Replace("%3D", "=");
-        string retVal = newData;
-        return retVal;
+        return newData;
     }
 
     /// <summary>
