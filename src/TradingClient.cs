@@ -276,7 +276,7 @@ internal sealed class TradingClient : GatewayBase
         }
     }
 
-    public void RemoveLogEntry(int a)
+    public void RemoveOrderAt(int a)
     {
         lock (syncRoot)
         {
@@ -534,7 +534,7 @@ internal sealed class TradingClient : GatewayBase
                         OrderUpdated?.Invoke(this, order);
                         // Removal shifts later indices down, so the index is reset instead of
                         // continuing from i.
-                        RemoveLogEntry(i);
+                        RemoveOrderAt(i);
                         i = 0;
                         continue;
                     }
@@ -578,7 +578,7 @@ internal sealed class TradingClient : GatewayBase
                         Log(string.Format(@"Order OPENED: {0} {1}", (object)order.Account, (object)response));
                         order.Status = ordStatus.CANCELED;
                         OrderUpdated?.Invoke(this, order);
-                        RemoveLogEntry(i);
+                        RemoveOrderAt(i);
                         i = 0;
                     }
                     if (state == @"cancel")
@@ -586,7 +586,7 @@ internal sealed class TradingClient : GatewayBase
                         Log(string.Format(@"Order CANCELED: {0} {1}", (object)order.Account, (object)response));
                         order.Status = ordStatus.REJECTED;
                         OrderUpdated?.Invoke(this, order);
-                        RemoveLogEntry(i);
+                        RemoveOrderAt(i);
                         i = 0;
                     }
                 }
