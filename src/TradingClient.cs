@@ -77,8 +77,7 @@ internal sealed class TradingClient : GatewayBase
     {
         get
         {
-            string text = baseUrl;
-            return text;
+            return baseUrl;
         }
         set
         {
@@ -90,9 +89,9 @@ internal sealed class TradingClient : GatewayBase
         return proxyAddress;
     }
 
-    public void SetProxyAddress(string a)
+    public void SetProxyAddress(string value)
     {
-        proxyAddress = a;
+        proxyAddress = value;
     }
 
     public int GetProxyPort()
@@ -100,9 +99,9 @@ internal sealed class TradingClient : GatewayBase
         return proxyPort;
     }
 
-    public void SetProxyPort(int a)
+    public void SetProxyPort(int value)
     {
-        proxyPort = a;
+        proxyPort = value;
     }
 
     public string GetGatewayName()
@@ -110,9 +109,9 @@ internal sealed class TradingClient : GatewayBase
         return gatewayName;
     }
 
-    public void SetGatewayName(string a)
+    public void SetGatewayName(string value)
     {
-        gatewayName = a;
+        gatewayName = value;
     }
 
     private void LoadSettings()
@@ -122,17 +121,17 @@ internal sealed class TradingClient : GatewayBase
         {
             string[] lines = File.ReadAllLines(path);
             // Lines are read as key=value. Split('=')[1] keeps only the text up to any second '='.
-            if (lines.Any((string a) => a.StartsWith(@"Account=")))
+            if (lines.Any((string line) => line.StartsWith(@"Account=")))
             {
-                SetProxyAddress(lines.FirstOrDefault((string a) => a.StartsWith(@"Account=")).Split('=')[1]);
+                SetProxyAddress(lines.FirstOrDefault((string line) => line.StartsWith(@"Account=")).Split('=')[1]);
             }
-            if (lines.Any((string a) => a.StartsWith(@"Secure=")))
+            if (lines.Any((string line) => line.StartsWith(@"Secure=")))
             {
-                baseUrl = lines.FirstOrDefault((string a) => a.StartsWith(@"Secure=")).Split('=')[1];
+                baseUrl = lines.FirstOrDefault((string line) => line.StartsWith(@"Secure=")).Split('=')[1];
             }
         }
         string url = string.Concat(ApiUrl, @"/v1/member");
-        string query = string.Format(@"page=1&limit={0}&order_by=desc", (object)59000);
+        string query = string.Format(@"page=1&limit={0}&order_by=desc", 59000);
         string response = string.Empty;
         HttpStatusCode status = HttpStatusCode.NotFound;
         SendRequest(url, string.Empty, query, @"GET", out response, out status);
@@ -147,7 +146,7 @@ internal sealed class TradingClient : GatewayBase
         }
     }
 
-    public void Log(string a)
+    public void Log(string message)
     {
         try
         {
@@ -156,7 +155,7 @@ internal sealed class TradingClient : GatewayBase
             // Initialize, is swallowed.
             lock (LogLines)
             {
-                LogLines.Insert(0, text + "|" + a);
+                LogLines.Insert(0, text + "|" + message);
             }
         }
         catch (Exception)
@@ -276,7 +275,7 @@ internal sealed class TradingClient : GatewayBase
         }
     }
 
-    public void RemoveOrderAt(int a)
+    public void RemoveOrderAt(int index)
     {
         lock (syncRoot)
         {
@@ -284,7 +283,7 @@ internal sealed class TradingClient : GatewayBase
             {
                 // An out-of-range index is ignored. The lock only covers removals made through
                 // this method.
-                PendingOrders.RemoveAt(a);
+                PendingOrders.RemoveAt(index);
             }
             catch (Exception)
             {
@@ -294,7 +293,7 @@ internal sealed class TradingClient : GatewayBase
 
     public void RefreshQuote(Instrument instrument)
     {
-        string url = string.Concat(ApiUrl, string.Format(@"/v1/orderbook?markets={0}&level=100000", (object)instrument.Name, (object)10));
+        string url = string.Concat(ApiUrl, string.Format(@"/v1/orderbook?markets={0}&level=100000", instrument.Name, 10));
         // When the proxy is off, the stored address is cleared, because it is passed to the
         // request call below.
         if (!UseProxy)
@@ -330,14 +329,14 @@ internal sealed class TradingClient : GatewayBase
             {
                 // On a parse failure both prices are reset to 0, so later consumers see no valid
                 // quote.
-                Log(string.Format(@"Exception getAskBid: {0}", (object)ex.Message));
+                Log(string.Format(@"Exception getAskBid: {0}", ex.Message));
                 instrument.bidPrice = 0.0;
                 instrument.askPrice = 0.0;
             }
         }
         else
         {
-            Log(string.Format(@"Exception getAskBid: {0} {1} {2}", (object)httpStatusCode, (object)Hashing.ExtractSegment(response), (object)error));
+            Log(string.Format(@"Exception getAskBid: {0} {1} {2}", httpStatusCode, Hashing.ExtractSegment(response), error));
         }
     }
 
@@ -364,16 +363,16 @@ internal sealed class TradingClient : GatewayBase
         }
     }
 
-    private string BuildQuery(Dictionary<string, string> a)
+    private string BuildQuery(Dictionary<string, string> parameters)
     {
-        if (a == null)
+        if (parameters == null)
         {
             return string.Empty;
         }
         StringBuilder stringBuilder = new StringBuilder();
-        foreach (KeyValuePair<string, string> item in a)
+        foreach (KeyValuePair<string, string> item in parameters)
         {
-            stringBuilder.Append(string.Format(@"&{0}={1}", (object)item.Key, (object)WebUtility.UrlEncode(item.Value)));
+            stringBuilder.Append(string.Format(@"&{0}={1}", item.Key, WebUtility.UrlEncode(item.Value)));
         }
         try
         {
@@ -484,7 +483,7 @@ internal sealed class TradingClient : GatewayBase
                 Order order = PendingOrders[i];
                 string path = @"/v1/order";
                 string url = string.Concat(ApiUrl, path);
-                query = string.Concat(@"market=", order.Venue.ToUpper(), @"&order_id=", order.Account, string.Format(@"&page=1&limit={0}&order_by=desc", (object)59000));
+                query = string.Concat(@"market=", order.Venue.ToUpper(), @"&order_id=", order.Account, string.Format(@"&page=1&limit={0}&order_by=desc", 59000));
                 string response = string.Empty;
                 HttpStatusCode httpStatusCode = HttpStatusCode.NotFound;
                 SendRequest(url, string.Empty, query, @"GET", out response, out httpStatusCode);
@@ -530,7 +529,7 @@ internal sealed class TradingClient : GatewayBase
                             order.FillPrice = double.Parse(jsonObject["price"].ToString());
                         }
                         order.Status = ordStatus.FILLED;
-                        Log(string.Format(@"Order RENEW Filled: {0} {1} {2}", (object)order.Account, (object)order.FillPrice.ToString(@"####.########################"), (object)response));
+                        Log(string.Format(@"Order RENEW Filled: {0} {1} {2}", order.Account, order.FillPrice.ToString(@"####.########################"), response));
                         OrderUpdated?.Invoke(this, order);
                         // Removal shifts later indices down, so the index is reset instead of
                         // continuing from i.
@@ -575,7 +574,7 @@ internal sealed class TradingClient : GatewayBase
                     }
                     if (state == @"wait" || state == @"watch")
                     {
-                        Log(string.Format(@"Order OPENED: {0} {1}", (object)order.Account, (object)response));
+                        Log(string.Format(@"Order OPENED: {0} {1}", order.Account, response));
                         order.Status = ordStatus.CANCELED;
                         OrderUpdated?.Invoke(this, order);
                         RemoveOrderAt(i);
@@ -583,7 +582,7 @@ internal sealed class TradingClient : GatewayBase
                     }
                     if (state == @"cancel")
                     {
-                        Log(string.Format(@"Order CANCELED: {0} {1}", (object)order.Account, (object)response));
+                        Log(string.Format(@"Order CANCELED: {0} {1}", order.Account, response));
                         order.Status = ordStatus.REJECTED;
                         OrderUpdated?.Invoke(this, order);
                         RemoveOrderAt(i);
@@ -598,37 +597,37 @@ internal sealed class TradingClient : GatewayBase
         }
     }
 
-    public bool CanAmend(Order a)
+    public bool CanAmend(Order order)
     {
         return false;
     }
 
-    public bool CanCancel(Order a)
+    public bool CanCancel(Order order)
     {
         return false;
     }
 
-    public bool AddOrder(Order a)
+    public bool AddOrder(Order order)
     {
         string query = null;
-        Log(@"Order addOrder: " + a.ToString());
+        Log(@"Order addOrder: " + order.ToString());
         bool result;
         string path = @"/v1/order";
         string url = string.Concat(ApiUrl, path);
-        string side = ((a.Side == ordSide.SELL) ? @"ask" : @"bid");
-        if (a.Symbol == string.Empty)
+        string side = ((order.Side == ordSide.SELL) ? @"ask" : @"bid");
+        if (order.Symbol == string.Empty)
         {
             // An empty symbol gets the current tick count so that it is never blank.
-            a.Symbol = Environment.TickCount.ToString();
+            order.Symbol = Environment.TickCount.ToString();
         }
         string volumeFormat = @"F0";
         try
         {
             // A market with no entry throws KeyNotFoundException. It is swallowed, and the default
             // format stays in place.
-            if (volumeFormats[a.Venue.ToUpper()] != null)
+            if (volumeFormats[order.Venue.ToUpper()] != null)
             {
-                volumeFormat = volumeFormats[a.Venue.ToUpper()];
+                volumeFormat = volumeFormats[order.Venue.ToUpper()];
             }
         }
         catch
@@ -637,23 +636,23 @@ internal sealed class TradingClient : GatewayBase
         string priceFormat = @"F5";
         try
         {
-            if (priceFormats[a.Venue.ToUpper()] != null)
+            if (priceFormats[order.Venue.ToUpper()] != null)
             {
-                priceFormat = priceFormats[a.Venue.ToUpper()];
+                priceFormat = priceFormats[order.Venue.ToUpper()];
             }
         }
         catch
         {
         }
         string orderKind = @"price";
-        string priceText = a.RequestedPrice.ToString(priceFormat);
-        string volumeText = a.Quantity.ToString(volumeFormat);
+        string priceText = order.RequestedPrice.ToString(priceFormat);
+        string volumeText = order.Quantity.ToString(volumeFormat);
         string timeInForce = @"";
-        if (a.OrderType == ordType.LIMIT)
+        if (order.OrderType == ordType.LIMIT)
         {
             orderKind = @"limit";
-            priceText = a.LimitPrice.ToString(priceFormat);
-            switch (a.TimeInForce)
+            priceText = order.LimitPrice.ToString(priceFormat);
+            switch (order.TimeInForce)
             {
                 case ordTimeInForce.FOK:
                     timeInForce = @"fok";
@@ -663,21 +662,21 @@ internal sealed class TradingClient : GatewayBase
                     break;
             }
         }
-        query = @"market=" + a.Venue.ToUpper() + @"&side=" + side + @"&ord_type=" + orderKind + ((a.OrderType == ordType.LIMIT) ? @"&price=" + priceText : string.Empty) + ((a.OrderType == ordType.LIMIT) ? @"&time_in_force=" + timeInForce : string.Empty) + @"&page=1&limit=" + string.Format(@"&page=1&limit={0}&order_by=desc", (object)59000);
+        query = @"market=" + order.Venue.ToUpper() + @"&side=" + side + @"&ord_type=" + orderKind + ((order.OrderType == ordType.LIMIT) ? @"&price=" + priceText : string.Empty) + ((order.OrderType == ordType.LIMIT) ? @"&time_in_force=" + timeInForce : string.Empty) + @"&page=1&limit=" + string.Format(@"&page=1&limit={0}&order_by=desc", 59000);
         if (useSignedRequests)
         {
-            if (a.IsSimulated)
+            if (order.IsSimulated)
             {
-                query = query + @"&ordertype=limit&type=" + ((a.Side == ordSide.SELL) ? @"sell" : @"buy") + @"&total=" + volumeText;
+                query = query + @"&ordertype=limit&type=" + ((order.Side == ordSide.SELL) ? @"sell" : @"buy") + @"&total=" + volumeText;
             }
             else
             {
-                query = query + @"&ordertype=limit&type=" + ((a.Side == ordSide.SELL) ? @"sell" : @"buy") + @"&total=" + volumeText;
+                query = query + @"&ordertype=limit&type=" + ((order.Side == ordSide.SELL) ? @"sell" : @"buy") + @"&total=" + volumeText;
             }
         }
         else
         {
-            query = query + (a.IsSimulated ? @"&ordertype=market" : string.Empty) + @"&total=" + volumeText;
+            query = query + (order.IsSimulated ? @"&ordertype=market" : string.Empty) + @"&total=" + volumeText;
         }
         Log(@"Order addOrder REQ: " + query);
         string response;
@@ -689,13 +688,13 @@ internal sealed class TradingClient : GatewayBase
             try
             {
                 JsonObject jsonObject = (JsonObject)JsonConvert.Import(response);
-                a.Account = jsonObject[StringTable.ye(-473045706)].ToString();
+                order.Account = jsonObject[StringTable.ye(-473045706)].ToString();
                 string state = jsonObject["state"].ToString();
                 if (state == @"wait" || state == @"watch")
                 {
-                    Log(string.Format(StringTable.ye(-473047516), (object)a.Account, (object)response));
-                    a.Status = ordStatus.CANCELED;
-                    OrderUpdated?.Invoke(this, a);
+                    Log(string.Format(StringTable.ye(-473047516), order.Account, response));
+                    order.Status = ordStatus.CANCELED;
+                    OrderUpdated?.Invoke(this, order);
                     return false;
                 }
                 double fillPrice = jsonObject["price"] != null ? double.Parse(jsonObject["price"].ToString()) : 0.0;
@@ -709,71 +708,71 @@ internal sealed class TradingClient : GatewayBase
                 }
                 if (state == @"done" && fillPrice != 0.0)
                 {
-                    a.FillPrice = fillPrice;
-                    a.Status = ordStatus.FILLED;
-                    Log(string.Format(StringTable.ye(-473044460), (object)a.Account, (object)a.FillPrice.ToString(@"####.########################")));
-                    OrderUpdated?.Invoke(this, a);
+                    order.FillPrice = fillPrice;
+                    order.Status = ordStatus.FILLED;
+                    Log(string.Format(StringTable.ye(-473044460), order.Account, order.FillPrice.ToString(@"####.########################")));
+                    OrderUpdated?.Invoke(this, order);
                 }
                 else
                 {
-                    Log(string.Format(StringTable.ye(-473044222), (object)a.Account));
-                    a.Status = ordStatus.OPENED;
-                    OrderUpdated?.Invoke(this, a);
-                    // A copy is tracked, so the caller's later changes to a do not affect polling.
-                    PendingOrders.Add(new Order(a));
+                    Log(string.Format(StringTable.ye(-473044222), order.Account));
+                    order.Status = ordStatus.OPENED;
+                    OrderUpdated?.Invoke(this, order);
+                    // A copy is tracked, so the caller's later changes to order do not affect polling.
+                    PendingOrders.Add(new Order(order));
                 }
                 result = true;
             }
             catch (Exception ex)
             {
                 Log(StringTable.ye(-473043993) + ex.StackTrace);
-                a.Status = ordStatus.REJECTED;
-                OrderUpdated?.Invoke(this, a);
+                order.Status = ordStatus.REJECTED;
+                OrderUpdated?.Invoke(this, order);
                 result = false;
             }
         }
         else
         {
-            a.Note = response;
-            a.Status = ordStatus.REJECTED;
-            OrderUpdated?.Invoke(this, a);
-            Log(string.Format(StringTable.ye(-473044045), (object)status.ToString(), (object)response));
+            order.Note = response;
+            order.Status = ordStatus.REJECTED;
+            OrderUpdated?.Invoke(this, order);
+            Log(string.Format(StringTable.ye(-473044045), status.ToString(), response));
             result = false;
         }
         return result;
     }
 
-    public bool CancelOrder(Order a)
+    public bool CancelOrder(Order order)
     {
         string query = null;
-        Log(StringTable.ye(-473044082) + a.Account);
+        Log(StringTable.ye(-473044082) + order.Account);
         for (int i = 0; i < PendingOrders.Count; i++)
         {
             // Venue is taken from the tracked order with the same id. That order is also flagged
             // IsHedged before the request is sent.
-            if (PendingOrders[i].Account == a.Account)
+            if (PendingOrders[i].Account == order.Account)
             {
-                a.Venue = PendingOrders[i].Venue;
+                order.Venue = PendingOrders[i].Venue;
                 PendingOrders[i].IsHedged = true;
             }
         }
         string path = @"/v1/order";
         string url = string.Concat(ApiUrl, path);
-        query = string.Concat(@"market=", a.Venue.ToUpper(), @"&order_id=", a.Account, string.Format(@"&page=1&limit={0}&order_by=desc", (object)59000));
+        query = string.Concat(@"market=", order.Venue.ToUpper(), @"&order_id=", order.Account, string.Format(@"&page=1&limit={0}&order_by=desc", 59000));
         Log(@"Order addOrder REQ: " + query);
         string response;
         HttpStatusCode status;
         SendRequest(url, string.Empty, query, StringTable.ye(-473045734), out response, out status);
         if (status == HttpStatusCode.OK && response != @"Error")
         {
-            Log(string.Format(StringTable.ye(-473044922), (object)a.Account, (object)response));
+            Log(string.Format(StringTable.ye(-473044922), order.Account, response));
             return true;
         }
         // Only a failed request sets CANCEL_REJECTED. On success the order stays tracked until
         // polling reports its final state.
-        a.Status = ordStatus.CANCEL_REJECTED;
-        OrderUpdated?.Invoke(this, a);
-        Log(string.Format(StringTable.ye(-473044963), (object)a.Account, (object)status.ToString(), (object)response));
+        order.Status = ordStatus.CANCEL_REJECTED;
+        OrderUpdated?.Invoke(this, order);
+        Log(string.Format(StringTable.ye(-473044963), order.Account, status.ToString(), response));
         return false;
     }
 
@@ -786,12 +785,12 @@ internal sealed class TradingClient : GatewayBase
         return false;
     }
 
-    public string GetLatestOpenOrder(string a)
+    public string GetLatestOpenOrder(string limit)
     {
         string query = null;
         string path = @"/v1/order";
         string url = string.Concat(ApiUrl, path);
-        query = string.Concat(@"-id&page=1&limit=", a, @"&order_by=asc");
+        query = string.Concat(@"-id&page=1&limit=", limit, @"&order_by=asc");
         string response;
         HttpStatusCode httpStatusCode;
         SendRequest(url, string.Empty, query, @"GET", out response, out httpStatusCode);
@@ -807,17 +806,17 @@ internal sealed class TradingClient : GatewayBase
         }
         else
         {
-            Log(@"Exception getLatestOpenOrder: ordersNo=" + a + @" resp = " + response);
+            Log(@"Exception getLatestOpenOrder: ordersNo=" + limit + @" resp = " + response);
         }
         return string.Empty;
     }
 
-    public string CheckOrderStp(string a, double r, string orderType)
+    public string CheckOrderStp(string pair, double nonce, string orderType)
     {
         string query = null;
         string path = @"/v1/order";
         string url = string.Concat(ApiUrl, path);
-        query = string.Concat(@"-id&page=1&limit=", a, @"&orderType=", orderType, @"&nonce=", r.ToString(@"0"), @"");
+        query = string.Concat(@"-id&page=1&limit=", pair, @"&orderType=", orderType, @"&nonce=", nonce.ToString(@"0"), @"");
         string response;
         HttpStatusCode httpStatusCode;
         SendRequest(url, string.Empty, query, @"POST", out response, out httpStatusCode);
@@ -830,11 +829,11 @@ internal sealed class TradingClient : GatewayBase
                 Log(@"Order orderNo checkOrderSTP: " + result);
                 return result;
             }
-            Log(@"Exception checkOrderSTP pair = " + a + @" resp = " + jsonObject["message"].ToString());
+            Log(@"Exception checkOrderSTP pair = " + pair + @" resp = " + jsonObject["message"].ToString());
         }
         else
         {
-            Log(@"Exception checkOrderSTP pair = " + a + @" resp = " + response);
+            Log(@"Exception checkOrderSTP pair = " + pair + @" resp = " + response);
         }
         return string.Empty;
     }
