@@ -213,7 +213,7 @@ sealed class MarketDataClient : ClientBase
                             // Processing stops at the first level of a pair whose book still lacks
                             // a side. Snapshot updates therefore only apply once a "partial" has
                             // filled both bids and asks. Levels of an unknown pair are skipped.
-                            if (pa != null && (pa.bidBook.Asks.Count == 0 || pa.bidBook.Bids.Count == 0)) { break; }
+                            if (pa.bidBook.Asks.Count == 0 || pa.bidBook.Bids.Count == 0) { break; }
 
                             string tmpPair = job1["updateTime"].ToString();
                             cnt = job1["side"].ToString() == "BUY" ? 1 : 0;
@@ -230,7 +230,7 @@ sealed class MarketDataClient : ClientBase
                             string tmpSymbol = job1["pair"].ToString();
                             Instrument pa = findPair(tmpSymbol);
                             if (pa == null) { continue; }
-                            if (pa != null && (pa.bidBook.Asks.Count == 0 || pa.bidBook.Bids.Count == 0)) { break; }
+                            if (pa.bidBook.Asks.Count == 0 || pa.bidBook.Bids.Count == 0) { break; }
 
                             string tmpPair = job1["updateTime"].ToString();
                             api = double.Parse(job1["price"].ToString());
@@ -259,7 +259,7 @@ sealed class MarketDataClient : ClientBase
                             string tmpSymbol = job1["pair"].ToString();
                             Instrument pa = findPair(tmpSymbol);
                             if (pa == null) { continue; }
-                            if (pa != null && (pa.bidBook.Asks.Count == 0 || pa.bidBook.Bids.Count == 0)) { break; }
+                            if (pa.bidBook.Asks.Count == 0 || pa.bidBook.Bids.Count == 0) { break; }
 
                             string tmpPair = job1["updateTime"].ToString();
                             api = double.Parse(job1["price"].ToString());
