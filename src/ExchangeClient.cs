@@ -552,7 +552,7 @@ internal sealed class ExchangeClient : GatewayBase
             num = order.RequestedPrice;
             price = num.ToString("F1");
         }
-        body = string.Format("pair={0}&type={1}&ordertype={0}&volume={2}", venue, price, volume);
+        body = string.Format("pair={0}&price={1}&volume={2}", venue, price, volume);
         Log("Kraken::SendOrder:" + body);
         HttpStatusCode statusCode;
         SendRequest(url, side, body, "POST", out text, out statusCode);
