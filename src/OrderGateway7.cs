@@ -414,8 +414,8 @@ sealed class OrderGateway7 : GatewayBase
             htpWbReq.Headers.Add("X-MBX-APIKEY", ApiKey);
             // The header names and values are paired exactly as the server reads them. The
             // timestamp and the signature must come from the same Timestamp() call.
-            htpWbReq.Headers.Add("signature", timestamp.ToString());
-            htpWbReq.Headers.Add("recvWindow", Sign(timestamp));
+            htpWbReq.Headers.Add("timestamp", timestamp.ToString());
+            htpWbReq.Headers.Add("signature", Sign(timestamp));
         }
         catch (Exception)
         {
