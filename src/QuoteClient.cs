@@ -242,16 +242,15 @@ internal sealed class QuoteClient : ClientBase
 
             InstrumentUpdated?.Invoke(this, instrument);
 
+            // From here on, updates for this symbol are applied directly instead of queued, so
+            // the queued messages below are applied as they replay.
+            instrument.isDirty = true;
+
             // Process entries in the pending queue.
             for (var i = 0; i < instrument.pendingItems.Count; i++)
             {
-                // Queued messages replay while isDirty is still false, so any that reach the
-                // queueing branch are appended again rather than applied.
                 ProcessMessage((JsonObject)instrument.pendingItems[i]);
             }
-
-            // From here on, updates for this symbol are applied directly instead of queued.
-            instrument.isDirty = true;
         }
         else
         {
@@ -280,9 +279,9 @@ internal sealed class QuoteClient : ClientBase
                 {
                     if (instrument.Name.ToUpper() == symbol.ToUpper())
                     {
-                        double.TryParse(data["bid"].ToString(), out instrument.askPrice);
+                        double.TryParse(data["bid"].ToString(), out instrument.bidPrice);
                         double.TryParse(data["ask-price"].ToString(), out instrument.askSize);
-                        double.TryParse(data["ask"].ToString(), out instrument.bidPrice);
+                        double.TryParse(data["ask"].ToString(), out instrument.askPrice);
                         double.TryParse(data["bid-size"].ToString(), out instrument.bidSize);
                         instrument.bidTime = System.DateTime.Now;
                         instrument.askTime = System.DateTime.Now;
