@@ -267,8 +267,8 @@ internal sealed class QuoteFeedClient : ClientBase
                             // The first level supplies the top-of-book price and size.
                             if (i == 0)
                             {
-                                c.bidPrice = NewAsk.X;
-                                c.bidSize = NewAsk.Y;
+                                c.askPrice = NewAsk.X;
+                                c.askSize = NewAsk.Y;
                             }
                         }
                         for (int i = 0; i < bidData.Length; i++)
@@ -278,8 +278,8 @@ internal sealed class QuoteFeedClient : ClientBase
                             c.bidBook.alIndications2.Add(NewAsk);
                             if (i == 0)
                             {
-                                c.askPrice = NewAsk.X;
-                                c.askSize = NewAsk.Y;
+                                c.bidPrice = NewAsk.X;
+                                c.bidSize = NewAsk.Y;
                             }
                         }
                         // Both timestamps take the local receive time, not a time from the
