@@ -26,11 +26,11 @@ public static class Utilities2
     }
 
     /// <summary>
-    /// Milliseconds elapsed from 1970-01-01 to the current local time
+    /// Milliseconds elapsed from 1970-01-01 to the current UTC time
     /// </summary>
     public static long GetUnixTimeMilliseconds()
     {
-        var timeSpan = (DateTime.Now - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;
+        var timeSpan = (DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;
         // The cast drops fractional milliseconds, for example 1.9 ms becomes 1.
         return (long)timeSpan;
     }
