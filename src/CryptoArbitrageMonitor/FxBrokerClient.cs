@@ -955,7 +955,7 @@ internal sealed class FxBrokerClient : GatewayBase
         string parameter = string.Concat(StringTable.Get(-473052600), key);
         string response;
         HttpStatusCode statusCode;
-        this.SendRequest(StringTable.Get(-473063555), parameter, "GET", out response, out statusCode);
+        this.SendRequest(StringTable.Get(-473063555) + parameter, null, "GET", out response, out statusCode);
 
         if (statusCode == HttpStatusCode.OK && response != Config.INTTF_RESPONSE_TIMEOUT)
         {
