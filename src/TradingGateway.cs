@@ -508,9 +508,9 @@ internal sealed class TradingGateway : GatewayBase
 		string text;
 		HttpStatusCode httpStatusCode;
 		this.SendRequest(
-			string.Empty,
+			this.BaseUrl + "/api/v3/accounts/" + account,
 			"AccountId",
-			"/api/v3/accounts/" + account, 
+			null,
 			"POST",
 			out text, 
 			out httpStatusCode
