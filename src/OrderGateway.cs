@@ -143,9 +143,9 @@ internal sealed class OrderGateway : GatewayBase
     {
         get
         {
-            // Whole seconds since 1970 UTC, used as the request nonce. Every request sent within
-            // the same second carries the same value.
-            m_Servertime = (ulong)(DateTime.UtcNow - m_Epoch).TotalSeconds;
+            // Whole seconds since 1970 UTC, used as the request nonce, or one more than the last
+            // nonce when that is not larger, so requests within the same second still increase.
+            m_Servertime = Math.Max(m_Servertime + 1, (ulong)(DateTime.UtcNow - m_Epoch).TotalSeconds);
             return m_Servertime.ToString();
         }
 
@@ -741,7 +741,7 @@ internal sealed class OrderGateway : GatewayBase
         initNFinex();
         string _responseString;
         HttpStatusCode _httpStatusCode;
-        SendRequest(string.Empty, null, "POST", out _responseString, out _httpStatusCode);
+        SendRequest(endpoint, new Dictionary<string, object> { { "apiKey", Apikey }, { "nonce", Timestamp } }, "POST", out _responseString, out _httpStatusCode);
 
         if (_httpStatusCode == HttpStatusCode.OK && _responseString != "{\"error\":\"MAINTENANCE\"}")
         {

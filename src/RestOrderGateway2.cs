@@ -115,14 +115,15 @@ internal sealed class RestOrderGateway2 : GatewayBase
 	}
 
 	/// <summary>
-	/// Seconds since the Unix epoch, so two calls within the same second return the same value; 90
-	/// seconds after the epoch gives "90". The setter ignores its value.
+	/// Seconds since the Unix epoch, or one more than the last nonce when that is not larger, so
+	/// two calls within the same second still get increasing values; 90 seconds after the epoch
+	/// gives "90". The setter ignores its value.
 	/// </summary>
 	public string Nonce
 	{
 		get
 		{
-			lastNonce = (ulong)(DateTime.UtcNow - epoch).TotalSeconds;
+			lastNonce = Math.Max(lastNonce + 1, (ulong)(DateTime.UtcNow - epoch).TotalSeconds);
 			string result = lastNonce.ToString();
 			return result;
 		}
