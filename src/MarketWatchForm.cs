@@ -718,16 +718,16 @@ public sealed class MarketWatchForm : Form
             try
             {
                 Cursor.Current = Cursors.WaitCursor;
-                // Write failures are ignored and the list is still cleared below, so a failed
-                // batch is lost.
+                // The list is cleared only once the file is written, so a failed write keeps the
+                // records and the next registration saves them again.
                 File.WriteAllText(fqn, csvCont.ToString());
+                listOfRegisteredOportunities.Clear();
             }
             catch (Exception ex)
             {
 
             }
             Cursor.Current = Cursors.Default;
-            listOfRegisteredOportunities.Clear();
         }
     }
     private void MainFrm_FormClosed(object sender, FormClosedEventArgs e)

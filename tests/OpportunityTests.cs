@@ -49,7 +49,7 @@ public class OpportunityTests
     }
 
     [Fact]
-    public void TheFiveHundredthRecordWritesTheRecordsAsCsvAndEmptiesTheRegister()
+    public void TheFiveHundredthRecordWritesTheRecordsAsCsvAndEmptiesTheRegisterOnlyOnceTheFileIsWritten()
     {
         WindowTests.OnUiThread(() =>
         {
@@ -62,9 +62,15 @@ public class OpportunityTests
                     records.Add(WindowTests.Record("BTC/USD", "Venue" + i, "Provider" + i, DateTime.Now));
                 }
                 CrossKrakenAndBitstamp(form);
+                string recordPath = WindowTests.Field<string>(form, "recordPath");
+                Directory.CreateDirectory(Path.GetDirectoryName(recordPath));
+                File.WriteAllText(recordPath, "a file where the records folder belongs");
                 WindowTests.Handle(form, "tmTic_Tick");
+                Assert.Equal(500, records.Count);
 
-                string folder = Path.Combine(WindowTests.Field<string>(form, "recordPath"), DateTime.Now.ToString("yyyyMMdd"));
+                File.Delete(recordPath);
+                WindowTests.Handle(form, "tmTic_Tick");
+                string folder = Path.Combine(recordPath, DateTime.Now.ToString("yyyyMMdd"));
                 string[] files = Directory.GetFiles(folder, "Record*.csv");
                 Assert.Single(files);
                 Assert.Equal(501, File.ReadAllLines(files[0]).Length);
