@@ -403,6 +403,9 @@ internal sealed class MarketFeed : ClientBase
 
     public async Task disconnectSocketIO()
     {
+        // Status is set before the close, so Io_Disconnected, raised while DisconnectAsync runs,
+        // does not schedule a reconnect.
+        Status = ConnectionStatus.DISCONNECTED;
         try
         {
             await _socket.DisconnectAsync();
@@ -410,9 +413,6 @@ internal sealed class MarketFeed : ClientBase
         catch
         {
         }
-        // Status is set even if DisconnectAsync threw, which tells Io_Disconnected not to schedule
-        // a reconnect.
-        Status = ConnectionStatus.DISCONNECTED;
         TryReconnect.Enabled = false;
         Log("socket disconnected!");
     }
