@@ -772,10 +772,10 @@ internal sealed class OrderGateway : GatewayBase
     {
         string _responseString;
 
-        string _path = ApiBaseUrl;
+        string _path = endpoint;
 
         HttpStatusCode _httpStatusCode;
-        SendRequest(_path, null, "POST", out _responseString, out _httpStatusCode);
+        SendRequest(_path, new Dictionary<string, object> { { "apiKey", Apikey }, { "nonce", Timestamp } }, "POST", out _responseString, out _httpStatusCode);
 
         if (_httpStatusCode == HttpStatusCode.OK && _responseString != "{\"error\":\"MAINTENANCE\"}")
         {
