@@ -251,7 +251,6 @@ sealed class OrderGateway7 : GatewayBase
         StringBuilder sb;
         int start, end;
         HttpStatusCode code;
-        string body = string.Empty;
         string contentType = null;
         string status;
 
@@ -271,7 +270,7 @@ sealed class OrderGateway7 : GatewayBase
             sb.Length--;
         }
 
-        Hashing.SendHttpRequest(url, body, contentType, method, "application/x-www-form-urlencoded", string.Empty, out answer, out code, out status, string.Empty);
+        Hashing.SendHttpRequest(url, sb.ToString(), contentType, method, "application/x-www-form-urlencoded", string.Empty, out answer, out code, out status, string.Empty);
 
 
         if (code == HttpStatusCode.OK && answer != "noconnerr")
