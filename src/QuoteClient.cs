@@ -280,7 +280,7 @@ internal sealed class QuoteClient : ClientBase
                     if (instrument.Name.ToUpper() == symbol.ToUpper())
                     {
                         double.TryParse(data["bid"].ToString(), out instrument.bidPrice);
-                        double.TryParse(data["ask-price"].ToString(), out instrument.askSize);
+                        double.TryParse(data["ask-size"].ToString(), out instrument.askSize);
                         double.TryParse(data["ask"].ToString(), out instrument.askPrice);
                         double.TryParse(data["bid-size"].ToString(), out instrument.bidSize);
                         instrument.bidTime = System.DateTime.Now;
