@@ -556,9 +556,9 @@ internal sealed class TradeGateway : GatewayBase
                         }
                         else
                         {
-                            // With no fills array, the top-level price field is taken as the whole
-                            // notional before the division below.
-                            num4 = double.Parse(jsonObject[StringTable.ye(-473043827)].ToString());
+                            // With no fills array, the top-level price times the ordered quantity is
+                            // the notional, so the division below gives that price back.
+                            num4 = double.Parse(jsonObject[StringTable.ye(-473043827)].ToString()) * oi.Quantity;
                         }
                         // The summed notional is divided by the ordered quantity to give an
                         // average price. Fills of 0.4 at 100 and 0.6 at 110 on a quantity of 1.0
