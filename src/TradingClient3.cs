@@ -404,14 +404,16 @@ internal sealed class TradingClient3 : GatewayBase
             if (status == HttpStatusCode.OK && response != InvalidCredentials)
             {
                 // Orders found in the second listing are left alone. Only orders absent from it
-                // are looked up in the trade history.
+                // are looked up in the trade history, whose reply goes to response, so the listing
+                // is kept apart.
+                string listing = response;
                 for (int index = 0; index < this.Orders.Count; index++)
                 {
                     Order order = this.Orders[index];
                     bool found = false;
-                    if (response != "")
+                    if (listing != "")
                     {
-                        var mine = (JsonObject)JsonConvert.Import(response);
+                        var mine = (JsonObject)JsonConvert.Import(listing);
                         var names = new List<string>();
                         mine.ListNames(names);
                         for (int n = 0; n < names.Count; n++)
