@@ -190,9 +190,12 @@ internal sealed class GmoCoinClient : GatewayBase
                         JsonObject jobj = (JsonObject)jsonObject[order_book.Name];
                         JsonArray asks = (JsonArray)jobj["asks"];
                         JsonArray bids = (JsonArray)jobj["bids"];
-                        // Only the first level of each side is read. An empty asks or bids array
-                        // throws here, and the catch below logs it and skips every instrument
-                        // after this one.
+                        // Only the first level of each side is read. An instrument with an empty
+                        // asks or bids array is skipped, and the instruments after it still update.
+                        if (asks.Length == 0 || bids.Length == 0)
+                        {
+                            continue;
+                        }
                         JsonArray sell_top = (JsonArray)asks[0];
                         JsonArray buy_top = (JsonArray)bids[0];
                         double bid_ = double.Parse(buy_top[0].ToString());
@@ -247,10 +250,9 @@ internal sealed class GmoCoinClient : GatewayBase
 
         try
         {
-            // Nonce is whole Unix seconds with "000" appended, so it has millisecond width but
-            // only second resolution; e.g. 1700000000 seconds becomes "1700000000000". Two signed
-            // calls within the same second carry the same nonce.
-            string nonce = ((long) (DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds).ToString() + "000";
+            // Nonce is whole Unix milliseconds, so signed calls within the same second carry
+            // different nonces.
+            string nonce = ((long) (DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalMilliseconds).ToString();
             string adress = name + PATH;
             if (METHOD == "GET")
             {
