@@ -153,15 +153,18 @@ internal sealed class OrderBookFeed : ClientBase
 				Point2D value2 = new Point2D(double.Parse(entry2[StringTable.ye(-473052005)].ToString()), double.Parse(entry2[StringTable.ye(-473051992)].ToString()), j.ToString());
 				instrument.bidBook.Bids.Insert(0, value2);
 			}
-			// These reads assume both sides came back non-empty; an empty asks or bids array
-			// throws here, and the exception leaves this method because no handler surrounds it.
-			instrument.askPrice = instrument.bidBook.Asks[0].X;
-			instrument.askSize = instrument.bidBook.Asks[0].Y;
-			instrument.bidPrice = instrument.bidBook.Bids[0].X;
-			instrument.bidSize = instrument.bidBook.Bids[0].Y;
-			instrument.bidTime = DateTime.Now;
-			instrument.askTime = DateTime.Now;
-			BookChanged?.Invoke(this, instrument);
+			// The top of book is read only when both sides came back non-empty, so a one-sided
+			// snapshot keeps the previous quotes.
+			if (instrument.bidBook.Asks.Count > 0 && instrument.bidBook.Bids.Count > 0)
+			{
+				instrument.askPrice = instrument.bidBook.Asks[0].X;
+				instrument.askSize = instrument.bidBook.Asks[0].Y;
+				instrument.bidPrice = instrument.bidBook.Bids[0].X;
+				instrument.bidSize = instrument.bidBook.Bids[0].Y;
+				instrument.bidTime = DateTime.Now;
+				instrument.askTime = DateTime.Now;
+				BookChanged?.Invoke(this, instrument);
+			}
 		}
 		else
 		{
