@@ -441,7 +441,7 @@ internal sealed class BitstampClient : GatewayBase
                         AppendLog(string.Format("ORDER CANCELED: orderID:{0}", tmpOrder.Account, responseBody));
                         tmpOrder.Status = ordStatus.CANCELED;
                         OnIncomingOrder?.Invoke(this, tmpOrder);
-                        RemoveOrderAt(i);
+                        RemoveOrderAt(ActiveOrders.IndexOf(tmpOrder));
                         i = 0;
                     }
                     else if (Status == "filled")
@@ -456,7 +456,7 @@ internal sealed class BitstampClient : GatewayBase
                         }
                         AppendLog(string.Format("ORDER FILLED: orderID:{0}/FillPrice:{1}", tmpOrder.Account, tmpOrder.FillPrice.ToString("0.00000000"), responseBody));
                         OnIncomingOrder?.Invoke(this, tmpOrder);
-                        RemoveOrderAt(i);
+                        RemoveOrderAt(ActiveOrders.IndexOf(tmpOrder));
                         i = 0;
                     }
                 }

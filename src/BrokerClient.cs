@@ -452,7 +452,7 @@ internal sealed class BrokerClient : GatewayBase
                 {
                     exchOrder.Status = ordStatus.CANCELED;
                     MyConfirmOrderStatusCalled?.Invoke(this, exchOrder);
-                    RemoveOrderAt(i);
+                    RemoveOrderAt(GetPlacedOrdersList().IndexOf(exchOrder));
                     i = 0;
                     continue;
                 }
@@ -464,7 +464,7 @@ internal sealed class BrokerClient : GatewayBase
                     MyConfirmOrderStatusCalled?.Invoke(this, exchOrder);
                     // Removal shifts later indices, so the scan index is reset rather than simply
                     // advanced.
-                    RemoveOrderAt(i);
+                    RemoveOrderAt(GetPlacedOrdersList().IndexOf(exchOrder));
                     i = 0;
                     continue;
                 }
@@ -474,7 +474,7 @@ internal sealed class BrokerClient : GatewayBase
                     exchOrder.Status = ordStatus.FILLED;
                     Log($"Order {exchOrder.Account} was FILLED at Executed Price of {exchOrder.FillPrice.ToString("0.#####")}");
                     MyConfirmOrderStatusCalled?.Invoke(this, exchOrder);
-                    RemoveOrderAt(i);
+                    RemoveOrderAt(GetPlacedOrdersList().IndexOf(exchOrder));
                     i = 0;
                     continue;
                 }

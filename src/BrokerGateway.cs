@@ -458,7 +458,7 @@ using System.Threading.Tasks;
                             orderUpdate(o);
                             Log(string.Format("order {0} was filled by {1}\n{2}", o.Account,o.FillPrice.ToString("n8"),httpOut));
                             if (OnUpdateOrder != null)OnUpdateOrder(this, o);
-                            OpenedOrders.RemoveAt(i); i = 0;
+                            OpenedOrders.RemoveAt(OpenedOrders.IndexOf(o)); i = 0;
                         }
                         else if (state == "canceled")
                         {
@@ -471,7 +471,7 @@ using System.Threading.Tasks;
                             Log(string.Format("order {0} was canceled\n{1}", o.Account, httpOut));
                             o.Status = ordStatus.CANCELED;
                             if (OnUpdateOrder != null)OnUpdateOrder(this, o);
-                            OpenedOrders.RemoveAt(i); i = 0;
+                            OpenedOrders.RemoveAt(OpenedOrders.IndexOf(o)); i = 0;
                         }
                         else if (state == "fulfilling")
                         {

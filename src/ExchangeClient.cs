@@ -378,7 +378,7 @@ internal sealed class ExchangeClient : GatewayBase
                             Log(string.Format("Kraken::RequestOrderStatus(): Order <{0}> got response message {1}", order.Account, text));
                             order.Status = FXCommonObjects.ordStatus.CANCELED;
                             OrderUpdated?.Invoke(this, order);
-                            RemoveOrderAt(i);
+                            RemoveOrderAt(Orders.IndexOf(order));
                             i = 0;
                             continue;
                         }
@@ -404,7 +404,7 @@ internal sealed class ExchangeClient : GatewayBase
                     order.Status = FXCommonObjects.ordStatus.FILLED;
                     Log(string.Format(StringTable.ye(-473044460), order.Account, order.FillPrice.ToString("F7")));
                     OrderUpdated?.Invoke(this, order);
-                    RemoveOrderAt(i);
+                    RemoveOrderAt(Orders.IndexOf(order));
                     i = 0;
                 }
             }

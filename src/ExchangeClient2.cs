@@ -511,7 +511,7 @@ internal sealed class ExchangeClient2 : GatewayBase
 
                             newPartialFillEvent?.Invoke(this, order);
 
-                            RemoveOrderAt(i);
+                            RemoveOrderAt(this.orderList.IndexOf(order));
 
                             // RemoveAt shifts the later entries down, so the scan restarts from
                             // the beginning of the list.
@@ -554,7 +554,7 @@ internal sealed class ExchangeClient2 : GatewayBase
 
                             newPartialFillEvent?.Invoke(this, order);
 
-                            RemoveOrderAt(i);
+                            RemoveOrderAt(this.orderList.IndexOf(order));
 
                             i = 0;
                         }

@@ -378,7 +378,7 @@ internal sealed class ExchangeGateway : GatewayBase
                     this.Log(string.Format(StringTable.Get(-473048258), order.Account,
                      order.FillPrice.ToString(StringTable.Get(-473044433)), response));
                     this.OrderUpdated?.Invoke(this, order);
-                    this.RemoveOrderAt(i);
+                    this.RemoveOrderAt(this.Orders.IndexOf(order));
                     // The scan restarts from index 0 after a terminal update, and the loop
                     // increment then moves it to index 1.
                     i = 0;
@@ -403,7 +403,7 @@ internal sealed class ExchangeGateway : GatewayBase
                     this.Log(string.Format(StringTable.Get(-473043505), order.Account, response));
                     order.Status = ordStatus.CANCELED;
                     this.OrderUpdated?.Invoke(this, order);
-                    this.RemoveOrderAt(i);
+                    this.RemoveOrderAt(this.Orders.IndexOf(order));
                     i = 0;
                 } else if (status == StringTable.Get(-473056501) && filled > order.Swap) {
                     partial = new Order(order);

@@ -372,7 +372,7 @@ internal sealed class FxOrderClient : GatewayBase
 						order.Status = FXCommonObjects.ordStatus.FILLED;
 						Log(string.Format(StringTable.ye(-473048258), order.Account, order.FillPrice.ToString(StringTable.ye(-473044433)), ret));
 						OrderUpdated?.Invoke(this, order);
-						RemoveOrderAt(i);
+						RemoveOrderAt(Orders.IndexOf(order));
 						i = 0;
 					}
 					else if (flag2)
@@ -392,7 +392,7 @@ internal sealed class FxOrderClient : GatewayBase
 						Log(string.Format(StringTable.ye(-473043505), order.Account, ret));
 						order.Status = FXCommonObjects.ordStatus.CANCELED;
 						OrderUpdated?.Invoke(this, order);
-						RemoveOrderAt(i);
+						RemoveOrderAt(Orders.IndexOf(order));
 						i = 0;
 					}
 					else if (flag && num2 > order.Swap)

@@ -453,7 +453,7 @@ sealed class FxOrderGateway : GatewayBase
                             //
                             // Remove from the live order list!
                             //
-                            this.RemovePendingAt(k);
+                            this.RemovePendingAt(this.PendingOrders.IndexOf(thePendingOrder));
                             // Each call settles at most one order and then stops, because removing
                             // at k would shift the next order to index k.
                             break;
@@ -510,7 +510,7 @@ sealed class FxOrderGateway : GatewayBase
                             //
                             // Remove from the live order list!
                             //
-                            this.RemovePendingAt(k);
+                            this.RemovePendingAt(this.PendingOrders.IndexOf(thePendingOrder));
                             break;
                         }
                     }

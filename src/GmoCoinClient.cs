@@ -470,7 +470,7 @@ internal sealed class GmoCoinClient : GatewayBase
                         order.Status = FXCommonObjects.ordStatus.CANCELED;
                         ExecCb?.Invoke(this, order);
                         // Resetting i to 0 makes the loop continue from index 1.
-                        RemoveOrderAt(i);
+                        RemoveOrderAt(localOrders.IndexOf(order));
                         i = 0;
                     }
                     else if (lastTrade["event"].ToString() == "FILLED")
@@ -482,7 +482,7 @@ internal sealed class GmoCoinClient : GatewayBase
                         order.Status = FXCommonObjects.ordStatus.FILLED;
                         this.AppendLog($"DELETE LIMIT ORDER {order.Account} {order.FillPrice.ToString(StringTable.ye(-473044433))}");
                         ExecCb?.Invoke(this, order);
-                        RemoveOrderAt(i);
+                        RemoveOrderAt(localOrders.IndexOf(order));
                         i = 0;
                     }
                     else if (lastTrade["event"].ToString() == "PARTIALLY FILLED")

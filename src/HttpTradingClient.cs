@@ -562,7 +562,7 @@ internal sealed class HttpTradingClient : GatewayBase
                             }
                             // After a removal, the index is reset so the scan restarts over the
                             // shortened list.
-                            this.RemoveOrderAt(i);
+                            this.RemoveOrderAt(this.Orders.IndexOf(order));
                             i = 0;
                         }
                         if (text5 == StringTable.Get(-473049655))
@@ -591,7 +591,7 @@ internal sealed class HttpTradingClient : GatewayBase
                             {
                                 this.OrderUpdated(this, order);
                             }
-                            this.RemoveOrderAt(i);
+                            this.RemoveOrderAt(this.Orders.IndexOf(order));
                             i = 0;
                         }
                     }

@@ -460,7 +460,7 @@ internal sealed class OrderGateway : GatewayBase
                         Log(string.Format("Order CANCELED: {0} \n     Message {1}", _op.Account, _responseString));
                         _op.Status = ordStatus.CANCELED;
                         OnOrderUpdate?.Invoke(this, _op);
-                        RemoveOrderAt(l);
+                        RemoveOrderAt(BatchOpenPositions.IndexOf(_op));
                         l = 0;
                     }
                     else if (_jresponse[StringTable.ye(-473061527)].ToString() == "CANCELED")
@@ -481,7 +481,7 @@ internal sealed class OrderGateway : GatewayBase
                         Log(string.Format("Order CANCELED: {0} \n     Message {1}", _op.Account, _responseString));
                         _op.Status = ordStatus.CANCELED;
                         OnOrderUpdate?.Invoke(this, _op);
-                        RemoveOrderAt(l);
+                        RemoveOrderAt(BatchOpenPositions.IndexOf(_op));
                         l = 0;
                     }
                     else if (_jresponse[StringTable.ye(-473061527)].ToString() == "ACTIVE")
@@ -512,7 +512,7 @@ internal sealed class OrderGateway : GatewayBase
                         _op.Status = ordStatus.FILLED;
                         Log(string.Format("Order EXECUTED: {0} @ {1}", _op.Account, _op.FillPrice.ToString("N6")));
                         OnOrderUpdate?.Invoke(this, _op);
-                        RemoveOrderAt(l);
+                        RemoveOrderAt(BatchOpenPositions.IndexOf(_op));
                         l = 0;
                     }
                 }

@@ -423,7 +423,7 @@ public void UpdateOrder()
                     Log(string.Format("Order {0} has been cancelled: Status: '{1}' ", l.Account, message));
                     l.Status = ordStatus.CANCELED;
                     orderStatusUpdate?.Invoke(this, l);
-                    RemoveOrderAt(j);
+                    RemoveOrderAt(activeOrders.IndexOf(l));
                     // The scan restarts at index 1, not 0, because j++ runs after this line.
                     j = 0;
                 }
@@ -446,7 +446,7 @@ public void UpdateOrder()
                     l.Status = ordStatus.FILLED;
                     Log(string.Format("Order {0} filled at price: {1} with Status: {2}", l.Account, l.FillPrice.ToString("F12"), message));
                     orderStatusUpdate?.Invoke(this, l);
-                    RemoveOrderAt(j);
+                    RemoveOrderAt(activeOrders.IndexOf(l));
                     j = 0;
                 }
             } // end of IF status 200

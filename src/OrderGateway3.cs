@@ -656,7 +656,7 @@ internal sealed class OrderGateway3 : GatewayBase
                             OrderUpdated?.Invoke(this, order);
                             // Removing an entry shifts the list, so the index is reset and the
                             // scan starts over.
-                            RemoveOrderAt(index);
+                            RemoveOrderAt(OpenOrders.IndexOf(order));
                             index = 0;
                         }
                         else
@@ -668,7 +668,7 @@ internal sealed class OrderGateway3 : GatewayBase
                                 Log(string.Format(StringTable.ye(-473043505), order.Account, response));
                                 order.Status = FXCommonObjects.ordStatus.CANCELED;
                                 OrderUpdated?.Invoke(this, order);
-                                RemoveOrderAt(index);
+                                RemoveOrderAt(OpenOrders.IndexOf(order));
                                 index = 0;
                             }
                             else

@@ -364,7 +364,7 @@ internal sealed class OrderGateway4 : GatewayBase
                                 OnOrderStatusArrive?.Invoke(this, order);
                                 // Removing the entry shifts the later ones down, so the scan
                                 // position is reset rather than continued.
-                                RemoveOrderAt(i);
+                                RemoveOrderAt(_Orders.IndexOf(order));
                                 i = 0;
                             }
                             else
@@ -372,7 +372,7 @@ internal sealed class OrderGateway4 : GatewayBase
                                 AppendLog(String.Format(StringTable.ye(-473057461), order.Account, outPayload));
                                 order.Status = ordStatus.CANCELED;
                                 OnOrderStatusArrive?.Invoke(this, order);
-                                RemoveOrderAt(i);
+                                RemoveOrderAt(_Orders.IndexOf(order));
                                 i = 0;
                             }
                         }

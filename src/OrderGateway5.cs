@@ -347,7 +347,7 @@ internal sealed partial class OrderGateway5 : GatewayBase
           order.Status = FXCommonObjects.ordStatus.FILLED;
           AddLog(string.Format(StringTable.ye(-473048258), order.Account, order.FillPrice.ToString(StringTable.ye(-473044433)), body));
           OrderUpdated?.Invoke(this, order);
-          RemoveOrderAt(index);
+          RemoveOrderAt(Orders.IndexOf(order));
           // After a removal the scan restarts from zero; because the loop then increments, the
           // order now at index zero is skipped until the next call.
           index = 0;
@@ -372,7 +372,7 @@ internal sealed partial class OrderGateway5 : GatewayBase
           AddLog(string.Format(StringTable.ye(-473043505), order.Account, body));
           order.Status = FXCommonObjects.ordStatus.CANCELED;
           OrderUpdated?.Invoke(this, order);
-          RemoveOrderAt(index);
+          RemoveOrderAt(Orders.IndexOf(order));
           index = 0;
         }
         else if (state == StringTable.ye(-473046359) && filled > order.Swap)

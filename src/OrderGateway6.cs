@@ -411,7 +411,7 @@ internal sealed class OrderGateway6 : GatewayBase
                             OrderUpdated?.Invoke(this, order);
                         }
                         // Removal shifts later entries down, so the scan index is reset.
-                        RemoveOrderAt(i);
+                        RemoveOrderAt(OpenOrders.IndexOf(order));
                         i = 0;
                     }
                 }

@@ -550,7 +550,7 @@ sealed class OrderGateway7 : GatewayBase
                                 // After a removal, indexes shift, so the scan restarts at 0. The
                                 // i++ below then makes it resume at 1, which skips the order now
                                 // at index 0 for this round.
-                                RemoveOrder(i);
+                                RemoveOrder(Orders.IndexOf(order));
                                 i = 0;
                             }
                             else if (row["state"].ToString() == "canceled")
@@ -572,7 +572,7 @@ sealed class OrderGateway7 : GatewayBase
                                 Log(string.Format("Parent id {0} external cancel{1}", order.Account, answer));
                                 order.Status = ordStatus.CANCELED;
                                 OrderUpdated?.Invoke(this, order);
-                                RemoveOrder(i);
+                                RemoveOrder(Orders.IndexOf(order));
                                 i = 0;
                             }
                             else if (filledQty > order.Swap)

@@ -620,7 +620,7 @@ public void MakePositionsRequest()
       CheckEvent(executions, order);
       AppendLog(string.Format(StringTable.ye(-473044460), order.Account, order.FillPrice.ToString(StringTable.ye(-473044433))));
       m_orderUpdated?.Invoke(this, order);
-      RemoveOrderAt(I);
+      RemoveOrderAt(PendingOrders.IndexOf(order));
       // The loop restarts from index 0 after each terminal update; with the increment that
       // follows, the next pass begins at index 1.
       I = 0;
@@ -630,7 +630,7 @@ public void MakePositionsRequest()
       AppendLog(string.Format(StringTable.ye(-473043505), order.Account, sResult));
       order.Status = ordStatus.CANCELED;
       m_orderUpdated?.Invoke(this, order);
-      RemoveOrderAt(I);
+      RemoveOrderAt(PendingOrders.IndexOf(order));
       I = 0;
      }
     }

@@ -739,7 +739,7 @@ internal sealed class RestBrokerClient : GatewayBase
                                     m_OrderEvent(this, o);
                                 }
 
-                                RemoveOrderAt(i);
+                                RemoveOrderAt(Orders.IndexOf(o));
                                 i = 0;
                                 continue;
                             }
@@ -759,7 +759,7 @@ internal sealed class RestBrokerClient : GatewayBase
                                 m_OrderEvent(this, o);
                             }
 
-                            RemoveOrderAt(i);
+                            RemoveOrderAt(Orders.IndexOf(o));
                             i = 0;
                         }
                     }
@@ -780,7 +780,7 @@ internal sealed class RestBrokerClient : GatewayBase
                                 m_OrderEvent(this, o);
                             }
 
-                            RemoveOrderAt(i);
+                            RemoveOrderAt(Orders.IndexOf(o));
                             i = 0;
                         }
                         else
@@ -806,7 +806,7 @@ internal sealed class RestBrokerClient : GatewayBase
                             m_OrderEvent(this, o);
                         }
 
-                        RemoveOrderAt(i);
+                        RemoveOrderAt(Orders.IndexOf(o));
                         i = 0;
                     }
                     else

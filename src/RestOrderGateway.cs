@@ -584,7 +584,7 @@ internal sealed class RestOrderGateway : GatewayBase
 							}
 							this.Log(string.Format("Order executed! Id: {0}, Quote: {1}, Request Text: {2}", order.Account, order.FillPrice.ToString("mm/dd/yyyy"), response));
 							OrderUpdated?.Invoke(this, order);
-							this.RemoveOrder(i);
+							this.RemoveOrder(Orders.IndexOf(order));
 							// After a removal the loop restarts from index 0, so orders already
 							// polled in this pass are requested again.
 							i = -1;
@@ -616,7 +616,7 @@ internal sealed class RestOrderGateway : GatewayBase
 							this.Log(string.Format("Request order {0} cancellation executed, Reuest Text: {1}", order.Account, response));
 							order.Status = ordStatus.CANCELED;
 							OrderUpdated?.Invoke(this, order);
-							this.RemoveOrder(i);
+							this.RemoveOrder(Orders.IndexOf(order));
 							i = -1;
 						}
 						else if (state == "PENDING_NEW")

@@ -402,7 +402,7 @@ internal sealed class RestTradingClient : GatewayBase
                         this.OrderUpdated?.Invoke(this, order);
                         // After removal the next order shifts into this slot, so the index is
                         // stepped back to keep the loop from skipping it.
-                        this.RemoveOrder(index);
+                        this.RemoveOrder(this.OpenOrders.IndexOf(order));
                         index -= 1;
                     }
                     if (state == StringTable.ye(-473049655))
@@ -426,7 +426,7 @@ internal sealed class RestTradingClient : GatewayBase
                         value = order.FillPrice;
                         this.Log(string.Format(filledFormat, account, value.ToString(StringTable.ye(-473044433)), response));
                         this.OrderUpdated?.Invoke(this, order);
-                        this.RemoveOrder(index);
+                        this.RemoveOrder(this.OpenOrders.IndexOf(order));
                         index -= 1;
                     }
                 }

@@ -495,7 +495,7 @@ internal sealed class TradeGateway : GatewayBase
                             // Removing shifts the later orders down one slot. The index is
                             // therefore reset instead of advancing past an order that now sits at
                             // the current position.
-                            RemoveOrderAt(num);
+                            RemoveOrderAt(Orders.IndexOf(oi));
                             num = 0;
                             continue;
                         }
@@ -539,7 +539,7 @@ internal sealed class TradeGateway : GatewayBase
                         Log(string.Format(StringTable.ye(-473043505), oi.Account, result));
                         oi.Status = ordStatus.CANCELED;
                         OrderUpdated?.Invoke(this, oi);
-                        RemoveOrderAt(num);
+                        RemoveOrderAt(Orders.IndexOf(oi));
                         num = 0;
                     }
                     if (num3 == 3)
@@ -569,7 +569,7 @@ internal sealed class TradeGateway : GatewayBase
                         oi.Status = ordStatus.FILLED;
                         Log(string.Format(StringTable.ye(-473044460), oi.Account, oi.FillPrice.ToString(StringTable.ye(-473044433))));
                         OrderUpdated?.Invoke(this, oi);
-                        RemoveOrderAt(num);
+                        RemoveOrderAt(Orders.IndexOf(oi));
                         num = 0;
                     }
                 }

@@ -533,7 +533,7 @@ internal sealed class TradingClient : GatewayBase
                         OrderUpdated?.Invoke(this, order);
                         // Removal shifts later indices down, so the index is reset instead of
                         // continuing from i.
-                        RemoveOrderAt(i);
+                        RemoveOrderAt(PendingOrders.IndexOf(order));
                         i = 0;
                         continue;
                     }
@@ -577,7 +577,7 @@ internal sealed class TradingClient : GatewayBase
                         Log(string.Format(@"Order OPENED: {0} {1}", order.Account, response));
                         order.Status = ordStatus.CANCELED;
                         OrderUpdated?.Invoke(this, order);
-                        RemoveOrderAt(i);
+                        RemoveOrderAt(PendingOrders.IndexOf(order));
                         i = 0;
                     }
                     if (state == @"cancel")
@@ -585,7 +585,7 @@ internal sealed class TradingClient : GatewayBase
                         Log(string.Format(@"Order CANCELED: {0} {1}", order.Account, response));
                         order.Status = ordStatus.REJECTED;
                         OrderUpdated?.Invoke(this, order);
-                        RemoveOrderAt(i);
+                        RemoveOrderAt(PendingOrders.IndexOf(order));
                         i = 0;
                     }
                 }

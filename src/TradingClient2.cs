@@ -447,7 +447,7 @@ internal sealed class TradingClient2 : GatewayBase
                             Log(string.Format(@"Order '{0}' is no longer open and was canceled", order.Account));
                             order.Status = ordStatus.CANCELED;
                             this.OrderUpdated?.Invoke(this, order);
-                            RemoveOrderAt(idx);
+                            RemoveOrderAt(this.OpenOrders.IndexOf(order));
                             idx = 0;
                         }
                         else if (Math.Abs(filledQty - order.Spread) < 0.000001)
@@ -458,7 +458,7 @@ internal sealed class TradingClient2 : GatewayBase
                             order.Status = ordStatus.FILLED;
                             Log(string.Format(@"Order '{0}' has been filled at {1} {2}", order.Account, order.FillPrice.ToString("0.########"), respStr));
                             this.OrderUpdated?.Invoke(this, order);
-                            RemoveOrderAt(idx);
+                            RemoveOrderAt(this.OpenOrders.IndexOf(order));
                             idx = 0;
                         }
                     }

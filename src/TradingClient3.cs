@@ -452,7 +452,7 @@ internal sealed class TradingClient3 : GatewayBase
                                 this.Log(string.Format("KCex - {0} pending order canceled in KCex:{1}", order.Account, response));
                                 order.Status = ordStatus.CANCELED;
                                 this.OrderUpdated?.Invoke(this, order);
-                                this.RemoveOrderAt(index);
+                                this.RemoveOrderAt(this.Orders.IndexOf(order));
                                 // Scanning restarts after a removal, because the indexes after the
                                 // removed order have shifted.
                                 index = 0;
@@ -496,7 +496,7 @@ internal sealed class TradingClient3 : GatewayBase
                                         string.Format("KCex - {0} complete partialy filled now is canceled", order.Account));
                                     order.Status = ordStatus.CANCELED;
                                     this.OrderUpdated?.Invoke(this, order);
-                                    this.RemoveOrderAt(index);
+                                    this.RemoveOrderAt(this.Orders.IndexOf(order));
                                     break;
                                 }
 
@@ -511,7 +511,7 @@ internal sealed class TradingClient3 : GatewayBase
                                     this.Log(string.Format("KCex - {0} filled in {1:###,###,###,##0} :{2}",
                                         order.Account, order.FillPrice.ToString(StringTable.ye(-473044433)), response));
                                     this.OrderUpdated?.Invoke(this, order);
-                                    this.RemoveOrderAt(index);
+                                    this.RemoveOrderAt(this.Orders.IndexOf(order));
                                     break;
                                 }
                             }

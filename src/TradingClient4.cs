@@ -620,7 +620,7 @@ internal sealed class TradingClient4 : GatewayBase
                             // RemoveOrderAt removes from Orders, not from Log. Index is set to 0
                             // and the loop's increment then resumes at 1. The entry that slides
                             // into slot 0 is therefore not polled again in this pass.
-                            RemoveOrderAt(index);
+                            RemoveOrderAt(Orders().IndexOf(order));
                             index = 0;
                         }
 
@@ -638,7 +638,7 @@ internal sealed class TradingClient4 : GatewayBase
                             AppendLog(string.Format(StringTable.ye(-473043505), order.Account, response));
                             order.Status = FXCommonObjects.ordStatus.CANCELED;
                             orderUpdated?.Invoke(this, order);
-                            RemoveOrderAt(index);
+                            RemoveOrderAt(Orders().IndexOf(order));
                             index = 0;
                         }
 

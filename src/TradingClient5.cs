@@ -341,7 +341,7 @@ internal sealed class TradingClient5 : GatewayBase
                     order.Status = ordStatus.FILLED;
                     Log(string.Format(StringTable.ye(-473045245), order.Account, order.FillPrice.ToString(StringTable.ye(-473044433)), text));
                     OrderUpdated?.Invoke(this, order);
-                    RemoveOrderAt(i);
+                    RemoveOrderAt(OpenOrders.IndexOf(order));
                     // RemoveOrderAt(i) shifts the later orders down by one. Setting i to -1 makes
                     // the loop's increment restart at 0, so no order is skipped. Orders before i
                     // are queried again in the same pass.
@@ -376,7 +376,7 @@ internal sealed class TradingClient5 : GatewayBase
                         Log(string.Format(StringTable.ye(-473043505), order.Account, text));
                         order.Status = ordStatus.CANCELED;
                         OrderUpdated?.Invoke(this, order);
-                        RemoveOrderAt(i);
+                        RemoveOrderAt(OpenOrders.IndexOf(order));
                         i = -1;
                     }
                     if (state == StringTable.ye(-473046399))
@@ -384,7 +384,7 @@ internal sealed class TradingClient5 : GatewayBase
                         Log(string.Format(StringTable.ye(-473045923), order.Account, text));
                         order.Status = ordStatus.REJECTED;
                         OrderUpdated?.Invoke(this, order);
-                        RemoveOrderAt(i);
+                        RemoveOrderAt(OpenOrders.IndexOf(order));
                         i = -1;
                     }
                 }

@@ -280,7 +280,7 @@ internal sealed class TradingGateway : GatewayBase
 							{
 								orderUpdatedHandler(this, order);
 							}
-							this.RemoveOrderAt(i);
+							this.RemoveOrderAt(this.Orders.IndexOf(order));
 							// After a removal, indexes shift. The scan restarts, and because of
 							// the loop increment it resumes at index 1.
 							i = 0;
@@ -297,7 +297,7 @@ internal sealed class TradingGateway : GatewayBase
 								{
 									orderUpdatedHandler2(this, order);
 								}
-								this.RemoveOrderAt(i);
+								this.RemoveOrderAt(this.Orders.IndexOf(order));
 								i = 0;
 							}
 							else

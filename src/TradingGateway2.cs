@@ -375,7 +375,7 @@ internal sealed class TradingGateway2 : GatewayBase
                     order.Status = ordStatus.FILLED;
                     AddLogEntry(string.Format("Order {0} has been successfully filled with size: {1} -> {2}", order.Account, order.FillPrice.ToString("0.00000000"), text2));
                     OnOrderUpdated?.Invoke(this, order);
-                    RemoveOrderAt(num);
+                    RemoveOrderAt(OpenOrders.IndexOf(order));
                     num = 0;
                 }
                 else
@@ -428,7 +428,7 @@ internal sealed class TradingGateway2 : GatewayBase
                         AddLogEntry(string.Format("Order {0} has been sucessfully canceled : {1}", order.Account, text2));
                         order.Status = ordStatus.CANCELED;
                         OnOrderUpdated?.Invoke(this, order);
-                        RemoveOrderAt(num);
+                        RemoveOrderAt(OpenOrders.IndexOf(order));
                         num = 0;
                     }
                     if (text3 == "always")
@@ -436,7 +436,7 @@ internal sealed class TradingGateway2 : GatewayBase
                         AddLogEntry(string.Format("Order {0} has been rejected on cancel : {1}", order.Account, text2));
                         order.Status = ordStatus.REJECTED;
                         OnOrderUpdated?.Invoke(this, order);
-                        RemoveOrderAt(num);
+                        RemoveOrderAt(OpenOrders.IndexOf(order));
                         num = 0;
                     }
                 }
