@@ -213,13 +213,13 @@ internal sealed class QuoteClient : ClientBase
             {
                 JsonArray order = (JsonArray)ask[i];
                 Point2D entry = new Point2D(double.Parse(order[0].ToString()), double.Parse(order[1].ToString()), i.ToString());
-                // The index string passed as the third value is what the sort below appends as a
+                // The index string passed as the third value is what the sort below uses as a
                 // tie-breaker.
                 instrument.bidBook.Asks.Insert(0, entry);
             }
 
-            // Sort ask entries.
-            instrument.bidBook.Asks.Sort((z, x) => string.Compare(z.X.ToString("#0.00000000") + z.Label, x.X.ToString("#0.00000000") + x.Label, StringComparison.Ordinal));
+            // Sort ask entries by price, lowest first.
+            instrument.bidBook.Asks.Sort((z, x) => z.X != x.X ? z.X.CompareTo(x.X) : string.Compare(z.Label, x.Label, StringComparison.Ordinal));
 
             // Loop through the bid entries.
             JsonArray bid = (JsonArray)obj["bids"];
