@@ -395,11 +395,11 @@ internal sealed class TradingClient : GatewayBase
             ServicePointManager.Expect100Continue = false;
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
             string requestUrl = url + query;
-            // The nonce is joined with ',' when a query exists and starts the string otherwise.
+            // The nonce is joined with '&' when a query exists and starts the string otherwise.
             // The whole resulting string is what gets signed.
             if (query != null)
             {
-                query += ",nonce=" + ElapsedMs;
+                query += "&nonce=" + ElapsedMs;
             }
             else
             {
