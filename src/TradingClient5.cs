@@ -257,6 +257,7 @@ internal sealed class TradingClient5 : GatewayBase
         {
             statuscode = HttpStatusCode.ExpectationFailed;
             text = StringTable.ye(-473042166);
+            return;
         }
         try
         {
