@@ -3,6 +3,7 @@ using Jayrock.Json.Conversion;
 using PennedObjects.RateLimiting;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Text;
@@ -188,12 +189,12 @@ internal sealed class ExchangeClient : GatewayBase
                     // price and element 1 the quantity.
                     JsonArray bestAsk = (JsonArray)asks[0];
                     JsonArray bestBid = (JsonArray)bids[0];
-                    // double.Parse uses the current culture, so the decimal separator in the reply
-                    // must match it.
-                    double bid = double.Parse(bestBid[0].ToString());
-                    double ask = double.Parse(bestAsk[0].ToString());
-                    double bidQty = double.Parse(bestBid[1].ToString());
-                    double askQty = double.Parse(bestAsk[1].ToString());
+                    // The reply's numbers are read with a dot as the decimal separator, whatever the
+                    // current culture.
+                    double bid = double.Parse(bestBid[0].ToString(), CultureInfo.InvariantCulture);
+                    double ask = double.Parse(bestAsk[0].ToString(), CultureInfo.InvariantCulture);
+                    double bidQty = double.Parse(bestBid[1].ToString(), CultureInfo.InvariantCulture);
+                    double askQty = double.Parse(bestAsk[1].ToString(), CultureInfo.InvariantCulture);
                     // A quote is reported only when it moved. Prices must differ by more than one
                     // tenth of the last displayed digit: with NumDigits 2 the threshold is 10^-3 =
                     // 0.001. Sizes must differ by more than 1e-6.
@@ -396,7 +397,7 @@ internal sealed class ExchangeClient : GatewayBase
                         JsonObject jsonObject3 = (JsonObject)fills[j];
                         // Accumulates price × size so the fill price is volume-weighted. Fills of
                         // (100, 0.5) and (102, 0.5) on a quantity of 1 give 101.
-                        num += double.Parse(jsonObject3["price"].ToString()) * double.Parse(jsonObject3["size"].ToString());
+                        num += double.Parse(jsonObject3["price"].ToString(), CultureInfo.InvariantCulture) * double.Parse(jsonObject3["size"].ToString(), CultureInfo.InvariantCulture);
                     }
                     // The divisor is the order quantity, not the summed fill size, so a partial
                     // fill lowers the reported price proportionally.
@@ -587,7 +588,7 @@ internal sealed class ExchangeClient : GatewayBase
                     if (jsonArray != null && jsonArray.Count > 0)
                     {
                         JsonObject jsonObject2 = (JsonObject)jsonArray[0];
-                        order.FillPrice = double.Parse(jsonObject2["price"].ToString());
+                        order.FillPrice = double.Parse(jsonObject2["price"].ToString(), CultureInfo.InvariantCulture);
                         order.Status = FXCommonObjects.ordStatus.FILLED;
                         Log(string.Format(StringTable.ye(-473044460), order.Account, order.FillPrice.ToString("F7")));
                         OrderUpdated?.Invoke(this, order);
@@ -652,7 +653,7 @@ internal sealed class ExchangeClient : GatewayBase
                 // falls through and still returns true.
                 if (error != null && error.ToString() == "[]")
                 {
-                    double size = double.Parse(jsonObject["size"].ToString());
+                    double size = double.Parse(jsonObject["size"].ToString(), CultureInfo.InvariantCulture);
                     for (int index = 0; index < Orders.Count; index++)
                     {
                         // The tracked entry must match both the id and the reported size within
@@ -723,7 +724,7 @@ internal sealed class ExchangeClient : GatewayBase
             for (int j = 0; j < list.Count; j++)
             {
                 // Every value must parse as a number, or the exception propagates to the caller.
-                double num = double.Parse(jsonObject[list[j]].ToString());
+                double num = double.Parse(jsonObject[list[j]].ToString(), CultureInfo.InvariantCulture);
                 if (num > 0.0)
                 {
                     result.Add(list[j], jsonObject[list[j]].ToString());
