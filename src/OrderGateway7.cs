@@ -386,10 +386,10 @@ sealed class OrderGateway7 : GatewayBase
 
 
             string finalUrl = url;
-            if (method == "GET")
+            if (method == "GET" || method == "DELETE")
             {
-                // For GET the query goes in the URL. For POST it is written to the body below.
-                // Other verbs, such as DELETE, send no query at all.
+                // For GET and DELETE the query goes in the URL. For POST it is written to the body
+                // below.
                 finalUrl = finalUrl + "?" + query;
             }
             htpWbReq = (HttpWebRequest)WebRequest.Create(finalUrl);
@@ -782,7 +782,7 @@ sealed class OrderGateway7 : GatewayBase
         }
 
         string method = Host + "/order";
-        body = "symbol=" + string.Format("{0}", order.Account) + "&workingType=MARK_PRICE";
+        body = string.Format("orderId={0}&symbol={1}", order.Account, order.Venue) + "&workingType=MARK_PRICE";
         HttpStatusCode code;
 
         SendRequest(method, string.Empty, body, "DELETE", out answer, out code);
