@@ -759,9 +759,9 @@ internal sealed class QuoteFeedClient3 : ClientBase
 		}
 		instrument.bidBook.Bids.Clear();
 		instrument.bidBook.Asks.Clear();
-		// The unsubscribe request sends symbolCode as the subscriptionId, then asks for the live
-		// channel again.
-		string text = ",[1,\"WelleMex-SSL\",\"unns\",{\"subscriptionId\":\"" + instrument.symbolCode;
+		// The unsubscribe request sends the live subscription id that the broker confirmed, then
+		// asks for the live channel again.
+		string text = ",[1,\"WelleMex-SSL\",\"unns\",{\"subscriptionId\":\"" + instrument.comment;
 
 		text += "\",\"successCode\":\"OK\",\"failureCode\":\"ERROR\"}]]";
 		this.socket.Send(text);
