@@ -669,10 +669,9 @@ internal sealed class GmoCoinClient : GatewayBase
                 {
                     var order_result = (JsonObject)order[index];
                     double qty = double.Parse(order_result["remaining_amount"].ToString());
-                    if (qty > 0)
+                    // A second open order for the same symbol is skipped, so the first entry wins.
+                    if (qty > 0 && !orders.ContainsKey(order_result["symbol"].ToString()))
                     {
-                        // Dictionary.Add throws on a second open order for the same symbol, so
-                        // only one entry per symbol can be held.
                         orders.Add(order_result["symbol"].ToString(), order_result["remaining_amount"].ToString());
                     }
                 }
@@ -690,9 +689,8 @@ internal sealed class GmoCoinClient : GatewayBase
         string result, balance;
         string PATH = $"{StringTable.ye(-473047612)}{asset}";
         HttpStatusCode status;
-        // PATH is passed as the body, and the signature covers only nonce, method and an empty
-        // path plus that body.
-        this.SendRequest(string.Empty, StringTable.ye(-473047628), PATH, "POST", out result, out status);
+        // PATH is passed as the body, and the signature covers nonce, method, path and that body.
+        this.SendRequest(StringTable.ye(-473047628), string.Empty, PATH, "POST", out result, out status);
 
         if (status == HttpStatusCode.OK && result != ("null"))
         {
@@ -734,8 +732,7 @@ internal sealed class GmoCoinClient : GatewayBase
         string result = null;
         string PATH = string.Concat(StringTable.ye(-473047663), symbol, StringTable.ye(-473044663), p.ToString(StringTable.ye(-473044680)), StringTable.ye(-473044703), side);
         HttpStatusCode status;
-        // name is passed as PATH, so the address becomes name+name.
-        this.SendRequest(name, StringTable.ye(-473044719), PATH, "POST", out tmp, out status);
+        this.SendRequest(StringTable.ye(-473044719), string.Empty, PATH, "POST", out tmp, out status);
 
         if (status == HttpStatusCode.OK && tmp != ("null"))
         {
