@@ -556,9 +556,8 @@ internal sealed class TradingClient3 : GatewayBase
         }
 
         value = order.RequestedPrice;
-        // "##" rounds to a whole number with no decimals: 123.6 becomes "124", and 0 becomes an
-        // empty string.
-        price = value.ToString("##");
+        // The price keeps up to eight decimals, and 0 is written as "0".
+        price = value.ToString("0.########");
         value = order.Quantity;
         // Quantity keeps at most three decimals, so 1.23456 becomes "1.235".
         quantity = value.ToString("0.###");
@@ -571,7 +570,7 @@ internal sealed class TradingClient3 : GatewayBase
         if (order.OrderType == ordType.LIMIT)
         {
             value = order.LimitPrice;
-            price = value.ToString("##");
+            price = value.ToString("0.########");
         }
 
         body = StringTable.ye(-473057724) + order.Venue + StringTable.ye(-473045882) + quantity + StringTable.ye(-473045661) + price + StringTable.ye(-473045867) + side;
