@@ -746,10 +746,10 @@ internal sealed class OrderGateway : GatewayBase
         if (_httpStatusCode == HttpStatusCode.OK && _responseString != "{\"error\":\"MAINTENANCE\"}")
         {
             JsonObject _jserverresponse = (JsonObject)JsonConvert.Import(_responseString);
-            string _sserver = (_jserverresponse["error"]).ToString();
-            // Only an ERR_RATE_LIMIT error leads on to the data payload. Any other error value
-            // returns an empty string.
-            if (_sserver != "ERR_RATE_LIMIT")
+            string _sserver = _jserverresponse["error"]?.ToString();
+            // Only a reply without an error leads on to the data payload. Any error value,
+            // ERR_RATE_LIMIT among them, returns an empty string.
+            if (_sserver != null)
             {
                 return string.Empty;
             }
@@ -780,8 +780,8 @@ internal sealed class OrderGateway : GatewayBase
         if (_httpStatusCode == HttpStatusCode.OK && _responseString != "{\"error\":\"MAINTENANCE\"}")
         {
             JsonObject _jserverresponse = (JsonObject)JsonConvert.Import(_responseString);
-            string _sserver = (_jserverresponse["error"]).ToString();
-            if (_sserver != "ERR_RATE_LIMIT")
+            string _sserver = _jserverresponse["error"]?.ToString();
+            if (_sserver != null)
             {
                 return string.Empty;
             }
