@@ -697,12 +697,12 @@ sealed class OrderGateway7 : GatewayBase
         }
         catch { }
 
-        string type = "TAKE_PROFIT";
+        string type = "MARKET";
         double value = order.RequestedPrice;
         string price2 = value.ToString(priceFormat);
         if (order.OrderType == ordType.LIMIT)
         {
-            type = "TAKE_PROFIT_LIMIT";
+            type = "LIMIT";
             value = order.LimitPrice;
             price2 = value.ToString(priceFormat);
         }
@@ -994,9 +994,8 @@ sealed class OrderGateway7 : GatewayBase
     }
 
     /// <summary>
-    /// Maps the symbol through a fixed table and sends the order. A side suffix after '_' is read
-    /// only after the lookup, so a suffixed symbol is not in the table and is rejected first. It
-    /// returns the order id, or an empty string.
+    /// Maps the symbol, without a side suffix after '_', through a fixed table and sends the order
+    /// with that side, or buy without one. It returns the order id, or an empty string.
     /// </summary>
     public string SubmitOrder(string symbol, double amount, string params2)
     {
@@ -1014,7 +1013,7 @@ sealed class OrderGateway7 : GatewayBase
             { "ETHUSD", "ETH/USD" }, { "ETHUSDT", "ETH/USDT" }, { "BNBUSD", "BNB/USD" },  { "BNBUSDT", "BNB/USDT" }, { "SOLUSD", "SOL/USD" },
             { "SOLUSDT", "SOL/USDT" }, { "DOGEUSD", "DOGE/USD" }, { "DOGEUSDT", "DOGE/USDT" }, { "XRPUSD", "XRP/USD" }, { "XRPUSDT", "XRP/USDT" },
             { "ADAUSDT", "ADA/USDT" } };
-        mapped = pairs.FirstOrDefault(l => l.Key == symbol).Value;
+        mapped = pairs.FirstOrDefault(l => l.Key == symbol.Split('_')[0]).Value;
         if (string.IsNullOrEmpty(mapped))
         {
             Log("Unknown order symbol: " + symbol);
