@@ -183,8 +183,8 @@ internal sealed class TradingGateway : GatewayBase
 			httpWebRequest.UserAgent = "ZaltaLin AlgoTrader";
 			httpWebRequest.ContentType = "application/x-www-form-urlencoded";
 			httpWebRequest.Method = method;
-			// -1 means no timeout, so a stalled server blocks the caller indefinitely.
-			httpWebRequest.Timeout = -1;
+			// A reply that does not come within 100 s fails the request instead of blocking.
+			httpWebRequest.Timeout = 100000;
 			httpWebRequest.Proxy = null;
 			httpWebRequest.Headers.Add("KC-API-TIMESTAMP", "key: " + this.ApiKey);
 		}
@@ -375,7 +375,7 @@ internal sealed class TradingGateway : GatewayBase
 			string text3 = text;
 			string format = "&type=LIMIT&timeInForce=GTC&price={0}&newClientOrderId={1}";
 			num = order.LimitPrice;
-			text = text3 + string.Format(format, num.ToString("0.########"), "OrderID110");
+			text = text3 + string.Format(format, num.ToString("0.########"), Guid.NewGuid().ToString("N"));
 		}
 		this.Log("PlaceOrderMtd info:" + text);
 		string url = this.BaseUrl + "/api/v3/orders/" + str;
