@@ -118,10 +118,10 @@ internal sealed class TradingClient3 : GatewayBase
     {
         get
         {
-            // Each read rewrites lastNonce with the whole milliseconds elapsed since 1970 on the
-            // local clock. Two reads in the same millisecond give the same value, so PostRequest
-            // reads it only once per request.
-            this.lastNonce = (ulong)(DateTime.Now - this.epoch).TotalMilliseconds;
+            // Each read rewrites lastNonce with the whole milliseconds elapsed since 1970 in UTC, so
+            // a daylight-saving change does not move it back. Two reads in the same millisecond
+            // give the same value, so PostRequest reads it only once per request.
+            this.lastNonce = (ulong)(DateTime.UtcNow - this.epoch).TotalMilliseconds;
             string nonce = this.lastNonce.ToString();
             return nonce;
         }
@@ -472,8 +472,9 @@ internal sealed class TradingClient3 : GatewayBase
 
                                 // Swap holds the quantity already reported. With Quantity 10, Swap
                                 // 4 and filled 7, the partial fill is 3 and Swap becomes 7. The
-                                // rest of the order is then reported as CANCELED and removed.
-                                bool partial = filled < order.Quantity && filled > order.Swap;
+                                // rest of the order is then reported as CANCELED and removed. A
+                                // total within 1e-6 of Quantity counts as complete, not partial.
+                                bool partial = filled < order.Quantity - 1e-6 && filled > order.Swap;
                                 if (partial)
                                 {
                                     var fill = new Order(order);
@@ -500,10 +501,9 @@ internal sealed class TradingClient3 : GatewayBase
                                     break;
                                 }
 
-                                // This is exact floating-point equality, so a fill total that
-                                // differs from Quantity by rounding counts neither as complete nor
-                                // as partial.
-                                bool complete = filled == order.Quantity;
+                                // A fill total that differs from Quantity only by rounding, within
+                                // 1e-6, counts as complete.
+                                bool complete = Math.Abs(filled - order.Quantity) <= 1e-6;
                                 if (complete)
                                 {
                                     order.FillPrice = amount / filled;
@@ -791,7 +791,7 @@ internal sealed class TradingClient3 : GatewayBase
         {
             StringTable.ye(-473052600), symbol, "\",\"amount\":", amount.ToString("0.###"), ",\"side\":\"", side
         });
-        string url = this.BaseUrl + "/Speed/private/get-account-summary?currency=CRO";
+        string url = this.BaseUrl + "/orders";
         string response;
         HttpStatusCode status;
         this.PostRequest(url, string.Empty, body, "POST", out response, out status);
@@ -802,7 +802,7 @@ internal sealed class TradingClient3 : GatewayBase
             bool success = bool.Parse(result[""].ToString());
             if (success)
             {
-                string orderId = result["data.orderId"].ToString();
+                string orderId = result["client_oid"].ToString();
                 this.Log(string.Concat("KCex - Order Id: ", orderId));
                 return orderId;
             }
