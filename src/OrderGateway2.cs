@@ -756,8 +756,12 @@ parameters.Add("inputOrg", "\"YOUR_ACCOUNT_ID\"");
                 string url = Host + queryParameter;
                 string message = string.Empty;
                 HttpStatusCode httpStatusCode = System.Net.HttpStatusCode.NotFound;
-                // No parameters are passed, so amount and address are not part of the request.
-                SendRequest(url, queryParameter, null, "POST", out message, out httpStatusCode);
+                // The amount goes out in the exchange's 1e8 units, as balances come back, and the
+                // address in quotes, because CreatePostaString writes values verbatim.
+                Dictionary<string, string> parameters = new Dictionary<string, string>();
+                parameters.Add("amount", (amount * 1e8).ToString("F0", CultureInfo.InvariantCulture));
+                parameters.Add("address", "\"" + address + "\"");
+                SendRequest(url, queryParameter, parameters, "POST", out message, out httpStatusCode);
 
                 if (httpStatusCode == HttpStatusCode.OK && message != "no such order.")
                 {
