@@ -1124,9 +1124,10 @@ internal sealed class RestBrokerClient : GatewayBase
     /// <summary> Issue refund for crypto to specified dest wallet address via xmit REST to User</summary>
     public string crRefund(string ticker, double amount, string address)
     {
-        // This body is form-encoded, while SendRequest labels every request application/json. The
+        // The body is JSON, as SendRequest labels it, with the currency and address escaped. The
         // same string is signed, so its exact text matters.
-        string body = string.Concat(new string[] { "amount=", amount.ToString(Constants.Accuracy.Price), "&currency=", ticker, "&address=", address });
+        string body = string.Concat("{", string.Format("\r\n\"amount\": {0},\r\n\"currency\": {1},\r\n\"address\": {2}\r\n",
+                                    amount.ToString(Constants.Accuracy.Price), Newtonsoft.Json.JsonConvert.ToString(ticker), Newtonsoft.Json.JsonConvert.ToString(address)), "}");
 
         string path = Constants.END_POINT.PATH.USER_REFUND;
         string urlpath = BaseUrl + path;
