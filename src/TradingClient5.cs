@@ -3,6 +3,7 @@ using Jayrock.Json.Conversion;
 using PennedObjects.RateLimiting;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Text;
@@ -332,8 +333,8 @@ internal sealed class TradingClient5 : GatewayBase
                 }
                 JsonObject data = (JsonObject)result[StringTable.ye(-473046322)];
                 string state = data[StringTable.ye(-473042878)].ToString();
-                double price = Double.Parse(data[StringTable.ye(-473046347)].ToString());
-                double executed = Double.Parse(data[StringTable.ye(-473045137)].ToString());
+                double price = Double.Parse(data[StringTable.ye(-473046347)].ToString(), CultureInfo.InvariantCulture);
+                double executed = Double.Parse(data[StringTable.ye(-473045137)].ToString(), CultureInfo.InvariantCulture);
                 // The states are tested in turn. A partial fill leaves the order in the list, so
                 // it is polled again until another state removes it.
                 if (state == StringTable.ye(-473046367))
@@ -579,7 +580,7 @@ internal sealed class TradingClient5 : GatewayBase
                     JsonObject balance = (JsonObject)balances[i];
                     try
                     {
-                        double amount = Double.Parse(balance[StringTable.ye(-473046926)].ToString());
+                        double amount = Double.Parse(balance[StringTable.ye(-473046926)].ToString(), CultureInfo.InvariantCulture);
                         if (amount > 0)
                         {
                             response.Add(balance[StringTable.ye(-473046130)].ToString(), balance[StringTable.ye(-473046926)].ToString());
