@@ -240,7 +240,7 @@ internal sealed class BitstampClient : GatewayBase
             request.UserAgent = "BRKMNGRAPI";
             request.ContentType = "application/json";
             request.Method = RequestMethod;
-            request.Timeout = -1;
+            request.Timeout = 100000;
             request.Proxy = null;
             // The same timestamp value is used both in the signature and in the posted fields, so
             // the property is read only once.

@@ -350,8 +350,8 @@ internal sealed class BrokerClient : GatewayBase
                 httpWebRequest.ContentType = "application/x-www-form-urlencoded";
             }
             httpWebRequest.Method = method;
-            // -1 means the call waits for a reply with no time limit.
-            httpWebRequest.Timeout = -1;
+            // A reply that does not come within 100 s fails the request instead of blocking.
+            httpWebRequest.Timeout = 100000;
             httpWebRequest.Proxy = null;
             httpWebRequest.Headers.Add("KEY", GetApiKey());
             httpWebRequest.Headers.Add("Timestamp", nonce);

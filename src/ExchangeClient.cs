@@ -237,7 +237,7 @@ internal sealed class ExchangeClient : GatewayBase
             httpWebRequest.UserAgent = "MonitorClient";
             httpWebRequest.ContentType = "application/x-www-form-urlencoded";
             httpWebRequest.Method = method;
-            httpWebRequest.Timeout = -1;
+            httpWebRequest.Timeout = 100000;
             httpWebRequest.Proxy = null;
             // The nonce is read once here, so the body that gets signed carries the same value
             // that is sent.

@@ -277,9 +277,8 @@ internal sealed class ExchangeClient2 : GatewayBase
             }
 
             req.Method = httpOper;
-            // -1 means an infinite timeout, so a request that never gets an answer blocks the
-            // caller.
-            req.Timeout = -1;
+            // A reply that does not come within 100 s fails the request instead of blocking.
+            req.Timeout = 100000;
             req.Proxy = null;
 
         }

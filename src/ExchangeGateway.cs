@@ -273,9 +273,8 @@ internal sealed class ExchangeGateway : GatewayBase
             request.UserAgent = StringTable.Get(-473042057);
             request.ContentType = StringTable.Get(-473042113);
             request.Method = method;
-            // A timeout of -1 means no timeout, so a stalled exchange blocks this call
-            // indefinitely.
-            request.Timeout = -1;
+            // A reply that does not come within 100 s fails the request instead of blocking.
+            request.Timeout = 100000;
             // With no proxy set, per-request proxy detection is skipped.
             request.Proxy = null;
             request.Headers.Add(StringTable.Get(-473056431), signature);

@@ -310,9 +310,8 @@ sealed class FxOrderGateway : GatewayBase
             req.ContentType = "application/json;charset=UTF-8";
             req.Accept = "application/json;charset=UTF-8";
             req.Method = reqMethod;
-            // A timeout of -1 means no timeout, so a server that never replies blocks the calling
-            // thread for good.
-            req.Timeout = -1;
+            // A reply that does not come within 100 s fails the request instead of blocking.
+            req.Timeout = 100000;
             req.Proxy = null;
 
             url = new Uri(reqURI);

@@ -286,8 +286,8 @@ internal sealed class GmoCoinClient : GatewayBase
             }
 
             webRequest.Method = METHOD;
-            // -1 means no timeout, so a stalled server blocks the calling thread indefinitely.
-            webRequest.Timeout = -1;
+            // A reply that does not come within 100 s fails the request instead of blocking.
+            webRequest.Timeout = 100000;
             webRequest.Proxy = null;
             webRequest.Headers.Add("X-BFX-APIKEY", ApiKey);
             webRequest.Headers.Add("X-BFX-PAYLOAD", nonce);

@@ -226,8 +226,7 @@ public sealed class Hashing
 
     /// <summary>
     /// Never throws. Failures are reported through statusCode and errorMessage, and setup failures
-    /// use ExpectationFailed. The request has no timeout, so a server that never answers blocks the
-    /// caller indefinitely.
+    /// use ExpectationFailed. A server that does not answer within 100 s fails the request.
     /// </summary>
     public static void SendHttpRequest(string hostUrl, string getParam, string postData, string method, string contentType, string UA, out string returnString, out HttpStatusCode statusCode, out string errorMessage, string proxyUrl = "")
     {
@@ -243,7 +242,7 @@ public sealed class Hashing
 
             request.Method = method;
             request.KeepAlive = true;
-            request.Timeout = -1; // no timeout
+            request.Timeout = 100000;
 
             // An empty proxy string means a direct connection. Setting the proxy to null also
             // skips the system default proxy.

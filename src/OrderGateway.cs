@@ -348,8 +348,8 @@ internal sealed class OrderGateway : GatewayBase
             _httpRequest.UserAgent = "Zallavia Launchpad";
             _httpRequest.ContentType = "application/json";
             _httpRequest.Method = _verb;
-            // -1 means no timeout, so a stalled server blocks the calling thread indefinitely.
-            _httpRequest.Timeout = -1;
+            // A reply that does not come within 100 s fails the request instead of blocking.
+            _httpRequest.Timeout = 100000;
             _httpRequest.Proxy = null;
         }
         catch (Exception)

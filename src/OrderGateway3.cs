@@ -373,8 +373,8 @@ internal sealed class OrderGateway3 : GatewayBase
                 request.ContentType = StringTable.ye(-473046715);
             }
             request.Method = method;
-            // -1 means no timeout, so a stalled server blocks this call indefinitely.
-            request.Timeout = -1;
+            // A reply that does not come within 100 s fails the request instead of blocking.
+            request.Timeout = 100000;
             request.Proxy = null;
         }
         catch (Exception)

@@ -227,7 +227,7 @@ internal sealed class OrderGateway6 : GatewayBase
             request.UserAgent = StringTable.Get(-473042057);
             request.ContentType = StringTable.Get(-473046715);
             request.Method = method;
-            request.Timeout = -1;
+            request.Timeout = 100000;
             request.Proxy = null;
             // Read once so the timestamp header and the signed string carry the same value.
             string timestamp = Timestamp;

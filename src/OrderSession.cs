@@ -295,8 +295,8 @@ internal sealed class OrderSession : GatewayBase
   myHttpWebRequest.UserAgent = "Mozilla / 4.0(compatible; MSIE 6.0; Windows NT 5.1)";
   myHttpWebRequest.ContentType = "application/x-www-form-urlencoded";
   myHttpWebRequest.Method = StringTable.ye(-473042169);
-  // No timeout is set, so a stalled server blocks the calling thread indefinitely.
-  myHttpWebRequest.Timeout = System.Threading.Timeout.Infinite;
+  // A reply that does not come within 100 s fails the request instead of blocking.
+  myHttpWebRequest.Timeout = 100000;
   myHttpWebRequest.Proxy = null;
   myHttpWebRequest.Headers.Add(StringTable.ye(-473053706), String.Empty);
   myHttpWebRequest.Headers.Add(StringTable.ye(-473053702), StringTable.ye(-473053720));
@@ -397,7 +397,7 @@ public void MakePositionsRequest()
          myHttpWebRequest.UserAgent = "Mozilla / 4.0(compatible; MSIE 6.0; Windows NT 5.1)";
          myHttpWebRequest.ContentType = "application/x-www-form-urlencoded";
          myHttpWebRequest.Method = sMethod;
-         myHttpWebRequest.Timeout = System.Threading.Timeout.Infinite;
+         myHttpWebRequest.Timeout = 100000;
          myHttpWebRequest.Proxy = null;
          // The current session token is sent on every request; before GetSession succeeds it is
          // the empty initial value.

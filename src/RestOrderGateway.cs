@@ -377,8 +377,8 @@ internal sealed class RestOrderGateway : GatewayBase
 				httpWebRequest.ContentType = "application/json; charset=utf-8";
 			}
 			httpWebRequest.Method = method;
-			// -1 means the request waits indefinitely.
-			httpWebRequest.Timeout = -1;
+			// A reply that does not come within 100 s fails the request instead of blocking.
+			httpWebRequest.Timeout = 100000;
 			httpWebRequest.Proxy = null;
 		}
 		catch (Exception)

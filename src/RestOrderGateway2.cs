@@ -276,8 +276,8 @@ internal sealed class RestOrderGateway2 : GatewayBase
 			httpWebRequest.UserAgent = StringTable.ye(-473042057);
 			httpWebRequest.ContentType = StringTable.ye(-473042113);
 			httpWebRequest.Method = method;
-			// A timeout of -1 means the request waits without limit.
-			httpWebRequest.Timeout = -1;
+			// A reply that does not come within 100 s fails the request instead of blocking.
+			httpWebRequest.Timeout = 100000;
 			// A null proxy sends the request directly, without the system proxy settings.
 			httpWebRequest.Proxy = null;
 			httpWebRequest.Headers.Add(StringTable.ye(-473056997), ApiKey);

@@ -388,9 +388,8 @@ internal sealed class TradeGateway : GatewayBase
             httpWebRequest.UserAgent = StringTable.ye(-473042057);
             httpWebRequest.ContentType = StringTable.ye(-473042113);
             httpWebRequest.Method = method;
-            // A timeout of -1 means no timeout, so a stalled server blocks the calling thread
-            // indefinitely.
-            httpWebRequest.Timeout = -1;
+            // A reply that does not come within 100 s fails the request instead of blocking.
+            httpWebRequest.Timeout = 100000;
             httpWebRequest.Proxy = null;
             string @string = NonceTimestamp;
             // The signature covers only KeyId followed by the body; the nonce header is not part
