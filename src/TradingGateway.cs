@@ -372,7 +372,7 @@ internal sealed class TradingGateway : GatewayBase
 		text = string.Format("symbol={0}&side={1}&type=MARKET&quantity={2}", order.Venue, str, text2);
 		if (order.OrderType == ordType.LIMIT)
 		{
-			string text3 = text;
+			string text3 = text.Replace("&type=MARKET", string.Empty);
 			string format = "&type=LIMIT&timeInForce=GTC&price={0}&newClientOrderId={1}";
 			num = order.LimitPrice;
 			text = text3 + string.Format(format, num.ToString("0.########"), Guid.NewGuid().ToString("N"));
